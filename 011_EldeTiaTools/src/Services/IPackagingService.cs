@@ -1,0 +1,27 @@
+using NuGet.Versioning;
+
+namespace EldeTia.Tools.Services
+{
+    /// <summary>
+    /// Packaging service
+    /// </summary>
+    public interface IPackagingService
+    {
+        /// <summary>
+        /// Gets the package name and version number.
+        /// </summary>
+        (string, NuGetVersion) GetPackageNameAndVersion(string packageFileName);
+
+        /// <summary>
+        /// Creates the package.
+        /// </summary>
+        /// <param name="baseDirectory">The base directory.</param>
+        string CreatePackage(string baseDirectory, string workItem);
+
+        /// <summary>
+        /// Uploads the package.
+        /// </summary>
+        /// <param name="packagePaths">The package paths.</param>
+        Task UploadPackage(string packagePaths);
+    }
+}

@@ -1,0 +1,41 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+// General Information about an assembly is controlled through the following
+// set of attributes. Change these attribute values to modify the information
+// associated with an assembly.
+[assembly: AssemblyTitle("EldeTia.LicenseManager")]
+[assembly: AssemblyDescription("")]
+[assembly: AssemblyCompany("EldeTia")]
+[assembly: AssemblyProduct("EldeTia")]
+[assembly: AssemblyCopyright("Copyright © EldeTia 2012")]
+[assembly: AssemblyTrademark("")]
+[assembly: AssemblyCulture("")]
+
+// Setting ComVisible to false makes the types in this assembly not visible
+// to COM components.  If you need to access a type in this assembly from
+// COM, set the ComVisible attribute to true on that type.
+[assembly: ComVisible(false)]
+
+// Version information for an assembly consists of the following four values:
+//
+//      Major Version
+//      Minor Version 
+//      Build Number
+//      Revision
+//
+[assembly: AssemblyVersion("1.8.0.10")]
+[assembly: AssemblyFileVersion("1.8.0.10")]
+
+#pragma warning disable 1571
+
+namespace A
+{
+    class AssemblyInfoAttribute : System.Attribute
+    {
+        public AssemblyInfoAttribute( string str )
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+
+namespace EldeTia.Client.Controls;
+
+public partial class MessageOverlay : UserControl
+{
+    /// <summary>
+    /// All layout, severity styling and dismissal are bound in the XAML to MessageOverlayViewModel.
+    /// </summary>
+    public MessageOverlay()
+    {
+        InitializeComponent();
+    }
+}

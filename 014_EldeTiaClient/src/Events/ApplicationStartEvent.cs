@@ -1,0 +1,9 @@
+namespace EldeTia.Client.Events;
+
+/// <summary>
+/// Marker message sent at startup, carrying no data.
+/// </summary>
+public class ApplicationStartEvent
+{
+    public ApplicationStartEvent() { }
+}

@@ -1,0 +1,16 @@
+namespace EldeTia.Client.ViewModels
+{
+    /// <summary>
+    /// Severity levels for messages shown to the user.
+    /// </summary>
+    public enum MessageSeverity
+    {
+        Information,
+
+        Success,
+
+        Warning,
+
+        Error
+    }
+}

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using EldeTia.Client.ViewModels;
+using ReactiveUI.Avalonia;
+
+namespace EldeTia.Client.Views;
+
+public partial class DeploymentFileSubView : UserControl
+{
+    /// <summary>
+    /// Has no DataContext of its own; the inherited one must expose DeploymentViewModel.
+    /// </summary>
+    public DeploymentFileSubView()
+    {
+        InitializeComponent();
+    }
+}

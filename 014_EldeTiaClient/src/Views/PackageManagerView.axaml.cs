@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+
+using EldeTia.Client.Controls;
+using EldeTia.Client.ViewModels;
+using EldeTia.Client.Windows;
+
+namespace EldeTia.Client.Views;
+
+public partial class PackageManagerView : BaseUserControl<PackageManagerViewModel>
+{
+	/// <summary>
+	/// Logic lives in PackageManagerViewModel; this view only loads the XAML layout.
+	/// </summary>
+	public PackageManagerView()
+	{
+		InitializeComponent();
+	}
+}

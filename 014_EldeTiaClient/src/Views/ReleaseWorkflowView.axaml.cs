@@ -1,0 +1,23 @@
+using System.CodeDom.Compiler;
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace EldeTia.Client.Views
+{
+    public class ReleaseWorkflowView : UserControl
+    {
+        public ReleaseWorkflowView()
+        {
+            InitializeComponent();
+        }
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
+        [ExcludeFromCodeCoverage]
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+                AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace EldeTia.Client.Views;
+
+public partial class SideBySideDiffWindow : Window
+{
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
+using EldeTia.Client.Helpers;
+using EldeTia.Client.ViewModels;
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+
+namespace EldeTia.Client.Views;
+
+public partial class WorkspaceSettingsWindow : ReactiveWindow<WorkspaceSettingsViewModel>, IDisposable
+{
+    private readonly CompositeDisposable _disposables = [];
+
+    public WorkspaceSettingsWindow()
+    {
+        InitializeComponent();
+
+        // Registers the close handler only while the window is active; the registration is
+        // disposed on deactivation, and the activation subscription itself is released by Dispose.
+        this.WhenActivated(disposables =>
+            ViewModel!.CloseInteraction.RegisterHandler(CloseWindow).DisposeWith(disposables)).DisposeWith(_disposables);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        // Tells the view model the window closed before bindings are released, since Dispose
+        // clears ViewModel.
+        ViewModel?.Close(true);
+        base.OnClosed(e);
+        Dispose();
+    }
+
+    private void CloseWindow(IInteractionContext<ViewModelBase, bool> obj)
+    {
+        // The interaction is never given an output here.
+        Close();
+    }
+
+    public void Dispose()
+    {
+        ViewModel = null;
+        _disposables?.Dispose();
+    }
+}

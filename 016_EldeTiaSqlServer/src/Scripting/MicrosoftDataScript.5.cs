@@ -1,0 +1,532 @@
+using EldeTia.Common.Logging;
+using EldeTia.Database.DataScripter.Interfaces;
+using EldeTia.Database.Model;
+using EldeTia.Database.Services;
+using EldeTia.Database.Services.Interfaces;
+using EldeTia.Repository.Model;
+using EldeTia.SqlServer.Scripting.Helpers;
+using EldeTia.Templates;
+using EldeTia.Templates.Database;
+using EldeTia.Templates.Model;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using System.Xml.XPath;
+
+namespace EldeTia.SqlServer.Scripting;
+
+public partial class MicrosoftDataScript : IScript
+{
+    private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
+
+    private static readonly string DatabaseNameSql = "SELECT DB_NAME() AS [Current Database]";
+
+    #region Private Methods
+
+    private void ProcessXmlColumnXpath(IRowDataSource rowSource, IDbConnection conn, string schema,
+        Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+    {
+        // Nested xpaths run before this level's lookups, so inner documents are rewritten before
+        // outer values are replaced with hashes.
+        if (xpath.Xpaths.Count > 0)
+        {
+            foreach (XmlColumnXpath xf in xpath.Xpaths)
+            {
+                var obj = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
+                if ("Attribute".Equals(xpath.Type))
+                {
+                    foreach (var obj2 in obj.Cast<XAttribute>())
+                    {
+                        if (obj2 == null)
+                        {
+                            Log.LogWarning("Xpath Attribute Select {Select} selected null attribute at: {Value}", xpath.Select, obj.ToString());
+                            continue;
+                        }
+
+                        try
+                        {
+                            // The attribute holds escaped XML. Nested xpaths are applied to the
+                            // parsed copy and written back unindented. XDocument.ToString omits
+                            // the declaration, so any configured one is put back in front.
+                            XDocument xdoc = XDocument.Parse(obj2.Value);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            var stringBuilder = new StringBuilder();
+                            if (!string.IsNullOrEmpty(xpath.Declaration))
+                            {
+                                stringBuilder.Append(xpath.Declaration);
+                            }
+
+                            stringBuilder.Append(xdoc.ToString(SaveOptions.DisableFormatting));
+                            obj2.Value = stringBuilder.ToString();
+                        }
+                        catch (Exception exception)
+                        {
+                            Log.LogWarning(exception, "Nested Xpath Attribute Select {Select} contains invalid Xml: {Value}", xpath.Select, obj2.Value);
+                        }
+                    }
+                }
+                else
+                {
+                    if (!"Element".Equals(xpath.Type)) continue;
+                    // The result is materialised because it is enumerated twice, once for text
+                    // under selected elements and once for text nodes selected directly.
+                    var enumerable = obj as IList<object> ?? obj.Cast<object>().ToList();
+                    foreach (XText xtext in from element in enumerable.OfType<XElement>()
+                                            from node in element.Nodes().OfType<XText>()
+                                            select node)
+                    {
+                        string sValue = xtext.Value;
+                        try
+                        {
+                            XDocument xdoc = XDocument.Parse(sValue);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            xtext.Value = xdoc.ToString(SaveOptions.DisableFormatting);
+                        }
+                        catch (Exception exception2)
+                        {
+                            Log.LogWarning(exception2, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
+                        }
+                    }
+
+                    foreach (XText textNode in enumerable.OfType<XText>())
+                    {
+                        string sValue = textNode.Value;
+                        try
+                        {
+                            XDocument xdoc = XDocument.Parse(sValue);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            textNode.Value = xdoc.ToString(SaveOptions.DisableFormatting);
+                        }
+                        catch (Exception exception3)
+                        {
+                            Log.LogWarning(exception3, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
+                        }
+                    }
+                }
+            }
+        }
+
+        if (xpath.Lookups.Count <= 0) return;
+        // One substitution result is kept per Select string. It is shared by all lookups on that
+        // Select and by nested documents that use the same Select.
+        if (!xmlSubsitutionions.TryGetValue(xpath.Select, out XmlSubstitutionResult xmlSubstitutionResult))
+        {
+            xmlSubstitutionResult = new XmlSubstitutionResult();
+            xmlSubsitutionions.Add(xpath.Select, xmlSubstitutionResult);
+        }
+
+        foreach (Lookup lookup in xpath.Lookups)
+        {
+            // The lookup query runs before the Select is evaluated again. Values replaced by a
+            // previous lookup are hashes by then, and the query skips them.
+            DataTable lookupDataSource = XpathLookupResults(rowSource, conn, xpath.Select, xpath.Type, schema, lookup, xmldoc, xmlSubstitutionResult);
+            var obj3 = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
+            if ("Attribute".Equals(xpath.Type))
+            {
+                foreach (var obj4 in obj3.Cast<XAttribute>())
+                {
+                    // Matching uses ordinal equality on the Convert.ToString text of the column.
+                    // An int 1 becomes "1", so an XML value "1.0" finds no row.
+                    DataRow? dataRow = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == obj4.Value).FirstOrDefault();
+                    if (dataRow == null) continue;
+                    var stringBuilder2 = new StringBuilder();
+                    foreach (Criteria criteria in lookup.Criterias)
+                    {
+                        object? obj5 = dataRow[criteria.Column];
+                        if (obj5 == null)
+                        {
+                            obj5 = string.Empty;
+                        }
+
+                        stringBuilder2.Append(obj5);
+                    }
+
+                    string text = Convert.ToString(dataRow["HASHBYTES"]) ?? string.Empty;
+                    if (lookup.ReferenceId != null)
+                    {
+                        xmlSubstitutionResult.AddLookupReference(text, lookup);
+                    }
+
+                    // Key and criteria values are recorded only for the first occurrence of a
+                    // hash. The lookup reference above is added on every match.
+                    if (!xmlSubstitutionResult.ContainsKey(text))
+                    {
+                        xmlSubstitutionResult.AddKey(text, lookup.Column, dataRow[lookup.Column]);
+                        foreach (Criteria criteria2 in lookup.Criterias)
+                        {
+                            xmlSubstitutionResult.AddCriteria(text, criteria2.Column, dataRow.Field<object>(criteria2.Column));
+                        }
+                    }
+
+                    obj4.SetValue(text);
+                }
+
+                continue;
+            }
+
+            if (!"Element".Equals(xpath.Type)) continue;
+            var enumerable2 = obj3 as IList<object> ?? obj3.Cast<object>().ToList();
+            foreach (XElement xElement in enumerable2.OfType<XElement>())
+            {
+                foreach (XText textNode2 in xElement.Nodes().OfType<XText>())
+                {
+                    DataRow? dataRow2 = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode2.Value).FirstOrDefault();
+                    if (dataRow2 != null)
+                    {
+                        string str = Convert.ToString(dataRow2["HASHBYTES"]) ?? string.Empty;
+                        if (lookup.ReferenceId != null)
+                        {
+                            xmlSubstitutionResult.AddLookupReference(str, lookup);
+                        }
+
+                        if (!xmlSubstitutionResult.ContainsKey(str))
+                        {
+                            xmlSubstitutionResult.AddKey(str, lookup.Column, dataRow2[lookup.Column]);
+                            foreach (Criteria criteria3 in lookup.Criterias)
+                            {
+                                xmlSubstitutionResult.AddCriteria(str, criteria3.Column, dataRow2.Field<object>(criteria3.Column));
+                            }
+                        }
+
+                        textNode2.Value = str;
+                    }
+                }
+            }
+
+            foreach (XText? textNode3 in enumerable2.OfType<XText>())
+            {
+                if (textNode3 == null) continue;
+
+                DataRow? dataRow3 = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode3.Value).FirstOrDefault();
+                if (dataRow3 == null) continue;
+
+                string str2 = Convert.ToString(dataRow3["HASHBYTES"]) ?? string.Empty;
+                if (lookup.ReferenceId != null)
+                {
+                    xmlSubstitutionResult.AddLookupReference(str2, lookup);
+                }
+
+                if (!xmlSubstitutionResult.ContainsKey(str2))
+                {
+                    xmlSubstitutionResult.AddKey(str2, lookup.Column, dataRow3[lookup.Column]);
+                    foreach (Criteria criteria4 in lookup.Criterias)
+                    {
+                        xmlSubstitutionResult.AddCriteria(str2, criteria4.Column, dataRow3.Field<object>(criteria4.Column));
+                    }
+                }
+
+                textNode3.Value = str2;
+            }
+        }
+    }
+
+    private DataTable XpathLookupResults( IRowDataSource rowSource, IDbConnection conn, string xpathSelect, string xpathType, string schema, Lookup lookup, XDocument xmldoc, XmlSubstitutionResult xmlsubs)
+    {
+        bool hasValues = false;
+
+        var query = new StringBuilder();
+        // The key is an MD5 over the criteria columns rendered by a correlated FOR XML RAW, so
+        // rows with equal criteria values share a key. Renaming or reordering Criterias changes
+        // every key. NULL columns are left out of RAW output, so a NULL hashes like an absent
+        // column.
+        query.Append("SELECT CONVERT(VARCHAR(32), HASHBYTES('MD5', (SELECT ");
+        int criteriaCount = 0;
+        foreach (Criteria c in lookup.Criterias)
+        {
+            if (criteriaCount > 0)
+            {
+                query.Append(", ");
+            }
+            query.Append('[');
+            query.Append(c.Column);
+            query.Append(']');
+            criteriaCount++;
+        }
+        // Style 2 gives hex without a 0x prefix. MD5 is 16 bytes, so the key is exactly 32
+        // characters and fits VARCHAR(32).
+        query.Append(" FOR XML RAW)), 2) AS HASHBYTES, ");
+        query.Append('[');
+        query.Append(lookup.Column);
+        query.Append(']');
+        foreach (Criteria c in lookup.Criterias)
+        {
+            query.Append(", ");
+            query.Append('[');
+            query.Append(c.Column);
+            query.Append(']');
+        }
+
+        query.Append(" FROM ");
+        // A non-empty schema argument overrides the lookup's own schema.
+        string effectiveSchema = schema;
+        if (string.IsNullOrEmpty(effectiveSchema))
+        {
+            effectiveSchema = lookup.Schema;
+        }
+        if (!string.IsNullOrEmpty(effectiveSchema))
+        {
+            query.Append('[');
+            query.Append(effectiveSchema);
+            query.Append("].");
+        }
+        query.Append('[');
+        query.Append(lookup.Table);
+        query.Append(']');
+
+        query.Append(" WHERE ");
+        query.Append('[');
+        query.Append(lookup.Column);
+        query.Append(']');
+
+        query.Append(" IN (");
+        DatabaseTable? lookupDatabaseTable;
+        // Names starting with # or @ are temp tables or table variables, which are not read
+        // through the normal database model service.
+        if (lookup.Table.StartsWith('#') || lookup.Table.StartsWith('@'))
+        {
+            lookupDatabaseTable = LoadTempDatabaseTable(lookup.Table);
+        }
+        else
+        {
+            lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, effectiveSchema, lookup.Table);
+        }
+        if (lookupDatabaseTable == null)
+        {
+            throw new InvalidOperationException($"Lookup table '{lookup.Table}' on column '{lookup.Column}' was not resolved, so its values cannot be looked up.");
+        }
+        // The column name is matched case-insensitively. If the column is not found, values are
+        // treated as text and quoted.
+        var lookupColumn = lookupDatabaseTable.Columns.SingleOrDefault(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase));
+        bool isNumeric = false;
+        if (lookupColumn != null)
+        {
+            isNumeric = SqlServerDataTypeHelper.IsNumericType(lookupColumn.DataType);
+        }
+
+        int valueCount = 0;
+        var xo = (IEnumerable)xmldoc.XPathEvaluate(xpathSelect);
+        if ("Attribute".Equals(xpathType))
+        {
+            foreach (var t in xo)
+            {
+                var xa = (XAttribute)t;
+                // Values that are already keys in xmlsubs were replaced by an earlier lookup on
+                // the same Select, so they are not queried again.
+                if (!string.IsNullOrEmpty(xa.Value) && !xmlsubs.ContainsKey(xa.Value))
+                {
+                 if (isNumeric)
+                    {
+                        // Numeric values go into the query unquoted, so anything that is not a
+                        // finite double is dropped. For example, "12.5" and "1e3" are kept, while
+                        // "abc", "NaN" and "Infinity" are skipped.
+                        if (!double.TryParse(xa.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value))
+                        {
+                            continue;
+                        }
+                    }
+                    if (valueCount > 0)
+                    {
+                        query.Append(", ");
+                    }
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    // Quotes in text values are doubled, so O'Brien becomes 'O''Brien'.
+                    query.Append(isNumeric ? xa.Value : xa.Value.Replace("'", "''"));
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    hasValues = true;
+                    valueCount++;
+                }
+            }
+        }
+        else if ("Element".Equals(xpathType))
+        {
+            // The result is materialised because both the element pass and the text-node pass
+            // enumerate it.
+            var elementList = xo as object[] ?? xo.Cast<object>().ToArray();
+
+            var elementsLuTexts = elementList.OfType<XElement>().SelectMany(el => el.Nodes().OfType<XText>());
+
+            foreach (XText xt in elementsLuTexts)
+            {
+                if (!string.IsNullOrEmpty(xt.Value) && !xmlsubs.ContainsKey(xt.Value))
+                {
+                    if (isNumeric)
+                    {
+                        if (!double.TryParse(xt.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value))
+                        {
+                            continue;
+                        }
+                    }
+                    if (valueCount > 0)
+                    {
+                        query.Append(", ");
+                    }
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    query.Append(isNumeric ? xt.Value : xt.Value.Replace("'", "''"));
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    hasValues = true;
+                    valueCount++;
+                }
+            }
+
+            foreach (XText xt in elementList.OfType<XText>())
+            {
+                if (xt != null && !string.IsNullOrEmpty(xt.Value) && !xmlsubs.ContainsKey(xt.Value))
+                {
+                    if (isNumeric)
+                    {
+                        if (!double.TryParse(xt.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value))
+                        {
+                            continue;
+                        }
+                    }
+                    if (valueCount > 0)
+                    {
+                        query.Append(", ");
+                    }
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    query.Append(isNumeric ? xt.Value : xt.Value.Replace("'", "''"));
+                    if (!isNumeric)
+                    {
+                        query.Append('\'');
+                    }
+                    hasValues = true;
+                    valueCount++;
+                }
+            }
+        }
+
+        query.Append(')');
+
+        var rstb = new DataTable();
+        // With no values the list would be "IN ()", which is invalid T-SQL, so the query is
+        // skipped and an empty table is returned. Callers then find no match and leave the XML
+        // unchanged.
+        if (hasValues)
+        {
+            rstb = rowSource.ExecuteQuery(query.ToString());
+        }
+        return rstb;
+    }
+
+    /// <summary>
+    /// For example, schema dbo and name Country give [dbo].[Country]. With an empty schema the
+    /// result is just [Country].
+    /// </summary>
+    private static string GetTableName(TableDefinition tableDef)
+    {
+        var commandText = new StringBuilder();
+        if (!string.IsNullOrEmpty(tableDef.Schema))
+        {
+            commandText.Append('[');
+            commandText.Append(tableDef.Schema);
+            commandText.Append(']');
+            commandText.Append('.');
+        }
+        commandText.Append('[');
+        commandText.Append(tableDef.Name);
+        commandText.Append(']');
+        return commandText.ToString();
+    }
+
+    private static string GetTempChangeSummaryTableName(TableDefinition tableDef)
+    {
+        var commandText = new StringBuilder();
+        commandText.Append('@');
+        commandText.Append(tableDef.TableAlias);
+        commandText.Append("_CHANGE_SUMMARY");
+        return commandText.ToString();
+    }
+
+    private string cn(string keyRow, string? valuesRow, ref BagOfVariables context)
+    {
+        var sb = new StringBuilder();
+        sb.Append("EXISTS (SELECT 1 FROM ");
+        sb.Append(context.target);
+        sb.Append(" [TGT] WHERE ");
+        sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.tableDef, keyRow, "TGT"));
+
+        // Without compared values this only tests that the key exists. With them, the target row
+        // must also hold the same values, which separates "present" from "present and unchanged".
+        // The inner EXISTS refers to the outer [TGT].
+        if (valuesRow != null && context.hasCompared)
+        {
+            sb.Append(" AND EXISTS(");
+            sb.Append(SameValues(valuesRow, "TGT", context.compared));
+            sb.Append(')');
+        }
+
+        sb.Append(')');
+
+        return sb.ToString();
+    }
+
+    private string co(string keyRow, ref BagOfVariables context)
+    {
+        var sb = new StringBuilder();
+
+        sb.Append("(SELECT COUNT(1) FROM ");
+        sb.Append(context.target);
+        sb.Append(" [TGT] WHERE ");
+        // Alternate keys are used only when both flags are set. Otherwise the key is matched
+        // through the merge join. A count above 1 means the key is duplicated in the target.
+        if (context.byAlternateKey && context.tableDef.RequireTable.PrimaryKeyMerge)
+        {
+            sb.Append(string.Join(" AND ", context.alternateKeys.Select(k => 
+                $"[{keyRow}].[{k.Name}] = [TGT].[{k.Name}]")));
+        }
+        else
+        {
+            sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.tableDef, keyRow, "TGT"));
+        }
+        sb.Append(") > 1");
+
+        return sb.ToString();
+    }
+
+    /// <summary>
+    /// The from argument must expose the keyRow alias, because the ORDER BY reads
+    /// [keyRow].[DS_CHANGESET_CHANGE]. Each case is a complete WHEN line. With no ELSE, STATUS is
+    /// NULL when no case matches. An empty where omits the filter.
+    /// </summary>
+    private void cp(string change, string keyRow, string[] cases, string from, string where, ref BagOfVariables context)
+    {
+        context.writer.WriteLine("INSERT INTO " + context.check + " ([CHANGE], [STATUS], [KEY])");
+        context.writer.WriteLine("SELECT '" + change + "', CASE");
+        context.writer.Indentation(true);
+        foreach (string c in cases)
+        {
+            context.writer.WriteLine(c);
+        }
+        context.writer.WriteLine(@"END, " + ChangesetKeyText(context.tableDef, keyRow, true));
+        context.writer.Indentation(false);
+        context.writer.WriteLine(from);
+        if (where.Length > 0)
+        {
+            context.writer.WriteLine(where);
+        }
+        context.writer.WriteLine($"ORDER BY [{keyRow}].[DS_CHANGESET_CHANGE];");
+        context.writer.WriteLine();
+    }
+    #endregion
+}

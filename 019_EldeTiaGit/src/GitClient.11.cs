@@ -1,0 +1,65 @@
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using CliWrap;
+using CliWrap.Buffered;
+using EldeTia.Common.Exceptions;
+using EldeTia.Common.Logging;
+using EldeTia.Common.Utils;
+using EldeTia.ProjectDatabase;
+using EldeTia.VersionControl.VersionControl;
+using Microsoft.Extensions.Logging;
+using Attribute = EldeTia.ProjectDatabase.Attribute;
+
+namespace EldeTia.Git
+{
+    public partial class GitClient
+    {
+        /// <summary>
+        /// Holds one parsed commit: its hash, parent hash, time, author, message and the change
+        /// kind for each path it touched.
+        /// </summary>
+        private sealed class VersionRecord(
+            string hashValue,
+            string hashParentValue,
+            string atTimeValue,
+            string authorName,
+            string authorEmail,
+            string comments,
+            Dictionary<string, VersionControlChangeKind> pathDictionary)
+        {
+            public string HashValue { get; } = hashValue;
+
+            public string HashParentValue { get; } = hashParentValue;
+
+            /// <summary>
+            /// The value is whole seconds turned into DateTime ticks; long.Parse throws on an empty
+            /// or non-numeric value. For example, "90" becomes 900,000,000 ticks.
+            /// </summary>
+            public DateTime AtTime { get; } = new DateTime(long.Parse(atTimeValue) * TimeSpan.TicksPerSecond);
+
+            public string AuthorName { get; } = authorName;
+
+            public string AuthorEmail { get; } = authorEmail;
+
+            public string? Comments { get; } = comments;
+
+            public Dictionary<string, VersionControlChangeKind> PathDictionary { get; } = pathDictionary;
+        }
+
+        private static async IAsyncEnumerable<VcsItem> ReadVcsItems(Stream history, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            // Rewinds before reading, so the stream must be seekable.
+            history.Position = 0;
+            await foreach (var versionRecord in GetVersionRecord(history, cancellationToken).ConfigureAwait(false))
+            {
+                // Yields one item per changed path, so a commit with no paths yields nothing.
+                foreach (var item in versionRecord.PathDictionary.Select(entry => CreateVcsItem(versionRecord, entry)))
+                {
+                    yield return item;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System.Runtime.CompilerServices;
+using System.Text;
+
+using CliWrap;
+
+using EldeTia.VersionControl.VersionControl;
+
+namespace EldeTia.Git;
+
+public partial class GitForWindows
+{
+    /// <summary>
+    /// Streams one item per changed file per commit, batching commit ids so a single command line
+    /// stays bounded.
+    /// </summary>
+    public async IAsyncEnumerable<VcsItem> GetVersionControlHistoryAsync(string[] commits, string pathFilter, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        if (commits == null || commits.Length == 0)
+        {
+            yield break;
+        }
+
+        StringBuilder sb = new();
+        var batch = new List<string>();
+        var counter = 0;
+        var counter2 = 0;
+
+        foreach (var commit in commits)
+        {
+            if (counter > 0)
+            {
+                sb.Append(", ");
+            }
+
+            // counter2 counts across batches and is never reset, so it detects the last commit and
+            // flushes the final partial batch.
+            counter2++;
+
+            counter++;
+            sb.Append(commit);
+            batch.Add(commit);
+
+            // The batch is flushed once the joined ids exceed 5000 characters, e.g. about 122 full
+            // 40-character ids with their separators.
+            if (sb.Length > 5000 || counter2 == commits.Length)
+            {
+                var (cmd, outPipe, stdErr) = BuildStreamCommand();
+
+                var response = await RunReadAsync(cmd
+                    .WithArguments(args =>
+                    {
+                        args.Add($"log -1 --pretty=\"format:{RECORD_SEPARATOR}%H{FIELD_SEPARATOR}%ct{FIELD_SEPARATOR}%cE{FIELD_SEPARATOR}%h{FIELD_SEPARATOR}%s{FIELD_SEPARATOR}\" --stat --name-status --abbrev-commit --show-pulls -z --end-of-options", false);
+                        for (var i = 0; i < batch.Count; i++)
+                        {
+                            // Every id but the last gets a trailing comma, matching the
+                            // comma-joined text kept in sb for the length check.
+                            args.Add(i < batch.Count - 1 ? batch[i] + "," : batch[i]);
+                        }
+
+                        // Added unescaped so the separator reaches the tool literally and the
+                        // filter after it is read as a path.
+                        args.Add("--", false);
+                        if (!string.IsNullOrEmpty(pathFilter))
+                        {
+                            args.Add(pathFilter);
+                        }
+                    }), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
+
+                await ValidateResult(response, (cmd, outPipe, stdErr)).ConfigureAwait(false);
+
+                outPipe.Position = 0;
+
+                await foreach (var versionRecord in GetVersionRecord(outPipe, cancellationToken).ConfigureAwait(false))
+                {
+                    // A commit with no parsed paths is reported once under the filter itself with
+                    // kind Unknown, so it is not dropped; with an empty filter the key is the
+                    // empty string.
+                    if (versionRecord.PathDictionary.Count is 0)
+                    {
+                        versionRecord.PathDictionary.Add(pathFilter, VersionControlChangeKind.Unknown);
+                    }
+
+                    foreach (var item in versionRecord.PathDictionary.Select(pathDictionaryItem => new VcsItem
+                    {
+                        CommitId = versionRecord.CommitId,
+                        CheckinDateTime = versionRecord.CheckinDateTime,
+                        Comments = versionRecord.Comments,
+                        ContentLength = versionRecord.ContentLength,
+                        Delete = versionRecord.Delete,
+                        FileCount = versionRecord.PathDictionary.Count,
+                        IsDirectory = versionRecord.PathDictionary.Count is 0,
+                        IsFile = versionRecord.PathDictionary.Count > 0,
+                        LineCount = versionRecord.LineCount,
+                        Path = pathDictionaryItem.Key,
+                        VersionControlChangeKind = pathDictionaryItem.Value,
+                        UserName = versionRecord.UserName,
+                        Id = versionRecord.Id,
+                        CommitShortId = versionRecord.CommitShortId,
+                    }))
+                    {
+                        yield return item;
+                    }
+                }
+
+                // Resets the per-batch state; counter2 is kept so the end-of-input check still
+                // works.
+                counter = 0;
+                sb.Clear();
+                batch.Clear();
+                outPipe = null;
+                cmd = null;
+            }
+        }
+    }
+}
