@@ -12,6 +12,7 @@ using NuGet.ProjectManagement;
 using NuGet.Protocol;
 using NuGet.Protocol.Core.Types;
 using NuGet.Protocol.Plugins;
+using NuGet.Resolver;
 using NuGet.Versioning;
 
 

@@ -10,7 +10,6 @@ using EldeTia.Common.Extensions;
 using EldeTia.Common.Logging;
 using EldeTia.Database;
 using EldeTia.Database.DataScripter;
-using EldeTia.Database.DataScripter.Builder;
 using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Exceptions;
 using EldeTia.Database.Helper;
@@ -1269,7 +1268,7 @@ namespace EldeTia.Oracle
                             writer.WriteLine(tableRowCountScript.ToString());
                             tableRowCountScript.Clear();
 
-                            if (lookup.WhenNotFound.Action == ValidationTypeEnum.Warning)
+                            if (lookup.WhenNotFound.Action == ValidationTypeEnum.Warn)
                             {
                                 tableRowCountScript.Append("IF (");
                                 tableRowCountScript.Append(countVar);
@@ -3156,7 +3155,7 @@ namespace EldeTia.Oracle
             var table = tableDef.RequireTable;
             foreach (var join in table.JoinTables.Where(jtb => table.Id > jtb.RequireReferenceTable.RequireTable.Id))
             {
-                if (!Equals(join.Relationship, Relationship.ManyToMany))
+                if (!Equals(join.Relationship, Relationship.None))
                 {
                     if (table.DeleteCascade == true)
                     {
@@ -3378,7 +3377,7 @@ namespace EldeTia.Oracle
             // reads with.
             foreach (var join in tableDef.RequireTable.JoinTables)
             {
-                if (!Equals(join.Relationship, Relationship.ManyToMany))
+                if (!Equals(join.Relationship, Relationship.None))
                 {
                     script.Append(OracleQueryHelper.ProcessJoinTable(tableDef, join).Trim());
 
@@ -3423,7 +3422,7 @@ namespace EldeTia.Oracle
 
             foreach (var join in tableDef.RequireTable.JoinTables)
             {
-                if (!Equals(join.Relationship, Relationship.ManyToMany))
+                if (!Equals(join.Relationship, Relationship.None))
                 {
                     if (!hasWhere)
                     {
@@ -3522,7 +3521,7 @@ namespace EldeTia.Oracle
                 {
                     // Cascade is a template setting per table; a table left unset never deletes further than itself.
                     var cascade = tableDef.RequireTable.DeleteCascade == true;
-                    if (!join.Relationship.Equals(Relationship.ManyToMany) && cascade)
+                    if (!join.Relationship.Equals(Relationship.None) && cascade)
                     {
                         if (script.Length > 0)
                         {

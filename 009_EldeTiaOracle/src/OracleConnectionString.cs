@@ -30,7 +30,7 @@ namespace EldeTia.Oracle
     private OracleConnectionType _connectionType;
     public OracleConnectionType ConnectionType { get => _connectionType; set => _connectionType = value; }
 
-    private Authentication _authentication = Authentication.Sql;
+    private Authentication _authentication = Authentication.Password;
     public Authentication Authentication { get => _authentication; set => _authentication = value; }
 
     private string _username = string.Empty;

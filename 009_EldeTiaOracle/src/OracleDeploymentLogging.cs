@@ -4,8 +4,6 @@ using System.Text.RegularExpressions;
 using EldeTia.Common;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database;
-using EldeTia.Foundation.Database.Query;
-using EldeTia.Foundation.Database.Utilities;
 using Microsoft.Extensions.Logging;
 using Oracle.ManagedDataAccess.Client;
 using Oracle.ManagedDataAccess.Types;

@@ -4,7 +4,7 @@ using EldeTia.Client.DependencyInjection;
 using EldeTia.Common.Logging;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using System.Reactive;
 using System.Threading.Tasks;

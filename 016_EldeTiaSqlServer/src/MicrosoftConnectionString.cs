@@ -15,7 +15,7 @@ public class MicrosoftConnectionString : BaseConnectionString
     private static readonly char Delimiter = '~';
 
     private string _dataSourceName = string.Empty;
-    new private Authentication _authentication = Authentication.Native;
+    new private Authentication _authentication = Authentication.Password;
     private bool _trustServerCertificate = false;
     private string _username = string.Empty;
     private string _password = string.Empty;
@@ -57,7 +57,7 @@ public class MicrosoftConnectionString : BaseConnectionString
     #region Property similes...
 
     public override string System { get; set; } = "MSSQL";
-    public override DatabaseVendor DatabaseVendor => DatabaseVendor.MicrosoftSQLServer;
+    public override DatabaseVendor DatabaseVendor => DatabaseVendor.Microsoft;
     public string DataSourceName { get => _dataSourceName; set => _dataSourceName = value; }
     new public Authentication Authentication { get => _authentication; set => _authentication = value; }
     public bool TrustServerCertificate { get => _trustServerCertificate; set => _trustServerCertificate = value; }

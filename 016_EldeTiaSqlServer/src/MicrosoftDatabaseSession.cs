@@ -29,7 +29,7 @@ namespace EldeTia.SqlServer
         private          string    _schemaName     = "dbo";
         private          string    _databaseName   = string.Empty;
 
-        public DatabaseVendor       DatabaseVendor      => DatabaseVendor.MicrosoftSqlServer;
+        public DatabaseVendor       DatabaseVendor      => DatabaseVendor.Microsoft;
         public string               DataSourceName      => _dataSourceName;
         public Authentication       Authentication
         {
@@ -151,14 +151,14 @@ namespace EldeTia.SqlServer
                         builder.ServerSPN = spn;
                 }
             }
-            else if (_authentication == Authentication.EntraIdPassword)
+            else if (_authentication == Authentication.AzureServicePrincipal)
             {
                 builder.Authentication = SqlAuthenticationMethod.ActiveDirectoryServicePrincipal;
                 builder.Encrypt        = SqlConnectionEncryptOption.Mandatory;
                 builder.UserID         = _username;
                 builder.Password       = _password;
             }
-            else if (_authentication == Authentication.EntraIdInteractive)
+            else if (_authentication == Authentication.AzureManagedIdentity)
             {
                 builder.Authentication = SqlAuthenticationMethod.ActiveDirectoryManagedIdentity;
                 builder.Encrypt        = SqlConnectionEncryptOption.Mandatory;

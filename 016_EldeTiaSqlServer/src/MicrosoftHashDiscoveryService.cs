@@ -17,7 +17,7 @@ public sealed class MicrosoftHashDiscoveryService : IHashDiscoveryService
 	/// <devdoc>
 	///		<para><inheritdoc/></para>
 	///	</devdoc>
-	public DatabaseVendor DatabaseVendor => DatabaseVendor.SqlServer;
+	public DatabaseVendor DatabaseVendor => DatabaseVendor.Microsoft;
 
 	/// <devdoc>
 	///		<para>Client-side counterpart of the server's <c>FOR XML RAW</c> hash; null when a criterion has no value, a column name that is

@@ -26,6 +26,8 @@ internal static class MicrosoftReads
 	internal static SqlCommand Command(string sql, SqlConnection connection) =>
 		new(sql, connection) { CommandTimeout = DatabaseReads.CommandTimeoutSeconds };
 
+	internal static SqlCommand Command(this SqlConnection connection, string sql) => Command(sql, connection);
+
 	/// <devdoc>
 	///		<para>For the rare reads with no Command constructor (dynamically typed builders and the like): the same deadline, applied late but
 	///		before the first execution.</para>
@@ -45,7 +47,7 @@ internal static class MicrosoftReads
 		new(connection) { StatementTimeout = DatabaseReads.CommandTimeoutSeconds };
 
 	/// <inheritdoc cref="Read{T}(int, Func{T}, CancellationToken)"/>
-	internal static T Read<T>(IDbCommand command, Func<T> read, CancellationToken cancellationToken = default)
+	internal static T Read<T>(this IDbCommand command, Func<T> read, CancellationToken cancellationToken = default)
 	{
 		ArgumentNullException.ThrowIfNull(command);
 		ArgumentNullException.ThrowIfNull(read);

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using CliWrap;
-using EldeTia.Foundation.Result;
 using EldeTia.VersionControl;
 
 namespace EldeTia.Git;
@@ -26,7 +25,7 @@ public partial class GitClient
         // The outcome is checked before any conversion, so no item comes from a failed run.
         await ValidateResult(commandResult, (command, history, commandError)).ConfigureAwait(false);
 
-        await foreach (var item in ToVcsItems(history, cancellationToken).ConfigureAwait(false))
+        await foreach (var item in ReadVcsItems(history, cancellationToken).ConfigureAwait(false))
             yield return item;
     }
 

@@ -7,10 +7,8 @@ using CliWrap.Buffered;
 using EldeTia.Common.Exceptions;
 using EldeTia.Common.Logging;
 using EldeTia.Common.Utils;
-using EldeTia.ProjectDatabase;
 using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.Logging;
-using Attribute = EldeTia.ProjectDatabase.Attribute;
 
 namespace EldeTia.Git
 {
@@ -20,7 +18,7 @@ namespace EldeTia.Git
         /// Holds one parsed commit: its hash, parent hash, time, author, message and the change
         /// kind for each path it touched.
         /// </summary>
-        private sealed class VersionRecord(
+        private sealed class CommitRecord(
             string hashValue,
             string hashParentValue,
             string atTimeValue,
@@ -55,7 +53,7 @@ namespace EldeTia.Git
             await foreach (var versionRecord in GetVersionRecord(history, cancellationToken).ConfigureAwait(false))
             {
                 // Yields one item per changed path, so a commit with no paths yields nothing.
-                foreach (var item in versionRecord.PathDictionary.Select(entry => CreateVcsItem(versionRecord, entry)))
+                foreach (var item in versionRecord.PathDictionary.Select(entry => versionRecord.ToVcsItem(entry)))
                 {
                     yield return item;
                 }

@@ -144,8 +144,8 @@ public partial class GitClient
 
         // git is only run when no cached history is found for the range.
         var items = historyCacheStream == null
-            ? GetVersionedItemsByDateRange(since, until, cancellationToken)
-            : ToVcsItems(historyCacheStream, cancellationToken);
+            ? FilterRevLog(since, until, cancellationToken)
+            : ReadVcsItems(historyCacheStream, cancellationToken);
 
         await foreach (var item in items.ConfigureAwait(false))
         {

@@ -45,7 +45,7 @@ namespace EldeTia.Git
             await cmd.WithArguments(["config", "--global", "user.email", authorEmail]).ExecuteAsync();
         }
 
-        private static string? ResolveGitExecutablePath(bool useSystemPath)
+        internal static string? ResolveGitExecutablePath(bool useSystemPath)
         {
             // Looks for the bundled x64 copy first, then x86. If the system lookup runs and finds
             // nothing, the result is null even when a bundled copy was found.

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Channels;
 using CliWrap;
 using CliWrap.Buffered;
-using EldeTia.Foundation.Streams;
 using Microsoft.Extensions.Logging;
 using static CliWrap.Cli;
 using VCS=EldeTia.VersionControl.VersionControl;

@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using CliWrap;
 using CliWrap.Buffered;
-using EldeTia.Common.Helpers;
 using EldeTia.Common.Logging;
 using EldeTia.Common.Threading;
 using EldeTia.Foundation;
@@ -22,8 +21,6 @@ using static System.Net.WebRequestMethods;
 using static System.Runtime.InteropServices.DllImportSearchPath;
 using static System.Text.Json.JsonSerializer;
 using static System.TimeSpan;
-using static EldeTia.Common.Logging.ApplicationLogging;
-using static EldeTia.Git.Commands;
 
 namespace EldeTia.Git;
 

@@ -4,9 +4,8 @@ using System.Text;
 using CliWrap;
 
 using EldeTia.VersionControl;
-using EldeTia.Git.Abstractions;
 
-using static EldeTia.VersionControl.VersionControl;
+using EldeTia.VersionControl.VersionControl;
 
 namespace EldeTia.Git;
 

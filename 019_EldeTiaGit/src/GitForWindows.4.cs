@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using CliWrap;
-using EldeTia.Common.Platform;
 using EldeTia.VersionControl.VersionControl;
 
 namespace EldeTia.Git;

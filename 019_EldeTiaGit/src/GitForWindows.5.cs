@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Timers;
-using EldeTia.Common.Stream;
 using EldeTia.Common.Utils;
 using EldeTia.Foundation;
 using EldeTia.VersionControl.VersionControl;

@@ -92,7 +92,7 @@ public partial class GitForWindows
     }
 
     // Input is the output stream from the git log command. Output is the log parsed into VersionRecord objects.
-    public async IAsyncEnumerable<VersionRecord> GetVersionRecords(Stream stream, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public static async IAsyncEnumerable<VersionRecord> GetVersionRecords(Stream stream, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // Rewinding means the stream must be seekable, and parsing always starts from the
         // beginning even if the caller already read part of it.

@@ -98,14 +98,14 @@ public partial class GitForWindows
         var allDeploymentItems = deploymentItems
             .Select(item => new VcsItem(
                 Revision: string.Empty,
-                FullPath: item.DestinationPath,
-                IsDirectory: item.IsDirectory,
+                FullPath: item.Path,
+                IsDirectory: false,
                 ChangeKind: VersionControlChangeKind.VcsItemChangeKindOther,
                 RevisionId: string.Empty,
                 OlderVersionId: null,
                 Author: string.Empty,
                 Committer: string.Empty,
-                ModificationTime: item.DestinationInfo.LastAccessTimeUtc,
+                ModificationTime: item.CheckinDateTime,
                 Message: string.Empty,
                 DeploymentItem: item))
             .ToList()

@@ -10,7 +10,7 @@ public partial class GitForWindows
 	/// Parses records ending in 0x1e with fields ending in 0x1f. Field 0 creates the entry, fields
 	/// 1, 3, 4 and 5 fill author, summary, message and time, and field 2 is dropped.
 	/// </summary>
-	private static async IAsyncEnumerable<VersionControlCommitEntry> ReadCommitEntries(Stream stream, VersionControlSystem vcs, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+	internal static async IAsyncEnumerable<VersionControlCommitEntry> ReadCommitEntries(Stream stream, VersionControlSystem vcs, [EnumeratorCancellation] CancellationToken cancellationToken = default)
 	{
 		// Rewinds so the whole stream is parsed even after it has just been written; the stream
 		// must be seekable.
@@ -88,7 +88,7 @@ public partial class GitForWindows
 			yield return commit;
 	}
 
-	private static async IAsyncEnumerable<GitStashedItem> ReadStashedItems(Stream stream, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+	internal static async IAsyncEnumerable<GitStashedItem> ReadStashedItems(Stream stream, [EnumeratorCancellation] CancellationToken cancellationToken = default)
 	{
 		stream.Position = 0;
 		using var reader = new AsyncBinaryReader(stream, System.Text.Encoding.UTF8);

@@ -59,7 +59,11 @@ public enum TemplatesType
     [Description("Data Template")]
     Data,
     [Description("Object Template")]
-    Object
+    Object,
+    [Description("Views Template")]
+    Views,
+    [Description("Documentation Template")]
+    Documentation
 }
 
 /// <summary>

@@ -34,7 +34,7 @@ namespace EldeTia.CmdLine
                 // rather than forcing it to false.
                 if (bool.TryParse(ConfigurationManager.AppSettings["UseUnixStyleLineEndings"], out bool useUnixStyleLineEndings))
                 {
-                    Core.GlobalSettings.Instance.UseUnixStyleLineEndings = useUnixStyleLineEndings;
+                    Common.GlobalSettings.Instance.UseUnixStyleLineEndings = useUnixStyleLineEndings;
                 }
 
                 var cmdLineParms = new Arguments(args);

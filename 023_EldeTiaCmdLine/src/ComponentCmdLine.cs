@@ -1,21 +1,20 @@
 using Catel;
 using Catel.IoC;
-using EldeTia.CmdLine.Exceptions;
 using EldeTia.CmdLine.Utils;
-using EldeTia.Core;
-using EldeTia.Core.Threading;
-using EldeTia.Core.Utils;
-using EldeTia.Data.Extensions;
-using EldeTia.Data.Model;
+using EldeTia.Common;
+using EldeTia.Common.Threading;
+using EldeTia.Common.Utils;
+using Component = EldeTia.Repository.Model.SqlComponent;
 using EldeTia.Database;
-using EldeTia.Database.DataScripter;
+using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Services;
-using EldeTia.Database.Template;
+using EldeTia.Database.Services.Interfaces;
+using ITemplateComponent = EldeTia.Templates.IEldeTiaTemplate;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database;
-using EldeTia.Foundation.Database.Helper;
+using EldeTia.Database.Helper;
 using EldeTia.Foundation.Database.Interfaces;
-using EldeTia.Foundation.Workspace;
+using EldeTia.Common.Workspace;
 using EldeTia.LicenseManager;
 using EldeTia.LicenseManager.Model;
 using EldeTia.SqlServer;
@@ -69,11 +68,11 @@ namespace EldeTia.CmdLine
             // either is blank, integrated authentication is used and the other value is ignored.
             if (string.IsNullOrWhiteSpace(_arguments.Username) || string.IsNullOrWhiteSpace(_arguments.Password))
             {
-                _authentication = Authentication.Integrated;
+                _authentication = Authentication.Windows;
             }
             else
             {
-                _authentication = Authentication.SqlServer;
+                _authentication = Authentication.Password;
             }
         }
 
@@ -154,11 +153,11 @@ namespace EldeTia.CmdLine
                             return 1;
                         }
 
-                        templateComponent.DynamicQuerys.Clear();
-                        templateComponent.DynamicQuerys.Add(_arguments.DynamicQuery);
+                        templateComponent.DynamicQueries.Clear();
+                        templateComponent.DynamicQueries.Add(_arguments.DynamicQuery);
                     }
 
-                    var script = _scriptService.CreateComponentScript(_applicationDataDirectory, session, templateComponent);
+                    var script = _scriptService.CreateComponentScript(session, templateComponent);
 
                     if (script == null)
                     {
@@ -349,7 +348,7 @@ namespace EldeTia.CmdLine
 
             var components = new List<Component>();
 
-            foreach (var ddq in templateComponent.DynamicQuerys)
+            foreach (var ddq in templateComponent.DynamicQueries)
             {
                 // A query that throws is handled by the caller, which stops the whole run with 1.
                 var dataSet = databaseSession.ExecuteQuery(ddq);
@@ -562,15 +561,15 @@ namespace EldeTia.CmdLine
                 System.IO.Directory.CreateDirectory(_applicationDataDirectory);
             }
 
-            var databaseModelService = new DatabaseModelService(new MicrosoftTableBuilder(), null);
+            var databaseModelService = new DatabaseModelService(new Database.Cache.TableSchemaCacheService(new MicrosoftTableBuilder(), null));
             var microsoftScriptingProvider = new MicrosoftScriptingProvider();
             _serviceLocator.RegisterInstance<IScriptService>(new ScriptService(databaseModelService, microsoftScriptingProvider, null));
 
             _componentService = _serviceLocator.ResolveType<IComponentService>();
             _scriptService = _serviceLocator.ResolveType<IScriptService>();
 
-            var workspaceContext = new WorkspaceContext();
-            _fileNameFormatter.WorkspaceContext = workspaceContext;
+            var workspaceContext = new WorkspaceConfiguration();
+            _fileNameFormatter.WorkspaceConfiguration = workspaceContext;
 
             //If format file is not provider, use default settings.
             if (!string.IsNullOrWhiteSpace(_arguments.Format))
@@ -600,7 +599,7 @@ namespace EldeTia.CmdLine
             var userName = string.Empty;
             var password = string.Empty;
 
-            if (Authentication.SqlServer.Equals(_authentication))
+            if (Authentication.Password.Equals(_authentication))
             {
                 userName = _arguments.Username;
                 password = _arguments.Password;
@@ -608,7 +607,7 @@ namespace EldeTia.CmdLine
 
             // The first argument is the catalog when one is given, otherwise the data source. With
             // no catalog, an empty or null catalog is still passed on.
-            return new MicrosoftDatabaseSession(!string.IsNullOrWhiteSpace(_arguments.InitialCatalog) ? _arguments.InitialCatalog : _arguments.DataSource, _arguments.DataSource, _arguments.InitialCatalog, _authentication, userName, password, "EldeTia.CmdLine");
+            return new MicrosoftDatabaseSession(!string.IsNullOrWhiteSpace(_arguments.InitialCatalog) ? _arguments.InitialCatalog : _arguments.DataSource, _arguments.DataSource, _arguments.InitialCatalog, _authentication, false, userName, password, "EldeTia.CmdLine");
         }
 
         /// <summary>

@@ -8,25 +8,25 @@ using System.Text;
 using System.Threading;
 using Catel.IoC;
 using EldeTia.CmdLine.Helpers;
-using EldeTia.Core.Models.Interfaces;
+using EldeTia.Common.Models.Interfaces;
 using EldeTia.Database;
 using EldeTia.Database.Builder;
 using EldeTia.Database.DataScripter;
 using EldeTia.Database.Model;
 using EldeTia.Database.Services;
-using EldeTia.Foundation.Database.Helper;
-using EldeTia.Database.Template;
+using EldeTia.Database.Helper;
+using ITemplateComponent = EldeTia.Templates.IEldeTiaTemplate;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database;
 using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.Foundation.Extensions;
 using EldeTia.LicenseManager.Model;
-using EldeTia.Data.Model;
-using EldeTia.Core.Services;
-using EldeTia.Core.Logging;
-using EldeTia.Core.Utils;
+using EldeTia.Repository.Model;
+using EldeTia.Common.Services;
+using EldeTia.Common.Logging;
+using EldeTia.Common.Utils;
 using EldeTia.LicenseManager;
-using EldeTia.Database.Script.Interfaces;
+using EldeTia.Database.Services.Interfaces;
 using EldeTia.SqlServer;
 using EldeTia.SqlServer.Database;
 using Microsoft.Data.SqlClient;
@@ -34,12 +34,12 @@ using Microsoft.Extensions.Logging;
 using SMO = Microsoft.SqlServer.Management.Smo;
 using SMC = Microsoft.SqlServer.Management.Common;
 using EldeTia.CmdLine.Utils;
-using Component = EldeTia.Data.Model.Component;
+using Component = EldeTia.Repository.Model.SqlComponent;
 using System.Text.RegularExpressions;
 
 namespace EldeTia.CmdLine
 {
-    using EldeTia.Core.Models;
+    using EldeTia.Common;
 
     /// <summary>
     /// Main interface class to the EldeTia command line interface.
@@ -61,7 +61,7 @@ namespace EldeTia.CmdLine
 
         public void Initialise()
         {
-            var databaseModelService = new DatabaseModelService(new MicrosoftTableBuilder(), null);
+            var databaseModelService = new DatabaseModelService(new Database.Cache.TableSchemaCacheService(new MicrosoftTableBuilder(), null));
             MicrosoftScriptingProvider microsoftScriptingProvider = new MicrosoftScriptingProvider();
 
             _serviceLocator = ServiceLocator.Default;
@@ -117,11 +117,11 @@ namespace EldeTia.CmdLine
 
             if (String.IsNullOrWhiteSpace(_arguments.Username) || String.IsNullOrWhiteSpace(_arguments.Password))
             {
-                _authentication = Authentication.WindowsAuthentication;
+                _authentication = Authentication.Windows;
             }
             else
             {
-                _authentication = Authentication.SqlServerAuthentication;
+                _authentication = Authentication.Password;
             }
 
             if (_arguments.Commit)
@@ -611,7 +611,7 @@ namespace EldeTia.CmdLine
 
             // Credentials are passed only for SQL Server authentication. With Windows
             // authentication the user name and password stay empty.
-            if (Authentication.SqlServerAuthentication.Equals(_authentication))
+            if (Authentication.Password.Equals(_authentication))
             {
                 username = _arguments.Username;
                 password = _arguments.Password;
@@ -619,7 +619,7 @@ namespace EldeTia.CmdLine
 
             return new MicrosoftDatabaseSession(
                 (string.IsNullOrWhiteSpace(_arguments.InitialCatalog) ? _arguments.DataSource : _arguments.InitialCatalog),
-                _arguments.DataSource, _arguments.InitialCatalog, _authentication, username, password, "EldeTia.CmdLine");
+                _arguments.DataSource, _arguments.InitialCatalog, _authentication, false, username, password, "EldeTia.CmdLine");
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using EldeTia.CmdLine.Utils;
-using EldeTia.Core.Utils;
+using EldeTia.Common;
+using EldeTia.Common.Utils;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.SqlServer;
@@ -7,7 +8,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Configuration;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using System.Text;
 
@@ -42,11 +43,11 @@ namespace EldeTia.CmdLine
             // is blank, Windows authentication is used.
             if (string.IsNullOrWhiteSpace(_arguments.Username) || string.IsNullOrWhiteSpace(_arguments.Password))
             {
-                _authentication = Foundation.Authentication.Windows;
+                _authentication = Authentication.Windows;
             }
             else
             {
-                _authentication = Foundation.Authentication.SQLServer;
+                _authentication = Authentication.Password;
             }
 
             // Check if an audit table has been specified
@@ -346,7 +347,7 @@ namespace EldeTia.CmdLine
             var username = string.Empty;
             var password = string.Empty;
 
-            if (Authentication.SQLServer.Equals(_authentication))
+            if (Authentication.Password.Equals(_authentication))
             {
                 username = _arguments.Username;
                 password = _arguments.Password;
@@ -360,6 +361,7 @@ namespace EldeTia.CmdLine
                                     _arguments.DataSource,
                                     _arguments.InitialCatalog,
                                     _authentication,
+                                    false,
                                     username,
                                     password,
                                     "EldeTia.CmdLine");

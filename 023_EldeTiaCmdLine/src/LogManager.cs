@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using EldeTia.Core.Logging;
+using EldeTia.Common.Logging;
 using EldeTia.Foundation.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -120,7 +120,6 @@ namespace EldeTia.CmdLine
                     .WriteTo.TextWriter(InMemoryWriter.Instance.LogWriter,
                         LogEventLevel.Information,
                         "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",
-                        null,
                         null)
                     .CreateLogger(), true);
 
@@ -131,11 +130,9 @@ namespace EldeTia.CmdLine
             // With no matching JSON file, Serilog settings come from the application's app.config
             // appSettings instead.
             var provider = new SerilogLoggerProvider(new LoggerConfiguration()
-                .ReadFrom.AppSettings()
                 .WriteTo.TextWriter(InMemoryWriter.Instance.LogWriter,
                     LogEventLevel.Information,
                     "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",
-                    null,
                     null)
                 .CreateLogger(), true);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using EldeTia.Repository.Model;
+using EldeTia.Repository.Model.LiteDB;
 
 namespace EldeTia.Repository.Interfaces;
 

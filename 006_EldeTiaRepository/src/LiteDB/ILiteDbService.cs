@@ -69,8 +69,8 @@ public interface ILiteDbService : IDisposable
     /// <summary>
     /// Batch form: every name and status pair goes in one call instead of one call per component.
     /// </summary>
-    void UpdateDatabaseStatuses(IReadOnlyList<(string Name, string Status)> statuses);
-    void UpdateVersionStatuses(IReadOnlyList<(string Name, string Status)> statuses);
+    void UpdateDatabaseStatuses(IReadOnlyList<(string Id, string DatabaseStatus)> statuses);
+    void UpdateVersionStatuses(IReadOnlyList<(string Id, string VersionStatus)> statuses);
     
     // OP and PR Draft Metadata methods
     void SaveDraftMetadata(DraftMetadata metadata);

@@ -1,6 +1,4 @@
 using EldeTia.Common.Logging;
-using EldeTia.Common.ObjectModel;
-using EldeTia.Common.String;
 using EldeTia.Templates.Model;
 using Microsoft.Extensions.Logging;
 using Serilog;

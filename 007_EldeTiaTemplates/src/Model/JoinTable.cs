@@ -1,5 +1,4 @@
 using EldeTia.Templates.Database;
-using EldeTia.Templates.Repository;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;

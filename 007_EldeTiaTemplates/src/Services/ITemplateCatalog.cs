@@ -13,4 +13,8 @@ public interface ITemplateCatalog
 	IEnumerable<IEldeTiaTemplate> GetTemplatesByCategory(string category);
 	IEnumerable<IEldeTiaTemplate> GetTemplates();
 	IEnumerable<IEldeTiaTemplate> GetUnsupportedTemplates();
+	/// <summary>
+	/// A catalog without a prebuilt index answers null, and callers search it instead.
+	/// </summary>
+	TemplateArtifactIndex? ArtifactIndex => null;
 }

@@ -950,7 +950,7 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
             {
                 // The header is read only for files that looked like components. A header without
                 // MinEldeTiaVersion falls through to a normal load.
-                var header = TemplateHeader.Read(content);
+                var header = TemplateHeader.Read(file.FullName);
                 if (header is not null && header.MinEldeTiaVersion is { } minimum)
                 {
                     if (!EldeTiaVersionRequirement.IsWellFormed(minimum))

@@ -7,7 +7,6 @@ using System.Threading;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Logging;
 using EldeTia.Database;
-using EldeTia.Database.Database;
 using EldeTia.Database.DataScripter;
 using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Helper;

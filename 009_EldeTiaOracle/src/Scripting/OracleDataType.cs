@@ -22,5 +22,6 @@ namespace EldeTia.Oracle.Scripting
         XmlType,
         Long,
         Float,
+        Integer,
     }
 }

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 
 using Oracle.ManagedDataAccess.Client;
 
-using EldeTia.Client.Common;
 using EldeTia.Common.Extensions;
 using EldeTia.Database;
 using EldeTia.Database.DataScripter.Interfaces;
@@ -168,7 +167,7 @@ public class OracleObjectScript : OracleBaseObjectScript, IScript
         // The start message is wrapped in its own anonymous PL/SQL block. The "/" line ends the
         // block so a script runner executes it before the object DDL that follows.
         writer.WriteLine( "BEGIN" );
-        writer.Indentation();
+        writer.Indentation(true);
 
         OracleGeneralScript.WriteStartedScriptMessage( writer, component.Category, component.FileName );
 
@@ -214,7 +213,7 @@ public class OracleObjectScript : OracleBaseObjectScript, IScript
         // IncludeHash is set, which matches the condition under which the algorithm was
         // registered.
         writer.WriteLine( "BEGIN" );
-        writer.Indentation();
+        writer.Indentation(true);
 
         if (this._templateComponent.IncludeHash)
         {

@@ -5,7 +5,6 @@ using System.Text.Json;
 using EldeTia.Common.Logging;
 using EldeTia.Database.Builder;
 using EldeTia.Database.Extensions;
-using EldeTia.Repository.Extensions;
 using EldeTia.Templates.Database;
 using Microsoft.Extensions.Logging;
 
@@ -188,7 +187,7 @@ public class TableSchemaCacheService : ITableSchemaCacheService
                     Log.LogInformation("Schema change detected for table {DbIdent} {Schema}.{TableName}", dbIdent, schema ?? "(default)", tableName);
 
                     // Fire event on background thread (fire-and-forget)
-                    _ = Task.Run(() =>
+                    Task.Run(() =>
                     {
                         OnSchemaChanged(new TableSchemaChangedEventArgs(
                             templateId ?? string.Empty,

@@ -357,13 +357,13 @@ public static class ChangesetCombiner
         List<(DataDocument changeset, DataDocumentTable table)> tables,
         DataDocumentTable lastTable)
     {
-        var columns = lastTable.Columns?.Keys ?? [];
+        var columns = lastTable.Columns?.Keys.ToList() ?? [];
 
         foreach (var (changeset, table) in tables)
         {
             // Column names must match in the same order as well as the same set, compared exactly;
             // a table without columns only matches another without columns.
-            if (!(table.Columns?.Keys ?? []).SequenceEqual(columns, StringComparer.Ordinal))
+            if (!(table.Columns?.Keys.ToList() ?? []).SequenceEqual(columns, StringComparer.Ordinal))
             {
                 throw new InvalidOperationException(
                     $"Changeset {WorkItem(changeset)} holds table '{table.Name}' with different " +

@@ -343,7 +343,7 @@ public static class ChangesetPull
         {
             if (reference.Tables.FirstOrDefault(t => t.Id == table.Id) is { } referenceTable)
             {
-                OrderLike(table, referenceTable, ChangesetRowIdentity.Columns(template, table, vendor, allowEmpty: true));
+                OrderLike(table, referenceTable, ChangesetRowIdentity.Columns(template, table, vendor, comparesEnvironments: true));
             }
         }
     }
@@ -378,7 +378,7 @@ public static class ChangesetPull
             // Identity columns are looked up only for tables holding a delete with a before state.
             // Other tables keep no changes.
             var identity = (table.Changes ?? []).Any(c => c is not null && c.Kind == DataDocumentChangeKind.Delete && c.Before is not null)
-                ? ChangesetRowIdentity.Columns(template, table, vendor, allowEmpty: true)
+                ? ChangesetRowIdentity.Columns(template, table, vendor, comparesEnvironments: true)
                 : null;
             deletes.Tables.Add(new DataDocumentTable
             {
@@ -436,7 +436,7 @@ public static class ChangesetPull
                 continue;
             }
 
-            var identity = ChangesetRowIdentity.Columns(template, branchTable, vendor, allowEmpty: true);
+            var identity = ChangesetRowIdentity.Columns(template, branchTable, vendor, comparesEnvironments: true);
             // A change is keyed on its after state, or its before state for a delete. A change
             // with neither is keyed on an empty row. Two changes with the same key make
             // ToDictionary throw.
@@ -538,7 +538,7 @@ public static class ChangesetPull
             var table = document.Tables.First(t => t.Id == tableId);
             if (!identities.TryGetValue(tableId, out var identity))
             {
-                identity = ChangesetRowIdentity.Columns(template, table, vendor, allowEmpty: true);
+                identity = ChangesetRowIdentity.Columns(template, table, vendor, comparesEnvironments: true);
                 identities.Add(tableId, identity);
             }
 
@@ -686,7 +686,7 @@ public static class ChangesetPull
             }
 
             // All three sides are keyed with the branch table's identity columns.
-            var identity = ChangesetRowIdentity.Columns(template, branchTable, vendor, allowEmpty: true);
+            var identity = ChangesetRowIdentity.Columns(template, branchTable, vendor, comparesEnvironments: true);
             var (branchById, branchOrder) = Index(branchTable, branchTable.Rows, identity, "branch document");
             var (databaseById, databaseOrder) = Index(branchTable, databaseTable?.Rows ?? new(), identity, "database");
             var (baseById, baseOrder) = Index(branchTable, baseTable?.Rows ?? new(), identity, "base document");

@@ -248,7 +248,7 @@ public static partial class ChangesetRowIdentity
     /// vendor, "ab " and "ab" compare equal.
     /// </summary>
     private static bool TrimsTrailingSpaces(DatabaseVendor vendor)
-        => vendor != DatabaseVendor.PostgreSQL;
+        => vendor is DatabaseVendor.Microsoft or DatabaseVendor.Oracle;
 
     /// <summary>
     /// Whether <paramref name="column" /> keeps a value of its own while also
@@ -305,7 +305,7 @@ public static partial class ChangesetRowIdentity
     /// </summary>
     private static bool FoldsCase(DatabaseVendor vendor, EldeTia.Templates.Model.Column? column, bool matchedByMerge)
     {
-        if (vendor == DatabaseVendor.PostgreSQL)
+        if (vendor is not (DatabaseVendor.Microsoft or DatabaseVendor.Oracle))
             return false;
 
         // A collation of its own decides how the column compares, so the identity never folds such
@@ -661,7 +661,7 @@ public static partial class ChangesetRowIdentity
     /// other vendors the parent's own alias.
     /// </summary>
     internal static string ParentAlias(EldeTia.Templates.Model.DataTemplate template, EldeTia.Templates.Model.Table parent, DatabaseVendor vendor)
-        => vendor != DatabaseVendor.SqlServer
+        => vendor != DatabaseVendor.Microsoft
             ? parent.Alias
             : TableAliasUtil.IntToAA(template.Tables.IndexOf(parent) + 1);
 
@@ -728,6 +728,9 @@ public static partial class ChangesetRowIdentity
     /// </summary>
     private sealed partial class ComparedColumns : HashSet<string>
     {
+        public ComparedColumns(IEnumerable<string> names, Dictionary<string, List<string>> standIns)
+            : base(names, StringComparer.OrdinalIgnoreCase) => StandIns = standIns;
+
         public Dictionary<string, List<string>> StandIns { get; }
     }
 }

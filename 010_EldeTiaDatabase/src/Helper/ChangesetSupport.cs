@@ -39,7 +39,7 @@ public static class ChangesetSupport
             reasons.Add($"{name} must set OutputFormat=\"json\": a changeset is a data document");
 
         // The Version rule applies to SQL Server alone; other vendors pass with any Version.
-        if (vendor is DatabaseVendor.SqlServer && data.Version is not 2)
+        if (vendor is DatabaseVendor.Microsoft && data.Version is not 2)
             reasons.Add($"{name} must set Version=\"2\" for SQL Server: a Version 1 script deletes inside " +
                 "the MERGE, so there is no list of keys for a changeset to delete");
 

@@ -68,7 +68,7 @@ public static class ChangesetTargetCheck
         // so: not on PostgreSQL and not on a template that compares exactly.
         var ignoreCase =
             asTheTargetCompares
-            && vendor != DatabaseVendor.PostgreSql
+            && (vendor is DatabaseVendor.Microsoft or DatabaseVendor.Oracle)
             && !template.ExactComparison;
 
         foreach (var changes in changeset.Tables)
@@ -230,13 +230,13 @@ public static class ChangesetTargetCheck
         // An explicit DeleteCascade value decides. Only when it is null does the older default
         // apply: a template below version 2 on any vendor other than PostgreSQL cascades.
         if (!((child.DeleteCascade ?? false)
-              || (vendor != DatabaseVendor.PostgreSql
+              || ((vendor is DatabaseVendor.Microsoft or DatabaseVendor.Oracle)
                   && template.Version < 2
                   && child.DeleteCascade is null)))
             return false;
 
         return child.JoinTables.Any(
-            j => j.ReferenceId == parent.Id && j.Relationship != Relationship.ManyToMany);
+            j => j.ReferenceId == parent.Id);
     }
 
     private static (Dictionary<string, JsonObject> ByKey, HashSet<string> Ambiguous) Index(

@@ -19,7 +19,7 @@ namespace EldeTia.Database.Helper
 
             // Only a component's own document has a checksum, so a document with any other
             // operation is rejected here rather than read.
-            if (document.Operation != DocumentOperation.Component)
+            if (document.Operation != DataDocumentOperation.Sync)
             {
                 throw new ArgumentException(
                     $"'{document.Category}/{document.Name}' is not a component's own document, so it has no checksum",
@@ -54,7 +54,7 @@ namespace EldeTia.Database.Helper
             ArgumentNullException.ThrowIfNull(tableDef);
             ArgumentNullException.ThrowIfNull(columns);
 
-            DataTable data = _source.GetTableData(tableDef, Component, withHistory: false);
+            DataTable data = _source.GetTableData(tableDef, Component, excludeData: false);
 
             // With no rows the column check below is skipped, so a table lacking a checksummed
             // column raises no error.

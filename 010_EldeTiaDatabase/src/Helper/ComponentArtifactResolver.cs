@@ -235,7 +235,7 @@ namespace EldeTia.Database.Helper
             foreach (IEldeTiaTemplate template in _templates.GetTemplatesByCategory(category)
                 .Concat(unsupported.Where(t => string.Equals(t.Category, category, StringComparison.OrdinalIgnoreCase))))
             {
-                bool isDocument = template.OutputFormat == EldeTia.Templates.Model.OutputFormat.JsonDocument;
+                bool isDocument = template.OutputFormat == EldeTia.Templates.Model.OutputFormat.Json;
 
                 if (isDocument) hasDocument = true; else hasScript = true;
 
@@ -256,7 +256,7 @@ namespace EldeTia.Database.Helper
                 {
                     if (string.Equals(template.ComponentId, definitionId, StringComparison.Ordinal))
                     {
-                        resolved = template.OutputFormat == EldeTia.Templates.Model.OutputFormat.JsonDocument
+                        resolved = template.OutputFormat == EldeTia.Templates.Model.OutputFormat.Json
                             ? DocumentExtension
                             : ScriptExtension;
 

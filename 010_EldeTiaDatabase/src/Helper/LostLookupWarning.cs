@@ -256,10 +256,10 @@ public static class LostLookupWarning
         // Any outcome other than the two named ones is worded as overwriting with NULL.
         return fate.Outcome switch
         {
-            LostLookupOutcome.HeldExpression
+            LostLookupOutcome.WritesAssign
                 => value + ", and deploying will overwrite " + held + " with the lookup's Assign (" + fate.Assign + ").",
 
-            LostLookupOutcome.RaisesLookupsNotFound
+            LostLookupOutcome.Stops
                 => value + ", and deploying will stop with a \"Lookups Not Found\" error.",
 
             _ => value + ", and deploying will overwrite " + held + " with NULL."

@@ -83,7 +83,7 @@ public static class TemplateDatabaseHelper
 
     private static bool IsOverrideSupported( DatabaseVendor vendor, IEldeTiaTemplate template )
     {
-        if (vendor == DatabaseVendor.SqlServer)
+        if (vendor == DatabaseVendor.Microsoft)
         {
             return true;
         }

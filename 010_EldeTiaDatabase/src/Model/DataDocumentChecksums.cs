@@ -105,7 +105,7 @@ public static class DataDocumentChecksums
         // match.
         foreach (var candidate in candidates)
         {
-            if (candidate is null || candidate.Operation is not DataDocumentOperation.Snapshot)
+            if (candidate is null || candidate.Operation is not DataDocumentOperation.Sync)
             {
                 continue;
             }

@@ -29,7 +29,7 @@ public static class ChangeCheck
 
       // Only a ReplaceAll document holds all of a component's rows, so only its checksum can match
       // the database's.
-      if (document.Operation != DataDocumentOperation.ReplaceAll)
+      if (document.Operation != DataDocumentOperation.Sync)
       {
          return new ChangeCheckResult(ChangeCheckStatus.NotCheckable, false,
             "Only a component's own document is checked");

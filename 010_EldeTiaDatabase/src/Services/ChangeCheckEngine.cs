@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
+using EldeTia.Common;
 using EldeTia.Common.Logging;
 using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Helper;

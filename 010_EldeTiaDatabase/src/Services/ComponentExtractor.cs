@@ -102,7 +102,7 @@ public static class ComponentExtractor
                     component,
                     connection,
                     session.DatabaseVendor,
-                    asDelete ? DataDocumentOperation.Delete : DataDocumentOperation.Create,
+                    asDelete ? DataDocumentOperation.Delete : DataDocumentOperation.Sync,
                     cancellationToken,
                     true
                 );

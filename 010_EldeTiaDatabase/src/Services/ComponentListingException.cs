@@ -1,4 +1,3 @@
-using EldeTia.Database.Queryable.Configuration;
 
 namespace EldeTia.Database.Services;
 

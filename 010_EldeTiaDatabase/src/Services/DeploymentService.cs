@@ -57,7 +57,7 @@ namespace EldeTia.Database.Services
         /// Inflates the data documents among the deploy entries to SQL and then executes the scripts.
         /// If any data document cannot be inflated, no scripts are executed.
         /// </summary>
-        public DeploymentSummary DeployScripts(List<IScriptItem> scriptItems, IDatabaseSession databaseSession, CommitMode commitMode, ILogger logger, string eventNamespace, CancellationToken cancellationToken, int statementTimeout)
+        public DeploymentSummary DeployScripts(List<IScriptItem> scriptItems, IDatabaseSession databaseSession, CommitMode commitMode, ILogger logger, string eventNamespace, CancellationToken cancellationToken, int statementTimeout = -1)
         {
             // All data documents are inflated before anything runs. A single inflation error
             // returns a summary with HasErrors set, and no script is sent to the database.

@@ -209,7 +209,7 @@ namespace EldeTia.Database.Services
         /// </summary>
         private static DataTemplate? Tracked(DataDocument document, IEldeTiaTemplate template)
         {
-            return template is DataTemplate definition && definition.TrackChanges && document.Operation == SqlOperation.Custom ? definition : null;
+            return template is DataTemplate definition && definition.TrackChanges && document.Operation == DataDocumentOperation.Sync ? definition : null;
         }
 
 

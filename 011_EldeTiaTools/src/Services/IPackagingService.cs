@@ -10,7 +10,7 @@ namespace EldeTia.Tools.Services
         /// <summary>
         /// Gets the package name and version number.
         /// </summary>
-        (string, NuGetVersion) GetPackageNameAndVersion(string packageFileName);
+        (string Name, NuGetVersion Version) GetPackageNameAndVersion(string packageFileName);
 
         /// <summary>
         /// Creates the package.

@@ -9,7 +9,7 @@ using EldeTia.Common.Utils;
 using EldeTia.Database;
 using EldeTia.Database.Audit;
 using EldeTia.Database.DataScripter.Interfaces;
-using EldeTia.Database.Enums;
+//using EldeTia.Database.Enums;
 using EldeTia.Database.Helper;
 using EldeTia.Database.Model;
 using EldeTia.Database.Provider;
@@ -529,9 +529,9 @@ public sealed class ReleaseService : IReleaseService, IDisposable
                         Directory.CreateDirectory(directory);
 
                     using SqlWriter writerCustom = new();
-                    await writerCustom.WriteLineAsync("-- ================================ REVERSAL SCRIPT ================================");
-                    await writerCustom.WriteLineAsync("-- Generated: " + DateTime.UtcNow.ToString(CultureInfo.InvariantCulture.DateTimeFormat.UniversalSortableDateTimePattern, CultureInfo.InvariantCulture));
-                    await writerCustom.WriteLineAsync("-- =================================================================================");
+                    writerCustom.WriteLine("-- ================================ REVERSAL SCRIPT ================================");
+                    writerCustom.WriteLine("-- Generated: " + DateTime.UtcNow.ToString(CultureInfo.InvariantCulture.DateTimeFormat.UniversalSortableDateTimePattern, CultureInfo.InvariantCulture));
+                    writerCustom.WriteLine("-- =================================================================================");
                     foreach (string line in await File.ReadAllLinesAsync(fileInfo.FullName, cancellationToken))
                     {
                         // The check uses the trimmed line, but the cut below uses the first

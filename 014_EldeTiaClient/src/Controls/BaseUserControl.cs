@@ -8,7 +8,7 @@ using Avalonia.Styling;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
 using System.Reactive.Disposables.Fluent;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels;
 
 namespace EldeTia.Client.Controls;

@@ -8,7 +8,7 @@ using Avalonia.Styling;
 using ReactiveUI;
 using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels;
 
 namespace EldeTia.Client.Controls;

@@ -34,7 +34,7 @@ using DynamicData;
 using DynamicData.Aggregation;
 using DynamicData.Binding;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Reactive.Linq;
 using FluentResults;
 using Microsoft.Extensions.Logging;

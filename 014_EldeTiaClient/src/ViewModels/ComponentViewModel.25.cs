@@ -52,7 +52,7 @@ using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.ViewModels.Commands;
 
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 using DynamicData;
 

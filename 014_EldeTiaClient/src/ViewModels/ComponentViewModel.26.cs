@@ -33,7 +33,7 @@ using DynamicData.Binding;
 using FluentResults;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -29,7 +29,7 @@ using DiffPlex.DiffBuilder;
 using DiffPlex;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using ReactiveUI.Validation.Extensions;
 using ReactiveUI.Validation.Helpers;
 using ResultLogic;

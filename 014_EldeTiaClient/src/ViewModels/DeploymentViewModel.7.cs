@@ -26,7 +26,7 @@ using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.Logging;
 using EldeTia.Client.Wizard.DatabaseDeployment;
 using FluentResults;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using LoginResult = EldeTia.VersionControl.VersionControl.LoginResult;
 using EldeTia.Git;
 using EldeTia.VersionControl;

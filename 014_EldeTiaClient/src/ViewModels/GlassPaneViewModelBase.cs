@@ -1,6 +1,6 @@
 using System.Reactive;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels.Interfaces;
 using EldeTia.Client.Views;
 using EldeTia.Common.Utils;

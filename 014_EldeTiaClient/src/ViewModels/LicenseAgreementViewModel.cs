@@ -1,7 +1,7 @@
 using System.Reactive;
 using System.Reflection;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using EldeTia.Common.Models;
 using EldeTia.Common.Logging;
 using Microsoft.Extensions.Logging;

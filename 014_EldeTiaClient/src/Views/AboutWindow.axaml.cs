@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;

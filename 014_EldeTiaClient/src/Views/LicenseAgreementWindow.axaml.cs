@@ -2,7 +2,7 @@ using System.Reactive.Disposables;
 using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Reactive.Disposables.Fluent;
 
 namespace EldeTia.Client.Views;

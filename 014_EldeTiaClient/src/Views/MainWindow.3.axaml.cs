@@ -6,7 +6,7 @@ using EldeTia.Client.Services;
 using EldeTia.Client.ViewModels;
 using EldeTia.Common.Providers;
 using EldeTia.Repository;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Reactive;
 using EldeTia.Common.Models;
 

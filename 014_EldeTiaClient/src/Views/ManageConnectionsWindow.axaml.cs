@@ -4,7 +4,7 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels;
 
 namespace EldeTia.Client.Views

@@ -3,7 +3,7 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Reactive;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace EldeTia.Client.Views;
 

@@ -2,7 +2,7 @@ namespace EldeTia.Client.Views
 {
     using EldeTia.Client.ViewModels;
     using ReactiveUI;
-    using ReactiveUI.Avalonia;
+    using Avalonia.ReactiveUI;
     using System.Reactive.Disposables;
     using System.Reactive.Disposables.Fluent;
     using System.Reactive.Linq;

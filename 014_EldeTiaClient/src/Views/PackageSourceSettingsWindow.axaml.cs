@@ -4,7 +4,7 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace EldeTia.Client.Views;
 

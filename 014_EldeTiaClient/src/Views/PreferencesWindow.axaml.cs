@@ -1,7 +1,7 @@
 using System;
 using Avalonia.Controls;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using EldeTia.Client.ViewModels;

@@ -10,7 +10,7 @@ using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Controls;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;

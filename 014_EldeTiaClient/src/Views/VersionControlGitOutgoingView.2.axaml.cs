@@ -1,6 +1,6 @@
 using Avalonia.Markup.Xaml;
 using EldeTia.Client.ViewModels;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace EldeTia.Client.Views;
 

@@ -8,7 +8,7 @@ using EldeTia.Client.ViewModels;
 
 namespace EldeTia.Client.Views;
 
-public partial class VersionControlGitOutgoingView : ReactiveUI.Avalonia.ReactiveUserControl<VersionControlGitOutgoingViewModel>
+public partial class VersionControlGitOutgoingView : Avalonia.ReactiveUI.ReactiveUserControl<VersionControlGitOutgoingViewModel>
 {
     /// <summary>
     /// Returns null when the key is missing or the resource is not an IValueConverter, and the

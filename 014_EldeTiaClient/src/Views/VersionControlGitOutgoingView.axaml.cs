@@ -1,6 +1,6 @@
 using System;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using Avalonia.Controls;
 using Avalonia.Input;
 using EldeTia.Client.ViewModels;

@@ -1,4 +1,4 @@
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using Avalonia.Interactivity;
 using System;
 using System.Reactive;

@@ -5,7 +5,7 @@ using Avalonia.Interactivity;
 using EldeTia.Client.Services;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace EldeTia.Client.Views;
 

@@ -19,7 +19,7 @@ using EldeTia.Database.Databases;
 using EldeTia.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace EldeTia.Client.Views;
 

@@ -14,6 +14,8 @@ namespace EldeTia.SqlServer.Scripting
     /// </summary>
     public sealed partial class LiveConnectionRowDataSource : IRowDataSource
     {
+        private readonly SqlConnection _connection;
+
         public LiveConnectionRowDataSource(SqlConnection connection)
         {
             // Rejects null at construction rather than at the first query.
@@ -23,7 +25,7 @@ namespace EldeTia.SqlServer.Scripting
 
         public DataTable GetTableData(TableDefinition table, ISqlComponent component, bool excludeData)
         {
-            var sql = MicrosoftQueryHelper.GetTableDataQuery(table, component, excludeData, buildTime: true);
+            var sql = MicrosoftQueryHelper.GetTableDataQuery(table, component, excludeData, orderBy: true);
             return ExecuteQuery(sql);
         }
 

@@ -99,24 +99,29 @@ public partial class MicrosoftDataScript : IScript
                 }
 
                 var sql = MicrosoftChecksumQuery.DocumentQuery(
-                    rows.Component, [.. tables.Select(t => (t.Definition, t.Columns, t.Definition.GetRunTimeValues(rows.Component)))]);
+                    rows.Component, [.. tables.Select(t => (t.Definition, t.Columns, rows.Rows(t.Definition, t.Columns)))]);
                 var parts = new List<TableChecksum>();
 
                 var rowSource = RowDataSource ?? new LiveConnectionRowDataSource(connection);
 
                 WithBuildTimeSetUps(rowSource, rows.Component.Variables, () =>
                 {
-                    using var ctx = new RuntimeSqlQueryContext(rows.Component, new LiveConnectionRowDataSource(connection));
+                    using var command = connection.Command(sql);
+                    using var registration = cancellationToken.Register(command.Cancel);
+                    using var reader = command.Read(command.ExecuteReader, cancellationToken);
 
-#pragma warning disable CA1416 // This call site is reachable on all platforms. 'MicrosoftContextFactory.NewInstance(string, bool)' is unsupported on: 'macOS'
-                    using var data = ctx.Factory.NewInstance(sql, false);
-#pragma warning restore CA1416 // This call site is reachable on all platforms
-
+                    // Only the summary query returns rows: [t] table id, [n] row count, [s] hash sum.
                     do
                     {
-                        cancellationToken.ThrowIfCancellationRequested();
-                        parts.Add(MicrosoftChecksumQuery.TableFromDataTable(data.DataTable, tables.Count, orderByTable));
-                    } while (data.Run());
+                        while (reader.Read())
+                        {
+                            cancellationToken.ThrowIfCancellationRequested();
+                            var id = reader.GetInt32(0);
+                            var sum = reader.IsDBNull(2) ? decimal.Zero : reader.GetDecimal(2);
+                            parts.Add(new TableChecksum(id, reader.GetInt64(1),
+                                sum.ToString(System.Globalization.CultureInfo.InvariantCulture), tables[orderByTable[id]].HasPrimaryStamp));
+                        }
+                    } while (reader.NextResult());
                 });
 
                 result[i] = DataDocumentChecksums.Fold(parts);

@@ -2,7 +2,6 @@ using System.Data;
 using System.Text;
 using EldeTia.Common;
 using EldeTia.Database.DataScripter;
-using EldeTia.Database.DataScripter.Helpers;
 using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Exceptions;
 using EldeTia.Database.Helper;
@@ -12,7 +11,6 @@ using EldeTia.SqlServer.Scripting.Helpers;
 using EldeTia.Database;
 using EldeTia.Templates.Database;
 using EldeTia.Templates.Model;
-using EldeTia.Templates.Model.NodeValues.Columns;
 using EldeTia.Templates.Services;
 
 namespace EldeTia.SqlServer.Scripting;
@@ -110,7 +108,7 @@ public partial class MicrosoftDataScript : IScript
         {
             // Only references to tables with a lower Id that are not Independent can cascade here.
             if (!(tableDef.RequireTable.Id > joinTable.RequireReferenceTable.RequireTable.Id)) continue;
-            if (joinTable.Relationship.Equals(Relationship.Independent)) continue;
+            if (joinTable.Relationship.Equals(Relationship.None)) continue;
             // The closing parenthesis and OR EXISTS ( are written once, before the first
             // qualifying reference.
             if (!hasDeleteTables)
@@ -276,7 +274,7 @@ public partial class MicrosoftDataScript : IScript
         // Independent joins are skipped both here and in the join filters below.
         foreach (var joinTable in tableDef.RequireTable.JoinTables)
         {
-            if (joinTable.Relationship.Equals(Relationship.Independent)) continue;
+            if (joinTable.Relationship.Equals(Relationship.None)) continue;
             MicrosoftGeneralScript.WriteJoinTable(writer, tableDef, joinTable);
         }
 
@@ -296,7 +294,7 @@ public partial class MicrosoftDataScript : IScript
 
         foreach (var joinTable in tableDef.RequireTable.JoinTables)
         {
-            if (joinTable.Relationship.Equals(Relationship.Independent)) continue;
+            if (joinTable.Relationship.Equals(Relationship.None)) continue;
             count = MicrosoftGeneralScript.WriteJoinFilter(writer, tableDef, joinTable, count);
         }
 
@@ -432,7 +430,7 @@ public partial class MicrosoftDataScript : IScript
             var deleteCascade = _component.Version >= 2 || table.DeleteCascade.HasValue
                 ? table.DeleteCascade.GetValueOrDefault()
                 : true;
-            if (!jtb.Relationship.Equals(Relationship.Independent) && deleteCascade)
+            if (!jtb.Relationship.Equals(Relationship.None) && deleteCascade)
                 yield return jtb;
         }
     }
@@ -742,7 +740,7 @@ public partial class MicrosoftDataScript : IScript
         if (deleting)
             throw new ScriptingException($"Changeset {work} has no delete script: it deletes only the rows it records as deletes");
 
-        var refusals = ChangesetSupport.Refusals(_component, DatabaseVendor.MicrosoftSql);
+        var refusals = ChangesetSupport.Refusals(_component, DatabaseVendor.Microsoft);
         if (refusals.Count > 0)
             throw new ScriptingException($"Changeset {work} cannot be applied: {string.Join("; ", refusals)}");
 

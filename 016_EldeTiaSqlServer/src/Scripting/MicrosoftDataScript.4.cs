@@ -4,14 +4,10 @@ using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Extensions;
 using EldeTia.Database.Helper;
 using EldeTia.Common.Logging;
-using EldeTia.SqlServer.Extensions;
 using EldeTia.SqlServer.Scripting.Extensions;
 using EldeTia.SqlServer.Scripting.Helpers;
 using EldeTia.Repository.Model;
 using EldeTia.Templates.Database;
-using EldeTia.Templates.Enums;
-using EldeTia.Repository.Extensions;
-using EldeTia.Templates.Extensions;
 using EldeTia.Templates.Model;
 using System;
 using System.Collections.Generic;
@@ -100,6 +96,9 @@ public partial class MicrosoftDataScript : IScript
         var byAlternateKey = ChangesetRowIdentity.IdentifiesByAlternateKey(_component, tableDef.RequireTable,
             [.. tableDef.GetPrimaryKeyDefinitions().Select(k => k.Name)]);
 
+        var context = new BagOfVariables { target = target, tableDef = tableDef, hasCompared = hasCompared, compared = compared,
+            byAlternateKey = byAlternateKey, alternateKeys = alternateKeys, writer = writer, check = check };
+
         writer.WriteLine($"-- Changeset Check : {tableDef.Name}");
         writer.WriteLine($"DECLARE {check} TABLE([ID] INT IDENTITY(1, 1), [CHANGE] VARCHAR(20), [STATUS] VARCHAR(20), [KEY] NVARCHAR(MAX));");
         writer.WriteLine();
@@ -114,43 +113,43 @@ public partial class MicrosoftDataScript : IScript
         {
             // In each CASE the first WHEN that holds sets the status, so the order of these
             // branches decides the outcome and must not be shuffled.
-            WriteChangesetRows(writer, "Insert", ChangesetAfterAlias, new[]
+            cp("Insert", ChangesetAfterAlias, new[]
             {
-                $"WHEN {TargetRowExists(ChangesetAfterAlias)} THEN 'Conflict'",
-                $"WHEN NOT {AddedRowMatches(ChangesetAfterAlias, null)} THEN 'Apply'",
-                $"WHEN {AddedRowMatches(ChangesetAfterAlias, ChangesetAfterAlias)} THEN 'Applied'",
+                $"WHEN {co(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {cn(ChangesetAfterAlias, null, ref context)} THEN 'Apply'",
+                $"WHEN {cn(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} [{ChangesetAfterAlias}]",
-                $"WHERE {ChangesetRows(ChangesetAfterAlias, "AFTER")} {beforeUnmodified}", tableDef, compared, target);
+                $"WHERE {ChangesetRows(ChangesetAfterAlias, "AFTER")} {beforeUnmodified}", ref context);
         }
 
         if (counts.Updates > 0)
         {
             // Applied is tested before Apply, so an update whose after-values already match the
             // target is counted as applied rather than run again.
-            WriteChangesetRows(writer, "Update", ChangesetAfterAlias, new[]
+            cp("Update", ChangesetAfterAlias, new[]
             {
-                $"WHEN {TargetRowExists(ChangesetAfterAlias)} THEN 'Conflict'",
-                $"WHEN NOT {AddedRowMatches(ChangesetAfterAlias, null)} THEN 'Conflict'",
-                $"WHEN {AddedRowMatches(ChangesetAfterAlias, ChangesetAfterAlias)} THEN 'Applied'",
-                $"WHEN {AddedRowMatches(ChangesetAfterAlias, ChangesetBeforeAlias)} THEN 'Apply'",
+                $"WHEN {co(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {cn(ChangesetAfterAlias, null, ref context)} THEN 'Conflict'",
+                $"WHEN {cn(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
+                $"WHEN {cn(ChangesetAfterAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} [{ChangesetAfterAlias}]" +
                 $" INNER JOIN {tempTableName} [{ChangesetBeforeAlias}] ON {ChangesetSameChange(ChangesetBeforeAlias, ChangesetAfterAlias)}" +
                 $" AND {ChangesetRows(ChangesetBeforeAlias, "BEFORE")}",
-                $"WHERE {ChangesetRows(ChangesetAfterAlias, "AFTER")}", tableDef, compared, target);
+                $"WHERE {ChangesetRows(ChangesetAfterAlias, "AFTER")}", ref context);
         }
 
         if (counts.Deletes > 0)
         {
-            WriteChangesetRows(writer, "Delete", ChangesetBeforeAlias, new[]
+            cp("Delete", ChangesetBeforeAlias, new[]
             {
-                $"WHEN {TargetRowExists(ChangesetBeforeAlias)} THEN 'Conflict'",
-                $"WHEN NOT {AddedRowMatches(ChangesetBeforeAlias, null)} THEN 'Applied'",
-                $"WHEN {AddedRowMatches(ChangesetBeforeAlias, ChangesetBeforeAlias)} THEN 'Apply'",
+                $"WHEN {co(ChangesetBeforeAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {cn(ChangesetBeforeAlias, null, ref context)} THEN 'Applied'",
+                $"WHEN {cn(ChangesetBeforeAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} {ChangesetDeletes(tableDef)}",
-                string.Empty, tableDef, compared, target);
+                string.Empty, ref context);
         }
 
         // A target row that would be removed through a referenced table's delete but is not itself

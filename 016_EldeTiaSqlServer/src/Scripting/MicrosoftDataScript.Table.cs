@@ -304,7 +304,7 @@ public partial class MicrosoftDataScript : IScript
         foreach (var joinTable in table.RequireTable.JoinTables)
         {
             // Only One and Many relationships take part in join key resolution.
-            if (((joinTable.Relationship == Relationship.One) || (joinTable.Relationship == Relationship.Many)))
+            if (((joinTable.Relationship == Relationship.OneToOne) || (joinTable.Relationship == Relationship.OneToMany)))
             {
                 // Staged join columns are named RefAlias_KeyName and matched against the
                 // referenced table's alternative keys.

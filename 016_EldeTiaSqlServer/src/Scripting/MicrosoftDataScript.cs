@@ -10,7 +10,6 @@ using EldeTia.Common.Utils;
 
 using EldeTia.Database;
 using EldeTia.Database.DataScripter;
-using EldeTia.Database.DataScripter.Builder;
 using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Model;
 using EldeTia.Database.Services.Interfaces;
@@ -684,7 +683,7 @@ namespace EldeTia.SqlServer.Scripting
                     if (_tableDictionary.TryGetValue(table.Id, out var tableDefinition))
                     {
                         // All columns are read; none are skipped.
-                        var rows = dataSource.GetTableData(tableDefinition, component, skipColumns: false);
+                        var rows = dataSource.GetTableData(tableDefinition, component, excludeData: false);
                         var capture = new CapturedTable(table.Id, tableDefinition.Schema, tableDefinition.Name, rows)
                         {
                             ResolvedTable = tableDefinition.DbTable
@@ -779,28 +778,18 @@ namespace EldeTia.SqlServer.Scripting
                     var variables = buildTimeSetUps ? components[batch[0]].Variables : null;
                     WithBuildTimeSetUps(dataSource, variables, () =>
                     {
-                        // One number comes back per query, in the order the queries were added
-                        // above. The loops below walk the batch and the tables in that same order.
-                        var splits = EldeTia.SqlServer.Scripting.Helpers.MicrosoftChecksumQuery.SplitNumbers(
-                            dataSource.ExecuteStringResult(string.Join(";" + Environment.NewLine, queries)));
+                        using var command = connection.Command(EldeTia.SqlServer.Scripting.Helpers.MicrosoftChecksumQuery.Batch(queries));
+                        using var registration = cancellationToken.Register(command.Cancel);
+                        using var reader = command.Read(command.ExecuteReader, cancellationToken);
 
-                        var cursor = 0;
-                        foreach (var index in batch)
+                        // Each row carries [c] component index, [t] table id, [n] row count and [s] hash sum.
+                        while (reader.Read())
                         {
-                            // A component's list is created in its first batch.
-                            parts[index] = parts[index] ?? [];
-                            foreach (var (tableDefinition, _, notForTriggers) in checksumTables)
-                            {
-                                // The cursor advances even when a value does not parse, so each
-                                // later number still lines up with its query. A table whose value
-                                // does not parse is simply left out of that component's parts.
-                                var parsed = ulong.TryParse(splits[cursor], out var converted);
-                                cursor++;
-                                if (parsed)
-                                {
-                                    parts[index].Add(new TableChecksum(tableDefinition.Schema, tableDefinition.Name, converted, notForTriggers));
-                                }
-                            }
+                            var index = reader.GetInt32(0);
+                            var id = reader.GetInt32(1);
+                            var sum = reader.IsDBNull(3) ? decimal.Zero : reader.GetDecimal(3);
+                            (parts[index] ??= []).Add(new TableChecksum(id, reader.GetInt64(2),
+                                sum.ToString(System.Globalization.CultureInfo.InvariantCulture), checksumTables[order[id]].HasPrimaryStamp));
                         }
                     });
                 }
@@ -866,33 +855,16 @@ namespace EldeTia.SqlServer.Scripting
                 return lost;
             }
 
-            // One statement per table, run as one batch on the same connection.
-            var sql = string.Join(
-                ";" + Environment.NewLine,
-                tables.Select(t => MicrosoftChecksumQuery.LostLookupStatement(t.Table, t.References)));
-
-            // Build-time set ups run around the reads.
+            // Build-time set ups run around the reads, one statement per table on the same connection.
             WithBuildTimeSetUps(new LiveConnectionRowDataSource(connection), component.Variables, () =>
             {
-                foreach (var tableRows in DataTableRows.Each(connection.ExecuteSelectMany(sql)))
+                foreach (var (table, references) in tables)
                 {
-                    // Result sets come back in statement order, so the index maps each one to its
-                    // entry in tables.
-                    var (table, references) = tables[tableRows.Index];
-                    foreach (var row in tableRows.Table.Rows)
-                    {
-                        // Column 0 is the position in references, column 1 the value and column 2
-                        // a count. An empty string in column 3 stands for no local rows.
-                        lost.Add(new LostLookupValue(
-                            table.Schema,
-                            table.Name,
-                            references[(int)row[0]].Name,
-                            LookupDisplay(row[1]),
-                            Convert.ToInt64(row[2]),
-                            ((string)row[3]) == string.Empty
-                                ? LostLookupValue.NoLocalRows
-                                : LookupDisplay(row[3])));
-                    }
+                    cancellationToken.ThrowIfCancellationRequested();
+                    using var command = connection.Command(MicrosoftLostLookupQuery.TableQuery(table, component, references));
+                    using var registration = cancellationToken.Register(command.Cancel);
+                    using var reader = command.Read(command.ExecuteReader, cancellationToken);
+                    lost.AddRange(EldeTia.Database.Helper.LostLookupWarning.Read(table, references, reader));
                 }
             });
 

@@ -15,6 +15,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
+using Table = Microsoft.SqlServer.Management.Smo.Table;
 
 namespace EldeTia.SqlServer.Scripting;
 
@@ -399,6 +400,11 @@ public class MicrosoftObjectScript : IScript
         }
 
         return [];
+    }
+
+    /// <summary>SQL Server object scripts use no global temporary tables.</summary>
+    public void GetGlobalTempTableScript(ISqlWriter writer)
+    {
     }
 
     /// <summary>

@@ -1,5 +1,12 @@
 namespace EldeTia.Common.Interfaces;
 
+/// <summary>
+/// Marker the event aggregator looks for on a subscriber's interfaces.
+/// </summary>
+public interface IHandle
+{
+}
+
 public interface IHandle<TMessage> : IHandle
 {
     void Handle(TMessage message);

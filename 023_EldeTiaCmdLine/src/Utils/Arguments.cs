@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using EldeTia.Core.ExceptionHandling;
+using EldeTia.Common.Exceptions;
 using Fclp;
 
 namespace EldeTia.CmdLine.Utils

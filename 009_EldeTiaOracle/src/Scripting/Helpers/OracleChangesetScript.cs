@@ -1,5 +1,6 @@
 using System.Text;
 using EldeTia.Database;
+using DataScripter = EldeTia.Database.DataScripter;
 using EldeTia.Oracle.Scripting.Extensions;
 using EldeTia.Templates.Database;
 using EldeTia.Templates.Model;

@@ -41,6 +41,16 @@ public class OracleDataTypeHelper
             dataType == OracleDataType.BinaryDouble;
     }
 
+    /// <summary>
+    /// LONG and LONG RAW cannot be compared in SQL.
+    /// </summary>
+    public static bool IsLongType(string value)
+    {
+        var dataType = value?.Trim() ?? string.Empty;
+        return dataType.Equals("LONG", StringComparison.OrdinalIgnoreCase) ||
+            dataType.Equals("LONG RAW", StringComparison.OrdinalIgnoreCase);
+    }
+
     public static bool IsDateTimeType(string value)
     {
         var dataType = DataTypeFromString(value);

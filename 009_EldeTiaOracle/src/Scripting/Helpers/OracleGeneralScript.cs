@@ -1450,7 +1450,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			// relationships.
 			foreach (JoinTable jt in joinedTableDef.RequireTable.JoinTables)
 			{
-				if (!jt.Relationship.Equals(Relationship.RefersTo))
+				if (!jt.Relationship.Equals(Relationship.None))
 				{
 					WriteJoinTable(writer, joinedTableDef, jt);
 				}

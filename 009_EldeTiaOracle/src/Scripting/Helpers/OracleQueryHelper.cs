@@ -209,6 +209,87 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 }
             }
 
+            AppendSource(sb, tableDefinition, deleteMode);
+            ApplyVariables(sb, itemComponent);
+
+            //Default Order
+            sortOrder.AddRange(DeclaredStandIns(declared, joinedKeys, lookupKeys));
+
+            // Default-order keys are numbered after the highest user sort order, so user-chosen
+            // sorts always come first. With user orders 1 and 3, and 2 columns already scheduled,
+            // the first new key gets 3 + 3 = 6.
+            int lastUserOrder = sortOrder.Count > 0 ? sortOrder.Max(s => s.SortOrder) : 0;
+
+            // Seeded with every column the user already sorts by, matched case-insensitively on
+            // alias and name, so a default key that repeats one of them is skipped and the user's
+            // direction is kept.
+            HashSet<(string Alias, string Name)> scheduled = new HashSet<(string Alias, string Name)>(sortOrder.Select(s => (s.Alias.ToUpperInvariant(), s.Name.ToUpperInvariant())));
+
+            foreach (SortIndex key in DefaultOrder(tableDefinition, joinedKeys, lookupKeys))
+            {
+                if (scheduled.Add((key.Alias.ToUpperInvariant(), key.Name.ToUpperInvariant())))
+                {
+                    // scheduled.Count grows by one with each accepted key, so keys keep the order
+                    // DefaultOrder yields them in and never share a SortOrder with a user column.
+                    key.SortOrder = lastUserOrder + scheduled.Count;
+                    sortOrder.Add(key);
+                }
+            }
+
+            // No ORDER BY is written when the caller disables it or when no column at all can be
+            // sorted.
+            if (orderBy && sortOrder.Any())
+            {
+                bool first2 = true;
+                sb.Append(" ORDER BY ");
+
+                // A column may land in the sort list more than once; each alias.column is only ordered by once.
+                HashSet<(string Alias, string Name)> orderedColumns = new HashSet<(string Alias, string Name)>();
+
+                foreach (SortIndex column in sortOrder.OrderBy(s => s.SortOrder).ThenBy(s => s.Place))
+                {
+                    if (orderedColumns.Add((column.Alias.ToUpperInvariant(), column.Name.ToUpperInvariant())))
+                    {
+                        if (!first2)
+                        {
+                            sb.Append(", ");
+                        }
+                        else
+                        {
+                            first2 = false;
+                        }
+                        // INTERVAL and CLOB keys are ordered through TO_CHAR. The opening and
+                        // closing checks must stay the same so the parentheses balance.
+                        if (column.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase)) { sb.Append("TO_CHAR("); }
+                        if (column.DataType.StartsWith("CLOB", StringComparison.OrdinalIgnoreCase)) { sb.Append("TO_CHAR("); }
+                        sb.Append('"');
+                        sb.Append(column.Alias);
+                        sb.Append('"');
+                        sb.Append('.');
+                        sb.Append('"');
+                        sb.Append(column.Name);
+                        sb.Append('"');
+                        if (column.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase)) { sb.Append(')'); }
+                        if (column.DataType.StartsWith("CLOB", StringComparison.OrdinalIgnoreCase)) { sb.Append(')'); }
+                        // Any direction other than "Desc" (case-insensitive), including null,
+                        // sorts ascending.
+                        if ("Desc".Equals(column.SortDirection, StringComparison.OrdinalIgnoreCase))
+                        {
+                            sb.Append(" DESC");
+                        }
+                        else
+                        {
+                            sb.Append(" ASC");
+                        }
+                    }
+                }
+            }
+
+            return sb.ToString();
+        }
+
+        internal static void AppendSource(StringBuilder sb, TableDefinition tableDefinition, bool deleteMode)
+        {
             sb.Append(" FROM ");
             if (!string.IsNullOrEmpty(tableDefinition.Schema))
             {
@@ -228,7 +309,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             {
                 // ManyToMany joins are never joined into the FROM clause, because they would
                 // multiply rows. ProcessJoinFilter skips them too.
-                if (!joinTable.Relationship.Equals(Relationship.ManyToMany))
+                if (!joinTable.Relationship.Equals(Relationship.None))
                 {
                     sb.Append(' ');
                     sb.Append(ProcessJoinTable(tableDefinition, joinTable));
@@ -341,7 +422,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
                         foreach (Filter filter in lookup.Filters)
                         {
-                            if (filter.Type.Equals(FilterType.FilterValue))
+                            if (filter.Type.Equals(FilterType.Value))
                             {
                                 FilterValue fv = filter as FilterValue;
                                 if (fv != null)
@@ -423,7 +504,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                     }
                                 }
                             }
-                            if (filter.Type.Equals(FilterType.FilterSubQuery))
+                            if (filter.Type.Equals(FilterType.SubQuery))
                             {
                                 FilterSubQuery fq = filter as FilterSubQuery;
                                 if (fq != null)
@@ -453,7 +534,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                     sb.Append(')');
                                 }
                             }
-                            if (filter.Type.Equals(FilterType.FilterExists))
+                            if (filter.Type.Equals(FilterType.Exists))
                             {
                                 FilterExists fe = filter as FilterExists;
                                 if (fe != null)
@@ -495,12 +576,16 @@ namespace EldeTia.Oracle.Scripting.Helpers
             }
             foreach (JoinTable joinTable in tableDefinition.RequireTable.JoinTables)
             {
-                if (!joinTable.Relationship.Equals(Relationship.ManyToMany))
+                if (!joinTable.Relationship.Equals(Relationship.None))
                 {
                     sb.Append(' ');
                     sb.Append(ProcessJoinFilter(joinTable));
                 }
             }
+        }
+
+        internal static void ApplyVariables(StringBuilder sb, ISqlComponent itemComponent)
+        {
             // Substitution runs over the whole SQL text built so far, so a key that also appears
             // in an identifier or keyword is replaced there too. It must happen before ORDER BY is
             // added, because the sort clause is not substituted. Values with a null Value are left
@@ -519,81 +604,6 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     }
                 }
             }
-
-            //Default Order
-            sortOrder.AddRange(DeclaredStandIns(declared, joinedKeys, lookupKeys));
-
-            // Default-order keys are numbered after the highest user sort order, so user-chosen
-            // sorts always come first. With user orders 1 and 3, and 2 columns already scheduled,
-            // the first new key gets 3 + 3 = 6.
-            int lastUserOrder = sortOrder.Count > 0 ? sortOrder.Max(s => s.SortOrder) : 0;
-
-            // Seeded with every column the user already sorts by, matched case-insensitively on
-            // alias and name, so a default key that repeats one of them is skipped and the user's
-            // direction is kept.
-            HashSet<(string Alias, string Name)> scheduled = new HashSet<(string Alias, string Name)>(sortOrder.Select(s => (s.Alias.ToUpperInvariant(), s.Name.ToUpperInvariant())));
-
-            foreach (SortIndex key in DefaultOrder(tableDefinition, joinedKeys, lookupKeys))
-            {
-                if (scheduled.Add((key.Alias.ToUpperInvariant(), key.Name.ToUpperInvariant())))
-                {
-                    // scheduled.Count grows by one with each accepted key, so keys keep the order
-                    // DefaultOrder yields them in and never share a SortOrder with a user column.
-                    key.SortOrder = lastUserOrder + scheduled.Count;
-                    sortOrder.Add(key);
-                }
-            }
-
-            // No ORDER BY is written when the caller disables it or when no column at all can be
-            // sorted.
-            if (orderBy && sortOrder.Any())
-            {
-                bool first2 = true;
-                sb.Append(" ORDER BY ");
-
-                // A column may land in the sort list more than once; each alias.column is only ordered by once.
-                HashSet<(string Alias, string Name)> orderedColumns = new HashSet<(string Alias, string Name)>();
-
-                foreach (SortIndex column in sortOrder.OrderBy(s => s.SortOrder).ThenBy(s => s.Place))
-                {
-                    if (orderedColumns.Add((column.Alias.ToUpperInvariant(), column.Name.ToUpperInvariant())))
-                    {
-                        if (!first2)
-                        {
-                            sb.Append(", ");
-                        }
-                        else
-                        {
-                            first2 = false;
-                        }
-                        // INTERVAL and CLOB keys are ordered through TO_CHAR. The opening and
-                        // closing checks must stay the same so the parentheses balance.
-                        if (column.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase)) { sb.Append("TO_CHAR("); }
-                        if (column.DataType.StartsWith("CLOB", StringComparison.OrdinalIgnoreCase)) { sb.Append("TO_CHAR("); }
-                        sb.Append('"');
-                        sb.Append(column.Alias);
-                        sb.Append('"');
-                        sb.Append('.');
-                        sb.Append('"');
-                        sb.Append(column.Name);
-                        sb.Append('"');
-                        if (column.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase)) { sb.Append(')'); }
-                        if (column.DataType.StartsWith("CLOB", StringComparison.OrdinalIgnoreCase)) { sb.Append(')'); }
-                        // Any direction other than "Desc" (case-insensitive), including null,
-                        // sorts ascending.
-                        if ("Desc".Equals(column.SortDirection, StringComparison.OrdinalIgnoreCase))
-                        {
-                            sb.Append(" DESC");
-                        }
-                        else
-                        {
-                            sb.Append(" ASC");
-                        }
-                    }
-                }
-            }
-
-            return sb.ToString();
         }
 
         /// <summary>Renders a select script for a LookupTable component (reference data used to populate lookup lists).</summary>
@@ -722,7 +732,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             foreach (JoinTable joinTable in tableDefinition.RequireTable.JoinTables)
             {
-                if (!joinTable.Relationship.Equals(Relationship.ManyToMany))
+                if (!joinTable.Relationship.Equals(Relationship.None))
                 {
                     sb.Append(' ');
                     sb.Append(ProcessJoinTable(tableDefinition, joinTable));
@@ -822,7 +832,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
                         foreach (Filter filter in lookup.Filters)
                         {
-                            if (filter.Type.Equals(FilterType.FilterValue))
+                            if (filter.Type.Equals(FilterType.Value))
                             {
                                 FilterValue fv = filter as FilterValue;
                                 if (fv != null)
@@ -898,7 +908,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                     }
                                 }
                             }
-                            if (filter.Type.Equals(FilterType.FilterSubQuery))
+                            if (filter.Type.Equals(FilterType.SubQuery))
                             {
                                 FilterSubQuery fq = filter as FilterSubQuery;
                                 if (fq != null)
@@ -919,7 +929,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                     sb.Append(')');
                                 }
                             }
-                            if (filter.Type.Equals(FilterType.FilterExists))
+                            if (filter.Type.Equals(FilterType.Exists))
                             {
                                 FilterExists fe = filter as FilterExists;
                                 if (fe != null)
@@ -953,7 +963,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             foreach (JoinTable joinTable in tableDefinition.RequireTable.JoinTables)
             {
-                if (!joinTable.Relationship.Equals(Relationship.ManyToMany))
+                if (!joinTable.Relationship.Equals(Relationship.None))
                 {
                     sb.Append(' ');
                     sb.Append(ProcessJoinFilter(joinTable));
@@ -1034,7 +1044,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // alias.
             foreach (JoinTable jt in reftablDef.RequireTable.JoinTables)
             {
-                if (!jt.Relationship.Equals(Relationship.ManyToMany))
+                if (!jt.Relationship.Equals(Relationship.None))
                 {
                     sb.Append(' ');
                     sb.Append(ProcessJoinTable(reftablDef, jt));
@@ -1065,7 +1075,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             foreach (JoinTable jt in reftablDef.RequireTable.JoinTables)
             {
-                if (!jt.Relationship.Equals(Relationship.ManyToMany))
+                if (!jt.Relationship.Equals(Relationship.None))
                 {
                     string val = ProcessJoinFilter(jt);
                     if (!val.StartsWith(" ")) { sb.Append(' '); }
@@ -1083,7 +1093,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // FilterValue yields nothing from this block.
             if (filter.GetType() == typeof(FilterValue))
             {
-                if (filter.Type.Equals(FilterType.FilterValue))
+                if (filter.Type.Equals(FilterType.Value))
                 {
                     FilterValue fv = filter as FilterValue;
                     if (fv != null)
@@ -1162,7 +1172,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             }
             // An unrecognized filter type yields an empty string, which adds nothing to the WHERE
             // clause.
-            if (filter.Type.Equals(FilterType.FilterSubQuery))
+            if (filter.Type.Equals(FilterType.SubQuery))
             {
                 FilterSubQuery fq = filter as FilterSubQuery;
                 if (fq != null)
@@ -1190,7 +1200,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     sb.Append(')');
                 }
             }
-            if (filter.Type == FilterType.FilterExists)
+            if (filter.Type == FilterType.Exists)
             {
                 // This is a direct cast, unlike the as-casts above. A filter marked FilterExists
                 // that is not a FilterExists throws InvalidCastException.

@@ -1,4 +1,5 @@
 using EldeTia.Database.Model;
+using EldeTia.Foundation;
 using EldeTia.Foundation.Database;
 using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.Common.Models.Interfaces;
@@ -12,7 +13,7 @@ namespace EldeTia.Database.Services.Interfaces
         /// commitMode governs how the session commits the deployed scripts. The result is one
         /// summary, not a list of per-script items.
         /// </summary>
-        DeploymentSummary DeployScripts(List<IScriptItem> scriptsItems, IDatabaseSession databaseSession, CommitMode commitMode, ILogger logger, string eventNamespace, CancellationToken cancellationToken);
+        DeploymentSummary DeployScripts(List<IScriptItem> scriptsItems, IDatabaseSession databaseSession, CommitMode commitMode, ILogger logger, string eventNamespace, CancellationToken cancellationToken, int statementTimeout = -1);
         
         List<DatabaseScriptItem> GenerateScripts(string path, 
             List<IScriptItem> scriptsItems, 
@@ -20,7 +21,8 @@ namespace EldeTia.Database.Services.Interfaces
             string eventNamespace,
             ILogger logger,
             ScriptMode scriptMode,
-            CancellationToken cancellationToken);
+            CancellationToken cancellationToken,
+            ICollection<string>? failures = null);
 
         /// <summary>
         /// Takes the same inputs as GenerateScripts plus a package name and version. Both return
@@ -34,6 +36,7 @@ namespace EldeTia.Database.Services.Interfaces
             string eventNamespace,
             ILogger logger,
             ScriptMode scriptMode,
-            CancellationToken cancellationToken);
+            CancellationToken cancellationToken,
+            ICollection<string>? failures = null);
     }
 }

@@ -33,5 +33,11 @@ public enum LicenseModel {
     [Description("License Server")]
     LicenseServer,
     [Description("License Key")]
-    LicenseKey
+    LicenseKey,
+    [Description("Named")]
+    Named,
+    [Description("Commercial")]
+    Commercial,
+    [Description("Command Line")]
+    CmdLine
 }

@@ -1267,7 +1267,7 @@ public static class MicrosoftGeneralScript
             foreach (var jtb2 in newTableDef.RequireTable.JoinTables)
             {
                 // Ignore the join tables that are in the main table.
-                if (!jtb2.Relationship.Equals(Relationship.MultisourceLookup))
+                if (!jtb2.Relationship.Equals(Relationship.None))
                 {
                     // The recursion goes down through each reference table's own joins, with that
                     // reference table as the near side of the ON clause. Multisource lookups are

@@ -1,7 +1,6 @@
 using EldeTia.Repository.Model;
 using EldeTia.Templates.Database;
 using EldeTia.Templates.Model;
-using EldeTia.Templates.Scripting;
 using EldeTia.Templates.Services;
 using System.Globalization;
 using System.Text;

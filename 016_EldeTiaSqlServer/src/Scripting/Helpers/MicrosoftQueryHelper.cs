@@ -343,7 +343,7 @@ public static class MicrosoftQueryHelper
         foreach (var joinTable in tableDefinition.RequireTable.JoinTables)
         {
             var relationship = joinTable.Relationship;
-            if (!relationship.Equals(Relationship.LookUp))
+            if (!relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 sb.Append(ProcessJoinTable(tableDefinition, joinTable));
@@ -633,7 +633,7 @@ public static class MicrosoftQueryHelper
         foreach (var joinTable in tableDefinition.RequireTable.JoinTables)
         {
             var relationship = joinTable.Relationship;
-            if (!relationship.Equals(Relationship.LookUp))
+            if (!relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 var (filterSql, updatedClause) = ProcessJoinFilter(joinTable, hasWhereClause);
@@ -807,7 +807,7 @@ public static class MicrosoftQueryHelper
         foreach (var joinTable in tableDefinition.RequireTable.JoinTables)
         {
             var relationship = joinTable.Relationship;
-            if (!relationship.Equals(Relationship.LookUp))
+            if (!relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 sb.Append(ProcessJoinTable(tableDefinition, joinTable));
@@ -1055,7 +1055,7 @@ public static class MicrosoftQueryHelper
         foreach (var joinTable in tableDefinition.RequireTable.JoinTables)
         {
             var relationship = joinTable.Relationship;
-            if (!relationship.Equals(Relationship.LookUp))
+            if (!relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 var (filterSql, updatedClause) = ProcessJoinFilter(joinTable, hasWhereClause);
@@ -1134,7 +1134,7 @@ public static class MicrosoftQueryHelper
 
         foreach (var secJoinTable in tableBd.RequireTable.JoinTables)
         {
-            if (!secJoinTable.Relationship.Equals(Relationship.LookUp))
+            if (!secJoinTable.Relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 sb.Append(ProcessJoinTable(tableBd, secJoinTable));
@@ -1163,7 +1163,7 @@ public static class MicrosoftQueryHelper
 
         foreach (var secJoinTable in tableBd.RequireTable.JoinTables)
         {
-            if (!secJoinTable.Relationship.Equals(Relationship.LookUp))
+            if (!secJoinTable.Relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
                 var (filterSql, updatedClause) = ProcessJoinFilter(secJoinTable, hasWhereClause);

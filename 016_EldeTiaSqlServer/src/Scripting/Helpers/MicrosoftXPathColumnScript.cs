@@ -721,7 +721,7 @@ public static class MicrosoftXPathColumnScript
         if (lookup.WhenNotFound != null)
         {
             // If [Lookup_Table] not found... PRINT 'WARN: ...
-            if (lookup.WhenNotFound.Action == ValidationTypeEnum.Warning)
+            if (lookup.WhenNotFound.Action == ValidationTypeEnum.Warn)
             {
                 sb.Append("IF (");
                 sb.Append(xmlLookupFnd);

@@ -78,6 +78,35 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             };
         }
 
+        public static bool IsDateTimeOffsetType(string value)
+        {
+            return DataTypeFromString(value) switch
+            {
+                MicrosoftDataType.Datetimeoffset => true,
+                _ => false,
+            };
+        }
+
+        public static bool IsBinaryType(string value)
+        {
+            return DataTypeFromString(value) switch
+            {
+                MicrosoftDataType.Binary => true,
+                MicrosoftDataType.Varbinary => true,
+                MicrosoftDataType.Image => true,
+                _ => false,
+            };
+        }
+
+        public static bool IsGuidType(string value)
+        {
+            return DataTypeFromString(value) switch
+            {
+                MicrosoftDataType.Uniqueidentifier => true,
+                _ => false,
+            };
+        }
+
         /// <summary>
         /// Returns a display length; for integer and float types without a stored length it falls
         /// back to the type's bit width.

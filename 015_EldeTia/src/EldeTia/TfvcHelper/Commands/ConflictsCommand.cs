@@ -70,14 +70,14 @@ namespace EldeTia.TfvcHelper.Commands
                             var absolutePath = Path.GetFullPath(localPath);
                             // The trailing separator is forced so "C:\ws" does not match a sibling
                             // such as "C:\ws2\file".
-                            var workspaceRootDir = Path.GetFullPath(workspacePath).TrimEnd('\\') + "\\";
+                            var workspaceRootDir = Path.GetFullPath(workspacePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                             // Comparison ignores case to match Windows paths.
                             if (absolutePath.StartsWith(workspaceRootDir, StringComparison.OrdinalIgnoreCase))
                             {
                                 // Relative paths use forward slashes, e.g. "C:\ws\src\a.cs" under
                                 // "C:\ws" becomes "src/a.cs"; paths outside the root stay
                                 // absolute.
-                                localPath = absolutePath.Substring(workspaceRootDir.Length).Replace("\\", "/");
+                                localPath = absolutePath.Substring(workspaceRootDir.Length).Replace(Path.DirectorySeparatorChar, '/');
                             }
                         }
                         catch

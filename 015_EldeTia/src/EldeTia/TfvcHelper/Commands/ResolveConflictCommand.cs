@@ -46,7 +46,7 @@ namespace EldeTia.TfvcHelper.Commands
 
                 // Forward slashes become backslashes, and relative paths resolve against the
                 // workspace path rather than the working directory.
-                string normalisedPath = localFilePath.Replace('/', '\\');
+                string normalisedPath = localFilePath.Replace('/', Path.DirectorySeparatorChar);
                 string fullPath = Path.IsPathRooted(normalisedPath)
                     ? Path.GetFullPath(normalisedPath)
                     : Path.GetFullPath(Path.Combine(workspacePath, normalisedPath));

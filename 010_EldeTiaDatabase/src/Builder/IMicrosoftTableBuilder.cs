@@ -1,0 +1,7 @@
+namespace EldeTia.Database.Builder
+{
+    /// <summary>Builds table definitions from a SQL Server database.</summary>
+    public interface IMicrosoftTableBuilder : ITableBuilder
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace EldeTia.Database.Builder
+{
+    /// <summary>Builds table definitions from an Oracle database.</summary>
+    public interface IOracleTableBuilder : ITableBuilder
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace EldeTia.VersionControl.VersionControl;
+
+/// <summary>
+/// The newest version of a path in which the file still exists.
+/// </summary>
+public class PathLatestInfo(string path, string latestNonDeletedVersion, DateTime latestNonDeletedDate)
+{
+    public string Path { get; } = path;
+    public string LatestNonDeletedVersion { get; } = latestNonDeletedVersion;
+    public DateTime LatestNonDeletedDate { get; } = latestNonDeletedDate;
+}

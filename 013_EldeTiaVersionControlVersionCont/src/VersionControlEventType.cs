@@ -1,0 +1,37 @@
+namespace EldeTia.Foundation;
+
+public enum VersionControlEventType
+{
+    Added,
+    BranchChanged,
+    BranchChanging,
+    BranchSwitched,
+    ChangesetUpdated,
+    CheckInCompleted,
+    CheckedIn,
+    CheckedOutChange,
+    Checkin,
+    CheckinCompleted,
+    CheckingOutChange,
+    Commit,
+    CommitComplete,
+    Committed,
+    Deleted,
+    FetchComplete,
+    FileDataSaved,
+    GetLatestComplete,
+    MergeComplete,
+    MergeStarted,
+    PendingChangesUpdated,
+    Pull,
+    Push,
+    RebaseComplete,
+    RebaseStarted,
+    Renamed,
+    Reverted,
+    SessionChanged,
+    StashChanged,
+    UndoCompleted,
+    Updated,
+    WorkspaceMapped
+}

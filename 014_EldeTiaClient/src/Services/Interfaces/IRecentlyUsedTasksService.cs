@@ -1,0 +1,5 @@
+namespace EldeTia.Client.Services.Interfaces;
+
+public interface IRecentlyUsedTasksService : IRecentlyUsedItemsService
+{
+}

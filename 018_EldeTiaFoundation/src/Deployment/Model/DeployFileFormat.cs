@@ -1,0 +1,7 @@
+namespace EldeTia.Foundation.Deployment.Model;
+
+public enum DeployFileFormat
+{
+    Xml,
+    Json
+}

@@ -1,0 +1,9 @@
+namespace EldeTia.Git;
+
+public enum DataFileFormat
+{
+    Unknown,
+    Sql,
+    Json,
+    Xml
+}

@@ -1,0 +1,9 @@
+namespace EldeTia.Git;
+
+/// <summary>
+/// Names git itself fixes.
+/// </summary>
+internal static class Git
+{
+    public const string DOT_GIT = ".git";
+}

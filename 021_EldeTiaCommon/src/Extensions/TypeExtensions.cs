@@ -1,0 +1,11 @@
+using System.Reflection;
+
+namespace EldeTia.Common.Extensions;
+
+public static class TypeExtensions
+{
+    public static bool IsGenericTypeEx(this Type type)
+    {
+        return type.GetTypeInfo().IsGenericType;
+    }
+}

@@ -1,0 +1,7 @@
+// Stands in for NuGet.ProjectManagement.NuGetActionType (NuGet.PackageManagement package).
+namespace NuGet.ProjectManagement;
+
+public enum NuGetActionType
+{
+    Install
+}

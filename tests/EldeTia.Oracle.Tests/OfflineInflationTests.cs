@@ -1,0 +1,127 @@
+using System.Text.Json.Nodes;
+using EldeTia.Common;
+using EldeTia.Templates;
+using EldeTia.Database;
+using EldeTia.Database.DataScripter.Interfaces;
+using EldeTia.Database.Model;
+using EldeTia.Database.Services;
+using EldeTia.Database.Services.Interfaces;
+using EldeTia.Templates.Model;
+using EldeTia.Templates.Services;
+
+namespace EldeTia.Oracle.Tests;
+
+public sealed class OfflineInflationTests
+{
+    private static DataTemplate Template() => new()
+    {
+        Name = "Items",
+        Category = "Sales",
+        OutputFormatString = "json",
+        DeployModeString = "changeset",
+        Tables =
+        [
+            new Table
+            {
+                Id = 1,
+                TableName = "ITEMS",
+                Schema = "SALES",
+                Columns =
+                [
+                    new Column { Name = "ID", PrimaryKeyString = "true" },
+                    new Column { Name = "Name" },
+                    new Column { Name = "PRICE" }
+                ]
+            }
+        ]
+    };
+
+    private static DataDocument Document(DataDocumentOperation operation, params JsonObject[] rows)
+    {
+        var table = new DataDocumentTable
+        {
+            Id = 1,
+            Schema = "SALES",
+            Name = "ITEMS",
+            Columns =
+            {
+                ["ID"] = new LogicalColumnType { Kind = LogicalTypeKind.Integer, DataType = "NUMBER", Precision = 10, Scale = 0, PrimaryKey = true },
+                ["Name"] = new LogicalColumnType { Kind = LogicalTypeKind.String, DataType = "VARCHAR2", Length = 50 },
+                ["PRICE"] = new LogicalColumnType { Kind = LogicalTypeKind.Decimal, DataType = "NUMBER", Precision = 10, Scale = 2 }
+            }
+        };
+        table.Rows.AddRange(rows);
+        var document = new DataDocument
+        {
+            Operation = operation,
+            Category = "Sales",
+            Name = "Items",
+            Template = "Items.xml",
+            SourceVendor = "Oracle"
+        };
+        document.Tables.Add(table);
+        return document;
+    }
+
+    private static JsonObject Row(int id, string name, string price) => new() { ["ID"] = id, ["Name"] = name, ["PRICE"] = price };
+
+    private static ExpansionResult Inflate(DataDocument document) =>
+        new DataDocumentExpander(new OneTemplate(Template()), new NoMicrosoft(), new OracleScriptingProvider())
+            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Oracle, TargetConnection = Opened() });
+
+    // DataDocumentExpander's own OfflineDbConnection is left closed, which both scripters refuse; an opened one is passed.
+    private static OfflineDbConnection Opened() { var c = new OfflineDbConnection(null); c.Open(); return c; }
+
+    [Fact]
+    public void DataDocumentInflatesToPlSqlWithoutAServer()
+    {
+        var result = Inflate(Document(DataDocumentOperation.Sync, Row(1, "Bolt", "0.25"), Row(2, "O'Brien nut", "0.10")));
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Contains("INSERT INTO \"GTT_ITEMS\" (\"ID\", \"Name\", \"PRICE\") VALUES (2, 'O''Brien nut', 0.10);", result.Sql);
+        Assert.Contains("MERGE INTO \"SALES\".\"ITEMS\" \"TGT\"", result.Sql);
+        Assert.Contains("DELETE FROM \"SALES\".\"ITEMS\" \"TGT\"", result.Sql);
+        Assert.EndsWith("END;", result.Sql.TrimEnd());
+    }
+
+    [Fact]
+    public void DeleteDocumentStagesNoRowsAndDeletesTheTargetRows()
+    {
+        var result = Inflate(Document(DataDocumentOperation.Delete, Row(1, "Bolt", "0.25")));
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.DoesNotContain("VALUES (1, 'Bolt'", result.Sql);
+        Assert.Contains("DELETE FROM \"SALES\".\"ITEMS\"", result.Sql);
+    }
+
+    [Fact]
+    public void ChangesetInflatesToChecksAgainstTheTarget()
+    {
+        var document = Document(DataDocumentOperation.Changeset);
+        document.Changeset = new DataDocumentChangeset { WorkItem = "JIRA-7" };
+        document.Tables[0].Changes =
+        [
+            new DataDocumentChange { After = Row(3, "Washer", "0.05") },
+            new DataDocumentChange { Before = Row(1, "Bolt", "0.25"), After = Row(1, "Bolt", "0.30") },
+            new DataDocumentChange { Before = Row(2, "Nut", "0.10") }
+        ];
+
+        var result = Inflate(document);
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Contains("Changeset : \"SALES\".\"ITEMS\" : Inserts 1 : Updates 1 : Deletes 1", result.Sql);
+        Assert.Contains("VALUES (1, 'Bolt', 0.25, 'BEFORE');", result.Sql);
+        Assert.Contains("RAISE_APPLICATION_ERROR(-20000, v_items_cc || ' Changeset Conflicts for Table \"SALES\".\"ITEMS\"", result.Sql);
+    }
+
+    private sealed class OneTemplate(DataTemplate template) : ITemplateProvider
+    {
+        public IEldeTiaTemplate GetTemplateComponent(string name) => template;
+    }
+
+    private sealed class NoMicrosoft : IMicrosoftScriptingProvider
+    {
+        public IScript CreateDataScriptor(DataTemplate dataTemplate, IDatabaseModelService databaseModelService) => throw new NotSupportedException();
+        public IScript CreateObjectScriptor(ObjectTemplate objectTemplate) => throw new NotSupportedException();
+    }
+}
