@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using EldeTia.Database;
 using EldeTia.Database.Builder;
+using EldeTia.Database.Cache;
 using EldeTia.Database.Provider;
 using EldeTia.Database.Services;
 using EldeTia.Database.Services.Interfaces;
@@ -843,6 +844,7 @@ internal sealed class Program {
                         .AddSingleton<IConnectionProviderFactory, ConnectionProviderFactory>()
                         .AddSingleton<IMicrosoftTableBuilder, MicrosoftTableBuilder>()
                         .AddSingleton<IOracleTableBuilder, OracleTableBuilder>()
+                        .AddSingleton<ITableSchemaCacheService, TableSchemaCacheService>()
                         .AddSingleton<IDatabaseModelService, DatabaseModelService>()
                         .AddSingleton<IMicrosoftScriptingProvider, MicrosoftScriptingProvider>()
                         .AddSingleton<IOracleScriptingProvider, OracleScriptingProvider>()

@@ -9,7 +9,7 @@ public static class DataFormats
     {
         ".sql" => DataFileFormat.Sql,
         ".json" => DataFileFormat.Json,
-        ".xml" or ".dsdeploy" => DataFileFormat.Xml,
+        ".xml" => DataFileFormat.Xml,
         _ => DataFileFormat.Unknown
     };
 }

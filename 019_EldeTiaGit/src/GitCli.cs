@@ -251,6 +251,6 @@ public abstract class GitCli
     /// </summary>
     protected abstract IAsyncEnumerable<VersionControlCommitEntry> GetVersionControlCommitEntries(Stream stream, CancellationToken cancellationToken);
 
-    protected static DateTime UnixTimeStampToDateTime(string seconds) =>
+    protected internal static DateTime UnixTimeStampToDateTime(string seconds) =>
         long.TryParse(seconds, out var unix) ? DateTime.UnixEpoch.AddSeconds(unix).ToLocalTime() : DateTime.MinValue;
 }

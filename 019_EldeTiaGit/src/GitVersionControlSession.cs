@@ -646,7 +646,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
             if (fields.Length == 5)
             {
                 item.CommitId = item.Id = fields[0];
-                item.CheckinDateTime = long.TryParse(fields[1], out var unix) ? DateTime.UnixEpoch.AddSeconds(unix).ToLocalTime() : DateTime.MinValue;
+                item.CheckinDateTime = GitCli.UnixTimeStampToDateTime(fields[1]);
                 item.UserName = fields[2];
                 item.CommitShortId = fields[3];
                 item.Comments = fields[4];

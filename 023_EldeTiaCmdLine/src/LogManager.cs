@@ -127,8 +127,7 @@ namespace EldeTia.CmdLine
                 return loggerProvider;
             }
 
-            // With no matching JSON file, Serilog settings come from the application's app.config
-            // appSettings instead.
+            // With no matching JSON file, only the in-memory writer gets the log.
             var provider = new SerilogLoggerProvider(new LoggerConfiguration()
                 .WriteTo.TextWriter(InMemoryWriter.Instance.LogWriter,
                     LogEventLevel.Information,

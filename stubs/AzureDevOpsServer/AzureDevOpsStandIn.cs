@@ -63,11 +63,9 @@ public sealed class AzureDevOpsStandIn
     public static string Url(WebApplication app) =>
         app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
-    public static WebApplication Build(string[] args) => Build(args, out _);
-
-    public static WebApplication Build(string[] args, out AzureDevOpsStandIn store)
+    public static WebApplication Build(string[] args)
     {
-        var ado = store = new AzureDevOpsStandIn();
+        var ado = new AzureDevOpsStandIn();
         var port = 8481;
         for (var i = 0; i + 1 < args.Length; i += 2)
         {

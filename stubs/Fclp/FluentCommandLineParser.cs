@@ -19,14 +19,13 @@ public class FluentCommandLineParser
     }
 
     /// <summary>
-    /// Binds each set-up option to its value; a value that does not parse is an error and binds the default.
+    /// Binds each set-up option to its value; a value that does not parse binds the default.
     /// Arguments that match no option are left unbound, as Fclp leaves them.
     /// </summary>
-    public ICommandLineParserResult Parse(string[] args)
+    public void Parse(string[] args)
     {
         var parsed = Group(args ?? Array.Empty<string>());
         var comparison = IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-        var errors = new List<string>();
 
         foreach (var option in _options)
         {
@@ -41,12 +40,9 @@ public class FluentCommandLineParser
             parsed.Remove(match);
             if (!option.Bind(match))
             {
-                errors.Add($"Option '{match.Key}' parse error: could not parse '{string.Join(" ", match.Values)}' to {option.TypeName}.");
                 option.BindDefault();
             }
         }
-
-        return new ParserResult(errors);
     }
 
     private static bool IsKey(string arg) =>
@@ -99,20 +95,11 @@ public class FluentCommandLineParser
 
     private sealed record ParsedOption(string Key, string Suffix, List<string> Values);
 
-    private sealed record ParserResult(List<string> Errors) : ICommandLineParserResult
-    {
-        public bool HasErrors => Errors.Count > 0;
-
-        public string ErrorText => string.Join(Environment.NewLine, Errors);
-    }
-
     private interface IOption
     {
         string ShortName { get; }
 
         string LongName { get; }
-
-        string TypeName { get; }
 
         bool Bind(ParsedOption parsed);
 
@@ -134,8 +121,6 @@ public class FluentCommandLineParser
         public string ShortName { get; }
 
         public string LongName { get; }
-
-        public string TypeName => typeof(T).Name;
 
         public ICommandLineOptionFluent<T> Callback(Action<T> callback)
         {

@@ -395,12 +395,7 @@ public sealed class JiraStandIn
             ["created"] = Date(i.Created),
             ["updated"] = Date(i.Updated),
             ["subtasks"] = new JsonArray(Issues.Where(s => s.Parent == i.Key).Select(s => (JsonNode?)new JsonObject { ["id"] = s.Id, ["key"] = s.Key }).ToArray()),
-            ["attachment"] = new JsonArray(i.Attachments.Select(a => (JsonNode?)AttachmentJson(c, a)).ToArray()),
-            ["issuelinks"] = new JsonArray(Links.Where(l => l.Inward == i.Key || l.Outward == i.Key).Select(l => (JsonNode?)new JsonObject
-            {
-                ["id"] = l.Id, ["type"] = new JsonObject { ["name"] = l.Type },
-                [l.Inward == i.Key ? "outwardIssue" : "inwardIssue"] = new JsonObject { ["key"] = l.Inward == i.Key ? l.Outward : l.Inward }
-            }).ToArray())
+            ["attachment"] = new JsonArray(i.Attachments.Select(a => (JsonNode?)AttachmentJson(c, a)).ToArray())
         };
         if (i.Parent != null) fields["parent"] = new JsonObject { ["key"] = i.Parent };
         foreach (var (name, value) in i.Custom) fields[name] = value?.DeepClone();

@@ -6,7 +6,7 @@ using ReactiveUI.Validation.Contexts;
 
 namespace ReactiveUI.Validation.Helpers;
 
-public abstract class ReactiveValidationObject : ReactiveObject, INotifyDataErrorInfo
+public abstract class ReactiveValidationObject : ReactiveObject, INotifyDataErrorInfo, IDisposable
 {
     protected ReactiveValidationObject()
     {
@@ -24,6 +24,17 @@ public abstract class ReactiveValidationObject : ReactiveObject, INotifyDataErro
             .Where(r => !r.IsValid && (string.IsNullOrEmpty(propertyName) || r.PropertyName == propertyName))
             .Select(r => r.Message)
             .ToList();
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    protected virtual void Dispose(bool disposing)
+    {
+        if (disposing) ValidationContext.Dispose();
+    }
 
     internal void AddRule(ValidationHelper rule)
     {

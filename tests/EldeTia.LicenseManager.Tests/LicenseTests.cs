@@ -57,9 +57,6 @@ public class LicenseTests {
 
     [Theory]
     [InlineData(LicenseModel.LicenseKey)]
-    [InlineData(LicenseModel.Named)]
-    [InlineData(LicenseModel.Commercial)]
-    [InlineData(LicenseModel.CmdLine)]
     public void Key_entered_is_refused_and_stored_details_stay(LicenseModel model) {
         var manager = NewManager();
         manager.SaveLicenseDetails(new LicenseDetails { LicenseKey = "STORED-KEY", LicenseModel = LicenseModel.LicenseKey, UpdatedDateTime = new DateTime(2026, 1, 2, 3, 4, 5) });

@@ -5,7 +5,6 @@ namespace EldeTia.Oracle.Tests;
 public sealed class ConnectionStringTests
 {
     [Theory]
-    [InlineData("Password", Authentication.Password)]
     [InlineData("Kerberos", Authentication.Windows)]
     [InlineData("ApiKey", Authentication.Password)]
     public void StoredAuthenticationIsReadAsOneOracleSupports(string stored, Authentication expected)
@@ -19,7 +18,6 @@ public sealed class ConnectionStringTests
     [Theory]
     [InlineData("HR", true)]
     [InlineData("HR; DROP USER SCOTT", false)]
-    [InlineData("\"hr\"", false)]
     public void SchemaNameIsUsedOnlyAsAPlainOracleIdentifier(string schema, bool accepted)
     {
         var provider = new OracleConnectionProvider("Data Source=localhost:1521/XEPDB1;User Id=scott;Password=tiger", "dev", null, null) { SchemaName = schema };

@@ -67,10 +67,7 @@ public sealed class OfflineInflationTests
 
     private static ExpansionResult Inflate(DataDocument document) =>
         new DataDocumentExpander(new OneTemplate(Template()), new NoMicrosoft(), new OracleScriptingProvider())
-            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Oracle, TargetConnection = Opened() });
-
-    // DataDocumentExpander's own OfflineDbConnection is left closed, which both scripters refuse; an opened one is passed.
-    private static OfflineDbConnection Opened() { var c = new OfflineDbConnection(null); c.Open(); return c; }
+            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Oracle });
 
     [Fact]
     public void DataDocumentInflatesToPlSqlWithoutAServer()

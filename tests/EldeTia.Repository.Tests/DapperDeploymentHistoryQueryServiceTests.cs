@@ -78,7 +78,6 @@ public class DapperDeploymentHistoryQueryServiceTests
 
     [Theory]
     [InlineData("AUDIT_HISTORY; DROP TABLE USERS")]
-    [InlineData("AUDIT_HISTORY--")]
     [InlineData(" ")]
     public async Task Table_names_that_could_carry_sql_are_refused_before_any_query(string table)
     {

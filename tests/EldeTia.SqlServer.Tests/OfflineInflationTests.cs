@@ -68,10 +68,7 @@ public sealed class OfflineInflationTests
 
     private static ExpansionResult Inflate(DataDocument document) =>
         new DataDocumentExpander(new OneTemplate(Template()), new MicrosoftScriptingProvider(), new NoOracle())
-            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Microsoft, TargetConnection = Opened() });
-
-    // The expander hands its own OfflineDbConnection over closed, which the scripter refuses: one opened here stands in.
-    private static OfflineDbConnection Opened() { var c = new OfflineDbConnection(null); c.Open(); return c; }
+            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Microsoft });
 
     [Fact]
     public void SyncDocumentInflatesToMergeInsertAndDeleteTSql()

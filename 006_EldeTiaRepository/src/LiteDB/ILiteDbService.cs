@@ -67,7 +67,7 @@ public interface ILiteDbService : IDisposable
     void UpsertCommitTask(EldeTia.Repository.Model.LiteDB.CommitTask commitTask);
     void DeleteCommitTask(string commit);
     /// <summary>
-    /// Batch form: every name and status pair goes in one call instead of one call per component.
+    /// Batch form: every id and status pair goes in one call instead of one call per component.
     /// </summary>
     void UpdateDatabaseStatuses(IReadOnlyList<(string Id, string DatabaseStatus)> statuses);
     void UpdateVersionStatuses(IReadOnlyList<(string Id, string VersionStatus)> statuses);

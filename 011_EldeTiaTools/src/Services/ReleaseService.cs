@@ -9,7 +9,6 @@ using EldeTia.Common.Utils;
 using EldeTia.Database;
 using EldeTia.Database.Audit;
 using EldeTia.Database.DataScripter.Interfaces;
-//using EldeTia.Database.Enums;
 using EldeTia.Database.Helper;
 using EldeTia.Database.Model;
 using EldeTia.Database.Provider;

@@ -7,7 +7,6 @@ using Avalonia.Styling;
 
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using System.Reactive.Disposables.Fluent;
 using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels;
 

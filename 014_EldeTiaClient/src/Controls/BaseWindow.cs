@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 
 using ReactiveUI;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels;

@@ -1,4 +1,3 @@
-using EldeTia.Client.ViewModels.Deployments;
 using EldeTia.Repository.Model;
 using System.Collections.Generic;
 

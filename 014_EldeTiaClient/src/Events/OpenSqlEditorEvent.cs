@@ -1,5 +1,4 @@
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.ViewModels.Deployments;
 using EldeTia.Repository.Model;
 
 

@@ -16,7 +16,6 @@ using EldeTia.Common.Utils;
 using EldeTia.Foundation;
 using EldeTia.Foundation.VersionControl;
 using EldeTia.Jira;
-using EldeTia.Repository.Enums;
 using EldeTia.VersionControl.Interfaces;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;

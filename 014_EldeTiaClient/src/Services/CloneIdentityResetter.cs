@@ -164,7 +164,7 @@ internal static class CloneIdentityResetter
                     info.AltKeyColumns.Add(col.Name);
                 }
 
-                if (col.OnCloneAction != CloneAction.None)
+                if (col.OnCloneAction != CloneAction.Keep)
                 {
                     // An explicit action overrides both the Generator-PK and alternative-key
                     // defaults in ResolveColumnAction.
@@ -254,7 +254,7 @@ internal static class CloneIdentityResetter
                 // sequence fill in); the rest fall through unchanged.
                 var (action, guidFormat) = ResolveColumnAction(info, col, vals[i]);
 
-                if (action == CloneAction.Nulled)
+                if (action == CloneAction.Null)
                 {
                     // A literal that is already NULL is left unchanged and does not mark the table
                     // as nulled, so no generator block is injected for it.
@@ -269,7 +269,7 @@ internal static class CloneIdentityResetter
                     continue;
                 }
 
-                if (action == CloneAction.Regenerated)
+                if (action == CloneAction.NewGuid)
                 {
                     // Variable-bound columns get the user-chosen variable
                     // expression written verbatim - NOT formatted as a GUID
@@ -389,8 +389,8 @@ internal static class CloneIdentityResetter
     /// <see cref="EditableFieldSeed"/> per (table, row, column) cell that
     /// the wizard's Edit dialog should expose. Only tables declared in
     /// <paramref name="template"/> are scanned, and within a table only
-    /// columns whose clone action is <see cref="CloneAction.Variable"/>, or
-    /// <see cref="CloneAction.Regenerated"/> without a variable binding.
+    /// columns whose clone action is <see cref="CloneAction.Edit"/>, or
+    /// <see cref="CloneAction.NewGuid"/> without a variable binding.
     /// Called by the wizard AFTER <see cref="Reset(string, IEldeTiaTemplate)"/>
     /// so the seed values reflect any rewrite the resetter already applied.
     /// </summary>
@@ -434,16 +434,16 @@ internal static class CloneIdentityResetter
 
                 // Variable takes precedence; the continue skips the Regenerated check for the same
                 // column.
-                if (col.OnCloneAction == CloneAction.Variable)
+                if (col.OnCloneAction == CloneAction.Edit)
                 {
-                    editable[col.Name] = (CloneAction.Variable, null);
+                    editable[col.Name] = (CloneAction.Edit, null);
                     continue;
                 }
                 // A Regenerated column bound to a variable is not exposed for editing, since the
                 // rewriter writes the bound expression into it.
-                if (col.OnCloneAction == CloneAction.Regenerated && !variableBacked.Contains(col.Name))
+                if (col.OnCloneAction == CloneAction.NewGuid && !variableBacked.Contains(col.Name))
                 {
-                    editable[col.Name] = (CloneAction.Regenerated, col.OnCloneGuidFormat);
+                    editable[col.Name] = (CloneAction.NewGuid, col.OnCloneGuidFormat);
                 }
             }
 
@@ -731,16 +731,16 @@ internal static class CloneIdentityResetter
             {
                 // The format is left null so TryRegenerateGuidLiteral detects it again from the
                 // literal and keeps the original shape.
-                return (CloneAction.Regenerated, null);
+                return (CloneAction.NewGuid, null);
             }
         }
 
         if (info.GeneratorPkColumns.Any(g => string.Equals(g, colName, StringComparison.OrdinalIgnoreCase)))
         {
-            return (CloneAction.Nulled, null);
+            return (CloneAction.Null, null);
         }
 
-        return (CloneAction.None, null);
+        return (CloneAction.Keep, null);
     }
 
     /// <summary>

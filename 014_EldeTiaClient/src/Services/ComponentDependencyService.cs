@@ -1,9 +1,7 @@
 using EldeTia.Client.Contracts.Models.MCP;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common.Logging;
-using EldeTia.Database.Database;
 using EldeTia.Database.DataScripter.Interfaces;
-using EldeTia.Database.Engines.Oracle.Interfaces;
 using EldeTia.Repository.Model;
 using EldeTia.Repository.Model.LiteDB;
 using EldeTia.Foundation.Database.Interfaces;

@@ -4,7 +4,6 @@ using System.Text.Json;
 
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
-using EldeTia.Client.Events.SessionEvents;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common;
 using EldeTia.Common.Logging;

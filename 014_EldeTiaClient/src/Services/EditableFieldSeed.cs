@@ -14,5 +14,5 @@ internal sealed record EditableFieldSeed(
     string RowIdentifier,
     string DisplayValue,
     string RawLiteral,
-    CloneAction Action = CloneAction.Randomize,
+    CloneAction Action = CloneAction.NewGuid,
     string? GuidFormatHint = null);

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common.Logging;
-using EldeTia.Foundation.Model;
 using EldeTia.Repository.LiteDB;
 using EldeTia.Repository.Model.LiteDB;
 using EldeTia.VersionControl.Interfaces;

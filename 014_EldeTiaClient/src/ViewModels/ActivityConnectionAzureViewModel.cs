@@ -3,7 +3,6 @@ using System.Linq;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.ViewModels.Interfaces;
 using EldeTia.Common;
-using EldeTia.Common.Activities;
 using EldeTia.Common.Contracts.Settings;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;

@@ -13,7 +13,6 @@ using EldeTia.Common;
 using EldeTia.Common.Contracts.Settings;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Logging;
-using EldeTia.Database.Settings;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
 

@@ -263,7 +263,7 @@ public class CloneDependencyEntryViewModel : ReactiveObject
         {
             foreach (var column in table.Columns)
             {
-                if (string.IsNullOrEmpty(column.Name) || column.OnCloneAction == CloneAction.None)
+                if (string.IsNullOrEmpty(column.Name) || column.OnCloneAction == CloneAction.Keep)
                 {
                     continue;
                 }

@@ -11,7 +11,6 @@ using ReactiveUI;
 using EldeTia.Client.Contracts;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Services;
-using EldeTia.Client.Widgets;
 using EldeTia.Repository;
 using EldeTia.Repository.Model;
 using EldeTia.Templates;

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using EldeTia.Client.Contracts.Interfaces;
-using EldeTia.Client.Contracts.Messages;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;

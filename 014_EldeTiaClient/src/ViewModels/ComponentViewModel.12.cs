@@ -13,8 +13,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using EldeTia.Client.Controls;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Contracts.ViewModels;
-using EldeTia.Client.Contracts.ViewModels.Edit;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
@@ -22,7 +20,6 @@ using EldeTia.Client.Views;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Models;
-using EldeTia.CrossPlatform;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.Git;
@@ -32,7 +29,6 @@ using EldeTia.Templates.Model;
 using EldeTia.VersionControl;
 using EldeTia.VersionControl.VersionControl;
 using DynamicData;
-using FileSystem = EldeTia.Repository.FileSystem;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Path = System.IO.Path;
@@ -100,6 +96,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         }
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats ShowVersionControlHistoryAsync of ComponentViewModel.27.cs, the fuller copy
 	/// <summary>
     /// Shows the version control history for the currently selected components
     /// </summary>
@@ -123,6 +120,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 				break;
 		}
 	}
+#endif
 
 	/// <summary>
     /// Performs the actual git pull operation
@@ -879,7 +877,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 							errorCount++;
 						}
 					}
-					catch (FileSystem.Repository.Exceptions.EldeTiaDefinitionException ex)
+					catch (EldeTia.Database.Exceptions.DataDefinitionException ex)
 					{
 						_logger.LogError(ex, "Data-integrity failure extracting script for component {Component}", componentName);
 						damagedComponents.Add(proxyComponent);

@@ -15,7 +15,6 @@ using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
 using EldeTia.Client.Views;
 using EldeTia.Common.Extensions;
-using EldeTia.Foundation.Interfaces;
 using EldeTia.Git;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Models;

@@ -13,10 +13,8 @@ using EldeTia.Repository.Model;
 using EldeTia.Common.Interfaces;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
-using EldeTia.Client.Events.Arguments;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
-using EldeTia.ComponentManagement;
 using EldeTia.Git;
 using EldeTia.VersionControl.VersionControl;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using EldeTia.Client.Commands;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
@@ -26,7 +25,6 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 {
     #region Compare Incoming / Compare with Branch Commands
 
-    [Command]
     private async Task CompareIncomingAsync()
     {
         // The 'as' cast turns a non-Git session into null, so for those sessions the command
@@ -128,7 +126,6 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
     /// <summary>
     ///     Executes compare with branch command
     /// </summary>
-    [Command]
     private async Task CompareBranchAsync(string? branchName)
     {
         _logger.LogInformation("CompareBranchAsync - Starting for branch: {BranchName}", branchName);

@@ -13,7 +13,6 @@ using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
-using EldeTia.Client.ViewModels.ClassTreeDataGrid;
 using EldeTia.Client.Views;
 using EldeTia.Common.Interfaces;
 using EldeTia.Foundation;

@@ -1,13 +1,9 @@
 using Avalonia.Threading;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Diagnostics;
-using EldeTia.Client.Diff;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
-using EldeTia.Client.ViewModels.Dialogs;
 using EldeTia.Client.Views;
-using EldeTia.Client.Views.Dialogs;
 using EldeTia.Common.Interfaces;
 using EldeTia.Repository.Model;
 using Microsoft.Extensions.Logging;

@@ -5,19 +5,14 @@ using Avalonia.Threading;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
 using EldeTia.Client.Extensions;
-using EldeTia.Client.JsonConverters;
 using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
-using EldeTia.Common.Events;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Services.Interfaces;
 using EldeTia.Common.Utils;
-using EldeTia.Database.DataAccess.Interfaces;
 using EldeTia.Database.Extensions;
-using EldeTia.Database.Manager;
-using EldeTia.Database.Models;
 using EldeTia.Foundation.Deployment.Model;
 using EldeTia.Repository.LiteDB;
 using EldeTia.Repository.Model;
@@ -37,7 +32,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     ISelectionProvider,
     IHandle<DatabaseConnectionEvent>,
     IHandle<TemplateSavedEvent>,
-    IHandle<VersionControl.VersionControlEvent>,
+    IHandle<VersionControl.VersionControl.VersionControlEvent>,
     IHandle<ActivitySessionChangedEvent>,
     IHandle<ComponentDraftChangedEvent>,
     IHandle<WorkspaceFileChangedEvent>,

@@ -7,28 +7,18 @@ using Avalonia.Controls;
 using Avalonia.Controls.Selection;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using EldeTia.Azure.Models;
-using EldeTia.Client.Contracts.Enums;
 using EldeTia.Client.Contracts.Interfaces;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Contracts.Services;
-using EldeTia.Client.Contracts.ViewModels;
-using EldeTia.Client.Diffing;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Database;
-using EldeTia.Database.Providers.SqlServer;
-using EldeTia.Database.Providers.Oracle;
 using EldeTia.Foundation;
 using EldeTia.Foundation.Database;
 using EldeTia.Foundation.Database.Interfaces;
-using EldeTia.Foundation.Events;
-using EldeTia.Oracle.Models;
 using EldeTia.Repository.Model;
-using EldeTia.SqlServer.Models;
 using EldeTia.VersionControl;
 using DynamicData;
 using DynamicData.Aggregation;
@@ -45,10 +35,9 @@ using GlyphIcon = global::Avalonia.Controls.Button;
 using System;
 using System.Threading.Tasks;
 using System.Reflection;
-using static EldeTia.VersionControl.VersionControl;
+using EldeTia.VersionControl.VersionControl;
 using ReactiveUI.Validation.Helpers;
 using SkiaSharp;
-using EldeTia.PackageManager.Models;
 using Avalonia.Threading;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ConstrainedExecution;
@@ -57,14 +46,13 @@ using Avalonia.Platform.Storage;
 using Avalonia.Layout;
 using Avalonia.Controls.ApplicationLifetimes;
 using AvaloniaEdit.Utils;
-using EldeTia.PackageManager.Helpers;
 
 namespace EldeTia.Client.ViewModels;
 
 public partial class ComponentViewModel : TabControlViewModelBase, ISelectionProvider,
     IHandle<DatabaseConnectionEvent>,
     IHandle<TemplateSavedEvent>,
-    IHandle<VersionControl.VersionControlEvent>,
+    IHandle<VersionControl.VersionControl.VersionControlEvent>,
     IHandle<ActivitySessionChangedEvent>,
     IHandle<ComponentDraftChangedEvent>,
     IHandle<WorkspaceFileChangedEvent>,

@@ -14,30 +14,17 @@ using Avalonia.Threading;
 using AvaloniaEdit.Document;
 
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Controls.AICreator;
 using EldeTia.Client.Converters;
-using EldeTia.Client.DataSource;
 using EldeTia.Client.Events;
-using EldeTia.Client.ExtensionMethods;
-using EldeTia.Client.Helpers;
-using EldeTia.Client.Models;
-using EldeTia.Client.Prism.Services;
-using EldeTia.Client.Providers;
 using EldeTia.Client.Services;
-using EldeTia.Client.Templates.CustomTemplates;
 using EldeTia.Client.Utils;
 using EldeTia.Client.Views;
 using EldeTia.Common;
 using EldeTia.Common.Interfaces;
-using EldeTia.Common.Providers;
 using EldeTia.Common.Services;
 using EldeTia.Common.Threading;
 using EldeTia.Foundation;
-using EldeTia.ManageLicensesDialogController;
-using EldeTia.Oracle.Service;
 using EldeTia.Repository.Model;
-using EldeTia.Templates.AquaGen.ViewModels;
-using EldeTia.Templates.Generators;
 using EldeTia.Templates.Model;
 using EldeTia.VersionControl;
 using EldeTia.VersionControl.VersionControl;
@@ -49,7 +36,6 @@ using Microsoft.Extensions.Logging;
 
 using MsBox.Avalonia;
 using MsBox.Avalonia.Dto;
-using MsBox.Avalonia.ViewModels.Commands;
 
 using ReactiveUI;
 using Avalonia.ReactiveUI;
@@ -64,7 +50,6 @@ using VersionControlEvent = EldeTia.VersionControl.VersionControl.VersionControl
 using WpfIconImages = EldeTia.Client.Controls.Icons.Images;
 using TextLocation = EldeTia.Client.Models.TextLocation;
 using AlertEvent = EldeTia.Client.Events.AlertEvent;
-using EldeTia.Client.Controls.Icons;
 
 namespace EldeTia.Client.ViewModels
 {

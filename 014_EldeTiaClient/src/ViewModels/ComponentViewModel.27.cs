@@ -1,10 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Models.TreeDataGrid;
 using Avalonia.Controls.Selection;
-using EldeTia.Client.Contracts.Attributes;
-using EldeTia.Client.Contracts.Enums;
-using EldeTia.Client.Contracts.Events;
-using EldeTia.Client.Contracts.HelperModels;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Converters;
 using EldeTia.Client.Events;
@@ -14,14 +10,9 @@ using EldeTia.Client.Utils;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Models;
-using EldeTia.Database.Helpers;
 using EldeTia.Database.Services;
-using EldeTia.Library.Utils;
-using EldeTia.Repository.Attributes;
 using EldeTia.Repository.Model;
-using EldeTia.Utils.Extensions;
 using Microsoft.Extensions.Logging;
-using PropertyChanged;
 using ReactiveUI;
 using System.Data.Common;
 using EldeTia.Client.Views;
@@ -243,25 +234,4 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 .ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
         }
     }
-}
-
-// ─── Bulk extraction ──────────────────────────────────────────────────────
-
-internal sealed class BulkExtractionResult
-{
-    /// <summary>
-    /// Holds the outcome of extracting one component in a batch. The flags are independent, so one
-    /// result can carry both an error and a warning.
-    /// </summary>
-    public required DynamicProxy<SqlComponent> Component { get; init; }
-    public required List<string> Messages { get; init; }
-    public bool HasError { get; init; }
-    public string? ErrorMessage { get; init; }
-    public bool HasWarning { get; init; }
-    public string? WarningMessage { get; init; }
-    public bool ComponentNotFound { get; init; }
-    public SqlComponent? SqlComponent { get; init; }
-    public bool FileChanged { get; init; }
-    public DateTime? ActualFileTime { get; init; }
-    public bool UpdateRepository { get; init; }
 }

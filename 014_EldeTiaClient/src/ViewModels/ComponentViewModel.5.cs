@@ -1,29 +1,17 @@
 using System.Collections.ObjectModel;
 using System.Reactive;
 using System.Reactive.Linq;
-using EldeTia.Branding;
 using EldeTia.Client.Events;
-using EldeTia.Client.Events.Infrastructure;
-using EldeTia.Client.Messages.Navigation;
-using EldeTia.Client.Configuration;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Services.Interfaces;
-using EldeTia.Infrastructure.Configuration.Workspace;
-using EldeTia.Client.Templates.Jira;
 using EldeTia.Client.Utils;
-using EldeTia.Client.Utils.Helpers;
 using EldeTia.Client.Views;
-using EldeTia.Client.Views.Jira;
-using EldeTia.CodeChecker.Services.Interfaces;
-using EldeTia.Integrations.AzureDevOps.Messages.Navigation;
 using EldeTia.Common.Extensions;
-using EldeTia.Integrations.Jira.Messages.Navigation;
 using DynamicData;
 using DynamicData.Binding;
 using Avalonia.Media;
 using Avalonia.Threading;
 using FluentResults;
-using ExtensionStatus = EldeTia.Workspace.Interfaces.Events.ExtensionStatus;
 
 
 namespace EldeTia.Client.ViewModels;
@@ -32,10 +20,8 @@ using System;
     using Avalonia.Controls;
     using Avalonia.Controls.Models.TreeDataGrid;
     using EldeTia.Client.Controls;
-    using EldeTia.Client.Models;
     using EldeTia.Client.Services;
     using EldeTia.Common.Interfaces;
-    using EldeTia.Common.Messages;
     using EldeTia.Common.Services;
     using EldeTia.Common.Services.Interfaces;
     using EldeTia.Database.Services.Interfaces;
@@ -45,7 +31,6 @@ using System;
     using EldeTia.Repository.Model;
     using EldeTia.Templates.Services;
     using EldeTia.VersionControl.Interfaces;
-    using EldeTia.VersionControl.Services;
     using Microsoft.Extensions.Logging;
     using ReactiveUI;
 
@@ -91,6 +76,7 @@ using System;
             SelectedDraftCount = selected.Count(c => c.GetProperty<bool>("HasDraft"));
         }
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats CopySelectedRowsAsync of ComponentViewModel.20.cs, the fuller copy
         private async Task CopySelectedRowsAsync()
         {
             if (ComponentSource?.RowSelection == null)
@@ -141,6 +127,7 @@ using System;
 
             _logger.LogInformation("Successfully copied {Count} rows to clipboard", names.Count);
         }
+#endif
 
         private async Task DeleteSelectedRowsAsync()
         {

@@ -6,7 +6,6 @@ using EldeTia.Client.Events;
 using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
-using EldeTia.Client.ViewModels.Tasks;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Services.Interfaces;

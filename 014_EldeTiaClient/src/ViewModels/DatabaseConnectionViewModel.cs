@@ -9,12 +9,12 @@ using System.Reactive.Linq;
 using System.Text.Json;
 using System.Collections.Concurrent;
 
-using EldeTia.Base.Services;
 
 using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.ViewModels.Interfaces;
 
+using EldeTia.Foundation;
 using EldeTia.Foundation.Base;
 using EldeTia.Foundation.Database;
 using EldeTia.Foundation.Database.Interfaces;

@@ -10,7 +10,6 @@ using Avalonia.Controls.Selection;
 
 using EldeTia.Client.Events;
 using EldeTia.Client.Services.Interfaces;
-using EldeTia.Client.StorageProviders;
 using EldeTia.Client.Utils;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Services.Interfaces;
@@ -27,7 +26,6 @@ using ReactiveUI;
 
 using Avalonia.Threading;
 
-using Splat;
 
 namespace EldeTia.Client.ViewModels;
 
@@ -701,6 +699,7 @@ public class DeploymentHistoryViewModel : TabControlViewModelBase
     {
         public string Script { get; set; }
         public string Context { get; set; } = string.Empty;
+        public string TargetDatabaseExpression { get; set; } = string.Empty;
         public List<string> Errors { get; } = [];
         public string FilePath { get; set; } = string.Empty;
 

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using EldeTia.Client.Contracts.Interfaces;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Controls.Deployment;
 using EldeTia.Client.Services;
 using EldeTia.Client.ViewModels;
 using EldeTia.Client.ViewModels.Interfaces;
@@ -22,7 +21,6 @@ using EldeTia.Common.Models;
 using EldeTia.Foundation.Deployment;
 using EldeTia.Foundation.Deployment.Model;
 using EldeTia.Repository.Interfaces;
-using EldeTia.Repository.Values;
 using EldeTia.VersionControl;
 using DiffPlex.DiffBuilder.Model;
 using DiffPlex.DiffBuilder;
@@ -32,9 +30,7 @@ using ReactiveUI;
 using Avalonia.ReactiveUI;
 using ReactiveUI.Validation.Extensions;
 using ReactiveUI.Validation.Helpers;
-using ResultLogic;
 using static EldeTia.Client.Utils.WindowHelper;
-using static EldeTia.Common.Exceptions.ExceptionHandling;
 
 namespace EldeTia.Client.ViewModels;
 

@@ -1,5 +1,4 @@
 using EldeTia.Client.Views;
-using EldeTia.Client.Contracts.Abstracts;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Services;
 using EldeTia.Client.Utils;

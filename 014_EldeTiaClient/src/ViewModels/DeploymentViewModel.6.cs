@@ -8,35 +8,19 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using EldeTia.Client.Constants;
-using EldeTia.Client.Constants.Events;
 using EldeTia.Foundation.Deployment.Model;
-using EldeTia.Client.Contracts.Enums;
-using EldeTia.Client.Contracts.MessageBox.Model;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Contracts.Models.Event;
-using EldeTia.Client.Contracts.Models.GetDeploymentTable;
-using EldeTia.Databases.ObjectSource.Model;
-using EldeTia.Client.Contracts.ViewModels;
 using EldeTia.Client.Events;
-using EldeTia.Client.Helpers;
-using EldeTia.Client.Implementations;
-using EldeTia.Client.Implementations.Logging;
 using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Views;
 using EldeTia.Common;
-using EldeTia.Repository.Enums;
 using EldeTia.Repository.Interfaces;
-using EldeTia.Repository.MultiSelectionList;
-using EldeTia.Repository.Services;
-using EldeTia.TableCodeGenerated;
 using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using EldeTia.Foundation.Deployment.Enums;
 
 namespace EldeTia.Client.ViewModels;
 
@@ -143,13 +127,13 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         // bound also disables the to side.
         VersionSpec fromSpec = new VersionSpec
         {
-            Option = VersionOption.Changeset,
+            Option = VersionOption.CHANGESET,
             ChangesetId = int.TryParse(fromChangeset, out int fromChangesetValue) ? fromChangesetValue : null
         };
 
         VersionSpec toSpec = new VersionSpec
         {
-            Option = VersionOption.Changeset,
+            Option = VersionOption.CHANGESET,
             ChangesetId = int.TryParse(toChangeset, out int toChangesetValue) ? toChangesetValue : null,
             IsEnabled = !string.IsNullOrWhiteSpace(toChangeset)
         };

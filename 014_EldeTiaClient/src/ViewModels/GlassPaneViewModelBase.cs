@@ -4,8 +4,6 @@ using Avalonia.ReactiveUI;
 using EldeTia.Client.ViewModels.Interfaces;
 using EldeTia.Client.Views;
 using EldeTia.Common.Utils;
-using EldeTia.Foundation.ActiveTask;
-using EldeTia.Foundation.ActiveTask.Model;
 using EldeTia.Git;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
@@ -37,37 +35,37 @@ public abstract class GlassPaneViewModelBase : ViewModelBase, IGlassPaneSupport
     public bool ShowGlassPane
     {
         get => _showGlassPane;
-        protected set => base.RaiseAndSetIfChanged(ref _showGlassPane, value);
+        protected set => this.RaiseAndSetIfChanged(ref _showGlassPane, value);
     }
 
     public string GlassPaneTitle
     {
         get => _glassPaneTitle;
-        protected set => base.RaiseAndSetIfChanged(ref _glassPaneTitle, value);
+        protected set => this.RaiseAndSetIfChanged(ref _glassPaneTitle, value);
     }
 
     public string GlassPaneMessage
     {
         get => _glassPaneMessage;
-        protected set => base.RaiseAndSetIfChanged(ref _glassPaneMessage, value);
+        protected set => this.RaiseAndSetIfChanged(ref _glassPaneMessage, value);
     }
 
     public string GlassPaneIcon
     {
         get => _glassPaneIcon;
-        protected set => base.RaiseAndSetIfChanged(ref _glassPaneIcon, value);
+        protected set => this.RaiseAndSetIfChanged(ref _glassPaneIcon, value);
     }
 
     public object? GlassPaneActionContent
     {
         get => _glassPaneActionContent;
-        protected set => base.RaiseAndSetIfChanged(ref _glassPaneActionContent, value);
+        protected set => this.RaiseAndSetIfChanged(ref _glassPaneActionContent, value);
     }
 
     public bool HasAlert
     {
         get => _hasAlert;
-        protected set => base.RaiseAndSetIfChanged(ref _hasAlert, value);
+        protected set => this.RaiseAndSetIfChanged(ref _hasAlert, value);
     }
 
     #endregion

@@ -1058,7 +1058,7 @@ public class MainViewModel : ViewModelBase,
 
 
                     // Any component type other than Object goes to the data templates menu.
-                    if (template.ComponentType == ComponentType.Object)
+                    if (template.ComponentType == ComponentType.ObjectComponent)
 
                     {
 

@@ -22,6 +22,7 @@ using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.Git;
 using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
+using EldeTia.VersionControl.VersionControl.Interfaces;
 using ReactiveUI;
 using System.ComponentModel;
 using System.Threading.Tasks;

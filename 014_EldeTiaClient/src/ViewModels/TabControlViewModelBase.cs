@@ -147,7 +147,7 @@ internal sealed class TaskTrackingMixin : IDisposable
       {
          SupportsTasks     = true;
          CanSearchTasks    = _activitySession.CanSearchTasks;
-         CanAssociateCommit = _activitySession.CanAssociateCommit;
+         CanAssociateCommit = false;
          // A blank label from the session falls back to the caller's default so the text box is
          // never unlabelled.
          TaskTrackingLabel = !string.IsNullOrWhiteSpace(_activitySession.TaskTrackingLabel)
@@ -202,7 +202,7 @@ internal sealed class TaskTrackingMixin : IDisposable
 
          if (_activitySession != null)
          {
-            string description = await _activitySession.GetTaskDescription(taskId, throwIfNotFound: true);
+            string description = await _activitySession.GetTaskDescription(taskId);
             // The session call takes no token, so cancellation only takes effect after it returns;
             // a result that arrives after CancelFind or a newer search is thrown away here instead
             // of being returned.

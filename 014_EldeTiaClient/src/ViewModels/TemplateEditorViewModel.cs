@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using AvaloniaEdit.Document;
-using EldeTia.Client.Contracts.Database;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
 using EldeTia.Client.Extensions;

@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Threading;
 using EldeTia.Client.Contracts.Models;
-using EldeTia.Client.Contracts.ViewModels;
 using EldeTia.Client.Events;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;

@@ -12,14 +12,10 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 using Splat;
-using EldeTia.VersionControl.Git;
 using EldeTia.VersionControl.VersionControl;
 using EldeTia.Foundation;
-using EldeTia.Foundation.Symbols;
-using EldeTia.Client.Diff;
 using EldeTia.Client.Extensions;
 using EldeTia.Client.Services;
-using EldeTia.Client.ViewModels.Panes;
 
 namespace EldeTia.Client.ViewModels;
 

@@ -17,16 +17,10 @@ using Splat;
 using EldeTia.Common;
 using EldeTia.Database.Exceptions;
 using EldeTia.Foundation;
-using EldeTia.Foundation.Context;
-using EldeTia.Foundation.Symbols;
 using EldeTia.VersionControl;
-using EldeTia.VersionControl.Git;
 using EldeTia.VersionControl.VersionControl;
-using EldeTia.Client.Diff;
 using EldeTia.Client.Extensions;
 using EldeTia.Client.Services;
-using EldeTia.Client.ViewModels.Panes;
-using EldeTia.Client.Views.Dialogs;
 
 namespace EldeTia.Client.ViewModels;
 

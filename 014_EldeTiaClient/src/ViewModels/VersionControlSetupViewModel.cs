@@ -8,7 +8,6 @@ using EldeTia.Common.Contracts.Settings;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Logging;
 using EldeTia.Common.Services.Interfaces;
-using EldeTia.Client.Services.Common;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Views;
 using EldeTia.Foundation.VersionControl;

@@ -10,7 +10,6 @@ using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.Views;
 using EldeTia.Common;
-using EldeTia.Common.Constants;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Logging;
@@ -398,7 +397,7 @@ public class VersionControlTfsIncomingViewModel : TabControlViewModelBase, IHand
                 var versionSpec = new VersionSpec
                 {
                     ChangesetId = int.TryParse(entry.CommitId, out var csId) ? csId : null,
-                    Option = VersionOption.Changeset
+                    Option = VersionOption.CHANGESET
                 };
 
                 // Get changed items in this changeset

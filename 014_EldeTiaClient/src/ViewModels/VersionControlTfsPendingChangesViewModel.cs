@@ -3,13 +3,11 @@ using Avalonia.Data;
 using Avalonia.Threading;
 using EldeTia.Azure;
 using EldeTia.Client.Events;
-using EldeTia.Client.Models;
 using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.Views;
 using EldeTia.Common.Extensions;
-using EldeTia.Common.Handlers;
 using EldeTia.Common.Interfaces;
 using EldeTia.Common.Logging;
 using EldeTia.Common.Services.Interfaces;
@@ -930,7 +928,7 @@ namespace EldeTia.Client.ViewModels
                 var cancellationToken = BeginBusyOperation("Loading diff...");
                 try
                 {
-                    var diff = await tfs.Diff(selectedEntry.FilePath, includeContent: true, cancellationToken);
+                    var diff = await tfs.Diff(selectedEntry.FilePath, true, cancellationToken);
 
                     // An empty or whitespace diff is reported as "no differences" and no tab
                     // opens.

@@ -3,7 +3,6 @@ using EldeTia.Client.ViewModels;
 using Avalonia.ReactiveUI;
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 
 namespace EldeTia.Client.Views;
 

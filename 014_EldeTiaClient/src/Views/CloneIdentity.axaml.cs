@@ -4,7 +4,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using EldeTia.PackageManager.Deployment;
 
 namespace EldeTia.Client.Views;
 

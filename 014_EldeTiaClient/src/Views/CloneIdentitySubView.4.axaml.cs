@@ -7,8 +7,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using EldeTia.Client.ViewModels.Components;
-using EldeTia.Client.ViewModels.Pages;
 
 /// <summary>
 /// One identity column inside the clone editor: the original value as a

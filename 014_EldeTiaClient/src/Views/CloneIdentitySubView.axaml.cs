@@ -5,7 +5,7 @@ using Avalonia.Markup.Xaml;
 
 namespace EldeTia.Client.Views;
 
-public class CloneIdentitySubView : UserControl
+public partial class CloneIdentitySubView : UserControl
 {
     public CloneIdentitySubView()
     {

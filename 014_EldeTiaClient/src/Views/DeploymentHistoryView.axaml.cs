@@ -8,7 +8,6 @@ using EldeTia.Client.ViewModels;
 using ReactiveUI;
 using Avalonia.ReactiveUI;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive;
 

@@ -2,11 +2,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using EldeTia.Azure.Utils;
 using EldeTia.Client.Controls;
 using EldeTia.Client.ViewModels;
 using EldeTia.Common.Models;
-using EldeTia.Foundation.Utils;
 using Microsoft.Extensions.Logging;
 
 namespace EldeTia.Client.Views;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
 using Avalonia.ReactiveUI;
-using System.Reactive.Disposables.Fluent;
 
 namespace EldeTia.Client.Views;
 

@@ -4,7 +4,6 @@ using EldeTia.Client.Controls;
 using EldeTia.Client.Converters;
 using EldeTia.Client.Services;
 using EldeTia.Client.ViewModels;
-using EldeTia.Common.Providers;
 using EldeTia.Repository;
 using Avalonia.ReactiveUI;
 using System.Reactive;

@@ -4,7 +4,6 @@ using ReactiveUI;
 using Avalonia.ReactiveUI;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 
 namespace EldeTia.Client.Views;
 

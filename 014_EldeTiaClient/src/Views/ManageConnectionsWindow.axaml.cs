@@ -1,6 +1,5 @@
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using ReactiveUI;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 
 using EldeTia.Client.Controls;
 using EldeTia.Client.ViewModels;
-using EldeTia.Client.Windows;
 
 namespace EldeTia.Client.Views;
 

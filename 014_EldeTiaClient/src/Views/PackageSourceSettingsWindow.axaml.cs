@@ -1,6 +1,5 @@
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using ReactiveUI;
 using Avalonia.ReactiveUI;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using EldeTia.Client.ViewModels;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Dto;

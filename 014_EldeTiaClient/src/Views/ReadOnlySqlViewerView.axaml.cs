@@ -11,7 +11,6 @@ using EldeTia.Client.Services;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Threading.Tasks;
 
 namespace EldeTia.Client.Views;

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace EldeTia.Client.Views;
 
-public class SavePromptDialog : Window
+public partial class SavePromptDialog : Window
 {
     private readonly TextBlock _messageText;
 

@@ -11,8 +11,6 @@ using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Highlighting.Xshd;
 using AvaloniaEdit.Rendering;
 using EldeTia.Client.Controls;
-using EldeTia.Client.ViewModels.Diff;
-using EldeTia.Client.ViewModels.Diff.SchemaDiff;
 using DiffPlex.DiffBuilder.Model;
 
 namespace EldeTia.Client.Views;

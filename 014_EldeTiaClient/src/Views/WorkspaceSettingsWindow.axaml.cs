@@ -1,7 +1,5 @@
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
-using EldeTia.Client.Helpers;
 using EldeTia.Client.ViewModels;
 using ReactiveUI;
 using Avalonia.ReactiveUI;

@@ -15,7 +15,7 @@ public partial class MicrosoftDataScript : IScript
     }
 
     /// <summary>
-    /// What the changeset check helpers (cn, co, cp) share, passed by ref.
+    /// What the changeset check methods (cn, co, cp) share, passed by ref.
     /// </summary>
     private struct BagOfVariables
     {

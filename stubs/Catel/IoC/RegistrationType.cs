@@ -3,6 +3,5 @@ namespace Catel.IoC;
 
 public enum RegistrationType
 {
-    Singleton,
-    Transient
+    Singleton
 }

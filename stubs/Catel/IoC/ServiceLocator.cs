@@ -1,5 +1,5 @@
 // Stands in for Catel.IoC.ServiceLocator (Catel.Core package): a process-wide registry of services. A type
-// registration is built on first resolve through its greediest constructor whose parameters all resolve.
+// registration is built once, on first resolve, through its greediest constructor whose parameters all resolve.
 namespace Catel.IoC;
 
 public class ServiceLocator : IServiceLocator
@@ -16,16 +16,8 @@ public class ServiceLocator : IServiceLocator
         {
             if (!registerIfAlreadyRegistered && _factories.ContainsKey(typeof(TService))) return;
 
-            Func<object> create = () => Create(typeof(TServiceImplementation));
-            if (registrationType == RegistrationType.Singleton)
-            {
-                var instance = new Lazy<object>(create);
-                _factories[typeof(TService)] = () => instance.Value;
-            }
-            else
-            {
-                _factories[typeof(TService)] = create;
-            }
+            var instance = new Lazy<object>(() => Create(typeof(TServiceImplementation)));
+            _factories[typeof(TService)] = () => instance.Value;
         }
     }
 

@@ -129,9 +129,7 @@ public class NuGetPackageManager
         var candidates = versions.Where(v => dependency.VersionRange.Satisfies(v) && (context.IncludePrerelease || !v.IsPrerelease)
             && (installed is null
                 || ((!constraints.HasFlag(VersionConstraints.ExactMajor) || v.Major == installed.Major)
-                    && (!constraints.HasFlag(VersionConstraints.ExactMinor) || v.Minor == installed.Minor)
-                    && (!constraints.HasFlag(VersionConstraints.ExactPatch) || v.Patch == installed.Patch)
-                    && (!constraints.HasFlag(VersionConstraints.ExactRelease) || v.Release == installed.Release)))).ToList();
+                    && (!constraints.HasFlag(VersionConstraints.ExactMinor) || v.Minor == installed.Minor)))).ToList();
         if (candidates.Count == 0)
         {
             return null;

@@ -20,7 +20,7 @@ public class ActivityConnectionSettingsFactory
     {
         ActivityConnectionSettings result;
 
-        if (vendor == ActivityVendor.AzureDevops)
+        if (vendor == ActivityVendor.Azure)
         {
             result = new AzureActivityConnectionSettings();
         }

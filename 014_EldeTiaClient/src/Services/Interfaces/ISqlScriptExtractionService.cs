@@ -1,5 +1,3 @@
-using EldeTia.Client.Services.Extraction;
-using EldeTia.Common.Connection;
 using EldeTia.Templates;
 using FluentResults;
 

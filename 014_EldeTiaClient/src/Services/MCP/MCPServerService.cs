@@ -2,7 +2,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Contracts.Models.MCP;
-using EldeTia.Common.Events;
 using EldeTia.Common.Interfaces;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Events;

@@ -5,7 +5,6 @@ using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common;
 using EldeTia.Common.Logging;
 using EldeTia.Foundation.Database.Interfaces;
-using EldeTia.Foundation.Exceptions;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol;
 

@@ -75,14 +75,12 @@ public class VersionControlLabel
 {
     public VersionControlLabel(VersionControlServer versionControl, string name, string ownerName, string scope, string comment)
     {
-        VersionControlServer = versionControl;
         Name = name;
         OwnerName = ownerName;
         Scope = scope;
         Comment = comment;
     }
 
-    public VersionControlServer VersionControlServer { get; }
     public string Name { get; }
     public string OwnerName { get; }
     public string Scope { get; }
@@ -94,11 +92,9 @@ public class PolicyOverrideInfo
     public PolicyOverrideInfo(string comment, string[] policyFailures)
     {
         Comment = comment;
-        PolicyFailures = policyFailures;
     }
 
     public string Comment { get; }
-    public string[] PolicyFailures { get; }
 }
 
 public class WorkspaceCheckInParameters

@@ -9,14 +9,12 @@ public class Workspace
         VersionControlServer = versionControl;
         Name = record.Name;
         OwnerName = record.Owner;
-        Comment = record.Comment;
         Folders = record.Folders.ToArray();
     }
 
     public VersionControlServer VersionControlServer { get; }
     public string Name { get; }
     public string OwnerName { get; }
-    public string Comment { get; }
     public WorkingFolder[] Folders { get; private set; }
 
     private T Run<T>(bool save, Func<ServerState, WorkspaceRecord, ServerStore, T> action)

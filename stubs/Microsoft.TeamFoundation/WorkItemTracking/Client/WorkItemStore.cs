@@ -1,6 +1,5 @@
 // Stands in for Microsoft.TeamFoundation.WorkItemTracking.Client (TFS client library): WorkItemStore, WorkItem,
-// WorkItemCheckinInfo, WorkItemCheckinAction. Work items of the collection folder are the files workitems/<id>
-// (content: the title).
+// WorkItemCheckinInfo, WorkItemCheckinAction. Work items of the collection folder are the files workitems/<id>.
 using Microsoft.TeamFoundation.Client;
 
 namespace Microsoft.TeamFoundation.WorkItemTracking.Client;
@@ -15,14 +14,13 @@ public class WorkItemStore
     {
         var file = Path.Combine(collection.Root, "workitems", id.ToString());
         if (!File.Exists(file)) throw new InvalidOperationException($"The work item {id} does not exist, or you do not have permission to access it.");
-        return new WorkItem { Id = id, Title = File.ReadAllText(file).Trim() };
+        return new WorkItem { Id = id };
     }
 }
 
 public class WorkItem
 {
     public int Id { get; internal set; }
-    public string Title { get; internal set; }
 }
 
 public enum WorkItemCheckinAction
@@ -35,9 +33,7 @@ public class WorkItemCheckinInfo
     public WorkItemCheckinInfo(WorkItem workItem, WorkItemCheckinAction checkinAction)
     {
         WorkItem = workItem;
-        CheckinAction = checkinAction;
     }
 
     public WorkItem WorkItem { get; }
-    public WorkItemCheckinAction CheckinAction { get; }
 }

@@ -1,14 +1,11 @@
 using System.Security;
+using EldeTia.Common.Extensions;
 
 namespace EldeTia.LicenseManager.Utils;
 
 public static class EncryptUtils {
     public static SecureString ConvertToSecureString(string value) {
-        var secureString = new SecureString();
-        foreach (var character in value) {
-            secureString.AppendChar(character);
-        }
-
+        var secureString = value.ToSecureString();
         secureString.MakeReadOnly();
         return secureString;
     }

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Contracts.Models.MCP;
 using EldeTia.Client.Events;
-using EldeTia.Client.Services.Infrastructure;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Services.Interfaces;

@@ -44,7 +44,7 @@ namespace EldeTia.TfvcHelper.Commands
                     return 1;
                 }
 
-                // Forward slashes become backslashes, and relative paths resolve against the
+                // Forward slashes become the platform's separator, and relative paths resolve against the
                 // workspace path rather than the working directory.
                 string normalisedPath = localFilePath.Replace('/', Path.DirectorySeparatorChar);
                 string fullPath = Path.IsPathRooted(normalisedPath)

@@ -2,8 +2,6 @@ using EldeTia.Foundation;
 
 namespace EldeTia.Foundation.VersionControl;
 
-// In this assembly beside IVersionControlSessionService, which names VersionControlConnections
-// (018 references this assembly, not the other way round).
 /// <summary>
 /// One saved version-control connection; Id is derived from the connection string.
 /// </summary>

@@ -1,6 +1,5 @@
 namespace EldeTia.Foundation;
 
-// Declared here rather than in 018: 018 references this assembly, and the entries below need it.
 public enum VersionControlSystem
 {
     Git,

@@ -1,9 +1,0 @@
-// Stands in for Fclp.ICommandLineParserResult (FluentCommandLineParser package).
-namespace Fclp;
-
-public interface ICommandLineParserResult
-{
-    bool HasErrors { get; }
-
-    string ErrorText { get; }
-}

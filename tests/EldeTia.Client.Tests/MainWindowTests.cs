@@ -1,0 +1,41 @@
+using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using EldeTia.Client.Services.Interfaces;
+using EldeTia.Client.Utils;
+using EldeTia.Client.ViewModels;
+using EldeTia.Client.Views;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EldeTia.Client.Tests;
+
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task New_workspace_opens_the_main_window_with_a_menu_item_per_command()
+    {
+        var services = TestApp.Services;
+        ServiceLocator.Instance.ServiceProvider = services;
+        var folder = Directory.CreateTempSubdirectory("eldetia-workspace-");
+        var workspaces = services.GetRequiredService<IWorkspaceService>();
+
+        Assert.True(await workspaces.CreateWorkspace(folder, "Headless"));
+        Assert.True(File.Exists(Path.Combine(folder.FullName, ".ds", "workspace.json")));
+        Assert.True((await workspaces.OpenWorkspace(folder)).IsSuccess);
+
+        await services.GetRequiredService<IInitializationService>().Initialize();
+        var viewModel = services.GetRequiredService<IViewModelFactory>().CreateViewModel<MainViewModel>();
+        await viewModel.Initialize();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+
+        var bound = window.GetLogicalDescendants().OfType<MenuItem>().Select(m => m.Command).Where(c => c != null).ToHashSet();
+        var commands = typeof(MainViewModel).GetProperties()
+            .Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType) && p.Name != nameof(MainViewModel.OpenRecentDeploymentCommand))
+            .ToList();
+        Assert.NotEmpty(commands);
+        Assert.All(commands, p => Assert.Contains((ICommand)p.GetValue(viewModel)!, bound));
+        window.Close();
+    }
+}
