@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Threading;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace EldeTia.Client.Controls;
 

@@ -43,10 +43,10 @@ internal static class CloneEditableFieldsExtractor
         {
             // EDIT_GUID columns count even when variable-backed; the variable exclusion applies
             // only to plain EDIT.
-            if (col.OnCloneAction == CloneAction.EDIT_GUID)
+            if (col.OnCloneAction == CloneAction.NewGuid)
                 return true;
 
-            if (col.OnCloneAction != CloneAction.EDIT)
+            if (col.OnCloneAction != CloneAction.Edit)
                 continue;
 
             // The variable-backed column set is computed lazily, only once an EDIT column is met,

@@ -160,8 +160,8 @@ public sealed class ComponentDraftService : IComponentDraftService
                 if (proxy is not null)
                 {
                     proxy.BeginUpdate();
-                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.Source.HasDraft), false);
-                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.Source.FileStatus), "Clean");
+                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.ProxiedObject.HasDraft), false);
+                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.ProxiedObject.FileStatus), "Clean");
                     proxy.EndUpdate();
                 }
             }
@@ -245,7 +245,7 @@ public sealed class ComponentDraftService : IComponentDraftService
                 if (proxy is not null)
                 {
                     // Unlike apply, only HasDraft is cleared; FileStatus is left as it was.
-                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.Source.HasDraft), false);
+                    proxy.SetProperty(nameof(DynamicProxy<SqlComponent>.ProxiedObject.HasDraft), false);
                 }
             }
 

@@ -42,7 +42,7 @@ public class DatabaseService : IDatabaseService
     {
         _eventAggregatorService = eventAggregatorService;
         _databaseModelService = databaseModelService;
-        DatabaseVendors.Add(DatabaseVendor.SQLServer);
+        DatabaseVendors.Add(DatabaseVendor.Microsoft);
         DatabaseVendors.Add(DatabaseVendor.Oracle);
         _databaseSessionModel = new DatabaseSessionModel(eventAggregatorService);
         _settingsDirPath = Path.Combine(

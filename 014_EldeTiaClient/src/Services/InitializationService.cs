@@ -215,7 +215,7 @@ public class InitializationService(
                                     // Defaults to Azure. If the text does not parse, Enum.TryParse
                                     // sets the out value to its default, which then replaces
                                     // Azure.
-                                    var authentication = Authentication.Azure;
+                                    var authentication = Authentication.AzureManagedIdentity;
                                     if (!string.IsNullOrEmpty(authStr))
                                         Enum.TryParse(authStr, out authentication);
 
@@ -325,7 +325,7 @@ public class InitializationService(
                                     {
                                         // A single call returns both kinds of branch, which are
                                         // split by IsRemote below.
-                                        var allBranches = await gitSession.GetBranches(isRemote: true, isShowDetails: true);
+                                        var allBranches = await gitSession.GetBranches(true, true);
 
                                         // Clearing first stops branches left over from an earlier
                                         // session from mixing with the new ones.

@@ -43,7 +43,7 @@ internal sealed class WorkflowSettingsService : IWorkflowSettingsService
             {
                 DeploymentFileStorage = Enum.TryParse(wf.DeploymentFileStorage, true, out DeploymentStorageMode mode)
                     ? mode
-                    : DeploymentStorageMode.Filesystem,
+                    : DeploymentStorageMode.Workspace,
                 WorkspaceFolderPattern = wf.WorkspaceFolderPattern,
                 LabelFormat = wf.LabelFormat,
                 PipelineName = wf.PipelineName,

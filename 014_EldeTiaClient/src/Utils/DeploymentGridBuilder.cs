@@ -781,10 +781,10 @@ namespace EldeTia.Client.Utils
 
             var (iconResource, color, tooltip) = item.ProxiedObject.ValidStatus switch
             {
-                ValidStatus.Valid => ("CheckCircle", Color.FromRgb(40, 167, 69), "Valid: Ready to deploy"),
-                ValidStatus.Invalid => ("CloseCircle", Color.FromRgb(220, 53, 69), "Invalid: Cannot deploy"),
-                ValidStatus.Unknown => ("Question", Color.FromRgb(108, 117, 125), "Unknown: Status not determined"),
-                ValidStatus.Warning => ("AlertCircle", Color.FromRgb(255, 193, 7), "Warning: Review before deploying"),
+                ValidStatus.VALID => ("CheckCircle", Color.FromRgb(40, 167, 69), "Valid: Ready to deploy"),
+                ValidStatus.INVALID => ("CloseCircle", Color.FromRgb(220, 53, 69), "Invalid: Cannot deploy"),
+                ValidStatus.UNKNOWN => ("Question", Color.FromRgb(108, 117, 125), "Unknown: Status not determined"),
+                ValidStatus.WARNING => ("AlertCircle", Color.FromRgb(255, 193, 7), "Warning: Review before deploying"),
                 _ => ("Question", Color.FromRgb(108, 117, 125), "Unknown")
             };
 
@@ -853,10 +853,10 @@ namespace EldeTia.Client.Utils
 
                 var (iconResource, color, tooltip) = item.ProxiedObject.ValidStatus switch
                 {
-                    ValidStatus.Valid => ("CheckCircle", Color.FromRgb(40, 167, 69), "Valid: Ready to deploy"),
-                    ValidStatus.Invalid => ("CloseCircle", Color.FromRgb(220, 53, 69), "Invalid: Cannot deploy"),
-                    ValidStatus.Unknown => ("Question", Color.FromRgb(108, 117, 125), "Unknown: Status not determined"),
-                    ValidStatus.Warning => ("AlertCircle", Color.FromRgb(255, 193, 7), "Warning: Review before deploying"),
+                    ValidStatus.VALID => ("CheckCircle", Color.FromRgb(40, 167, 69), "Valid: Ready to deploy"),
+                    ValidStatus.INVALID => ("CloseCircle", Color.FromRgb(220, 53, 69), "Invalid: Cannot deploy"),
+                    ValidStatus.UNKNOWN => ("Question", Color.FromRgb(108, 117, 125), "Unknown: Status not determined"),
+                    ValidStatus.WARNING => ("AlertCircle", Color.FromRgb(255, 193, 7), "Warning: Review before deploying"),
                     _ => ("Question", Color.FromRgb(108, 117, 125), "Unknown")
                 };
 

@@ -79,13 +79,13 @@ public class ActivityConnectionAzureViewModel : ViewModelBase, IActivityConnecti
         // The list order matters: when no saved settings exist, the first entry, Azure CLI,
         // becomes the default sign-in method.
         this.AuthenticationList = new List<Authentication>
-            { Authentication.AzureCli, Authentication.PersonalAccessToken, Authentication.ServicePrincipal };
+            { Authentication.AzureManagedIdentity, Authentication.PersonalAccessToken, Authentication.AzureClientSecret };
 
         // Only the first saved connection with the Azure DevOps vendor is loaded; the "as" cast
         // yields null if that entry is not an AzureActivityConnectionSettings, which then falls
         // back to defaults.
         var settings = activityService.Settings.ActivityConnectionSettings.FirstOrDefault(activityConnectionSettings =>
-            activityConnectionSettings.ActivityVendor == ActivityVendor.AzureDevOps) as
+            activityConnectionSettings.ActivityVendor == ActivityVendor.Azure) as
             AzureActivityConnectionSettings;
 
         if (settings is not null)

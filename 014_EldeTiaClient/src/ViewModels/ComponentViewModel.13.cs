@@ -512,7 +512,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             // scripts are still allowed, since they need no live definition.
             var skipMessage = $"Component '{component.ProxiedObject.Category}.{component.ProxiedObject.Name}' not found in database - cannot extract";
             _logger.LogWarning(skipMessage);
-            return Task.FromResult(new ExtractionResult(false, skipMessage, isWarning: true, componentNotFound: true));
+            return Task.FromResult(new ExtractionResult(false, skipMessage, IsWarning: true, ComponentNotFound: true));
         }
 
         // Also block extraction for Excluded components (duplicates)
@@ -524,7 +524,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         {
             var skipMessage = $"Component '{component.ProxiedObject.Category}.{component.ProxiedObject.Name}' is excluded (duplicate) and cannot be extracted";
             _logger.LogWarning(skipMessage);
-            return Task.FromResult(new ExtractionResult(false, skipMessage, isWarning: true, componentNotFound: false));
+            return Task.FromResult(new ExtractionResult(false, skipMessage, IsWarning: true, ComponentNotFound: false));
         }
 
         // Build extraction options from the passed parameters, using cached hash when available

@@ -75,7 +75,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
             var versionSpec = new VersionSpec
             {
-                Option = VersionOption.TaskId,
+                Option = VersionOption.TASKID,
                 TaskId = BasketTaskId,
                 Recursive = true
             };

@@ -56,7 +56,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 		// An item counts as invalid when its status is Invalid, or when it has errors and is not
 		// deleted at latest, so errors on items deleted at latest do not block.
 		var invalidItems = OrderedItems
-		   .Where(i => i.ProxiedObject.ValidStatus == ValidStatus.Invalid
+		   .Where(i => i.ProxiedObject.ValidStatus == ValidStatus.INVALID
 					|| i.HasErrors && !i.ProxiedObject.IsDeletedAtLatest)
 		   .ToList();
 

@@ -477,7 +477,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                             Path = path,
                             Category = category,
                             FileName = fileName,
-                            ValidStatus = ValidStatus.Unknown,
+                            ValidStatus = ValidStatus.UNKNOWN,
                             Weight = int.MinValue
                         });
 
@@ -779,7 +779,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                             Path = path,
                             Category = category,
                             FileName = fileName,
-                            ValidStatus = ValidStatus.Unknown,
+                            ValidStatus = ValidStatus.UNKNOWN,
                             Weight = int.MinValue
                         });
 

@@ -43,13 +43,13 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         // leaving an open-ended range.
         VersionSpec fromSpec = new VersionSpec
         {
-            Option = VersionOption.Commit,
+            Option = VersionOption.COMMIT,
             Commit = fromCommit
         };
 
         VersionSpec toSpec = new VersionSpec
         {
-            Option = VersionOption.Commit,
+            Option = VersionOption.COMMIT,
             Commit = toCommit,
             IsEnabled = !string.IsNullOrWhiteSpace(toCommit)
         };
@@ -74,13 +74,13 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
         VersionSpec fromSpec = new VersionSpec
         {
-            Option = VersionOption.Date,
+            Option = VersionOption.DATE,
             DateTime = fromDate
         };
 
         VersionSpec toSpec = new VersionSpec
         {
-            Option = VersionOption.Date,
+            Option = VersionOption.DATE,
             DateTime = toDate
         };
 
@@ -155,7 +155,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
         VersionSpec workItemSpec = new VersionSpec
         {
-            Option = VersionOption.WorkItem,
+            Option = VersionOption.WORKITEM,
             WorkItem = int.TryParse(workItemId, out int workItemIdValue) ? workItemIdValue : 0
         };
 
@@ -176,7 +176,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
         VersionSpec itemSpec = new VersionSpec
         {
-            Option = VersionOption.Label,
+            Option = VersionOption.LABEL,
             Label = label
         };
 
@@ -365,15 +365,15 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
             {
                 if (string.IsNullOrEmpty(item.ProxiedObject.Version))
                 {
-                    item.ProxiedObject.ValidStatus = ValidStatus.Invalid;
+                    item.ProxiedObject.ValidStatus = ValidStatus.INVALID;
                     item.AddErrorMessage("Invalid Version");
                 }
                 else if (item.HasErrors)
                 {
                     item.ClearErrors();
-                    if (item.ProxiedObject.ValidStatus == ValidStatus.Invalid)
+                    if (item.ProxiedObject.ValidStatus == ValidStatus.INVALID)
                     {
-                        item.ProxiedObject.ValidStatus = ValidStatus.Valid;
+                        item.ProxiedObject.ValidStatus = ValidStatus.VALID;
                     }
                 }
             }
@@ -455,7 +455,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 item.ProxiedObject.IsLatestVersion = string.IsNullOrEmpty(info.DeletedAtVersion);
                 item.ProxiedObject.IsOnHead = true;
                 item.ProxiedObject.DeletedAtVersion = info.DeletedAtVersion;
-                item.ProxiedObject.ValidStatus = !string.IsNullOrEmpty(info.DeletedAtVersion) ? ValidStatus.Deleted : ValidStatus.Valid;
+                item.ProxiedObject.ValidStatus = !string.IsNullOrEmpty(info.DeletedAtVersion) ? ValidStatus.Deleted : ValidStatus.VALID;
 
                 if (!string.IsNullOrEmpty(info.DeletedAtVersion))
                 {
@@ -488,7 +488,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 item.ClearErrors();
                 item.ProxiedObject.IsOnHead = false;
                 item.ProxiedObject.IsLatestVersion = false;
-                item.ProxiedObject.ValidStatus = ValidStatus.Invalid;
+                item.ProxiedObject.ValidStatus = ValidStatus.INVALID;
                 item.AddErrorMessage("Item not found, please check the path and the version");
                 item.RaisePropertyChanged("IsOnHead");
                 item.RaisePropertyChanged("IsLatestVersion");
@@ -593,7 +593,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                             item.ProxiedObject.DeletedAtVersion = null;
                         }
 
-                        item.ProxiedObject.ValidStatus = ValidStatus.Valid;
+                        item.ProxiedObject.ValidStatus = ValidStatus.VALID;
                         item.ClearErrors();
                     }
                 }
@@ -601,7 +601,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 {
                     item.ProxiedObject.IsOnHead = false;
                     item.ProxiedObject.IsLatestVersion = false;
-                    item.ProxiedObject.ValidStatus = ValidStatus.Invalid;
+                    item.ProxiedObject.ValidStatus = ValidStatus.INVALID;
                     // Errors are not cleared here, so repeated checks on a missing item add this
                     // message again.
                     item.AddErrorMessage("Item not found in version control");

@@ -151,7 +151,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                     // Reached only with no answer at all. An answer that fails the plausibility
                     // check or equals the current pin falls through both branches and leaves the
                     // item unchanged and not flagged.
-                    item.ProxiedObject.ValidStatus = ValidStatus.Invalid;
+                    item.ProxiedObject.ValidStatus = ValidStatus.INVALID;
                     item.AddErrorMessage("Pinned version does not contain this file and no earlier non-deleted version was found");
                     item.RaisePropertyChanged(nameof(DeploymentItem.ValidStatus));
                 }

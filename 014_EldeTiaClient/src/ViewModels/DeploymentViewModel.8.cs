@@ -193,7 +193,7 @@ public partial class DeploymentViewModel
                     existing.ProxiedObject.IsOnHead = true;
                     // Validity is reset to Unknown because the item now points at a different
                     // version, and earlier validation no longer applies to it.
-                    existing.ProxiedObject.ValidStatus = Common.ValidStatus.Unknown;
+                    existing.ProxiedObject.ValidStatus = Common.ValidStatus.UNKNOWN;
                     existing.RaisePropertyChanged(nameof(existing.ProxiedObject.Version));
                     existing.RaisePropertyChanged(nameof(existing.ProxiedObject.ShortVersion));
                     existing.RaisePropertyChanged(nameof(existing.ProxiedObject.CheckinDateTime));
@@ -219,7 +219,7 @@ public partial class DeploymentViewModel
                     Category = category,
                     FileName = fileName,
                     IsOnHead = true,
-                    ValidStatus = Common.ValidStatus.Valid,
+                    ValidStatus = Common.ValidStatus.VALID,
                     Weight = int.MinValue
                 });
 
@@ -285,7 +285,7 @@ public partial class DeploymentViewModel
                     Path = path,
                     Category = basketItem.Category,
                     FileName = basketItem.FileName,
-                    ValidStatus = Common.ValidStatus.Valid,
+                    ValidStatus = Common.ValidStatus.VALID,
                     Weight = int.MinValue
                 });
                 SetBasketProperties(deploymentItem, basketItem.Category, basketItem.FileName);

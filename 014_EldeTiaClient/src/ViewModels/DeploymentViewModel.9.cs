@@ -188,7 +188,7 @@ namespace EldeTia.Client.ViewModels
 
                     // A history entry without a commit id leaves the item Indeterminate rather
                     // than Valid.
-                    selectedProxy.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.Indeterminate : ValidStatus.Valid;
+                    selectedProxy.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.Indeterminate : ValidStatus.VALID;
                     selectedProxy.RaisePropertyChanged(nameof(item.ValidStatus));
 
                     // Replacing a version counts as an edit. The banner is un-dismissed so that

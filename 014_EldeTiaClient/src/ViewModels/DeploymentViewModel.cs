@@ -171,14 +171,14 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
             // branch. The sync cycle uses the same range, so both see the same set of items.
             VersionSpec versionFrom = new()
             {
-                Option = VersionOption.Date,
+                Option = VersionOption.DATE,
                 DateTime = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc),
                 IsEnabled = true
             };
 
             VersionSpec versionTo = new()
             {
-                Option = VersionOption.Date,
+                Option = VersionOption.DATE,
                 DateTime = DateTime.UtcNow,
                 IsEnabled = true
             };
@@ -261,7 +261,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         int deletedCount = OrderedItems.Count(p => p.ProxiedObject.IsDeletedAtLatest);
         int outdatedCount = OrderedItems.Count(p => !p.ProxiedObject.IsDeletedAtLatest && !p.ProxiedObject.IsLatestVersion && !string.IsNullOrEmpty(p.ProxiedObject.LatestVersion));
         int offBranchCount = OrderedItems.Count(p => !p.ProxiedObject.IsOnHead && p.ProxiedObject.ValidStatus != ValidStatus.BranchMismatch);
-        int invalidCount = OrderedItems.Count(p => ValidStatus.Invalid.Equals(p.ProxiedObject.ValidStatus));
+        int invalidCount = OrderedItems.Count(p => ValidStatus.INVALID.Equals(p.ProxiedObject.ValidStatus));
 
         var parts = new List<string>();
         if (deletedCount > 0)
@@ -406,14 +406,14 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
             VersionSpec versionFrom = new()
             {
-                Option = VersionOption.Date,
+                Option = VersionOption.DATE,
                 DateTime = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc),
                 IsEnabled = true
             };
 
             VersionSpec versionTo = new()
             {
-                Option = VersionOption.Date,
+                Option = VersionOption.DATE,
                 DateTime = DateTime.UtcNow,
                 IsEnabled = true
             };
@@ -480,7 +480,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                         existingItem.ProxiedObject.LatestChangeDate = vcsItem.CheckinDateTime;
                         // An empty commit id marks the item Invalid, and UpdateValidationBanner
                         // counts such items.
-                        existingItem.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.Invalid : ValidStatus.Valid;
+                        existingItem.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.INVALID : ValidStatus.VALID;
 
                         existingItem.RaisePropertyChanged(nameof(DeploymentItem.Version));
                         existingItem.RaisePropertyChanged(nameof(DeploymentItem.ShortVersion));
@@ -505,7 +505,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                         IsLatestVersion = !string.IsNullOrWhiteSpace(vcsItem.CommitId),
                         LatestVersion = vcsItem.CommitId,
                         LatestChangeDate = vcsItem.CheckinDateTime,
-                        ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.Invalid : ValidStatus.Valid,
+                        ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.INVALID : ValidStatus.VALID,
                         Weight = int.MinValue
                     });
 

@@ -39,7 +39,7 @@ public class LicenseAgreementViewModel : ViewModelBase
 
         CloseCommand = ReactiveCommand.CreateFromTask(() =>
         {
-            return Close(result: true);
+            return Close(true);
         });
 
         LoadLicenseText();

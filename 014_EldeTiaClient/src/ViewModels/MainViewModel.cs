@@ -860,7 +860,7 @@ public class MainViewModel : ViewModelBase,
             var appName = $"EldeTiaV3 {Globals.Version}";
             // Only SqlServer and Oracle build a session. Any other vendor leaves session null and
             // takes the warning path below.
-            if (settings.DatabaseVendor == DatabaseVendor.SqlServer)
+            if (settings.DatabaseVendor == DatabaseVendor.Microsoft)
             {
                 var connectionString = new SqlServer.MicrosoftConnectionString
                 {

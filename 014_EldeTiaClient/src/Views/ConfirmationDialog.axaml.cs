@@ -222,10 +222,12 @@ public partial class ConfirmationDialog : Window
         Close(false);
     }
     
+#if LEFT_OUT_REPEATED_MEMBER // repeats the enum of ConfirmationType.cs, the one callers name (Views.ConfirmationType)
     public enum ConfirmationType
     {
         Question,
         Delete,
         Warning
     }
+#endif
 }

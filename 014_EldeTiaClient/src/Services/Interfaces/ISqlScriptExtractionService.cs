@@ -10,8 +10,8 @@ namespace EldeTia.Client.Services.Interfaces;
 public record ExtractionResult(
     bool Success,
     string? Message,
-    bool IsWarning,
-    bool ComponentNotFound,
+    bool IsWarning = false,
+    bool ComponentNotFound = false,
     string? ContentHash = null,
     long ContentLength = 0
 );

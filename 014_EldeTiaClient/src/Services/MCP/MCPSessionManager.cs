@@ -167,7 +167,7 @@ public sealed class MCPSessionManager : IDisposable
 		var encryptedValue = connectionString.Value;
 
 		IDatabaseSession session;
-		if (vendorSettings.DatabaseVendor == DatabaseVendor.MicrosoftSqlServer)
+		if (vendorSettings.DatabaseVendor == DatabaseVendor.Microsoft)
 		{
 			var msConn = new SqlServer.MicrosoftConnectionString { ConnectionString = encryptedValue };
 			session = DatabaseSessionFactory.CreateMicrosoftSession(msConn, ApplicationName);
@@ -312,7 +312,7 @@ public sealed class MCPSessionManager : IDisposable
 	{
 		try
 		{
-			if (vendor == DatabaseVendor.MicrosoftSqlServer)
+			if (vendor == DatabaseVendor.Microsoft)
 			{
 				var ms = new SqlServer.MicrosoftConnectionString { ConnectionString = encryptedValue };
 				return $"{ms.DataSourceName}/{ms.DatabaseName}";

@@ -17,7 +17,7 @@ public static class SqlReadOnlyValidator
 	public static string? Validate(string sql, DatabaseVendor vendor) =>
 		vendor switch
 		{
-			DatabaseVendor.MicrosoftSqlServer => MicrosoftSqlReadOnlyValidator.Validate(sql),
+			DatabaseVendor.Microsoft => MicrosoftSqlReadOnlyValidator.Validate(sql),
 			DatabaseVendor.Oracle             => OracleSqlReadOnlyValidator.Validate(sql),
 			_                                 => $"Unsupported database vendor: {vendor}.",
 		};

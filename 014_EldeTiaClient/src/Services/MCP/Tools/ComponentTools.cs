@@ -54,7 +54,7 @@ public sealed class ComponentTools
     /// <c>FileName</c>; <paramref name="searchContent"/> also matches the SQL body.
     /// When <paramref name="connection"/> is supplied, the listing is read from the
     /// database and reconciled against the cache: components missing from the cache come
-    /// back as <see cref="ComponentStatus.Added"/>, cached components missing from the
+    /// back as <see cref="ComponentStatus.New"/>, cached components missing from the
     /// database as <see cref="ComponentStatus.Deleted"/>. Without it, the cache is returned.
     /// </remarks>
     [McpServerTool(Name = "list_components", ReadOnly = true)]
@@ -132,7 +132,7 @@ public sealed class ComponentTools
                 // When cached, the cache row is used so the file path and Id match the on-disk
                 // extraction; otherwise the database row is used.
                 var source = hit ? cacheRow! : dbRow;
-                var status = hit ? ComponentStatus.Unchanged : ComponentStatus.Added;
+                var status = hit ? ComponentStatus.Unchanged : ComponentStatus.New;
 
                 // query! is passed even when query is null; it is read only when hasQuery is true.
                 var info = await TryBuildInfoAsync(source, status, hasQuery, lowerQuery, query!, searchContent, projectDir, componentPath, cancellationToken);

@@ -166,7 +166,7 @@ public sealed class ReversalScriptTools
                 session,
                 "EldeTia.MCP",
                 _logger,
-                ScriptMode.Reverse,
+                ScriptMode.Reversal,
                 cancellationToken)
                 ?? throw new McpException("Reversal script generation returned no results — output directory could not be created.");
 
