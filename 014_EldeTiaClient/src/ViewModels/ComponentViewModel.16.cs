@@ -248,11 +248,13 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
     #endregion Methods from base class
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ActivitySessionChangedEvent) of ComponentViewModel.2.cs, the fuller copy
     public void Handle(ActivitySessionChangedEvent message)
     {
         // Session is now mutable - just refresh the UI
         UpdateVersionControlStatus();
     }
+#endif
 
     public async Task CreateBranchAsync()
     {
@@ -322,6 +324,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             SelectComponent(found);
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentDraftChangedEvent) of ComponentViewModel.9.cs, the fuller copy
     public void Handle(ComponentDraftChangedEvent message)
     {
         if (ComponentSource == null) return;
@@ -337,6 +340,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             }
         }
     }
+#endif
 
     public bool DisableComponent(IList? selectedItems)
     {
@@ -386,6 +390,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         return false;
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(WorkspaceFileChangedEvent) of ComponentViewModel.11.cs, the fuller copy
     /// <summary>
     ///     Event signaling that the workspace file watcher has detected a file change.
     ///     Publishing this event will cause all interested objects to update.
@@ -399,7 +404,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         // Update version control status directly - it uses its own queries
         UpdateVersionControlStatus();
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsClonedEvent) of ComponentViewModel.11.cs, the fuller copy
     /// <summary>
     /// Tabs for cloned components are closed because their contents have been replaced. Only SQL
     /// script tabs whose Detail is listed in the event are affected.
@@ -420,7 +427,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         // Clear selection to avoid stale references
         ComponentSource?.RowSelection?.Clear();
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsDiscardedEvent) of ComponentViewModel.11.cs, the fuller copy
     public void Handle(ComponentsDiscardedEvent message)
     {
         // Close any open tabs for deleted components
@@ -440,4 +449,5 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         // Clear selection to avoid stale references
         ComponentSource?.RowSelection?.Clear();
     }
+#endif
 }

@@ -42,14 +42,7 @@ using Avalonia.ReactiveUI;
 
 using DynamicData;
 
-using ChatMessageContent = EldeTia.Client.DataSource.ChatMessageContent;
-using ModelsSelectionChanged = EldeTia.Client.DataSource.SelectionChanged;
-using StructuredGitInfo = EldeTia.Client.ViewModels.GitBranchBar.StructuredGitInfo;
-using TabItemViewModel = EldeTia.Client.ViewModels.TabItemViewModel;
 using VersionControlEvent = EldeTia.VersionControl.VersionControl.VersionControlEvent;
-using WpfIconImages = EldeTia.Client.Controls.Icons.Images;
-using TextLocation = EldeTia.Client.Models.TextLocation;
-using AlertEvent = EldeTia.Client.Events.AlertEvent;
 
 namespace EldeTia.Client.ViewModels
 {

@@ -361,7 +361,7 @@ public class PackageManagerViewModel : TabControlViewModelBase
         // GetFilesFromPackages fills files through the ref argument. The null! placeholder is only
         // read after a true return; on a false return, short-circuiting skips files.Count.
         HashSet<string> files = null!;
-        if (!packageManager.GetFilesFromPackages(SelectedPackage, ref files) || files.Count == 0)
+        if (!packageManager.GetFilesFromPackages(SelectedPackage, out files) || files.Count == 0)
         {
             IsBusy = false;
             StatusMessage = string.Empty;
