@@ -25,6 +25,11 @@ public interface IVersionControlSession
     Task<string> Diff(string path, bool workingDirectory = true, CancellationToken cancellationToken = default);
     Task RevertFileChanges(string[] paths, CancellationToken cancellationToken);
 
+    /// <summary>
+    /// The changed files among the paths, relative to the workspace; no paths means the whole workspace.
+    /// </summary>
+    IAsyncEnumerable<(string FilePath, VersionControlFileStatus Status)> GetFileStatus(IList<string> paths, CancellationToken cancellationToken);
+
     IAsyncEnumerable<VcsItem> GetHistory(string path, CancellationToken cancellationToken);
     IAsyncEnumerable<VcsItem> GetVcsItems(string[] paths, CancellationToken cancellationToken = default);
     IAsyncEnumerable<VcsItem> GetVersionedItems(VersionSpec from, VersionSpec? to, IList<LinkItem> itemFilter, CancellationToken cancellationToken);

@@ -8,4 +8,9 @@ public class PathLatestInfo(string path, string latestNonDeletedVersion, DateTim
     public string Path { get; } = path;
     public string LatestNonDeletedVersion { get; } = latestNonDeletedVersion;
     public DateTime LatestNonDeletedDate { get; } = latestNonDeletedDate;
+
+    /// <summary>
+    /// The later version that deleted the path; null while the path exists.
+    /// </summary>
+    public string? DeletedAtVersion { get; init; }
 }

@@ -387,6 +387,14 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
 
     public IAsyncEnumerable<VersionControlStatusEntry> GetPendingChanges(CancellationToken cancellationToken) => GitClient.EnumerateStatus(cancellationToken);
 
+    public async IAsyncEnumerable<(string FilePath, VersionControlFileStatus Status)> GetFileStatus(IList<string> paths, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var wanted = paths.Select(RepositoryPath).ToHashSet(StringComparer.Ordinal);
+        await foreach (var entry in GitClient.EnumerateStatus(cancellationToken).ConfigureAwait(false))
+            if (wanted.Count == 0 || wanted.Contains(entry.FilePath))
+                yield return (entry.FilePath, entry.FileStatus);
+    }
+
     /// <summary>
     /// Local commits not yet on any remote.
     /// </summary>
@@ -708,7 +716,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     public async Task<string?> GetLatestNonDeletedVersion(string path, string? fromVersion, CancellationToken cancellationToken)
     {
         GitArgumentGuard.RejectFlagLike(fromVersion, nameof(fromVersion));
-        var sha = (await Read(cancellationToken, "log", "-1", "--diff-filter=d", "--format=%H", string.IsNullOrEmpty(fromVersion) ? "HEAD" : fromVersion, "--", path).ConfigureAwait(false)).Trim();
+        var sha = (await Read(cancellationToken, "log", "-1", "--diff-filter=ACMRTUXB", "--format=%H", string.IsNullOrEmpty(fromVersion) ? "HEAD" : fromVersion, "--", path).ConfigureAwait(false)).Trim();
         return sha.Length == 0 ? null : sha;
     }
 
@@ -717,9 +725,16 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
         var result = new Dictionary<string, PathLatestInfo>(StringComparer.Ordinal);
         foreach (var path in paths)
         {
-            var fields = (await Read(cancellationToken, "log", "-1", "--diff-filter=d", "--format=%H%x1f%ct", "--", path).ConfigureAwait(false)).Trim().Split('\x1f');
+            var fields = (await Read(cancellationToken, "log", "-1", "--diff-filter=ACMRTUXB", "--format=%H%x1f%ct", "--", path).ConfigureAwait(false)).Trim().Split('\x1f');
             if (fields.Length == 2 && long.TryParse(fields[1], out var unix))
-                result[path] = new PathLatestInfo(path, fields[0], DateTime.UnixEpoch.AddSeconds(unix).ToLocalTime());
+            {
+                // The newest commit touching the path is a deletion when it is not the newest non-deleting one.
+                var last = (await Read(cancellationToken, "log", "-1", "--format=%H", "--", path).ConfigureAwait(false)).Trim();
+                result[path] = new PathLatestInfo(path, fields[0], DateTime.UnixEpoch.AddSeconds(unix).ToLocalTime())
+                {
+                    DeletedAtVersion = last == fields[0] ? null : last
+                };
+            }
         }
         return result;
     }

@@ -212,4 +212,30 @@ public class GitVersionControlSessionTests : IDisposable
         Assert.Equal(["real.sql"], await a.GetMeaningfulChangedPathsForCommitAsync(sha, None));
         Assert.Equal(2, (await All(a.GetEntriesForCommit(sha, None))).Count);
     }
+
+    [Fact]
+    public async Task File_status_is_limited_to_the_paths_asked_for()
+    {
+        var a = _repos.Clone("a");
+        GitRepos.Write(a, "one.sql", "1");
+        GitRepos.Write(a, "two.sql", "2");
+
+        Assert.Equal(2, (await All(a.GetFileStatus([], None))).Count);
+        Assert.Equal([("two.sql", VersionControlFileStatus.FileAdded)], await All(a.GetFileStatus([Path.Combine(a.LocalWorkspacePath, "two.sql")], None)));
+    }
+
+    [Fact]
+    public async Task Latest_non_deleted_version_names_a_later_deletion()
+    {
+        var a = _repos.Clone("a");
+        var kept = await GitRepos.CommitFile(a, "kept.sql", "1", "kept");
+        var gone = await GitRepos.CommitFile(a, "gone.sql", "1", "gone");
+        File.Delete(Path.Combine(a.LocalWorkspacePath, "gone.sql"));
+        await a.Stage(["gone.sql"], None);
+        var deletion = await a.Commit("delete", None);
+
+        var info = await a.ResolveLatestNonDeletedForPathsAsync(["kept.sql", "gone.sql"], None);
+        Assert.Equal((kept, null), (info["kept.sql"].LatestNonDeletedVersion, info["kept.sql"].DeletedAtVersion));
+        Assert.Equal((gone, deletion), (info["gone.sql"].LatestNonDeletedVersion, info["gone.sql"].DeletedAtVersion));
+    }
 }

@@ -68,4 +68,5 @@ public class SqlComponent : ISqlComponent
     [BsonIgnore] public string? ErrorMessage { get; set; }
     [BsonIgnore] public bool HasWarning { get; set; }
     [BsonIgnore] public string? WarningMessage { get; set; }
+    [BsonIgnore] public bool HasDraft { get; set; }
 }

@@ -11,12 +11,19 @@ public class DiffCopyMargin : CopyMarginBase
 {
     private readonly Dictionary<int, ChangeType> _lineChanges = new();
     private readonly CopyDirection _direction;
-    private readonly bool _isEnabled;
+    private bool _isEnabled;
 
     public DiffCopyMargin(CopyDirection direction, bool isEnabled)
     {
         _direction = direction;
         _isEnabled = isEnabled;
+    }
+
+    /// <summary>Greys out or enables the arrows as the other side becomes read-only or editable.</summary>
+    public void SetTargetEditable(bool isEditable)
+    {
+        _isEnabled = isEditable;
+        InvalidateVisual();
     }
 
     /// <summary>Raised with the 1-based document line whose arrow was clicked.</summary>

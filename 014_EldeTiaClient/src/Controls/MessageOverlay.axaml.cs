@@ -6,7 +6,7 @@ namespace EldeTia.Client.Controls;
 public partial class MessageOverlay : UserControl
 {
     /// <summary>
-    /// All layout, severity styling and dismissal are bound in the XAML to MessageOverlayViewModel.
+    /// All layout, severity styling and dismissal are bound in the XAML to the ViewModelBase message members.
     /// </summary>
     public MessageOverlay()
     {

@@ -105,7 +105,7 @@ internal sealed class CloneGenerationService
             // useExistsWhere=false: we want a fresh INSERT (or whatever the writer emits),
             // not an UPDATE+IF-NOT-EXISTS. We're producing a standalone clone.
             script.GenerateScript(writer, spec.Source, conn,
-                preserveWhiteSpace: false, preInstallDependencies: false, useExistsWhere: false, ct);
+                deleteMode: false, deleteAll: false, ct);
         }, ct);
 
         // Everything below works on this single in-memory string; nothing is written to disk until
@@ -284,7 +284,7 @@ internal sealed class CloneGenerationService
                 // RawMatch is false and FileMatch is true, unlike the identity renames in
                 // BuildSubstitutions, so each hash is replaced with the same match flags used for
                 // file stems.
-                subs.Add(new CloneScriptRewriter.Substitution(job.OldHash, newHash, RawMatch: false, FileMatch: true, ColumnName: null));
+                subs.Add(new CloneScriptRewriter.Substitution(job.OldHash, newHash, RawMatch: false, ColumnName: null));
             }
         }
 
@@ -339,8 +339,8 @@ internal sealed class CloneGenerationService
                 components,
                 targetSession,
                 componentsBasePath,
-                createSubfolders: false,
-                maxConcurrency: 1,
+                asDelete: false,
+                maxDegreeOfParallelism: 1,
                 cancellationToken: ct);
 
             var succeeded = 0;
@@ -508,7 +508,6 @@ internal sealed class CloneGenerationService
                 OldValue: inner,
                 NewValue: newValue,
                 RawMatch: false,
-                FileMatch: false,
                 ColumnName: null));
         }
     }
@@ -711,7 +710,7 @@ internal sealed class CloneGenerationService
             && !string.IsNullOrEmpty(spec.Source.FileName))
         {
             subs.Add(new CloneScriptRewriter.Substitution(
-                OldValue: spec.Source.FileName, NewValue: spec.NewFileName, RawMatch: false, FileMatch: true));
+                OldValue: spec.Source.FileName, NewValue: spec.NewFileName, RawMatch: false));
         }
 
         // Variable-aware rename: where a spec's new variable value differs from the

@@ -528,12 +528,12 @@ internal static class CloneIdentityResetter
                         TableName: tableName,
                         ColumnName: col,
                         RowIndex: rowIx,
-                        TotalRowsForTable: totalForTable,
-                        RowIdentity: rowIdentity,
-                        DefaultValue: stripped,
+                        RowCount: totalForTable,
+                        RowIdentifier: rowIdentity,
+                        DisplayValue: stripped,
                         RawLiteral: rawLiteral,
                         Action: info.Action,
-                        GuidFormat: info.GuidFormat));
+                        GuidFormatHint: info.GuidFormat));
                 }
             }
         }

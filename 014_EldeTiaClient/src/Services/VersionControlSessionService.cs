@@ -526,7 +526,7 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 			tfsSettings = new AzureActivityConnectionSettings
 			{
 				ServerUrl = collectionUrl,
-				Authentication = Common.Authentication.None
+				Authentication = Common.Authentication.Windows
 			};
 		}
 

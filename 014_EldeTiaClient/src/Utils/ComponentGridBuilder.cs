@@ -219,7 +219,7 @@ namespace EldeTia.Client.Utils
             columns.RowSelection!.SingleSelect = false;
 
             // Sort by name by default
-            columns.SortBy(nameColumn, System.ComponentModel.ListSortDirection.Ascending);
+            ((ITreeDataGridSource)columns).SortBy(nameColumn, System.ComponentModel.ListSortDirection.Ascending);
 
             return columns;
         }
@@ -811,8 +811,8 @@ namespace EldeTia.Client.Utils
                 var disp = new CompositeDisposable();
 
                 // Reactive database status - rebinds when DatabaseStatus changes
-                var dbStatus = x
-                    .Observe<string>("DatabaseStatus")
+                var dbStatus = DynamicProxyObservable.Observe<SqlComponent, string>(
+                    x, "DatabaseStatus")
                     .Select(s =>
                     {
                         var status = s ?? "Unknown";
@@ -910,7 +910,7 @@ namespace EldeTia.Client.Utils
             {
                 var disp = new CompositeDisposable();
 
-                var fileStatus = x.Observe<string>("FileStatus");
+                var fileStatus = DynamicProxyObservable.Observe<SqlComponent, string>(x, "FileStatus");
 
                 // Three bindings each subscribe to FileStatus separately; the text, colour and
                 // tooltip mappings must stay in step when a status is added. Anything other than
@@ -920,7 +920,7 @@ namespace EldeTia.Client.Utils
                 disp.Add(statusBadge.Bind(ToolTip.TipProperty,    fileStatus.Select(s => (object?)(s switch { "Clean" => "Workspace: Component file exists", "NotFound" => "Workspace: Component file not found", "Excluded" => "Workspace: Duplicate component excluded by template", _ => "Workspace: Status unknown" }))));
                 // DRAFT appears next to the status badge only while HasDraft is true and updates
                 // live.
-                disp.Add(draftBadge.Bind(Visual.IsVisibleProperty, x.Observe<bool>("HasDraft")));
+                disp.Add(draftBadge.Bind(Visual.IsVisibleProperty, DynamicProxyObservable.Observe<SqlComponent, bool>(x, "HasDraft")));
 
                 disposables.Disposable = disp;
             }
@@ -1215,8 +1215,8 @@ namespace EldeTia.Client.Utils
                 var disp = new CompositeDisposable();
 
                 // Shared version status stream for all bindings below
-                var badgeStream = x
-                    .Observe<string>("VersionStatus")
+                var badgeStream = DynamicProxyObservable.Observe<SqlComponent, string>(
+                    x, "VersionStatus")
                     .Select(statusStr => ParseVersionStatus(statusStr))
                     .Replay(1)
                     .RefCount();

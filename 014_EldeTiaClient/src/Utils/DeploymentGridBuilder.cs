@@ -151,7 +151,7 @@ namespace EldeTia.Client.Utils
             source.Columns.Add(CreateDbSnapshotColumn());
 
             source.RowSelection!.SingleSelect = false;
-            source.SortBy(seqColumn, System.ComponentModel.ListSortDirection.Ascending);
+            ((ITreeDataGridSource)source).SortBy(seqColumn, System.ComponentModel.ListSortDirection.Ascending);
 
             return source;
         }

@@ -91,7 +91,7 @@ public class PackageGridBuilder
         source.RowSelection!.SingleSelect = true;
         // The initial order is by package id ascending, so a fresh grid starts sorted before any
         // user click.
-        source.SortBy(identityColumn, System.ComponentModel.ListSortDirection.Ascending);
+        ((ITreeDataGridSource)source).SortBy(identityColumn, System.ComponentModel.ListSortDirection.Ascending);
 
         return source;
     }

@@ -79,7 +79,7 @@ public class ActivityConnectionAzureViewModel : ViewModelBase, IActivityConnecti
         // The list order matters: when no saved settings exist, the first entry, Azure CLI,
         // becomes the default sign-in method.
         this.AuthenticationList = new List<Authentication>
-            { Authentication.AzureCli, Authentication.PersonalAccessToken, Authentication.ServicePrincipal };
+            { Authentication.AzureInteractive, Authentication.PersonalAccessToken, Authentication.AzureServicePrincipal };
 
         // Only the first saved connection with the Azure DevOps vendor is loaded; the "as" cast
         // yields null if that entry is not an AzureActivityConnectionSettings, which then falls

@@ -105,7 +105,7 @@ public class ActivityConnectionViewModel : ViewModelBase
    {
       // Unknown falls back to Jira, so the cache key is Jira as well and only one Jira form is
       // kept.
-      if (activityVendor == ActivityVendor.Unknown)
+      if (activityVendor == ActivityVendor.None)
       {
          activityVendor = ActivityVendor.Jira;
       }

@@ -290,7 +290,7 @@ public class CloneDependencyEntryViewModel : ReactiveObject
 
                 if (variable is not null)
                 {
-                    if (matchedColumn.OnCloneAction == CloneAction.RegenerateGuid)
+                    if (matchedColumn.OnCloneAction == CloneAction.NewGuid)
                     {
                         // A non-GUID variable on a RegenerateGuid column is left unchanged and
                         // still exposed.

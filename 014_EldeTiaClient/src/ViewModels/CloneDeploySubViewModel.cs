@@ -4,6 +4,7 @@ using System.Reactive;
 using System.Text;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
+using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Contracts.Models.MCP;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;

@@ -227,7 +227,7 @@ namespace EldeTia.Client.ViewModels
                         continue;
 
                     // Pass-through columns (CopyFromSource / Null) keep their variables visible.
-                    var isPassThrough = column.OnCloneAction is CloneAction.CopyFromSource or CloneAction.Null;
+                    var isPassThrough = column.OnCloneAction is CloneAction.Keep or CloneAction.Null;
                     // Only columns with a non-pass-through clone action go into the lookup.
                     // Variables bound to the other columns are never hidden or changed. For a
                     // duplicate column name across tables, the first one wins.
@@ -262,7 +262,7 @@ namespace EldeTia.Client.ViewModels
 
                 // A CreateGuid variable stays exposed and only gets a new value when it holds a
                 // GUID. Every other action hides the variable.
-                if (column.OnCloneAction == CloneAction.CreateGuid)
+                if (column.OnCloneAction == CloneAction.NewGuid)
                 {
                     // Always regenerate GUID on clone
                     if (editableVar.IsGuid)

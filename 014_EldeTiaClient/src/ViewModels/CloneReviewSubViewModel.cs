@@ -438,8 +438,8 @@ internal class CloneReviewSubViewModel : ViewModelBase
             // Validate implies rollback, so the outcome stage is Validated, not Deployed.
             var stage = mode == CommitMode.Validate
                 ? ComponentDeployStatus.Validated
-                : ComponentDeployStatus.Deployed;
-            presenter.FinalizeOutcome(label, mode, stage, message: null);
+                : ComponentDeployStatus.Committed;
+            presenter.FinalizeOutcome(label, mode, stage, detail: null);
         }
     }
 
@@ -512,8 +512,9 @@ internal class CloneReviewSubViewModel : ViewModelBase
         var result = await _comparisonService.CompareFilesAsync(
             sourcePath,
             generated.OnDiskPath,
-            title1: $"source: {generated.Spec.Source.Category}/{generated.Spec.Source.Name}",
-            title2: $"clone: {generated.Component.Category}/{generated.Component.Name}");
+            labelA: $"source: {generated.Spec.Source.Category}/{generated.Spec.Source.Name}",
+            labelB: $"clone: {generated.Component.Category}/{generated.Component.Name}",
+            cancellationToken: CancellationToken.None);
 
         // A comparison error is logged as a warning and no dialog opens. The same happens when the
         // files are identical, so the dialog appears only for real differences.

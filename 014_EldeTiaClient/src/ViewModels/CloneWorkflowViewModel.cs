@@ -623,8 +623,8 @@ public class CloneWorkflowViewModel : TabControlViewModelBase
                 Source: entry.Source,
                 NewCategory: category,
                 NewName: name,
-                NewLocalFileName: FileNameFormatter.Instance.Format(name) + ".sql",
-                Variables: entry.BuildNewVariables(),
+                NewFileName: FileNameFormatter.Instance.Format(name) + ".sql",
+                NewVariables: entry.BuildNewVariables(),
                 ColumnRenames: entry.BuildColumnRenames(),
                 FieldOverrides: entry.BuildFieldOverrides()));
         }
@@ -637,8 +637,8 @@ public class CloneWorkflowViewModel : TabControlViewModelBase
             Source: identity.Source,
             NewCategory: parentCategory,
             NewName: parentName,
-            NewLocalFileName: FileNameFormatter.Instance.Format(parentName) + ".sql",
-            Variables: identity.BuildNewVariables(),
+            NewFileName: FileNameFormatter.Instance.Format(parentName) + ".sql",
+            NewVariables: identity.BuildNewVariables(),
             ColumnRenames: identity.BuildColumnRenames(),
             FieldOverrides: identity.BuildFieldOverrides()));
 

@@ -101,7 +101,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 component.ProxiedObject.RelativeFileName);
 
             // Publish event to open main file with draft loading mode
-            _eventAggregatorService.PublishOnCurrentThread(new OpenSqlEditorEvent(component, draftPath, isDraftMode: true, mainFilePath));
+            _eventAggregatorService.PublishOnCurrentThread(new OpenSqlEditorEvent(component, draftPath, isDraft: true, mainFilePath));
         }
         catch (Exception ex)
         {

@@ -281,12 +281,14 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 			return;
 		}
 
+#if LEFT_OUT_REPEATED_MEMBER // stray check of an older design: SqlComponent has no CreateMethod and grid rows are never loaded from a query (client_libs.md)
 		// If records were created from DB query results, we already have the data - no need to query again
 		if (selectedComponents.Any(x => x.CreateMethod == CreateMethod.DynamicQuery))
 		{
 			ToastHelper.ShowInformationToast(WindowHelper.Instance.MainWindow, "Dependencies", "Selected components were loaded from a query.");
 			return;
 		}
+#endif
 
 		// Only the first selected component is searched, even when several rows are selected.
 		var selectedComponent = selectedComponents.First();
@@ -392,6 +394,33 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 		return false;
 	}
 
+	private List<SqlComponent> GetSelectedComponentsFromGrid() =>
+		ComponentSource?.RowSelection?.SelectedItems.OfType<DynamicProxy<SqlComponent>>().Select(p => p.ProxiedObject).ToList() ?? [];
+
+	/// <summary>
+	/// The xpath counterpart of the column lookup walk in FindReferencedLookupsAsync; nested xpaths are searched too.
+	/// </summary>
+	private static void QueryXpathLookups(List<XmlColumnXpath>? xpaths, List<DataTemplate> templates, HashSet<string> sourceComponentIds, List<SqlComponent> results)
+	{
+		if (xpaths == null)
+			return;
+
+		foreach (var xpath in xpaths)
+		{
+			foreach (var lookup in xpath.Lookups ?? [])
+			{
+				if (string.IsNullOrEmpty(lookup.ReferenceId))
+					continue;
+				var lookupTable = templates.FirstOrDefault(t => t.ComponentId == lookup.ReferenceId);
+				if (lookupTable == null || sourceComponentIds.Contains(lookupTable.ComponentId))
+					continue;
+				results.Add(new SqlComponent(lookupTable.Category, lookupTable.Name));
+			}
+
+			QueryXpathLookups(xpath.Xpaths, templates, sourceComponentIds, results);
+		}
+	}
+
 	/// <summary>
 	/// This is the xpath counterpart of HasTemplateLookupToTables. A null list means no lookups.
 	/// </summary>
@@ -466,8 +495,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 		_databaseStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
 			_sourceCache,
 			proxy => proxy?.GetProperty<string>("DatabaseStatus") ?? string.Empty,
-			refreshAction: () => _sourceCache.Refresh(),
-			displayTextFormatter: MapDatabaseStatusToDisplayText);
+			onFilterChanged: () => _sourceCache.Refresh(),
+			displayTextMapper: MapDatabaseStatusToDisplayText);
 
 		_workspaceStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
 			_sourceCache,
@@ -479,26 +508,26 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 				var hasDraft = proxy?.GetProperty<bool>("HasDraft") ?? false;
 				return hasDraft ? $"{base_}|Draft" : base_;
 			},
-			refreshAction: () => _sourceCache.Refresh(),
-			displayTextFormatter: MapWorkspaceStatusToDisplayText);
+			onFilterChanged: () => _sourceCache.Refresh(),
+			displayTextMapper: MapWorkspaceStatusToDisplayText);
 
 		_versionStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
 			_sourceCache,
 			proxy => proxy?.GetProperty<string>("VersionStatus") ?? string.Empty,
-			refreshAction: () => _sourceCache.Refresh(),
-			displayTextFormatter: MapVersionStatusToDisplayText);
+			onFilterChanged: () => _sourceCache.Refresh(),
+			displayTextMapper: MapVersionStatusToDisplayText);
 
 		_basketFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
 			_sourceCache,
 			proxy => proxy?.GetProperty<bool>("IsInBasket") == true ? "InBasket" : "NotInBasket",
-			refreshAction: () => _sourceCache.Refresh(),
-			displayTextFormatter: status => status == "InBasket" ? "In Basket" : "Not in Basket");
+			onFilterChanged: () => _sourceCache.Refresh(),
+			displayTextMapper: status => status == "InBasket" ? "In Basket" : "Not in Basket");
 
 		_categoryFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
 			_sourceCache,
 			proxy => proxy?.ProxiedObject.Category ?? string.Empty,
-			refreshAction: () => _sourceCache.Refresh(),
-			displayTextFormatter: null); // No display formatter for category
+			onFilterChanged: () => _sourceCache.Refresh(),
+			displayTextMapper: null); // No display formatter for category
 
 		// Recreate the tree data grid source for the lookup results
 		ComponentSource = new ComponentGridBuilder(_componentSource, _basketService)
@@ -749,14 +778,15 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
 	private async Task CreateScriptAsync()
 	{
-		await CreateScriptInternalAsync(asDelete: false);
+		await CreateScriptForComponents(asDelete: false);
 	}
 
 	private async Task CreateDeleteScriptAsync()
 	{
-		await CreateScriptInternalAsync(asDelete: true);
+		await CreateScriptForComponents(asDelete: true);
 	}
 
+#if LEFT_OUT_REPEATED_MEMBER // stray copy of the create-script run (ModalBusy*, _themeService, _fileWatcherDebounceService declared nowhere); CreateScriptForComponents of ComponentViewModel.22.cs is the current one
 	/// <summary>
 	/// Core logic for creating insert or delete scripts for selected components
 	/// </summary>
@@ -981,7 +1011,9 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 			EndBusyOperation();
 		}
 	}
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray script-extraction copy (reads _scriptExtractionService and result fields declared nowhere); ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current bulk extraction
 	/// <summary>
 	/// Extracts the component using the extraction service. This is bulk logic and will load all required components from the database.
 	/// </summary>
@@ -1075,5 +1107,6 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 			return new BulkExtractionResult { Success = false };
 		}
 	}
+#endif
 	#endregion
 }

@@ -173,7 +173,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 // Draft membership is checked again only after every EndUpdate has run, so no
                 // component is still inside an update when IsDirty is read.
                 if (result.UpdateRepository)
-                    ReevaluateDraftForComponentCore(result.Component, updateFlags: false);
+                    ReevaluateDraftForComponentCore(result.Component, notifyCrossTabs: false);
             }
 
             var extractedIds = resultsList
@@ -274,7 +274,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             }
 
             // Extract component to output directory.
-            var result = await ExtractComponentCoreAsync(component, session, outputFilePath, asDelete, cancellationToken, templateByDefinitionId: templateByDefinitionId);
+            var result = await ExtractComponentCoreAsync(component, session, outputFilePath, asDelete, cancellationToken, null, templateByDefinitionId);
 
             if (!result.Success)
             {
@@ -529,7 +529,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
         // Build extraction options from the passed parameters, using cached hash when available
         var extractionOptions = new ExtractionOptions(
-            CachedContentHash: existingContentHash,
+            ExistingContentHash: existingContentHash,
             TemplateByDefinitionId: templateByDefinitionId);
 
         // Delegate to shared service (now async)
@@ -762,6 +762,6 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     /// <param name="item">The component proxy whose file path is used.</param>
     /// <returns>A <see cref="TfsVersionControlSession.PendChangeRequest"/> with Action = "edit".</returns>
     private TfsVersionControlSession.PendChangeRequest CreatePendChangeRequest(DynamicProxy<SqlComponent> item) => new(
-            FilePath: System.IO.Path.Combine(_workspaceService.RequireCurrent.ProjectDirectory.FullName, "components", item.ProxiedObject.RelativeFileName),
-            Action: "edit");
+            LocalPath: System.IO.Path.Combine(_workspaceService.RequireCurrent.ProjectDirectory.FullName, "components", item.ProxiedObject.RelativeFileName),
+            Operation: "edit");
 }

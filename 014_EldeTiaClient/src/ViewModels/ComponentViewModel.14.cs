@@ -44,6 +44,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     IHandle<ComponentsClonedEvent>,
     IHandle<ComponentsDiscardedEvent>
 {
+#if LEFT_OUT_REPEATED_MEMBER // older add-menu builder, called nowhere; reads template lists (_custom/_general) the current class no longer has
     private async Task PopulateAddMenu(IDatabaseSession session, CancellationToken ct)
     {
         try
@@ -222,7 +223,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             _lookupsLogger.LogError(ex, "Failed to verify dependent components");
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current copy
     /// <summary>
     /// On sessions that support package deployment, components are extracted one by one and their
     /// error and warning flags are set on the UI thread. On other sessions, extraction runs in
@@ -405,7 +408,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponentsToLocationAsync of ComponentViewModel.24.cs, the current copy
     /// <summary>
     /// This is the same extraction as the parallel path, except the proxies' flags are not reset
     /// first. Returned messages are added to the proxy from worker threads.
@@ -482,7 +487,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.13.cs, the current copy
     /// <summary>
     /// This overload takes a list, and its count is known without enumerating.
     /// </summary>
@@ -544,7 +551,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.13.cs, the current copy
     /// <summary>
     /// The sequence is enumerated once by Count() and again by ForEachAsync, so it must give the
     /// same items both times.
@@ -618,7 +627,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current copy
     private async Task ExtractComponentBulkAsync(IDatabaseSession session, bool asDelete = false)
     {
         var selectedFolder = await SelectExtractionFolder(default);
@@ -716,7 +727,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older package extraction, called nowhere; ExtractComponentsToLocationAsync of ComponentViewModel.24.cs is the current extract path
     /// <summary>
     /// Packages are extracted one at a time without a progress view, never as deletes, and with no
     /// cancellation token.
@@ -794,6 +807,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 ListSortDirection.Ascending);
         }
     }
+#endif
 
     /// <summary>
     /// Only selected rows that have a draft are applied, and only after the user answers exactly
@@ -829,6 +843,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         await ApplyDraftsInternalAsync(draftsOnly);
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // older TFS check-in; CheckInChangesAsync of ComponentViewModel.15.cs is the current copy (reads _tfsRepository/_settings the class no longer has)
     /// <summary>
     /// A check-in happens only when a selected row has a pending TFS status. Otherwise only the
     /// pending-change counters of the active repository are refreshed.
@@ -1023,4 +1038,5 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             _logger.LogError(ex, "Error while commiting");
         }
     }
+#endif
 }

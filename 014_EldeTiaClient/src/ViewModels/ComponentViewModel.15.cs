@@ -148,6 +148,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         }
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // stray Git check-in, called nowhere (GetSelectedGitProjectPath, SelectedGitProjectItem, Occurrence, RequestRepositoryScan declared nowhere); CommitChangesAsync of ComponentViewModel.16.cs is the current copy
     private async Task CheckInChangesGitAsync()
     {
         System.Diagnostics.Debug.WriteLine("CheckInChangesGitAsync - Starting");
@@ -325,6 +326,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 .ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
         }
     }
+#endif
 
     private async Task CloneSelectedComponentAsync()
     {
@@ -348,7 +350,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             // Eligibility is checked before the wizard opens, so the user gets a message
             // explaining why instead of a wizard with every input disabled.
             var eligibility = CloneIdentityResolver.GetEligibility(template);
-            if (eligibility != CloneIdentityResolver.CloneEligibility.Eligible)
+            if (eligibility != CloneIdentityResolver.CloneEligibility.Cloneable)
             {
                 _cloneLogger.LogInformation(
                     "Refused to clone {Cat}/{Name}: {Reason}",

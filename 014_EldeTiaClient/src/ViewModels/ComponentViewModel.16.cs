@@ -185,6 +185,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         }
     }
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (BasketCacheFacade, _databaseContext, _sourceTypeLocator declared nowhere); RevertChangesAsync is the current revert
     /// <summary>
     /// Each component is reverted on its own. A failure on one is logged and shown to the user, and
     /// the loop goes on with the rest.
@@ -245,6 +246,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         // Update version control status for all components
         UpdateVersionControlStatus();
     }
+#endif
 
     #endregion Methods from base class
 
@@ -256,6 +258,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (BranchManagementViewModel/View declared nowhere); ManageBranchesViewModel creates branches
     public async Task CreateBranchAsync()
     {
         var viewModel = _viewModelFactory.CreateViewModel<BranchManagementViewModel>();
@@ -273,7 +276,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         // left undisposed.
         if (result == DialogResult.OK) viewModel.Dispose();
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (ComponentBranchSwitcherViewModel, TemplateBranchSwitcherView, _notificationService declared nowhere)
     public async Task SwitchComponentBranchAsync()
     {
         // Get the currently selected items directly from the DataGrid
@@ -310,7 +315,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             await _notificationService.ShowErrorAsync("Failed to switch component branch.");
         }
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (SelectComponent declared nowhere)
     public void SelectTemplateById(Guid templateId)
     {
         if (ComponentSource == null) return;
@@ -323,6 +330,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         if (found != null)
             SelectComponent(found);
     }
+#endif
 
 #if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentDraftChangedEvent) of ComponentViewModel.9.cs, the fuller copy
     public void Handle(ComponentDraftChangedEvent message)
@@ -342,6 +350,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (_databaseContext, ModelStatus, ScriptType, UpdateBranchStatusAsync declared nowhere)
     public bool DisableComponent(IList? selectedItems)
     {
         // A null list and an empty list both return false, because a null count never compares as
@@ -366,7 +375,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
         return false;
     }
+#endif
 
+#if LEFT_OUT_REPEATED_MEMBER // stray member from foreign code, called nowhere (_databaseContext, ModelStatus, ScriptType, UpdateBranchStatusAsync declared nowhere)
     public bool EnableComponent(IList? selectedItems)
     {
         if (selectedItems?.Count >= 1)
@@ -389,6 +400,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
         return false;
     }
+#endif
 
 #if LEFT_OUT_REPEATED_MEMBER // repeats Handle(WorkspaceFileChangedEvent) of ComponentViewModel.11.cs, the fuller copy
     /// <summary>

@@ -258,4 +258,6 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             _logger.LogError(exception, "Failed to copy selected rows to clipboard");
         }
     }
+
+    private static string Clean(string? value) => (value ?? string.Empty).Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
 }

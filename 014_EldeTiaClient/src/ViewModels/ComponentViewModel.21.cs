@@ -7,6 +7,7 @@ using EldeTia.Client.Contracts.Interfaces;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Events;
 using EldeTia.Client.Services;
+using EldeTia.Client.Utils;
 using EldeTia.Common.Extensions;
 using EldeTia.Common.Interfaces;
 using EldeTia.Foundation;
@@ -159,7 +160,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                                 draftDirectory,
                                 progressViewModel.CancellationToken);
 
-                            if (result.success)
+                            if (result.Success)
                             {
                                 // Workers run concurrently, so the counters are only changed
                                 // through Interlocked. A plain ++ could lose increments.
@@ -168,7 +169,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                                 // Show success in progress dialog
                                 await Dispatcher.UIThread.InvokeAsync(() => progressViewModel.TaskCompleted());
                             }
-                            else if (result.existingDraftOverwritten)
+                            else if (result.Message == "Content unchanged")
                             {
                                 // Content unchanged, skip this item
                                 Interlocked.Increment(ref draftsSkipped);
@@ -176,10 +177,10 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                                 // Show skip message but continue
                                 await Dispatcher.UIThread.InvokeAsync(() => progressViewModel.TaskCompleted());
                             }
-                            else if (!string.IsNullOrEmpty(result.message) && result.message != "Cancelled" && result.message != "Content unchanged")
+                            else if (!string.IsNullOrEmpty(result.Message) && result.Message != "Cancelled" && result.Message != "Content unchanged")
                             {
                                 // Some other error
-                                await Dispatcher.UIThread.InvokeAsync(() => progressViewModel.AddError($"{component.ProxiedObject.Name}: {result.message}"));
+                                await Dispatcher.UIThread.InvokeAsync(() => SetWarning($"{component.ProxiedObject.Name}: {result.Message}"));
                             }
                             else
                             {
@@ -192,7 +193,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                             // A per-item exception is logged and shown as an error in the dialog,
                             // and the loop carries on with the other components. Only cancellation
                             // or a failure of ForEachAsync itself reaches the outer handlers.
-                            await Dispatcher.UIThread.InvokeAsync(() => progressViewModel.AddError($"{component.ProxiedObject.Name}: {ex.Message}"));
+                            await Dispatcher.UIThread.InvokeAsync(() => SetWarning($"{component.ProxiedObject.Name}: {ex.Message}"));
                         }
                         finally
                         {
@@ -214,20 +215,20 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                         draftDirectory,
                         progressViewModel.CancellationToken);
 
-                    if (result.success)
+                    if (result.Success)
                     {
                         Interlocked.Increment(ref draftsCreated);
 
-                        await Dispatcher.UIThread.InvokeAsync(() => _visualizerService.ShowSuccessTimed("Draft Created", 2000));
+                        await Dispatcher.UIThread.InvokeAsync(() => ToastHelper.ShowInformationToast(WindowHelper.Instance.MainWindow, "Create Draft", "Draft Created"));
                     }
-                    else if (result.existingDraftOverwritten)
+                    else if (result.Message == "Content unchanged")
                     {
                         // Database content is identical to existing draft file
-                        await Dispatcher.UIThread.InvokeAsync(() => _visualizerService.ShowSuccessTimed("No Changes", 1000));
+                        await Dispatcher.UIThread.InvokeAsync(() => ToastHelper.ShowInformationToast(WindowHelper.Instance.MainWindow, "Create Draft", "No Changes"));
                     }
-                    else if (!string.IsNullOrEmpty(result.message) && result.message != "Cancelled" && result.message != "Content unchanged")
+                    else if (!string.IsNullOrEmpty(result.Message) && result.Message != "Cancelled" && result.Message != "Content unchanged")
                     {
-                        await Dispatcher.UIThread.InvokeAsync(() => _visualizerService.ShowUserMessageOrError(result.message));
+                        await Dispatcher.UIThread.InvokeAsync(() => MessageBoxHelper.GetErrorMessageBox("Create Draft", result.Message).ShowWindowDialogAsync(WindowHelper.Instance.MainWindow));
                     }
                     else
                     {
@@ -239,7 +240,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error creating draft for component {ComponentName}", component.ProxiedObject.Name);
-                    await Dispatcher.UIThread.InvokeAsync(() => _visualizerService.ShowUserMessageOrError(ex));
+                    await Dispatcher.UIThread.InvokeAsync(() => MessageBoxHelper.GetErrorMessageBox("Create Draft", ex.Message).ShowWindowDialogAsync(WindowHelper.Instance.MainWindow));
                 }
                 finally
                 {
@@ -274,7 +275,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             // Show progress dialog result status
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                progressViewModel.ProgressCompleted("Pull Complete");
+                progressViewModel.Status = "Pull Complete";
             });
         }
 

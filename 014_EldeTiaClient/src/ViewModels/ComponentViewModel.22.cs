@@ -136,8 +136,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                 // Read on the UI thread; with several workers running,
                                 // CurrentTaskNumber + 1 is an approximate position, e.g. "(3 of
                                 // 10)" when two have finished.
-                                progressViewModel.Header = taskString + " (" + (progressViewModel.CurrentTaskNumber + 1) + " of " + selectedSqlComponents.Count + ")";
-                                progressViewModel.SubHeader = component.ProxiedObject.Name;
+                                progressViewModel.Status = taskString + " (" + (progressViewModel.CompletedTasks + 1) + " of " + selectedSqlComponents.Count + ")";
+                                progressViewModel.Status += " - " + component.ProxiedObject.Name;
                             });
 
                             var messages = await this.ExtractComponent(
@@ -149,7 +149,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                 {
                                     // Banner updates go through the UI thread because this
                                     // callback runs on thread-pool workers.
-                                    this.SetBannerMessages(messages);
+                                    this.SetWarning(string.Join(Environment.NewLine, messages));
                                 });
                             }
                         }
@@ -159,7 +159,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                 component.ProxiedObject.Name);
                             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                             {
-                                this.SetBannerMessages([$"{component.ProxiedObject.Name} : {ex.Message}"]);
+                                this.SetWarning($"{component.ProxiedObject.Name} : {ex.Message}");
                             });
                         }
                         finally
@@ -179,8 +179,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 {
                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        progressViewModel.Header = taskString;
-                        progressViewModel.SubHeader = component.ProxiedObject.Name;
+                        progressViewModel.Status = taskString;
+                        progressViewModel.Status += " - " + component.ProxiedObject.Name;
                     });
 
                     var messages = await this.ExtractComponent(
@@ -190,7 +190,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                     {
                         await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                         {
-                            this.SetBannerMessages(messages);
+                            this.SetWarning(string.Join(Environment.NewLine, messages));
                         });
                     }
                 }
@@ -200,7 +200,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                         component.ProxiedObject.Name);
                     await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        this.SetBannerMessages([$"{component.ProxiedObject.Name} : {ex.Message}"]);
+                        this.SetWarning($"{component.ProxiedObject.Name} : {ex.Message}");
                     });
                 }
                 finally

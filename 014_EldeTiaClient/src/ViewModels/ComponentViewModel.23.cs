@@ -154,7 +154,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             {
                 await Task.Run(() =>
                 {
-                    using var deleteCts = CreateChildToken(ct);
+                    using var deleteCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
                     foreach (var item in selectedItems)
                     {
@@ -165,20 +165,13 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                         var compId = item.ProxiedObject.Id;
                         var category = item.ProxiedObject.Category;
-                        var execOrder = item.ProxiedObject.ExecutionOrder;
                         var fileName = item.ProxiedObject.FileName;
                         var fullPath = Path.Combine(componentsBasePath, item.ProxiedObject.RelativeFileName);
 
                         try
                         {
-                            // Components that belong to a resolved repository are removed from it
-                            // right away. The rest are collected so they can be persisted together
-                            // in one save after the loop.
-                            var repo = _applicationRepositoryService.ResolveComponentsRepository(item.ProxiedObject);
-                            if (repo != null)
-                                repo.Remove(item.ProxiedObject);
-                            else
-                                deletedSqlComponents.Add(item.ProxiedObject);
+                            // Collected so they are removed from the workspace store together after the loop.
+                            deletedSqlComponents.Add(item.ProxiedObject);
 
                             // The draft and sync metadata files are deleted only when the
                             // component file itself exists. When the component file is missing, a
@@ -232,10 +225,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                     await Task.Run(() =>
                     {
-                        // Ownership is force-acquired for the duration of the save. Disposing the
-                        // token at the end of the lambda releases it.
-                        using var transferToken = _workspaceService.BeginTransferOwnership(forceAcquire: true);
-                        _applicationRepositoryService.PersistComponentsRepositoryChanges(forceSave: true);
+                        _repositoryService.DeleteComponents(deletedSqlComponents);
                     });
                 }
             }
@@ -279,7 +269,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                 // Deleted components that were in the basket are removed from it by category and
                 // file name. The basket is saved once after all of them are removed.
-                var basketComponents = deletedComponents.Where(c => c.GetProperty<bool>(PropertyNames.IsInBasket)).ToList();
+                var basketComponents = deletedComponents.Where(c => c.GetProperty<bool>("IsInBasket")).ToList();
                 if (basketComponents.Count > 0)
                 {
                     foreach (var c in basketComponents)
@@ -324,7 +314,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
         // Only selected items that have a draft are discarded. Selected items without a draft are
         // ignored.
-        var itemsWithDrafts = selectedItems.Where(c => c.GetProperty<bool>(PropertyNames.HasDraft)).ToList();
+        var itemsWithDrafts = selectedItems.Where(c => c.GetProperty<bool>("HasDraft")).ToList();
 
         if (itemsWithDrafts.Count == 0)
         {

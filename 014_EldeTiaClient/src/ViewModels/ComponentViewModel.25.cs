@@ -24,6 +24,7 @@ using EldeTia.Common.Interfaces;
 using EldeTia.Common.Services;
 using EldeTia.Common.Threading;
 using EldeTia.Foundation;
+using EldeTia.Foundation.Database.Interfaces;
 using EldeTia.Repository.Model;
 using EldeTia.Templates.Model;
 using EldeTia.VersionControl;
@@ -58,7 +59,7 @@ namespace EldeTia.Client.ViewModels
 		IHandle<ComponentsClonedEvent>,
 		IHandle<ComponentsDiscardedEvent>
 	{
-		private async Task findReferencingComponentsAsync()
+		private async Task FindReferencingComponentsAsync()
 		{
 			_lookupsLogger.LogInformation("FindReferencingComponentsAsync - Starting");
 
@@ -75,7 +76,7 @@ namespace EldeTia.Client.ViewModels
 					return;
 				}
 
-				SqlDatabaseSessionBase? session = _databaseService.DatabaseSessionModel.CurrentDatabaseSession;
+				IDatabaseSession? session = _databaseService.DatabaseSessionModel.CurrentDatabaseSession;
 				if (session is null)
 				{
 					_lookupsLogger.LogWarning("No active database session");
@@ -143,9 +144,9 @@ namespace EldeTia.Client.ViewModels
 							break;
 						}
 
-						await foreach (SqlComponent component in template.LoadComponentsAsync())
+						foreach (string query in template.DynamicQueries)
 						{
-							candidateComponents.Add(component);
+							candidateComponents.AddRange(await GetComponentsFromQuery(session, template, query));
 						}
 					}
 				}, ct);
@@ -203,8 +204,7 @@ namespace EldeTia.Client.ViewModels
 						// not stop the check of the others, and the counter below still advances.
 						try
 						{
-							DataRow? row = session.GetRow(candidate);
-							if (row is not null && IsComponentReferencingAnySelected(row, selectedComponents))
+							if (IsComponentReferencingAnySelected(candidate, selectedComponents))
 							{
 								// results is a plain List shared by all worker tasks, so every Add
 								// must stay inside this lock.
@@ -366,7 +366,7 @@ namespace EldeTia.Client.ViewModels
 					() => { _selectionStateService.UpdateSelection(ComponentSource?.RowSelection?.SelectedItems.Count ?? 0, _componentSource.Count); },
 					DispatcherPriority.Background);
 
-				await DataBaseStatus();
+				await _backgroundDatabaseTask;
 			}
 			finally
 			{
@@ -375,6 +375,42 @@ namespace EldeTia.Client.ViewModels
 				IsBusy = false;
 				_loadGate.Release();
 			}
+		}
+
+		/// <summary>
+		/// The candidate's query row (its Variables) references a selected component when a lookup column of its
+		/// template holds the selected component's value of the looked-up column.
+		/// </summary>
+		private bool IsComponentReferencingAnySelected(SqlComponent candidate, List<SqlComponent> selectedComponents)
+		{
+			DataTemplate? template = FindTemplateForComponent(candidate);
+			if (template is null)
+			{
+				return false;
+			}
+
+			foreach (Table table in template.Tables)
+			{
+				foreach (Column column in table.Columns)
+				{
+					foreach (Lookup lookup in column.Lookups)
+					{
+						if (string.IsNullOrEmpty(lookup.ReferenceId) || !candidate.Variables.TryGetValue(column.Name, out string? value))
+						{
+							continue;
+						}
+
+						if (selectedComponents.Any(selected => selected.DefinitionId == lookup.ReferenceId &&
+						                                       selected.Variables.TryGetValue(lookup.Column, out string? key) &&
+						                                       string.Equals(key, value, StringComparison.OrdinalIgnoreCase)))
+						{
+							return true;
+						}
+					}
+				}
+			}
+
+			return false;
 		}
 	}
 }

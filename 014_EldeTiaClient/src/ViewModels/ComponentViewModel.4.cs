@@ -295,13 +295,13 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         // Initialize column filter services using generic service
         _databaseStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy => proxy?.GetProperty<string>("DatabaseStatus") ?? "",
-            applyFilters: () => _sourceCache.Refresh(),
-            mapFilterOptionText: MapDatabaseStatusToDisplayText);
+            valueSelector: proxy => proxy?.GetProperty<string>("DatabaseStatus") ?? "",
+            onFilterChanged: () => _sourceCache.Refresh(),
+            displayTextMapper: MapDatabaseStatusToDisplayText);
 
         _workspaceStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy =>
+            valueSelector: proxy =>
             {
                 var stateText = proxy?.GetProperty<string>("FileStatus") ?? "";
                 var hasDraft  = proxy?.GetProperty<bool>("HasDraft") ?? false;
@@ -310,43 +310,43 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 // text is unchanged for rows without a draft.
                 return hasDraft ? $"{stateText}|Draft" : stateText;
             },
-            applyFilters: () => _sourceCache.Refresh(),
-            mapFilterOptionText: MapWorkspaceStatusToDisplayText);
+            onFilterChanged: () => _sourceCache.Refresh(),
+            displayTextMapper: MapWorkspaceStatusToDisplayText);
 
         _versionStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy => proxy?.GetProperty<string>("VersionStatus") ?? "",
-            applyFilters: () => _sourceCache.Refresh(),
-            mapFilterOptionText: MapVersionStatusToDisplayText);
+            valueSelector: proxy => proxy?.GetProperty<string>("VersionStatus") ?? "",
+            onFilterChanged: () => _sourceCache.Refresh(),
+            displayTextMapper: MapVersionStatusToDisplayText);
 
         _basketFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy => proxy?.GetProperty<bool>("IsInBasket") == true
+            valueSelector: proxy => proxy?.GetProperty<bool>("IsInBasket") == true
                 ? "InBasket"
                 : "NotInBasket",
-            applyFilters: () => _sourceCache.Refresh(),
-            mapFilterOptionText: status => status == "InBasket"
+            onFilterChanged: () => _sourceCache.Refresh(),
+            displayTextMapper: status => status == "InBasket"
                 ? "In Basket"
                 : "Not in Basket");
 
         _statusIndicatorFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy => proxy == null
+            valueSelector: proxy => proxy == null
                 ? "None"
                 : proxy.GetProperty<bool>("HasError")
                     ? "Error"
                     : proxy.GetProperty<bool>("HasWarning")
                         ? "Warning"
                         : "None",
-            applyFilters: () => _sourceCache.Refresh(),
-            mapFilterOptionText: MapStatusIndicatorToDisplayText);
+            onFilterChanged: () => _sourceCache.Refresh(),
+            displayTextMapper: MapStatusIndicatorToDisplayText);
 
         // There is no mapping function, so filter options show the raw category names. A null
         // proxy gives an empty option.
         _categoryFilter = new TreeDataGridColumnFilterService<DynamicProxy<SqlComponent>>(
             _sourceCache,
-            getColumnValue: proxy => proxy?.ProxiedObject.Category ?? "",
-            applyFilters: () => _sourceCache.Refresh());
+            valueSelector: proxy => proxy?.ProxiedObject.Category ?? "",
+            onFilterChanged: () => _sourceCache.Refresh());
 
         // Build the DataGrid using the builder pattern
         ComponentSource = new ComponentGridBuilder(_componentSource, _basketService)
@@ -372,12 +372,12 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         // Initialize commands
         CreateScriptCommand             = ReactiveCommand.CreateFromTask(CreateScriptAsync, CanCreateScript());
         CreateDeleteScriptCommand       = ReactiveCommand.CreateFromTask(CreateDeleteScriptAsync, CanCreateScript());
-        CreateDraftCommand              = ReactiveCommand.CreateFromTask(CreateDraftAsync, CanCreateScript());
-        SaveDraftsCommand               = ReactiveCommand.CreateFromTask(SaveDraftsAsync, CanSaveDrafts());
-        DeleteDraftCommand              = ReactiveCommand.CreateFromTask(DeleteDraftAsync, CanDeleteDraft());
+        CreateDraftCommand              = ReactiveCommand.CreateFromTask(Extract_Draft, CanCreateScript());
+        SaveDraftsCommand               = ReactiveCommand.CreateFromTask(ApplyDraftChangesAsync, CanSaveDrafts());
+        DeleteDraftCommand              = ReactiveCommand.CreateFromTask(DiscardDraftChanges, CanDeleteDraft());
         OpenDraftCommand                = ReactiveCommand.Create(OpenDraft, CanOpenDraft());
-        ExtractToLocationCommand        = ReactiveCommand.CreateFromTask(ExtractToLocationAsync, CanCreateScript());
-        CompareWithDraftCommand         = ReactiveCommand.CreateFromTask(CompareWithDraftAsync, CanCompareWithDraft());
+        ExtractToLocationCommand        = ReactiveCommand.CreateFromTask(ExtractComponentsToLocationAsync, CanCreateScript());
+        CompareWithDraftCommand         = ReactiveCommand.CreateFromTask(() => CompareWithDraftAsync(null), CanCompareWithDraft());
         ClearWarningCommand             = ReactiveCommand.Create(ClearWarning);
         ClearRowStatusCommand           = ReactiveCommand.Create(ClearSelectedRowStatus, CanClearRowStatus());
         OpenTemplateCommand             = ReactiveCommand.Create(OpenSelectedTemplate, CanOpenTemplate());
@@ -397,12 +397,12 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             }
         });
         OpenCommand                     = ReactiveCommand.Create(OpenSelectedComponent, CanOpenComponent());
-        DeleteSelectedRowsCommand       = ReactiveCommand.CreateFromTask(DeleteSelectedRowsAsync, CanDeleteSelectedRows());
+        DeleteSelectedRowsCommand       = ReactiveCommand.CreateFromTask(DeleteComponentAsync, CanDeleteSelectedRows());
         RefreshCommand                  = ReactiveCommand.CreateFromTask(RefreshAsync);
         LoadFromFileSystemCommand       = ReactiveCommand.CreateFromTask(LoadFromFileSystemAsync);
         AddToBasketCommand              = ReactiveCommand.Create(AddSelectedToBasket, CanAddOrRemoveFromBasket());
         RemoveFromBasketCommand         = ReactiveCommand.Create(RemoveSelectedFromBasket, CanAddOrRemoveFromBasket());
-        ApplySelectedChangesCommand     = ReactiveCommand.CreateFromTask(ApplySelectedChangesAsync, CanApplyOrDiscardSelected());
+        ApplySelectedChangesCommand     = ReactiveCommand.CreateFromTask(ApplyChanged, CanApplyOrDiscardSelected());
         DiscardSelectedChangesCommand   = ReactiveCommand.CreateFromTask(DiscardSelectedChangesAsync, CanApplyOrDiscardSelected());
         CopySelectedRowsCommand         = ReactiveCommand.CreateFromTask(CopySelectedRowsAsync, CanDeleteSelectedRows()); // Reuse same condition
         // This resolves the pending delete confirmation with true. TrySetResult ignores a second

@@ -129,6 +129,7 @@ using System;
         }
 #endif
 
+#if LEFT_OUT_REPEATED_MEMBER // older form of DeleteComponentAsync of ComponentViewModel.23.cs, the fuller copy (DeleteSelectedRowsCommand runs that one)
         private async Task DeleteSelectedRowsAsync()
         {
             if (ComponentSource?.RowSelection == null)
@@ -187,6 +188,7 @@ using System;
                 _logger.LogError(ex, "Failed to delete selected rows");
             }
         }
+#endif
 
         private void OpenSelectedComponent()
         {
@@ -386,6 +388,7 @@ using System;
         {
             _logger.LogInformation("Initializing ComponentViewModel for category '{Category}'", _category);
             
+#if LEFT_OUT_REPEATED_MEMBER // older filter set-up; the constructor in ComponentViewModel.4.cs creates the filters, the current copy
             // Create DatabaseStatusFilter service
             var databaseStatusOptions = MenuItemsFactory.GetDatabaseStatusFilterOptions();
             // Each filter is keyed by Title, so filter state is stored per category tab; filters
@@ -431,14 +434,18 @@ using System;
             // Register basket filter with service for cross-tab refresh notifications
             _basketService.RegisterBasketFilter(_basketFilter);
             
+#endif
             // Now load data after columns are defined
-            await LoadDataAsync();
+            await LoadComponentsAsync();
 
+#if LEFT_OUT_REPEATED_MEMBER // goes with the older filter set-up above
             // Restore filter state after data is loaded
             _databaseStatusFilter?.RestoreState();
             _workspaceStatusFilter?.RestoreState();
             _versionStatusFilter?.RestoreState();
             _basketFilter?.RestoreState();
+
+#endif
 
             _logger.LogInformation("ComponentViewModel initialized for category '{Category}'", _category);
         }
@@ -618,7 +625,7 @@ using System;
                         Title, handleSw.ElapsedMilliseconds);
                     // Reconciliation runs without being awaited, so this handler returns at once;
                     // its errors do not reach the publisher.
-                    _ = ReconcileAfterBranchChangeAsync();
+                    ReconcileAfterBranchChangeAsync();
                     break;
             }
         }

@@ -244,7 +244,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
 		// The commit mode comes from the dialog. This path runs against the active session without
 		// any surrounding try/catch, so errors surface through the command's ThrownExceptions.
-		await ExecuteScriptsWithSessionAsync(session, runScriptModeViewModel.SelectedCommitMode);
+		await ExecuteScriptsWithSessionAsync(runScriptModeViewModel.SelectedCommitMode, session);
 	}
 
 	private async Task ExecuteScriptWithConnectionAsync()
@@ -280,7 +280,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 				return;
 			}
 
-			await ExecuteScriptsWithSessionAsync(session, dbConnectionViewModel.SelectedExecutionMode);
+			await ExecuteScriptsWithSessionAsync(dbConnectionViewModel.SelectedExecutionMode, session);
 		}
 		catch (Exception ex)
 		{
@@ -303,7 +303,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 			return;
 		}
 
-		await CompareWithDatabaseSessionAsync(session);
+		await CompareDataBaseSessionWithLocalAsync(session);
 	}
 
 	private async Task CompareWithDatabaseAsync()
@@ -333,7 +333,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 				return;
 			}
 
-			await CompareWithDatabaseSessionAsync(session);
+			await CompareDataBaseSessionWithLocalAsync(session);
 		}
 		catch (Exception ex)
 		{
@@ -387,7 +387,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 				await Task.Run(() =>
 				{
 					conn.Open();
-					scriptObject.GenerateScript(writer, component, conn, filterSchema: false, filterData: false, cancellationToken: ct);
+					scriptObject.GenerateScript(writer, component, conn, deleteMode: false, deleteAll: false, cancellationToken: ct);
 				}, ct);
 			}
 

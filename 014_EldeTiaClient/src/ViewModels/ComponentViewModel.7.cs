@@ -186,8 +186,8 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
                             // The status is set to "Clean" whenever the file exists; this pass
                             // never marks a file as modified.
-                            proxy.SetProperty(nameof(BaseComponent.FileStatus), "Clean");
-                            proxy.SetProperty(nameof(BaseComponent.LastModified), fileLastModified);
+                            proxy.SetProperty("FileStatus", "Clean");
+                            proxy.SetProperty("LastModified", fileLastModified);
 
                             // Validate ContentHash stored in LiteDB against the actual file on disk.
                             bool contentHashUpdated = ValidateContentHashOnLoad(component, filePath, fileInfo);
@@ -207,9 +207,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                         else
                         {
                             // File does not exist on disk but component was in repository
-                            proxy.SetProperty(nameof(BaseComponent.FileStatus), "NotFound");
+                            proxy.SetProperty("FileStatus", "NotFound");
                             // DateTime.MinValue stands for "no file" in LastModified.
-                            proxy.SetProperty(nameof(BaseComponent.LastModified), DateTime.MinValue);
+                            proxy.SetProperty("LastModified", DateTime.MinValue);
 
                             // Invalidate extraction state in database when file is missing
                             component.UpdatedDate = null;
@@ -389,8 +389,8 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                     newProxy.BeginUpdate();
                     try
                     {
-                        newProxy.SetProperty(nameof(BaseComponent.FileStatus), "Clean");
-                        newProxy.SetProperty(nameof(BaseComponent.LastModified), fileInfo.LastWriteTime);
+                        newProxy.SetProperty("FileStatus", "Clean");
+                        newProxy.SetProperty("LastModified", fileInfo.LastWriteTime);
                         // Components found only on disk have no database status yet, so they
                         // always start as "Unknown".
                         newProxy.SetProperty(nameof(SqlComponent.DatabaseStatus), "Unknown");
@@ -555,13 +555,13 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                         if (File.Exists(filePath))
                         {
                             var fileInfo = new FileInfo(filePath);
-                            proxy.SetProperty(nameof(BaseComponent.FileStatus), "Clean");
-                            proxy.SetProperty(nameof(BaseComponent.LastModified), fileInfo.LastWriteTime);
+                            proxy.SetProperty("FileStatus", "Clean");
+                            proxy.SetProperty("LastModified", fileInfo.LastWriteTime);
                         }
                         else
                         {
-                            proxy.SetProperty(nameof(BaseComponent.FileStatus), "NotFound");
-                            proxy.SetProperty(nameof(BaseComponent.LastModified), DateTime.MinValue);
+                            proxy.SetProperty("FileStatus", "NotFound");
+                            proxy.SetProperty("LastModified", DateTime.MinValue);
                         }
                     }
                     finally

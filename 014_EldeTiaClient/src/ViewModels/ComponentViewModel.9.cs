@@ -514,7 +514,7 @@ namespace EldeTia.Client.ViewModels
                                         // and the disk timestamp check is skipped because the
                                         // timestamp was just read above.
                                         proxy.IsDirty = false;
-                                        ReevaluateDraftForComponentCore(proxy, checkDiskTimestamp: false);
+                                        ReevaluateDraftForComponentCore(proxy, notifyCrossTabs: false);
                                     }
                                     break;
                             }

@@ -256,7 +256,7 @@ public partial class ComponentViewModel
 
         // Only picking an existing, non-empty branch starts a compare; cancelling or another mode
         // does nothing.
-        if (result?.Mode == BranchSelectionMode.SelectExisting &&
+        if (result?.Mode == BranchSelectionMode.Switch &&
             !string.IsNullOrEmpty(result.BranchName))
         {
             _logger.LogInformation("Branch selected: {BranchName}", result.BranchName);

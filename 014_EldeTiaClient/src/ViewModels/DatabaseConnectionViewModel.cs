@@ -186,7 +186,7 @@ namespace EldeTia.Client.ViewModels
          _workspaceUserSettingsService = workspaceUserSettingsService;
          VendorList = databaseService.DatabaseVendors;
          ExecutionModeList = new List<CommitMode> { CommitMode.Manual, CommitMode.Immediate };
-         ReversalModeList = new List<ReversalMode> { ReversalMode.Unlimited, ReversalMode.One, ReversalMode.None };
+         ReversalModeList = new List<ReversalMode> { ReversalMode.Package, ReversalMode.Scripts, ReversalMode.None };
 
          var databaseSettings = databaseService.DatabaseSettings;
 
@@ -557,7 +557,7 @@ namespace EldeTia.Client.ViewModels
             // Microsoft SQL Server: Can auto-connect if:
             // - Using Trusted (Windows) Authentication (no password needed), OR
             // - Using SQL Authentication with a password stored
-            CanAutoConnect = _microsoftModel.SelectedAuthentication == global::EldeTia.Common.Authentication.Trusted ||
+            CanAutoConnect = _microsoftModel.SelectedAuthentication == global::EldeTia.Common.Authentication.Windows ||
                              !string.IsNullOrEmpty(_microsoftModel.Password);
          }
          else if (SelectedVendor == DatabaseVendor.Oracle)
@@ -565,7 +565,7 @@ namespace EldeTia.Client.ViewModels
             // Oracle: Can auto-connect if:
             // - Using Operating System (OS) Authentication (no password needed), OR
             // - Using Database Authentication with a password stored
-            CanAutoConnect = _oracleModel.SelectedAuthentication == global::EldeTia.Common.Authentication.Trusted ||
+            CanAutoConnect = _oracleModel.SelectedAuthentication == global::EldeTia.Common.Authentication.Windows ||
                              !string.IsNullOrEmpty(_oracleModel.Password);
          }
          else

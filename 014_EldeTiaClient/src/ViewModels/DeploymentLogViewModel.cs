@@ -414,7 +414,7 @@ public class DeploymentLogViewModel : TabControlViewModelBase, IHandle<ProgressE
                 Status = "Cancelled";
                 AppendLogWarning("Deployment was cancelled");
             }
-            else if (result)
+            else if (!result.HasErrors)
             {
                 Status = "Completed Successfully";
             }
@@ -620,13 +620,13 @@ public class DeploymentLogViewModel : TabControlViewModelBase, IHandle<ProgressE
         {
             reversalPath = Path.Combine(projDir, reversalPath);
         }
-        var scriptMode = ScriptMode.Original;
+        var scriptMode = ScriptMode.Reversal;
         // Oracle sessions always get Inverse scripts; for other vendors the workspace setting
         // decides.
         if (databaseSession.DatabaseVendor == DatabaseVendor.Oracle ||
             configuration.InverseReversal)
         {
-            scriptMode = ScriptMode.Inverse;
+            scriptMode = ScriptMode.InverseReversal;
         }
 
         if (reversalMode == ReversalMode.Package)

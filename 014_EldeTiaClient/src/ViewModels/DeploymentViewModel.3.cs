@@ -109,7 +109,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
             this
                 .WhenAnyValue(vm => vm.Filter)
                 .Throttle(TimeSpan.FromMilliseconds(300), RxApp.MainThreadScheduler)
-                .Select(filterText =>
+                .Select<string, Func<DynamicProxy<DeploymentItem>, bool>>(filterText =>
                 {
                     // The search text is lowered once per predicate build rather than once per
                     // row; a null or blank search therefore leaves only the column filters and the
@@ -213,7 +213,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         // Valid by state.
         _validStatusFilter = new TreeDataGridColumnFilterService<DynamicProxy<DeploymentItem>>(
             _sourceCache,
-            proxy => proxy?.ProxiedObject.ValidationError ?? (proxy?.ProxiedObject.State == States.Added ? "Added" : "Valid"),
+            proxy => proxy?.ProxiedObject.ValidStatus.ToString() ?? "",
             () => _sourceCache.Refresh(),
             MapValidStatusToDisplayText
         );
@@ -301,7 +301,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         WhatIfCommand = ReactiveCommand.CreateFromTask(WhatIfAsync);
         ExportScriptCommand = ReactiveCommand.CreateFromTask(ExportScriptAsync);
         DeployCommand = ReactiveCommand.CreateFromTask(DeployAsync);
-        SaveCommand = ReactiveCommand.CreateFromTask(async () => await SaveAsync());
+        SaveCommand = ReactiveCommand.CreateFromTask(async () => { await SaveAsync(); });
         SaveAsCommand = ReactiveCommand.CreateFromTask(SaveAsAsync);
         var canExecuteAnyItems = this.WhenAnyValue(x => x.SelectedItemsCount).Select(count => count > 0);
         UpdateToLatestCommand = ReactiveCommand.CreateFromTask(UpdateToLatestAsync, canExecuteAnyItems);

@@ -449,7 +449,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                     BusyMessage = "Fetching version information...";
                     // Versioned add fetches versions, basket properties and dependencies in one
                     // pass; the unversioned branch below runs only if this path is not taken.
-                    await AddVersionedItemsAsync(vcsSession.GetVcsItems(pathsToQuery.ToArray(), ct), addVersionComparisons: true, addBasketProperties: true, addDependencies: true, ct: ct);
+                    await AddVersionedItemsAsync(vcsSession.GetVcsItems(pathsToQuery.ToArray(), ct), true, true, true, ct);
                     addedWithVersionInfo = true;
                 }
                 catch (NotImplementedException)
@@ -754,7 +754,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 try
                 {
                     BusyMessage = "Fetching version information...";
-                    await AddVersionedItemsAsync(vcsSession.GetVcsItems(pathsToQuery.ToArray(), ct), addVersionComparisons: true, addBasketProperties: true, addDependencies: true, ct: ct);
+                    await AddVersionedItemsAsync(vcsSession.GetVcsItems(pathsToQuery.ToArray(), ct), true, true, true, ct);
                     addedWithVersionInfo = true;
                 }
                 catch (NotImplementedException)

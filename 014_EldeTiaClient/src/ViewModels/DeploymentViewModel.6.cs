@@ -101,7 +101,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
         VersionSpec taskSpec = new VersionSpec
         {
-            Option = VersionOption.Task,
+            Option = VersionOption.TASKID,
             TaskId = taskId,
             Recursive = recursive
         };
@@ -455,7 +455,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 item.ProxiedObject.IsLatestVersion = string.IsNullOrEmpty(info.DeletedAtVersion);
                 item.ProxiedObject.IsOnHead = true;
                 item.ProxiedObject.DeletedAtVersion = info.DeletedAtVersion;
-                item.ProxiedObject.ValidStatus = !string.IsNullOrEmpty(info.DeletedAtVersion) ? ValidStatus.Deleted : ValidStatus.VALID;
+                item.ProxiedObject.ValidStatus = !string.IsNullOrEmpty(info.DeletedAtVersion) ? ValidStatus.WARNING : ValidStatus.VALID;
 
                 if (!string.IsNullOrEmpty(info.DeletedAtVersion))
                 {
@@ -578,7 +578,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                     if (!string.IsNullOrEmpty(pathInfo.DeletedAtVersion))
                     {
                         item.ProxiedObject.DeletedAtVersion = pathInfo.DeletedAtVersion;
-                        item.ProxiedObject.ValidStatus = ValidStatus.Deleted;
+                        item.ProxiedObject.ValidStatus = ValidStatus.WARNING;
                         // Errors are cleared before the deleted message is added so repeated
                         // checks do not stack the same message.
                         item.ClearErrors();

@@ -642,7 +642,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
     }
     private async Task WhatIfAsync()
     {
-        await RunDeploymentCoreAsync(isExecuteMode: false);
+        await RunDeploymentCoreAsync(canCommit: false);
     }
     private async Task ExportScriptAsync()
     {
@@ -731,7 +731,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
     /// </summary>
     private async Task DeployAsync()
     {
-        await RunDeploymentCoreAsync(isExecuteMode: true);
+        await RunDeploymentCoreAsync(canCommit: true);
     }
     public override async Task Initialize()
     {
@@ -744,6 +744,6 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         _logger.LogInformation("Initializing DeploymentViewModel");
         // Selection is reset to the first row with the current source count; this runs only on the
         // first initialisation.
-        _selectionStateService.UpdateSelection(index: 0, count: _deploymentSource.Count);
+        _selectionStateService.UpdateSelection(0, _deploymentSource.Count);
     }
 }

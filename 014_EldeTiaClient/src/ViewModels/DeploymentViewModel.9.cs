@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Extensions;
 using EldeTia.Client.Services;
@@ -188,7 +189,7 @@ namespace EldeTia.Client.ViewModels
 
                     // A history entry without a commit id leaves the item Indeterminate rather
                     // than Valid.
-                    selectedProxy.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.Indeterminate : ValidStatus.VALID;
+                    selectedProxy.ProxiedObject.ValidStatus = string.IsNullOrEmpty(vcsItem.CommitId) ? ValidStatus.UNKNOWN : ValidStatus.VALID;
                     selectedProxy.RaisePropertyChanged(nameof(item.ValidStatus));
 
                     // Replacing a version counts as an edit. The banner is un-dismissed so that

@@ -260,7 +260,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 
         int deletedCount = OrderedItems.Count(p => p.ProxiedObject.IsDeletedAtLatest);
         int outdatedCount = OrderedItems.Count(p => !p.ProxiedObject.IsDeletedAtLatest && !p.ProxiedObject.IsLatestVersion && !string.IsNullOrEmpty(p.ProxiedObject.LatestVersion));
-        int offBranchCount = OrderedItems.Count(p => !p.ProxiedObject.IsOnHead && p.ProxiedObject.ValidStatus != ValidStatus.BranchMismatch);
+        int offBranchCount = OrderedItems.Count(p => !p.ProxiedObject.IsOnHead && p.ProxiedObject.ValidStatus != ValidStatus.WARNING);
         int invalidCount = OrderedItems.Count(p => ValidStatus.INVALID.Equals(p.ProxiedObject.ValidStatus));
 
         var parts = new List<string>();

@@ -31,7 +31,7 @@ public class EditableField : ReactiveObject
     public string RowIdentifier { get; }
     public string OriginalValue { get; }
     public CloneAction Action { get; }
-    public bool IsGuid => Action == CloneAction.ClearGenerateGuid;
+    public bool IsGuid => Action == CloneAction.NewGuid;
 
     /// Optional format letter (D/N/B/P) parsed from a GUID(N) / GUID(B) ::
     /// GUID(P) override. Null for the default GUID() form.
@@ -81,7 +81,7 @@ public class EditableField : ReactiveObject
 
         // A ClearGenerateGuid cell starts with a fresh GUID only if its original text is
         // GUID-shaped; otherwise it starts unchanged and HasChanged is false.
-        _value = action == CloneAction.ClearGenerateGuid && IsGuidShaped(OriginalValue)
+        _value = action == CloneAction.NewGuid && IsGuidShaped(OriginalValue)
             ? GenerateGuidPreservingShape(OriginalValue, GuidFormatHint)
             : OriginalValue;
 

@@ -13,7 +13,7 @@ namespace EldeTia.Client.ViewModels
         public List<string> OursLines { get; set; } = new();
         public List<string> TheirsLines { get; set; } = new();
 
-        private MergeChoice _choice = MergeChoice.None;
+        private MergeChoice _choice = MergeChoice.Unresolved;
         public MergeChoice Choice
         {
             get => _choice;
@@ -34,6 +34,6 @@ namespace EldeTia.Client.ViewModels
         /// Any choice other than None counts as resolved, including values other than Ours and
         /// Theirs.
         /// </summary>
-        public bool IsResolved => Choice != MergeChoice.None;
+        public bool IsResolved => Choice != MergeChoice.Unresolved;
     }
 }

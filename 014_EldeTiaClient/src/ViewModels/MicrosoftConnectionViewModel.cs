@@ -90,7 +90,7 @@ public class MicrosoftConnectionViewModel : ViewModelBase, IDatabaseConnectionMo
             {
                 // The outgoing SQL credentials are saved before the switch so they can be restored
                 // when password sign-in is chosen again.
-                if (Authentication.SqlPassword.Equals(SelectedAuthentication))
+                if (Authentication.Password.Equals(SelectedAuthentication))
                 {
                     _cachedUsername = Username;
                     _cachedPassword = Password;
@@ -219,7 +219,7 @@ public class MicrosoftConnectionViewModel : ViewModelBase, IDatabaseConnectionMo
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             _identityName = WindowsIdentity.GetCurrent().Name;
 
-        AuthenticationList.Add(Authentication.SqlPassword);
+        AuthenticationList.Add(Authentication.Password);
         AuthenticationList.Add(Authentication.Windows);
         // Runs before the saved connections load, so the form starts on password sign-in when
         // nothing is saved.
@@ -306,7 +306,7 @@ public class MicrosoftConnectionViewModel : ViewModelBase, IDatabaseConnectionMo
         var username = _cachedUsername;
         var password = _cachedPassword;
 
-        if (Authentication.SqlPassword.Equals(SelectedAuthentication))
+        if (Authentication.Password.Equals(SelectedAuthentication))
         {
             username = Username;
             password = Password;

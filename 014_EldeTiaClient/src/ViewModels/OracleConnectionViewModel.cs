@@ -135,7 +135,7 @@ public class OracleConnectionViewModel : ViewModelBase, IDatabaseConnectionModel
 		SelectWalletLocationCommand = ReactiveCommand.CreateFromTask(SelectWalletLocationCommandExecute);
 		SelectTnsAdminCommand = ReactiveCommand.CreateFromTask(SelectTnsAdminLocationCommandExecute);
 		// The delete command is enabled only while a saved connection is selected.
-		var isOracleConnectionStringSelected = this.WhenAnyValue(x => x.SelectedConnection, (sc) => sc != null
+		var isOracleConnectionStringSelected = this.WhenAnyValue(x => x.SelectedConnection, (OracleConnectionString? sc) => sc != null
 			&& PreviousConnections.Count > 0);
 		DeleteConnectionCommand = ReactiveCommand.Create(DeleteSelectedConnection, isOracleConnectionStringSelected);
 		this.ValidationRule(vm => vm.ConnectionName,

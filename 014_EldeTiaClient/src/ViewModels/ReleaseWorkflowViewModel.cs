@@ -283,7 +283,7 @@ public class ReleaseWorkflowViewModel : TabControlViewModelBase
         // Leave branchKey empty.
       }
 
-      await WorkItemStep!.InitializeAsync(branchKey, isTfvcMode: !IsGitMode);
+      await WorkItemStep!.InitializeAsync(branchKey, isTfvc: !IsGitMode);
 
       Log.LogInformation("Release Workflow initialized. VCS={Mode}, BranchKey='{Key}'",
         IsGitMode ? "Git" : "TFVC", branchKey);
@@ -620,7 +620,7 @@ public class ReleaseWorkflowViewModel : TabControlViewModelBase
           records.Add(new CommitRecord(
               commit.CommitId,
               commit.ShortMessage,
-              commit.CommitTime ?? DateTime.UtcNow,
+              commit.CommitTime,
               paths));
           Log.LogInformation(
               "BuildCommitRecords: Commit {Sha} — {FileCount} files",
@@ -786,11 +786,11 @@ public class ReleaseWorkflowViewModel : TabControlViewModelBase
                 DeploymentFileStep?.ItemCount ?? 0,
                 WorkItemStep?.WorkItemId,
                 deploymentFilePath: deployFilePath,
-                label: label,
+                labelToApply: label,
                 deploymentFileSaved: _deploymentFileSaved,
                 pipelineName: _workflowSettingsService.Settings.PipelineName,
                 pipelineBranch: pipelineBranch,
-                activityLogger: _activityService?.ActivitySession);
+                activitySession: _activityService?.ActivitySession);
 
             // This handler is added on every entry to the Push step, so going back and forward
             // again attaches it once more and a close request publishes one event per

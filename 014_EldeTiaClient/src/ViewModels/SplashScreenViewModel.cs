@@ -21,6 +21,7 @@ public class SplashScreenViewModel : ViewModelBase
     public string Version { get; } = Globals.Version;
     public string VersionDisplay { get; } = $"EldeTia  v{Globals.Version}";
     public string Copyright { get; } = Globals.Copyright;
+    public string Status { get; } = "Loading workspace...";
 
     public SplashScreenViewModel(IEventAggregatorService eventAggregatorService, IInitializationService initializationService)
     {

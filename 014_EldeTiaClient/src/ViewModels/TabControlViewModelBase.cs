@@ -138,7 +138,8 @@ internal sealed class TaskTrackingMixin : IDisposable
    public TaskTrackingMixin(
       IActivitySession?            activitySession,
       IRecentlyUsedTasksService? recentlyUsedTasksService,
-      string                       defaultLabel = "Task ID")
+      string                       defaultLabel = "Task ID",
+      string                       remoteUrl = "")
    {
       _activitySession          = activitySession;
       _recentlyUsedTasksService = recentlyUsedTasksService;
@@ -147,7 +148,7 @@ internal sealed class TaskTrackingMixin : IDisposable
       {
          SupportsTasks     = true;
          CanSearchTasks    = _activitySession.CanSearchTasks;
-         CanAssociateCommit = false;
+         CanAssociateCommit = _activitySession.CanLinkCommits(remoteUrl);
          // A blank label from the session falls back to the caller's default so the text box is
          // never unlabelled.
          TaskTrackingLabel = !string.IsNullOrWhiteSpace(_activitySession.TaskTrackingLabel)

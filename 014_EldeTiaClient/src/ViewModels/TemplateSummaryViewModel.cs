@@ -195,7 +195,7 @@ namespace EldeTia.Client.ViewModels
 			source.RowSelection!.SingleSelect = false;
 			// The initial sort is set explicitly because the bound collection follows cache order,
 			// not the OrderBy in LoadTemplatesAsync.
-			source.SortBy(weightColumn, System.ComponentModel.ListSortDirection.Ascending);
+			((ITreeDataGridSource)source).SortBy(weightColumn, System.ComponentModel.ListSortDirection.Ascending);
 
 			return source;
 		}

@@ -143,7 +143,7 @@ public class TemplatesManagerViewModel : ViewModelBase
                      .Select(templatePath => new DirectoryInfo(templatePath).GetFiles("*.xml"))
                      .SelectMany(files => files.Select(file => new TemplateFile(file))))
         {
-            _ = _sourceCache.AddOrUpdate(file);
+            _sourceCache.AddOrUpdate(file);
         }
 
         return Task.CompletedTask;

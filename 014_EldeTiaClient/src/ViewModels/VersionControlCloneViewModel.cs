@@ -125,10 +125,10 @@ public class VersionControlCloneViewModel : ViewModelBase
 
     public List<Authentication> AuthenticationList { get; } =
     [
-        Authentication.UsernamePassword,
-        Authentication.AzureActiveDirectoryInteractive,
-        Authentication.AzureActiveDirectorySpn,
-        Authentication.AzureActiveDirectoryPat
+        Authentication.Password,
+        Authentication.AzureInteractive,
+        Authentication.AzureServicePrincipal,
+        Authentication.PersonalAccessToken
     ];
 
     public string TfsTenantId
@@ -195,7 +195,7 @@ public class VersionControlCloneViewModel : ViewModelBase
 
         VersionControlSystems = _versionControlSessionService.VersionControlSystems;
         SelectedVersionControlSystem = VersionControlSystem.Git;
-        TfsAuthentication = Authentication.UsernamePassword;
+        TfsAuthentication = Authentication.Password;
 
         // IsGit and IsTfs are computed properties, so the view learns of their changes only
         // through these explicit notifications.

@@ -40,7 +40,7 @@ public partial class VersionControlConnectionTfsViewModel : ViewModelBase, IVers
             Authentication.Windows,
             Authentication.AzureServicePrincipal,
             Authentication.AzureManagedIdentity,
-            Authentication.AccessTokens
+            Authentication.PersonalAccessToken
         ];
         SelectedAuthentication = Authentication.Windows;
     }

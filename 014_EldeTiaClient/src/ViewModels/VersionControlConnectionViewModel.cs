@@ -453,7 +453,7 @@ public class VersionControlConnectionViewModel : ViewModelBase
                 }
 
                 DialogResult = DialogResult.OK;
-                await Close(clearMessageBoxHandlers: true);
+                await Close();
             }
             catch (OperationCanceledException)
             {
@@ -594,6 +594,6 @@ public class VersionControlConnectionViewModel : ViewModelBase
     {
         // The result is set before closing so whoever opened the dialog reads Cancel.
         DialogResult = DialogResult.Cancel;
-        await Close(clearMessageBoxHandlers: true);
+        await Close();
     }
 }

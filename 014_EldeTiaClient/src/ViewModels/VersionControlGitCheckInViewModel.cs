@@ -75,7 +75,8 @@ public class VersionControlGitCheckInViewModel : ViewModelBase
         _eventAggregatorService = eventAggregatorService;
         // The literal "Task ID" is passed to the tracker along with the activity session and the
         // recent-task store.
-        _taskTracking = new TaskTrackingMixin(activityService.ActivitySession, recentlyUsedTasksService, "Task ID");
+        _taskTracking = new TaskTrackingMixin(activityService.ActivitySession, recentlyUsedTasksService, "Task ID",
+            (versionControlSessionService.CurrentVersionControlSession as GitVersionControlSession)?.GitUrl ?? string.Empty);
 
         var currentTaskId = activeTaskService.CurrentTaskId;
         // The active task is copied into the backing field before validation rules exist, so a
@@ -513,7 +514,7 @@ public class VersionControlGitCheckInViewModel : ViewModelBase
 
             // Entries are removed from the list only after UnStage returns. If it throws, the list
             // keeps every item and an error dialog is shown.
-            await versionControlSession.UnStage(itemsToUnstage);
+            await versionControlSession.UnStage(itemsToUnstage.Select(e => e.FilePath));
             foreach (var item in itemsToUnstage)
             {
                 // Remove matches the same instances that were loaded into StagedEntries, because

@@ -276,11 +276,11 @@ public class VersionControlGitIncomingViewModel : TabControlViewModelBase,
     private IComparer<VersionControlCommitEntry> CreateIncomingSortComparer(IncomingSortOption sortOption) =>
         sortOption switch
         {
-            IncomingSortOption.DateDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime ?? DateTime.MinValue),
-            IncomingSortOption.DateAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(x => x.CommitTime ?? DateTime.MinValue),
+            IncomingSortOption.DateDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime),
+            IncomingSortOption.DateAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(x => x.CommitTime),
             IncomingSortOption.AuthorAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(x => x.Author ?? string.Empty),
             IncomingSortOption.AuthorDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.Author ?? string.Empty),
-            _ => SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime ?? DateTime.MinValue)
+            _ => SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime)
         };
 
     public override async Task Initialize()

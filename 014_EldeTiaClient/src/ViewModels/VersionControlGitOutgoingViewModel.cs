@@ -400,7 +400,7 @@ public class VersionControlGitOutgoingViewModel
             .ObserveOn(RxApp.MainThreadScheduler)
             .SortAndBind(
                 out _committedEntries,
-                SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime ?? DateTime.MinValue))
+                SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime))
             .Subscribe();
 
         var hasUnstagedSelection = this
@@ -613,7 +613,7 @@ public class VersionControlGitOutgoingViewModel
             else
             {
                 if (selectedPaths.Length > 0)
-                    await session.Stage(selectedPaths, ct);
+                    await session.Stage(selectedPaths.Select(e => e.FilePath).ToArray(), ct);
             }
 
             await RefreshPendingChangesAsync();
@@ -664,7 +664,7 @@ public class VersionControlGitOutgoingViewModel
             else
             {
                 if (selectedPaths.Length > 0)
-                    await session.UnStage(selectedPaths, ct);
+                    await session.UnStage(selectedPaths.Select(e => e.FilePath), ct);
             }
 
             await RefreshPendingChangesAsync();
@@ -826,11 +826,11 @@ public class VersionControlGitOutgoingViewModel
                     if (!string.IsNullOrEmpty(commitEntry.TaskId))
                     {
                         var activitySession = _activityService?.ActivitySession;
-                        if (activitySession != null && activitySession.CanAssociateCommit)
+                        if (activitySession != null && activitySession.CanLinkCommits(git.GitUrl ?? string.Empty))
                         {
                             try
                             {
-                                await activitySession.AssociateCommit(commitEntry.CommitId);
+                                await activitySession.LinkCommitAsync(commitEntry.TaskId, commitEntry.CommitId, git.GitUrl ?? string.Empty, CancellationToken.None);
                             }
                             catch (Exception ex)
                             {
@@ -1074,14 +1074,14 @@ public class VersionControlGitOutgoingViewModel
             // Revert files that are not new
             var restorePaths = SelectedUnstagedEntries
                 .OfType<VersionControlStatusEntry>()
-                .Where(x => x.FileStatus != FileStatus.New)
+                .Where(x => x.FileStatus != VersionControlFileStatus.New)
                 .Select(s => s.FilePath)
                 .ToArray();
 
             // Remove untracked files from the working tree
             var cleanPaths = SelectedUnstagedEntries
                 .OfType<VersionControlStatusEntry>()
-                .Where(x => x.FileStatus == FileStatus.New)
+                .Where(x => x.FileStatus == VersionControlFileStatus.New)
                 .Select(s => s.FilePath)
                 .ToArray();
 

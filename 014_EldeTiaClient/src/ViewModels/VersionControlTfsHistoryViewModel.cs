@@ -225,7 +225,7 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
         _changesetSourceCache.Connect()
             .Filter(localFilterPredicate)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .SortAndBind(out _changesetEntries, SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime ?? DateTime.MinValue))
+            .SortAndBind(out _changesetEntries, SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime))
             .Subscribe();
 
         // Load data when server-side date or author filters change

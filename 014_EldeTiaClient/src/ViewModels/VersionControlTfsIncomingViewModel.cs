@@ -206,11 +206,11 @@ public class VersionControlTfsIncomingViewModel : TabControlViewModelBase, IHand
         // back to DateDesc.
         return sortOption switch
         {
-            TfsIncomingSortOption.DateDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(_ => _.CommitTime ?? DateTime.MinValue),
-            TfsIncomingSortOption.DateAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(_ => _.CommitTime ?? DateTime.MinValue),
+            TfsIncomingSortOption.DateDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(_ => _.CommitTime),
+            TfsIncomingSortOption.DateAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(_ => _.CommitTime),
             TfsIncomingSortOption.AuthorAsc => SortExpressionComparer<VersionControlCommitEntry>.Ascending(_ => _.Author ?? string.Empty),
             TfsIncomingSortOption.AuthorDesc => SortExpressionComparer<VersionControlCommitEntry>.Descending(_ => _.Author ?? string.Empty),
-            _ => SortExpressionComparer<VersionControlCommitEntry>.Descending(_ => _.CommitTime ?? DateTime.MinValue)
+            _ => SortExpressionComparer<VersionControlCommitEntry>.Descending(_ => _.CommitTime)
         };
     }
     

@@ -268,8 +268,8 @@ namespace EldeTia.Client.ViewModels
 
             RefreshCommand = ReactiveCommand.CreateFromTask(RefreshPendingChangesAsync);
 
-            ClearUnstagedFilterCommand = ReactiveCommand.Create(() => UnstagedFilter = string.Empty);
-            ClearStagedFilterCommand = ReactiveCommand.Create(() => StagedFilter = string.Empty);
+            ClearUnstagedFilterCommand = ReactiveCommand.Create(() => { UnstagedFilter = string.Empty; });
+            ClearStagedFilterCommand = ReactiveCommand.Create(() => { StagedFilter = string.Empty; });
 
             // The timer is created disarmed (infinite due time and period). It only fires after
             // ScheduleDebouncedRefresh arms it, and then fires once.

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using EldeTia.Client.ViewModels;
 using Avalonia.ReactiveUI;
+using ReactiveUI;
 using System;
 using System.Reactive.Disposables;
 

@@ -25,6 +25,13 @@ public partial class BranchSelectionDialog : Window
     private readonly Grid _createBranchPanel;
     private readonly StackPanel _currentBranchPanel;
     private readonly TextBlock _currentBranchText;
+    private readonly ToggleButton _localsTab;
+    private readonly ToggleButton _remotesTab;
+    private readonly Button _switchButton;
+    private readonly Button _createButton;
+    private readonly Button _cancelButton;
+    private readonly Button _fetchButton;
+    private readonly Button _fetchCancelButton;
 
     private readonly Border _busyOverlay;
     private CancellationTokenSource? _fetchCts;

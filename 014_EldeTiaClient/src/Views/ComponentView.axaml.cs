@@ -29,6 +29,12 @@ public partial class ComponentView : BaseUserControl<ComponentViewModel>
     private readonly Dictionary<DynamicProxy<SqlComponent>, TreeDataGridRow> _subscribedProxies = new();
     private ComponentViewModel? _subscribedViewModel;
 
+    public ComponentView()
+    {
+        InitializeComponent();
+        BasketSearchListBox.AddHandler(Button.ClickEvent, OnBasketSearchListBoxClick);
+    }
+
     // Dynamic colors - computed at runtime based on current theme
     private static IBrush ErrorBackground => IsDarkTheme
         ? new SolidColorBrush(Color.FromArgb(60, 220, 53, 69))

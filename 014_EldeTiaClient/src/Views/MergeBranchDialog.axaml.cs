@@ -8,6 +8,9 @@ public partial class MergeBranchDialog : Window
 {
     private readonly TextBlock _titleText;
     private readonly TextBlock _messageText;
+    private readonly CheckBox _noFastForwardCheckBox;
+    private readonly Button _mergeButton;
+    private readonly Button _cancelButton;
 
     /// <summary>
     /// Stays false when the window is closed any way other than Merge, such as the title-bar close.

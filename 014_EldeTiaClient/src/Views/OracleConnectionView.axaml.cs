@@ -4,7 +4,6 @@ namespace EldeTia.Client.Views
     using ReactiveUI;
     using Avalonia.ReactiveUI;
     using System.Reactive.Disposables;
-    using System.Reactive.Disposables.Fluent;
     using System.Reactive.Linq;
 
     public partial class OracleConnectionView : ReactiveUserControl<OracleConnectionViewModel>

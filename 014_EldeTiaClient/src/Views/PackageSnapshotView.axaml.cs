@@ -1,4 +1,5 @@
 using System;
+using Avalonia.Controls;
 using Avalonia.Input;
 using EldeTia.Client.Controls;
 using EldeTia.Client.ViewModels;

@@ -1,23 +1,12 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace EldeTia.Client.Views
 {
-    public class ReleaseWorkflowView : UserControl
+    public partial class ReleaseWorkflowView : UserControl
     {
         public ReleaseWorkflowView()
         {
             InitializeComponent();
-        }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-                AvaloniaXamlLoader.Load(this);
         }
     }
 }

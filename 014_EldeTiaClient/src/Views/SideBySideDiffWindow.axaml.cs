@@ -517,19 +517,19 @@ public partial class SideBySideDiffWindow : Window
         {
             return;
         }
-        UpdateScrollBarRange();
+        UpdateSharedScrollBar();
         _leftScrollViewer.PropertyChanged += (s, e) =>
         {
             if (e.Property.Name == "Extent" || e.Property.Name == "Viewport")
             {
-                UpdateScrollBarRange();
+                UpdateSharedScrollBar();
             }
         };
         _rightScrollViewer.PropertyChanged += (s, e) =>
         {
             if (e.Property.Name == "Extent" || e.Property.Name == "Viewport")
             {
-                UpdateScrollBarRange();
+                UpdateSharedScrollBar();
             }
         };
         _sharedHorizontalScrollBar.PropertyChanged += (s, e) =>

@@ -81,7 +81,7 @@ public partial class SqlEditorView : BaseUserControl<SqlEditorViewModel>
                 var clipboard = TopLevel.GetTopLevel(this.SqlTextEditor)?.Clipboard;
                 if (clipboard is not null && this.SqlTextEditor is not null)
                 {
-                    string? text = await clipboard.TryGetTextAsync();
+                    string? text = await clipboard.GetTextAsync();
                     // A null or empty clipboard leaves the selection untouched instead of deleting
                     // it.
                     if (!string.IsNullOrEmpty(text))

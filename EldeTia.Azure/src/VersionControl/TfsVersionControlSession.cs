@@ -24,6 +24,7 @@ public class TfsVersionControlSession : IVersionControlSession
 {
     private const string HelperName = "EldeTia.TfvcHelper";
     private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
+    private static readonly SemaphoreSlim Gate = new(1, 1);
 
     private readonly AzureActivityConnectionSettings _settings;
     private readonly IEventAggregatorService? _eventAggregator;
@@ -124,7 +125,7 @@ public class TfsVersionControlSession : IVersionControlSession
     /// Pended changes come as Staged* states, changes only found on disk as Add, Edit or Delete; paths are relative
     /// to the workspace with forward slashes. No paths means the whole workspace.
     /// </summary>
-    public async IAsyncEnumerable<(string FilePath, VersionControlFileStatus Status)> GetFileStatus(string[] paths, [EnumeratorCancellation] CancellationToken cancellationToken)
+    public async IAsyncEnumerable<(string FilePath, VersionControlFileStatus Status)> GetFileStatus(IList<string> paths, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var wanted = paths.Select(RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var status = await ReadStatus(cancellationToken);
@@ -294,10 +295,34 @@ public class TfsVersionControlSession : IVersionControlSession
         string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// Runs the work while no helper verb runs and no other serialized work does. The gate is not re-entrant:
+    /// the work must not call the session.
+    /// </summary>
+    public static async Task RunSerializedAsync(Func<Task> work, CancellationToken cancellationToken)
+    {
+        await Gate.WaitAsync(cancellationToken);
+        try
+        {
+            await work();
+        }
+        finally
+        {
+            Gate.Release();
+        }
+    }
+
+    private static async Task<T> Run<T>(IReadOnlyList<string> args, IEnumerable<string>? input, CancellationToken cancellationToken)
+    {
+        T result = default!;
+        await RunSerializedAsync(async () => result = await RunHelper<T>(args, input, cancellationToken), cancellationToken);
+        return result;
+    }
+
+    /// <summary>
     /// Runs one helper verb; file lists go through stdin, one a line. A non-zero exit throws
     /// <see cref="CommandFailureException"/> with the helper's own error text.
     /// </summary>
-    private static async Task<T> Run<T>(IReadOnlyList<string> args, IEnumerable<string>? input, CancellationToken cancellationToken)
+    private static async Task<T> RunHelper<T>(IReadOnlyList<string> args, IEnumerable<string>? input, CancellationToken cancellationToken)
     {
         var apphost = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? HelperName + ".exe" : HelperName);
         var start = File.Exists(apphost) ? new ProcessStartInfo(apphost) : new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, HelperName + ".dll") } };

@@ -112,4 +112,18 @@ public sealed class TfsVersionControlSessionTests : IDisposable
         Assert.EndsWith("missing.txt: File does not exist", error.Message);
         await Assert.ThrowsAsync<CommandFailureException>(() => ws.CheckIn("nothing", [], [], CancellationToken.None));
     }
+
+    [Fact]
+    public async Task HelperRunWaitsForSerializedWork()
+    {
+        var ws = await Workspace("ws");
+        var release = new TaskCompletionSource();
+        var held = TfsVersionControlSession.RunSerializedAsync(() => release.Task, CancellationToken.None);
+        var status = Status(ws);
+
+        Assert.NotSame(status, await Task.WhenAny(status, Task.Delay(3000)));
+        release.SetResult();
+        await held;
+        Assert.Empty(await status);
+    }
 }

@@ -25,6 +25,8 @@ public interface IDatabaseSession
 
     DataSet ExecuteQuery(string query, int commandTimeoutSeconds);
 
+    void ExecuteNonQuery(string sql);
+
     void TestConnection();
 
     Task TestConnectionAsync(CancellationToken cancellationToken);

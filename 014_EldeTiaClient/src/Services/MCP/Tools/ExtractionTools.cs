@@ -99,7 +99,7 @@ public sealed class ExtractionTools(
         var resolved = await ResolveComponentsAsync(category, names, session, cancellationToken);
         var results = await extractionService.ExtractToWorkspaceAsync(
             resolved, session, componentsDir, asDelete,
-            degreeOfParallelism: 5, cancellationToken: cancellationToken);
+            maxDegreeOfParallelism: 5, cancellationToken: cancellationToken);
 
         // Only components whose script was written successfully are announced, and no event is
         // raised when none succeeded.
@@ -138,7 +138,7 @@ public sealed class ExtractionTools(
         var resolved = await ResolveComponentsAsync(category, names, session, cancellationToken);
         var results = await extractionService.ExtractToDraftBatchAsync(
             resolved, session, draftDir, componentsDir,
-            degreeOfParallelism: 5, cancellationToken: cancellationToken);
+            maxDegreeOfParallelism: 5, cancellationToken: cancellationToken);
 
         // Drafts that were not created (for example when versions match) are still returned, but
         // are not announced.
@@ -189,7 +189,7 @@ public sealed class ExtractionTools(
         // An existing file at the target is not overwritten; the result then carries the service's
         // message instead of a path.
         var result = await extractionService.ExtractComponentAsync(
-            component, session, outputPath, overwriteExisting: false, cancellationToken);
+            component, session, outputPath, asDelete: false, cancellationToken);
 
         return new ExtractOperationResult
         {
