@@ -1,4 +1,5 @@
 using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
 using EldeTia.Client.ViewModels;
 
 namespace EldeTia.Client.Tests;
@@ -7,7 +8,7 @@ public class DiffAndMergeTests
 {
     private static string Lines(params string[] lines) => string.Join(Environment.NewLine, lines);
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Side_by_side_diff_counts_changes_copies_a_row_and_saves_the_editable_side()
     {
         var leftPath = Path.GetTempFileName();
@@ -26,7 +27,7 @@ public class DiffAndMergeTests
         Assert.False(vm.IsLeftDirty);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Differences_mode_hides_unchanged_rows_and_makes_both_sides_read_only()
     {
         var vm = new SideBySideDiffViewModel(Lines("a", "b"), Lines("a", "x"), "L", "R", Path.GetTempFileName(), Path.GetTempFileName());
@@ -39,7 +40,7 @@ public class DiffAndMergeTests
         Assert.Equal("b", vm.LeftDocument.Text);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Conflict_merge_keeps_markers_until_a_side_is_chosen()
     {
         var vm = new ConflictMergeViewModel(Lines("x", "1", "y"), Lines("x", "2", "y"), "file.sql");

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -31,8 +32,10 @@ public class MainWindowTests
         window.Show();
 
         var bound = window.GetLogicalDescendants().OfType<MenuItem>().Select(m => m.Command).Where(c => c != null).ToHashSet();
-        var commands = typeof(MainViewModel).GetProperties()
-            .Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType) && p.Name != nameof(MainViewModel.OpenRecentDeploymentCommand))
+        // The recent-deployment items and the tab close buttons carry their own commands.
+        var commands = typeof(MainViewModel).GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+            .Where(p => typeof(ICommand).IsAssignableFrom(p.PropertyType)
+                && p.Name is not (nameof(MainViewModel.OpenRecentDeploymentCommand) or nameof(MainViewModel.CloseTabCommand)))
             .ToList();
         Assert.NotEmpty(commands);
         Assert.All(commands, p => Assert.Contains((ICommand)p.GetValue(viewModel)!, bound));

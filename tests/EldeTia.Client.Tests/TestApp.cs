@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.ReactiveUI;
 using EldeTia.Client;
 using EldeTia.Client.DependencyInjection;
 
@@ -27,6 +28,7 @@ public static class TestApp
                 Services = Microsoft.Extensions.DependencyInjection.ServiceCollectionContainerBuilderExtensions.BuildServiceProvider(collection);
                 return new App(Services);
             })
+            .UseReactiveUI()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
     }
 }
