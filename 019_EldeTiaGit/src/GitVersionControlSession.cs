@@ -188,7 +188,8 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
         {
             try
             {
-                Read(CancellationToken.None, "rev-parse", "--abbrev-ref", "--symbolic-full-name", "@{u}").GetAwaiter().GetResult();
+                // Run off the caller's context: a UI thread waiting here would block the git read it waits for.
+                Task.Run(() => Read(CancellationToken.None, "rev-parse", "--abbrev-ref", "--symbolic-full-name", "@{u}")).GetAwaiter().GetResult();
                 return true;
             }
             catch (CommandFailureException)

@@ -3,10 +3,8 @@ using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using EldeTia.Client.Services.Interfaces;
-using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
-using EldeTia.Client.Views;
+using EldeTia.LicenseManager.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EldeTia.Client.Tests;
@@ -16,20 +14,10 @@ public class MainWindowTests
     [AvaloniaFact]
     public async Task New_workspace_opens_the_main_window_with_a_menu_item_per_command()
     {
-        var services = TestApp.Services;
-        ServiceLocator.Instance.ServiceProvider = services;
-        var folder = Directory.CreateTempSubdirectory("eldetia-workspace-");
-        var workspaces = services.GetRequiredService<IWorkspaceService>();
-
-        Assert.True(await workspaces.CreateWorkspace(folder, "Headless"));
-        Assert.True(File.Exists(Path.Combine(folder.FullName, ".ds", "workspace.json")));
-        Assert.True((await workspaces.OpenWorkspace(folder)).IsSuccess);
-
-        await services.GetRequiredService<IInitializationService>().Initialize();
-        var viewModel = services.GetRequiredService<IViewModelFactory>().CreateViewModel<MainViewModel>();
-        await viewModel.Initialize();
-        var window = new MainWindow { DataContext = viewModel };
-        window.Show();
+        var (window, viewModel, folder) = await TestApp.OpenMainWindowAsync();
+        Assert.True(File.Exists(Path.Combine(folder, ".ds", "workspace.json")));
+        Assert.NotNull(TestApp.Services.GetRequiredService<ILicenseConnectionService>());
+        Assert.NotNull(TestApp.Services.GetRequiredService<ILicenseManagerService>());
 
         var bound = window.GetLogicalDescendants().OfType<MenuItem>().Select(m => m.Command).Where(c => c != null).ToHashSet();
         // The recent-deployment items and the tab close buttons carry their own commands.

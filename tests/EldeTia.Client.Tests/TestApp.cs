@@ -3,6 +3,11 @@ using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using EldeTia.Client;
 using EldeTia.Client.DependencyInjection;
+using EldeTia.Client.Services.Interfaces;
+using EldeTia.Client.Utils;
+using EldeTia.Client.ViewModels;
+using EldeTia.Client.Views;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(EldeTia.Client.Tests.TestApp))]
 
@@ -30,5 +35,27 @@ public static class TestApp
             })
             .UseReactiveUI()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    }
+
+    /// <summary>Creates a workspace in a new folder (a Git repository when asked) and opens the main window on it.</summary>
+    public static async Task<(MainWindow Window, MainViewModel ViewModel, string Folder)> OpenMainWindowAsync(bool git = false)
+    {
+        ServiceLocator.Instance.ServiceProvider = Services;
+        var folder = Directory.CreateTempSubdirectory("eldetia-workspace-");
+        folder.CreateSubdirectory("templates");
+        if (git)
+        {
+            System.Diagnostics.Process.Start("git", ["init", "-q", folder.FullName])!.WaitForExit();
+        }
+        var workspaces = Services.GetRequiredService<IWorkspaceService>();
+        Assert.True(await workspaces.CreateWorkspace(folder, "Headless"));
+        Assert.True((await workspaces.OpenWorkspace(folder)).IsSuccess);
+
+        await Services.GetRequiredService<IInitializationService>().Initialize();
+        var viewModel = Services.GetRequiredService<IViewModelFactory>().CreateViewModel<MainViewModel>();
+        await viewModel.Initialize();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        return (window, viewModel, folder.FullName);
     }
 }

@@ -248,6 +248,8 @@ public class MainViewModel : ViewModelBase,
 
     public ReactiveCommand<Unit, Unit> ShowTemplateSummaryCommand { get; }
 
+    public ReactiveCommand<Unit, Unit> ShowTemplatesManagerCommand { get; }
+
     public ReactiveCommand<Unit, Unit> NewDataTemplateCommand { get; }
 
     public ReactiveCommand<Unit, Unit> NewObjectTemplateCommand { get; }
@@ -542,6 +544,7 @@ public class MainViewModel : ViewModelBase,
         ShowWorkspaceSettingsCommand = ReactiveCommand.CreateFromTask(ShowWorkspaceSettingsAsync);
         ShowReleaseSettingsCommand = ReactiveCommand.CreateFromTask(ShowReleaseSettingsAsync);
         ShowTemplateSummaryCommand = ReactiveCommand.Create(ShowTemplateSummary);
+        ShowTemplatesManagerCommand = ReactiveCommand.CreateFromTask(async () => { await _visualizerService.ShowDialog(_viewModelFactory.CreateViewModel<TemplatesManagerViewModel>()); });
         NewDataTemplateCommand = ReactiveCommand.CreateFromTask(NewDataTemplateAsync);
         NewObjectTemplateCommand = ReactiveCommand.CreateFromTask(NewObjectTemplateAsync);
         VersionControlConnectCommand = ReactiveCommand.CreateFromTask(VersionControlConnectCommandExecute);
