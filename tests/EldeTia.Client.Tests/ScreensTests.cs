@@ -35,7 +35,7 @@ public class ScreensTests
         {
             (openSql, nameof(SqlEditorView)),
             (vm.ShowBasketCommand, nameof(ComponentView)),
-            (vm.ShowTemplatesManagerCommand, nameof(TemplatesManagerWindow)),
+            (vm.StatusBarViewModel!.OpenTemplateManagerCommand, nameof(TemplatesManagerWindow)),
             (vm.ShowTemplateSummaryCommand, nameof(TemplateSummaryView)),
             (vm.NewDataTemplateCommand, nameof(TemplateEditorView)),
             (vm.ShowPreferencesCommand, nameof(PreferencesWindow)),

@@ -27,6 +27,8 @@ public abstract class BaseWindow<T> : ReactiveWindow<T>, IDisposable where T : V
         App.CurrentThemeChanged += OnAppThemeChanged;
         this.WhenActivated( disposables =>
         {
+            ViewModel!.CloseInteraction.RegisterHandler( CloseWindow ).DisposeWith( disposables );
+            ViewModel!.ParentWindowInteraction.RegisterHandler( ParentWindow ).DisposeWith( disposables );
         }).DisposeWith(_disposables);
     }
 

@@ -353,8 +353,8 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                     var sqlComponent = _repositoryService.GetComponent(_category, fileName);
                     var isNewRepositoryComponent = sqlComponent == null;
                     // A file with no record becomes a new component built from the category and
-                    // the file name without its extension.
-                    sqlComponent ??= new SqlComponent(_category, componentName);
+                    // the file name without its extension; it keeps the file's own name.
+                    sqlComponent ??= new SqlComponent(_category, componentName) { FileName = fileName };
 
                     var component = SqlComponentToComponent(sqlComponent);
 

@@ -248,8 +248,6 @@ public class MainViewModel : ViewModelBase,
 
     public ReactiveCommand<Unit, Unit> ShowTemplateSummaryCommand { get; }
 
-    public ReactiveCommand<Unit, Unit> ShowTemplatesManagerCommand { get; }
-
     public ReactiveCommand<Unit, Unit> NewDataTemplateCommand { get; }
 
     public ReactiveCommand<Unit, Unit> NewObjectTemplateCommand { get; }
@@ -544,7 +542,6 @@ public class MainViewModel : ViewModelBase,
         ShowWorkspaceSettingsCommand = ReactiveCommand.CreateFromTask(ShowWorkspaceSettingsAsync);
         ShowReleaseSettingsCommand = ReactiveCommand.CreateFromTask(ShowReleaseSettingsAsync);
         ShowTemplateSummaryCommand = ReactiveCommand.Create(ShowTemplateSummary);
-        ShowTemplatesManagerCommand = ReactiveCommand.CreateFromTask(async () => { await _visualizerService.ShowDialog(_viewModelFactory.CreateViewModel<TemplatesManagerViewModel>()); });
         NewDataTemplateCommand = ReactiveCommand.CreateFromTask(NewDataTemplateAsync);
         NewObjectTemplateCommand = ReactiveCommand.CreateFromTask(NewObjectTemplateAsync);
         VersionControlConnectCommand = ReactiveCommand.CreateFromTask(VersionControlConnectCommandExecute);
@@ -1215,6 +1212,8 @@ public class MainViewModel : ViewModelBase,
     {
 
         var licenseAgreementViewModel = _viewModelFactory.CreateViewModel<LicenseKeyViewModel>();
+
+        await licenseAgreementViewModel.Initialize();
 
         await _visualizerService.ShowDialog(licenseAgreementViewModel);
 
@@ -2376,11 +2375,20 @@ public class MainViewModel : ViewModelBase,
 
             {
 
-                FileName = "EldeTia.Client.exe",
+                FileName = Environment.ProcessPath!,
 
                 UseShellExecute = true
 
             };
+
+            // Run through the dotnet host, the client's own program is that host with the client's assembly.
+            if (Path.GetFileNameWithoutExtension(processInfo.FileName) == "dotnet")
+            {
+                processInfo.ArgumentList.Add(Assembly.GetEntryAssembly()!.Location);
+            }
+
+            // The flag opens the second client on the workspace picker.
+            processInfo.ArgumentList.Add("--select-workspace");
 
             System.Diagnostics.Process.Start(processInfo);
 

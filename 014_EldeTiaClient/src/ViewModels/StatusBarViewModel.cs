@@ -496,6 +496,16 @@ public class StatusBarViewModel : ViewModelBase,
 
     private async Task OpenTemplateManagerCommandExecute()
     {
+        try
+        {
+            var templatesManagerViewModel = _viewModelFactory.CreateViewModel<TemplatesManagerViewModel>();
+            await templatesManagerViewModel.Initialize();
+            await _visualizerService.ShowDialog(templatesManagerViewModel);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Unhandled exception in OpenTemplateManagerCommandExecute");
+        }
     }
 
     private async Task OpenWorkspaceFolderCommandExecute()
@@ -508,6 +518,7 @@ public class StatusBarViewModel : ViewModelBase,
         try
         {
             var licenseAgreementViewModel = _viewModelFactory.CreateViewModel<LicenseKeyViewModel>();
+            await licenseAgreementViewModel.Initialize();
             await _visualizerService.ShowDialog(licenseAgreementViewModel);
             if (licenseAgreementViewModel.DialogResult == Services.DialogResult.OK)
             {

@@ -3,9 +3,11 @@ using System.Reactive;
 using System.Reactive.Linq;
 
 using EldeTia.Client.Contracts.Models;
+using EldeTia.Client.Events;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Common;
 using EldeTia.Common.Extensions;
+using EldeTia.Common.Services.Interfaces;
 using EldeTia.Templates.Services;
 
 using DynamicData;
@@ -20,6 +22,7 @@ public class TemplatesManagerViewModel : ViewModelBase
 
     private readonly IWorkspaceService _workspaceService;
     private readonly ITemplateService _templateService;
+    private readonly IEventAggregatorService _eventAggregatorService;
 
     private TemplateFile _selectedTemplate;
     private readonly ReadOnlyObservableCollection<TemplateFile> _templateSource;
@@ -74,10 +77,12 @@ public class TemplatesManagerViewModel : ViewModelBase
 
     public TemplatesManagerViewModel(
         IWorkspaceService workspaceService,
-        ITemplateService templateService)
+        ITemplateService templateService,
+        IEventAggregatorService eventAggregatorService)
     {
         _workspaceService = workspaceService;
         _templateService = templateService;
+        _eventAggregatorService = eventAggregatorService;
 
         OpenCommand = ReactiveUI.ReactiveCommand.Create(
             OpenTemplate,
@@ -160,6 +165,10 @@ public class TemplatesManagerViewModel : ViewModelBase
         {
             return;
         }
+
+        // The main window opens the template in its editor, as the Templates menu does.
+        _eventAggregatorService.PublishOnCurrentThread(new OpenTemplateEvent(template.FilePath));
+        _ = Close();
     }
 
     /// <summary>
@@ -195,6 +204,15 @@ public class TemplatesManagerViewModel : ViewModelBase
         if (SelectedBaseTemplate == TemplatesType.Documentation.GetDescription())
         {
 
+        }
+
+        if (SelectedBaseTemplate == "Selected Template" && SelectedTemplate is { } template)
+        {
+            // The copy is written beside the selected template and opened in the editor.
+            string newTemplatePath = Path.Combine(Path.GetDirectoryName(template.FilePath)!, TemplateName + ".xml");
+            File.Copy(template.FilePath, newTemplatePath);
+            _eventAggregatorService.PublishOnCurrentThread(new OpenTemplateEvent(newTemplatePath));
+            _ = Close();
         }
     }
 
