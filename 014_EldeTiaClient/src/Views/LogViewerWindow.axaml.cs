@@ -48,7 +48,7 @@ public partial class LogViewerWindow : BaseWindow<LogViewerViewModel>
                     ApplyLogSyntaxHighlighting(_logEditor);
 
                     // The Changed handler is attached to the document that is bound at activation
-                    // time. If the view model later swaps in a new LogDocument, that new document
+                    // time. If the view model later swaps in a new Document, that new document
                     // gets no auto-scroll handler.
                     if (_logEditor.Document is not null)
                     {
