@@ -38,7 +38,7 @@ public static class TestApp
     }
 
     /// <summary>Creates a workspace in a new folder (a Git repository when asked) and opens the main window on it.</summary>
-    public static async Task<(MainWindow Window, MainViewModel ViewModel, string Folder)> OpenMainWindowAsync(bool git = false)
+    public static async Task<(MainWindow Window, MainViewModel ViewModel, string Folder)> OpenMainWindowAsync(bool git = false, Action<string>? prepare = null)
     {
         ServiceLocator.Instance.ServiceProvider = Services;
         var folder = Directory.CreateTempSubdirectory("eldetia-workspace-");
@@ -47,6 +47,7 @@ public static class TestApp
         {
             System.Diagnostics.Process.Start("git", ["init", "-q", folder.FullName])!.WaitForExit();
         }
+        prepare?.Invoke(folder.FullName);
         var workspaces = Services.GetRequiredService<IWorkspaceService>();
         Assert.True(await workspaces.CreateWorkspace(folder, "Headless"));
         Assert.True((await workspaces.OpenWorkspace(folder)).IsSuccess);

@@ -457,6 +457,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 		}
 
 		await LoadFromRepositoryAsync(sameConnection);
+		await LoadFromFileSystemAsync();
 
 		// Trigger background database status loading
 		if (dbSession != null)

@@ -310,7 +310,7 @@ public partial class ComponentViewModel
 
     /// <summary>
     /// Returns true when the component represents an untracked file in the working tree
-    /// (Untracked or New status).
+    /// (Untracked, New or FileAdded status).
     /// </summary>
     private static bool IsNewUntracked(DynamicProxy<SqlComponent> component)
     {
@@ -323,7 +323,7 @@ public partial class ComponentViewModel
         foreach (var token in status.Split(new[] { ',', '|' }))
         {
             if (Enum.TryParse<VersionControlFileStatus>(token.Trim(), out var parsed) &&
-                parsed is VersionControlFileStatus.Untracked or VersionControlFileStatus.New)
+                parsed is VersionControlFileStatus.Untracked or VersionControlFileStatus.New or VersionControlFileStatus.FileAdded)
             {
                 return true;
             }
@@ -384,8 +384,11 @@ public partial class ComponentViewModel
             switch (parsed)
             {
                 case VersionControlFileStatus.Modified:
+                case VersionControlFileStatus.FileModified:
                 case VersionControlFileStatus.Added:
+                case VersionControlFileStatus.FileAdded:
                 case VersionControlFileStatus.Deleted:
+                case VersionControlFileStatus.FileDeleted:
                 case VersionControlFileStatus.Renamed:
                 case VersionControlFileStatus.Copied:
                 case VersionControlFileStatus.TypeChanged:

@@ -3351,6 +3351,20 @@ public class MainViewModel : ViewModelBase,
 
                             SelectedViewModel = componentViewModel;
 
+                            // Loads the components and sets up version control, as the basket tab does.
+                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                            {
+                                try
+                                {
+                                    await componentViewModel.Initialize();
+                                }
+                                catch (Exception initEx)
+                                {
+                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                                    ViewModels.Remove(componentViewModel);
+                                }
+                            });
+
                         }),
 
                         star));
@@ -3460,6 +3474,20 @@ public class MainViewModel : ViewModelBase,
                             ViewModels!.Add(componentViewModel);
 
                             SelectedViewModel = componentViewModel;
+
+                            // Loads the components and sets up version control, as the basket tab does.
+                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                            {
+                                try
+                                {
+                                    await componentViewModel.Initialize();
+                                }
+                                catch (Exception initEx)
+                                {
+                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                                    ViewModels.Remove(componentViewModel);
+                                }
+                            });
 
                         }),
 
@@ -4227,6 +4255,20 @@ public class MainViewModel : ViewModelBase,
                 existing.SelectComponentByFileName(message.FileName);
                 ViewModels.Add(existing);
                 SelectedViewModel = existing;
+
+                // Loads the components, which applies the selection, as the category menus do.
+                _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    try
+                    {
+                        await existing.Initialize();
+                    }
+                    catch (Exception initEx)
+                    {
+                        _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                        ViewModels.Remove(existing);
+                    }
+                });
             }
             else
             {

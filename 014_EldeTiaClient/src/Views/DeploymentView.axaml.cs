@@ -252,7 +252,7 @@ public partial class DeploymentView : BaseUserControl<DeploymentViewModel>
 		// Positions are 1-based. Zero, negative or non-numeric input is ignored without feedback.
 		if (int.TryParse(MoveToPosition.Text, out var position) && position > 0)
 		{
-			ViewModel.MoveSelectedTo(position);
+			ViewModel.MoveToCommand.Execute(position).Subscribe();
 		}
 	}
 }
