@@ -3359,6 +3359,20 @@ public class MainViewModel : ViewModelBase,
 
                             SelectedViewModel = componentViewModel;
 
+                            // Loads the components and sets up version control, as the basket tab does.
+                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                            {
+                                try
+                                {
+                                    await componentViewModel.Initialize();
+                                }
+                                catch (Exception initEx)
+                                {
+                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                                    ViewModels.Remove(componentViewModel);
+                                }
+                            });
+
                         }),
 
                         star));
@@ -3468,6 +3482,20 @@ public class MainViewModel : ViewModelBase,
                             ViewModels!.Add(componentViewModel);
 
                             SelectedViewModel = componentViewModel;
+
+                            // Loads the components and sets up version control, as the basket tab does.
+                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                            {
+                                try
+                                {
+                                    await componentViewModel.Initialize();
+                                }
+                                catch (Exception initEx)
+                                {
+                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                                    ViewModels.Remove(componentViewModel);
+                                }
+                            });
 
                         }),
 
@@ -4235,6 +4263,20 @@ public class MainViewModel : ViewModelBase,
                 existing.SelectComponentByFileName(message.FileName);
                 ViewModels.Add(existing);
                 SelectedViewModel = existing;
+
+                // Loads the components, which applies the selection, as the category menus do.
+                _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    try
+                    {
+                        await existing.Initialize();
+                    }
+                    catch (Exception initEx)
+                    {
+                        _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                        ViewModels.Remove(existing);
+                    }
+                });
             }
             else
             {
