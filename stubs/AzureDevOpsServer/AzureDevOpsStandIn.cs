@@ -2,6 +2,7 @@
 // work items (JSON patch, WIQL, relations with their reciprocal links, states New/Active/Resolved/Closed/Removed),
 // comments, attachments, projects, identities, git repositories and pipeline runs, all in memory.
 // Projects, users, repositories and pipelines come from the command line; a basic-auth PAT other than --token is 401.
+// With --tfvc FOLDER the collection also answers the TFVC calls from that TFS stand-in folder (TfvcCollectionFolder).
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
@@ -54,6 +55,7 @@ public sealed class AzureDevOpsStandIn
 
     public string Collection { get; private set; } = "DefaultCollection";
     public string Token { get; private set; } = string.Empty;
+    public string? TfvcFolder { get; private set; }
     public List<User> Users { get; } = [];
     public List<Project> Projects { get; } = [];
     public List<WorkItem> WorkItems { get; } = [];
@@ -77,6 +79,7 @@ public sealed class AzureDevOpsStandIn
                 case "--port": port = int.Parse(value, CultureInfo.InvariantCulture); break;
                 case "--collection": ado.Collection = value; break;
                 case "--token": ado.Token = value; break;
+                case "--tfvc": ado.TfvcFolder = Path.GetFullPath(value); break;
                 case "--user": ado.Users.Add(new User(Guid.NewGuid().ToString(), pair[0], pair.Length > 1 ? pair[1] : pair[0])); break;
                 case "--project": ado.Projects.Add(new Project(Guid.NewGuid().ToString(), value, [], [])); break;
                 case "--repo": ado.FindProject(owned[0])!.Repositories.Add((Guid.NewGuid().ToString(), owned[1])); break;
@@ -94,8 +97,10 @@ public sealed class AzureDevOpsStandIn
         var app = builder.Build();
         app.Use(async (ctx, next) =>
         {
-            if (!AuthenticationHeaderValue.TryParse(ctx.Request.Headers.Authorization.ToString(), out var auth) || auth.Scheme != "Basic" || auth.Parameter == null
-                || Encoding.UTF8.GetString(Convert.FromBase64String(auth.Parameter)).Split(':', 2) is not [_, var token] || token != ado.Token || ado.Users.Count == 0)
+            // The TFS stand-in asks for its folder without credentials.
+            if (!ctx.Request.Path.Value!.EndsWith(TfvcCollectionFolder.FolderCall, StringComparison.OrdinalIgnoreCase)
+                && (!AuthenticationHeaderValue.TryParse(ctx.Request.Headers.Authorization.ToString(), out var auth) || auth.Scheme != "Basic" || auth.Parameter == null
+                || Encoding.UTF8.GetString(Convert.FromBase64String(auth.Parameter)).Split(':', 2) is not [_, var token] || token != ado.Token || ado.Users.Count == 0))
             {
                 ctx.Response.StatusCode = 401;
                 return;
@@ -113,6 +118,7 @@ public sealed class AzureDevOpsStandIn
 
     private void Map(RouteGroupBuilder c)
     {
+        if (TfvcFolder != null) TfvcCollectionFolder.Map(c, TfvcFolder);
         c.MapGet("/_apis/connectionData", () => Json(new JsonObject
         {
             ["authenticatedUser"] = new JsonObject { ["id"] = Me.Id, ["providerDisplayName"] = Me.DisplayName, ["properties"] = new JsonObject { ["Account"] = new JsonObject { ["$value"] = Me.Email } } }

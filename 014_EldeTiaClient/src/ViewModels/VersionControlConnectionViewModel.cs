@@ -428,9 +428,10 @@ public class VersionControlConnectionViewModel : ViewModelBase
 
                         AzureActivityConnectionSettings connSettings = tfsVmForSession.ToConnectionSettings();
                         // The path comes from the closed session, then the session model, then the
-                        // user profile folder.
+                        // open workspace's folder, then the user profile folder.
                         string localPath = existingSession?.LocalWorkspacePath
                             ?? _versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession?.LocalWorkspacePath
+                            ?? _workspaceService.Current?.ProjectDirectory.FullName
                             ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
                         var newSession = new TfsVersionControlSession(connSettings, localPath, _eventAggregatorService);
@@ -484,9 +485,9 @@ public class VersionControlConnectionViewModel : ViewModelBase
                 if (CurrentContentModel is VersionControlConnectionTfsViewModel tfsModel)
                 {
                     var settings = tfsModel.ToConnectionSettings();
-                    // Use existing local path if possible for testing
+                    // Use existing local path if possible for testing, else the open workspace's folder
                     var tempSession = _versionControlSessionService.CurrentVersionControlSession;
-                    string pathToTest = tempSession?.LocalWorkspacePath ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                    string pathToTest = tempSession?.LocalWorkspacePath ?? _workspaceService.Current?.ProjectDirectory.FullName ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
                     // The test session is built without the event aggregator, unlike the session
                     // that is installed on save.

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
+using System.Text;
 using EldeTia.Common;
 using EldeTia.Common.Contracts.Settings;
 using EldeTia.Common.Exceptions;
@@ -11,23 +14,29 @@ using EldeTia.TfvcHelper.Models;
 using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
 using EldeTia.VersionControl.VersionControl.Interfaces;
+using DiffPlex.Renderer;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace EldeTia.Azure;
 
 /// <summary>
-/// TFVC session: every operation runs the EldeTia.TfvcHelper program (copied beside the running program) on the
-/// workspace and reads its JSON from stdout and its exit code (0 ok, 1 error, 2 conflict not fully resolved).
+/// TFVC session: every operation on the workspace runs the EldeTia.TfvcHelper program (copied beside the running program)
+/// and reads its JSON from stdout and its exit code (0 ok, 1 error, 2 conflict not fully resolved). The server reads
+/// (history, changesets, item versions, projects) go to the collection's REST API with the settings' authentication.
 /// </summary>
 public class TfsVersionControlSession : IVersionControlSession
 {
     private const string HelperName = "EldeTia.TfvcHelper";
+    private const string ApiVersion = "api-version=7.1";
     private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
     private readonly AzureActivityConnectionSettings _settings;
     private readonly IEventAggregatorService? _eventAggregator;
+    private readonly HttpClient _httpClient;
+    private readonly string _collectionUrl;
     private string? _serverRoot;
 
     public TfsVersionControlSession(AzureActivityConnectionSettings settings, string workspacePath, IEventAggregatorService? eventAggregator = null)
@@ -35,6 +44,13 @@ public class TfsVersionControlSession : IVersionControlSession
         _settings = settings;
         LocalWorkspacePath = workspacePath;
         _eventAggregator = eventAggregator;
+
+        var server = (settings.ServerUrl ?? string.Empty).TrimEnd('/');
+        _collectionUrl = string.IsNullOrWhiteSpace(settings.CollectionName) ? server : $"{server}/{settings.CollectionName.Trim('/')}";
+        _httpClient = new HttpClient(new HttpClientHandler { UseProxy = false, UseDefaultCredentials = settings.Authentication == Authentication.Windows });
+        var token = settings.PersonalAccessToken.ToUnsecureString();
+        if (!string.IsNullOrEmpty(token))
+            _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(":" + token)));
     }
 
     public record PendChangeRequest(string LocalPath, string Operation);
@@ -74,9 +90,13 @@ public class TfsVersionControlSession : IVersionControlSession
 
     public Task Validate() => Connect(CancellationToken.None);
 
+    /// <summary>
+    /// The workspace is usable and the collection at the settings' URL answers with the settings' authentication.
+    /// </summary>
     public async Task<bool> TestConnection()
     {
         await Connect(CancellationToken.None);
+        if (IsValid) await ListServerProjectsAsync(CancellationToken.None);
         return IsValid;
     }
 
@@ -112,12 +132,7 @@ public class TfsVersionControlSession : IVersionControlSession
         var status = await Run<PendingChangesResult>(["status", LocalWorkspacePath], null, cancellationToken);
         ResolvedServerUri = status.ServerUri;
         WorkspaceName = status.WorkspaceName;
-        foreach (var change in status.Changes)
-        {
-            var relative = "/" + RelativePath(change.LocalItem);
-            if (change.ServerItem.EndsWith(relative, StringComparison.OrdinalIgnoreCase))
-                _serverRoot ??= change.ServerItem[..^relative.Length];
-        }
+        _serverRoot = status.ServerPath;
         return status;
     }
 
@@ -263,26 +278,282 @@ public class TfsVersionControlSession : IVersionControlSession
 
     private string ServerRoot => _serverRoot ?? throw new InvalidOperationException($"The server folder mapped to {LocalWorkspacePath} is not known yet");
 
-    // The TfvcHelper program has no verb for history, item downloads, diffs or listing projects.
-    private static NotSupportedException NoHelperVerb([CallerMemberName] string operation = "") =>
-        new($"{operation} is not offered by the {HelperName} program");
+    /// <summary>
+    /// The diff of one item, older side first: for a server path ($/...) the workspace's version against the latest on the
+    /// server (what get latest brings), for a local path the version its change is based on against the file on disk
+    /// (empty when it has no change). TFVC has no index, so staged makes no difference.
+    /// </summary>
+    public async Task<string> Diff(string path, bool staged = true, CancellationToken cancellationToken = default)
+    {
+        if (path.StartsWith("$/", StringComparison.Ordinal))
+        {
+            var workspaceVersion = (await Run<IncomingChangesResult>(["incoming", LocalWorkspacePath], null, cancellationToken)).WorkspaceVersion;
+            return UnifiedDiff(await Content(path, workspaceVersion, cancellationToken), $"{path};C{workspaceVersion}", await Content(path, null, cancellationToken), path);
+        }
+        var change = (await ReadStatus(cancellationToken)).Changes.FirstOrDefault(c => string.Equals(RelativePath(c.LocalItem), RelativePath(path), StringComparison.OrdinalIgnoreCase));
+        if (change == null) return string.Empty;
+        var local = change.IsDelete || !File.Exists(change.LocalItem) ? null : await File.ReadAllBytesAsync(change.LocalItem, cancellationToken);
+        return UnifiedDiff(change.IsAdd ? null : await Content(change.ServerItem, change.Version, cancellationToken), $"{change.ServerItem};C{change.Version}", local, change.LocalItem);
+    }
 
-    public Task<string> Diff(string path, bool staged = true, CancellationToken cancellationToken = default) => throw NoHelperVerb();
-    public IAsyncEnumerable<VcsItem> GetHistory(string path, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public IAsyncEnumerable<VcsItem> GetHistory(string path, DateTime? fromDate, DateTime? toDate, string? author, int skip, int take, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public IAsyncEnumerable<VcsItem> GetVcsItems(string[] paths, CancellationToken cancellationToken = default) => throw NoHelperVerb();
-    public IAsyncEnumerable<VcsItem> GetVersionedItems(VersionSpec from, VersionSpec? to, IList<LinkItem> itemFilter, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public IAsyncEnumerable<RevisionDetail> GetRevisionDetails(string[] paths, VersionSpec version, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task WriteVersionControlEntry(string version, string path, string filePath, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task WriteLatestVersionControlEntry(string path, string filePath, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task WriteVersionControlConflictFiles(VersionControlConflict conflict) => throw NoHelperVerb();
-    public Task<IReadOnlySet<string>> GetPathsExistingAtVersion(IReadOnlyCollection<string> paths, string version, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<string?> GetLatestNonDeletedVersion(string path, string? fromVersion, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<IReadOnlyDictionary<string, PathLatestInfo>> ResolveLatestNonDeletedForPathsAsync(IReadOnlyCollection<string> paths, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<List<VersionControlStatusEntry>> GetChangesetEntriesAsync(int changesetId, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<List<RevisionDetail>> GetChangesetFilesAsync(int changesetId, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<string> DiffChangesetFileAsync(string serverPath, int changesetId, CancellationToken cancellationToken) => throw NoHelperVerb();
-    public Task<List<string>> ListServerProjectsAsync(CancellationToken cancellationToken) => throw NoHelperVerb();
+    /// <summary>
+    /// One item per changeset that changed the path (local or server), newest first, with how it changed it.
+    /// </summary>
+    public async IAsyncEnumerable<VcsItem> GetHistory(string path, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var serverPath = ServerItem(path);
+        foreach (var item in (await Changesets(serverPath, Criteria("$top", int.MaxValue), cancellationToken)).Select(ToVcsItem))
+        {
+            item.Path = GetRelativePathFromRemotePath(serverPath);
+            item.ChangeKind = (await Changes(int.Parse(item.CommitId), cancellationToken)).FirstOrDefault(c => string.Equals(c.Path, serverPath, StringComparison.OrdinalIgnoreCase)).Kind;
+            yield return item;
+        }
+    }
+
+    /// <summary>
+    /// A page of the changesets that changed anything under the path, newest first, narrowed to the dates and author given.
+    /// </summary>
+    public async IAsyncEnumerable<VcsItem> GetHistory(string path, DateTime? fromDate, DateTime? toDate, string? author, int skip, int take, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var criteria = Criteria("searchCriteria.fromDate", fromDate) + Criteria("searchCriteria.toDate", toDate) + Criteria("searchCriteria.author", author) + Criteria("$skip", skip) + Criteria("$top", take);
+        foreach (var changeset in await Changesets(ServerItem(path), criteria, cancellationToken))
+            yield return ToVcsItem(changeset);
+    }
+
+    /// <summary>
+    /// Each file under the paths at the latest version, with the changeset that last changed it.
+    /// </summary>
+    public async IAsyncEnumerable<VcsItem> GetVcsItems(string[] paths, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        foreach (var path in paths)
+        foreach (var item in Values(await Json($"tfvc/items?scopePath={Uri.EscapeDataString(ServerItem(path))}&recursionLevel=Full", cancellationToken, true)))
+        {
+            var changeset = (string)item["version"]!;
+            yield return new VcsItem { Path = GetRelativePathFromRemotePath((string)item["path"]!), IsFile = true, CommitId = changeset, Id = changeset, CommitShortId = changeset, CheckinDateTime = Date(item["changeDate"]) };
+        }
+    }
+
+    /// <summary>
+    /// The files changed by the changesets of a range, one item per file and changeset, oldest first: by date, by
+    /// changeset (a commit is a changeset here) from..to (the latest when to is off), or the changesets whose comment
+    /// names the task. Narrowed to the filter's paths when it has any.
+    /// </summary>
+    public async IAsyncEnumerable<VcsItem> GetVersionedItems(VersionSpec from, VersionSpec? to, IList<LinkItem> itemFilter, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var paths = itemFilter.Select(f => f.Path).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var end = to is { IsEnabled: true } ? to : null;
+        var criteria = from.Option switch
+        {
+            VersionOption.DATE => Criteria("searchCriteria.fromDate", from.DateTime) + Criteria("searchCriteria.toDate", end?.DateTime),
+            VersionOption.CHANGESET or VersionOption.COMMIT => Criteria("searchCriteria.fromId", from.ChangesetId?.ToString() ?? from.Commit) + Criteria("searchCriteria.toId", end?.ChangesetId?.ToString() ?? end?.Commit),
+            VersionOption.TASKID => string.Empty,
+            _ => throw new NotSupportedException($"TFVC reads here have no {from.Option} versions.")
+        };
+        var changesets = await Changesets(ServerRoot, criteria + Criteria("$top", int.MaxValue), cancellationToken);
+        foreach (var changeset in Enumerable.Reverse(changesets))
+        {
+            if (from.Option == VersionOption.TASKID && ((string?)changeset["comment"])?.Contains(from.TaskId!, StringComparison.Ordinal) != true) continue;
+            foreach (var change in await Changes((int)changeset["changesetId"]!, cancellationToken))
+            {
+                var item = ToVcsItem(changeset);
+                (item.Path, item.ChangeKind) = (GetRelativePathFromRemotePath(change.Path), change.Kind);
+                if (paths.Count == 0 || paths.Contains(item.Path)) yield return item;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The server paths under the given paths that the version's changeset changed, with that changeset and its date.
+    /// </summary>
+    public async IAsyncEnumerable<RevisionDetail> GetRevisionDetails(string[] paths, VersionSpec version, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var folders = paths.Select(ServerItem).ToList();
+        foreach (var file in await GetChangesetFilesAsync(version.ChangesetId.GetValueOrDefault(), cancellationToken))
+            if (folders.Any(f => string.Equals(file.Path, f, StringComparison.OrdinalIgnoreCase) || file.Path.StartsWith(f.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)))
+                yield return file;
+    }
+
+    /// <summary>
+    /// Writes the file as it is at the changeset (the latest version when the version is no changeset number) to filePath.
+    /// </summary>
+    public async Task WriteVersionControlEntry(string version, string path, string filePath, CancellationToken cancellationToken)
+    {
+        var content = await Content(ServerItem(path), ChangesetNumber(version), cancellationToken) ?? throw new FileNotFoundException($"{path} does not exist at version {version}", path);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
+        await File.WriteAllBytesAsync(filePath, content, cancellationToken);
+    }
+
+    public Task WriteLatestVersionControlEntry(string path, string filePath, CancellationToken cancellationToken) =>
+        WriteVersionControlEntry(string.Empty, path, filePath, cancellationToken);
+
+    /// <summary>
+    /// Writes beside the conflicted file name.base.ext and name.theirs.ext (the server versions the conflict names) and
+    /// name.ours.ext (the workspace's own text).
+    /// </summary>
+    public async Task WriteVersionControlConflictFiles(VersionControlConflict conflict)
+    {
+        var local = FullPath(conflict.FilePath);
+        string Beside(string stage) => Path.Combine(Path.GetDirectoryName(local)!, $"{Path.GetFileNameWithoutExtension(local)}.{stage}{Path.GetExtension(local)}");
+        var serverPath = GetRemoteItemForLocalItem(local);
+        await File.WriteAllBytesAsync(Beside("base"), await Content(serverPath, ChangesetNumber(conflict.AncestorIndexEntry?.Id), CancellationToken.None) ?? []);
+        await File.WriteAllBytesAsync(Beside("theirs"), await Content(serverPath, ChangesetNumber(conflict.TheirsIndexEntry?.Id), CancellationToken.None) ?? []);
+        await File.WriteAllBytesAsync(Beside("ours"), File.Exists(local) ? await File.ReadAllBytesAsync(local) : []);
+    }
+
+    /// <summary>
+    /// The paths (as given) that exist at the changeset.
+    /// </summary>
+    public async Task<IReadOnlySet<string>> GetPathsExistingAtVersion(IReadOnlyCollection<string> paths, string version, CancellationToken cancellationToken)
+    {
+        var existing = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var path in paths)
+            if (await Item(ServerItem(path), ChangesetNumber(version), cancellationToken) != null) existing.Add(path);
+        return existing;
+    }
+
+    /// <summary>
+    /// The newest changeset, at or before fromVersion (else the latest), in which the path exists.
+    /// </summary>
+    public async Task<string?> GetLatestNonDeletedVersion(string path, string? fromVersion, CancellationToken cancellationToken) =>
+        (await LatestNonDeleted(path, ChangesetNumber(fromVersion), cancellationToken))?.LatestNonDeletedVersion;
+
+    public async Task<IReadOnlyDictionary<string, PathLatestInfo>> ResolveLatestNonDeletedForPathsAsync(IReadOnlyCollection<string> paths, CancellationToken cancellationToken)
+    {
+        var result = new Dictionary<string, PathLatestInfo>(StringComparer.Ordinal);
+        foreach (var path in paths)
+            if (await LatestNonDeleted(path, null, cancellationToken) is { } info) result[path] = info;
+        return result;
+    }
+
+    /// <summary>
+    /// The files the changeset changed, relative to the workspace where they lie under it.
+    /// </summary>
+    public async Task<List<VersionControlStatusEntry>> GetChangesetEntriesAsync(int changesetId, CancellationToken cancellationToken) =>
+        (await Changes(changesetId, cancellationToken)).Select(c => new VersionControlStatusEntry(GetRelativePathFromRemotePath(c.Path)) { ChangeKind = c.Kind }).ToList();
+
+    /// <summary>
+    /// The server paths the changeset changed, each with the changeset and its date.
+    /// </summary>
+    public async Task<List<RevisionDetail>> GetChangesetFilesAsync(int changesetId, CancellationToken cancellationToken)
+    {
+        var changeset = await Changeset(changesetId.ToString(), cancellationToken);
+        return (await Changes(changesetId, cancellationToken)).Select(c => new RevisionDetail(c.Path, changeset.CommitId, changeset.CheckinDateTime)).ToList();
+    }
+
+    /// <summary>
+    /// The change the changeset made to the file: its version before the changeset against its version in it.
+    /// </summary>
+    public async Task<string> DiffChangesetFileAsync(string serverPath, int changesetId, CancellationToken cancellationToken) =>
+        UnifiedDiff(await Content(serverPath, changesetId - 1, cancellationToken), $"{serverPath};C{changesetId - 1}",
+            await Content(serverPath, changesetId, cancellationToken), $"{serverPath};C{changesetId}");
+
+    /// <summary>
+    /// The team projects of the collection, as their version control folders ($/Name).
+    /// </summary>
+    public async Task<List<string>> ListServerProjectsAsync(CancellationToken cancellationToken) =>
+        Values(await Json("projects", cancellationToken)).Select(p => "$/" + (string)p["name"]!).ToList();
+
+    /// <summary>
+    /// The path at the newest changeset, at or before the version (else the latest), in which it exists; when it is
+    /// deleted there, its version before the deleting changeset, which becomes DeletedAtVersion. Null when it never existed.
+    /// </summary>
+    private async Task<PathLatestInfo?> LatestNonDeleted(string path, int? version, CancellationToken cancellationToken)
+    {
+        var serverPath = ServerItem(path);
+        var item = await Item(serverPath, version, cancellationToken);
+        string? deletedAt = null;
+        if (item == null)
+        {
+            deletedAt = (string?)(await Changesets(serverPath, Criteria("searchCriteria.toId", version) + Criteria("$top", 1), cancellationToken)).FirstOrDefault()?["changesetId"];
+            if (deletedAt == null) return null;
+            item = await Item(serverPath, int.Parse(deletedAt) - 1, cancellationToken);
+            if (item == null) return null;
+        }
+        return new PathLatestInfo(path, (string)item["version"]!, Date(item["changeDate"])) { DeletedAtVersion = deletedAt };
+    }
+
+    private string ServerItem(string path) => path.StartsWith("$/", StringComparison.Ordinal) ? path : GetRemoteItemForLocalItem(path);
+
+    private static int? ChangesetNumber(string? version) => int.TryParse(version, out var changeset) ? changeset : null;
+
+    private static string Criteria(string name, object? value) =>
+        value == null ? string.Empty : $"&{name}={Uri.EscapeDataString(value is DateTime date ? date.ToUniversalTime().ToString("o") : value.ToString()!)}";
+
+    // The changesets under the server path, newest first (the server gives 100 unless $top says otherwise).
+    private async Task<List<JToken>> Changesets(string serverPath, string criteria, CancellationToken cancellationToken) =>
+        Values(await Json($"tfvc/changesets?searchCriteria.itemPath={Uri.EscapeDataString(serverPath)}{criteria}", cancellationToken)).ToList();
+
+    private async Task<VcsItem> Changeset(string changesetId, CancellationToken cancellationToken) =>
+        ToVcsItem((await Json($"tfvc/changesets/{changesetId}", cancellationToken))!);
+
+    private static VcsItem ToVcsItem(JToken changeset)
+    {
+        var id = (string)changeset["changesetId"]!;
+        var author = (string?)changeset["author"]?["displayName"] ?? string.Empty;
+        var comment = (string?)changeset["comment"] ?? string.Empty;
+        return new VcsItem { CommitId = id, CommitShortId = id, UserName = author, Author = author, Comments = comment, Message = comment, CheckinDateTime = Date(changeset["createdDate"]) };
+    }
+
+    private async Task<List<(string Path, VersionControlChangeKind Kind)>> Changes(int changesetId, CancellationToken cancellationToken) =>
+        Values(await Json($"tfvc/changesets/{changesetId}/changes?$top={int.MaxValue}", cancellationToken)).Select(c => ((string)c["item"]!["path"]!, Kind((string)c["changeType"]!))).ToList();
+
+    // changeType lists the kinds of the change, as "add, edit, encoding".
+    private static VersionControlChangeKind Kind(string changeType)
+    {
+        var kinds = changeType.Split(',', StringSplitOptions.TrimEntries);
+        return kinds.Contains("delete") ? VersionControlChangeKind.Delete
+            : kinds.Contains("add") ? VersionControlChangeKind.Added
+            : kinds.Contains("rename") ? VersionControlChangeKind.Renamed
+            : VersionControlChangeKind.Modified;
+    }
+
+    // The item at the changeset (the latest when null); null when it does not exist there.
+    private Task<JToken?> Item(string serverPath, int? changeset, CancellationToken cancellationToken) =>
+        Json($"tfvc/items?path={Uri.EscapeDataString(serverPath)}{Version(changeset)}", cancellationToken, true);
+
+    private async Task<byte[]?> Content(string serverPath, int? changeset, CancellationToken cancellationToken) =>
+        await Get($"tfvc/items?path={Uri.EscapeDataString(serverPath)}{Version(changeset)}&download=true", "application/octet-stream", cancellationToken);
+
+    private static string Version(int? changeset) =>
+        changeset == null ? string.Empty : $"&versionDescriptor.versionType=changeset&versionDescriptor.version={changeset}";
+
+    private static string UnifiedDiff(byte[]? oldContent, string oldName, byte[]? newContent, string newName) =>
+        UnidiffRenderer.GenerateUnidiff(Encoding.UTF8.GetString(oldContent ?? []), Encoding.UTF8.GetString(newContent ?? []), oldName, newName, false);
+
+    private static DateTime Date(JToken? date) => ((DateTime)date!).ToLocalTime();
+
+    private static IEnumerable<JToken> Values(JToken? list) => list?["value"] as JArray ?? [];
+
+    /// <summary>
+    /// Reads a REST resource of the collection as JSON; a resource that is not found throws, or is null when missing is allowed.
+    /// </summary>
+    private async Task<JToken?> Json(string resource, CancellationToken cancellationToken, bool missingAllowed = false)
+    {
+        var body = await Get(resource, "application/json", cancellationToken);
+        if (body == null && !missingAllowed) throw new EldeTiaException($"{_collectionUrl}/_apis/{resource} was not found.");
+        return body == null ? null : JToken.Parse(Encoding.UTF8.GetString(body));
+    }
+
+    // The body of a GET on the collection's REST API; null when the resource is not found (404).
+    private async Task<byte[]?> Get(string resource, string accept, CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{_collectionUrl}/_apis/{resource}{(resource.Contains('?') ? '&' : '?')}{ApiVersion}");
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(accept));
+        try
+        {
+            using var response = await _httpClient.SendAsync(request, cancellationToken);
+            var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
+            if (response.IsSuccessStatusCode) return body;
+            if (response.StatusCode == HttpStatusCode.NotFound) return null;
+            throw new EldeTiaException(response.StatusCode == HttpStatusCode.Unauthorized
+                ? $"The collection {_collectionUrl} refused the credentials (401 Unauthorized): check the personal access token."
+                : $"The collection {_collectionUrl} answered {(int)response.StatusCode} {response.ReasonPhrase}: {Encoding.UTF8.GetString(body)}");
+        }
+        catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or NotSupportedException)
+        {
+            throw new EldeTiaException($"Cannot reach the collection {_collectionUrl}: {ex.Message}", ex);
+        }
+    }
 
     private void Publish(VersionControlEventType eventType) =>
         _eventAggregator?.PublishOnCurrentThread(new VersionControlEvent(eventType, WorkspaceName));

@@ -46,6 +46,9 @@ public class Workspace
         });
     }
 
+    public string GetServerItemForLocalItem(string localItem) =>
+        Run(false, (_, w, _) => w.ToServer(localItem) ?? throw new InvalidOperationException($"There is no working folder mapping for {localItem}."));
+
     public PendingChange[] GetPendingChanges() => Run(false, (_, w, _) => w.Pending.Select(p => ToPendingChange(w, p)).ToArray());
 
     public PendingChange[] GetPendingChanges(ItemSpec[] items) =>

@@ -118,6 +118,7 @@ namespace EldeTia.TfvcHelper.Commands
                     WorkspaceName = ws.Name,
                     WorkspaceOwner = ws.OwnerName,
                     ServerUri = wsInfo.ServerUri.ToString(),
+                    ServerPath = ws.GetServerItemForLocalItem(workspacePath),
                     Changes = changes
                 };
 

@@ -11,6 +11,10 @@ namespace EldeTia.TfvcHelper.Models
         public string WorkspaceName { get; set; } = string.Empty;
         public string WorkspaceOwner { get; set; } = string.Empty;
         public string ServerUri { get; set; } = string.Empty;
+        /// <summary>
+        /// The server folder the workspace path is mapped to.
+        /// </summary>
+        public string ServerPath { get; set; } = string.Empty;
         public List<PendingChangeInfo> Changes { get; set; } = new List<PendingChangeInfo>();
     }
 
