@@ -53,7 +53,15 @@ public partial class GitClient
 
          foreach (var vcsItem in versionRecord.PathDictionary.Select(path => new VcsItem(path.Key, path.Value)
          {
-            SourceCommit = versionRecord.Hash
+            SourceCommit = versionRecord.Hash,
+            CommitId = versionRecord.CommitId,
+            Id = versionRecord.Id,
+            CommitShortId = versionRecord.CommitShortId ?? string.Empty,
+            UserName = versionRecord.Committer,
+            Author = versionRecord.Committer,
+            CheckinDateTime = versionRecord.CheckinDateTime,
+            Comments = versionRecord.Comments,
+            Message = versionRecord.Comments
          }))
          {
             yield return vcsItem;

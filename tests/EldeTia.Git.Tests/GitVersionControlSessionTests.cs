@@ -238,4 +238,20 @@ public class GitVersionControlSessionTests : IDisposable
         Assert.Equal((kept, null), (info["kept.sql"].LatestNonDeletedVersion, info["kept.sql"].DeletedAtVersion));
         Assert.Equal((gone, deletion), (info["gone.sql"].LatestNonDeletedVersion, info["gone.sql"].DeletedAtVersion));
     }
+
+    [Fact]
+    public async Task History_items_carry_each_commit_with_its_author_date_and_message()
+    {
+        var a = _repos.Clone("a");
+        var first = await GitRepos.CommitFile(a, "one.sql", "select 1;", "first");
+        var second = await GitRepos.CommitFile(a, "one.sql", "select 2;", "second");
+
+        var history = await All(a.GetHistory("one.sql", None));
+
+        Assert.Equal([(second, "second"), (first, "first")], history.Select(i => (i.CommitId, i.Message)));
+        Assert.All(history, i => Assert.Equal("a@example.test", i.Author));
+        Assert.StartsWith(history[0].CommitShortId, second);
+        Assert.True(history[0].CheckinDateTime > DateTime.Now.AddMinutes(-5));
+        Assert.Equal("one.sql", Assert.Single(await All(a.GetEntriesForCommit(history[0].CommitId, None))).FilePath);
+    }
 }

@@ -373,7 +373,7 @@ public sealed class ActiveTaskService :
                 return;
             }
 
-            var localBranches = await gitSession.GetBranches(false, true);
+            var localBranches = await gitSession.GetBranches(getLocalBranches: true, getRemoteBranches: false);
             // Ordinal set: a row whose key differs from a local branch only by case is pruned.
             var localNames = new HashSet<string>(localBranches.Select(b => b.BranchName), StringComparer.Ordinal);
 

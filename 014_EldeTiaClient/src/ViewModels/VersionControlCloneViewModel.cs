@@ -297,8 +297,8 @@ public class VersionControlCloneViewModel : ViewModelBase
                 await CreateTfvcWorkspaceAsync(cancellationToken);
             }
 
-            // DialogResult is set to OK only by CreateTfvcWorkspaceAsync. After a Git clone it
-            // stays at its current value, so the dialog does not close here on the Git path.
+            // DialogResult is set to OK by CloneGitAsync and CreateTfvcWorkspaceAsync once they
+            // succeed.
             if (DialogResult == DialogResult.OK)
             {
                 await Close(true);
@@ -348,6 +348,9 @@ public class VersionControlCloneViewModel : ViewModelBase
             // OnCloneExecute's handler and is not caught here.
             await git.Clone(GitUrl, LocalDirectory, SelectedGitBranch!, cancellationToken, msg => StatusMessage = msg, err => _logger.LogWarning("Git clone stderr: {Error}", err));
         }
+
+        ResultWorkspacePath = LocalDirectory;
+        DialogResult = DialogResult.OK;
     }
 
     private async Task CreateTfvcWorkspaceAsync(CancellationToken cancellationToken)
