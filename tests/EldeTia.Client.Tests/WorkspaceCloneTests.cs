@@ -3,6 +3,7 @@ using System.Reactive.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
@@ -37,18 +38,21 @@ public class WorkspaceCloneTests
         var picker = new WorkspaceSelectionViewModel(services.GetRequiredService<IPreferencesService>(), services.GetRequiredService<IWorkspaceService>(),
             services.GetRequiredService<IVersionControlSessionService>(), services.GetRequiredService<IEventAggregatorService>());
         var run = picker.CloneCommand.Execute().ToTask();
-        while (owner.OwnedWindows.Count == 0)
+        while (owner.OwnedWindows.Count == 0 || !owner.OwnedWindows[0].IsLoaded)
+        {
             await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
         var dialog = Assert.IsType<VersionControlCloneWindow>(owner.OwnedWindows[0]);
         var clone = Assert.IsType<VersionControlCloneViewModel>(dialog.DataContext);
         clone.GitUrl = "file://" + Path.Combine(root, "remote.git");
         clone.LocalDirectory = Path.Combine(root, "cloned");
         await clone.LoadGitBranchesCommand.Execute().ToTask();
-        await clone.CloneCommand.Execute().ToTask();
-        // Closed here as the window's close button would, where the view model has not closed it.
-        if (dialog.IsVisible)
-            dialog.Close();
+        // The dialog closes itself once the clone is made.
+        clone.CloneCommand.Execute().Subscribe();
         await run;
+
+        Assert.False(dialog.IsVisible);
 
         Assert.Equal(clone.LocalDirectory, picker.WorkspacePath);
         Assert.True(picker.WorkspaceConfirmed);

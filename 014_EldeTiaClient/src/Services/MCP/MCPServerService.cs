@@ -107,7 +107,77 @@ public sealed class MCPServerService : IMCPServerService,
                 options.ListenLocalhost(port);
             });
 
-            AddMcpServices(builder.Services);
+            // ConnectionTools is registered whatever the category settings are; the other tool
+            // groups depend on the flags below.
+            var mcpBuilder = builder.Services
+                .AddMcpServer()
+                .WithHttpTransport(opt => opt.IdleTimeout = SessionIdleTimeout)
+                .WithTools<ConnectionTools>();
+
+            // The session migration handler persists MCP sessions through the app's LiteDB service.
+            var liteDbService = _appServiceProvider.GetService<ILiteDbService>()
+                ?? throw new InvalidOperationException(
+                    "MCP cannot start: ILiteDbService is not registered in the application's DI container. " +
+                    "Required for MCP session persistence.");
+            // The MCP host has its own service container, so anything the tools or handlers need
+            // must be registered into it here; the application's container is not consulted at
+            // request time.
+            builder.Services.AddSingleton<ModelContextProtocol.AspNetCore.ISessionMigrationHandler>(
+                new LiteDbMcpSessionMigrationHandler(liteDbService, SessionIdleTimeout));
+
+            // Each enabled category adds its tool classes; a disabled category leaves its tools
+            // unregistered, so clients cannot call them at all. Keep this mapping in line with the
+            // categories listed in AllTools.
+            var categories = _workspaceUserSettingsService.Settings.Mcp.Categories;
+            if (categories.Components.Enabled)
+                mcpBuilder = mcpBuilder
+                    .WithTools<ComponentTools>()
+                    .WithTools<ComparisonTools>()
+                    .WithTools<DependencyTools>()
+                    .WithTools<MetadataTools>();
+            if (categories.ComponentAuthoring.Enabled)
+                mcpBuilder = mcpBuilder
+                    .WithTools<ExtractionTools>()
+                    .WithTools<ManagementTools>()
+                    .WithTools<DraftTools>()
+                    .WithTools<BasketTools>();
+            if (categories.DatabaseAccess.Enabled)
+                mcpBuilder = mcpBuilder.WithTools<DatabaseTools>();
+            if (categories.Deployment.Enabled)
+                mcpBuilder = mcpBuilder
+                    .WithTools<ExecutionTools>()
+                    .WithTools<ReversalScriptTools>()
+                    .WithTools<DeploymentFileTools>();
+            if (categories.Templates.Enabled)
+                mcpBuilder = mcpBuilder.WithTools<TemplateTools>();
+            if (categories.TaskTracking.Enabled)
+                mcpBuilder = mcpBuilder
+                    .WithTools<TaskTrackingCapabilitiesTools>()
+                    .WithTools<TaskTrackingMetadataTools>()
+                    .WithTools<TaskTrackingCrudTools>()
+                    .WithTools<TaskTrackingWorkflowTools>();
+
+            builder.Services.AddSingleton<IPreferencesService>(_preferencesService);
+            // WithTools does not put the tool types themselves in the container; ReversalScriptTools
+            // takes DeploymentFileTools in its constructor, so it is registered here.
+            builder.Services.AddSingleton<DeploymentFileTools>();
+            // Throws if any required application service is missing, which the general catch turns
+            // into a failed result with Error status.
+            RegisterEldeTiaServices(builder.Services);
+
+            var databaseService = _appServiceProvider.GetService<IDatabaseService>();
+            var workspaceUserSettingsService = _appServiceProvider.GetService<IWorkspaceUserSettingsService>();
+            // The session manager is created per start and disposed on stop, so each running host
+            // gets a fresh one.
+            _sessionManager = new MCPSessionManager(databaseService, workspaceUserSettingsService);
+            builder.Services.AddSingleton(_sessionManager);
+            // The settings service is only registered when resolved; a null instance cannot be
+            // passed to AddSingleton.
+            if (workspaceUserSettingsService != null)
+                builder.Services.AddSingleton(workspaceUserSettingsService);
+            // Registering this instance lets the activity middleware call back into
+            // UpdateActiveRequestCount on the same object that owns the subjects.
+            builder.Services.AddSingleton(this);
 
             var app = builder.Build();
             // Middleware runs in registration order: the loopback check first, then the API key,
@@ -386,84 +456,6 @@ public sealed class MCPServerService : IMCPServerService,
                 cts.Dispose();
             }
         }, TaskScheduler.Default);
-    }
-
-    /// <summary>
-    /// Adds the MCP server, its tool types and the services they take to the MCP host's container.
-    /// </summary>
-    internal void AddMcpServices(IServiceCollection services)
-    {
-        // ConnectionTools is registered whatever the category settings are; the other tool
-        // groups depend on the flags below.
-        var mcpBuilder = services
-            .AddMcpServer()
-            .WithHttpTransport(opt => opt.IdleTimeout = SessionIdleTimeout)
-            .WithTools<ConnectionTools>();
-
-        // The session migration handler persists MCP sessions through the app's LiteDB service.
-        var liteDbService = _appServiceProvider.GetService<ILiteDbService>()
-            ?? throw new InvalidOperationException(
-                "MCP cannot start: ILiteDbService is not registered in the application's DI container. " +
-                "Required for MCP session persistence.");
-        // The MCP host has its own service container, so anything the tools or handlers need
-        // must be registered into it here; the application's container is not consulted at
-        // request time.
-        services.AddSingleton<ModelContextProtocol.AspNetCore.ISessionMigrationHandler>(
-            new LiteDbMcpSessionMigrationHandler(liteDbService, SessionIdleTimeout));
-
-        // Each enabled category adds its tool classes; a disabled category leaves its tools
-        // unregistered, so clients cannot call them at all. Keep this mapping in line with the
-        // categories listed in AllTools.
-        var categories = _workspaceUserSettingsService.Settings.Mcp.Categories;
-        if (categories.Components.Enabled)
-            mcpBuilder = mcpBuilder
-                .WithTools<ComponentTools>()
-                .WithTools<ComparisonTools>()
-                .WithTools<DependencyTools>()
-                .WithTools<MetadataTools>();
-        if (categories.ComponentAuthoring.Enabled)
-            mcpBuilder = mcpBuilder
-                .WithTools<ExtractionTools>()
-                .WithTools<ManagementTools>()
-                .WithTools<DraftTools>()
-                .WithTools<BasketTools>();
-        if (categories.DatabaseAccess.Enabled)
-            mcpBuilder = mcpBuilder.WithTools<DatabaseTools>();
-        if (categories.Deployment.Enabled)
-            mcpBuilder = mcpBuilder
-                .WithTools<ExecutionTools>()
-                .WithTools<ReversalScriptTools>()
-                .WithTools<DeploymentFileTools>();
-        if (categories.Templates.Enabled)
-            mcpBuilder = mcpBuilder.WithTools<TemplateTools>();
-        if (categories.TaskTracking.Enabled)
-            mcpBuilder = mcpBuilder
-                .WithTools<TaskTrackingCapabilitiesTools>()
-                .WithTools<TaskTrackingMetadataTools>()
-                .WithTools<TaskTrackingCrudTools>()
-                .WithTools<TaskTrackingWorkflowTools>();
-
-        services.AddSingleton<IPreferencesService>(_preferencesService);
-        // WithTools does not put the tool types themselves in the container; ReversalScriptTools
-        // takes DeploymentFileTools in its constructor, so it is registered here.
-        services.AddSingleton<DeploymentFileTools>();
-        // Throws if any required application service is missing, which the general catch turns
-        // into a failed result with Error status.
-        RegisterEldeTiaServices(services);
-
-        var databaseService = _appServiceProvider.GetService<IDatabaseService>();
-        var workspaceUserSettingsService = _appServiceProvider.GetService<IWorkspaceUserSettingsService>();
-        // The session manager is created per start and disposed on stop, so each running host
-        // gets a fresh one.
-        _sessionManager = new MCPSessionManager(databaseService, workspaceUserSettingsService);
-        services.AddSingleton(_sessionManager);
-        // The settings service is only registered when resolved; a null instance cannot be
-        // passed to AddSingleton.
-        if (workspaceUserSettingsService != null)
-            services.AddSingleton(workspaceUserSettingsService);
-        // Registering this instance lets the activity middleware call back into
-        // UpdateActiveRequestCount on the same object that owns the subjects.
-        services.AddSingleton(this);
     }
 
     /// <summary>
