@@ -173,15 +173,15 @@ public partial class GitForWindows
                     {
                         // Now add files and their change types.
                         var vcChangeType = part.Trim(['\n', '\t', ' ']);
-                        // A one-character token is taken as a change code only when no code is
-                        // pending, so a one-character file name right after a code is stored as a
-                        // path.
-                        if (vcChangeType.Length == 1 && currentChangeType == null) // This is a change type.
+                        // A one-character token, or a letter with a similarity score (R100,
+                        // C075), is taken as a change code only when no code is pending, so such
+                        // a file name right after a code is stored as a path.
+                        if (vcChangeType.Length > 0 && vcChangeType[1..].All(char.IsAsciiDigit) && currentChangeType == null) // This is a change type.
                         {
                             // An unknown letter becomes None instead of staying null, so the next
                             // token is still read as the path for this code.
                             currentChangeType = VersionControlChangeKind.None;
-                            switch (vcChangeType)
+                            switch (vcChangeType[..1])
                             {
                                 case "A":
                                     currentChangeType = VersionControlChangeKind.Added;

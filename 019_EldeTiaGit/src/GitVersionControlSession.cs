@@ -514,7 +514,8 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
 
     public async Task RevertFileChanges(string[] paths, CancellationToken cancellationToken)
     {
-        await Run(cancellationToken, ["checkout", "HEAD", "--", .. paths]).ConfigureAwait(false);
+        // The paths are relative to the workspace's components folder, as the component tab gives them.
+        await Run(cancellationToken, ["checkout", "HEAD", "--", .. paths.Select(p => Path.Combine("components", p))]).ConfigureAwait(false);
         Publish(VersionControlEventType.Reverted, null, paths);
     }
 
@@ -546,13 +547,13 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     public IAsyncEnumerable<GitStashedItem> ListStashedItems(CancellationToken cancellationToken) => GitClient.GetStashedItems(cancellationToken);
 
     /// <summary>
-    /// Applies the stash and keeps it; conflicts throw GitMergeConflictException.
+    /// Applies the stash and drops it (git stash pop); conflicts throw GitMergeConflictException and keep the stash.
     /// </summary>
     public async Task ApplyStash(GitStashedItem item, CancellationToken cancellationToken)
     {
         try
         {
-            await Run(cancellationToken, "stash", "apply", StashName(item)).ConfigureAwait(false);
+            await Run(cancellationToken, "stash", "pop", StashName(item)).ConfigureAwait(false);
         }
         catch (CommandFailureException ex)
         {

@@ -1074,14 +1074,14 @@ public class VersionControlGitOutgoingViewModel
             // Revert files that are not new
             var restorePaths = SelectedUnstagedEntries
                 .OfType<VersionControlStatusEntry>()
-                .Where(x => x.FileStatus != VersionControlFileStatus.New)
+                .Where(x => x.FileStatus is not (VersionControlFileStatus.New or VersionControlFileStatus.FileAdded))
                 .Select(s => s.FilePath)
                 .ToArray();
 
             // Remove untracked files from the working tree
             var cleanPaths = SelectedUnstagedEntries
                 .OfType<VersionControlStatusEntry>()
-                .Where(x => x.FileStatus == VersionControlFileStatus.New)
+                .Where(x => x.FileStatus is VersionControlFileStatus.New or VersionControlFileStatus.FileAdded)
                 .Select(s => s.FilePath)
                 .ToArray();
 
