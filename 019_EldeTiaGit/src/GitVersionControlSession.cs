@@ -50,6 +50,10 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     private void Publish(VersionControlEventType eventType, string? context = null, IList<string>? paths = null) =>
         _eventAggregatorService.PublishOnBackgroundThread(new VersionControlEvent(eventType, context, paths));
 
+    // A "before" event is handled here, ahead of the git command that rewrites the working tree.
+    private void PublishBefore(VersionControlEventType eventType, IList<string>? paths = null) =>
+        _eventAggregatorService.PublishOnCurrentThread(new VersionControlEvent(eventType, null, paths));
+
     #region session
 
     public override async Task Validate()
@@ -94,6 +98,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     {
         await Run(cancellationToken, "fetch", "origin").ConfigureAwait(false);
         Publish(VersionControlEventType.FetchComplete);
+        Publish(VersionControlEventType.Updated);
     }
 
     /// <summary>
@@ -102,6 +107,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     /// </summary>
     public async Task Pull(CancellationToken cancellationToken)
     {
+        PublishBefore(VersionControlEventType.MergeStarted);
         try
         {
             await Run(cancellationToken, "pull", "--no-rebase", "--no-edit").ConfigureAwait(false);
@@ -114,6 +120,8 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
         finally
         {
             Publish(VersionControlEventType.Pull);
+            Publish(VersionControlEventType.MergeComplete);
+            Publish(VersionControlEventType.Updated);
         }
     }
 
@@ -273,13 +281,21 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
         else
             args.Add(local);
 
+        PublishBefore(VersionControlEventType.BranchChanging);
+        var switched = false;
         try
         {
             await Run(cancellationToken, [.. args]).ConfigureAwait(false);
+            switched = true;
         }
         catch (CommandFailureException ex) when (OverwrittenFiles(ex.StandardError) is { Count: > 0 } files)
         {
             throw new GitUncommittedChangesException($"Switching to {branch.BranchName} would overwrite local changes.", files);
+        }
+        finally
+        {
+            if (!switched)
+                Publish(VersionControlEventType.BranchChanged, "CheckoutFailed");
         }
 
         RaiseBranchChanged(new VersionControlBranch(local, false));
@@ -289,6 +305,8 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     {
         BranchChangedEvent?.Invoke(this, new BranchChangedEventArgs(branch));
         _eventAggregatorService.PublishOnBackgroundThread(new VersionControlBranchEvent(branch));
+        Publish(VersionControlEventType.BranchChanged);
+        Publish(VersionControlEventType.BranchSwitched);
     }
 
     /// <summary>
@@ -305,6 +323,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
             args.Add("--no-commit");
         args.Add(source.BranchName);
 
+        PublishBefore(VersionControlEventType.MergeStarted);
         try
         {
             await Run(cancellationToken, [.. args]).ConfigureAwait(false);
@@ -314,6 +333,11 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
             if (await HasMergePending().ConfigureAwait(false) && (await GetConflicts().ConfigureAwait(false)).Count > 0)
                 return new VersionControlMergeResult(null, true);
             throw;
+        }
+        finally
+        {
+            Publish(VersionControlEventType.MergeComplete);
+            Publish(VersionControlEventType.Updated);
         }
 
         var head = (await Read(cancellationToken, "rev-parse", "HEAD").ConfigureAwait(false)).Trim();
@@ -326,6 +350,7 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     {
         await Run(cancellationToken, "merge", "--abort").ConfigureAwait(false);
         Publish(VersionControlEventType.MergeComplete);
+        Publish(VersionControlEventType.Updated);
     }
 
     /// <summary>
@@ -457,6 +482,9 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     {
         var sha = (await Read(cancellationToken, "rev-parse", "HEAD").ConfigureAwait(false)).Trim();
         Publish(VersionControlEventType.Committed, sha);
+        var paths = (await Read(cancellationToken, "diff-tree", "--root", "--no-commit-id", "--name-only", "-r", "-z", sha).ConfigureAwait(false))
+            .Split('\0', StringSplitOptions.RemoveEmptyEntries);
+        Publish(VersionControlEventType.Commit, sha, paths);
         return sha;
     }
 
@@ -625,11 +653,25 @@ public class GitVersionControlSession : GitBaseSession, IVersionControlSession
     /// </summary>
     public async Task WriteVersionControlEntry(string version, string path, string filePath, CancellationToken cancellationToken)
     {
-        var blob = (await GitClient.ReadBlobs([new GitBlobRequest(version, RepositoryPath(path))], cancellationToken).ConfigureAwait(false))[0];
-        if (blob.Content == null)
-            throw new FileNotFoundException(blob.Problem, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
-        await File.WriteAllBytesAsync(filePath, blob.Content, cancellationToken).ConfigureAwait(false);
+        // Written over its own working file, the version is a checkout of that file.
+        var checkout = Path.GetFullPath(filePath) == Path.GetFullPath(Path.Combine(GitClient.WorkingDirectory, RepositoryPath(path)));
+        if (checkout)
+            PublishBefore(VersionControlEventType.CheckingOutChange, [path]);
+        try
+        {
+            var blob = (await GitClient.ReadBlobs([new GitBlobRequest(version, RepositoryPath(path))], cancellationToken).ConfigureAwait(false))[0];
+            if (blob.Content == null)
+                throw new FileNotFoundException(blob.Problem, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
+            await File.WriteAllBytesAsync(filePath, blob.Content, cancellationToken).ConfigureAwait(false);
+        }
+        catch when (checkout)
+        {
+            Publish(VersionControlEventType.CheckedOutChange, "CheckoutFailed", [path]);
+            throw;
+        }
+        if (checkout)
+            Publish(VersionControlEventType.CheckedOutChange, null, [path]);
     }
 
     public Task WriteLatestVersionControlEntry(string path, string filePath, CancellationToken cancellationToken) =>
