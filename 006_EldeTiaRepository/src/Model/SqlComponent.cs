@@ -22,9 +22,10 @@ public class SqlComponent : ISqlComponent
 
     /// <summary>
     /// The key folds category, file name and variant together, so the same file name in the other variant is another row.
+    /// Category and file name are joined by "_", trimmed and lower-cased, the form the client keys components and basket items by.
     /// </summary>
     public static string BuildId(string category, string fileName, bool isPersonal)
-        => (isPersonal ? "personal:" : string.Empty) + category + "/" + fileName;
+        => (isPersonal ? "personal:" : string.Empty) + (category + "_" + fileName).Trim().ToLowerInvariant();
 
     /// <summary>
     /// The file name the naming rules in force give a component name.

@@ -1,0 +1,55 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using EldeTia.Client.Services.Interfaces;
+using EldeTia.Client.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EldeTia.Client.Tests;
+
+public class BasketTests
+{
+    [AvaloniaFact]
+    public async Task Basket_ticks_in_a_category_tab_and_rows_in_the_basket_tab_follow_the_basket()
+    {
+        var (window, vm, _) = await TestApp.OpenMainWindowAsync(prepare: folder =>
+        {
+            File.WriteAllText(Path.Combine(folder, "templates", "Customer.xml"), """
+                <DataComponent Name="Customer" Category="Reference" Database="Sales" Schema="dbo" Version="1">
+                  <Table Id="1" Name="Customer"><Column Name="CustomerId" PrimaryKey="true" /></Table>
+                </DataComponent>
+                """);
+            var components = Directory.CreateDirectory(Path.Combine(folder, "components", "Reference")).FullName;
+            foreach (var name in new[] { "ACME", "GLOBEX", "INITECH" }) File.WriteAllText(Path.Combine(components, name + ".sql"), "select 1");
+        });
+        var basket = TestApp.Services.GetRequiredService<IBasketService>();
+        basket.BasketModel.BasketCollection.Clear();
+
+        Assert.Single(vm.DataComponents).Command!.Execute(null);
+        var tab = vm.ViewModels.OfType<ComponentViewModel>().Single();
+        await Until(() => tab.ComponentSource.Items.Count() == 3);
+        for (var i = 0; i < 3; i++) tab.ComponentSource.RowSelection!.Select(i);
+        tab.AddToBasketCommand.Execute().Subscribe();
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(tab.ComponentSource.Items, row => Assert.True(row.GetProperty<bool>("IsInBasket")));
+
+        vm.ShowBasketCommand.Execute().Subscribe();
+        var basketTab = vm.ViewModels.OfType<ComponentViewModel>().Single(t => t.IsBasketMode);
+        await Until(() => basketTab.ComponentSource.Items.Count() == 3);
+        basket.RemoveComponent("Reference", "GLOBEX.sql");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["ACME.sql", "INITECH.sql"], basketTab.ComponentSource.Items.Select(r => r.ProxiedObject.FileName).Order());
+        Assert.Equal([true, false, true], tab.ComponentSource.Items.OrderBy(r => r.ProxiedObject.FileName).Select(r => r.GetProperty<bool>("IsInBasket")));
+
+        basket.BasketModel.BasketCollection.Clear();
+        window.Close();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}
