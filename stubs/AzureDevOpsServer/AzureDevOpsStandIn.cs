@@ -105,6 +105,9 @@ public sealed class AzureDevOpsStandIn
                 ctx.Response.StatusCode = 401;
                 return;
             }
+            // The server's root URL answers as its default collection, the one served here.
+            if (ctx.Request.Path.StartsWithSegments("/_apis", StringComparison.OrdinalIgnoreCase))
+                ctx.Request.Path = "/" + ado.Collection + ctx.Request.Path;
             if (!ctx.Request.Path.StartsWithSegments("/" + ado.Collection, StringComparison.OrdinalIgnoreCase))
             {
                 ctx.Response.StatusCode = 404;
@@ -112,6 +115,7 @@ public sealed class AzureDevOpsStandIn
             }
             await next();
         });
+        app.UseRouting();
         ado.Map(app.MapGroup("/{collection}"));
         return app;
     }
