@@ -124,6 +124,7 @@ public class TfsVersionControlSession : IVersionControlSession
         if (!result.Success) throw new EldeTiaException(result.Message ?? $"Could not create a workspace at {localPath}");
         if (SamePath(localPath, LocalWorkspacePath)) _serverRoot = serverPath.TrimEnd('/');
         WorkspaceName = result.WorkspaceName;
+        Publish(VersionControlEventType.WorkspaceMapped);
         return result;
     }
 
@@ -160,19 +161,26 @@ public class TfsVersionControlSession : IVersionControlSession
         }
     }
 
-    public Task PendChanges(IEnumerable<PendChangeRequest> requests, CancellationToken cancellationToken) =>
-        Run<PendChangesResult>(["pend", LocalWorkspacePath], requests.Select(r => $"{r.Operation}:{FullPath(r.LocalPath)}"), cancellationToken);
+    public async Task PendChanges(IEnumerable<PendChangeRequest> requests, CancellationToken cancellationToken)
+    {
+        await Run<PendChangesResult>(["pend", LocalWorkspacePath], requests.Select(r => $"{r.Operation}:{FullPath(r.LocalPath)}"), cancellationToken);
+        Publish(VersionControlEventType.PendingChangesUpdated);
+    }
 
     /// <summary>
     /// Without an operation the helper picks add, edit or delete from what it finds on disk.
     /// </summary>
-    public Task PendChanges(IEnumerable<string> localPaths, CancellationToken cancellationToken) =>
-        Run<PendChangesResult>(["pend", LocalWorkspacePath], localPaths.Select(FullPath), cancellationToken);
+    public async Task PendChanges(IEnumerable<string> localPaths, CancellationToken cancellationToken)
+    {
+        await Run<PendChangesResult>(["pend", LocalWorkspacePath], localPaths.Select(FullPath), cancellationToken);
+        Publish(VersionControlEventType.PendingChangesUpdated);
+    }
 
     public async Task UndoPendingChanges(IEnumerable<string> localPaths, CancellationToken cancellationToken)
     {
         await Run<PendChangesResult>(["undo", LocalWorkspacePath], localPaths.Select(FullPath), cancellationToken);
         Publish(VersionControlEventType.UndoCompleted);
+        Publish(VersionControlEventType.PendingChangesUpdated);
     }
 
     /// <summary>
@@ -194,8 +202,13 @@ public class TfsVersionControlSession : IVersionControlSession
         var args = new List<string> { "checkin", LocalWorkspacePath, comment };
         var ids = string.Join(",", workItemIds);
         if (ids.Length > 0) args.Add(ids);
-        var result = await Run<CheckInOutput>(args, localPaths.Select(FullPath), cancellationToken);
+        var files = localPaths.ToList();
+        var result = await Run<CheckInOutput>(args, files.Select(FullPath), cancellationToken);
         Publish(VersionControlEventType.CheckinCompleted);
+        Publish(VersionControlEventType.CheckInCompleted, $"Changeset {result.ChangesetId}", files.Select(RelativePath).ToList());
+        Publish(VersionControlEventType.CheckedIn);
+        Publish(VersionControlEventType.ChangesetUpdated);
+        Publish(VersionControlEventType.CommitComplete);
         return result.ChangesetId;
     }
 
@@ -209,6 +222,8 @@ public class TfsVersionControlSession : IVersionControlSession
     {
         await Run<object>(["get-latest", LocalWorkspacePath], null, cancellationToken);
         Publish(VersionControlEventType.GetLatestComplete);
+        Publish(VersionControlEventType.ChangesetUpdated);
+        Publish(VersionControlEventType.Pull);
     }
 
     /// <summary>
@@ -249,7 +264,7 @@ public class TfsVersionControlSession : IVersionControlSession
     /// <summary>
     /// Merge keeps the text in the local file (written by the user) as the resolved content.
     /// </summary>
-    public Task ResolveConflict(VersionControlConflict conflict, ConflictResolution resolution, CancellationToken cancellationToken)
+    public async Task ResolveConflict(VersionControlConflict conflict, ConflictResolution resolution, CancellationToken cancellationToken)
     {
         var how = resolution switch
         {
@@ -257,7 +272,8 @@ public class TfsVersionControlSession : IVersionControlSession
             ConflictResolution.AcceptTheirs => "keep-theirs",
             _ => "accept-merge"
         };
-        return Run<ResolveOutput>(["resolve-conflict", LocalWorkspacePath, conflict.FilePath, how], null, cancellationToken);
+        await Run<ResolveOutput>(["resolve-conflict", LocalWorkspacePath, conflict.FilePath, how], null, cancellationToken);
+        Publish(VersionControlEventType.PendingChangesUpdated);
     }
 
     public string GetCommitUrl(string commitId) => $"{(ResolvedServerUri ?? _settings.ServerUrl)?.TrimEnd('/')}/_versionControl/changeset/{commitId}";
@@ -375,12 +391,25 @@ public class TfsVersionControlSession : IVersionControlSession
 
     /// <summary>
     /// Writes the file as it is at the changeset (the latest version when the version is no changeset number) to filePath.
+    /// A filePath in the workspace is a checkout of that version: CheckingOutChange before, CheckedOutChange after.
     /// </summary>
     public async Task WriteVersionControlEntry(string version, string path, string filePath, CancellationToken cancellationToken)
     {
-        var content = await Content(ServerItem(path), ChangesetNumber(version), cancellationToken) ?? throw new FileNotFoundException($"{path} does not exist at version {version}", path);
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
-        await File.WriteAllBytesAsync(filePath, content, cancellationToken);
+        List<string> checkedOut = [RelativePath(filePath)];
+        var checkout = !Path.IsPathRooted(checkedOut[0]) && !(checkedOut[0] + "/").StartsWith("../", StringComparison.Ordinal);
+        if (checkout) Publish(VersionControlEventType.CheckingOutChange, null, checkedOut);
+        try
+        {
+            var content = await Content(ServerItem(path), ChangesetNumber(version), cancellationToken) ?? throw new FileNotFoundException($"{path} does not exist at version {version}", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
+            await File.WriteAllBytesAsync(filePath, content, cancellationToken);
+        }
+        catch when (checkout)
+        {
+            Publish(VersionControlEventType.CheckedOutChange, "CheckoutFailed", checkedOut);
+            throw;
+        }
+        if (checkout) Publish(VersionControlEventType.CheckedOutChange, null, checkedOut);
     }
 
     public Task WriteLatestVersionControlEntry(string path, string filePath, CancellationToken cancellationToken) =>
@@ -555,8 +584,8 @@ public class TfsVersionControlSession : IVersionControlSession
         }
     }
 
-    private void Publish(VersionControlEventType eventType) =>
-        _eventAggregator?.PublishOnCurrentThread(new VersionControlEvent(eventType, WorkspaceName));
+    private void Publish(VersionControlEventType eventType, string? context = null, IList<string>? paths = null) =>
+        _eventAggregator?.PublishOnCurrentThread(new VersionControlEvent(eventType, context ?? WorkspaceName, paths));
 
     private string FullPath(string path) => Path.GetFullPath(Path.Combine(LocalWorkspacePath, path));
 
