@@ -36,7 +36,7 @@ public class BasketTests
         var basketTab = vm.ViewModels.OfType<ComponentViewModel>().Single(t => t.IsBasketMode);
         await Until(() => basketTab.ComponentSource.Items.Count() == 3);
         basket.RemoveComponent("Reference", "GLOBEX.sql");
-        Dispatcher.UIThread.RunJobs();
+        await Until(() => basketTab.ComponentSource.Items.Count() == 2);
         Assert.Equal(["ACME.sql", "INITECH.sql"], basketTab.ComponentSource.Items.Select(r => r.ProxiedObject.FileName).Order());
         Assert.Equal([true, false, true], tab.ComponentSource.Items.OrderBy(r => r.ProxiedObject.FileName).Select(r => r.GetProperty<bool>("IsInBasket")));
 
