@@ -26,7 +26,7 @@ public class BasketTests
 
         Assert.Single(vm.DataComponents).Command!.Execute(null);
         var tab = vm.ViewModels.OfType<ComponentViewModel>().Single();
-        await Until(() => tab.ComponentSource.Items.Count() == 3);
+        await TestApp.Until(() => tab.ComponentSource.Items.Count() == 3);
         for (var i = 0; i < 3; i++) tab.ComponentSource.RowSelection!.Select(i);
         tab.AddToBasketCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();
@@ -34,22 +34,13 @@ public class BasketTests
 
         vm.ShowBasketCommand.Execute().Subscribe();
         var basketTab = vm.ViewModels.OfType<ComponentViewModel>().Single(t => t.IsBasketMode);
-        await Until(() => basketTab.ComponentSource.Items.Count() == 3);
+        await TestApp.Until(() => basketTab.ComponentSource.Items.Count() == 3);
         basket.RemoveComponent("Reference", "GLOBEX.sql");
-        await Until(() => basketTab.ComponentSource.Items.Count() == 2);
+        await TestApp.Until(() => basketTab.ComponentSource.Items.Count() == 2);
         Assert.Equal(["ACME.sql", "INITECH.sql"], basketTab.ComponentSource.Items.Select(r => r.ProxiedObject.FileName).Order());
         Assert.Equal([true, false, true], tab.ComponentSource.Items.OrderBy(r => r.ProxiedObject.FileName).Select(r => r.GetProperty<bool>("IsInBasket")));
 
         basket.BasketModel.BasketCollection.Clear();
         window.Close();
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 100 && !done(); i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
     }
 }

@@ -22,16 +22,6 @@ namespace EldeTia.Client.Tests;
 // The Git screens driven through their own controls: what the views bind must reach the view models.
 public class GitScreensTests
 {
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
-
     private static string Git(string dir, params string[] args)
     {
         var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
@@ -85,7 +75,7 @@ public class GitScreensTests
 
     private static async Task<Window> DialogShown(Window main, Func<Window, bool> match)
     {
-        await Until(() => Dialog(main, match) != null);
+        await TestApp.Until(() => Dialog(main, match) != null);
         var dialog = Dialog(main, match)!;
         dialog.UpdateLayout();
         return dialog;
@@ -99,14 +89,14 @@ public class GitScreensTests
         File.WriteAllText(Path.Combine(folder, "b.sql"), "select 3;");
 
         ((ICommand)vm.ShowGitOutgoingCommand).Execute(null);
-        await Until(() => window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().Any());
+        await TestApp.Until(() => window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().Any());
         var view = window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().First();
         ListBox List(string name) => view.FindControl<ListBox>(name)!;
-        await Until(() => List("UnstagedListBox").ItemCount == 2);
+        await TestApp.Until(() => List("UnstagedListBox").ItemCount == 2);
         Assert.Equal(["a.sql", "b.sql"], List("UnstagedListBox").Items.Cast<VersionControlStatusEntry>().Select(e => e.FilePath).Order());
 
         Click(Button(view, "Stage All"));
-        await Until(() => List("StagedListBox").ItemCount == 2 && List("UnstagedListBox").ItemCount == 0);
+        await TestApp.Until(() => List("StagedListBox").ItemCount == 2 && List("UnstagedListBox").ItemCount == 0);
 
         Click(Button(view, "Commit"));
         var commitDialog = await DialogShown(window, w => w is VersionControlGitCheckInView);
@@ -115,11 +105,11 @@ public class GitScreensTests
         (await DialogShown(window, w => w.Title == "Commit Successful")).Close();
         // The dialog closes itself through the desktop lifetime, which the headless app does not have.
         commitDialog.Close();
-        await Until(() => Git(folder, "log", "-1", "--format=%s") == "two files" && List("StagedListBox").ItemCount == 0);
+        await TestApp.Until(() => Git(folder, "log", "-1", "--format=%s") == "two files" && List("StagedListBox").ItemCount == 0);
 
-        await Until(() => Button(view, "Push").Command!.CanExecute(null));
+        await TestApp.Until(() => Button(view, "Push").Command!.CanExecute(null));
         Click(Button(view, "Push"));
-        await Until(() => Git(origin, "log", "-1", "--format=%s") == "two files");
+        await TestApp.Until(() => Git(origin, "log", "-1", "--format=%s") == "two files");
         window.Close();
     }
 
@@ -133,21 +123,21 @@ public class GitScreensTests
         ((ICommand)vm.ManageBranchesCommand).Execute(null);
         var branches = await DialogShown(window, w => w is ManageBranchesWindow);
         ListBox Picker() => Find<ListBox>(Find<BranchListPicker>(branches));
-        await Until(() => Picker().ItemCount == 3);
+        await TestApp.Until(() => Picker().ItemCount == 3);
 
         Picker().SelectedItem = Picker().Items.Cast<BranchItemModel>().Single(b => b.BranchName == "feature/a");
         Click(Button(branches, "Switch"));
-        await Until(() => Git(folder, "branch", "--show-current") == "feature/a");
+        await TestApp.Until(() => Git(folder, "branch", "--show-current") == "feature/a");
 
         Find<TabControl>(branches).SelectedIndex = 2;
         branches.UpdateLayout();
-        await Until(() => Button(branches, "Delete").IsEffectivelyVisible);
+        await TestApp.Until(() => Button(branches, "Delete").IsEffectivelyVisible);
         Picker().SelectedItem = Picker().Items.Cast<BranchItemModel>().Single(b => b.BranchName == "feature/b");
         Click(Button(branches, "Delete"));
         var confirm = await DialogShown(window, w => w is ConfirmationDialog);
         Click(confirm.FindControl<Button>("ConfirmButton")!);
-        await Until(() => Git(folder, "branch", "--list", "feature/b") == string.Empty);
-        await Until(() => Picker().ItemCount == 2);
+        await TestApp.Until(() => Git(folder, "branch", "--list", "feature/b") == string.Empty);
+        await TestApp.Until(() => Picker().ItemCount == 2);
         branches.Close();
         window.Close();
     }
@@ -160,14 +150,14 @@ public class GitScreensTests
 
         ((ICommand)vm.ShowGitStashCommand).Execute(null);
         var stashes = await DialogShown(window, w => w is VersionControlGitStashWindow);
-        await Until(() => Button(stashes, "Stash").IsEffectivelyEnabled && Button(stashes, "Stash").Command!.CanExecute(null));
+        await TestApp.Until(() => Button(stashes, "Stash").IsEffectivelyEnabled && Button(stashes, "Stash").Command!.CanExecute(null));
         Find<TextBox>(stashes).Text = "half done";
         Click(Button(stashes, "Stash"));
         (await DialogShown(window, w => w.Title == "Stash Created")).Close();
-        await Until(() => Git(folder, "stash", "list").EndsWith(": half done") && File.ReadAllText(Path.Combine(folder, "a.sql")) == "select 1;");
+        await TestApp.Until(() => Git(folder, "stash", "list").EndsWith(": half done") && File.ReadAllText(Path.Combine(folder, "a.sql")) == "select 1;");
 
         var grid = Find<DataGrid>(stashes);
-        await Until(() => grid.ItemsSource!.Cast<object>().Count() == 1);
+        await TestApp.Until(() => grid.ItemsSource!.Cast<object>().Count() == 1);
         grid.SelectedIndex = 0;
         Click(Button(stashes, "Apply"));
         var confirm = await DialogShown(window, w => w.Title == "Apply Stash");
@@ -211,7 +201,7 @@ public class GitScreensTests
         setupWindow.Show();
 
         setup.CreateTfvcCommand.Execute().Subscribe();
-        await Until(() => Button(setupWindow, "Create Workspace").IsEffectivelyVisible);
+        await TestApp.Until(() => Button(setupWindow, "Create Workspace").IsEffectivelyVisible);
         TextBox Field(string watermark) => Find<TextBox>(setupWindow, t => t.Watermark == watermark);
         Field("DefaultCollection").Text = "DefaultCollection";
         Field("Personal Access Token").Text = "PAT";

@@ -17,16 +17,6 @@ namespace EldeTia.Client.Tests;
 // Issue 29: Outgoing Changes > Undo on an untracked file, a component's Revert Changes in a Git workspace.
 public class GitUndoAndRevertTests
 {
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
-
     private static void Git(string folder, params string[] args) =>
         Process.Start("git", ["-C", folder, "-c", "user.name=T", "-c", "user.email=t@example.com", .. args])!.WaitForExit();
 
@@ -43,17 +33,17 @@ public class GitUndoAndRevertTests
         File.WriteAllText(Path.Combine(folder, "b.sql"), "select 2;");
 
         ((ICommand)vm.ShowGitOutgoingCommand).Execute(null);
-        await Until(() => window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().Any());
+        await TestApp.Until(() => window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().Any());
         var view = window.GetVisualDescendants().OfType<VersionControlGitOutgoingView>().First();
         var list = view.FindControl<ListBox>("UnstagedListBox")!;
-        await Until(() => list.ItemCount == 1);
+        await TestApp.Until(() => list.ItemCount == 1);
         list.SelectedIndex = 0;
 
         var undo = view.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Undo") && b.IsEffectivelyVisible);
-        await Until(() => undo.Command!.CanExecute(null));
+        await TestApp.Until(() => undo.Command!.CanExecute(null));
         undo.Command!.Execute(null);
 
-        await Until(() => !File.Exists(Path.Combine(folder, "b.sql")) && list.ItemCount == 0);
+        await TestApp.Until(() => !File.Exists(Path.Combine(folder, "b.sql")) && list.ItemCount == 0);
         window.Close();
     }
 
@@ -80,20 +70,20 @@ public class GitUndoAndRevertTests
         var tab = vm.ViewModels.OfType<ComponentViewModel>().Single();
         string[] Badges() => window.GetVisualDescendants().OfType<ComponentView>().SelectMany(v => v.GetVisualDescendants())
             .OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
-        await Until(() => { window.UpdateLayout(); return Badges().Contains("MODIFIED"); });
+        await TestApp.Until(() => { window.UpdateLayout(); return Badges().Contains("MODIFIED"); });
         tab.ComponentSource.RowSelection!.Select(tab.ComponentSource.Items.ToList().FindIndex(p => p.ProxiedObject.FileName == "DE.sql"));
         Assert.True(await tab.RevertChangesCommand.CanExecute.FirstAsync());
 
         tab.RevertChangesCommand.Execute().Subscribe();
-        await Until(() => Dialog(window, w => w is ConfirmationDialog) != null);
+        await TestApp.Until(() => Dialog(window, w => w is ConfirmationDialog) != null);
         var confirm = (ConfirmationDialog)Dialog(window, w => w is ConfirmationDialog)!;
-        await Until(() => confirm.IsLoaded);
+        await TestApp.Until(() => confirm.IsLoaded);
         confirm.FindControl<Button>("ConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => Dialog(window, w => w.Title == "Revert Complete") != null);
+        await TestApp.Until(() => Dialog(window, w => w.Title == "Revert Complete") != null);
         Dialog(window, w => w.Title == "Revert Complete")!.Close();
 
         Assert.Equal("select 1", File.ReadAllText(file));
-        await Until(() => { window.UpdateLayout(); return Badges().Contains("CLEAN") && !Badges().Contains("MODIFIED"); });
+        await TestApp.Until(() => { window.UpdateLayout(); return Badges().Contains("CLEAN") && !Badges().Contains("MODIFIED"); });
         window.Close();
     }
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
+using Avalonia.Threading;
 using EldeTia.Client;
 using EldeTia.Client.DependencyInjection;
 using EldeTia.Client.Services.Interfaces;
@@ -58,5 +59,16 @@ public static class TestApp
         var window = new MainWindow { DataContext = viewModel };
         window.Show();
         return (window, viewModel, folder.FullName);
+    }
+
+    /// <summary>Runs the UI thread until done holds (30 s at most).</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 600 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.True(done());
     }
 }

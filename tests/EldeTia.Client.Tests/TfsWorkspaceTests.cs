@@ -17,16 +17,6 @@ namespace EldeTia.Client.Tests;
 // The client's TFS view models on a TfsVersionControlSession, which runs EldeTia.TfvcHelper against a server folder.
 public class TfsWorkspaceTests
 {
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 600 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        Assert.True(done());
-    }
-
     private static Window? Owned(Window main, Func<Window, bool> match) => main.OwnedWindows.FirstOrDefault(match);
 
     [AvaloniaFact]
@@ -56,27 +46,27 @@ public class TfsWorkspaceTests
         File.WriteAllText(Path.Combine(local, "a.sql"), "select 1 from dual;");
         var pending = factory.CreateViewModel<VersionControlTfsPendingChangesViewModel>();
         await pending.Initialize();
-        await Until(() => pending.UnstagedEntries.Count == 1);
+        await TestApp.Until(() => pending.UnstagedEntries.Count == 1);
         Assert.Equal(("a.sql", VersionControlFileStatus.Add), (pending.UnstagedEntries[0].FilePath, pending.UnstagedEntries[0].FileStatus));
 
         await pending.IncludeAllCommand.Execute();
-        await Until(() => pending.StagedEntries.Count == 1 && pending.UnstagedEntries.Count == 0);
+        await TestApp.Until(() => pending.StagedEntries.Count == 1 && pending.UnstagedEntries.Count == 0);
         Assert.Equal(VersionControlFileStatus.StagedAdd, pending.StagedEntries[0].FileStatus);
 
         // The pending changes tab opens the check-in dialog; its view model checks in and reports the changeset in a box.
         var checkIn = pending.CheckInCommand.Execute().ToTask();
-        await Until(() => Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel) != null);
+        await TestApp.Until(() => Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel) != null);
         var dialog = (VersionControlTfsCheckInViewModel)Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel)!.DataContext!;
         Assert.Equal("a.sql", Assert.Single(dialog.StagedEntries).FilePath);
         dialog.Comment = "first";
         var committing = dialog.CheckInCommand.Execute().ToTask();
-        await Until(() => Owned(main, w => w.Title is "Check-In Successful" or "Check-In Failed") != null);
+        await TestApp.Until(() => Owned(main, w => w.Title is "Check-In Successful" or "Check-In Failed") != null);
         var box = Owned(main, w => w.Title is "Check-In Successful" or "Check-In Failed")!;
         Assert.Equal("Check-In Successful", box.Title);
         box.Close();
         await committing;
         await checkIn;
-        await Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 0);
+        await TestApp.Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 0);
 
         // The change is on the server: a second workspace mapped to the same folder gets the file.
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))

@@ -33,6 +33,13 @@ public sealed class GitRepos : IDisposable
         return session;
     }
 
+    public static async Task<List<T>> All<T>(IAsyncEnumerable<T> items)
+    {
+        var list = new List<T>();
+        await foreach (var item in items) list.Add(item);
+        return list;
+    }
+
     public static void Write(GitVersionControlSession session, string file, string text)
     {
         var path = Path.Combine(session.LocalWorkspacePath, file);

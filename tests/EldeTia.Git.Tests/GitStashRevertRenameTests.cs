@@ -11,13 +11,6 @@ public class GitStashRevertRenameTests : IDisposable
 
     public void Dispose() => _repos.Dispose();
 
-    private static async Task<List<T>> All<T>(IAsyncEnumerable<T> items)
-    {
-        var list = new List<T>();
-        await foreach (var item in items) list.Add(item);
-        return list;
-    }
-
     [Fact]
     public async Task Applying_one_of_two_stashes_restores_it_and_leaves_the_other_listed()
     {
@@ -28,11 +21,11 @@ public class GitStashRevertRenameTests : IDisposable
         GitRepos.Write(a, "one.sql", "newer");
         await a.Stash("newer", None);
 
-        var stashes = await All(a.ListStashedItems(None));
+        var stashes = await GitRepos.All(a.ListStashedItems(None));
         await a.ApplyStash(stashes.Single(s => s.Name!.Trim() == "older"), None);
 
         Assert.Equal("older", GitRepos.Read(a, "one.sql"));
-        Assert.Equal("newer", Assert.Single(await All(a.ListStashedItems(None))).Name!.Trim());
+        Assert.Equal("newer", Assert.Single(await GitRepos.All(a.ListStashedItems(None))).Name!.Trim());
     }
 
     [Fact]
@@ -61,7 +54,7 @@ public class GitStashRevertRenameTests : IDisposable
         // The range Deployment > Generate from Branch asks for.
         var from = new VersionSpec { Option = VersionOption.DATE, DateTime = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc), IsEnabled = true };
         var to = new VersionSpec { Option = VersionOption.DATE, DateTime = DateTime.UtcNow.AddMinutes(1), IsEnabled = true };
-        var items = await All(a.GetVersionedItems(from, to, [], None));
+        var items = await GitRepos.All(a.GetVersionedItems(from, to, [], None));
 
         Assert.Equal(VersionControlChangeKind.Renamed, items.Single(i => i.Comments == "renamed" && i.Path == "components/Ref/A.sql").ChangeType);
         Assert.Equal(VersionControlChangeKind.Renamed, items.Single(i => i.Comments == "renamed" && i.Path == "components/Ref/B.sql").ChangeType);

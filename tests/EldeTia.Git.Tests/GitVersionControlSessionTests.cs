@@ -11,13 +11,6 @@ public class GitVersionControlSessionTests : IDisposable
 
     public void Dispose() => _repos.Dispose();
 
-    private static async Task<List<T>> All<T>(IAsyncEnumerable<T> items)
-    {
-        var list = new List<T>();
-        await foreach (var item in items) list.Add(item);
-        return list;
-    }
-
     [Fact]
     public async Task Commit_push_then_pull_into_a_second_clone()
     {
@@ -25,15 +18,15 @@ public class GitVersionControlSessionTests : IDisposable
         Assert.True(a.IsValid);
         GitRepos.Write(a, "one.sql", "select 1;");
 
-        var pending = await All(a.GetPendingChanges(None));
+        var pending = await GitRepos.All(a.GetPendingChanges(None));
         Assert.Equal(VersionControlFileStatus.FileAdded, Assert.Single(pending).FileStatus);
 
         var sha = await GitRepos.CommitFile(a, "one.sql", "select 1;", "first");
         Assert.False(a.IsTrackingBranch);
-        Assert.Single(await All(a.GetCommittedChanges(None)), c => c.CommitId == sha && c.ShortMessage == "first");
+        Assert.Single(await GitRepos.All(a.GetCommittedChanges(None)), c => c.CommitId == sha && c.ShortMessage == "first");
         await a.Push(None);
         Assert.True(a.IsTrackingBranch);
-        Assert.Empty(await All(a.GetCommittedChanges(None)));
+        Assert.Empty(await GitRepos.All(a.GetCommittedChanges(None)));
 
         var b = _repos.Clone("b");
         Assert.Equal("select 1;", GitRepos.Read(b, "one.sql"));
@@ -41,11 +34,11 @@ public class GitVersionControlSessionTests : IDisposable
         await GitRepos.CommitFile(a, "one.sql", "select 2;", "second");
         await a.Push(None);
         await b.Fetch(None);
-        Assert.Single(await All(b.GetIncomingEntries(None)), c => c.ShortMessage == "second");
+        Assert.Single(await GitRepos.All(b.GetIncomingEntries(None)), c => c.ShortMessage == "second");
 
         await b.Pull(None);
         Assert.Equal("select 2;", GitRepos.Read(b, "one.sql"));
-        Assert.Equal(2, (await All(b.GetHistory("one.sql", None))).Count);
+        Assert.Equal(2, (await GitRepos.All(b.GetHistory("one.sql", None))).Count);
     }
 
     [Fact]
@@ -85,14 +78,14 @@ public class GitVersionControlSessionTests : IDisposable
 
         await a.Stash("work in progress", None);
         Assert.Equal("v1", GitRepos.Read(a, "one.sql"));
-        var stash = Assert.Single(await All(a.ListStashedItems(None)));
+        var stash = Assert.Single(await GitRepos.All(a.ListStashedItems(None)));
         Assert.Equal("work in progress", stash.Name!.Trim());
-        Assert.Equal("one.sql", Assert.Single(await All(a.GetEntriesForStash(stash.RefId!, None))).FilePath);
+        Assert.Equal("one.sql", Assert.Single(await GitRepos.All(a.GetEntriesForStash(stash.RefId!, None))).FilePath);
 
         await a.ApplyStash(stash, None);
         Assert.Equal("v2", GitRepos.Read(a, "one.sql"));
         await a.ClearStash(None);
-        Assert.Empty(await All(a.ListStashedItems(None)));
+        Assert.Empty(await GitRepos.All(a.ListStashedItems(None)));
     }
 
     [Fact]
@@ -169,11 +162,11 @@ public class GitVersionControlSessionTests : IDisposable
         Assert.False(await a.TagExists("release-2", None));
 
         var from = new VersionSpec { Option = VersionOption.COMMIT, Commit = first };
-        Assert.Equal(["c/two.sql"], (await All(a.GetVersionedItems(from, null, [], None))).Select(i => i.Path));
+        Assert.Equal(["c/two.sql"], (await GitRepos.All(a.GetVersionedItems(from, null, [], None))).Select(i => i.Path));
         var task = new VersionSpec { Option = VersionOption.TASKID, TaskId = "TASK-7" };
-        Assert.Equal(["c/one.sql"], (await All(a.GetVersionedItems(task, null, [], None))).Select(i => i.Path));
+        Assert.Equal(["c/one.sql"], (await GitRepos.All(a.GetVersionedItems(task, null, [], None))).Select(i => i.Path));
 
-        var files = await All(a.GetVcsItems(["c"], None));
+        var files = await GitRepos.All(a.GetVcsItems(["c"], None));
         Assert.Equal(["c/one.sql", "c/two.sql"], files.Select(f => f.Path));
         Assert.Equal(first, files[0].CommitId);
 
@@ -210,7 +203,7 @@ public class GitVersionControlSessionTests : IDisposable
         var sha = await a.Commit("second", None);
 
         Assert.Equal(["real.sql"], await a.GetMeaningfulChangedPathsForCommitAsync(sha, None));
-        Assert.Equal(2, (await All(a.GetEntriesForCommit(sha, None))).Count);
+        Assert.Equal(2, (await GitRepos.All(a.GetEntriesForCommit(sha, None))).Count);
     }
 
     [Fact]
@@ -220,8 +213,8 @@ public class GitVersionControlSessionTests : IDisposable
         GitRepos.Write(a, "one.sql", "1");
         GitRepos.Write(a, "two.sql", "2");
 
-        Assert.Equal(2, (await All(a.GetFileStatus([], None))).Count);
-        Assert.Equal([("two.sql", VersionControlFileStatus.FileAdded)], await All(a.GetFileStatus([Path.Combine(a.LocalWorkspacePath, "two.sql")], None)));
+        Assert.Equal(2, (await GitRepos.All(a.GetFileStatus([], None))).Count);
+        Assert.Equal([("two.sql", VersionControlFileStatus.FileAdded)], await GitRepos.All(a.GetFileStatus([Path.Combine(a.LocalWorkspacePath, "two.sql")], None)));
     }
 
     [Fact]
@@ -246,12 +239,12 @@ public class GitVersionControlSessionTests : IDisposable
         var first = await GitRepos.CommitFile(a, "one.sql", "select 1;", "first");
         var second = await GitRepos.CommitFile(a, "one.sql", "select 2;", "second");
 
-        var history = await All(a.GetHistory("one.sql", None));
+        var history = await GitRepos.All(a.GetHistory("one.sql", None));
 
         Assert.Equal([(second, "second"), (first, "first")], history.Select(i => (i.CommitId, i.Message)));
         Assert.All(history, i => Assert.Equal("a@example.test", i.Author));
         Assert.StartsWith(history[0].CommitShortId, second);
         Assert.True(history[0].CheckinDateTime > DateTime.Now.AddMinutes(-5));
-        Assert.Equal("one.sql", Assert.Single(await All(a.GetEntriesForCommit(history[0].CommitId, None))).FilePath);
+        Assert.Equal("one.sql", Assert.Single(await GitRepos.All(a.GetEntriesForCommit(history[0].CommitId, None))).FilePath);
     }
 }
