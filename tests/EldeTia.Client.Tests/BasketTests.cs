@@ -13,11 +13,7 @@ public class BasketTests
     {
         var (window, vm, _) = await TestApp.OpenMainWindowAsync(prepare: folder =>
         {
-            File.WriteAllText(Path.Combine(folder, "templates", "Customer.xml"), """
-                <DataComponent Name="Customer" Category="Reference" Database="Sales" Schema="dbo" Version="1">
-                  <Table Id="1" Name="Customer"><Column Name="CustomerId" PrimaryKey="true" /></Table>
-                </DataComponent>
-                """);
+            TestApp.WriteReferenceTemplate(folder);
             var components = Directory.CreateDirectory(Path.Combine(folder, "components", "Reference")).FullName;
             foreach (var name in new[] { "ACME", "GLOBEX", "INITECH" }) File.WriteAllText(Path.Combine(components, name + ".sql"), "select 1");
         });

@@ -15,11 +15,7 @@ public class ComponentViewTests
     {
         var (window, vm, _) = await TestApp.OpenMainWindowAsync(git: true, prepare: folder =>
         {
-            File.WriteAllText(Path.Combine(folder, "templates", "Customer.xml"), """
-                <DataComponent Name="Customer" Category="Reference" Database="Sales" Schema="dbo" Version="1">
-                  <Table Id="1" Name="Customer"><Column Name="CustomerId" PrimaryKey="true" /></Table>
-                </DataComponent>
-                """);
+            TestApp.WriteReferenceTemplate(folder);
             var components = Directory.CreateDirectory(Path.Combine(folder, "components", "Reference")).FullName;
             File.WriteAllText(Path.Combine(components, "ACME.sql"), "select 1");
             File.WriteAllText(Path.Combine(components, "GLOBEX.sql"), "select 2");

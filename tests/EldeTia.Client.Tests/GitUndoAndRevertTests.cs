@@ -52,11 +52,7 @@ public class GitUndoAndRevertTests
     {
         var (window, vm, folder) = await TestApp.OpenMainWindowAsync(git: true, prepare: folder =>
         {
-            File.WriteAllText(Path.Combine(folder, "templates", "Customer.xml"), """
-                <DataComponent Name="Customer" Category="Reference" Database="Sales" Schema="dbo" Version="1">
-                  <Table Id="1" Name="Customer"><Column Name="CustomerId" PrimaryKey="true" /></Table>
-                </DataComponent>
-                """);
+            TestApp.WriteReferenceTemplate(folder);
             var components = Directory.CreateDirectory(Path.Combine(folder, "components", "Reference")).FullName;
             File.WriteAllText(Path.Combine(components, "DE.sql"), "select 1");
             Git(folder, "add", "-A");

@@ -61,6 +61,14 @@ public static class TestApp
         return (window, viewModel, folder.FullName);
     }
 
+    /// <summary>A data template whose category, Reference, lists the files under components/Reference.</summary>
+    public static void WriteReferenceTemplate(string folder) =>
+        File.WriteAllText(Path.Combine(folder, "templates", "Customer.xml"), """
+            <DataComponent Name="Customer" Category="Reference" Database="Sales" Schema="dbo" Version="1">
+              <Table Id="1" Name="Customer"><Column Name="CustomerId" PrimaryKey="true" /></Table>
+            </DataComponent>
+            """);
+
     /// <summary>Runs the UI thread until done holds (30 s at most).</summary>
     public static async Task Until(Func<bool> done)
     {

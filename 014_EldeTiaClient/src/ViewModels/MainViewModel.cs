@@ -3359,19 +3359,7 @@ public class MainViewModel : ViewModelBase,
 
                             SelectedViewModel = componentViewModel;
 
-                            // Loads the components and sets up version control, as the basket tab does.
-                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
-                            {
-                                try
-                                {
-                                    await componentViewModel.Initialize();
-                                }
-                                catch (Exception initEx)
-                                {
-                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
-                                    ViewModels.Remove(componentViewModel);
-                                }
-                            });
+                            InitializeCategoryTab(componentViewModel, humanizedCategory);
 
                         }),
 
@@ -3483,19 +3471,7 @@ public class MainViewModel : ViewModelBase,
 
                             SelectedViewModel = componentViewModel;
 
-                            // Loads the components and sets up version control, as the basket tab does.
-                            _ = Dispatcher.UIThread.InvokeAsync(async () =>
-                            {
-                                try
-                                {
-                                    await componentViewModel.Initialize();
-                                }
-                                catch (Exception initEx)
-                                {
-                                    _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
-                                    ViewModels.Remove(componentViewModel);
-                                }
-                            });
+                            InitializeCategoryTab(componentViewModel, humanizedCategory);
 
                         }),
 
@@ -4242,6 +4218,26 @@ public class MainViewModel : ViewModelBase,
         }
     }
 
+    /// <summary>
+    /// Loads a category tab's components and sets up version control, as the basket tab does; a tab that
+    /// fails to initialise is removed.
+    /// </summary>
+    private void InitializeCategoryTab(ComponentViewModel tab, string humanizedCategory)
+    {
+        _ = Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            try
+            {
+                await tab.Initialize();
+            }
+            catch (Exception initEx)
+            {
+                _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
+                ViewModels.Remove(tab);
+            }
+        });
+    }
+
     public void Handle(GoToComponentEvent message)
     {
         try
@@ -4264,19 +4260,7 @@ public class MainViewModel : ViewModelBase,
                 ViewModels.Add(existing);
                 SelectedViewModel = existing;
 
-                // Loads the components, which applies the selection, as the category menus do.
-                _ = Dispatcher.UIThread.InvokeAsync(async () =>
-                {
-                    try
-                    {
-                        await existing.Initialize();
-                    }
-                    catch (Exception initEx)
-                    {
-                        _logger.LogError(initEx, "Failed to initialize {Category} tab", humanizedCategory);
-                        ViewModels.Remove(existing);
-                    }
-                });
+                InitializeCategoryTab(existing, humanizedCategory);
             }
             else
             {
