@@ -68,6 +68,14 @@ public class TfsWorkspaceTests
         await checkIn;
         await TestApp.Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 0);
 
+        // New files a .tfignore names are not listed; the .tfignore itself is, as an add.
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(local, "logs")).FullName, "debug.log"), "x");
+        File.WriteAllText(Path.Combine(local, "scratch.tmp"), "x");
+        File.WriteAllText(Path.Combine(local, ".tfignore"), "logs/debug.log\n*.tmp\n");
+        await pending.RefreshCommand.Execute();
+        await TestApp.Until(() => pending.UnstagedEntries.Any(e => e.FilePath == ".tfignore"));
+        Assert.Equal((".tfignore", VersionControlFileStatus.Add), (Assert.Single(pending.UnstagedEntries).FilePath, pending.UnstagedEntries[0].FileStatus));
+
         // The change is on the server: a second workspace mapped to the same folder gets the file.
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))
             .CreateWorkspaceAsync(server, "$/Proj", Path.Combine(root, "ws2"), null, CancellationToken.None);

@@ -1,5 +1,7 @@
 // Stands in for Microsoft.TeamFoundation.VersionControl.Client.Workspace (TFS client library): mappings, pending
 // changes, candidates found on disk, get, check-in and conflicts, kept in the collection folder.
+using System.Text.RegularExpressions;
+
 namespace Microsoft.TeamFoundation.VersionControl.Client;
 
 public class Workspace
@@ -55,7 +57,7 @@ public class Workspace
         Run(false, (_, w, _) => w.Pending.Where(p => Covers(w, items, p.ServerItem)).Select(p => ToPendingChange(w, p)).ToArray());
 
     // Candidates are changes on disk not pended yet: new files (add), files differing from the workspace version
-    // (edit) and workspace files gone from disk (delete).
+    // (edit) and workspace files gone from disk (delete). New files a .tfignore names are left out.
     public PendingChange[] GetPendingChangesWithCandidates(ItemSpec[] items, bool includeDownloadInfo, out PendingChange[] candidates)
     {
         var (pending, found) = Run(false, (_, w, store) =>
@@ -68,6 +70,7 @@ public class Workspace
                 var server = w.ToServer(file);
                 if (server == null || !seen.Add(server) || !Covers(w, items, server) || w.PendingFor(server) != null) continue;
                 var have = w.HaveVersion(server);
+                if (have == 0 && IsIgnored(folder.LocalItem, file)) continue;
                 if (have == 0)
                     list.Add(Candidate(server, file, ChangeType.Add, 0));
                 else if (!SameContent(file, store.ContentPath(server, have)))
@@ -331,6 +334,24 @@ public class Workspace
     private static bool Covers(WorkspaceRecord w, ItemSpec[] items, string serverItem) => items.Any(i => w.Covers(i.Item, i.RecursionType, serverItem));
 
     private static bool IsMetadata(string path) => path.Contains(Path.DirectorySeparatorChar + Workstation.MetadataFolder + Path.DirectorySeparatorChar);
+
+    // A .tfignore in the file's folder or a folder above, up to the mapped folder: one entry a line, # starts a comment,
+    // an entry with a slash is a path relative to that .tfignore's folder, one without is a file-name pattern; both take * and ?.
+    private static bool IsIgnored(string root, string file)
+    {
+        for (var dir = Path.GetDirectoryName(file); dir != null && dir.Length >= root.Length; dir = Path.GetDirectoryName(dir))
+        {
+            var tfignore = Path.Combine(dir, ".tfignore");
+            if (!File.Exists(tfignore)) continue;
+            var relative = Path.GetRelativePath(dir, file).Replace('\\', '/');
+            foreach (var entry in File.ReadAllLines(tfignore).Select(l => l.Trim().Replace('\\', '/')).Where(l => l.Length > 0 && l[0] != '#'))
+            {
+                var pattern = "^" + Regex.Escape(entry.TrimStart('/')).Replace(@"\*", "[^/]*").Replace(@"\?", "[^/]") + "$";
+                if (Regex.IsMatch(entry.Contains('/') ? relative : Path.GetFileName(file), pattern, RegexOptions.IgnoreCase)) return true;
+            }
+        }
+        return false;
+    }
 
     private static PendingChange ToPendingChange(WorkspaceRecord w, PendingRecord p) =>
         new() { LocalItem = w.ToLocal(p.ServerItem), ServerItem = p.ServerItem, ChangeType = p.ChangeType, Version = p.Version, CreationDate = p.CreationDate };
