@@ -146,7 +146,7 @@ public partial class GitForWindows
 								if (stash != null)
 								{
 									stash.Branch = names[0].Replace("On ", string.Empty);
-									stash.Name = names[1];
+									stash.Name = names[1].Trim();
 								}
 							}
 							catch (Exception)

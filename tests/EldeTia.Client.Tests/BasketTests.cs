@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using System.Reactive.Linq;
 
 namespace EldeTia.Client.Tests;
 
@@ -11,7 +12,7 @@ public class BasketTests
     [AvaloniaFact]
     public async Task Basket_ticks_in_a_category_tab_and_rows_in_the_basket_tab_follow_the_basket()
     {
-        var (window, vm, _) = await TestApp.OpenMainWindowAsync(prepare: folder =>
+        var (window, vm, folder) = await TestApp.OpenMainWindowAsync(prepare: folder =>
         {
             TestApp.WriteReferenceTemplate(folder);
             var components = Directory.CreateDirectory(Path.Combine(folder, "components", "Reference")).FullName;
@@ -35,6 +36,14 @@ public class BasketTests
         await TestApp.Until(() => basketTab.ComponentSource.Items.Count() == 2);
         Assert.Equal(["ACME.sql", "INITECH.sql"], basketTab.ComponentSource.Items.Select(r => r.ProxiedObject.FileName).Order());
         Assert.Equal([true, false, true], tab.ComponentSource.Items.OrderBy(r => r.ProxiedObject.FileName).Select(r => r.GetProperty<bool>("IsInBasket")));
+
+        // A basket item the repository does not know yet: its row, shared with the category tab, keeps the file's own name.
+        File.WriteAllText(Path.Combine(folder, "components", "Reference", "Umbrella.sql"), "select 1");
+        basket.AddComponent("Reference", "Umbrella.sql");
+        await TestApp.Until(() => basketTab.ComponentSource.Items.Count() == 3);
+        await tab.LoadFromFileSystemCommand.Execute();
+        await TestApp.Until(() => tab.ComponentSource.Items.Count() == 4);
+        Assert.Contains(tab.ComponentSource.Items, r => r.ProxiedObject.FileName == "Umbrella.sql");
 
         basket.BasketModel.BasketCollection.Clear();
         window.Close();

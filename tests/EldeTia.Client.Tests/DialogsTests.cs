@@ -68,7 +68,10 @@ public class DialogsTests
 
         var copy = Path.Combine(folder, "templates", "CustomersCopy.xml");
         Assert.Equal("<DataComponent Name=\"Customers\" Category=\"Sales\" />", File.ReadAllText(copy));
-        Assert.Equal(copy, Assert.IsType<TemplateEditorViewModel>(vm.SelectedViewModel).Location);
+        await TestApp.Until(() => vm.SelectedViewModel is TemplateEditorViewModel);
+        var editor = (TemplateEditorViewModel)vm.SelectedViewModel!;
+        Assert.Equal(copy, editor.Location);
+        Assert.NotEmpty(editor.XsdElementInformationList);
         window.Close();
     }
 

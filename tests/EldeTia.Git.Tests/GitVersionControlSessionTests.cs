@@ -79,7 +79,7 @@ public class GitVersionControlSessionTests : IDisposable
         await a.Stash("work in progress", None);
         Assert.Equal("v1", GitRepos.Read(a, "one.sql"));
         var stash = Assert.Single(await GitRepos.All(a.ListStashedItems(None)));
-        Assert.Equal("work in progress", stash.Name!.Trim());
+        Assert.Equal("work in progress", stash.Name);
         Assert.Equal("one.sql", Assert.Single(await GitRepos.All(a.GetEntriesForStash(stash.RefId!, None))).FilePath);
 
         await a.ApplyStash(stash, None);

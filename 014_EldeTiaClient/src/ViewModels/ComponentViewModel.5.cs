@@ -448,6 +448,7 @@ using System;
 #endif
 
             _logger.LogInformation("ComponentViewModel initialized for category '{Category}'", _category);
+            await base.Initialize();
         }
 
         private static string MapVersionStatusToDisplayText(string statusValue)

@@ -516,7 +516,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                     {
                         originalComponent = new SqlComponent(
                             basketItem.Category,
-                            basketItem.FileName.Replace(".sql", ""));
+                            basketItem.FileName.Replace(".sql", "")) { FileName = basketItem.FileName };
                         _logger.LogDebug(
                             "Basket item {Category}/{FileName} not in repository, created from basket metadata",
                             basketItem.Category, basketItem.FileName);

@@ -396,11 +396,11 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                             basketItem.Category, basketItem.FileName);
 
                         // If the component is not in the repository, a minimal component is built
-                        // from the basket entry, with ".sql" stripped from the file name, so the
-                        // row still appears.
+                        // from the basket entry, with ".sql" stripped from the name; it keeps the
+                        // basket item's own file name, so the row still appears.
                         var component = repositoryComponent != null
                             ? SqlComponentToComponent(repositoryComponent)
-                            : new SqlComponent(basketItem.Category, basketItem.FileName.Replace(".sql", ""));
+                            : new SqlComponent(basketItem.Category, basketItem.FileName.Replace(".sql", "")) { FileName = basketItem.FileName };
 
                         if (repositoryComponent == null)
                             _logger.LogDebug("Basket item {Category}/{FileName} not in repository, created from basket metadata", basketItem.Category, basketItem.FileName);

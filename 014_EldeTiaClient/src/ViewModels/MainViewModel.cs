@@ -4458,7 +4458,7 @@ public class MainViewModel : ViewModelBase,
 
 
 
-    public void Handle(OpenTemplateEvent message)
+    public async void Handle(OpenTemplateEvent message)
 
     {
 
@@ -4499,9 +4499,8 @@ public class MainViewModel : ViewModelBase,
 
 
 
-            // Load the template content
-            var content = File.ReadAllText(message.TemplatePath);
-            templateEditor.InitializeDocument(content);
+            // Initialize loads the schema and the template content, as the Templates menu does
+            await templateEditor.Initialize();
 
 
 

@@ -277,10 +277,10 @@ public class VersionControlConnectionViewModel : ViewModelBase
                             // OriginalRemoteUrl keeps the loaded value so that saving can tell
                             // whether the user edited the remote.
                             gitVm.OriginalRemoteUrl = remoteUrl;
-                            // HasExistingRemote is set only when the lookup succeeds. A failure
-                            // leaves it false, and saving then adds an origin instead of updating
-                            // one.
-                            gitVm.HasExistingRemote = true;
+                            // HasExistingRemote is set only when the lookup finds a URL. An empty
+                            // one (no origin) leaves it false, and saving then adds an origin
+                            // instead of updating one.
+                            gitVm.HasExistingRemote = remoteUrl.Length > 0;
                         }
                         catch
                         {

@@ -13,6 +13,7 @@ using EldeTia.Client.Views;
 using EldeTia.Foundation.VersionControl;
 using EldeTia.Git;
 using EldeTia.VersionControl.Interfaces;
+using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
 
@@ -201,6 +202,7 @@ namespace EldeTia.Client.ViewModels
                 if (gitSession.IsValid)
                 {
                     _versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession = gitSession;
+                    _eventAggregatorService.PublishOnBackgroundThread(new VersionControlStateEvent(true));
                     await _notificationService.ShowInformationNotification("Git repository initialized successfully.");
                 }
                 else
@@ -298,6 +300,7 @@ namespace EldeTia.Client.ViewModels
                 if (tfsSession.IsValid)
                 {
                     _versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession = tfsSession;
+                    _eventAggregatorService.PublishOnBackgroundThread(new VersionControlStateEvent(true));
                     await _notificationService.ShowInformationNotification("TFVC workspace created successfully.");
                 }
                 else
