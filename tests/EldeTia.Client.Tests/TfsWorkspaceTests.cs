@@ -54,6 +54,10 @@ public class TfsWorkspaceTests
         Assert.Equal(VersionControlFileStatus.StagedAdd, pending.StagedEntries[0].FileStatus);
 
         // The pending changes tab opens the check-in dialog; its view model checks in and reports the changeset in a box.
+        // The Release Workflow's commit step listens meanwhile and records the check-in once, by its number.
+        var events = services.GetRequiredService<EldeTia.Common.Services.Interfaces.IEventAggregatorService>();
+        var workflowCommits = new CommitSubViewModel(factory, sessions, events);
+        events.Subscribe(workflowCommits);
         var checkIn = pending.CheckInCommand.Execute().ToTask();
         await TestApp.Until(() => Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel) != null);
         var dialog = (VersionControlTfsCheckInViewModel)Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel)!.DataContext!;
@@ -67,6 +71,8 @@ public class TfsWorkspaceTests
         await committing;
         await checkIn;
         await TestApp.Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 0);
+        workflowCommits.Unsubscribe();
+        Assert.Equal("1", Assert.Single(workflowCommits.AccumulatedCommits).Sha);
 
         // The change is on the server: a second workspace mapped to the same folder gets the file.
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))

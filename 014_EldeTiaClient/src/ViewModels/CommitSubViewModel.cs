@@ -137,9 +137,10 @@ public class CommitSubViewModel : ViewModelBase,
                 ? message.Paths.ToList()
                 : null;
 
-            // Use "unknown" as placeholder SHA when the event carries none.
+            // Use "unknown" as placeholder SHA when the event carries none. The TFVC check-in
+            // dialog sends "Changeset N", taken as N like the CheckInCompleted event above.
             var sha = !string.IsNullOrWhiteSpace(message.Context)
-                ? message.Context!
+                ? message.Context!.Replace("Changeset ", "").Trim()
                 : "unknown";
 
             RecordCommit(sha, "Commit", paths);

@@ -813,4 +813,11 @@ public class ReleaseWorkflowViewModel : TabControlViewModelBase
       EndBusyOperation();
     }
   }
+
+  public override async Task Close(bool interaction = true)
+  {
+    // The commit step subscribed to commit events when it was shown.
+    CommitStep?.Unsubscribe();
+    await base.Close(interaction);
+  }
 }

@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Reactive.Linq;
+using System.Text;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using EldeTia.Client.Services.Interfaces;
+using EldeTia.Client.Utils;
+using EldeTia.Client.ViewModels;
+using EldeTia.Common;
+using EldeTia.Common.Contracts.Models;
+using EldeTia.Common.Contracts.Settings;
+using EldeTia.Common.Extensions;
+using EldeTia.Common.Services.Interfaces;
+using EldeTia.Foundation;
+using EldeTia.Jira;
+using EldeTia.VersionControl.VersionControl;
+using JiraServer;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EldeTia.Client.Tests;
+
+// The Release Workflow tab, opened from the main menu's command on a workspace as Create New Workspace makes it.
+public class ReleaseWorkflowTests
+{
+    private static string Git(string dir, params string[] args)
+    {
+        var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in (string[])["-C", dir, .. args])
+            start.ArgumentList.Add(arg);
+        using var git = Process.Start(start)!;
+        var output = git.StandardOutput.ReadToEnd();
+        git.WaitForExit();
+        return output.Trim();
+    }
+
+    [AvaloniaFact]
+    public async Task Workflow_for_a_jira_task_attaches_the_deployment_file_of_the_commit_and_pushes_it()
+    {
+        await using var server = JiraStandIn.Build(["--port", "0", "--api-key", "key", "--user", "alice@example.com=Alice", "--project", "DS=DataSuite"], out var jira);
+        await server.StartAsync();
+        var tasks = new JiraTaskTrackingSession(new JiraActivityConnectionSettings { ServerUrl = JiraStandIn.Url(server), Username = "alice@example.com", ApiKey = "key".ToSecureString() });
+        await tasks.CreateTaskAsync(new CreateTaskRequest { TaskType = "Task", Title = "Release billing tables", ProjectKey = "DS" });
+
+        var (window, vm, folder) = await TestApp.OpenMainWindowAsync(git: true);
+        WindowHelper.Instance.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = window };
+        var origin = Directory.CreateTempSubdirectory("eldetia-origin-").FullName;
+        Git(origin, "init", "-q", "--bare");
+        Git(folder, "config", "user.email", "tester@example.com");
+        Git(folder, "config", "user.name", "Tester");
+        Directory.CreateDirectory(Path.Combine(folder, "components", "Reference"));
+        File.WriteAllText(Path.Combine(folder, "components", "Reference", "a.sql"), "select 1;");
+        Git(folder, "add", "-A");
+        Git(folder, "commit", "-qm", "initial");
+        Git(folder, "remote", "add", "origin", origin);
+        Git(folder, "push", "-q", "-u", "origin", "HEAD");
+        File.WriteAllText(Path.Combine(folder, "components", "Reference", "a.sql"), "select 2;");
+        File.WriteAllText(Path.Combine(folder, "components", "Reference", "b.sql"), "select 3;");
+        Git(folder, "add", "-A");
+        Git(folder, "commit", "-qm", "DS-1 billing tables");
+
+        var activity = TestApp.Services.GetRequiredService<IActivityService>();
+        activity.ActivitySession = tasks;
+        await vm.OpenReleaseWorkflowCommand.Execute();
+        var workflow = vm.ViewModels.OfType<ReleaseWorkflowViewModel>().Single();
+        workflow.WorkItemStep!.WorkItemId = "DS-1";
+        await workflow.GoForwardCommand.Execute();
+        var outgoing = Assert.IsType<VersionControlGitOutgoingViewModel>(workflow.CommitStep!.PendingChangesViewModel);
+        await TestApp.Until(() => outgoing.CommittedEntries.Count == 1);
+        await workflow.GoForwardCommand.Execute();
+        Assert.Equal(2, workflow.DeploymentFileStep!.ItemCount);
+        await workflow.GoForwardCommand.Execute();
+        await workflow.PushStep!.PushCommand.Execute();
+
+        Assert.Equal("Finalized successfully.", workflow.PushStep.StatusMessage);
+        Assert.Equal("DS-1 billing tables", Git(origin, "log", "-1", "--format=%s"));
+        var attached = Encoding.UTF8.GetString(jira.Issues.Single().Attachments.Single(a => a.FileName == "deployment.xml").Content);
+        Assert.Contains("components/Reference/a.sql", attached);
+        Assert.Contains("components/Reference/b.sql", attached);
+
+        // Once the tab is closed its commit step no longer records commits.
+        await workflow.PushStep.CloseCommand.Execute();
+        Assert.DoesNotContain(workflow, vm.ViewModels);
+        TestApp.Services.GetRequiredService<IEventAggregatorService>().PublishOnCurrentThread(new VersionControlEvent(VersionControlEventType.Commit, "abc1234", ["c.sql"]));
+        Assert.Empty(workflow.CommitStep.AccumulatedCommits);
+        activity.ActivitySession = null;
+        window.Close();
+    }
+}
