@@ -127,7 +127,9 @@ public class GitScreensTests
 
         Picker().SelectedItem = Picker().Items.Cast<BranchItemModel>().Single(b => b.BranchName == "feature/a");
         Click(Button(branches, "Switch"));
-        await TestApp.Until(() => Git(folder, "branch", "--show-current") == "feature/a");
+        // The switch ends in a reload that clears the selection; it has ended once the list shows feature/a current.
+        await TestApp.Until(() => Git(folder, "branch", "--show-current") == "feature/a"
+            && Picker().Items.Cast<BranchItemModel>().Single(b => b.BranchName == "feature/a").IsCurrent);
 
         Find<TabControl>(branches).SelectedIndex = 2;
         branches.UpdateLayout();
