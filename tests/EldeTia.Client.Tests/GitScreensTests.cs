@@ -22,7 +22,7 @@ namespace EldeTia.Client.Tests;
 // The Git screens driven through their own controls: what the views bind must reach the view models.
 public class GitScreensTests
 {
-    private static string Git(string dir, params string[] args)
+    internal static string Git(string dir, params string[] args)
     {
         var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in (string[])["-C", dir, .. args])
@@ -34,7 +34,7 @@ public class GitScreensTests
     }
 
     /// <summary>A Git workspace whose first commit is pushed to a bare origin, open in the main window.</summary>
-    private static async Task<(MainWindow Window, MainViewModel ViewModel, string Folder, string Origin)> OpenPushedWorkspaceAsync()
+    internal static async Task<(MainWindow Window, MainViewModel ViewModel, string Folder, string Origin)> OpenPushedWorkspaceAsync()
     {
         var (window, vm, folder) = await TestApp.OpenMainWindowAsync(git: true);
         WindowHelper.Instance.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = window };
@@ -124,6 +124,9 @@ public class GitScreensTests
         var branches = await DialogShown(window, w => w is ManageBranchesWindow);
         ListBox Picker() => Find<ListBox>(Find<BranchListPicker>(branches));
         await TestApp.Until(() => Picker().ItemCount == 3);
+        // The filter applies 200 ms after it is typed and clears the selection; it has applied once main is gone.
+        Find<TextBox>(Find<BranchListPicker>(branches)).Text = "feature/";
+        await TestApp.Until(() => Picker().ItemCount == 2);
 
         Picker().SelectedItem = Picker().Items.Cast<BranchItemModel>().Single(b => b.BranchName == "feature/a");
         Click(Button(branches, "Switch"));
@@ -139,7 +142,7 @@ public class GitScreensTests
         var confirm = await DialogShown(window, w => w is ConfirmationDialog);
         Click(confirm.FindControl<Button>("ConfirmButton")!);
         await TestApp.Until(() => Git(folder, "branch", "--list", "feature/b") == string.Empty);
-        await TestApp.Until(() => Picker().ItemCount == 2);
+        await TestApp.Until(() => Picker().ItemCount == 1);
         branches.Close();
         window.Close();
     }

@@ -1,10 +1,7 @@
-using System.Diagnostics;
 using System.Reactive.Linq;
 using System.Text;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using EldeTia.Client.Services.Interfaces;
-using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
 using EldeTia.Common;
 using EldeTia.Common.Contracts.Models;
@@ -22,17 +19,6 @@ namespace EldeTia.Client.Tests;
 // The Release Workflow tab, opened from the main menu's command on a workspace as Create New Workspace makes it.
 public class ReleaseWorkflowTests
 {
-    private static string Git(string dir, params string[] args)
-    {
-        var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in (string[])["-C", dir, .. args])
-            start.ArgumentList.Add(arg);
-        using var git = Process.Start(start)!;
-        var output = git.StandardOutput.ReadToEnd();
-        git.WaitForExit();
-        return output.Trim();
-    }
-
     [AvaloniaFact]
     public async Task Workflow_for_a_jira_task_attaches_the_deployment_file_of_the_commit_and_pushes_it()
     {
@@ -41,22 +27,12 @@ public class ReleaseWorkflowTests
         var tasks = new JiraTaskTrackingSession(new JiraActivityConnectionSettings { ServerUrl = JiraStandIn.Url(server), Username = "alice@example.com", ApiKey = "key".ToSecureString() });
         await tasks.CreateTaskAsync(new CreateTaskRequest { TaskType = "Task", Title = "Release billing tables", ProjectKey = "DS" });
 
-        var (window, vm, folder) = await TestApp.OpenMainWindowAsync(git: true);
-        WindowHelper.Instance.ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime { MainWindow = window };
-        var origin = Directory.CreateTempSubdirectory("eldetia-origin-").FullName;
-        Git(origin, "init", "-q", "--bare");
-        Git(folder, "config", "user.email", "tester@example.com");
-        Git(folder, "config", "user.name", "Tester");
+        var (window, vm, folder, origin) = await GitScreensTests.OpenPushedWorkspaceAsync();
         Directory.CreateDirectory(Path.Combine(folder, "components", "Reference"));
         File.WriteAllText(Path.Combine(folder, "components", "Reference", "a.sql"), "select 1;");
-        Git(folder, "add", "-A");
-        Git(folder, "commit", "-qm", "initial");
-        Git(folder, "remote", "add", "origin", origin);
-        Git(folder, "push", "-q", "-u", "origin", "HEAD");
-        File.WriteAllText(Path.Combine(folder, "components", "Reference", "a.sql"), "select 2;");
         File.WriteAllText(Path.Combine(folder, "components", "Reference", "b.sql"), "select 3;");
-        Git(folder, "add", "-A");
-        Git(folder, "commit", "-qm", "DS-1 billing tables");
+        GitScreensTests.Git(folder, "add", "-A");
+        GitScreensTests.Git(folder, "commit", "-qm", "DS-1 billing tables");
 
         var activity = TestApp.Services.GetRequiredService<IActivityService>();
         activity.ActivitySession = tasks;
@@ -72,7 +48,7 @@ public class ReleaseWorkflowTests
         await workflow.PushStep!.PushCommand.Execute();
 
         Assert.Equal("Finalized successfully.", workflow.PushStep.StatusMessage);
-        Assert.Equal("DS-1 billing tables", Git(origin, "log", "-1", "--format=%s"));
+        Assert.Equal("DS-1 billing tables", GitScreensTests.Git(origin, "log", "-1", "--format=%s"));
         var attached = Encoding.UTF8.GetString(jira.Issues.Single().Attachments.Single(a => a.FileName == "deployment.xml").Content);
         Assert.Contains("components/Reference/a.sql", attached);
         Assert.Contains("components/Reference/b.sql", attached);
