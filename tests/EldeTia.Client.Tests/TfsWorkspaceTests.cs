@@ -53,10 +53,12 @@ public class TfsWorkspaceTests
         await TestApp.Until(() => pending.StagedEntries.Count == 1 && pending.UnstagedEntries.Count == 0);
         Assert.Equal(VersionControlFileStatus.StagedAdd, pending.StagedEntries[0].FileStatus);
 
-        // The pending changes tab opens the check-in dialog; its view model checks in and reports the changeset in a box.
+        // The pending changes tab opens the check-in dialog, which lists the pended changes only, not a new file left out;
+        // its view model checks in and reports the changeset in a box.
         // The Release Workflow's commit step listens meanwhile and records the check-in once, by its number.
         var events = services.GetRequiredService<EldeTia.Common.Services.Interfaces.IEventAggregatorService>();
         var workflowCommits = new CommitSubViewModel(factory, sessions, events);
+        File.WriteAllText(Path.Combine(local, "other.log"), "x");
         events.Subscribe(workflowCommits);
         var checkIn = pending.CheckInCommand.Execute().ToTask();
         await TestApp.Until(() => Owned(main, w => w.DataContext is VersionControlTfsCheckInViewModel) != null);
@@ -70,17 +72,20 @@ public class TfsWorkspaceTests
         box.Close();
         await committing;
         await checkIn;
-        await TestApp.Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 0);
+        await TestApp.Until(() => pending.StagedEntries.Count == 0 && pending.UnstagedEntries.Count == 1);
         workflowCommits.Unsubscribe();
         Assert.Equal("1", Assert.Single(workflowCommits.AccumulatedCommits).Sha);
 
-        // New files a .tfignore names are not listed; the .tfignore itself is, as an add.
+        // New files a .tfignore names are not listed, in a folder named with / too, unless a ! line takes them back;
+        // the .tfignore itself is, as an add.
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(local, "logs")).FullName, "debug.log"), "x");
         File.WriteAllText(Path.Combine(local, "scratch.tmp"), "x");
-        File.WriteAllText(Path.Combine(local, ".tfignore"), "logs/debug.log\n*.tmp\n");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(local, "src", "bin")).FullName, "x.dll"), "x");
+        File.WriteAllText(Path.Combine(local, "keep.log"), "x");
+        File.WriteAllText(Path.Combine(local, ".tfignore"), "logs/debug.log\n*.tmp\nbin/\n*.log\n!keep.log\n");
         await pending.RefreshCommand.Execute();
         await TestApp.Until(() => pending.UnstagedEntries.Any(e => e.FilePath == ".tfignore"));
-        Assert.Equal((".tfignore", VersionControlFileStatus.Add), (Assert.Single(pending.UnstagedEntries).FilePath, pending.UnstagedEntries[0].FileStatus));
+        Assert.Equal([".tfignore", "keep.log"], pending.UnstagedEntries.Select(e => e.FilePath).Order());
 
         // The change is on the server: a second workspace mapped to the same folder gets the file.
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))

@@ -329,8 +329,8 @@ public class VersionControlTfsCheckInViewModel : ViewModelBase
 
             var entries = new List<VersionControlStatusEntry>();
             // Only entries whose status falls outside the workdir-side set below are kept, so
-            // anything the session reports as added, deleted or renamed on the pending side
-            // appears here, while local edits that are not pending never do.
+            // anything the session reports as pended (Staged*) appears here, while changes only
+            // found on disk (Add, Edit, Delete) never do.
             await foreach (var (filePath, status) in tfs.GetFileStatus([], cancellationToken).WithCancellation(cancellationToken))
             {
                 // Only pending (index-side) changes are listed
@@ -342,7 +342,10 @@ public class VersionControlTfsCheckInViewModel : ViewModelBase
                     or VersionControlFileStatus.TypeChangeInWorkdir
                     or VersionControlFileStatus.RenamedInWorkdir
                     or VersionControlFileStatus.Unreadable
-                    or VersionControlFileStatus.Ignored))
+                    or VersionControlFileStatus.Ignored
+                    or VersionControlFileStatus.Add
+                    or VersionControlFileStatus.Edit
+                    or VersionControlFileStatus.Delete))
                 {
                     entries.Add(new VersionControlStatusEntry(filePath)
                     {

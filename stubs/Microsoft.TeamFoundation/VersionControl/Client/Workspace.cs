@@ -337,6 +337,8 @@ public class Workspace
 
     // A .tfignore in the file's folder or a folder above, up to the mapped folder: one entry a line, # starts a comment,
     // an entry with a slash is a path relative to that .tfignore's folder, one without is a file-name pattern; both take * and ?.
+    // An entry ending in / names a folder: files under a folder of that name at any depth (or at that path) are left out.
+    // An entry starting with ! takes back a match of an earlier line of the same .tfignore.
     private static bool IsIgnored(string root, string file)
     {
         for (var dir = Path.GetDirectoryName(file); dir != null && dir.Length >= root.Length; dir = Path.GetDirectoryName(dir))
@@ -344,11 +346,18 @@ public class Workspace
             var tfignore = Path.Combine(dir, ".tfignore");
             if (!File.Exists(tfignore)) continue;
             var relative = Path.GetRelativePath(dir, file).Replace('\\', '/');
-            foreach (var entry in File.ReadAllLines(tfignore).Select(l => l.Trim().Replace('\\', '/')).Where(l => l.Length > 0 && l[0] != '#'))
+            var ignored = false;
+            foreach (var line in File.ReadAllLines(tfignore).Select(l => l.Trim().Replace('\\', '/')).Where(l => l.Length > 0 && l[0] != '#'))
             {
-                var pattern = "^" + Regex.Escape(entry.TrimStart('/')).Replace(@"\*", "[^/]*").Replace(@"\?", "[^/]") + "$";
-                if (Regex.IsMatch(entry.Contains('/') ? relative : Path.GetFileName(file), pattern, RegexOptions.IgnoreCase)) return true;
+                var negate = line[0] == '!';
+                var entry = negate ? line[1..] : line;
+                var folder = entry.EndsWith('/');
+                if (folder) entry = entry[..^1];
+                var glob = Regex.Escape(entry.TrimStart('/')).Replace(@"\*", "[^/]*").Replace(@"\?", "[^/]");
+                var pattern = folder ? (entry.Contains('/') ? "^" : "^(.*/)?") + glob + "/" : "^" + glob + "$";
+                if (Regex.IsMatch(folder || entry.Contains('/') ? relative : Path.GetFileName(file), pattern, RegexOptions.IgnoreCase)) ignored = !negate;
             }
+            if (ignored) return true;
         }
         return false;
     }
