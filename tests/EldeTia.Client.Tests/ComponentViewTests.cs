@@ -48,5 +48,5 @@ public class ComponentViewTests
     }
 
     private static void Git(string folder, params string[] args) =>
-        System.Diagnostics.Process.Start("git", ["-C", folder, .. args])!.WaitForExit();
+        GitScreensTests.Git(folder, args);
 }

@@ -27,10 +27,17 @@ public class GitScreensTests
         var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in (string[])["-C", dir, .. args])
             start.ArgumentList.Add(arg);
-        using var git = Process.Start(start)!;
-        var output = git.StandardOutput.ReadToEnd();
-        git.WaitForExit();
-        return output.Trim();
+        // The client's own background git status can hold .git/index.lock for a moment; a command it stops is run again.
+        for (var attempt = 1; ; attempt++)
+        {
+            using var git = Process.Start(start)!;
+            var error = git.StandardError.ReadToEndAsync();
+            var output = git.StandardOutput.ReadToEnd();
+            git.WaitForExit();
+            if (git.ExitCode == 0 || !error.Result.Contains("index.lock") || attempt == 50)
+                return output.Trim();
+            Thread.Sleep(100);
+        }
     }
 
     /// <summary>A Git workspace whose first commit is pushed to a bare origin, open in the main window.</summary>

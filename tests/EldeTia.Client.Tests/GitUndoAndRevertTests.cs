@@ -18,7 +18,7 @@ namespace EldeTia.Client.Tests;
 public class GitUndoAndRevertTests
 {
     private static void Git(string folder, params string[] args) =>
-        Process.Start("git", ["-C", folder, "-c", "user.name=T", "-c", "user.email=t@example.com", .. args])!.WaitForExit();
+        GitScreensTests.Git(folder, ["-c", "user.name=T", "-c", "user.email=t@example.com", .. args]);
 
     private static Window? Dialog(Window owner, Func<Window, bool> match) =>
         owner.OwnedWindows.FirstOrDefault(match) ?? owner.OwnedWindows.Select(w => Dialog(w, match)).FirstOrDefault(w => w != null);
