@@ -84,8 +84,7 @@ public class TfsWorkspaceTests
         File.WriteAllText(Path.Combine(local, "keep.log"), "x");
         File.WriteAllText(Path.Combine(local, ".tfignore"), "logs/debug.log\n*.tmp\nbin/\n*.log\n!keep.log\n");
         await pending.RefreshCommand.Execute();
-        await TestApp.Until(() => pending.UnstagedEntries.Any(e => e.FilePath == ".tfignore"));
-        Assert.Equal([".tfignore", "keep.log"], pending.UnstagedEntries.Select(e => e.FilePath).Order());
+        await TestApp.Until(() => pending.UnstagedEntries.Select(e => e.FilePath).Order().SequenceEqual([".tfignore", "keep.log"]));
 
         // The change is on the server: a second workspace mapped to the same folder gets the file.
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))
