@@ -40,6 +40,10 @@ namespace EldeTia.Common.Logging
         public void Dispose()
         {
             LogWriter.Close();
+            if (ReferenceEquals(LocalInstance.Value, this))
+            {
+                LocalInstance.Value = null;
+            }
         }
     }
 }

@@ -39,11 +39,15 @@ namespace EldeTia.Core.Logging
         }
 
         /// <summary>
-        /// After Dispose the same instance stays in the slot.
+        /// After Dispose the instance is removed from the current flow's slot.
         /// </summary>
         public void Dispose()
         {
             LogWriter.Close();
+            if (ReferenceEquals(InMemoryWriter.LocalInstance.Value, this))
+            {
+                InMemoryWriter.LocalInstance.Value = null;
+            }
         }
     }
 }
