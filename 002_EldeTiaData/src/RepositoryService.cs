@@ -45,10 +45,10 @@ namespace EldeTia.Data
         public Component GetComponent(string category, string fileName)
         {
             var components = _liteDatabase.GetCollection<Component>("components", BsonAutoId.ObjectId);
-            // Only the file name is matched; the category argument does not narrow the result, and
+            // Both the category and the file name are matched, and
             // the first match is returned or null.
             var query = components.Query()
-                .Where(x => x.FileName == fileName);
+                .Where(x => x.Category == category && x.FileName == fileName);
             return query.FirstOrDefault();
         }
 
@@ -58,8 +58,8 @@ namespace EldeTia.Data
             var components = _liteDatabase.GetCollection<Component>("components", BsonAutoId.ObjectId);
             // The whole result is materialized before it is wrapped as async, so the query runs at
             // call time.
-            var query = components.Query().OrderBy(x => x.Category)
-                .OrderBy(x => x.Name);
+            var query = components.Query().ToList().OrderBy(x => x.Category)
+                .ThenBy(x => x.Name);
             return query.ToList().ToAsyncEnumerable();
 
         }
