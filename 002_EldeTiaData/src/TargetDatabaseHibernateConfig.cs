@@ -60,9 +60,10 @@ namespace EldeTia.Data
                 // extra columns.
                 if (mapping.Table.Name == "WorkloadManager")
                 {
-                    // Unlike the reversal and summary names, this rename is applied even when
-                    // AuditTableName is blank.
-                    mapping.Table.Name = AuditTableName;
+                    // Like the reversal and summary names, a blank AuditTableName keeps the
+                    // table name from the mappings.
+                    if (!string.IsNullOrWhiteSpace(AuditTableName))
+                    { mapping.Table.Name = AuditTableName; }
 
                     if (IncludeStatus)
                     {
