@@ -123,6 +123,10 @@ public class OracleAuditService : OracleAuditServiceBase
             cmdString.Append("VALUES (:Id, :Sequence, :Category, :Name, :Script)");
 
             await using var connection = (await _connectionProvider.GetConnectionAsync()) as OracleConnection;
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             await using var cmd = new OracleCommand(cmdString.ToString(), connection);
 
             OracleTransaction transaction = null;
@@ -176,6 +180,10 @@ public class OracleAuditService : OracleAuditServiceBase
                 $"UPDATE {historyTable} SET LOG_OUTPUT = :LogOutput, STATUS = :Status, END_TIME = CURRENT_TIMESTAMP WHERE ID = :Id";
 
             await using var connection = (await _connectionProvider.GetConnectionAsync()) as OracleConnection;
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             await using var cmd = new OracleCommand(cmdString, connection);
             OracleTransaction transaction = null;
             try
@@ -224,6 +232,10 @@ public class OracleAuditService : OracleAuditServiceBase
             cmdString.Append(" VALUES (:Id, :TableName, :Inserted, :Updated, :Deleted)");
 
             await using var connection = (await _connectionProvider.GetConnectionAsync()) as OracleConnection;
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             await using var cmd = new OracleCommand(cmdString.ToString(), connection);
             OracleTransaction transaction = null;
             try
