@@ -269,7 +269,7 @@ namespace EldeTia.Oracle.Core
                     // when the loop ends is discarded.
                     if (trimmedLine.EndsWith(";"))
                     {
-                        parts.Add(currentString.ToString());
+                        parts.Add(currentString.ToString().TrimEnd().TrimEnd(';'));
                         currentString.Clear();
                     }
                 }
@@ -292,7 +292,7 @@ namespace EldeTia.Oracle.Core
                         currentString.Append("\n");
                         if (trimmedLine.EndsWith(";"))
                         {
-                            parts.Add(currentString.ToString());
+                            parts.Add(currentString.ToString().TrimEnd().TrimEnd(';'));
                             currentString.Clear();
                         }
                     }
@@ -415,6 +415,11 @@ namespace EldeTia.Oracle.Core
 
                                     using (var command = new OracleCommand(part, connection))
                                     {
+                                        if (statementTimeout > 0)
+                                        {
+                                            command.CommandTimeout = statementTimeout;
+                                        }
+
                                         command.ExecuteNonQuery();
                                     }
                                 }
