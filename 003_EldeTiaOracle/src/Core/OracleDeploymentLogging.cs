@@ -111,7 +111,7 @@ namespace EldeTia.Oracle.Core
                         if (DeploymentSummary != null && message.Contains("Inserted") && message.Contains("Updated") && message.Contains("Deleted"))
                         {
                             var m = _regex.Match(message.Replace("\"", string.Empty));
-                            if (m.Groups.Count < 2)
+                            if (!m.Success)
                             {
                                 // This exits Flush entirely, so the remaining lines are neither
                                 // counted nor logged.
@@ -121,11 +121,11 @@ namespace EldeTia.Oracle.Core
                             var tableName = m.Groups[1].Value.Trim();
                             var tableSummary = DeploymentSummary.GetTableSummary(tableName);
 
-                            // Splitting on non-digits puts the first number at index 1 when the
-                            // line starts with a non-digit. For example, "T: Inserted 5 Updated 2
-                            // Deleted 0" gives ["", "5", "2", "0"], while digits in the table name
-                            // would shift these positions.
-                            var summary = Regex.Split(message, @"\D+");
+                            // Splitting the text after ": Inserted" on non-digits puts the first
+                            // number at index 1. For example, "T: Inserted 5 Updated 2
+                            // Deleted 0" gives ["", "5", "2", "0"], and digits in the table name
+                            // are not part of the split text.
+                            var summary = Regex.Split(message.Replace("\"", string.Empty).Substring(m.Index + m.Length), @"\D+");
                             for (var i = 0; i < summary.Length; i++)
                             {
                                 var value = summary[i];
@@ -188,10 +188,11 @@ namespace EldeTia.Oracle.Core
         public void ConnectionContext_InfoMessage(object sender, OracleInfoMessageEventArgs e)
         {
             var command = sender as OracleCommand;
+            var connection = command != null ? command.Connection : sender as OracleConnection;
 
-            if (command != null && command.Connection != null)
+            if (connection != null)
             {
-                Flush(command.Connection);
+                Flush(connection);
             }
 
             var reader = new StringReader(e.Message);
