@@ -353,7 +353,7 @@ namespace EldeTia.Oracle.Core.Scripting
                 writer.Indentation(true);
 
                 // The DDL is embedded inside a quoted EXECUTE IMMEDIATE literal, and any single
-                // quotes it contains are not doubled.
+                // quotes it contains are doubled by WriteDDL.
                 writer.WriteLine("EXECUTE IMMEDIATE '");
                 writer.Indentation(true);
 
@@ -389,12 +389,12 @@ namespace EldeTia.Oracle.Core.Scripting
 
                     if (isFirst)
                     {
-                        writer.WriteLine(line.TrimStart());
+                        writer.WriteLine(line.TrimStart().Replace("'", "''"));
                         isFirst = false;
                     }
                     else
                     {
-                        writer.WriteLine(line);
+                        writer.WriteLine(line.Replace("'", "''"));
                     }
                 }
             }
