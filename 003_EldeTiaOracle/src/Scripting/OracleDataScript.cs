@@ -299,12 +299,12 @@ namespace EldeTia.Oracle.Scripting
                 lookupDatabaseTable = LoadTempDatabaseTable(lookup.Table);
                 if (lookupDatabaseTable == null && lookup.Table.StartsWith("GTT_"))
                 {
-                    lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table.Substring("GTT_".Length), false);
+                    lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, schema, lookup.Table.Substring("GTT_".Length), false);
                 }                
             }
             else
             {
-                lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table, false);
+                lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, schema, lookup.Table, false);
             }
             if (lookupDatabaseTable != null)
             {
@@ -1134,7 +1134,7 @@ namespace EldeTia.Oracle.Scripting
                         identifySql.Append("\"");
                         identifySql.Append(joinTable.ReferenceTable.Alias);
                         identifySql.Append("\".\"");
-                        identifySql.Append(joinColumn.Key.Name);
+                        identifySql.Append(joinColumn.Value.Name);
                         identifySql.Append("\"");
                         first = false;
                     }
@@ -2343,7 +2343,7 @@ namespace EldeTia.Oracle.Scripting
             identifySql.Clear();
 
             writer.Indentation(false);
-            writer.WriteLine(") AND \"GTT\".\"GTT_ACTION_CD\" IS NULL;");
+            writer.WriteLine(") AND \"GTT\".\"" + _component.GttActionColumn + "\" IS NULL;");
         }
 
         /// <summary>
@@ -2386,14 +2386,16 @@ namespace EldeTia.Oracle.Scripting
             string aliasTempTable = TableAliasUtil.IntToAA(tempTable);
 
             identifySql.Append("SELECT ");
+            bool firstColumn = true;
             for (int i = 0; i < columnDefinitions.Length; i++)
             {
                 if (!columnDefinitions[i].IsComputed && columnDefinitions[i].UpdateTrigger)
                 {
-                    if (i > 0)
+                    if (!firstColumn)
                     {
                         identifySql.Append(", ");
                     }
+                    firstColumn = false;
                     // CLOB, NCLOB and XMLTYPE values cannot be compared directly by MINUS, so they
                     // are compared by their SHA-256 hash. NULL stays NULL, so that NULL and NULL
                     // still match.
@@ -2452,14 +2454,16 @@ namespace EldeTia.Oracle.Scripting
             string aliasDataTable = TableAliasUtil.IntToAA(aliasData);
 
             identifySql.Append("SELECT ");
+            firstColumn = true;
             for (int i = 0; i < columnDefinitions.Length; i++)
             {
                 if (!columnDefinitions[i].IsComputed && columnDefinitions[i].UpdateTrigger)
                 {
-                    if (i > 0)
+                    if (!firstColumn)
                     {
                         identifySql.Append(", ");
                     }
+                    firstColumn = false;
                     if ("CLOB".Equals(columnDefinitions[i].DataType, StringComparison.OrdinalIgnoreCase) || "NCLOB".Equals(columnDefinitions[i].DataType, StringComparison.OrdinalIgnoreCase))
                     {
                         identifySql.Append("CASE WHEN \"");
@@ -2520,7 +2524,7 @@ namespace EldeTia.Oracle.Scripting
             identifySql.Clear();
 
             writer.Indentation(false);
-            writer.WriteLine(") AND \"GTT\".\"GTT_ACTION_CD\" IS NULL;");
+            writer.WriteLine(") AND \"GTT\".\"" + _component.GttActionColumn + "\" IS NULL;");
 
             return true;
         }
