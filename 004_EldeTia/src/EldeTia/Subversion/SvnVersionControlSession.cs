@@ -359,12 +359,12 @@ namespace EldeTia.Subversion
             if (wcRoot != null)
             {
                 // Revert the local changes in the working copy
-                var revertArgs = recursive == false ? new SvnRevertArgs { Depth = SvnDepth.Files } : new SvnRevertArgs { Depth = SvnDepth.Children };
+                var revertArgs = recursive == false ? new SvnRevertArgs { Depth = SvnDepth.Files } : new SvnRevertArgs { Depth = SvnDepth.Infinity };
                 _client.Revert(wcRoot, revertArgs);
 
                 // Update the working copy(s) to the HEAD revision
                 SvnUpdateResult result;
-                var args = recursive == false ? new SvnUpdateArgs { AllowObstructions = true, Depth = SvnDepth.Files } : new SvnUpdateArgs { AllowObstructions = true, Depth = SvnDepth.Children };
+                var args = recursive == false ? new SvnUpdateArgs { AllowObstructions = true, Depth = SvnDepth.Files } : new SvnUpdateArgs { AllowObstructions = true, Depth = SvnDepth.Infinity };
                 _client.Update(wcRoot, args, out result);
                 // True only when the update reports the revision it reached.
                 if (result != null && result.HasRevision)
@@ -429,7 +429,7 @@ namespace EldeTia.Subversion
 
                 // Update the working copy(s) to the requested revision
                 SvnUpdateResult result;
-                var updateArgs = new SvnUpdateArgs { AllowObstructions = true, Revision = version };
+                var updateArgs = new SvnUpdateArgs { AllowObstructions = true, Revision = version > 0 ? new SvnRevision(version) : SvnRevision.Head };
                 if (_client.Update(localPath, updateArgs, out result) == true)
                 {
                     var svnInfoArgs = new SvnInfoArgs { Depth = SvnDepth.Files };
