@@ -15,13 +15,13 @@ namespace EldeTia.UI.Controls
     public class LogEntryImageFilterColumn : GridViewImageColumn
     {
         /// <summary>
-        /// These panels are static, so every instance of this column shares them. The first
-        /// instance to ask for a level builds its panel with that instance's converter.
+        /// These panels belong to each instance of this column. Each instance builds its
+        /// panels with its own converter.
         /// </summary>
-        private static Panel _errorPanel;
-        private static Panel _warningPanel;
-        private static Panel _informationPanel;
-        private static Panel _debugPanel;
+        private Panel _errorPanel;
+        private Panel _warningPanel;
+        private Panel _informationPanel;
+        private Panel _debugPanel;
 
         /// <summary>
         /// Build a panel to display an icon and text.
