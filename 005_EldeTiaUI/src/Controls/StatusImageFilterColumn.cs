@@ -15,14 +15,14 @@ namespace EldeTia.UI.Controls
     public class StatusImageFilterColumn : GridViewImageColumn
     {
         /// <summary>
-        /// Static cache with one panel per status, shared by every instance of this column.
+        /// Cache with one panel per status, owned by this instance of the column.
         /// </summary>
-        private static Panel _cPanel;
-        private static Panel _dPanel;
-        private static Panel _nPanel;
-        private static Panel _uPanel;
-        private static Panel _xPanel;
-        private static Panel _lPanel;
+        private Panel _cPanel;
+        private Panel _dPanel;
+        private Panel _nPanel;
+        private Panel _uPanel;
+        private Panel _xPanel;
+        private Panel _lPanel;
 
         private Panel BuildPanel(string value)
         {
@@ -108,13 +108,9 @@ namespace EldeTia.UI.Controls
                         }
 
                         return _lPanel;
-                    // Any other string shares the "Unknown" panel.
+                    // Any other string gets its own panel showing the "Unknown" status.
                     default:
-                        if(_uPanel == null)
-                        {
-                            _uPanel = BuildPanel("Unknown");
-                        }
-                        return _uPanel;
+                        return BuildPanel("Unknown");
 
                 }
             }
