@@ -11,7 +11,7 @@ namespace EldeTia.UI.Helpers
         ComponentContent,
         [System.ComponentModel.Description("29B5494E-928D-4B9B-928E-6F7F810EF595")]
         DeploymentContent,
-        [System.ComponentModel.Description("29B5494E-928D-4B9B-928E-6F7F810EF595")]
+        [System.ComponentModel.Description("B3F1C7A2-5D84-4E6B-9A0F-2C7E81D4A5B9")]
         TemplateContent,
         [System.ComponentModel.Description("4ECE8288-A0F6-4B4F-860A-E50F3C77A2FF")]
         ConsoleContent,
