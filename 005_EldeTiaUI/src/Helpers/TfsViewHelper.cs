@@ -240,6 +240,7 @@ public class TfsViewHelper
                                 // the tool without saving leaves the conflict pending.
                                 if (lastWriteTimeUtc < fileInfo.LastWriteTimeUtc || lastFileLength != fileInfo.Length)
                                 {
+                                    conflict.Resolution = ConflictResolution.Merged;
                                     tfs.ResolveConflict(conflict);
                                 }
                             }
