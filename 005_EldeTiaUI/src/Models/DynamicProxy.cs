@@ -163,7 +163,7 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged, IUndoRedoI
         {
             _isDirty = value;
             // A record that was never saved stays Inserted however often it is edited.
-            if( _isPersisted )
+            if( _isPersisted && !_isDeleted )
             {
                 if(_isDirty)
                 {
@@ -225,6 +225,10 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged, IUndoRedoI
             if( _isPersisted && _isDeleted )
             {
                 ItemStatus = ItemStatus.Deleted;
+            }
+            else if( !_isPersisted && !_isDeleted )
+            {
+                ItemStatus = ItemStatus.Inserted;
             }
             else if(_isDirty )
             {

@@ -210,7 +210,7 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged,
         {
             _isDirty = value;
 
-            if (_isPersisted)
+            if (_isPersisted && !_isDeleted)
             {
                 ItemStatus = _isDirty
                     ? ItemStatus.Modified
