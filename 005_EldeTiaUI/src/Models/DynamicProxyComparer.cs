@@ -50,9 +50,9 @@ public class DynamicProxyComparer<T> : IComparer<DynamicProxy<T>>
     }
     private static int StringCompare(object x, object y)
     {
-        // Values that are not strings become null, and ordinal comparison sorts null before any
-        // string, so numbers or dates all compare equal to one another.
-        return string.CompareOrdinal(x as string, y as string);
+        // Values are compared by their text form, and ordinal comparison sorts null before any
+        // string.
+        return string.CompareOrdinal(x?.ToString(), y?.ToString());
     }
 }
 
