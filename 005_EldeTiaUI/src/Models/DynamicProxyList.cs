@@ -658,7 +658,7 @@ namespace EldeTia.UI.Models
             Change<T>[] undoChanges;
             lock (_undoList) {
 				undoChanges = _undoList.Where(u => u.UndoRedoItem.Equals(undoRedoItem)
-                                                 && u.ChangeType == ChangeType.Edit).ToArray();
+                                                 && u.ChangeType == ChangeType.Edit).Reverse().ToArray();
 			}
             foreach (var undoChange in undoChanges) {
                 lock (_undoList) {
@@ -683,7 +683,7 @@ namespace EldeTia.UI.Models
         }
 
         /// <summary>
-        /// Reverts every recorded change of one item, in the order those changes appear in the undo
+        /// Reverts every recorded change of one item, in reverse of the order those changes appear in the undo
         /// history, leaving other items' entries in place.
         /// </summary>
         public void UndoAll(T undoRedoItem)
@@ -695,7 +695,7 @@ namespace EldeTia.UI.Models
 
             Change<T>[] undoChanges;
             lock (_undoList) {
-				undoChanges = _undoList.Where(r => r.UndoRedoItem.Equals(undoRedoItem)).ToArray();
+				undoChanges = _undoList.Where(r => r.UndoRedoItem.Equals(undoRedoItem)).Reverse().ToArray();
 			}
             foreach (var undoChange in undoChanges) {
                 lock (_undoList) {
@@ -1111,7 +1111,7 @@ namespace EldeTia.UI.Models
 
         /// <summary>
         /// Pushes a change and enforces UndoRedoLength when it is positive, removing entries from
-        /// the end of the list until the count fits.
+        /// the start of the list until the count fits.
         /// </summary>
         private void AddUndo(Change<T> change)
         {
@@ -1123,7 +1123,7 @@ namespace EldeTia.UI.Models
 				{
 					while (_undoList.Count > UndoRedoLength)
 					{
-						_undoList.RemoveAt(_undoList.Count - 1);
+						_undoList.RemoveAt(0);
 					}
 				}
 			}
@@ -1139,7 +1139,7 @@ namespace EldeTia.UI.Models
 				{
 					while (_redoList.Count > UndoRedoLength)
 					{
-						_redoList.RemoveAt(_redoList.Count - 1);
+						_redoList.RemoveAt(0);
 					}
 				}
 			}
