@@ -101,8 +101,15 @@ namespace EldeTia.UI.Services
             // serialized.
             await TaskHelper.RunAndWaitAsync(() =>
             {
-                var filePath = Path.Combine(PathUtils.GetApplicationDataDirectory(), PropertiesFileName);
-                XmlUtils.SerializeObject(DatabaseProperties, filePath);
+                try
+                {
+                    var filePath = Path.Combine(PathUtils.GetApplicationDataDirectory(), PropertiesFileName);
+                    XmlUtils.SerializeObject(DatabaseProperties, filePath);
+                }
+                catch (Exception e)
+                {
+                    Log.Error(e, "Failed to save database properties");
+                }
             });
         }
 
