@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Catel;
 using Catel.IoC;
 using Catel.Logging;
@@ -85,13 +86,13 @@ namespace EldeTia.UI.Services
             });
         }
 
-        public bool ShowVersionControlSessionDialog()
+        public async Task<bool> ShowVersionControlSessionDialogAsync()
         {
             try
             {
                 var viewModel = _viewModelFactory.CreateViewModel<VersionControlConnectionViewModel>(null);
 
-                _serviceLocator.GetDependencyResolver().Resolve<IUIVisualizerService>().ShowDialogAsync(viewModel);
+                await _serviceLocator.GetDependencyResolver().Resolve<IUIVisualizerService>().ShowDialogAsync(viewModel);
                 if (viewModel.MessageResult == MessageResult.OK)
                 {
                     // The new session becomes current before the old sessions with the same

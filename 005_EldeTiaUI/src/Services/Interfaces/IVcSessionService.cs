@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using EldeTia.Foundation;
 using EldeTia.Foundation.VersionControl;
 using EldeTia.UI.Models;
@@ -18,7 +19,7 @@ namespace EldeTia.UI.Services.Interfaces
         /// <summary>
         /// Returns true only when the dialog ends with OK.
         /// </summary>
-        bool ShowVersionControlSessionDialog();
+        Task<bool> ShowVersionControlSessionDialogAsync();
         void CloseVersionControlSession(IVersionControlSession vcSession);
     }
 }
