@@ -45,7 +45,7 @@ namespace EldeTia.UI.ViewModels
         private static readonly ImageSource CleanSearchImageSource =
             new BitmapImage(new Uri("pack://application:,,,/EldeTia.UI;component/Resources/Images/32/CleanSearch.png", UriKind.Absolute));
         public static readonly Catel.Data.PropertyData ApplicationSettingsProperty =
-            RegisterProperty("ApplicationSettingsProperty", typeof(EldeTia.UI.Models.ApplicationSettings), null);
+            RegisterProperty("ApplicationSettings", typeof(EldeTia.UI.Models.ApplicationSettings), null);
         public static readonly Catel.Data.PropertyData VersionControlPathProperty =
             RegisterProperty("VersionControlPath", typeof(string), null);
         public static readonly Catel.Data.PropertyData IsGitVersionControlSystemProperty =
