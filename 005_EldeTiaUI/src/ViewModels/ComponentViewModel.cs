@@ -487,8 +487,11 @@ namespace EldeTia.UI.ViewModels
                         EldeTia.Wpf.Core.Helpers.DispatcherHelper.DoEvents();
 
                         TaskHelper.RunAndWait(
-                            async () => await OnVersionControlRefreshAllExecuteAsync(),
-                            OnWorkspaceRefreshExecute);
+                            () =>
+                            {
+                                OnVersionControlRefreshAllExecuteAsync().GetAwaiter().GetResult();
+                                OnWorkspaceRefreshExecute();
+                            });
                     }
                     catch (Exception ex)
                     {
