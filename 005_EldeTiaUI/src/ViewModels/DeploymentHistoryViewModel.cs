@@ -327,8 +327,10 @@ namespace EldeTia.UI.ViewModels
                         {
                             if (_taskTrackingSessionService.TaskTrackingSessionModel.CurrentTaskTrackingSession == null)
                             {
-                                // With no task tracking session, this return skips applying the
-                                // filter below. The finally block still pops the wait indicator.
+                                // With no task tracking session, the filter is applied here before
+                                // returning. The finally block still pops the wait indicator.
+                                DeploymentHistoryDataService.WorkItem = WorkItem;
+                                DeploymentHistoryDataService.PagedCollectionView.MoveToFirstPage();
                                 return;
                             }
 
