@@ -185,9 +185,14 @@ namespace EldeTia.UI.ViewModels
                 // application closes, not when this view closes.
                 _cleanUpService.CleanDirectoryOnClose(Path.Combine(wvm.WorkingDirectory, "tmp"));
                 
-                // Errors returned by ExtractComponent are ignored here. If extraction failed,
-                // Compare finds no target file and shows a File Not Found error.
-                ExtractComponent(itemComponent, viewModel.DatabaseSession, tgtFilePath, CancellationToken.None);
+                // Errors returned by ExtractComponent are shown here. If extraction failed,
+                // no compare is started.
+                var extractErrors = ExtractComponent(itemComponent, viewModel.DatabaseSession, tgtFilePath, CancellationToken.None);
+                if (extractErrors.Count > 0)
+                {
+                    await MessageService.ShowErrorAsync(string.Join(Environment.NewLine, extractErrors), "Extract Error");
+                    return;
+                }
 
                 Compare(scrFilePath, tgtFilePath);
             }
