@@ -295,7 +295,14 @@ namespace EldeTia.UI.ViewModels
             // plain text.
             if (UseRegEx)
             {
-                re = new Regex(TextToFind, options);
+                try
+                {
+                    re = new Regex(TextToFind, options);
+                }
+                catch (System.ArgumentException)
+                {
+                    re = new Regex(Regex.Escape(TextToFind), options);
+                }
             }
             else
             {
@@ -321,7 +328,7 @@ namespace EldeTia.UI.ViewModels
             ReplaceAll(true);
         }
 
-        private void ReplaceAll(bool askBefore)
+        private async void ReplaceAll(bool askBefore)
         {
             if (CurrentEditor == null)
             {
@@ -329,10 +336,10 @@ namespace EldeTia.UI.ViewModels
             }
             // Only Yes goes ahead; No and Cancel both leave the text unchanged.
             if (askBefore &&
-                _messageService.ShowAsync("Do you really want to replace all occurences of '" + TextToFind + "' with '" + TextToReplace + "'?",
+                (await _messageService.ShowAsync("Do you really want to replace all occurences of '" + TextToFind + "' with '" + TextToReplace + "'?",
                     "Replace all",
                     MessageButton.YesNoCancel,
-                    MessageImage.None).Result != MessageResult.Yes)
+                    MessageImage.None)) != MessageResult.Yes)
             {
                 return;
             }
@@ -351,7 +358,7 @@ namespace EldeTia.UI.ViewModels
                     // later ones by the replacement length minus the match length. For example,
                     // replacing X with YY in "aXbXc" edits at 1, then at 3 + 1 = 4.
                     CurrentEditor.Replace(posDisplacement + m.Index, m.Length, TextToReplace);
-                    posDisplacement += TextToReplace.Length - m.Length;
+                    posDisplacement += (TextToReplace ?? string.Empty).Length - m.Length;
                 }
                 CurrentEditor.EndChange();
 
