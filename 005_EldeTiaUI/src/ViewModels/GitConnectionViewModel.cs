@@ -173,9 +173,10 @@ public class GitConnectionViewModel : ViewModelBase, IVersionControlConnection
         var versionControlSession = versionControlSessionService.CurrentVersionControlSession;
         if (versionControlSession != null && versionControlSession.VersionControlSystem == VersionControlSystem)
         {
-            if (versionControlSession is GitVersionControlSession gitSession)
+            if (versionControlSession is GitVersionControlSession gitSession &&
+                string.Equals(gitSession.GitUrl, RemoteUrl, StringComparison.Ordinal))
             {
-                // Reuses the live session instead of building a second one for the same system.
+                // Reuses the live session instead of building a second one for the same system and URL.
                 return gitSession;
             }
         }
