@@ -51,6 +51,32 @@ public class ConnectionAndDialogViewsTests
     }
 
     [AvaloniaFact]
+    public async Task Oracle_form_with_a_semicolon_in_the_password_reaches_the_server_and_reports_the_failed_connection()
+    {
+        await TestApp.OpenMainWindowAsync();
+        ServiceLocator.Instance.ServiceProvider = TestApp.Services;
+        var dialog = new DatabaseConnectionViewModel(TestApp.Services.GetRequiredService<IDatabaseService>(), null)
+        {
+            ShowDisconnect = false,
+            SelectedVendor = DatabaseVendor.Oracle
+        };
+        var window = new DatabaseConnectionView { ViewModel = dialog };
+        window.Show();
+        window.UpdateLayout();
+        var form = (OracleConnectionViewModel)window.GetVisualDescendants().OfType<OracleConnectionView>().Single().DataContext!;
+        form.ConnectionName = "Made Up";
+        form.Hostname = "127.0.0.1";
+        form.Port = "1";
+        form.ServiceName = "XEPDB1";
+        form.Username = "deploy";
+        form.Password = "se;cret=1";
+        await dialog.TestCommand.Execute();
+
+        Assert.Equal("Database Connection Failed", dialog.MessageTitle);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Run_script_dialog_lists_the_commit_modes_and_returns_the_chosen_one()
     {
         var (main, _, _) = await TestApp.OpenMainWindowAsync();

@@ -40,8 +40,8 @@ namespace EldeTia.UI.ViewModels
 
 
         /// <summary>
-        /// Values are inserted unescaped, so a password containing ';' or '=' changes how the
-        /// provider parses the rest of the string.
+        /// Values are escaped before insertion, so a password containing ';' or '=' is read by
+        /// the provider as part of the value.
         /// </summary>
         private static readonly string PasswordCredentialsString = "User Id={0};Password={1};";
 
@@ -635,7 +635,7 @@ namespace EldeTia.UI.ViewModels
             string credentialsString = string.Empty;
             if (Authentication.Password.Equals(this.SelectedAuthentication))
             {
-                credentialsString = string.Format(PasswordCredentialsString, Username, Password);
+                credentialsString = string.Format(PasswordCredentialsString, EscapeValue(Username), EscapeValue(Password));
             }
             else if (Authentication.Windows.Equals(this.SelectedAuthentication))
             {
@@ -673,6 +673,13 @@ namespace EldeTia.UI.ViewModels
 
             // Reached for Cloud, which has no connection string template.
             throw new DatabaseConnectionException("Unknown connection type");
+        }
+
+        private static string EscapeValue(string value)
+        {
+            var builder = new DbConnectionStringBuilder();
+            builder["v"] = value ?? string.Empty;
+            return builder.ConnectionString.Substring(2);
         }
     }
 }

@@ -77,7 +77,7 @@ public static class DatabaseSessionFactory
         // carries no user.
         if (cs.Authentication.Equals(Authentication.Password))
         {
-            credentialsString = string.Format(PasswordCredentialsString, cs.Username, cs.Password);
+            credentialsString = string.Format(PasswordCredentialsString, EscapeValue(cs.Username), EscapeValue(cs.Password));
         }
         else if (cs.Authentication.Equals(Authentication.Windows))
         {
@@ -114,5 +114,15 @@ public static class DatabaseSessionFactory
         // An unrecognised connection type yields an empty string, which the connection string
         // builder then receives as-is.
         return string.Empty;
+    }
+
+    /// <summary>
+    /// Quotes a value the way the connection string parser reads it, so ';' or '=' in a password
+    /// stays part of the value.
+    /// </summary>
+    internal static string EscapeValue(string? value)
+    {
+        var builder = new System.Data.Common.DbConnectionStringBuilder { ["v"] = value ?? string.Empty };
+        return builder.ConnectionString.Substring(2);
     }
 }

@@ -658,7 +658,7 @@ public class OracleConnectionViewModel : ViewModelBase, IDatabaseConnectionModel
 		string authMethod = string.Empty;
 		if (Authentication.Password.Equals(SelectedAuthentication))
 		{
-			authMethod = string.Format(PasswordCredentialsString, Username, Password);
+			authMethod = string.Format(PasswordCredentialsString, Services.DatabaseSessionFactory.EscapeValue(Username), Services.DatabaseSessionFactory.EscapeValue(Password));
 		}
 		else if (Authentication.Windows.Equals(SelectedAuthentication))
 		{
