@@ -234,6 +234,8 @@ public sealed class PackageManagerViewModel : DocumentViewModel, IPackageManager
                 progressViewModel.AddAnonymousTask(1);
                 var extract = Task.Run(async () =>
                 {
+                    try
+                    {
                     // SelectedItem is read on the worker thread when the task starts, not when the
                     // command was invoked.
                     var package = SelectedItem;
@@ -247,8 +249,8 @@ public sealed class PackageManagerViewModel : DocumentViewModel, IPackageManager
                         // Only the first manifest found is exported. A package with several
                         // manifests exports just one of them.
                         var fileManifest = packagesFolder.GetFiles("*.mf").FirstOrDefault();
-                        // With no folder or no manifest, TaskCompleted is never called from this
-                        // task, so the progress dialog is left to close on its own.
+                        // With no folder or no manifest, nothing is exported and the outer finally
+                        // still calls TaskCompleted.
                         if (fileManifest != null && fileManifest.Exists)
                         {
                             var fileManifestService = new FileManifestService(fileManifest);
@@ -257,7 +259,7 @@ public sealed class PackageManagerViewModel : DocumentViewModel, IPackageManager
                             try
                             {
                                 var exportFile = new FileInfo(result.FileName);
-                                if (DatabaseVendor.Microsoft.Equals(databaseVendor))
+                                if (!DatabaseVendor.Oracle.Equals(databaseVendor))
                                 {
                                     scriptItems.CreateMicrosoftFile(exportFile.FullName,scriptDelimiter);
                                     // The chosen folder is remembered per vendor and becomes the
@@ -289,12 +291,14 @@ public sealed class PackageManagerViewModel : DocumentViewModel, IPackageManager
                                 // Cancels the progress dialog, so it closes on error as well as on
                                 // success.
                                 progressViewModel.CancelCommand.Execute();
-                            }
-                            finally
-                            {
-                                progressViewModel.TaskCompleted();    
+                                throw;
                             }
                         }
+                    }
+                    }
+                    finally
+                    {
+                        progressViewModel.TaskCompleted();
                     }
                 }, progressViewModel.CancellationToken);
 
