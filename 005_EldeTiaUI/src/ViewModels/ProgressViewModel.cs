@@ -95,10 +95,11 @@ namespace EldeTia.UI.ViewModels
         }
 
         /// <summary>
-        /// Awaiting this object waits on a task that is never started, so the await does not
-        /// complete.
+        /// Awaiting this object waits until all counted tasks finish or a cancel ends.
         /// </summary>
-        private TaskAwaiter _taskAwaiter = new Task(() => { }).GetAwaiter();
+        private TaskAwaiter _taskAwaiter;
+
+        private readonly TaskCompletionSource<bool> _finishedSource = new TaskCompletionSource<bool>();
 
         #region Constructors
 
@@ -120,6 +121,7 @@ namespace EldeTia.UI.ViewModels
             this.CancelCommand = new TaskCommand(OnCancelExecute);
 
             _cancelToken = cancellationTokenSource;
+            _taskAwaiter = ((Task)_finishedSource.Task).GetAwaiter();
             // A source that was already cancelled makes the constructor throw
             // OperationCanceledException.
             cancellationTokenSource.Token.ThrowIfCancellationRequested();
@@ -211,6 +213,8 @@ namespace EldeTia.UI.ViewModels
                     _isFinished = true;
                     Finished();
                 }
+
+                _finishedSource.TrySetResult(true);
             });
         }
 
@@ -228,6 +232,7 @@ namespace EldeTia.UI.ViewModels
                         UpdateProgress();
                         _isFinished = true;
                         Finished?.Invoke();
+                        _finishedSource.TrySetResult(true);
                     }
                     else
                     {
