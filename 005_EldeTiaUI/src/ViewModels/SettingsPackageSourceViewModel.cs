@@ -155,8 +155,8 @@ public sealed class SettingsPackageSourceViewModel : ViewModelBase
     private void ApplyValues()
     {
         if (SelectedPackageSource != null) {
-            // Edits the shared PackageSource in place; it is the same object the settings array
-            // held when the list was loaded.
+            // Edits the listed PackageSource in place; it is a copy made when the list was loaded,
+            // so settings see the change only on save.
             SelectedPackageSource.Name = PackageSourceName;
             SelectedPackageSource.Source = PackageSourceSource;
             SelectedPackageSource.TagsFilter = PackageSourceTagsFilter;
@@ -188,7 +188,7 @@ public sealed class SettingsPackageSourceViewModel : ViewModelBase
             var appSettings = _settingsService.ApplicationSettings;
             if (appSettings.PackageSources != null) {
                 foreach (var pkgSource in appSettings.PackageSources) {
-                    this.PackageSources.Add(pkgSource);
+                    this.PackageSources.Add(new PackageSource { Name = pkgSource.Name, Source = pkgSource.Source, TagsFilter = pkgSource.TagsFilter });
                 }
             }
         });
