@@ -233,7 +233,7 @@ namespace EldeTia.UI.ViewModels
                                 // In connect mode, the session is assigned before
                                 // SaveAndCloseViewModelAsync because SaveAsync persists only when
                                 // TaskTrackingSession is non-null.
-                                if (!testMode)
+                                if (!testMode && result)
                                 {
                                     // Read by the caller through MessageResult after the dialog
                                     // closes. Cancel sets it to Cancel.
