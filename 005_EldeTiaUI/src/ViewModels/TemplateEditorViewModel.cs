@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -233,10 +234,12 @@ public sealed class TemplateEditorViewModel : DocumentViewModel
             catch (Exception ex)
             {
                 Log.Error(ex, "Failed to save file: {0}", DocumentInfo.Location);
+                throw;
             }
         }
         else
         {
+            Exception saveError = null;
             await Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
             {
                 try
@@ -259,8 +262,13 @@ public sealed class TemplateEditorViewModel : DocumentViewModel
                 catch (Exception ex)
                 {
                     Log.Error(ex, "Failed to save file: {0}", DocumentInfo.FileInfo.FullName);
+                    saveError = ex;
                 }
             }));
+            if (saveError != null)
+            {
+                ExceptionDispatchInfo.Capture(saveError).Throw();
+            }
         }
     }
 
