@@ -68,11 +68,13 @@ public sealed class VersionControlConnectionViewModel : ViewModelBase
                 if (value == VersionControlSystem.TFS)
                 {
                     CurrentContentModel = new TfsConnectionViewModel(_workspaceService.WorkspaceModel?.CurrentWorkspaceViewModel?.DirectoryName);
+                    _versionControlSystemViewModels[value] = CurrentContentModel;
                     CurrentContentModel.PropertyChanged += VersionControlConnectionPropertyChanged;
                 }
                 else if (value.IsGitRepository())
                 {
                     CurrentContentModel = new GitConnectionViewModel(_workspaceService.WorkspaceModel?.CurrentWorkspaceViewModel?.DirectoryName, value);
+                    _versionControlSystemViewModels[value] = CurrentContentModel;
                     CurrentContentModel.PropertyChanged += VersionControlConnectionPropertyChanged;
                 }
             }
