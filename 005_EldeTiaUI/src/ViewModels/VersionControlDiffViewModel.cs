@@ -110,9 +110,8 @@ namespace EldeTia.UI.ViewModels
                 var result = true;
                 try
                 {
-                    // Task.WaitAll blocks until the save completes and wraps any exception in an
-                    // AggregateException.
-                    Task.WaitAll(new[] { SaveTextDocumentAsync(destinationFileInfo.FullName) });
+                    // Awaiting the save lets any exception reach the catch below unwrapped.
+                    await SaveTextDocumentAsync(destinationFileInfo.FullName);
                 }
                 catch (Exception ex)
                 {
