@@ -196,7 +196,7 @@ namespace EldeTia.UI.ViewModels
         /// Determines whether the unstage command can be executed.
         /// </summary>
         /// <returns><c>true</c> if this instance can unstage; otherwise, <c>false</c>.</returns>
-        private bool CanUnstageSelectedStaged() => (SelectedStagedEntry != null || SelectedStagedEntries.Count > 0) && _taskTrackingSessionService?.TaskTrackingSessionModel?.CurrentTaskTrackingSession != null;
+        private bool CanUnstageSelectedStaged() => (SelectedStagedEntry != null || SelectedStagedEntries.Count > 0) && _versionControlSessionService?.VersionControlSessionModel?.CurrentVersionControlSession != null;
 
         /// <summary>
         /// Determines whether this instance [can check in].
