@@ -656,10 +656,7 @@ namespace EldeTia.UI.ViewModels
                 {
                     // A fetch failure is only logged. The lists below are still rebuilt from
                     // whatever the session holds.
-                    TaskHelper.RunAndWait(new Action[]
-                    {
-                        async () => await tfs.Fetch(CancellationToken.None)
-                    });
+                    Task.Run(() => tfs.Fetch(CancellationToken.None)).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
