@@ -83,6 +83,8 @@ namespace EldeTia.UI.ViewModels
         /// </summary>
         private FileSystemWatcher _fileSystemWatcher;
 
+        private readonly object _updateItemsLock = new object();
+
         public TaskCommand StageSelectedUnstagedCommand { get; }
 
         public TaskCommand StageAllUnstagedCommand { get; }
@@ -361,9 +363,9 @@ namespace EldeTia.UI.ViewModels
                 _fileSystemWatcher = new FileSystemWatcher();
                 _fileSystemWatcher.Path = _workspaceViewModel.DirectoryName;
                 _fileSystemWatcher.IncludeSubdirectories = true;
-                // Only LastWrite is watched, so renames and creations are filtered through this
-                // notify filter and may not raise events by themselves.
-                _fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite;
+                // Writes, file names and directory names are watched, so creations, deletions and
+                // renames raise events as well.
+                _fileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName;
                 _fileSystemWatcher.Created += (object sender, FileSystemEventArgs args) =>
                                               {
                                                   UpdateItems();
@@ -753,6 +755,7 @@ namespace EldeTia.UI.ViewModels
         /// </summary>
         private void UpdateItems()
         {
+            lock (_updateItemsLock)
             if (_versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession is TfsVersionControlSession tfsVersionControlSession)
             {
                 // An empty path array is passed to GetPendingChanges as the filter.
