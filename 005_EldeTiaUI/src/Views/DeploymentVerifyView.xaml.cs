@@ -17,9 +17,10 @@ namespace EldeTia.UI.Views
     public partial class DeploymentVerifyView : Catel.Windows.Controls.UserControl
     {
         /// <summary>
-        /// The view model argument is not passed to the base control here.
+        /// The view model argument is passed to the base control here.
         /// </summary>
         public DeploymentVerifyView(DeploymentVerifyViewModel viewModel)
+            : base(viewModel)
         {
             InitializeComponent();
         }
