@@ -75,7 +75,7 @@ namespace EldeTia.UI.Views
             {
                 if (taskIdAutoCompleteBox.DataContext is VersionControlGitCheckInViewModel vm)
                 {
-                    var selectedItem = taskIdAutoCompleteBox.SelectedItem?.ToString();
+                    var selectedItem = taskIdAutoCompleteBox.SelectedItem?.ToString() ?? taskIdAutoCompleteBox.SearchText;
                     if (selectedItem != null)
                     {
                         vm.TaskId = selectedItem;
