@@ -1,6 +1,7 @@
 using EldeTia.Common.Workspace;
 using EldeTia.Templates.Model;
 using EldeTia.Templates.Services;
+using System.Xml.Serialization;
 
 namespace EldeTia.Templates.Tests;
 
@@ -146,6 +147,18 @@ public sealed class TemplateServiceTests : IDisposable
         _service.Initialize(_workspace);
 
         Assert.False(Assert.Single(_service.GetTemplates()).IsValid);
+    }
+
+    [Fact]
+    public void A_table_delete_enabled_in_code_is_kept_when_saved()
+    {
+        var serializer = new XmlSerializer(typeof(DataTemplate));
+        var text = new StringWriter();
+        serializer.Serialize(text, new DataTemplate { Name = "Customer", Tables = [new Table { Id = 1, TableName = "Customer", DeleteEnabled = true }] });
+
+        var read = (DataTemplate)serializer.Deserialize(new StringReader(text.ToString()))!;
+
+        Assert.True(read.Tables[0].DeleteEnabled);
     }
 
     [Fact]

@@ -73,7 +73,7 @@ namespace EldeTia.Templates.Model
         public bool DeleteEnabled
         {
             get { return _deleteEnabled; }
-            set { _deleteEnabled = value; }
+            set { _deleteEnabled = value; DeleteEnabledSpecified = true; }
         }
 
         [XmlIgnore]
