@@ -378,13 +378,15 @@ public static class ScriptSurface
 
 		// Uses the `XmlArrayItem` element name when one is declared for the actual type, otherwise
 		// the CLR type name. A list with fewer than two item declarations gets no `kind`.
-		return items.FirstOrDefault(item => item.Type == actual)?.ElementName ?? actual.Name;
+		var name = items.FirstOrDefault(item => item.Type == actual)?.ElementName;
+		return string.IsNullOrEmpty(name) ? actual.Name : name;
 	}
 
 	private static Type TypeOf(PropertyInfo property, string kind, Type fallback)
 	{
 		var items = property.GetCustomAttributes<System.Xml.Serialization.XmlArrayItemAttribute>().ToArray();
-		return items.FirstOrDefault(item => string.Equals(item.ElementName, kind, StringComparison.OrdinalIgnoreCase))?.Type
+		return items.FirstOrDefault(item => string.Equals(
+				string.IsNullOrEmpty(item.ElementName) ? item.Type?.Name : item.ElementName, kind, StringComparison.OrdinalIgnoreCase))?.Type
 			?? fallback;
 	}
 
