@@ -255,18 +255,19 @@ public static class ScriptSurface
     }
 
     /// A member's element name for a concrete item type, where the declaration names several
-    /// item types; the type's own name where none of them matches; null for fewer than two.
+    /// item types; the type's own name where none of them matches or gives an element name; null
+    /// for fewer than two.
     private static string? KindOf(PropertyInfo property, Type actual)
     {
         XmlArrayItemAttribute[] items = property.GetCustomAttributes<XmlArrayItemAttribute>().ToArray();
         // With one attribute or none, the item type is unambiguous, so no kind is written.
         if (items.Length < 2) return null;
-        return items.FirstOrDefault(item => item.Type == actual)?.ElementName ?? actual.Name;
+        return items.FirstOrDefault(item => item.Type == actual)?.ElementName is { Length: > 0 } name ? name : actual.Name;
     }
 
     private static Type TypeOf(PropertyInfo property, string kind, Type fallback) =>
         property.GetCustomAttributes<XmlArrayItemAttribute>()
-            .FirstOrDefault(item => string.Equals(item.ElementName, kind, StringComparison.OrdinalIgnoreCase))
+            .FirstOrDefault(item => string.Equals(string.IsNullOrEmpty(item.ElementName) ? item.Type?.Name : item.ElementName, kind, StringComparison.OrdinalIgnoreCase))
             ?.Type ?? fallback;
 
     private static string TextOf(XmlNode[] nodes)
