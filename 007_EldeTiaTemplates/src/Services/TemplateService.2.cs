@@ -584,7 +584,7 @@ namespace EldeTia.Templates.Services
                     if (!isDataComponent)
                         isObjectComponent = FileUtils.FileContainsString(file.FullName, "<ObjectComponent");
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not IOException)
                 {
                     _logger.LogError(ex, "Failed to read template file to determine type: {Path}", filePath);
                     return null;
@@ -690,7 +690,7 @@ namespace EldeTia.Templates.Services
                 _logger.LogWarning("Template file does not contain DataComponent or ObjectComponent: {Path}", filePath);
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not IOException)
             {
                 _logger.LogError(ex, "Unexpected error in LoadTemplate: {Path}", filePath);
                 return null;
