@@ -795,9 +795,9 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
                 _ => CreateDebounceTimer(e.FullPath), // Create new timer if doesn't exist
                 (_, existingTimer) =>
                 {
-                    // Reset existing timer
-                    existingTimer.Change(500, Timeout.Infinite);
-                    return existingTimer;
+                    // Replace the existing timer, whose callback may already be running
+                    existingTimer.Dispose();
+                    return CreateDebounceTimer(e.FullPath);
                 }
             );
         }
@@ -810,7 +810,8 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
     private Timer CreateDebounceTimer(string fullPath)
     {
         // The timer fires once: it is due in 500 ms with period Timeout.Infinite.
-        return new Timer(_ =>
+        Timer? self = null;
+        self = new Timer(_ =>
         {
             try
             {
@@ -823,15 +824,17 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
             }
             finally
             {
-                // Always clean up timer after execution
-                if (_fileChangeTimers.TryRemove(fullPath, out var timer))
+                // Always clean up timer after execution; a newer timer for the path stays
+                if (_fileChangeTimers.TryRemove(new KeyValuePair<string, Timer>(fullPath, self!)))
                 {
                     // The entry leaves the map only after the load has returned, which is what
                     // lets WaitForPendingReloadsAsync treat an empty map as finished reloads.
-                    timer.Dispose();
                 }
+                self!.Dispose();
             }
-        }, null, 500, Timeout.Infinite);
+        }, null, Timeout.Infinite, Timeout.Infinite);
+        self.Change(500, Timeout.Infinite);
+        return self;
     }
 
     private void OnFileCreated(object sender, FileSystemEventArgs e)
