@@ -148,7 +148,7 @@ public class PackageManagerService
 
                         var versions = await result.GetVersionsAsync();
 
-                        package = new PackageEntry(identity, title, description, [.. versions.Select(vi => vi.Version).OrderByDescending(v => v.Version)], sourceRepository.Item1.PackageSource, includePrerelease);
+                        package = new PackageEntry(identity, title, description, [.. versions.Select(vi => vi.Version).OrderByDescending(v => v)], sourceRepository.Item1.PackageSource, includePrerelease);
 
                         yield return package;
                     }
@@ -416,7 +416,7 @@ public class PackageManagerService
             _settings = new Lazy<ISettings>(() => NuGet.Configuration.Settings.LoadMachineWideSettings(baseDirectory));
 
             var userDirectory = NuGetEnvironment.GetFolderPath(NuGetFolderPath.UserSettingsDirectory);
-            _userSettings = new Lazy<ISettings>(() => NuGet.Configuration.Settings.LoadMachineWideSettings(userDirectory));
+            _userSettings = new Lazy<ISettings>(() => NuGet.Configuration.Settings.LoadDefaultSettings(null, null, this));
         }
     }
 }
