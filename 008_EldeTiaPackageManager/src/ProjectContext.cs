@@ -69,13 +69,13 @@ public class ProjectContext : INuGetProjectContext
     /// </summary>
     public FileConflictAction ResolveFileConflict(string message)
     {
-        Log(MessageLevel.Warning, message);
+        Log(MessageLevel.Warning, "{0}", message);
         return FileConflictAction.IgnoreAll;
     } // ResolveFileConflict()
 
     public void ReportError(string message)
     {
-        Log(MessageLevel.Error, message);
+        Log(MessageLevel.Error, "{0}", message);
     }
 
     public void Log(ILogMessage message)
