@@ -81,7 +81,7 @@ namespace EldeTia.Oracle.Audit
             AuditIdentifier auditreversaltablename = ParseAuditIdentifier(auditOptions.AuditReversalTableName, nameof(auditOptions.AuditReversalTableName));
             AuditIdentifier auditsummarytablename = ParseAuditIdentifier(auditOptions.AuditSummaryTableName, nameof(auditOptions.AuditSummaryTableName));
             // The schema is optional. Without it, the existence checks below match table_name in
-            // every owner visible to the session, not just the current user.
+            // the session's current schema only.
             var auditschemaname = string.IsNullOrWhiteSpace(auditOptions.AuditSchema)
                 ? (AuditIdentifier?)null
                 : ParseAuditIdentifier(auditOptions.AuditSchema, nameof(auditOptions.AuditSchema));
@@ -93,16 +93,19 @@ namespace EldeTia.Oracle.Audit
             // unquoted, case-exact name.
             string sqlHistoryTableExists = "SELECT count(*) into V_HT FROM SYS.all_all_tables where table_name = '" + audithistorytablename.DictionaryName + "'";
             if (auditschemaname != null) sqlHistoryTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            else sqlHistoryTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
             string rschemaTablename = auditschemaname == null
                 ? auditreversaltablename.Sql
                 : auditschemaname.Value.Sql + "." + auditreversaltablename.Sql;
             string sqlReversalTableExists = "SELECT count(*) into V_RT FROM SYS.all_all_tables where table_name = '" + auditreversaltablename.DictionaryName + "'";
             if (auditschemaname != null) sqlReversalTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            else sqlReversalTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
             string sschemaTablename = auditschemaname == null
                 ? auditsummarytablename.Sql
                 : auditschemaname.Value.Sql + "." + auditsummarytablename.Sql;
             string sqlSummaryTableExists = "SELECT count(*) into V_ST FROM SYS.all_all_tables where table_name = '" + auditsummarytablename.DictionaryName + "'";
             if (auditschemaname != null) sqlSummaryTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            else sqlSummaryTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
 
             // Order matters: the history table is created first because the reversal and summary
             // tables have foreign keys to its ID. Each CREATE sits inside a single-quoted EXECUTE
