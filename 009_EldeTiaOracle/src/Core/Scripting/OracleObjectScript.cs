@@ -109,7 +109,7 @@ namespace EldeTia.Oracle.Core.Scripting
                 {
                     da.Fill(schemaTable);
                 }
-                schemaObjectName = schemaTable.DataSet.Tables[0].Rows[0].Field<string>("schema");
+                schemaObjectName = schemaTable.Rows[0].Field<string>("schema");
             }
 
 
