@@ -803,7 +803,7 @@ public abstract class OracleBaseDataScript
                     foreach (var pk in joinColumns.Where(c => c.Key.Transient).ToList())
                     {
                         if (!first) sb.Append(", ");
-                        sb.Append($"\"{joinTable.RequireReferenceTable.Alias}\".\"{pk.Key.Name}\"");
+                        sb.Append($"\"{joinTable.RequireReferenceTable.Alias}\".\"{pk.Value.Name}\"");
                         first = false;
                     }
                     
@@ -3184,11 +3184,11 @@ public abstract class OracleBaseDataScript
         {
             lookupDatabaseTable = LoadTempDatabaseTable(lookup.Table);
             if (lookupDatabaseTable == null && lookup.Table.StartsWith(Component.TempTableAlias + "_"))
-                lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema,  lookup.Table.Substring(4));
+                lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, lookupTableSchema,  lookup.Table.Substring(4));
         }
         else
         {
-            lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table);
+            lookupDatabaseTable = _databaseModelService.LoadDatabaseTable(conn, lookupTableSchema, lookup.Table);
         }
 
         if (lookupDatabaseTable == null)
