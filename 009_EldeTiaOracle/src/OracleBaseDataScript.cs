@@ -1021,7 +1021,7 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(joinTable.RequireReferenceTable.Alias);
                         tableRowCountScript.Append("\".\"");
-                        tableRowCountScript.Append(getJoinColumn.Key.Name);
+                        tableRowCountScript.Append(getJoinColumn.Value.Name);
                         tableRowCountScript.Append('"');
                         first = false;
                     }
@@ -4341,12 +4341,12 @@ namespace EldeTia.Oracle
                 defn = LoadTempDatabaseTable(lookup.Table);
                 if (defn is null && lookup.Table.StartsWith(Component.TempTableAlias + "_"))
                 {
-                    defn = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table.Substring(4));
+                    defn = _databaseModelService.LoadDatabaseTable(conn, condition, lookup.Table.Substring(4));
                 }
             }
             else
             {
-                defn = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table);
+                defn = _databaseModelService.LoadDatabaseTable(conn, condition, lookup.Table);
             }
 
             if (defn is null)

@@ -6,6 +6,7 @@ using EldeTia.Database.DataScripter.Interfaces;
 using EldeTia.Database.Model;
 using EldeTia.Database.Services;
 using EldeTia.Database.Services.Interfaces;
+using EldeTia.Oracle.Scripting.Helpers;
 using EldeTia.Templates.Model;
 using EldeTia.Templates.Services;
 
@@ -109,6 +110,37 @@ public sealed class OfflineInflationTests
         Assert.Contains("Changeset : \"SALES\".\"ITEMS\" : Inserts 1 : Updates 1 : Deletes 1", result.Sql);
         Assert.Contains("VALUES (1, 'Bolt', 0.25, 'BEFORE');", result.Sql);
         Assert.Contains("RAISE_APPLICATION_ERROR(-20000, v_items_cc || ' Changeset Conflicts for Table \"SALES\".\"ITEMS\"", result.Sql);
+    }
+
+    [Fact]
+    public void TransientJoinKeysAreReadFromTheReferencedColumn()
+    {
+        var template = new DataTemplate
+        {
+            Name = "Orders", Category = "Sales", OutputFormatString = "json", DeployModeString = "sync",
+            Tables =
+            [
+                new Table { Id = 1, TableName = "ORDERS", Schema = "SALES", Alias = "O", Columns =
+                    [new Column { Name = "ORDER_ID", PrimaryKeyString = "true", TransientString = "true" }, new Column { Name = "CODE", AlternativeKeyString = "true" }] },
+                new Table { Id = 2, TableName = "LINES", Schema = "SALES", Alias = "L", Columns =
+                    [new Column { Name = "LINE_ID", PrimaryKeyString = "true" }, new Column { Name = "ORDER_REF" }],
+                    JoinTables = [new JoinTable { ReferenceId = 1, Relationship = Relationship.OneToMany, JoinColumns = [new JoinColumn { Column = "ORDER_REF", ReferenceColumn = "ORDER_ID" }] }] }
+            ]
+        };
+        var number = new LogicalColumnType { Kind = LogicalTypeKind.Integer, DataType = "NUMBER", Precision = 10, Scale = 0 };
+        var orders = new DataDocumentTable { Id = 1, Schema = "SALES", Name = "ORDERS", Columns = { ["ORDER_ID"] = number, ["CODE"] = new LogicalColumnType { Kind = LogicalTypeKind.String, DataType = "VARCHAR2", Length = 20 } } };
+        orders.Rows.Add(new JsonObject { ["ORDER_ID"] = 7, ["CODE"] = "A1" });
+        var lines = new DataDocumentTable { Id = 2, Schema = "SALES", Name = "LINES", Columns = { ["LINE_ID"] = number, ["ORDER_REF"] = number } };
+        lines.Rows.Add(new JsonObject { ["LINE_ID"] = 1, ["ORDER_REF"] = 7 });
+        var document = new DataDocument { Operation = DataDocumentOperation.Sync, Category = "Sales", Name = "Orders", Template = "Orders.xml", SourceVendor = "Oracle" };
+        document.Tables.Add(orders);
+        document.Tables.Add(lines);
+
+        var result = new DataDocumentExpander(new OneTemplate(template), new NoMicrosoft(), new OracleScriptingProvider())
+            .Expand(document, new ExpansionOptions { TargetVendor = DatabaseVendor.Oracle });
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Matches("SELECT DISTINCT \"O\".\"ORDER_ID\", \"O\".\"CODE\"\\s+FROM \"GTT_LINES\"", result.Sql);
     }
 
     private sealed class OneTemplate(DataTemplate template) : ITemplateProvider
