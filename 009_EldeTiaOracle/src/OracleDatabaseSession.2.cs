@@ -397,6 +397,10 @@ public class OracleDatabaseSession : OracleBaseDatabaseSession, IDatabaseSession
                                 partSql = partSql.TrimEnd(';',' ','\n','\t');
                             }
                             using var cmd = new OracleCommand(partSql, conn);
+                            if (statementTimeout > 0)
+                            {
+                                cmd.CommandTimeout = statementTimeout;
+                            }
                             cmd.ExecuteNonQuery();
                         }
 
