@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using Oracle.ManagedDataAccess.Client;
 using System.Data;
 using System.Data.Common;
@@ -288,6 +289,7 @@ public class OracleDatabaseSession : OracleBaseDatabaseSession, IDatabaseSession
 
     public DeploymentSummary ExecuteScripts(List<IScriptItem> scripts, CommitMode commitMode, ExecutionType type, CancellationToken cancellationToken, Action? callback, ILogger? logger, int statementTimeout)
     {
+        logger ??= NullLogger.Instance;
         using var connection = GetOracleConnection();
         OracleTransaction? transaction = null;
         OracleDeploymentLogging? logging = null;
