@@ -24,10 +24,10 @@ public class OracleDeploymentLogging(ILogger logger)
     public event LogHandler? Log;
 
     /// <summary>
-    /// Group 1 holds the table name: the run of word characters, commas, quotes and dots, ending in
-    /// whitespace, just before ": Inserted". Quotes are removed from the line before matching.
+    /// Group 1 holds the table name: the run of word characters, commas, quotes and dots, with any
+    /// trailing whitespace, just before ": Inserted". Quotes are removed from the line before matching.
     /// </summary>
-    private Regex _regex = new("([\\w,\".]*.?\\s+).?: Inserted", RegexOptions.Compiled);
+    private Regex _regex = new("([\\w,\".]*.?\\s*).?: Inserted", RegexOptions.Compiled);
 
     /// <summary>
     /// This procedure gets the servers outputted lines on the specified connection<br></br>
@@ -102,8 +102,9 @@ public class OracleDeploymentLogging(ILogger logger)
                 if (line != null) {
                     // Parses the output o determine a tables transactional information
                     if (line.Contains("Inserted") && line.Contains("Updated") && line.Contains("Deleted")) {
-                        Match match = _regex.Match(line.Replace("\"", string.Empty));
-                        if (match.Groups.Count < 2) {
+                        var text = line.Replace("\"", string.Empty);
+                        Match match = _regex.Match(text);
+                        if (!match.Success) {
                             return;
                         }
                         var tableName = match.Groups[1].Value.Trim();
@@ -111,10 +112,10 @@ public class OracleDeploymentLogging(ILogger logger)
                         TableSummary tableSummary = DeploymentSummary.GetTableSummary(tableName);
 
                         // Parse the tertiary output
-                        var items = Regex.Split(line, @"\D+");
+                        var items = Regex.Split(text.Substring(match.Index + match.Length - ": Inserted".Length), @"\D+");
                         // i counts every piece, including empty ones. "EMP : Inserted 3, Updated
                         // 0, Deleted 2" splits into "", "3", "0", "2", so positions 1 to 3 are the
-                        // counts. This assumes no digits appear before the Inserted count.
+                        // counts. Splitting starts at ": Inserted", so digits in the table name are skipped.
                         var i = 0;
                         foreach (var it in items) {
                             if (!string.IsNullOrEmpty(it)) {
@@ -168,9 +169,9 @@ public class OracleDeploymentLogging(ILogger logger)
     public void ConnectionContext_InfoMessage(object sender, OracleInfoMessageEventArgs e)
     {
         // Buffered DBMS_OUTPUT lines are logged before the lines of this message.
-        if (sender is OracleCommand cmd && cmd.Connection != null) {
+        if ((sender is OracleCommand cmd ? cmd.Connection : sender as OracleConnection) is { } connection) {
             // Flash so we get the error also
-            Flush(cmd.Connection);
+            Flush(connection);
         }
 
         // The message may span several lines; each one is classified and logged on its own.
