@@ -712,8 +712,21 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             var sb = new StringBuilder();
             var firstPass = true;
-            foreach (var splitStr in originalValue.SplitBy(minLargeLength))
+            var start = 0;
+            while (start < originalValue.Length)
             {
+                var length = Math.Min(minLargeLength, originalValue.Length - start);
+                var quotes = 0;
+                while (quotes < length && originalValue[start + length - 1 - quotes] == '\'')
+                {
+                    quotes++;
+                }
+                if (quotes % 2 == 1 && start + length < originalValue.Length)
+                {
+                    length--;
+                }
+                var splitStr = originalValue.Substring(start, length);
+                start += length;
                 if (!firstPass)
                 {
                     sb.Append(" || ");
@@ -793,9 +806,9 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 case "SMALLINT":
                 case "REAL":
                 case "DOUBLE":
-                    // Numbers are written with Convert.ToString and so follow the current
-                    // culture's number format.
-                    return Convert.ToString(value);
+                    // Numbers are written with Convert.ToString in the invariant culture, so the
+                    // decimal separator is always a point.
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
 
                 case "DATE":
                     var date = (DateTime)value;
@@ -970,9 +983,14 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     sb.Append("WHERE ");
                     haswhereClause = true;
                 }
+                else
+                {
+                    sb.Append("AND ");
+                }
 
                 sb.Append(QueryHelper.GetFilterCriterion(jtb.ReferenceTable, filter));
                 writer.WriteLine(sb.ToString());
+                sb.Clear();
             }
 
             var currentTable = jtb.ReferenceTable;
@@ -1042,7 +1060,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
                     if (OracleDataTypeHelper.IsDateTimeType(dt))
                     {
-                        sb.Append("','YYYY/MM/DD HH24:MI:SS:FF')");
+                        sb.Append(",'YYYY/MM/DD HH24:MI:SS:FF')");
                     }
                     else if (OracleDataTypeHelper.IsDateType(dt))
                     {
