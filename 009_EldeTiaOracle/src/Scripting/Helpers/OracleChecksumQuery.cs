@@ -104,6 +104,11 @@ public static class OracleChecksumQuery
             return NumberLiteral(value, type);
         }
 
+        if (type.StartsWith("INTERVAL", System.StringComparison.Ordinal))
+        {
+            return IntervalLiteral(value, dataType, type);
+        }
+
         return type switch
         {
             "DATE"                                  => value is System.DateTime date ? "TO_DATE('" + date.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "', 'YYYY-MM-DD HH24:MI:SS')" : NullOrRefuse(value, "CAST(NULL AS DATE)", type),
@@ -138,6 +143,15 @@ public static class OracleChecksumQuery
         return value is System.DateTime date
             ? "TO_TIMESTAMP('" + date.ToString("yyyy-MM-dd HH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture) + "', 'YYYY-MM-DD HH24:MI:SS.FF7')"
             : NullOrRefuse(value, "CAST(NULL AS TIMESTAMP(9))", type);
+    }
+
+    private static string IntervalLiteral(object value, string dataType, string type)
+    {
+        // The literal is built as a real interval so the live-side rendering applies alike.
+        var cast = dataType.Trim().ToUpperInvariant();
+        return value is System.TimeSpan span && type == "INTERVAL DAY TO SECOND"
+            ? $"CAST(NUMTODSINTERVAL({((decimal)span.Ticks / 10_000_000m).ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'SECOND') AS {cast})"
+            : NullOrRefuse(value, "CAST(NULL AS " + cast + ")", type);
     }
 
     private static string NumberLiteral(object value, string type)
@@ -370,6 +384,7 @@ public static class OracleChecksumQuery
             "CLOB" or "NCLOB"     => $"DBMS_LOB.SUBSTR({target}, {LobPrefixChars}, 1) || '#' || DBMS_LOB.GETLENGTH({target})",
             "BLOB"                => $"RAWTOHEX(DBMS_LOB.SUBSTR({target}, {BlobPrefixBytes}, 1)) || '#' || DBMS_LOB.GETLENGTH({target})",
             "XMLTYPE"             => $"DBMS_LOB.SUBSTR(XMLSERIALIZE(CONTENT {target} AS CLOB), {LobPrefixChars}, 1) || '#' || DBMS_LOB.GETLENGTH(XMLSERIALIZE(CONTENT {target} AS CLOB))",
+            _ when type.StartsWith("INTERVAL", System.StringComparison.Ordinal) => "TO_CHAR(" + target + ")",
             _                     => target,
         };
     }
