@@ -991,8 +991,9 @@ public static class OracleGeneralScript
             StringBuilder stringBuilder = new();
             bool first = true;
             // Each chunk becomes its own TO_CLOB literal joined with ||, so a 9000-character value
-            // with size 4000 becomes three pieces of 4000, 4000 and 1000 characters.
-            foreach (string chunk in value.SplitBy(size))
+            // with size 4000 becomes three pieces of 4000, 4000 and 1000 characters. A chunk is cut
+            // one character short when it would otherwise split a doubled quote.
+            foreach (string chunk in SplitEscaped(value, size))
             {
                 if (!first)
                 {
@@ -1006,6 +1007,32 @@ public static class OracleGeneralScript
             }
 
             return stringBuilder.ToString();
+        }
+    }
+
+    /// <summary>
+    /// Splits an already escaped value into chunks of at most <paramref name="size"/> characters
+    /// without separating the two characters of a doubled quote.
+    /// </summary>
+    private static IEnumerable<string> SplitEscaped(string value, int size)
+    {
+        int start = 0;
+        while (start < value.Length)
+        {
+            int length = Math.Min(size, value.Length - start);
+            int quotes = 0;
+            while (quotes < length && value[start + length - 1 - quotes] == '\'')
+            {
+                quotes++;
+            }
+
+            if (quotes % 2 == 1 && length > 1 && start + length < value.Length)
+            {
+                length--;
+            }
+
+            yield return value.Substring(start, length);
+            start += length;
         }
     }
 
@@ -1184,12 +1211,16 @@ public static class OracleGeneralScript
             }
 
             case "System.DateTime":
+            {
+                // The date text is quoted and wrapped so Oracle builds a timestamp from it.
+                DateTime dt = (DateTime)value;
+                return "TO_TIMESTAMP('" + dt.ToString("yyyy/MM/dd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "', 'YYYY/MM/DD HH24:MI:SS:FF')";
+            }
+
             case "System.TimeSpan":
             {
-                // This cast succeeds only for a boxed DateTime; a TimeSpan value reaching this
-                // case throws InvalidCastException. The result is returned without quotes.
-                DateTime dt = (DateTime)value;
-                return dt.ToString("yyyy/MM/dd HH:mm:ss:fff", CultureInfo.InvariantCulture);
+                TimeSpan ts = (TimeSpan)value;
+                return "TO_DSINTERVAL('" + (ts < TimeSpan.Zero ? "-" : string.Empty) + ts.ToString("d\\ hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture) + "')";
             }
 
             default:
@@ -1321,13 +1352,18 @@ public static class OracleGeneralScript
 
         foreach (Filter filter in jtb.RequireReferenceTable.RequireTable.Filters)
         {
-            // WHERE is added only before the first filter in this call; later filters are appended
-            // to the same builder, so each written line repeats the earlier criteria.
+            // WHERE is added only before the first criterion; later criteria are written on their
+            // own line, prefixed with AND.
+            stringBuilder.Clear();
             if (!haswhereClause)
             {
                 stringBuilder.Append("WHERE ");
 
                 haswhereClause = true;
+            }
+            else
+            {
+                stringBuilder.Append("AND ");
             }
 
             stringBuilder.Append(OracleQueryHelper.GetFilterCriterion(referenceTableDef, filter));
