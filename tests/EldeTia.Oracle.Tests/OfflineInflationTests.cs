@@ -143,6 +143,15 @@ public sealed class OfflineInflationTests
         Assert.Matches("SELECT DISTINCT \"O\".\"ORDER_ID\", \"O\".\"CODE\"\\s+FROM \"GTT_LINES\"", result.Sql);
     }
 
+    [Fact]
+    public void DatesAndTimeSpansByTypeBecomeOracleLiterals()
+    {
+        Assert.Equal("TO_TIMESTAMP('2024/01/02 03:04:05:006', 'YYYY/MM/DD HH24:MI:SS:FF')",
+            OracleGeneralScript.ToEscapedString(new DateTime(2024, 1, 2, 3, 4, 5, 6), typeof(DateTime), null!));
+        Assert.Equal("TO_DSINTERVAL('1 02:03:04.5000000')",
+            OracleGeneralScript.ToEscapedString(new TimeSpan(1, 2, 3, 4, 500), typeof(TimeSpan), null!));
+    }
+
     private sealed class OneTemplate(DataTemplate template) : ITemplateProvider
     {
         public IEldeTiaTemplate GetTemplateComponent(string name) => template;

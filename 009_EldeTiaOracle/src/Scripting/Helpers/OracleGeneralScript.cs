@@ -141,7 +141,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			sb.Append(category);
 			sb.Append('.');
 			sb.Append(filename);
-			sb.Append(" : ' || TO_CHAR(SYSTIMESTAMP, 'YYYY-MM-DD HH24:mm:ss.FF3'));");
+			sb.Append(" : ' || TO_CHAR(SYSTIMESTAMP, 'YYYY-MM-DD HH24:MI:ss.FF3'));");
 
 			writer.WriteLine(sb.ToString());
 		}
@@ -154,7 +154,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			sb.Append(category);
 			sb.Append('.');
 			sb.Append(name);
-			sb.Append(" : ' || TO_CHAR(SYSTIMESTAMP, 'YYYY-MM-DD HH24:mm:ss.FF3'));");
+			sb.Append(" : ' || TO_CHAR(SYSTIMESTAMP, 'YYYY-MM-DD HH24:MI:ss.FF3'));");
 
 			writer.WriteLine(sb.ToString());
 		}
@@ -220,9 +220,12 @@ namespace EldeTia.Oracle.Scripting.Helpers
 						sb.Append(", ");
 					}
 
-					sb.Append('"');
-					sb.Append(prefix);
-					sb.Append("\".");
+					if (!string.IsNullOrEmpty(prefix))
+					{
+						sb.Append('"');
+						sb.Append(prefix);
+						sb.Append("\".");
+					}
 					sb.Append('"');
 					sb.Append(pks[i].Name);
 					sb.Append('"');
@@ -1224,10 +1227,15 @@ namespace EldeTia.Oracle.Scripting.Helpers
 					return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
 				}
 				case "System.DateTime":
-				case "System.TimeSpan":
 				{
 					DateTime dt = (DateTime)value;
-					return dt.ToString("yyyy/MM/dd HH:mm:ss:fff", System.Globalization.CultureInfo.InvariantCulture);
+					return "TO_TIMESTAMP('" + dt.ToString("yyyy/MM/dd HH:mm:ss:fff", System.Globalization.CultureInfo.InvariantCulture) + "', 'YYYY/MM/DD HH24:MI:SS:FF')";
+				}
+				case "System.TimeSpan":
+				{
+					TimeSpan ts = (TimeSpan)value;
+					TimeSpan d = ts.Duration();
+					return "TO_DSINTERVAL('" + (ts < TimeSpan.Zero ? "-" : string.Empty) + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1:00}:{2:00}:{3:00}.{4:0000000}", d.Days, d.Hours, d.Minutes, d.Seconds, d.Ticks % TimeSpan.TicksPerSecond) + "')";
 				}
 				case "System.Byte[]":
 				{
