@@ -152,6 +152,19 @@ public sealed class OfflineInflationTests
             OracleGeneralScript.ToEscapedString(new TimeSpan(1, 2, 3, 4, 500), typeof(TimeSpan), null!));
     }
 
+    [Fact]
+    public void XpathWithoutChildrenOrLookupsClosesItsBlock()
+    {
+        using var writer = new SqlWriter();
+        var index = 0;
+
+        OracleXPathColumnScript.WriteXpathSql(writer, "v_01_xml", new XmlColumnXpath { Select = "/Order/Line" }, 1, ref index, "SALES");
+
+        var sql = writer.GetContentAsString();
+        Assert.Equal(2, sql.Split('\n').Count(line => line.TrimStart().StartsWith("BEGIN") || line.TrimStart().StartsWith("END;")));
+        Assert.EndsWith("END; -- Xpath \"/Order/Line\"", sql.TrimEnd());
+    }
+
     private sealed class OneTemplate(DataTemplate template) : ITemplateProvider
     {
         public IEldeTiaTemplate GetTemplateComponent(string name) => template;

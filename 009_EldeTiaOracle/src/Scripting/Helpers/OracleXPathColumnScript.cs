@@ -310,8 +310,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// <summary>
         /// Writes one XPath. With child XPaths it loops over each selected node, applies the
         /// children to a copy and writes the result back by position. With lookups it writes one
-        /// lookup block each. With neither it writes only an opening BEGIN with no END, leaving the
-        /// block unbalanced.
+        /// lookup block each. With neither it writes an empty block holding only NULL.
         /// </summary>
         public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath, int xmlColumIndex, ref int xpathIndex, string defaultSchema)
         {
@@ -529,6 +528,19 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, _lookupIndex, _lookup, xpath.Type, defaultSchema);
                     _lookupIndex++;
                 }
+                writer.Indentation(false);
+
+                _buff.Append("END;");
+                _buff.Append(" -- Xpath \"");
+                _buff.Append(xpath.Select);
+                _buff.Append('"');
+                writer.WriteLine(_buff.ToString());
+                _buff.Clear();
+            }
+            else
+            {
+                writer.Indentation(true);
+                writer.WriteLine("NULL;");
                 writer.Indentation(false);
 
                 _buff.Append("END;");
