@@ -105,11 +105,13 @@ namespace EldeTia.Oracle.Scripting.Helpers
             writer.WriteLine(_buff.ToString());
             _buff.Clear();
 
+            // This runs inside the data script's PL/SQL block, where SET does not compile, so the
+            // options are written as comments.
             if (_xml.Options.Count > 0)
             {
                 foreach (var _option in _xml.Options)
                 {
-                    writer.WriteLine($"SET {_option.Name} {_option.Value};");
+                    writer.WriteLine($"-- SET {_option.Name} {_option.Value};");
                 }
             }
 

@@ -58,6 +58,15 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             var xmlCursorVarName = sb.ToString();
 
+            // This runs inside the data script's PL/SQL block, where SET does not compile, so the
+            // options are written as comments.
+            if (column.XmlColumn.Options.Any())
+            {
+                foreach (var option in column.XmlColumn.Options)
+                {
+                    writer.WriteLine("-- SET " + option.Name + " " + option.Value + ";");
+                }
+            }
 
             sb.Clear();
             sb.Append("BEGIN");
@@ -108,15 +117,6 @@ namespace EldeTia.Oracle.Scripting.Helpers
             writer.WriteLine(sb.ToString());
 
             sb.Clear();
-            // Options are emitted as SET lines before DECLARE, so they only take effect when the
-            // script is run by a client that understands SET.
-            if (column.XmlColumn.Options.Any())
-            {
-                foreach (var option in column.XmlColumn.Options)
-                {
-                    writer.WriteLine("SET " + option.Name + " " + option.Value + ";");
-                }
-            }
 
             writer.WriteLine("DECLARE");
             writer.Indentation(true);
@@ -980,7 +980,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Append("SELECT xmlquery('copy $tmp := $p1 modify (for $i in ($tmp");
             sb.Append(xpathSelect);
-            sb.Append("[1])[$p3] return replace value of node $i with $p2) return $tmp'");
+            sb.Append(")[$p3] return replace value of node $i with $p2) return $tmp'");
 
             sb.Append(" PASSING ");
             sb.Append(xmlVarName);
