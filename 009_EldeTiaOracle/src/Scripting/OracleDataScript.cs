@@ -57,7 +57,7 @@ namespace EldeTia.Oracle.Scripting
 			if(RowDataSource == null && conn is not OracleConnection)
 				throw Log.ErrorAndCreateException<ApplicationException>("Unsupported connection type {0}", conn?.GetType().FullName ?? "null");
 
-			if(conn.State != ConnectionState.Open)
+			if(conn != null && conn.State != ConnectionState.Open)
 				throw Log.ErrorAndCreateException<ApplicationException>("Database connection is not open {0}", conn.GetType().FullName);
 
 			Initialize(conn);
@@ -71,7 +71,7 @@ namespace EldeTia.Oracle.Scripting
 				Variables = component.Variables,
 				Template = Component.FileName ?? string.Empty,
 			};
-			var connectionString = new OracleConnectionStringBuilder(conn.ConnectionString);
+			var connectionString = new OracleConnectionStringBuilder(conn?.ConnectionString ?? string.Empty);
 
 			if (Component.IncludeHash)
 			{
