@@ -172,6 +172,7 @@ public class OracleObjectScript : OracleBaseObjectScript, IScript
 
         writer.Indentation(false);
         writer.WriteLine($"END;");
+        writer.WriteLine($"/");
     }
 
     public List<SqlComponent> GetReferences(ISqlComponent component, IDbConnection conn)

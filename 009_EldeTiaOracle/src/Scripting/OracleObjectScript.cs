@@ -226,6 +226,7 @@ public class OracleObjectScript : OracleBaseObjectScript, IScript
 
         writer.Indentation( false );
         writer.WriteLine( "END;" );
+        writer.WriteLine( "/" );
     }
 
     /// <summary>
