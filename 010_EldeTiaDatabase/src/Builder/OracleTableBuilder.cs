@@ -17,12 +17,12 @@ namespace EldeTia.Database.Builder
             SELECT COL.COLUMN_NAME,
             COL.DATA_TYPE,
             CASE WHEN PK.COLUMN_NAME IS NOT NULL THEN 'Y' ELSE 'N' END AS PRIMARY_KEY,
-            COL.CHARACTER_MAXIMUM_LENGTH AS LENGTH,
-            COL.NUMERIC_PRECISION AS PRECISION,
-            COL.NUMERIC_SCALE AS SCALE
+            COL.CHAR_LENGTH AS LENGTH,
+            COL.DATA_PRECISION AS PRECISION,
+            COL.DATA_SCALE AS SCALE
   	        FROM ALL_TABLES TAB
             INNER JOIN ALL_TAB_COLUMNS COL 
-            ON TAB.OWNER = COL.USER_NAME
+            ON TAB.OWNER = COL.OWNER
             AND TAB.TABLE_NAME = COL.TABLE_NAME
   	        LEFT JOIN (SELECT T.CONSTRAINT_NAME, T.TABLE_NAME, T.OWNER, T.COLUMN_NAME
     	        FROM ALL_CONSTRAINTS C
@@ -34,7 +34,7 @@ namespace EldeTia.Database.Builder
                 AND COL.COLUMN_NAME = PK.COLUMN_NAME
             WHERE COL.TABLE_NAME = :tableName
             AND COL.OWNER = :ownerName
-            ORDER BY COL.COLUMN_ID;";
+            ORDER BY COL.COLUMN_ID";
 
         /// <summary>
         /// Same as sql but without the owner filter, so matching tables from every owner the user
@@ -44,12 +44,12 @@ namespace EldeTia.Database.Builder
             SELECT COL.COLUMN_NAME,
             COL.DATA_TYPE,
             CASE WHEN PK.COLUMN_NAME IS NOT NULL THEN 'Y' ELSE 'N' END AS PRIMARY_KEY,
-            COL.CHARACTER_MAXIMUM_LENGTH AS LENGTH,
-            COL.NUMERIC_PRECISION AS PRECISION,
-            COL.NUMERIC_SCALE AS SCALE
+            COL.CHAR_LENGTH AS LENGTH,
+            COL.DATA_PRECISION AS PRECISION,
+            COL.DATA_SCALE AS SCALE
   	        FROM ALL_TABLES TAB
             INNER JOIN ALL_TAB_COLUMNS COL 
-            ON TAB.OWNER = COL.USER_NAME
+            ON TAB.OWNER = COL.OWNER
             AND TAB.TABLE_NAME = COL.TABLE_NAME
   	        LEFT JOIN (SELECT T.CONSTRAINT_NAME, T.TABLE_NAME, T.OWNER, T.COLUMN_NAME
     	        FROM ALL_CONSTRAINTS C
@@ -60,7 +60,7 @@ namespace EldeTia.Database.Builder
                 AND COL.TABLE_NAME = PK.TABLE_NAME
                 AND COL.COLUMN_NAME = PK.COLUMN_NAME
             WHERE COL.TABLE_NAME = :tableName 
-            ORDER BY COL.COLUMN_ID;";
+            ORDER BY COL.COLUMN_ID";
 
         /// <summary>
         /// Unlike the SQL Server builder, this one never returns null: with no matching rows it
