@@ -70,7 +70,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                     }
                     else if ((column.HasLookup) && (column.Value != null && (column.Value.Equals("1", StringComparison.OrdinalIgnoreCase))))
                     {
-                        query.Append("CASE ");
+                        query.Append("CASE WHEN ");
                         int criteriaCounter = 0;
 
                         foreach (Lookup lookup in column.Lookups)
@@ -101,7 +101,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                         {
                             query.Append(" ");
                         }
-                        query.Append(" IS NOT NULL THEN 1 ELSE 0 END");
+                        query.Append(" IS NOT NULL THEN 1 ELSE ");
                     }
                     // A non-empty OverrideDataType wraps the column in CONVERT. For BIT columns,
                     // the value is first mapped to 1 or 0 by comparing it with '1'.
