@@ -413,10 +413,10 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                 }
                 else if ("Fallback".Equals(lookup.WhenNotFound.Action))
                 {
-                    writer.WriteLine("    	  AND @" + xmlTableName + "_value IS NULL");
+                    writer.WriteLine("    	  AND (@" + xmlTableName + "_value IS NULL");
                     if (lookup.WhenNotFound.IgnoreValues.Count > 0)
                     {
-                        writer.Write("    	      AND @" + xmlTableName + "_value IN (");
+                        writer.Write("    	      OR @" + xmlTableName + "_value IN (");
                         int indx = 0;
                         foreach (string notFoundIgnoreValue in lookup.WhenNotFound.IgnoreValues)
                         {
@@ -431,6 +431,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                         }
                         writer.Write(")");
                     }
+                    writer.Write(")");
                     writer.WriteLine(" -- but we need to fallback to values defined if not found");
                 }
             }
