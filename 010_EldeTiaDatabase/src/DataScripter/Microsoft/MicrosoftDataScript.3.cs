@@ -291,6 +291,8 @@ namespace EldeTia.Database.DataScripter.Microsoft
                 sqlWriter.WriteLine(", IdentityKey " + Microsoft.Helpers.GeneralScript.GetIdentityDataTypeSql() + ");\r"); 
 
                 sb.Append("INSERT INTO @");
+                sb.Append(table.TableAlias);
+                sb.Append("Keys(");
                 var isFirstColumn = true;
 
                 foreach (var column in keyColumnDefinitions.Where(cd => cd.Transient))
@@ -310,10 +312,12 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     sb.Append("]");
                 }
 
+                sb.Append(")");
                 sqlWriter.WriteLine(sb.ToString());
                 sqlWriter.WriteLine();
 
                 sb.Clear();
+                sb.Append("SELECT ");
 
                 isFirstColumn = true;
 
@@ -338,10 +342,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                 // the same columns are used to join "u" to the real table "t".
                 for (var i = 0; i < naturalKeyColumnDefinitions.Length; i++)
                 {
-                    if (i > 0)
-                    {
-                        sb.Append(",");
-                    }
+                    sb.Append(",");
 
                     sb.Append("[");
                     sb.Append(naturalKeyColumnDefinitions[i].Name);
@@ -365,6 +366,11 @@ namespace EldeTia.Database.DataScripter.Microsoft
 
                 for (var i = 0; i < naturalKeyColumnDefinitions.Length; i++)
                 {
+                    if (i > 0)
+                    {
+                        sb.Append(" AND ");
+                    }
+
                     sb.Append("t.");
                     sb.Append(naturalKeyColumnDefinitions[i].Name);
                     sb.Append(" = u.");
@@ -425,17 +431,18 @@ namespace EldeTia.Database.DataScripter.Microsoft
 
                         sb.Append(",");
 
-                        // Each alternative key column is written with its own leading comma, and
-                        // that comes after the separator already appended above.
+                        // Alternative key columns come after the separator appended above, with a
+                        // comma between each of them.
                         for (var i = 0; i < referenceKeyColumnDefinitions.Length; i++)
                         {
-                            sb.Append(",");
+                            if (i > 0) sb.Append(",");
 
                             sb.Append("[");
                             sb.Append(referenceKeyColumnDefinitions[i].Name);
                             sb.Append("]");
                         }
 
+                        sb.Append(")");
                         sqlWriter.WriteLine(sb.ToString());
 
                         sb.Clear();
@@ -580,6 +587,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                         sb.Append("WITH xExportKey AS(SELECT TOP 1 ");
                         sb.Append(table.TableAlias);
                         sb.Append(".");
+                        sqlWriter.WriteLine(sb.ToString());
 
                         var isFirstColumn = true;
 
@@ -656,8 +664,8 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     sql.Append(specialDefinitions[i].Name);
                     sql.Append("]");
 
-                    // A current-date marker of "Date" selects GETDATE(). Both "Today" and
-                    // "Yesterday" select GETDATE()-1, which in SQL Server subtracts one day; for
+                    // Current-date markers of "Date" and "Today" select GETDATE(). "Yesterday"
+                    // selects GETDATE()-1, which in SQL Server subtracts one day; for
                     // example, a run at 10:00 gives 10:00 the day before.
                     if (specialDefinitions[i].CurrentDate != null)
                     {
@@ -667,7 +675,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                         }
                         else if ("Today".Equals(specialDefinitions[i].CurrentDate))
                         {
-                            sql.Append(",GETDATE()-1 AS [current_date]");
+                            sql.Append(",GETDATE() AS [current_date]");
                         }
                         else if ("Yesterday".Equals(specialDefinitions[i].CurrentDate))
                         {
@@ -707,12 +715,14 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     }
                     else
                     {
+                        sql.Append(",");
+
                         if (!string.IsNullOrEmpty(specialDefinitions[i].OverrideDataType))
                         {
                             sql.Append("CAST(");
                         }
 
-                        sql.Append(",t.");
+                        sql.Append("s.");
                         sql.Append("[");
                         sql.Append(specialDefinitions[i].Name);
                         sql.Append("]");
@@ -728,18 +738,31 @@ namespace EldeTia.Database.DataScripter.Microsoft
 
                 }
 
-                sql.Append(" FROM @" + table.TableAlias + " s");
+                sql.Append(" FROM @" + table.TableAlias + " s) AS s ON (TARGET.ExportKey = s.ExportKey)");
+                sqlWriter.WriteLine(sql.ToString());
+                sql.Clear();
+            }
+            else
+            {
+                sql.Append("MERGE INTO ");
+                sql.Append(table.TableAlias);
+                sql.Append(" WITH (TABLOCK) AS TARGET USING @");
+                sql.Append(table.TableAlias);
+                sql.Append(" AS s ON (TARGET.ExportKey = s.ExportKey)");
                 sqlWriter.WriteLine(sql.ToString());
                 sql.Clear();
             }
 
 
-            // WHEN MATCHED is always written, but the UPDATE SET action that follows it is only
-            // added when specially managed columns exist.
-            sql.Append("WHEN MATCHED ");
+            // WHEN MATCHED and the UPDATE SET action that follows it are only written when
+            // specially managed columns exist.
+            if (specialDefinitions.Length > 0 && specialDefinitions.Any(cd => cd.IsSpeciallyManaged))
+            {
+                sql.Append("WHEN MATCHED ");
 
-            sqlWriter.WriteLine(sql.ToString());
-            sql.Clear();
+                sqlWriter.WriteLine(sql.ToString());
+                sql.Clear();
+            }
 
 
 
@@ -781,10 +804,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                         && specialDefinitions[i].Value.EndsWith("'")
                         && specialDefinitions[i].Value.Length > 2)
                     {
-                        sql.Append("s.");
-                        sql.Append("[");
                         sql.Append(specialDefinitions[i].Value);
-                        sql.Append("]");
                     }
                     else if (GeneralScript.IsNumericType(specialDefinitions[i])
                         && specialDefinitions[i].Increment > -1)
@@ -939,7 +959,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                 // A target row missing from the source is deleted only if this EXISTS finds a
                 // matching row in the real table. The key columns, the table filters and the join
                 // filters narrow that match.
-                sql.Append("AND source EXISTS (SELECT * FROM ");
+                sql.Append("AND EXISTS (SELECT * FROM ");
                 if (!string.IsNullOrEmpty(table.Schema))
                 {
                     sql.Append("[");
@@ -986,15 +1006,24 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     sql.Append("]");
                 }
 
-                // The accumulated key conditions are only written out by the filter loop. With no
-                // filters configured, they stay in the builder and end up in front of the ") THEN
-                // UPDATE SET" text below.
+                if (sql.Length > 0)
+                {
+                    sqlWriter.WriteLine(sql.ToString());
+                    sql.Clear();
+                }
+
+                // The accumulated key conditions are written out above; each filter then opens the
+                // WHERE clause or adds onto it with AND.
                 foreach (var criteria in table.Table.Filters)
                 {
                     if (!criteriaMatched)
                     {
                         sql.Append("WHERE ");
                         criteriaMatched = true;
+                    }
+                    else
+                    {
+                        sql.Append("AND ");
                     }
 
                     sql.Append(QueryHelper.GetFilterCriterion(table, criteria));
@@ -1056,8 +1085,6 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     sql.Append("INNER JOIN ");
                     sql.Append(jointTable.ReferenceTable.TableAlias);
                     sql.Append(" ON ");
-                    sql.Append(jointTable.ReferenceTable.Alias);
-                    sql.Append(".");
 
                     var isFirstColumn = true;
                     foreach (var cr in jointTable.JoinColumns)
@@ -1113,8 +1140,8 @@ namespace EldeTia.Database.DataScripter.Microsoft
                 }
 
                 // The second not-matched branch resets the target key columns from the source.
-                // Columns flagged IsStarNaturalKey are then listed a second time after the key
-                // columns.
+                // Columns flagged IsStarNaturalKey are listed after the key columns only when they
+                // are not key columns already.
                 sql.Append(") THEN UPDATE SET ");
 
                 for (var i = 0; i < keyColumnDefinitions.Length; i++)
@@ -1129,7 +1156,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                     sql.Append("]");
                 }
 
-                var naturalKeyDefinitions = keyColumnDefinitions.Where(cd => cd.IsStarNaturalKey);
+                var naturalKeyDefinitions = keyColumnDefinitions.Where(cd => cd.IsStarNaturalKey && !keyColumnDefinitions.Contains(cd));
                 foreach (var naturalKeyDefinition in naturalKeyDefinitions)
                 {
                     sql.Append(",");
@@ -1158,7 +1185,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
             sqlWriter.WriteLine(sql.ToString());
             sql.Clear();
 
-            sql.Append("OUTPUT $action AS [@action], ");
+            sql.Append("OUTPUT N'UPDATE' AS [@action], ");
 
             // The first OUTPUT key column follows the comma already written after [@action], so no
             // extra separator is added for it.
