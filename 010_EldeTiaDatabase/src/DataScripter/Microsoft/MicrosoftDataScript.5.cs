@@ -51,7 +51,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
             // The lookup column is aliased as [Value] and the criteria columns are listed both
             // before and after it. For criteria A and B and column C this gives "SELECT [A], [B],
             // [Value] = [C], [A], [B] FROM".
-            statement.Append(", [Value] = ");
+            statement.Append(count > 0 ? ", [Value] = " : "[Value] = ");
             statement.Append("[");
             statement.Append(lk.Column);
             statement.Append("]");
@@ -259,6 +259,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
 
             sb.Append("PRINT N'Delete on ");
             sb.Append(GetTableClause(tableDefinition));
+            sb.Append("'");
 
             s.WriteLine(sb.ToString());
 
