@@ -66,7 +66,7 @@ namespace EldeTia.Database.DataScripter.Microsoft
                 foreach(var row in xDescendantsTableScript.Descendants("Block"))
                 {
                     //We only want to look at the rows that the table and not descending into tables already written in another descending table script.
-                    if(!row.Parent.Name.Equals("Script"))
+                    if(row.Parent.Name != "Script")
                     {
                         continue;
                     }
