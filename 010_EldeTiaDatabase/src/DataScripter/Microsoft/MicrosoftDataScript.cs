@@ -87,6 +87,7 @@ AND R.name LIKE N'#gl%'";
             // Aliases restart with each reload, so each table and lookup gets the next alias in
             // load order. Earlier aliases are not kept.
             _tableIndex = 0;
+            _tableDefinitions.Clear();
 
             if (!string.IsNullOrEmpty(_componentSchema.Schema))
             {
