@@ -695,16 +695,27 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 
             var sb = new StringBuilder();
             var first = true;
-            // Strings of 4000 or more characters, after quote doubling, are split into
-            // 4000-character pieces, each wrapped in TO_CLOB and joined with ||. For example, 9000
-            // characters give three pieces of 4000, 4000 and 1000.
-            foreach (var chunk in escaped.SplitBy(4000))
+            // Strings of 4000 or more characters, after quote doubling, are split into pieces of
+            // at most 4000 characters that never split a doubled quote, each wrapped in TO_CLOB
+            // and joined with ||. For example, 9000 characters without quotes give three pieces
+            // of 4000, 4000 and 1000.
+            var pos = 0;
+            while (pos < escaped.Length)
             {
+                var len = Math.Min(4000, escaped.Length - pos);
+                var chunk = escaped.Substring(pos, len);
+                var trailingQuotes = chunk.Length - chunk.TrimEnd('\'').Length;
+                if (trailingQuotes % 2 == 1 && pos + len < escaped.Length)
+                {
+                    len--;
+                    chunk = chunk.Substring(0, len);
+                }
                 if (!first) sb.Append(" || ");
                 sb.Append("TO_CLOB('");
                 sb.Append(chunk);
                 sb.Append("')");
                 first = false;
+                pos += len;
             }
             return sb.ToString();
         }
@@ -824,10 +835,10 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
                     return Convert.ToString(value, CultureInfo.InvariantCulture);
                 case "System.DateTime":
                 case "System.DateTimeOffset":
-                    // A DateTimeOffset value is unboxed as DateTime here. The literal is quoted by
-                    // the format string itself, and it carries milliseconds but no conversion
-                    // function.
-                    var dtVal = (DateTime)value;
+                    // A DateTimeOffset value is formatted by its own clock time. The literal is
+                    // quoted by the format string itself, and it carries milliseconds but no
+                    // conversion function.
+                    var dtVal = value is DateTimeOffset ? ((DateTimeOffset)value).DateTime : (DateTime)value;
                     return dtVal.ToString("'yyyy-MM-dd HH:mm:ss.fff'");
                 default:
                     throw new InvalidOperationException("Undefined data type: " + type.FullName);
@@ -935,8 +946,9 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
         public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
         {
             var sql = new StringBuilder();
-            // The builder is not cleared between filters, so each written line holds all earlier
-            // criteria plus the new one.
+            var filterIndex = 0;
+            // The builder is cleared after each filter, so each written line holds one criterion,
+            // joined to the previous one with AND.
             foreach (var filter in jtb.ReferenceTable.Table.Filters)
             {
                 // WHERE is written only before the first filter, and the flag is passed into the
@@ -947,8 +959,11 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 
                     haswhereClause = true;
                 }
+                if (filterIndex > 0) sql.Append(" AND ");
                 sql.Append(QueryHelper.GetFilterCriterion(jtb.ReferenceTable, filter));
                 writer.WriteLine(sql.ToString());
+                sql.Clear();
+                filterIndex++;
             }
 
             var nextTableDef = jtb.ReferenceTable;
