@@ -467,7 +467,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 			writer.WriteLine(rowSelect.ToString());
 
 			rowSelect.Clear();
-			rowSelect.Append("< xsl:template match=\"/XPATH/TABLE\" >");
+			rowSelect.Append("<xsl:template match=\"/XPATH/TABLE\" >");
 			writer.WriteLine(rowSelect.ToString());
 
 			rowSelect.Clear();
@@ -507,6 +507,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 			// With no not-found rule, only the otherwise branch is written. The action must be
 			// exactly "ERROR" or "INFO", compared case-sensitively. Any other value adds no
 			// branch.
+			writer.WriteLine("<xsl:choose>");
 			WhenNotFound when = lookup.WhenNotFound;
 			if (when != null)
 			{
