@@ -177,7 +177,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                             var colDef = tableDefinition.GetColumnDefinition(column.Name);
                             if (colDef == null)
                             {
-                                Log.Warning("Table {0} no longer contains column {1}", column.Name);
+                                Log.Warning("Table {0} no longer contains column {1}", table.TableName, column.Name);
                                 continue;
                             }
 
@@ -347,10 +347,9 @@ namespace EldeTia.Database.DataScripter.Oracle
             sb.Append(EldeTia.Database.DataScripter.Oracle.Helpers.GeneralScript.GetMergeOnJoin(tableDefinition, "t", "s"));
             sqlWriter.WriteLine(sb.ToString());
             sb.Clear();
-            // The indentation opened for the ON block is closed before the final parenthesis, so
-            // the writer's indent level stays balanced.
+            // The indentation opened for the ON block is closed here, so the writer's indent
+            // level stays balanced.
             sqlWriter.Indentation(false);
-            sqlWriter.WriteLine(" ) ");
         }
     }
 }
