@@ -237,7 +237,7 @@ namespace EldeTia.Database.DataScripter.Oracle
 				sbl.Clear();
 				sbl.Append("FROM ");
 				sbl.Append(GetQualifiedName(TableDefinitionList[index]));
-				sbl.Append(" t;");
+				sbl.Append(" t");
 				writer.WriteLine(sbl.ToString());
 				sbl.Clear();
 
@@ -356,7 +356,7 @@ namespace EldeTia.Database.DataScripter.Oracle
 					isFirst = false;
 				}
 
-				sbl.Append(" (");
+				sbl.Append(")");
 				writer.WriteLine(sbl.ToString());
 				sbl.Clear();
 				writer.WriteLine("     ");
@@ -794,7 +794,7 @@ namespace EldeTia.Database.DataScripter.Oracle
 					writer.WriteLine("END LOOP;");
 
 					sbl.Append("CLOSE ");
-					sbl.Append(colDef.Name.ToLower());
+					sbl.Append(colDef.Name.Replace(" ", "_").ToLower());
 					sbl.Append("_cur;");
 					writer.WriteLine(sbl.ToString());
 					sbl.Clear();
@@ -887,7 +887,7 @@ namespace EldeTia.Database.DataScripter.Oracle
 					}
 					else if ("SESSIONUSER".Equals(colDefs[d].CurrentDate))
 					{
-						mergeSql.Append("GETDATE()");
+						mergeSql.Append("SESSION_USER");
 					}
 					else if (GeneralScript.IsNumericType(colDefs[d]) && colDefs[d].Increment > -1)
 					{
@@ -983,7 +983,7 @@ namespace EldeTia.Database.DataScripter.Oracle
 				}
 				else if ("SESSIONUSER".Equals(insertColDefs[v].CurrentDate))
 				{
-					mergeSql.Append("GETDATE()");
+					mergeSql.Append("SESSION_USER");
 				}
 				else if (GeneralScript.IsNumericType(insertColDefs[v]) && insertColDefs[v].Increment > -1)
 				{
