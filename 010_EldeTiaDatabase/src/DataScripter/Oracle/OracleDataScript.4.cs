@@ -91,6 +91,7 @@ namespace EldeTia.Database.DataScripter.Oracle
             strBuilder.Append(GeneralScript.GetKeyColumnJoined(currentTable, updateAlias, otherAlias));
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
+            sqlWriter.WriteLine("));");
 
             sqlWriter.Indentation(false);
             sqlWriter.WriteLine("END;");
@@ -146,8 +147,8 @@ namespace EldeTia.Database.DataScripter.Oracle
                 firstCondition = false;
 
                 // nchar, nvarchar and xml columns are wrapped in a byte-length test of the trimmed
-                // value, with xml read through getClobVal(); only the nchar and nvarchar branches
-                // append the closing part of that wrapper.
+                // value, with xml read through getClobVal(); the closing part of that wrapper is
+                // appended for all three types.
                 if ("nchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase) ||
                     "nvarchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase))
                 {
@@ -169,9 +170,10 @@ namespace EldeTia.Database.DataScripter.Oracle
                 }
 
                 if ("nchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase) ||
-                    "nvarchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase))
+                    "nvarchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase) ||
+                    "xml".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase))
                 {
-                    strBuilder.Append(", ' '), 0) > 0");
+                    strBuilder.Append(", ' '), 0)) > 0");
                 }
             }
 
@@ -229,9 +231,10 @@ namespace EldeTia.Database.DataScripter.Oracle
                 }
 
                 if ("nchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase) ||
-                    "nvarchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase))
+                    "nvarchar".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase) ||
+                    "xml".Equals(columnList[i].DataType, StringComparison.OrdinalIgnoreCase))
                 {
-                    strBuilder.Append(", ' '), 0) > 0");
+                    strBuilder.Append(", ' '), 0)) > 0");
                 }
             }
 
@@ -253,6 +256,7 @@ namespace EldeTia.Database.DataScripter.Oracle
             strBuilder.Append(GeneralScript.GetKeyColumnJoined(currentTable, updateAlias, otherAlias));
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
+            sqlWriter.WriteLine("));");
 
             sqlWriter.Indentation(false);
             sqlWriter.WriteLine("END;\r\n");
@@ -310,6 +314,7 @@ namespace EldeTia.Database.DataScripter.Oracle
             strBuilder.Append("\"").Append(c39b090f511bba827331c25762bc53d31.GttActionColumn).Append("\"").Append(" VARCHAR2 (100) ;\r\n");
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
+            sqlWriter.WriteLine("BEGIN");
 
             strBuilder.Append("SELECT DISTINCT ");
             firstCl = true;
@@ -319,9 +324,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                 strBuilder.Append("\"").Append(currentTable.Alias).Append(".\"").Append(columnName).Append("\"");
                 firstCl = false;
             }
-            // A trailing comma is still written after the last key column here, and a lone ")"
-            // follows when there were no key columns.
-            if (!firstCl) strBuilder.Append(", ");
+            // A ")" follows the last key column, and stands alone when there were no key columns.
             strBuilder.Append(")\r\n");
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
@@ -430,12 +433,11 @@ namespace EldeTia.Database.DataScripter.Oracle
                 strBuilder.Append("\"").Append("GTT_COMPONENT.COMPONENT_KEY_VALUE").Append(".\"").Append(columnName).Append("\"");
                 firstCl = false;
             }
-            if (!firstCl) strBuilder.Append(", ");
             strBuilder.Append(")\r\n");
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
 
-            strBuilder.Append("WHERE EXISTS (SELECT ").Append(GetParameterListDataComponent(currentTable)).Append(");\r\nEND IF;");
+            strBuilder.Append("WHERE EXISTS (SELECT ").Append(GetParameterListDataComponent(currentTable)).Append(");\r\nEND;");
             sqlWriter.WriteLine(strBuilder.ToString());
             strBuilder.Clear();
         }
