@@ -3735,7 +3735,7 @@ namespace EldeTia.Oracle
                             continue;
                         }
 
-                        if (values > 0) script.Append(", ");
+                        if (values > 0) AppendInSeparator(script, lookup.Column, values);
                         if (!isNumericColumn)
                             script.Append('\'');
                         // Numbers go in unquoted. Text is quoted with quotes doubled, so O'Brien
@@ -3769,7 +3769,7 @@ namespace EldeTia.Oracle
                                     continue;
                                 }
 
-                                if (values > 0) script.Append(", ");
+                                if (values > 0) AppendInSeparator(script, lookup.Column, values);
                                 if (!isNumericColumn)
                                     script.Append('\'');
                                 script.Append(isNumericColumn ? text.Value : text.Value.Replace("'", "''"));
@@ -3794,7 +3794,7 @@ namespace EldeTia.Oracle
                             continue;
                         }
 
-                        if (values > 0) script.Append(", ");
+                        if (values > 0) AppendInSeparator(script, lookup.Column, values);
                         if (!isNumericColumn)
                             script.Append('\'');
                         script.Append(isNumericColumn ? text.Value : text.Value.Replace("'", "''"));
@@ -3919,7 +3919,7 @@ namespace EldeTia.Oracle
                             continue;
                         }
 
-                        if (values > 0) script.Append(", ");
+                        if (values > 0) AppendInSeparator(script, lookup.Column, values);
                         if (!isNumericColumn)
                             script.Append('\'');
                         script.Append(isNumericColumn ? attribute.Value : attribute.Value.Replace("'", "''"));
@@ -3949,7 +3949,7 @@ namespace EldeTia.Oracle
                                     continue;
                                 }
 
-                                if (values > 0) script.Append(", ");
+                                if (values > 0) AppendInSeparator(script, lookup.Column, values);
                                 if (!isNumericColumn)
                                     script.Append('\'');
                                 script.Append(isNumericColumn ? text.Value : text.Value.Replace("'", "''"));
@@ -3974,7 +3974,7 @@ namespace EldeTia.Oracle
                             continue;
                         }
 
-                        if (values > 0) script.Append(", ");
+                        if (values > 0) AppendInSeparator(script, lookup.Column, values);
                         if (!isNumericColumn)
                             script.Append('\'');
                         script.Append(isNumericColumn ? text.Value : text.Value.Replace("'", "''"));
@@ -3998,6 +3998,18 @@ namespace EldeTia.Oracle
             }
 
             return lookupResult;
+        }
+
+        /// <summary>
+        /// Oracle takes at most 1000 expressions in one IN list, so every 1000th value starts a
+        /// new list joined with OR.
+        /// </summary>
+        private static void AppendInSeparator(StringBuilder script, string column, int values)
+        {
+            if (values % 1000 == 0)
+                script.Append(") OR \"").Append(column).Append("\" IN (");
+            else
+                script.Append(", ");
         }
 
         #region Temp database table lookups

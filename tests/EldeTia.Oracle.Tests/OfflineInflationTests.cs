@@ -165,6 +165,94 @@ public sealed class OfflineInflationTests
         Assert.EndsWith("END; -- Xpath \"/Order/Line\"", sql.TrimEnd());
     }
 
+    [Fact]
+    public void CaptureSplitsALookupOfMoreThanAThousandValuesIntoInListsOracleAccepts()
+    {
+        var template = new DataTemplate
+        {
+            Name = "Docs",
+            Category = "Sales",
+            OutputFormatString = "json",
+            Tables =
+            [
+                new Table
+                {
+                    Id = 1,
+                    TableName = "DOCS",
+                    Schema = "SALES",
+                    Columns =
+                    [
+                        new Column { Name = "ID", PrimaryKeyString = "true" },
+                        new Column
+                        {
+                            Name = "BODY",
+                            XmlColumn = new XmlColumn
+                            {
+                                Xpaths = [new XmlColumnXpath { Select = "//code", Type = "Element", Lookups = [new Lookup { Table = "CODES", Column = "CODE", Criterias = [new Criteria { Column = "NAME" }] }] }]
+                            }
+                        }
+                    ]
+                }
+            ]
+        };
+        var document = new DataDocument { Category = "Sales", Name = "Docs", SourceVendor = "Oracle" };
+        var docs = new DataDocumentTable
+        {
+            Id = 1,
+            Schema = "SALES",
+            Name = "DOCS",
+            Columns =
+            {
+                ["ID"] = new LogicalColumnType { Kind = LogicalTypeKind.Integer, DataType = "NUMBER", PrimaryKey = true },
+                ["BODY"] = new LogicalColumnType { Kind = LogicalTypeKind.String, DataType = "XMLTYPE" }
+            }
+        };
+        document.Tables.Add(docs);
+        document.LookupSchemas =
+        [
+            new DataDocumentSchemaTable
+            {
+                Schema = "SALES",
+                Name = "CODES",
+                Columns = [new DataDocumentSchemaColumn { Name = "CODE", DataType = "NUMBER" }, new DataDocumentSchemaColumn { Name = "NAME", DataType = "VARCHAR2", Length = 50 }]
+            }
+        ];
+        var rows = new CapturingRows("<r>" + string.Concat(Enumerable.Range(1, 1001).Select(n => $"<code>{n}</code>")) + "</r>");
+        var script = new OracleScriptingProvider().CreateDataScriptor(template, new DocumentDatabaseModelService(document));
+        script.RowDataSource = rows;
+
+        script.CaptureData(new EldeTia.Repository.Model.SqlComponent("Sales", "Docs"), new OfflineDbConnection(null), CancellationToken.None);
+
+        var query = Assert.Single(rows.Queries);
+        Assert.Contains(", 1000) OR \"CODE\" IN (1001)", query);
+    }
+
+    private sealed class CapturingRows(string body) : IRowDataSource
+    {
+        public List<string> Queries { get; } = [];
+
+        public System.Data.DataTable GetTableData(EldeTia.Templates.Database.TableDefinition table, EldeTia.Repository.Model.ISqlComponent component, bool excludeData)
+        {
+            var data = new System.Data.DataTable();
+            data.Columns.Add("ID", typeof(int));
+            data.Columns.Add("BODY", typeof(string));
+            data.Rows.Add(1, body);
+            return data;
+        }
+
+        public System.Data.DataTable ExecuteQuery(string sql)
+        {
+            Queries.Add(sql);
+            return new System.Data.DataTable();
+        }
+
+        public string ExecuteScalarString(string sql) => null!;
+
+        public void ExecuteBuildTimeStatement(string sql)
+        {
+        }
+    }
+
     private sealed class OneTemplate(DataTemplate template) : ITemplateProvider
     {
         public IEldeTiaTemplate GetTemplateComponent(string name) => template;

@@ -170,7 +170,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                             // Matching uses object Equals between the database value and the
                             // attribute string. The first matching row wins, and values with no
                             // matching row are left unchanged.
-                            var row = dtOutput.AsEnumerable().Where(r => r.Field<object>(lookup.Column).Equals(attribute.Value)).FirstOrDefault();
+                            var row = dtOutput.AsEnumerable().Where(r => LookupValueEquals(r.Field<object>(lookup.Column), attribute.Value)).FirstOrDefault();
 
                             if (row != null)
                             {
@@ -229,7 +229,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                                 {
                                     var nodeValue = text.Value;
 
-                                    var row = dtOutput.AsEnumerable().Where(r => r.Field<object>(lookup.Column).Equals(nodeValue)).FirstOrDefault();
+                                    var row = dtOutput.AsEnumerable().Where(r => LookupValueEquals(r.Field<object>(lookup.Column), nodeValue)).FirstOrDefault();
 
                                     if (row != null)
                                     {
@@ -264,7 +264,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                             {
                                 var nodeValue = text.Value;
 
-                                var row = dtOutput.AsEnumerable().Where(r => r.Field<object>(lookup.Column).Equals(nodeValue)).FirstOrDefault();
+                                var row = dtOutput.AsEnumerable().Where(r => LookupValueEquals(r.Field<object>(lookup.Column), nodeValue)).FirstOrDefault();
 
                                 if (row != null)
                                 {
@@ -401,7 +401,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                                 continue;
 
                             if (valueCount > 0)
-                                query.Append(", ");
+                                AppendInSeparator(query, lookup.Column, valueCount);
 
                             query.Append(":p" + valueCount);
                             // Parameters are added in the same order as their placeholders appear,
@@ -439,7 +439,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                                     continue;
 
                                 if (valueCount > 0)
-                                    query.Append(", ");
+                                    AppendInSeparator(query, lookup.Column, valueCount);
 
                                 query.Append(":p" + valueCount);
                                 parameters.Add(new OracleParameter("p" + valueCount, isNumeric ? (object)number : text.Value));
@@ -461,7 +461,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                                 continue;
 
                             if (valueCount > 0)
-                                query.Append(", ");
+                                AppendInSeparator(query, lookup.Column, valueCount);
 
                             query.Append(":p" + valueCount);
                             parameters.Add(new OracleParameter("p" + valueCount, isNumeric ? (object)number : text.Value));
@@ -494,6 +494,24 @@ namespace EldeTia.Database.DataScripter.Oracle
             }
 
             return dtOutput;
+        }
+
+        private static void AppendInSeparator(StringBuilder query, string column, int valueCount)
+        {
+            // Oracle accepts at most 1000 expressions in one IN list.
+            if (valueCount % 1000 == 0)
+                query.Append(") OR \"").Append(column).Append("\" IN (");
+            else
+                query.Append(", ");
+        }
+
+        private static bool LookupValueEquals(object dbValue, string nodeValue)
+        {
+            decimal number;
+            if (dbValue is decimal && decimal.TryParse(nodeValue, out number))
+                return (decimal)dbValue == number;
+
+            return dbValue != null && dbValue.Equals(nodeValue);
         }
     }
 }
