@@ -113,7 +113,10 @@ namespace EldeTia.Database.DataScripter.Oracle
             // reference by id, whatever the order of tables in the template.
             foreach (Table table in _component.Tables)
             {
-                TableDefinition tableDefinition = _tableDefinitions[table.Id];
+                if (!_tableDefinitions.TryGetValue(table.Id, out TableDefinition tableDefinition))
+                {
+                    continue;
+                }
 
                 foreach (JoinTable joinTable in table.JoinTables)
                 {
