@@ -259,13 +259,16 @@ public static class ChangesetBuilder
         if (baseSubstitutions == null && branchSubstitutions == null)
             return null;
 
-        // Every cell of every change is written as JSON text, one per line; a substitution value
-        // counts as used when it occurs anywhere in this text, as a substring.
+        // Every cell of every change is written as text, one per line (strings as their raw value,
+        // anything else as JSON); a substitution value counts as used when it occurs anywhere in
+        // this text, as a substring.
         var changeText = new StringBuilder();
         foreach (var change in changes)
             foreach (var row in new[] { change.Before, change.After })
                 foreach (var cell in row ?? [])
-                    changeText.Append(cell.Value?.ToJsonString()).Append('\n');
+                    changeText.Append(cell.Value is JsonValue jsonValue && jsonValue.TryGetValue<string>(out var text)
+                        ? text
+                        : cell.Value?.ToJsonString()).Append('\n');
 
         var changeValue = changeText.ToString();
         var result = new Dictionary<string, Dictionary<string, Dictionary<string, List<DataDocumentSubstitutionKey>>>>();
