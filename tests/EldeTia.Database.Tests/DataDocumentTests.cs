@@ -65,6 +65,21 @@ public sealed class DataDocumentTests : IDisposable
     }
 
     [Fact]
+    public void ChangesetMatchesAnAlternateKeyThatDiffersOnlyInCase()
+    {
+        var template = Documents.Template();
+        template.DeployModeString = "changeset";
+        template.Tables[0].PrimaryKeyMerge = false;
+        template.Tables[0].Columns[1].AlternativeKeyString = "true";
+        var baseDocument = Documents.Sync(Documents.Row(1, "Bolt", "0.25"));
+        var branch = Documents.Sync(Documents.Row(1, "BOLT", "0.30"));
+
+        var changeset = ChangesetBuilder.Build(template, baseDocument, branch, new DataDocumentChangeset { WorkItem = "JIRA-7" });
+
+        Assert.Equal(DataDocumentChangeKind.Update, Assert.Single(changeset.Tables[0].Changes!).Kind);
+    }
+
+    [Fact]
     public void InvertedChangesetUndoesEachChangeAndInvertsBack()
     {
         var changeset = Documents.Changeset(

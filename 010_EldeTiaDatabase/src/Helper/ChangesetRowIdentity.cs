@@ -169,7 +169,7 @@ public static partial class ChangesetRowIdentity
             // Without a primary-key merge the alternate key is matched outright, so FoldsCase
             // treats its columns as case-blind unless they are marked case sensitive. With a merge
             // a column folds only when it is declared case-insensitive.
-            bool matchedByMerge = !templateTable.PrimaryKeyMerge;
+            bool matchedByMerge = templateTable.PrimaryKeyMerge;
 
             // A key that keeps its own value beside a lookup holds a different value in each
             // environment, so comparing environments on it is refused outright.
