@@ -270,7 +270,7 @@ namespace EldeTia.Database.ObjectScripter.Microsoft
         /// <summary>
         /// Writes the metadata header in one of two forms. In rollback mode it writes a start
         /// marker, the rollback tag, the JSON metadata, a UTC timestamp and the database. Otherwise
-        /// it writes the JSON metadata between two end markers.
+        /// it writes a start marker and the JSON metadata.
         /// </summary>
         private static void WriteMetaeldeTiat(ISqlWriter writer, string instance, ScriptMetadata scriptMetadata, bool skipText)
         {
@@ -289,7 +289,7 @@ $$$ROLLBACK");
             }
             else
             {
-                writer.WriteLine(@"$$$END*/");
+                writer.WriteLine(@"/*START $$$");
                 writer.WriteRawLine(@"$$$METADATA " + metadataJson);
             }
             writer.WriteLine(@"$$$END*/");
