@@ -406,10 +406,10 @@ namespace EldeTia.Database.Services
                                 // the copied script.
                                 if (line.Trim().StartsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // The offset 8 is the length of "--SWITCH". An ordinal IndexOf
-                                    // is used after a case-insensitive StartsWith, so a lower-case
-                                    // marker has no ordinal match.
-                                    var modifiedLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.Ordinal) + 8);
+                                    // The offset 8 is the length of "--SWITCH". The IndexOf is
+                                    // case-insensitive like the StartsWith, so a lower-case
+                                    // marker is found too.
+                                    var modifiedLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
                                     modifiedLine = modifiedLine + "--SWITCH";
                                     sqlWriter.WriteRawLine(modifiedLine);
                                 }
