@@ -557,7 +557,7 @@ namespace EldeTia.Database.Services
                                 // commented out.
                                 if (line.Trim().StartsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var buffer = line.Substring(line.IndexOf("--SWITCH", StringComparison.Ordinal) + 8);
+                                    var buffer = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
                                     buffer += "--SWITCH";
                                     sessionWriter.WriteRawLine(buffer);
                                 }
