@@ -188,10 +188,10 @@ namespace EldeTia.Database.Template
         [XmlElement(ElementName = "Xpath")]
         public List<XmlColumnXpath> Xpaths
         {
-            get { return _xpath; }
-            // Indexes are assigned only when the whole list is set. For example, three Xpath items
-            // get Index 0, 1 and 2 in list order. Items added later to the returned list keep
-            // whatever Index they already had.
+            get { AssignIndexes(); return _xpath; }
+            // Indexes are assigned in list order when the whole list is set and again on each read.
+            // For example, three Xpath items get Index 0, 1 and 2 in list order. Items added later
+            // to the returned list get their Index on the next read.
             set
             {
                 _xpath = value;
@@ -209,6 +209,19 @@ namespace EldeTia.Database.Template
         public List<Option> Options { get { return _options; } set { _options = value; } }
         [XmlAttribute(AttributeName = "Declaration")]
         public string Declaration { get { return _declaration; } set { _declaration = value; } }
+
+        private void AssignIndexes()
+        {
+            if (_xpath == null)
+            {
+                return;
+            }
+            var ix = 0;
+            foreach (var item in _xpath)
+            {
+                item.Index = ix++;
+            }
+        }
 
     }
 }
