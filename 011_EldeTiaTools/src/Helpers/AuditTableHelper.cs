@@ -196,13 +196,12 @@ namespace EldeTia.Tools.Helpers
                     options.AuditSchema + "." + options.AuditHistoryTableName).ToUpperInvariant();
 
             // The existence check compares table_name with the upper-cased bare name, and when a
-            // schema is set it compares owner with the schema exactly as configured, without
-            // upper-casing it.
+            // schema is set it compares owner with the upper-cased schema.
             string historyTableCheck = "SELECT count(*) into V_HT FROM " +
                                         "SYS.all_all_tables " +
                                         $"where table_name = '{options.AuditHistoryTableName.ToUpper()}'";
             if (!string.IsNullOrWhiteSpace(options.AuditSchema))
-                historyTableCheck += $" and owner = '{options.AuditSchema}'";
+                historyTableCheck += $" and owner = '{options.AuditSchema.ToUpperInvariant()}'";
 
             string reversalTable = (
                 string.IsNullOrWhiteSpace(options.AuditSchema) ?
@@ -213,7 +212,7 @@ namespace EldeTia.Tools.Helpers
                                         "SYS.all_all_tables " +
                                         $"where table_name = '{options.AuditReversalTableName.ToUpper()}'";
             if (!string.IsNullOrWhiteSpace(options.AuditSchema))
-                reversalTableCheck += $" and owner = '{options.AuditSchema}'";
+                reversalTableCheck += $" and owner = '{options.AuditSchema.ToUpperInvariant()}'";
 
             string summaryTable = (
                 string.IsNullOrWhiteSpace(options.AuditSchema) ?
@@ -224,7 +223,7 @@ namespace EldeTia.Tools.Helpers
                                         "SYS.all_all_tables " +
                                         $"where table_name = '{options.AuditSummaryTableName.ToUpper()}'";
             if (!string.IsNullOrWhiteSpace(options.AuditSchema))
-                summaryTableCheck += $" and owner = '{options.AuditSchema}'";
+                summaryTableCheck += $" and owner = '{options.AuditSchema.ToUpperInvariant()}'";
 
             using (var connection = await connectionProvider.GetConnectionAsync().ConfigureAwait(continueOnCapturedContext: false))
             {
