@@ -23,9 +23,10 @@ public class NugetProjectContext : INuGetProjectContext
 
     public void Log(MessageLevel level, string message, params object[] args)
     {
-        // A message with no args still goes through Format, so literal braces in it throw
-        // FormatException.
-        var logMessage = string.Format(System.Globalization.CultureInfo.InvariantCulture, message, args);
+        // A message with no args is used as is, so literal braces in it are kept.
+        var logMessage = args == null || args.Length == 0
+            ? message
+            : string.Format(System.Globalization.CultureInfo.InvariantCulture, message, args);
         // Levels outside these four are dropped silently.
         switch (level)
         {
