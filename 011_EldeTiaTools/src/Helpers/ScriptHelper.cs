@@ -124,10 +124,10 @@ namespace EldeTia.Tools.Helpers
                                 // Removes the leading "--SWITCH" (8 characters) and moves it to
                                 // the end of the line. For example, "  --SWITCH DROP TABLE T"
                                 // becomes " DROP TABLE T--SWITCH", which turns a commented-out
-                                // line into a live line. The search here is case-sensitive, unlike
-                                // the StartsWith check above, so a lower-case marker gives IndexOf
-                                // -1 and the line keeps its first seven characters.
-                                var rawLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.Ordinal) + 8);
+                                // line into a live line. The search here ignores case, like the
+                                // StartsWith check above, so a lower-case marker is found and
+                                // removed as well.
+                                var rawLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
 
                                 rawLine = rawLine + "--SWITCH";
 
