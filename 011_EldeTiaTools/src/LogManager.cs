@@ -40,7 +40,7 @@ public static class LogManager
     public static void InitializeLoggingProvider()
     {
         // Each call resets the minimum level back to Information.
-        _loggingLevelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
+        _loggingLevelSwitch.MinimumLevel = LogEventLevel.Information;
         // The provider is built only once; later calls only reset the level switch.
         if (!_loggerProvider.IsValueCreated)
         {
@@ -100,6 +100,7 @@ public static class LogManager
 
                 var serilogCoreLogger = new LoggerConfiguration()
                     .ReadFrom.Configuration(configuration, new ConfigurationReaderOptions { SectionName = "Serilog" })
+                    .MinimumLevel.ControlledBy(_loggingLevelSwitch)
                     .WriteTo.TextWriter(
                         EldeTia.Common.Logging.InMemoryWriter.Instance.LogWriter,
                         LogEventLevel.Information,

@@ -117,6 +117,7 @@ namespace EldeTia.CmdLine
                 // in-memory writer; the final true argument makes the provider dispose the logger.
                 var loggerProvider = new SerilogLoggerProvider(new LoggerConfiguration()
                     .ReadFrom.Configuration(configuration)
+                    .MinimumLevel.ControlledBy(_loggingLevelSwitch)
                     .WriteTo.TextWriter(InMemoryWriter.Instance.LogWriter,
                         LogEventLevel.Information,
                         "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}",

@@ -167,6 +167,22 @@ public sealed class CommandTests : IDisposable
         Assert.Contains("Database connection failed for environment 'test'", log);
     }
 
+    [Fact]
+    public void LogLevelOptionOfTheExeLetsDebugLinesThrough()
+    {
+        string templates = Tools.WriteTemplate(Path.Combine(_root, "templates"));
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "EldeTia.Release.dll"), "-ll", "debug", "-cn", "definitions", "-op", "list", "-wd", _root, "-cy", "Sales", "-td", templates })
+            start.ArgumentList.Add(argument);
+        using var process = System.Diagnostics.Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.True(process.ExitCode == 0, output + error.Result);
+        Assert.Contains(" DBG] ", output);
+    }
+
     private static string Git(string directory, params string[] arguments)
     {
         var start = new System.Diagnostics.ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardError = true, RedirectStandardOutput = true };
