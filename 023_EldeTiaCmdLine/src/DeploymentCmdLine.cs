@@ -714,7 +714,7 @@ namespace EldeTia.CmdLine
                                 {
                                     // 8 is the length of "--SWITCH". The substring starts just
                                     // after the marker.
-                                    var line2 = line.Substring(line.IndexOf("--SWITCH", StringComparison.Ordinal) + 8);
+                                    var line2 = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
                                     line2 += "--SWITCH";
                                     sqlWriter.WriteRawLine(line2);
                                 }

@@ -534,11 +534,11 @@ public sealed class ReleaseService : IReleaseService, IDisposable
                     foreach (string line in await File.ReadAllLinesAsync(fileInfo.FullName, cancellationToken))
                     {
                         // The check uses the trimmed line, but the cut below uses the first
-                        // ordinal match in the raw line; 8 is the length of "--SWITCH".
+                        // case-insensitive match in the raw line; 8 is the length of "--SWITCH".
                         if (line.Trim().StartsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                         {
                             // $bITD_ID$ : $bTask_ID$ : $bWork_ID$ --SWITCH SHOULD BE SWITCHED
-                            string workingLine = line[(line.IndexOf("--SWITCH", StringComparison.Ordinal) + 8)..];
+                            string workingLine = line[(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8)..];
                             workingLine += "--SWITCH";
                             writerCustom.WriteRawLine(workingLine);
                         }
