@@ -77,7 +77,7 @@ public class DatabaseSessionModel : ReactiveObject
 
         // The bound collection is updated through the captured context, so it may still hold the
         // removed session at this point.
-        CurrentDatabaseSession = DatabaseSessions.LastOrDefault();
+        CurrentDatabaseSession = DatabaseSessions.LastOrDefault(x => x.ConnectionName != databaseSession.ConnectionName);
     }
 
     public void Dispose()
