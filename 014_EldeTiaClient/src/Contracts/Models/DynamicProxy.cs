@@ -259,10 +259,14 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged,
             _isDeleted = value;
 
             // Deleting an unpersisted row falls through to Modified or Unchanged, replacing
-            // Inserted.
+            // Inserted; restoring it makes it Inserted again.
             if (_isPersisted && _isDeleted)
             {
                 ItemStatus = ItemStatus.Deleted;
+            }
+            else if (!_isPersisted && !_isDeleted)
+            {
+                ItemStatus = ItemStatus.Inserted;
             }
             else if (_isDirty)
             {
