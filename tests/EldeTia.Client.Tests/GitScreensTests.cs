@@ -14,6 +14,7 @@ using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
 using EldeTia.Client.Views;
+using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -150,6 +151,10 @@ public class GitScreensTests
         Click(confirm.FindControl<Button>("ConfirmButton")!);
         await TestApp.Until(() => Git(folder, "branch", "--list", "feature/b") == string.Empty);
         await TestApp.Until(() => Picker().ItemCount == 1);
+        // The session model's branch list, which a component tab's branch menu reads, follows the new and the deleted branch.
+        var model = TestApp.Services.GetRequiredService<IVersionControlSessionService>().VersionControlSessionModel;
+        string[] Local() { try { return model.VersionControlSessionLocalBranches.Select(b => b.BranchName).ToArray(); } catch (InvalidOperationException) { return []; } }
+        await TestApp.Until(() => Local().Contains("feature/a") && !Local().Contains("feature/b"));
         branches.Close();
         window.Close();
     }

@@ -89,6 +89,17 @@ public class VersionControlSessionModel : ReactiveObject, IVersionControlSession
                     IsGitVersionControlSession = value.VersionControlSystem != VersionControlSystem.Tfs;
                     IsTfsVersionControlSession = value.VersionControlSystem == VersionControlSystem.Tfs;
                 }
+
+                if (_currentVersionControlSession is GitVersionControlSession oldGitSession)
+                {
+                    UnRegisterEvents(oldGitSession);
+                }
+
+                if (value is GitVersionControlSession newGitSession)
+                {
+                    RegisterEvents(newGitSession);
+                    _ = Task.Run(async () => { await UpdateBranches(newGitSession); });
+                }
             }
 
             this.RaiseAndSetIfChanged(ref _currentVersionControlSession, value);
