@@ -44,6 +44,21 @@ public abstract class CopyMarginBase : AbstractMargin
         return new Size(MarginWidth, 0);
     }
 
+    protected override void OnTextViewChanged(TextView oldTextView, TextView newTextView)
+    {
+        if (oldTextView != null)
+            oldTextView.VisualLinesChanged -= OnVisualLinesChanged;
+        base.OnTextViewChanged(oldTextView, newTextView);
+        if (newTextView != null)
+            newTextView.VisualLinesChanged += OnVisualLinesChanged;
+        InvalidateVisual();
+    }
+
+    private void OnVisualLinesChanged(object? sender, EventArgs e)
+    {
+        InvalidateVisual();
+    }
+
     public override void Render(DrawingContext context)
     {
         // Visual lines are only usable while valid; drawing from stale lines would place icons at

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Media;
 using AvaloniaEdit.Editing;
+using AvaloniaEdit.Rendering;
 using DiffPlex.DiffBuilder.Model;
 
 namespace EldeTia.Client.Controls;
@@ -42,6 +43,21 @@ public class DiffChangeIndicatorMargin : AbstractMargin
     {
         // Fixed width; height 0 lets layout stretch the margin to the editor height.
         return new Size(BarWidth, 0);
+    }
+
+    protected override void OnTextViewChanged(TextView oldTextView, TextView newTextView)
+    {
+        if (oldTextView != null)
+            oldTextView.VisualLinesChanged -= OnVisualLinesChanged;
+        base.OnTextViewChanged(oldTextView, newTextView);
+        if (newTextView != null)
+            newTextView.VisualLinesChanged += OnVisualLinesChanged;
+        InvalidateVisual();
+    }
+
+    private void OnVisualLinesChanged(object? sender, EventArgs e)
+    {
+        InvalidateVisual();
     }
 
     public override void Render(DrawingContext context)
