@@ -73,11 +73,11 @@ public class TreeDataGridColumnFilterService<T> where T : class
         }
 
         var itemValue = _valueSelector(item);
-        if (string.IsNullOrEmpty(itemValue))
+        if (string.IsNullOrWhiteSpace(itemValue))
         { 
-            // The map never gets an empty key from RefreshFilterMap, so empty or null values are
-            // hidden whenever any filter is active.
-            return FilterMap.TryGetValue(string.Empty, out var showEmpty) && showEmpty;
+            // The map never gets an empty key from RefreshFilterMap, so blank or null values
+            // stay visible unless an empty key is explicitly unchecked.
+            return !FilterMap.TryGetValue(string.Empty, out var showEmpty) || showEmpty;
         }
 
         // Support comma/pipe separated values (e.g., "Open, Fixed" or "Open|Fixed")
