@@ -427,8 +427,8 @@ public sealed class ActiveTaskService :
     /// </summary>
     private static bool LooksLikeGitBranchName(string key)
     {
-        // "feature/ABC-1" passes, while "$/Repo/Trunk" and "C:/Work" do not. Any key without ':'
-        // that does not start with "$/", such as "/home/u/wc", counts as a branch name.
+        // "feature/ABC-1" passes, while "$/Repo/Trunk", "C:/Work" and "/home/u/wc" do not. Any key
+        // without ':' that does not start with "$/" or "/" counts as a branch name.
         if (string.IsNullOrEmpty(key)) return false;
 
         if (key.Contains(':'))
@@ -439,6 +439,11 @@ public sealed class ActiveTaskService :
         if (key.StartsWith("$/", StringComparison.Ordinal))
         {
             // Server paths.
+            return false;
+        }
+        if (key.StartsWith('/'))
+        {
+            // Absolute Unix paths; git refnames cannot begin with '/'.
             return false;
         }
         if (key.Length > 1 && key[1] == ':')
