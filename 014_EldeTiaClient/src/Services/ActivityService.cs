@@ -230,7 +230,8 @@ public class ActivityService : BaseSettingsService<ActivitySettings>, IActivityS
 
             // Build the VC connection string
             // Format: System=TFS~ServerUrl=xxx~CollectionName=xxx~Authentication=xxx~
-            var vcConnectionString = $"System=TFS~ServerUrl={azureSettings.ServerUrl}~CollectionName={azureSettings.CollectionName}~Authentication={azureSettings.Authentication}~";
+            var vcConnectionPrefix = $"System=TFS~ServerUrl={azureSettings.ServerUrl}~CollectionName={azureSettings.CollectionName}~";
+            var vcConnectionString = $"{vcConnectionPrefix}Authentication={azureSettings.Authentication}~";
 
             var connections = _versionControlSessionService.VersionControlConnections;
             if (connections is null)
@@ -238,8 +239,9 @@ public class ActivityService : BaseSettingsService<ActivitySettings>, IActivityS
                 return;
             }
 
-            // Look for an existing Azure VC connection
-            var existingAzureConnection = connections.Connections.FirstOrDefault(c => c.VersionControlSystem == VersionControlSystem.TeamFoundationServer);
+            // Look for an existing Azure VC connection to the same server and collection
+            var existingAzureConnection = connections.Connections.FirstOrDefault(c => c.VersionControlSystem == VersionControlSystem.TeamFoundationServer
+                && c.ConnectionString?.StartsWith(vcConnectionPrefix, StringComparison.OrdinalIgnoreCase) == true);
 
             if (existingAzureConnection is not null)
             {
