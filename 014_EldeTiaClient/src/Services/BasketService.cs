@@ -146,18 +146,24 @@ public class BasketService : IBasketService
                     ApplyBasketData(basket);
                     // The JSON copy is written before the XML is deleted, so a failed save keeps
                     // the legacy file as the source; SaveBasket does not report errors, so the
-                    // delete still runs.
+                    // saved file is read back before the delete runs.
                     SaveBasket(); // Save as JSON
+                    var saved = File.Exists(jsonPath)
+                        ? JsonSerializer.Deserialize<Basket>(File.ReadAllText(jsonPath), JsonOptions)
+                        : null;
 
                     // Delete the legacy XML file after successful migration
-                    try
+                    if (saved != null)
                     {
-                        File.Delete(xmlPath);
-                        _logger.LogInformation("Deleted legacy XML basket file after migration");
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.LogWarning(ex, "Could not delete legacy XML basket file");
+                        try
+                        {
+                            File.Delete(xmlPath);
+                            _logger.LogInformation("Deleted legacy XML basket file after migration");
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogWarning(ex, "Could not delete legacy XML basket file");
+                        }
                     }
 
                     _logger.LogInformation("Migrated {Count} items from legacy basket", basket.Items?.Count ?? 0);
