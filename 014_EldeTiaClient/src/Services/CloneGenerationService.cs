@@ -449,7 +449,7 @@ internal sealed class CloneGenerationService
         // The first non-empty value for a variable wins.
         var variableValueBySourceVar = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        foreach (var s in allSpecs)
+        foreach (var s in allSpecs.Prepend(spec))
         {
             foreach (var kv in s.NewVariables)
             {
