@@ -6,7 +6,7 @@ using EldeTia.Templates.Model;
 namespace EldeTia.Client.Tests;
 
 /// <summary>
-/// The cloned script text: each clone of a batch gets its own values.
+/// The cloned script text: each clone of a batch gets its own values, and each value is replaced once.
 /// </summary>
 public class CloneScriptTests
 {
@@ -24,4 +24,12 @@ public class CloneScriptTests
         Assert.Equal("CA", Assert.Single(subs).NewValue);
     }
 
+    [Fact]
+    public void A_new_value_that_is_another_substitutions_old_value_is_not_replaced_again()
+    {
+        var text = CloneScriptRewriter.Rewrite("INSERT INTO [dbo].[Customer] ([Region], [Next]) VALUES ('EU', 'US');",
+            [new("EU", "US"), new("US", "CA")]);
+
+        Assert.Equal("INSERT INTO [dbo].[Customer] ([Region], [Next]) VALUES ('US', 'CA');", text);
+    }
 }

@@ -202,20 +202,30 @@ internal static class CloneScriptRewriter
         // literal-substitution count is observable.
         var sb = new StringBuilder(working);
 
-        // Quoted (SQLIFY) substitutions: one global pass per substitution.
+        // Quoted (SQLIFY) substitutions: one joint pass over all of them.
         // Column-scoped substitutions were already processed; raw-match
         // substitutions are processed in the alternation joint pass.
+        var quotedSubs = new Dictionary<string, Substitution>(StringComparer.Ordinal);
         foreach (var s in ordered.Where(s => !s.RawMatch && string.IsNullOrEmpty(s.ColumnName)))
         {
             // Surround the OldValue with apostrophes: 'oldvalue'. We assume
             // the orchestrator only stores user-readable scalars in the
             // from/to fields and not pre-quoted SQL.
             var oldLiteral = ToSqlLiteral(s.OldValue);
-            // Counted before replacing, on the current text. An earlier longer substitution may
-            // already have consumed some occurrences. Counting is ordinal and non-overlapping,
-            // matching how Replace walks the text.
-            quoted[s] = CountOccurrences(sb, oldLiteral);
-            sb.Replace(oldLiteral, ToSqlLiteral(s.NewValue));
+            // Counted during the single replacement pass, which is ordinal and non-overlapping,
+            // so an inserted NewValue is never matched again.
+            quotedSubs.TryAdd(oldLiteral, s);
+        }
+        if (quotedSubs.Count > 0)
+        {
+            var quotedPattern = string.Join("|",
+                quotedSubs.Keys.OrderByDescending(k => k.Length).Select(k => Regex.Escape(k)));
+            sb = new StringBuilder(Regex.Replace(sb.ToString(), quotedPattern, m =>
+            {
+                var s = quotedSubs[m.Value];
+                quoted[s] = quoted.GetValueOrDefault(s) + 1;
+                return ToSqlLiteral(s.NewValue);
+            }));
         }
 
         // Raw-match substitutions. Rather than N sequential plain-Replace
@@ -224,9 +234,9 @@ internal static class CloneScriptRewriter
         // Match.Value is the exact literal matched -- we dispatch to the right
         // Substitution via a case-sensitive dictionary. Same longest-first
         // ordering so "Events" doesn't mask "EventsX" or vice versa.
-        var raws = ordered.Where(s => s.RawMatch).ToList();
-        // Selects every RawMatch entry, whatever its ColumnName. Non-raw column entries were
-        // excluded from the quoted loop above.
+        var raws = ordered.Where(s => s.RawMatch && string.IsNullOrEmpty(s.ColumnName)).ToList();
+        // Selects RawMatch entries without a ColumnName. Column entries were handled by the
+        // column-scoped pass and excluded from the quoted loop above.
         if (raws.Count > 0)
             sb = new StringBuilder(ApplyAlternation(sb.ToString(), raws, raw));
 
