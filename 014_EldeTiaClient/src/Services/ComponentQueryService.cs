@@ -249,22 +249,21 @@ public sealed class ComponentQueryService : IComponentQueryService
                     // and never substituted into the name.
                     if (colType == typeof(string))
                     {
-                        // Field<int>, Field<bool> and Field<long> throw on a DBNull value. A null
-                        // in one of those columns therefore fails the whole query, and the outer
-                        // catch logs it.
+                        // A DBNull value in a string, int, bool or long column becomes an empty
+                        // string, so a null in one of those columns does not fail the query.
                         rowData.Add(colName, dataRow.Field<string>(colName) ?? string.Empty);
                     }
                     else if (colType == typeof(int))
                     {
-                        rowData.Add(colName, Convert.ToString(dataRow.Field<int>(colName)));
+                        rowData.Add(colName, Convert.ToString(dataRow.Field<int?>(colName)) ?? string.Empty);
                     }
                     else if (colType == typeof(bool))
                     {
-                        rowData.Add(colName, Convert.ToString(dataRow.Field<bool>(colName)));
+                        rowData.Add(colName, Convert.ToString(dataRow.Field<bool?>(colName)) ?? string.Empty);
                     }
                     else if (colType == typeof(long))
                     {
-                        rowData.Add(colName, Convert.ToString(dataRow.Field<long>(colName)));
+                        rowData.Add(colName, Convert.ToString(dataRow.Field<long?>(colName)) ?? string.Empty);
                     }
                 }
 
