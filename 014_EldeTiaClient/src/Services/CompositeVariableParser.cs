@@ -470,11 +470,17 @@ internal static class CompositeVariableParser
         for (var i = 0; i < columnNames.Count; i++)
         {
             string columnValue;
-            // The last column takes the rest of the value, so a trailing literal after it is kept
-            // inside that column's value.
+            // The last column takes the rest of the value up to any trailing literal, which must
+            // end the value.
             if (i == columnNames.Count - 1)
             {
-                columnValue = sampleValue[cursor..];
+                var suffix = segments.Count > i ? segments[i] : string.Empty;
+                if (!sampleValue.EndsWith(suffix, StringComparison.Ordinal) || sampleValue.Length - suffix.Length < cursor)
+                {
+                    return null;
+                }
+
+                columnValue = sampleValue[cursor..(sampleValue.Length - suffix.Length)];
             }
             else
             {
