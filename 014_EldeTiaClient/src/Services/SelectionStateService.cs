@@ -65,9 +65,8 @@ public class SelectionStateService : ISelectionStateService
         // Use direct field assignment to avoid multiple event notifications
         _selectedRows = selectedRows;
         _totalRows = totalRows;
-        // HasSelection becomes true even when selectedRows is 0; an update never reports no
-        // selection.
-        _hasSelection = true;
+        // HasSelection is true only when at least one row is selected.
+        _hasSelection = selectedRows > 0;
         
         // Fire event once after all properties are updated
         SelectionChanged?.Invoke();
