@@ -191,8 +191,8 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 		var xmlSettingsFile = Path.Combine(applicationDataDirectory, $"{PropertiesFileName}.xml");
 
 		// JSON takes precedence. The older XML file is read only when no JSON exists, converted,
-		// then deleted, so conversion happens once; the JSON copy is written only when
-		// SaveVersionControlPropertiesAsync runs.
+		// then deleted, so conversion happens once; the JSON copy is written before the XML file
+		// is deleted.
 		if (File.Exists(jsonSettingsFile))
 		{
 			// Reads camelCase property names; a null result falls back to empty connections.
@@ -202,6 +202,7 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 		{
 			var oldProperties = XmlUtils.DeserializeFromXml<VersionControlProperties>(xmlSettingsFile);
 			VersionControlConnections = new VersionControlConnections(oldProperties);
+			JsonUtils.SerializeToFile(VersionControlConnections, jsonSettingsFile);
 			File.Delete(xmlSettingsFile);
 		}
 		else
@@ -514,7 +515,8 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 				.FirstOrDefault(s => s.ActivityVendor == ActivityVendor.Azure);
 
 			// Check if this is Azure DevOps settings
-			if (azureSettings is AzureActivityConnectionSettings azureActivitySettings)
+			if (azureSettings is AzureActivityConnectionSettings azureActivitySettings
+				&& string.Equals(azureActivitySettings.ServerUrl?.TrimEnd('/'), collectionUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
 			{
 				tfsSettings = azureActivitySettings;
 			}
