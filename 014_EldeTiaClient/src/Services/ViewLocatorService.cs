@@ -96,6 +96,7 @@ public class ViewLocatorService : IViewLocatorService
                 }
 
                 viewName = TypeUtils.FormatType(assemblyName, viewName);
+                viewType = Type.GetType(viewName);
                 if (viewType != null)
                 {
                     break;

@@ -22,6 +22,6 @@ public static class ViewModelHelper
             .Replace("[VM]", viewModelName)
             .Replace("[CURRENT]", currentNamespace)
             .Replace("[UP]", upNamespace);
-        return TypeUtils.FormatType(assembly, viewName);
+        return viewName;
     }
 }
