@@ -430,7 +430,7 @@ namespace EldeTia.Client.Utils
 
             ApplyState();
 
-            item.PropertyChanged += (_, args) =>
+            void OnItemPropertyChanged(object? _, PropertyChangedEventArgs args)
             {
                 if (args.PropertyName == nameof(DeploymentItem.Path)
                     || args.PropertyName == nameof(DeploymentItem.DeletedAtVersion)
@@ -438,7 +438,14 @@ namespace EldeTia.Client.Utils
                 {
                     Dispatcher.UIThread.Post(ApplyState);
                 }
+            }
+
+            container.AttachedToVisualTree += (_, _) =>
+            {
+                item.PropertyChanged += OnItemPropertyChanged;
+                ApplyState();
             };
+            container.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= OnItemPropertyChanged;
 
             return container;
         }
@@ -657,11 +664,18 @@ namespace EldeTia.Client.Utils
 
             ApplyState();
 
-            item.PropertyChanged += (_, args) =>
+            void OnItemPropertyChanged(object? _, PropertyChangedEventArgs args)
             {
                 if (args.PropertyName == nameof(DeploymentItem.SnapshotStatus))
                     Dispatcher.UIThread.Post(ApplyState);
+            }
+
+            container.AttachedToVisualTree += (_, _) =>
+            {
+                item.PropertyChanged += OnItemPropertyChanged;
+                ApplyState();
             };
+            container.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= OnItemPropertyChanged;
 
             return container;
         }
@@ -867,7 +881,7 @@ namespace EldeTia.Client.Utils
 
             UpdateIcon();
 
-            item.PropertyChanged += (_, args) =>
+            void OnItemPropertyChanged(object? _, PropertyChangedEventArgs args)
             {
                 if (args.PropertyName == nameof(DeploymentItem.ValidStatus)
                     || args.PropertyName == nameof(DeploymentItem.DeletedAtVersion)
@@ -875,7 +889,14 @@ namespace EldeTia.Client.Utils
                 {
                     Dispatcher.UIThread.Post(UpdateIcon);
                 }
+            }
+
+            icon.AttachedToVisualTree += (_, _) =>
+            {
+                item.PropertyChanged += OnItemPropertyChanged;
+                UpdateIcon();
             };
+            icon.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= OnItemPropertyChanged;
 
             return icon;
         }
@@ -921,14 +942,22 @@ namespace EldeTia.Client.Utils
             UpdateIndicator();
             ApplyRowTint(container, item);
 
-            item.PropertyChanged += (_, args) =>
+            void OnItemPropertyChanged(object? _, PropertyChangedEventArgs args)
             {
                 if (args.PropertyName == propertyName)
                     Dispatcher.UIThread.Post(UpdateIndicator);
                 else if (args.PropertyName == nameof(DeploymentItem.IsDeletedAtLatest)
                          || args.PropertyName == nameof(DeploymentItem.DeletedAtVersion))
                     Dispatcher.UIThread.Post(() => ApplyRowTint(container, item));
+            }
+
+            container.AttachedToVisualTree += (_, _) =>
+            {
+                item.PropertyChanged += OnItemPropertyChanged;
+                UpdateIndicator();
+                ApplyRowTint(container, item);
             };
+            container.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= OnItemPropertyChanged;
 
             return container;
         }
@@ -971,7 +1000,7 @@ namespace EldeTia.Client.Utils
 
             ApplyRowTint(container, item);
 
-            item.PropertyChanged += (_, args) =>
+            void OnItemPropertyChanged(object? _, PropertyChangedEventArgs args)
             {
                 if (Array.IndexOf(propertyNames, args.PropertyName) >= 0)
                     Dispatcher.UIThread.Post(() => textBlock.Text = formatter(item));
@@ -980,7 +1009,15 @@ namespace EldeTia.Client.Utils
                 {
                     Dispatcher.UIThread.Post(() => ApplyRowTint(container, item));
                 }
+            }
+
+            container.AttachedToVisualTree += (_, _) =>
+            {
+                item.PropertyChanged += OnItemPropertyChanged;
+                textBlock.Text = formatter(item);
+                ApplyRowTint(container, item);
             };
+            container.DetachedFromVisualTree += (_, _) => item.PropertyChanged -= OnItemPropertyChanged;
 
             return container;
         }
