@@ -178,7 +178,7 @@ internal class CloneGenerateSubViewModel : ViewModelBase
                     action.Status = FinalizeActionStatus.Success;
                     AppendLog("INF", $"Generated {relPath}");
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
                 {
                     Log.LogError(ex, "Failed to generate clone for {Cat}/{Name}", spec.Source.Category, spec.NewName);
                     var msg = FormatException(ex);
