@@ -411,12 +411,12 @@ public class CloneWorkflowViewModel : TabControlViewModelBase
             // A null result means nothing is stored at that category and file name, so no
             // overwrite prompt is shown.
             var existingParent = _liteDbService.GetComponent(
-                IdentityStep.NewCategory, IdentityStep.NewFileName);
+                IdentityStep.NewCategory.Trim(), IdentityStep.NewFileName);
 
             if (existingParent is not null)
             {
                 var goOn = await ConfirmOverwriteAsync(
-                    $"A component already exists at {IdentityStep.NewCategory}/{IdentityStep.NewFileName}.");
+                    $"A component already exists at {IdentityStep.NewCategory.Trim()}/{IdentityStep.NewFileName}.");
                 if (!goOn)
                 {
                     return;
@@ -511,7 +511,8 @@ public class CloneWorkflowViewModel : TabControlViewModelBase
 
                         // The pending draft is cleared only after it has been applied to non-empty
                         // dependencies, so an empty list leaves it pending.
-                        if (_pendingDraftToApply is { Dependencies: var deps } && deps is { Count: > 0 })
+                        if (_pendingDraftToApply is { Dependencies: var deps } && deps is { Count: > 0 } &&
+                            DependenciesStep.Entries.Count > 0)
                         {
                             _isApplyingDraft = true;
                             try
@@ -594,7 +595,9 @@ public class CloneWorkflowViewModel : TabControlViewModelBase
                 SourceName = Source.Name,
                 CurrentStep = reachedStep.ToString(),
                 Identity = IdentityStep.BuildSnapshot(),
-                Dependencies = DependenciesStep?.BuildSnapshot() ?? new()
+                Dependencies = _pendingDraftToApply?.Dependencies is { Count: > 0 } pendingDeps
+                    ? pendingDeps
+                    : DependenciesStep?.BuildSnapshot() ?? new()
             };
 
             // A save failure is only logged, so losing a draft never blocks the wizard.
