@@ -97,7 +97,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 return;
             }
 
-            var mainFilePath = Path.Combine(this._workspaceService.RequireCurrent.ProjectDirectory.FullName, 
+            var mainFilePath = Path.Combine(this._workspaceService.RequireCurrent.ProjectDirectory.FullName, "components",
                 component.ProxiedObject.RelativeFileName);
 
             // Publish event to open main file with draft loading mode

@@ -86,7 +86,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                     // Compare working file (file1) with incoming version (file2)
                     var workingFilePath = Path.Combine(_workspaceService.RequireCurrent.ProjectDirectory.FullName,
-                        "components", component.ProxiedObject.FileName);
+                        "components", component.ProxiedObject.RelativeFileName);
                     var file1 = workingFilePath;
                     var file2 = historyFile;
 
