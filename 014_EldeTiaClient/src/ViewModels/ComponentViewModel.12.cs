@@ -1101,10 +1101,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 		}
 		catch (Exception ex)
 		{
-			// Any non-cancellation failure becomes a result with Success = false and no message or
-			// delete statement.
+			// Any non-cancellation failure is logged and passed on to the caller, which counts it
+			// as failed or handles a damaged definition.
 			_logger.LogError(ex, "Failed to extract component {Component} for script creation", component.ProxiedObject.Id);
-			return new BulkExtractionResult { Success = false };
+			throw;
 		}
 	}
 #endif
