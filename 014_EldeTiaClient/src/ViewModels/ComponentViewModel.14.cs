@@ -909,8 +909,8 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                     // This snapshot of the current rows is edited and then used to rebuild the
                     // source.
                     var allComponents = _componentsSource!.Items.OfType<DynamicProxy<SqlComponent>>().ToList();
-                    // Changed components are merged back only when the check-in had work items.
-                    if (checkinWorkItems.Any())
+                    // Changed components are merged back into the snapshot.
+                    if (results.checkInResult.ChangeComponentValues.Any())
                     {
                         foreach (var selectedComponent in results.checkInResult.ChangeComponentValues
                                      .OfType<DynamicProxy<SqlComponent>>())
