@@ -204,7 +204,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                         var projectPath = project.FullPath;
                         var stagingCount = project.StagingCount;
 
-                        // "Add New" toggled off → push every CSX under
+                        // "Add New" toggled off → push each selected CSX under
                         // <projectPath>/components/ individually with the status
                         // captured above after an `add .`; otherwise fall back to
                         // a directory-scoped commit (no `git add .` is issued so
@@ -224,8 +224,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                             "Component_CheckIn AddNewFiles=off: pushing {Count} captured CSX file(s) individually",
                                             csxFiles.Length);
 
-                                        // Every CSX file under components is staged and committed
-                                        // on its own, not only the selected ones, and a push
+                                        // Each selected CSX file under components is staged and
+                                        // committed on its own, and a push
                                         // follows each commit. A failed push is logged and the
                                         // loop carries on, so the commits that remain still get
                                         // made.
@@ -237,8 +237,9 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                             // the dialog, so a file counts as one of the user's
                                             // modified or untracked selections only if a captured
                                             // path ends with its name under components. Files with
-                                            // no match get a null status.
+                                            // no match are skipped.
                                             var resolved = selectedComponentPaths.FirstOrDefault(sc => sc.EndsWith(localFileName));
+                                            if (resolved == null) continue;
                                             // Untracked selections are passed as Modified too:
                                             // after staging both look the same, and the snapshot
                                             // only records that the file was selected, not which
