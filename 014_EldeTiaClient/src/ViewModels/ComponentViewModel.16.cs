@@ -158,6 +158,8 @@ public partial class ComponentViewModel : TabControlViewModelBase,
             // Update version control status for all components
             UpdateVersionControlStatus();
 
+            if (checkInViewModel.DialogResult != DialogResult.OK) return;
+
             // Notify metadata update so the bar is refreshed
             var metadataUpdates = new Dictionary<string, ComponentMetadataUpdate>(selectedItems.Count, StringComparer.OrdinalIgnoreCase);
             // Every committed item is reported as UpToDate, whether or not the push ran. The
