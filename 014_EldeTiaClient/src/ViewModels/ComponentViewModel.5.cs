@@ -156,8 +156,8 @@ using System;
 
             try
             {
-                // Both the busy-operation scope and IsBusy are set; IsBusy is reset only on
-                // success, so after an exception it stays true.
+                // Both the busy-operation scope and IsBusy are set; IsBusy is reset on
+                // success and after an exception.
                 BeginBusyOperation();
                 IsBusy = true;
                 // Indices come from the selection and index _componentSource directly; unlike the
@@ -185,6 +185,7 @@ using System;
             }
             catch (Exception ex)
             {
+                IsBusy = false;
                 _logger.LogError(ex, "Failed to delete selected rows");
             }
         }
