@@ -649,11 +649,11 @@ namespace EldeTia.Client.ViewModels
                         if (columnInfo[i].Item2 == typeof(string))
                             variables.Add(columnInfo[i].Item1, row.Field<string>(columnInfo[i].Item1) ?? string.Empty);
                         else if (columnInfo[i].Item2 == typeof(int))
-                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<int>(columnInfo[i].Item1)));
+                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<int?>(columnInfo[i].Item1)) ?? string.Empty);
                         else if (columnInfo[i].Item2 == typeof(bool))
-                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<bool>(columnInfo[i].Item1)));
+                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<bool?>(columnInfo[i].Item1)) ?? string.Empty);
                         else if (columnInfo[i].Item2 == typeof(long))
-                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<long>(columnInfo[i].Item1)));
+                            variables.Add(columnInfo[i].Item1, Convert.ToString(row.Field<long?>(columnInfo[i].Item1)) ?? string.Empty);
                     }
 
                     // Build a SqlComponent from the template metadata with the row's variables substituted
