@@ -1,6 +1,7 @@
 using System.Reactive.Linq;
 using System.Text;
 using Avalonia.Headless.XUnit;
+using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.ViewModels;
 using EldeTia.Common;
@@ -59,6 +60,26 @@ public class ReleaseWorkflowTests
         TestApp.Services.GetRequiredService<IEventAggregatorService>().PublishOnCurrentThread(new VersionControlEvent(VersionControlEventType.Commit, "abc1234", ["c.sql"]));
         Assert.Empty(workflow.CommitStep.AccumulatedCommits);
         activity.ActivitySession = null;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Deployment_file_step_leaves_an_unreadable_workspace_file_as_it_is()
+    {
+        var (window, _, folder) = await TestApp.OpenMainWindowAsync();
+        var settings = TestApp.Services.GetRequiredService<IWorkflowSettingsService>();
+        settings.Settings.DeploymentFileStorage = DeploymentStorageMode.Workspace;
+        settings.Settings.WorkspaceFolderPattern = "/releases/{TaskId}/{TaskId}.xml";
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "releases", "DS-7")).FullName, "DS-7.xml");
+        File.WriteAllText(file, "not a deployment file");
+
+        var step = new DeploymentFileSubViewModel(TestApp.Services.GetRequiredService<IViewModelFactory>(), settings);
+        await step.InitializeAsync("DS-7", null!, [new CommitRecord("1111111aaaa", "DS-7 a", DateTime.Now, ["components/Reference/a.sql"])]);
+        Assert.Equal(1, step.ItemCount);
+        Assert.True(await step.PromptSaveIfDirtyAsync());
+        Assert.Equal("not a deployment file", File.ReadAllText(file));
+
+        settings.Load();
         window.Close();
     }
 }

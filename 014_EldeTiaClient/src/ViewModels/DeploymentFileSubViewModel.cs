@@ -252,11 +252,17 @@ public class DeploymentFileSubViewModel : ViewModelBase
             else if (!string.IsNullOrWhiteSpace(_workItemId))
             {
                 // No path/task target resolved yet but the active work item is known.
-                // In workspace mode, resolve the file path from the settings and write it now.
+                // In workspace mode, resolve the file path from the settings and write it now,
+                // unless a file already exists there (it could not be loaded and stays untouched).
                 // In task mode, push it back to the active work item attachment.
                 if (_workflowSettingsService.Settings.DeploymentFileStorage == DeploymentStorageMode.Workspace)
                 {
                     string filePath = _workflowSettingsService.ResolveDeploymentFilePath(_workItemId);
+                    if (System.IO.File.Exists(filePath))
+                    {
+                        Log.LogWarning("Existing deployment file at {Path} was not loaded; skipping silent save", filePath);
+                        return true;
+                    }
                     string? dir = System.IO.Path.GetDirectoryName(filePath);
                     // Same directory check as CreateWorkspaceFileAsync. GetDirectoryName gives
                     // null or empty for a bare file name or a root, and then nothing is created.
