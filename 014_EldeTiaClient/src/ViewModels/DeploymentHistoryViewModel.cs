@@ -53,6 +53,8 @@ public class DeploymentHistoryViewModel : TabControlViewModelBase
     private DeploymentHistorySchemaCapabilities _capabilities = new();
     private DbConnection? _connection;
     private bool _disposed;
+    private int _detailsLoadVersion;
+    private readonly SemaphoreSlim _detailsLock = new(1, 1);
     private bool _isConnected;
     private string _databaseName = string.Empty;
     private int _pageIndex;
@@ -389,14 +391,22 @@ public class DeploymentHistoryViewModel : TabControlViewModelBase
         if (!IsConnected || _connection == null || _disposed)
             return;
 
+        var version = ++_detailsLoadVersion;
+        await _detailsLock.WaitAsync();
         try
         {
+            if (version != _detailsLoadVersion || _connection == null || _disposed)
+                return;
+
             // Display log output (already loaded in record)
             LogOutput = record.LogOutput ?? string.Empty;
 
             // Load reversals
             var reversals = await _queryService.GetReversalsByHistoryIdAsync(
                 _connection, _reversalTableName, record.Id);
+
+            if (version != _detailsLoadVersion || _connection == null || _disposed)
+                return;
 
             _reversalSource.Edit(list =>
             {
@@ -408,6 +418,9 @@ public class DeploymentHistoryViewModel : TabControlViewModelBase
             var summary = await _queryService.GetSummaryByHistoryIdAsync(
                 _connection, _summaryTableName, record.Id);
 
+            if (version != _detailsLoadVersion || _disposed)
+                return;
+
             _summarySource.Edit(list =>
             {
                 list.Clear();
@@ -418,11 +431,21 @@ public class DeploymentHistoryViewModel : TabControlViewModelBase
         {
             _logger.LogError(ex, "Failed to load details for history record {Id}", record.Id);
             CheckConnectionHealth(ex);
+            if (version == _detailsLoadVersion && !_disposed)
+            {
+                _reversalSource.Clear();
+                _summarySource.Clear();
+            }
+        }
+        finally
+        {
+            _detailsLock.Release();
         }
     }
 
     private void ClearDetails()
     {
+        _detailsLoadVersion++;
         LogOutput = string.Empty;
         _reversalSource.Clear();
         _summarySource.Clear();
