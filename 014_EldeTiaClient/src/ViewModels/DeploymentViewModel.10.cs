@@ -168,6 +168,11 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
             try
             {
                 var description = await session.GetTaskDescription(taskId, true);
+                // The ID was edited while the lookup ran, so this result no longer applies.
+                if (taskIdBox.Text?.Trim() != taskId)
+                {
+                    return;
+                }
                 descriptionBox.Text = string.IsNullOrWhiteSpace(description) ? "(no description found)" : description;
                 // Export is only enabled after a lookup returned a non-blank description, so an ID
                 // that resolves to nothing cannot be exported.
