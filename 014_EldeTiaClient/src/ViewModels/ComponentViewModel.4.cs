@@ -279,10 +279,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             .DisposeMany()
             .Subscribe());
 
-        // This is a second subscription to the same pipeline, so it runs a separate copy of it.
-        // Its handlers only publish the selected and visible counts. The visible count is read
-        // from the bound collection, not from the change set.
-        _disposables.Add(filteredPageAndSortChanged
+        // This subscription follows the bound collection, so the counts are read on the UI thread
+        // after each change is bound. Its handlers only publish the selected and visible counts.
+        _disposables.Add(_componentSource
+            .ToObservableChangeSet()
             .OnItemAdded(_ =>     _selectionStateService.UpdateSelection(ComponentSource?.RowSelection?.SelectedItems.Count ?? 0, _componentSource.Count))
             .OnItemRemoved(_ =>   _selectionStateService.UpdateSelection(ComponentSource?.RowSelection?.SelectedItems.Count ?? 0, _componentSource.Count))
             .Subscribe());

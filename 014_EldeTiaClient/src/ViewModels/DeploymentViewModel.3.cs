@@ -162,7 +162,8 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
         // filtered view; the null checks matter because this runs before DeploymentSource is
         // assigned below.
         _disposables.Add(
-            filteredConnection
+            _deploymentSource
+                .ToObservableChangeSet()
                 .OnItemAdded(_ => _selectionStateService.UpdateSelection(
                     DeploymentSource?.RowSelection?.SelectedItems.Count ?? 0, _deploymentSource.Count))
                 .OnItemRemoved(_ => _selectionStateService.UpdateSelection(
