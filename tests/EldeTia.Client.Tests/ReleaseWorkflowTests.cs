@@ -82,4 +82,19 @@ public class ReleaseWorkflowTests
         settings.Load();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Dragged_deployment_rows_land_before_the_drop_row()
+    {
+        var (window, _, _) = await TestApp.OpenMainWindowAsync();
+        var step = new DeploymentFileSubViewModel(TestApp.Services.GetRequiredService<IViewModelFactory>(), TestApp.Services.GetRequiredService<IWorkflowSettingsService>());
+        await step.InitializeAsync("", null!, [new CommitRecord("3333333cccc", "rows", DateTime.Now,
+            ["components/Reference/a.sql", "components/Reference/b.sql", "components/Reference/c.sql", "components/Reference/d.sql"])]);
+        var deployment = step.DeploymentViewModel!;
+        string[] Order() => deployment.OrderedItems.Select(i => i.ProxiedObject.Path!).ToArray();
+        var start = Order();
+        deployment.MoveItemsToIndex([deployment.OrderedItems[0]], 3);
+        Assert.Equal([start[1], start[2], start[0], start[3]], Order());
+        window.Close();
+    }
 }

@@ -96,11 +96,14 @@ namespace EldeTia.Client.ViewModels
             if (selected.Count == 0)
                 return;
             SaveStateForUndo();
+            int limit = 0;
             foreach (var item in selected)
             {
                 int i = OrderedItems.IndexOf(item);
-                if (i > 0)
+                if (i > limit)
                     OrderedItems.Move(i, i - 1);
+                else
+                    limit = i + 1;
             }
             RefreshSourceCache();
         }
@@ -115,11 +118,14 @@ namespace EldeTia.Client.ViewModels
             if (selected.Count == 0)
                 return;
             SaveStateForUndo();
+            int limit = OrderedItems.Count - 1;
             foreach (var item in selected)
             {
                 int i = OrderedItems.IndexOf(item);
-                if (i < OrderedItems.Count - 1)
+                if (i < limit)
                     OrderedItems.Move(i, i + 1);
+                else
+                    limit = i - 1;
             }
             RefreshSourceCache();
         }
@@ -179,12 +185,13 @@ namespace EldeTia.Client.ViewModels
 
             SaveStateForUndo();
 
+            int removedAbove = sortedItems.Count(x => OrderedItems.IndexOf(x) < targetIndex);
             foreach (var item in sortedItems)
                 OrderedItems.Remove(item);
 
-            // targetIndex is measured before removal, so dropping below the selection lands the
-            // block later than the raw index once the removed rows shift up.
-            int insertIndex = Math.Min(targetIndex, OrderedItems.Count);
+            // targetIndex is measured before removal, so it is reduced by the selected rows above
+            // it that shift the list up once removed.
+            int insertIndex = Math.Min(targetIndex - removedAbove, OrderedItems.Count);
 
             for (int i = 0; i < sortedItems.Count; i++)
             {
