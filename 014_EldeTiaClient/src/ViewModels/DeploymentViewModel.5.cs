@@ -251,10 +251,10 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                     // Update display properties
                     if (deploymentItem.ProxiedObject != null)
                     {
-                        // Clearing FileName and Category happens only for items with no matching
-                        // template; the path, weight and other fields are kept.
-                        deploymentItem.ProxiedObject.FileName = null;
-                        deploymentItem.ProxiedObject.Category = null;
+                        // FileName and Category keep the values read before the template lookup;
+                        // the path, weight and other fields are kept.
+                        deploymentItem.ProxiedObject.FileName = fileName;
+                        deploymentItem.ProxiedObject.Category = category;
                     }
                 }
             }
