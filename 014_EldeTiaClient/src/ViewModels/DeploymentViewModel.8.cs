@@ -541,12 +541,11 @@ public partial class DeploymentViewModel
         var downloadPath = Path.Combine(_workspaceService.Current?.ApplicationDataDirectory ?? Path.GetTempPath(), "temp", "deployment", versionForPath ?? string.Empty);
 
         var pathSegments = item.ProxiedObject?.Path?.Split('/', StringSplitOptions.RemoveEmptyEntries);
-        // Only the parent folder and file name are kept, so a.sql in two different folders at the
-        // same version gets two files, while equal tails of deeper paths at the same version share
-        // a file.
+        // The whole item path is kept under the version folder, so items at the same version that
+        // differ in any folder get separate files.
         if (pathSegments is {Length: > 1})
         {
-            downloadPath = Path.Combine(downloadPath, pathSegments[^2], pathSegments[^1]);
+            downloadPath = Path.Join(downloadPath, Path.Combine(pathSegments));
         }
         else if (pathSegments is {Length: 1})
         {
