@@ -256,7 +256,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
             }
 
             // Update existing item if it exists.
-            DynamicProxy<DeploymentItem>? existing = OrderedItems.Concat(newItems).FirstOrDefault(d => d.ProxiedObject?.Path?.Equals(item.Path, StringComparison.OrdinalIgnoreCase) ?? false);
+            DynamicProxy<DeploymentItem>? existing = OrderedItems.FirstOrDefault(d => d.ProxiedObject?.Path?.Equals(item.Path.Replace("\\\\", "/").Replace("\\", "/"), StringComparison.OrdinalIgnoreCase) ?? false);
             // Paths are matched case-insensitively, so "A.sql" and "a.sql" are one entry; the
             // first match wins if the list already holds duplicates.
             if (existing != null)

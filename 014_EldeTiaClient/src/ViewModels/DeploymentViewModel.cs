@@ -450,12 +450,13 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                 if (IsCloaked(vcsItem.Path))
                     continue;
 
-                branchPaths.Add(vcsItem.Path);
+                string itemPath = vcsItem.Path.Replace("\\\\", "/").Replace("\\", "/");
+                branchPaths.Add(itemPath);
 
                 // This is an exact, case-sensitive path match, while branchPaths ignores case. If
                 // two paths differ only in case, they count as one branch path but two list
                 // entries.
-                DynamicProxy<DeploymentItem> existingItem = OrderedItems.FirstOrDefault(p => p.ProxiedObject.Path == vcsItem.Path);
+                DynamicProxy<DeploymentItem> existingItem = OrderedItems.FirstOrDefault(p => p.ProxiedObject.Path == itemPath);
 
                 if (vcsItem.ChangeType == VersionControlChangeKind.Delete)
                 {
@@ -464,7 +465,7 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
                         OrderedItems.Remove(existingItem);
                     // A delete drops the path from the set again, so an item that reappears under
                     // the same path later in the stream is re-added by its own entry.
-                    branchPaths.Remove(vcsItem.Path);
+                    branchPaths.Remove(itemPath);
                     continue;
                 }
 
