@@ -1954,7 +1954,10 @@ public class MainViewModel : ViewModelBase,
             case SavePromptResult.Save:
                 foreach (var tab in dirtyTabs)
                 {
-                    await tab.SaveAsync();
+                    if (!await tab.SaveAsync())
+                    {
+                        return false;
+                    }
                 }
                 return true;
             // "Don't save" continues without touching any tab.
@@ -2042,7 +2045,10 @@ public class MainViewModel : ViewModelBase,
 
                     {
 
-                        await tab.SaveAsync();
+                        if (!await tab.SaveAsync())
+                        {
+                            return;
+                        }
 
                     }
 
