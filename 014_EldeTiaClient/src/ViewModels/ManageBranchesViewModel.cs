@@ -378,6 +378,7 @@ public class ManageBranchesViewModel : ViewModelBase
     private async Task DeleteBranchAsync()
     {
         if (SelectedBranch == null || SelectedBranch.IsCurrent) return;
+        var selectedBranch = SelectedBranch;
 
         try
         {
@@ -396,17 +397,17 @@ public class ManageBranchesViewModel : ViewModelBase
                 // The remote name is taken to be everything before the first slash. For example,
                 // "origin/feature/x" gives the remote "origin" and the branch "feature/x". A name
                 // with no slash is logged and skipped with no message shown to the user.
-                var slashIndex = SelectedBranch.BranchName.IndexOf('/');
+                var slashIndex = selectedBranch.BranchName.IndexOf('/');
                 if (slashIndex < 0)
                 {
-                    _logger.LogError("Cannot parse remote name from branch '{BranchName}'", SelectedBranch.BranchName);
+                    _logger.LogError("Cannot parse remote name from branch '{BranchName}'", selectedBranch.BranchName);
                     return;
                 }
 
-                var remote = SelectedBranch.BranchName[..slashIndex];
-                var branchName = SelectedBranch.BranchName[(slashIndex + 1)..];
+                var remote = selectedBranch.BranchName[..slashIndex];
+                var branchName = selectedBranch.BranchName[(slashIndex + 1)..];
 
-                var cancellationToken = BeginBusyOperation($"Deleting remote branch '{SelectedBranch.DisplayName}'...");
+                var cancellationToken = BeginBusyOperation($"Deleting remote branch '{selectedBranch.DisplayName}'...");
                 try
                 {
                     await _gitSession.DeleteRemoteBranch(remote, branchName, cancellationToken);
@@ -428,9 +429,9 @@ public class ManageBranchesViewModel : ViewModelBase
                 await confirmDialog.ShowDialog(WindowHelper.Instance.MainWindow);
                 if (!confirmDialog.Result) return;
 
-                var branch = new VersionControlBranch(SelectedBranch.BranchName, false);
+                var branch = new VersionControlBranch(selectedBranch.BranchName, false);
 
-                var cancellationToken = BeginBusyOperation($"Deleting branch '{SelectedBranch.BranchName}'...");
+                var cancellationToken = BeginBusyOperation($"Deleting branch '{selectedBranch.BranchName}'...");
                 try
                 {
                     await _gitSession.DeleteBranch(branch, cancellationToken);
@@ -440,7 +441,7 @@ public class ManageBranchesViewModel : ViewModelBase
                     EndBusyOperation();
                 }
 
-                await _activeTaskService.ClearForBranchAsync(SelectedBranch.BranchName);
+                await _activeTaskService.ClearForBranchAsync(selectedBranch.BranchName);
             }
 
             await LoadBranchesAsync();
@@ -451,15 +452,15 @@ public class ManageBranchesViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            // SelectedBranch is read again here after the awaits. The filter throttle clears it on
-            // the UI thread, so a filter change made while a dialog is open would leave it null at
-            // this point.
-            _logger.LogError(ex, "Failed to delete branch '{BranchName}'", SelectedBranch.BranchName);
-            if (SelectedBranch.IsRemote && IsRemoteBranchNotFoundError(ex.Message))
+            // The selection captured before the awaits is used here. The filter throttle clears
+            // SelectedBranch on the UI thread, so a filter change made while a dialog is open would
+            // leave it null at this point.
+            _logger.LogError(ex, "Failed to delete branch '{BranchName}'", selectedBranch.BranchName);
+            if (selectedBranch.IsRemote && IsRemoteBranchNotFoundError(ex.Message))
             {
                 await MessageBoxHelper.GetInformationMessageBox(
                         "Branch Not Found on Remote",
-                        $"The remote branch '{SelectedBranch.DisplayName}' no longer exists on the server.\n\n" +
+                        $"The remote branch '{selectedBranch.DisplayName}' no longer exists on the server.\n\n" +
                         "This is a stale remote-tracking reference. Use Version Control → Prune to clean up stale references.")
                     .ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
             }
@@ -479,6 +480,7 @@ public class ManageBranchesViewModel : ViewModelBase
     private async Task MergeBranchAsync()
     {
         if (SelectedBranch == null || SelectedBranch.IsCurrent) return;
+        var selectedBranch = SelectedBranch;
 
         if (string.IsNullOrEmpty(CurrentBranchName))
         {
@@ -509,7 +511,7 @@ public class ManageBranchesViewModel : ViewModelBase
 
             var noFastForward = dialog.NoFastForward;
 
-            var sourceBranch = new VersionControlBranch(SelectedBranch.BranchName, SelectedBranch.IsRemote);
+            var sourceBranch = new VersionControlBranch(selectedBranch.BranchName, selectedBranch.IsRemote);
             var cancellationToken = BeginBusyOperation($"Merging '{sourceDisplay}' into '{CurrentBranchName}'...");
             VersionControlMergeResult result;
             try
@@ -548,7 +550,7 @@ public class ManageBranchesViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Failed to merge branch '{BranchName}'", SelectedBranch.BranchName);
+            _logger.LogError(ex, "Failed to merge branch '{BranchName}'", selectedBranch.BranchName);
             await VersionControlErrorDialog.FromErrorMessage("Merge Failed", ex.Message)
                 .ShowDialog(WindowHelper.Instance.MainWindow);
         }
@@ -590,6 +592,7 @@ public class ManageBranchesViewModel : ViewModelBase
     private async Task CheckoutBranchAsync()
     {
         if (SelectedBranch == null || SelectedBranch.IsCurrent) return;
+        var selectedBranch = SelectedBranch;
 
         try
         {
@@ -601,7 +604,7 @@ public class ManageBranchesViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Failed to checkout branch '{BranchName}'", SelectedBranch.BranchName);
+            _logger.LogError(ex, "Failed to checkout branch '{BranchName}'", selectedBranch.BranchName);
             await VersionControlErrorDialog.FromErrorMessage("Checkout Failed", ex.Message)
                 .ShowDialog(WindowHelper.Instance.MainWindow);
         }
