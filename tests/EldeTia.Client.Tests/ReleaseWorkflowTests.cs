@@ -11,6 +11,7 @@ using EldeTia.Common.Extensions;
 using EldeTia.Common.Services.Interfaces;
 using EldeTia.Foundation;
 using EldeTia.Jira;
+using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
 using JiraServer;
 using Microsoft.Extensions.DependencyInjection;
@@ -95,6 +96,26 @@ public class ReleaseWorkflowTests
         var start = Order();
         deployment.MoveItemsToIndex([deployment.OrderedItems[0]], 3);
         Assert.Equal([start[1], start[2], start[0], start[3]], Order());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_deployment_file_that_git_will_not_commit_stops_the_push()
+    {
+        var (window, _, folder, origin) = await GitScreensTests.OpenPushedWorkspaceAsync();
+        File.WriteAllText(Path.Combine(folder, ".gitignore"), "deployments/\n");
+        GitScreensTests.Git(folder, "add", "-A");
+        GitScreensTests.Git(folder, "commit", "-qm", "ignore deployments");
+        Directory.CreateDirectory(Path.Combine(folder, "deployments"));
+        File.WriteAllText(Path.Combine(folder, "deployments", "deployment.xml"), "<Deployment />");
+        var push = new PushSubViewModel(TestApp.Services.GetRequiredService<IVersionControlSessionService>()) { IsGitMode = true };
+        push.SetContext([new CommitRecord(GitScreensTests.Git(folder, "rev-parse", "HEAD"), "ignore deployments", DateTime.Now)],
+            "deployment.xml", 1, null, deploymentFilePath: Path.Combine(folder, "deployments", "deployment.xml"));
+
+        await push.PushCommand.Execute();
+
+        Assert.Equal(FinalizeActionStatus.Failed, push.Actions.Single(a => a.Name == "Push").Status);
+        Assert.Equal("initial", GitScreensTests.Git(origin, "log", "-1", "--format=%s"));
         window.Close();
     }
 }

@@ -281,7 +281,7 @@ public class PushSubViewModel : ViewModelBase
 
             // 1. Commit deployment file
             var commitAction = FindAction("Commit Deployment File");
-            if (commitAction is not null)
+            if (commitAction is not null && commitAction.Status != FinalizeActionStatus.Success)
             {
                 ct.ThrowIfCancellationRequested();
                 commitAction.Status = FinalizeActionStatus.Running;
@@ -294,12 +294,13 @@ public class PushSubViewModel : ViewModelBase
                 {
                     commitAction.Status = FinalizeActionStatus.Failed;
                     commitAction.Detail = ex.Message;
+                    throw;
                 }
             }
 
             // 2. Apply label/tag
             var labelAction = FindAction("Apply Tag");
-            if (labelAction is not null)
+            if (labelAction is not null && labelAction.Status != FinalizeActionStatus.Success)
             {
                 ct.ThrowIfCancellationRequested();
                 labelAction.Status = FinalizeActionStatus.Running;
@@ -317,7 +318,7 @@ public class PushSubViewModel : ViewModelBase
 
             // 3. Create empty commit (when no commits and no deployment file)
             var emptyCommitAction = FindAction("Empty Commit");
-            if (emptyCommitAction is not null)
+            if (emptyCommitAction is not null && emptyCommitAction.Status != FinalizeActionStatus.Success)
             {
                 ct.ThrowIfCancellationRequested();
                 emptyCommitAction.Status = FinalizeActionStatus.Running;
@@ -373,7 +374,7 @@ public class PushSubViewModel : ViewModelBase
 
             // 5. Trigger pipeline (when configured)
             var pipelineAction = FindAction("Trigger Pipeline");
-            if (pipelineAction is not null)
+            if (pipelineAction is not null && pipelineAction.Status != FinalizeActionStatus.Success)
             {
                 ct.ThrowIfCancellationRequested();
                 pipelineAction.Status = FinalizeActionStatus.Running;
@@ -389,8 +390,9 @@ public class PushSubViewModel : ViewModelBase
                 }
             }
 
-            IsFinalized = true;
-            StatusMessage = "Finalized successfully.";
+            var anyFailed = Actions.Any(a => a.Status == FinalizeActionStatus.Failed);
+            IsFinalized = !anyFailed;
+            StatusMessage = anyFailed ? "Finalization completed with errors." : "Finalized successfully.";
             Log.LogInformation("Push/finalize completed successfully");
         }
         catch (OperationCanceledException)
