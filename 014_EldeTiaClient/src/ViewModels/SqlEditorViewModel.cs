@@ -453,7 +453,15 @@ public class SqlEditorViewModel : TabControlViewModelBase, IGlassPaneSupport, ID
     /// </summary>
     public override async Task<bool> SaveAsync()
     {
-        await SaveToFileAsync(_filePath);
+        try
+        {
+            await SaveToFileAsync(_filePath);
+        }
+        catch (Exception)
+        {
+            // The write failed and was logged; the tab stays dirty.
+            return false;
+        }
         // Marking the clean point raises IsOriginalFile, which clears IsDirty through the handler.
         Document.UndoStack.MarkAsOriginalFile();
 
@@ -525,6 +533,7 @@ public class SqlEditorViewModel : TabControlViewModelBase, IGlassPaneSupport, ID
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to save file to: {FilePath}", filePath);
+            throw;
         }
     }
 
