@@ -10,6 +10,7 @@ using Avalonia.VisualTree;
 using AvaloniaEdit;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Controls;
+using EldeTia.Client.Events;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
@@ -229,5 +230,17 @@ public class GitScreensTests
         Assert.Same(setup.SubmitTfvcCommand, create.Command);
         Assert.True(create.IsEffectivelyEnabled && create.Command!.CanExecute(null));
         setupWindow.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Status_bar_shows_the_branch_when_a_file_changes_during_its_first_lookup()
+    {
+        var (window, _, folder, _) = await OpenPushedWorkspaceAsync();
+        var statusBar = TestApp.Services.GetRequiredService<IViewModelFactory>().CreateViewModel<StatusBarViewModel>();
+        statusBar.Handle(new WorkspaceFileChangedEvent(new HashSet<string> { Path.Combine(folder, "a.sql") }));
+
+        await TestApp.Until(() => statusBar.CurrentBranchName == Git(folder, "branch", "--show-current"));
+        statusBar.Dispose();
+        window.Close();
     }
 }

@@ -56,6 +56,7 @@ public class StatusBarViewModel : ViewModelBase,
     readonly IWorkspaceFileChangeService _workspaceFileChangeService;
     readonly IActiveTaskService _activeTaskService;
     CancellationTokenSource? _vcsUpdateCts;
+    CancellationTokenSource? _vcsBranchCts;
 
     const string DisconnectedDatabaseConnectionName = "Not Connected";
     const string NoVersionControl = "No VCS";
@@ -459,6 +460,8 @@ public class StatusBarViewModel : ViewModelBase,
             _logger.LogError(ex, "SwitchBranchCommand error"));
         CreateBranchCommand.ThrownExceptions.Subscribe(ex =>
             _logger.LogError(ex, "CreateBranchCommand error"));
+        AssignTaskCommand.ThrownExceptions.Subscribe(ex =>
+            _logger.LogError(ex, "AssignTaskCommand error"));
 
         _notificationService.UnreadCountChanged += OnUnreadCountChanged;
         _notificationService.Notifications.CollectionChanged += (_, _) => UpdateNotificationCount();
@@ -607,6 +610,8 @@ public class StatusBarViewModel : ViewModelBase,
     {
         _vcsUpdateCts?.Cancel();
         _vcsUpdateCts?.Dispose();
+        _vcsBranchCts?.Cancel();
+        _vcsBranchCts?.Dispose();
         _eventAggregatorService.Unsubscribe(this);
         _selectionStateService.SelectionChanged -= OnSelectionChanged;
         _notificationService.UnreadCountChanged -= OnUnreadCountChanged;
@@ -763,7 +768,7 @@ public class StatusBarViewModel : ViewModelBase,
 
     public void Handle(VersionControlStateEvent message)
     {
-        UpdateVersionControlStatusAsync();
+        Dispatcher.UIThread.Post(() => UpdateVersionControlStatusAsync());
     }
 
     public void Handle(VersionControlEvent message)
@@ -800,8 +805,9 @@ public class StatusBarViewModel : ViewModelBase,
     }
 
     /// <summary>
-    /// Cancels the previous status or count refresh before starting a new one, so only the newest
-    /// request writes UncommittedChangesCount. Several file or VCS events arriving together leave
+    /// Cancels the previous count refresh, including the count step of a status refresh, before
+    /// starting a new one, so only the newest request writes UncommittedChangesCount. The branch
+    /// lookup is not cancelled. Several file or VCS events arriving together leave
     /// just the last count applied.
     /// </summary>
     private void RefreshUncommittedChangesCount()
@@ -813,13 +819,17 @@ public class StatusBarViewModel : ViewModelBase,
 
     /// <summary>
     /// Runs as async void from the constructor and event handlers, so callers never await it. It
-    /// shares _vcsUpdateCts with RefreshUncommittedChangesCount, and each run cancels whichever of
-    /// the two started before it.
+    /// shares _vcsUpdateCts with RefreshUncommittedChangesCount for the count check, and each run
+    /// cancels whichever count check started before it. The branch lookup uses _vcsBranchCts and
+    /// is cancelled only by a newer status refresh.
     /// </summary>
     private async void UpdateVersionControlStatusAsync()
     {
         _vcsUpdateCts?.Cancel();
         var cts = _vcsUpdateCts = new CancellationTokenSource();
+        var token = cts.Token;
+        _vcsBranchCts?.Cancel();
+        var branchToken = (_vcsBranchCts = new CancellationTokenSource()).Token;
 
         var versionControlSession = _versionControlSessionService?.CurrentVersionControlSession;
         if (versionControlSession is not null && versionControlSession.IsValid)
@@ -835,10 +845,10 @@ public class StatusBarViewModel : ViewModelBase,
             // Get current branch
             try
             {
-                var currentBranch = await versionControlSession.GetCurrentBranch(cts.Token);
+                var currentBranch = await versionControlSession.GetCurrentBranch(branchToken);
                 // A newer refresh may have cancelled this token while the branch lookup ran.
                 // Returning here keeps a stale branch name from overwriting the newer result.
-                if (cts.Token.IsCancellationRequested)
+                if (branchToken.IsCancellationRequested)
                 {
                     return;
                 }
@@ -856,7 +866,7 @@ public class StatusBarViewModel : ViewModelBase,
             }
 
             // Check for uncommitted changes
-            CheckForUncommittedChangesAsync(cts.Token);
+            CheckForUncommittedChangesAsync(token);
         }
         else
         {
@@ -927,9 +937,8 @@ public class StatusBarViewModel : ViewModelBase,
             var localBranches = await gitSession.GetBranches(getLocalBranches: true, getRemoteBranches: false);
             var cachedRemotes = await gitSession.GetBranches(getLocalBranches: false, getRemoteBranches: true);
 
-            // Selections are looked up in this first snapshot. Branches that appear only after an
-            // in-dialog fetch are not in this list, so choosing one makes FirstOrDefault return
-            // null and the method returns without switching.
+            // Selections are looked up in this list. An in-dialog fetch replaces it with the
+            // fetched branches, so newly fetched branches can be found as well.
             var allBranches = localBranches.Concat(cachedRemotes).ToList(); // snapshot for parameter lookups
 
             if (allBranches.Count == 0)
@@ -962,7 +971,8 @@ public class StatusBarViewModel : ViewModelBase,
                 await gitSession.Fetch(linkedCts.Token);
                 var freshLocals = await gitSession.GetBranches(getLocalBranches: true, getRemoteBranches: false);
                 var freshRemotes = await gitSession.GetBranches(getLocalBranches: false, getRemoteBranches: true);
-                return freshLocals.Concat(freshRemotes).ToList();
+                allBranches = freshLocals.Concat(freshRemotes).ToList();
+                return allBranches;
             };
 
             var result = await dialog.ShowDialog<BranchSelectionResult?>(WindowHelper.Instance.MainWindow);
