@@ -348,6 +348,7 @@ public class TemplateEditorViewModel : TabControlViewModelBase, IHandle<Database
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not parse template for GttSchema - template may have validation errors");
+            _lastGttError = ex.Message;
             // Try to detect GttSchema from raw XML if deserialization fails
             HasGttSchema = content.Contains("GttSchema=\"") && !content.Contains("GttSchema=\"\"");
         }
@@ -607,6 +608,10 @@ public class TemplateEditorViewModel : TabControlViewModelBase, IHandle<Database
                 // successful parse replaces _templateComponent with the edited template, so the
                 // script uses the current tables.
                 ParseTemplateForGttSchema(Document.Text);
+                if (_lastGttError != null)
+                {
+                    return null;
+                }
             }
 
             // The commands are already gated on these flags, but they can change between the
