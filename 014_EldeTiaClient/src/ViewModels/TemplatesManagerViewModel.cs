@@ -102,6 +102,7 @@ public class TemplatesManagerViewModel : ViewModelBase
         _disposables.Add(_ = this
             .WhenAnyValue(x => x.TemplateSearch)
             .Throttle(TimeSpan.FromMilliseconds(300))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .DistinctUntilChanged()
             .Subscribe(_ => _sourceCache.Refresh()));
 
