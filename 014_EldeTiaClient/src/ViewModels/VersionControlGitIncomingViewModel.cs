@@ -894,7 +894,8 @@ public class VersionControlGitIncomingViewModel : TabControlViewModelBase,
         try
         {
             // check for merge pending
-            HasMergePending = await git.HasMergePending();
+            var mergePending = await git.HasMergePending();
+            await Dispatcher.UIThread.InvokeAsync(() => { HasMergePending = mergePending; });
 
             // get conflicts
             var conflicts = await git.GetConflicts();
@@ -957,7 +958,8 @@ public class VersionControlGitIncomingViewModel : TabControlViewModelBase,
 
             // Refreshing IsTrackingBranch here re-evaluates the sessionReady condition, which
             // enables Fetch and Pull.
-            IsTrackingBranch = git.IsTrackingBranch;
+            var trackingBranch = git.IsTrackingBranch;
+            await Dispatcher.UIThread.InvokeAsync(() => { IsTrackingBranch = trackingBranch; });
         }
         catch (Exception ex)
         {
