@@ -228,11 +228,16 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
             .SortAndBind(out _changesetEntries, SortExpressionComparer<VersionControlCommitEntry>.Descending(x => x.CommitTime))
             .Subscribe();
 
-        // Load data when server-side date or author filters change
+        // Commands — RefreshCommand re-loads from the server
+        RefreshCommand = ReactiveCommand.CreateFromTask(LoadHistoryAsync);
+
+        // Load data when server-side date or author filters change; the initial values are loaded
+        // by Initialize.
         this.WhenAnyValue(
                 x => x.StartDate,
                 x => x.EndDate,
                 x => x.AuthorFilter)
+            .Skip(1)
             .Throttle(TimeSpan.FromMilliseconds(500))
             .ObserveOn(RxApp.TaskpoolScheduler)
             .Select(_ => Unit.Default)
@@ -256,9 +261,6 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
                     FilesLoadedForChangeset = entry.CommitId;
                 }
             });
-
-        // Commands — RefreshCommand re-loads from the server
-        RefreshCommand = ReactiveCommand.CreateFromTask(LoadHistoryAsync);
 
         // Load More — available whenever the last page was full
         var canLoadMore = this
@@ -542,6 +544,8 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
 
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    if (SelectedChangeset?.CommitId != entry.CommitId)
+                        return;
                     ChangesetFiles.Clear();
                     foreach (var file in files)
                         ChangesetFiles.Add(file);
