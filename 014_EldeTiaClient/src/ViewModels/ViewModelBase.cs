@@ -25,11 +25,19 @@ public class ViewModelBase : ReactiveValidationObject,
     private bool _isBusy;
     private string _busyMessage = "Loading...";
     private CancellationTokenSource? _busyCts;
+    private int _busyDepth;
 
     public bool IsBusy
     {
         get => _isBusy;
-        set => this.RaiseAndSetIfChanged(ref _isBusy, value);
+        set
+        {
+            // Callers that clear IsBusy directly instead of calling EndBusyOperation end every
+            // open busy operation with it.
+            if (!value)
+                _busyDepth = 0;
+            this.RaiseAndSetIfChanged(ref _isBusy, value);
+        }
     }
 
     public string BusyMessage
@@ -50,6 +58,7 @@ public class ViewModelBase : ReactiveValidationObject,
         _busyCts?.Cancel();
         _busyCts?.Dispose();
         _busyCts = new CancellationTokenSource();
+        _busyDepth++;
         BusyMessage = message;
         IsBusy = true;
         return _busyCts.Token;
@@ -60,6 +69,8 @@ public class ViewModelBase : ReactiveValidationObject,
     /// </summary>
     protected void EndBusyOperation()
     {
+        if (_busyDepth > 0 && --_busyDepth > 0)
+            return;
         IsBusy = false;
         BusyMessage = "Loading...";
         // Pairs with BeginBusyOperation; a Cancel arriving after this point finds null and does
@@ -234,7 +245,8 @@ public class ViewModelBase : ReactiveValidationObject,
             // Closed handlers are awaited in turn; an exception from one is logged below and later
             // ones may not run.
             if (Closed is not null)
-                await Closed(this, new ViewModelClosedEventArgs(this, true));
+                foreach (AsyncEventHandler<ViewModelClosedEventArgs> handler in Closed.GetInvocationList())
+                    await handler(this, new ViewModelClosedEventArgs(this, true));
         }
         catch (Exception ex)
         {
