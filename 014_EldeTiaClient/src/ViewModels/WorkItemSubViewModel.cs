@@ -232,6 +232,9 @@ public class WorkItemSubViewModel : ViewModelBase
     {
         _branchOrWorkspaceKey = branchOrWorkspaceKey;
         _isTfvc = isTfvc;
+        this.RaisePropertyChanged(nameof(CommitActionLabel));
+        this.RaisePropertyChanged(nameof(FinalizeActionLabel));
+        this.RaisePropertyChanged(nameof(IsGitMode));
 
         string? resolvedWorkItemId;
         bool resolvedAutoDetected;
