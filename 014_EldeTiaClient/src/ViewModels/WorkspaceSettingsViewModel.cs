@@ -1008,6 +1008,7 @@ public class WorkspaceSettingsViewModel : ViewModelBase
             config.SummaryTableName = SummaryTableName;
 
             // Apply Formatting changes
+            config.FormattingRules ??= new();
             config.FormattingRules.CaseFormatting = SelectedCaseFormatting;
             config.FormattingRules.EnforceSingleSpace = EnforceSingleSpace;
 
