@@ -37,6 +37,7 @@ public partial class AboutWindow : ReactiveWindow<AboutViewModel>, IDisposable
 
     private void CloseWindow(ReactiveUI.IInteractionContext<ViewModelBase, bool> obj)
     {
+        obj.SetOutput(true);
         Close();
     }
 

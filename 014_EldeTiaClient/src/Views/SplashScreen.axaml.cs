@@ -25,6 +25,7 @@ public partial class SplashScreen : ReactiveWindow<SplashScreenViewModel>
     /// </summary>
     private void CloseWindow(IInteractionContext<ViewModelBase,bool> obj)
     {
+        obj.SetOutput(true);
         Close();
     }
 }

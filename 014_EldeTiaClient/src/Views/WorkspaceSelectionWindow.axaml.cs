@@ -28,6 +28,7 @@ public partial class WorkspaceSelectionWindow : ReactiveWindow<WorkspaceSelectio
 
     private void CloseWindow(IInteractionContext<ViewModelBase, bool> obj)
     {
+        obj.SetOutput(true);
         Close();
     }
 

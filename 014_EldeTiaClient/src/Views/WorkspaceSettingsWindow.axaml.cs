@@ -31,7 +31,7 @@ public partial class WorkspaceSettingsWindow : ReactiveWindow<WorkspaceSettingsV
 
     private void CloseWindow(IInteractionContext<ViewModelBase, bool> obj)
     {
-        // The interaction is never given an output here.
+        obj.SetOutput(true);
         Close();
     }
 
