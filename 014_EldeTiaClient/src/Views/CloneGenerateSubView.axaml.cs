@@ -59,10 +59,16 @@ public partial class CloneGenerateSubView : UserControl
             // Keeps no undo history, so a long-running log doesn't hold every insert and reset in
             // memory.
             _logEditor.Document.UndoStack.SizeLimit = 0;
-            // Each viewport change re-pins the view to the top, posted at Background so it runs
+            // The first viewport change re-pins the view to the top, posted at Background so it runs
             // after layout settles.
-            _logEditor.TextArea.TextView.EffectiveViewportChanged += (_, _) =>
+            var textView = _logEditor.TextArea.TextView;
+            EventHandler<EffectiveViewportChangedEventArgs>? pinOnce = null;
+            pinOnce = (_, _) =>
+            {
+                textView.EffectiveViewportChanged -= pinOnce;
                 Dispatcher.UIThread.Post(ScrollToTop, DispatcherPriority.Background);
+            };
+            textView.EffectiveViewportChanged += pinOnce;
         }
 
         // Seed the editor with the full log so lines written before binding still appear.
@@ -127,6 +133,7 @@ public partial class CloneGenerateSubView : UserControl
 
         Dispatcher.UIThread.Post(() =>
         {
+            if (_boundViewModel is null || _logEditor is null) return;
             lock (_syncRoot)
             {
                 _logEditor.Document.Text = _boundViewModel.ShowRaw
