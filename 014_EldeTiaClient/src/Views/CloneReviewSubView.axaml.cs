@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit.Rendering;
@@ -56,8 +57,14 @@ public partial class CloneReviewSubView : UserControl
       // A size limit of 0 keeps no undo history, so a long streamed log does not pile up undo
       // entries.
       _logEditor.Document.UndoStack.SizeLimit = 0;
-      _logEditor.TextArea.TextView.EffectiveViewportChanged += (_, _) =>
+      var textView = _logEditor.TextArea.TextView;
+      EventHandler<EffectiveViewportChangedEventArgs>? onViewport = null;
+      onViewport = (_, _) =>
+      {
+        textView.EffectiveViewportChanged -= onViewport;
         Avalonia.Threading.Dispatcher.UIThread.Post(ScrollToTop, DispatcherPriority.Background);
+      };
+      textView.EffectiveViewportChanged += onViewport;
     }
 
     // Whichever content matches ShowRaw replaces the whole document, so switching view models
@@ -109,6 +116,7 @@ public partial class CloneReviewSubView : UserControl
     if (_boundViewModel == null || _logEditor == null) return;
     Dispatcher.UIThread.Post(() =>
     {
+      if (_boundViewModel == null || _logEditor == null) return;
       lock (_syncRoot)
         _logEditor.Document.Text = _boundViewModel.ShowRaw
           ? _boundViewModel.GetRawContent()
