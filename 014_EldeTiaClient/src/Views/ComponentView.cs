@@ -67,10 +67,10 @@ public partial class ComponentView : BaseUserControl<ComponentViewModel>
         Grid.SetColumn(detailsPanel, 2);
         grid.Children.Add(detailsPanel);
 
-        var namePanel = new StackPanel
+        var namePanel = new Grid
         {
-            Orientation = Orientation.Horizontal,
-            Spacing = 8
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            HorizontalAlignment = HorizontalAlignment.Left
         };
         detailsPanel.Children.Add(namePanel);
 
@@ -92,6 +92,7 @@ public partial class ComponentView : BaseUserControl<ComponentViewModel>
             [!TemplatedControl.BackgroundProperty] = new DynamicResourceExtension("SystemControlForegroundAccentBrush"),
             CornerRadius = new CornerRadius(3),
             Padding = new Thickness(6, 1, 6, 1),
+            Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             BorderThickness = new Thickness(0),
             Cursor = new Cursor(StandardCursorType.Hand),
@@ -109,6 +110,7 @@ public partial class ComponentView : BaseUserControl<ComponentViewModel>
         // row find this row's button by name. Without it, lookups by "RemoveFromBasketButton"
         // would not find the button.
         nameScope.Register("RemoveFromBasketButton", removeButton);
+        Grid.SetColumn(removeButton, 1);
         namePanel.Children.Add(removeButton);
 
         var qualifiedNameText = new TextBlock
