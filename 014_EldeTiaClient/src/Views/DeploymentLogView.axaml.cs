@@ -1,4 +1,5 @@
 using System;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Avalonia.Threading;
 using EldeTia.Client.Controls;
@@ -32,12 +33,15 @@ public partial class DeploymentLogView : BaseUserControl<DeploymentLogViewModel>
             // We never need to undo log output.
             LogTextEditor.Document.UndoStack.SizeLimit = 0;
 
-            ViewModel.LogAppended += OnLogAppended;
+            var vm = ViewModel;
+            vm.LogAppended += OnLogAppended;
+            disposables.Add(Disposable.Create(() => vm.LogAppended -= OnLogAppended));
 
             // Fires once with the current value on subscribe, so activation loads the existing
             // content before new lines arrive.
             ViewModel.WhenAnyValue(x => x.ShowRaw)
-                .Subscribe(_ => RefreshDocument());
+                .Subscribe(_ => RefreshDocument())
+                .DisposeWith(disposables);
         });
     }
 
