@@ -35,10 +35,14 @@ public partial class PreferencesWindow : ReactiveWindow<PreferencesViewModel>, I
 	}
 
 	/// <summary>
-	/// The interaction context is ignored and no output is set; the request always just closes the
+	/// The interaction input is ignored; the request is answered with true and always closes the
 	/// window.
 	/// </summary>
-	private void CloseWindow(IInteractionContext<ViewModelBase, bool> obj) => Close();
+	private void CloseWindow(IInteractionContext<ViewModelBase, bool> obj)
+	{
+		obj.SetOutput(true);
+		Close();
+	}
 
 	#region IDisposable implementation
 
