@@ -84,6 +84,11 @@ public partial class SideBySideDiffWindow : Window
         {
             // A Maximum of zero means the bar has no scrollable range yet. Writing Value then
             // would only be clamped, so the update is skipped.
+            var leftScroll = (IScrollable)leftEditor.TextArea.TextView;
+            var rightScroll = (IScrollable)rightEditor.TextArea.TextView;
+            sharedScrollBar.Maximum = Math.Max(0, Math.Max(
+                leftScroll.Extent.Width - leftScroll.Viewport.Width,
+                rightScroll.Extent.Width - rightScroll.Viewport.Width));
             if (sharedScrollBar.Maximum <= 0) return;
             var offset = source.TextArea.TextView.ScrollOffset.X;
             // The 0.5 tolerance breaks the feedback loop. Setting Value raises ValueChanged, which
