@@ -293,7 +293,10 @@ public partial class SideBySideDiffWindow : Window
         _rightOverviewStrip.SetData(rightLineCount, rightMarginData);
         // Handle scroll requests from overview strips (click to scroll)
         _leftOverviewStrip.ScrollRequested += OnOverviewStripScroll;
-        _rightOverviewStrip.ScrollRequested += OnOverviewStripScroll;
+        // The right strip's proportion is measured against the right document, so it is rescaled
+        // to the left document's line count that the handler uses.
+        _rightOverviewStrip.ScrollRequested += proportion => OnOverviewStripScroll(
+            proportion * (_rightEditor?.Document?.LineCount ?? 1) / (double)(_leftEditor?.Document?.LineCount ?? 1));
     }
     private void OnOverviewStripScroll(double proportion)
     {
@@ -455,8 +458,8 @@ public partial class SideBySideDiffWindow : Window
         _isSyncing = true;
         try
         {
-            // Only a vertical change is mirrored. Horizontal position is shared through the scroll
-            // bar, so the right pane keeps its own X offset here.
+            // A vertical change is mirrored directly. A horizontal change updates the scroll bar
+            // and moves the right pane, clamped to its own maximum.
             if (e.OffsetDelta.Y != 0)
             {
                 _rightScrollViewer.Offset = new Avalonia.Vector(_rightScrollViewer.Offset.X, _leftScrollViewer.Offset.Y);
@@ -467,6 +470,8 @@ public partial class SideBySideDiffWindow : Window
                 {
                     _targetHorizontalOffset = _leftScrollViewer.Offset.X;
                     _sharedHorizontalScrollBar.Value = _targetHorizontalOffset;
+                    double rightMaxOffset = System.Math.Max(0, _rightScrollViewer.Extent.Width - _rightScrollViewer.Viewport.Width);
+                    _rightScrollViewer.Offset = new Avalonia.Vector(System.Math.Min(_targetHorizontalOffset, rightMaxOffset), _rightScrollViewer.Offset.Y);
                 }
             }
             if (e.OffsetDelta.Y != 0)
@@ -499,6 +504,8 @@ public partial class SideBySideDiffWindow : Window
                 {
                     _targetHorizontalOffset = _rightScrollViewer.Offset.X;
                     _sharedHorizontalScrollBar.Value = _targetHorizontalOffset;
+                    double leftMaxOffset = System.Math.Max(0, _leftScrollViewer.Extent.Width - _leftScrollViewer.Viewport.Width);
+                    _leftScrollViewer.Offset = new Avalonia.Vector(System.Math.Min(_targetHorizontalOffset, leftMaxOffset), _leftScrollViewer.Offset.Y);
                 }
             }
             if (e.OffsetDelta.Y != 0)
