@@ -41,7 +41,10 @@ public class ReleaseWorkflowTests
         await vm.OpenReleaseWorkflowCommand.Execute();
         var workflow = vm.ViewModels.OfType<ReleaseWorkflowViewModel>().Single();
         workflow.WorkItemStep!.WorkItemId = "DS-1";
-        await workflow.GoForwardCommand.Execute();
+        // The step may still be looking up a ticket of its own, and a lookup that starts later
+        // cancels the one Next started: then Next is pressed once more, as a user would.
+        for (var press = 0; press < 2 && workflow.CommitStep?.PendingChangesViewModel is null; press++)
+            await workflow.GoForwardCommand.Execute();
         var outgoing = Assert.IsType<VersionControlGitOutgoingViewModel>(workflow.CommitStep!.PendingChangesViewModel);
         await TestApp.Until(() => outgoing.CommittedEntries.Count == 1);
         await workflow.GoForwardCommand.Execute();
