@@ -1,9 +1,15 @@
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaloniaEdit;
+using AvaloniaEdit.CodeCompletion;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
@@ -72,6 +78,29 @@ public class DialogsTests
         var editor = (TemplateEditorViewModel)vm.SelectedViewModel!;
         Assert.Equal(copy, editor.Location);
         Assert.NotEmpty(editor.XsdElementInformationList);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Template_editor_shown_again_after_another_tab_opens_one_completion_list_per_keystroke()
+    {
+        var (window, vm, _) = await OpenAsync();
+        await vm.NewDataTemplateCommand.Execute();
+        var editor = vm.SelectedViewModel!;
+        await vm.ShowTemplateSummaryCommand.Execute();
+        await TestApp.Until(() => !window.GetVisualDescendants().OfType<TemplateEditorView>().Any());
+        vm.SelectedViewModel = editor;
+        await TestApp.Until(() => window.GetVisualDescendants().OfType<TemplateEditorView>().Any());
+        var opened = 0;
+        using var watch = Popup.IsOpenProperty.Changed.AddClassHandler<CompletionWindow>((_, e) => opened += e.NewValue is true ? 1 : 0);
+
+        var textArea = window.GetVisualDescendants().OfType<TextEditor>().Single().TextArea;
+        textArea.Focus();
+        textArea.Caret.Offset = textArea.Document.TextLength;
+        window.KeyTextInput("<");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(1, opened);
         window.Close();
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Disposables;
 using System.Text;
 using Avalonia;
 using Avalonia.Controls;
@@ -38,8 +39,15 @@ public partial class TemplateEditorView : BaseUserControl<TemplateEditorViewMode
 
                     App.CurrentThemeChanged += OnAppThemeChanged;
 
-                    _textEditor.TextArea.TextEntered += TextAreaTextEntered;
-                    _textEditor.TextArea.KeyDown += TextAreaKeyDown;
+                    var textArea = _textEditor.TextArea;
+                    textArea.TextEntered += TextAreaTextEntered;
+                    textArea.KeyDown += TextAreaKeyDown;
+                    d(Disposable.Create(() =>
+                    {
+                        App.CurrentThemeChanged -= OnAppThemeChanged;
+                        textArea.TextEntered -= TextAreaTextEntered;
+                        textArea.KeyDown -= TextAreaKeyDown;
+                    }));
 
                     // Each registration is passed to d so handlers are released when the view
                     // deactivates.
