@@ -141,7 +141,7 @@ public partial class TemplateEditorWindow : BaseWindow<TemplateEditorViewModel>
                         // past the closing tag's length, so a matching closing tag already typed
                         // right after the caret is not inserted a second time. The Math.Max keeps
                         // the length at zero when the caret sits at the end of the document.
-                        if (!caret.Text.Substring(cursorPosition, Math.Max(0,Math.Min(closingElementTag.Length + 50, caret.Text.Length) - cursorPosition - 1)).TrimStart().StartsWith(closingElementTag))
+                        if (!caret.Text.Substring(cursorPosition, Math.Max(0,Math.Min(closingElementTag.Length + 50, caret.Text.Length - cursorPosition))).TrimStart().StartsWith(closingElementTag))
                         {
                             caret.TextArea.Document.Insert(cursorPosition, closingElementTag);
                             // Inserting at the caret offset moves the caret past the new text, so
