@@ -30,8 +30,8 @@ public partial class VersionControlGitOutgoingView : ReactiveUserControl<Version
 
             // A failure in the SelectedFile stream opens an error dialog, but only if an
             // ErrorViewModel is registered with Locator. Otherwise the error is dropped.
-            ViewModel
-                .WhenAnyValue(viewModel => viewModel.SelectedFile)
+            this
+                .WhenAnyValue(view => view.ViewModel!.SelectedFile)
                 .Select(_ => Unit.Default)
                 .Subscribe(
                     _ =>
