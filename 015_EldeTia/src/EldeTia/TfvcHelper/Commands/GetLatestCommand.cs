@@ -44,21 +44,18 @@ namespace EldeTia.TfvcHelper.Commands
 
                 Workstation.Current.EnsureUpdateWorkspaceInfoCache(vcs, workspace.OwnerName);
 
-                // Get latest for the first mapped folder
-                var getRequest = new GetRequest(
-                    workspace.Folders.Length > 0 ? workspace.Folders[0].ServerItem : "$/", 
-                    RecursionType.Full, 
-                    VersionSpec.Latest);
-                    
-                var getStatus = workspace.Get(getRequest, GetOptions.GetAll);
+                // Get latest for every mapped folder
+                var getStatuses = (workspace.Folders.Length > 0 ? workspace.Folders.Select(f => f.ServerItem) : new[] { "$/" })
+                    .Select(item => workspace.Get(new GetRequest(item, RecursionType.Full, VersionSpec.Latest), GetOptions.GetAll))
+                    .ToArray();
 
                 var output = new
                 {
-                    NumFilesUpdated = getStatus.NumFiles,
-                    NumFilesChanged = getStatus.NumUpdated,
-                    NumConflicts = getStatus.NumConflicts,
-                    NumFailures = getStatus.NumFailures,
-                    Failures = getStatus.GetFailures() != null ? getStatus.GetFailures().Select(f => new { f.Message, f.LocalItem, f.ServerItem }).ToArray() : null
+                    NumFilesUpdated = getStatuses.Sum(s => s.NumFiles),
+                    NumFilesChanged = getStatuses.Sum(s => s.NumUpdated),
+                    NumConflicts = getStatuses.Sum(s => s.NumConflicts),
+                    NumFailures = getStatuses.Sum(s => s.NumFailures),
+                    Failures = getStatuses.SelectMany(s => s.GetFailures() ?? new Failure[0]).Select(f => new { f.Message, f.LocalItem, f.ServerItem }).ToArray()
                 };
 
                 Console.WriteLine(JsonConvert.SerializeObject(output, Formatting.Indented));
