@@ -110,6 +110,19 @@ public sealed class TfvcHelperTests : IDisposable
     }
 
     [Fact]
+    public void FileDeletedOnDiskIsPendedAsDeleteWithoutPrefix()
+    {
+        var ws = Workspace("ws1");
+        var file = Write(ws, "a.txt", "one");
+        CheckIn(ws, "first", "add:" + file);
+        File.Delete(file);
+
+        var (code, json) = Run("pend", ws, file);
+        Assert.Equal(0, code);
+        Assert.Equal("delete", json.GetProperty("Results")[0].GetProperty("Operation").GetString());
+    }
+
+    [Fact]
     public void BadCallsExitWithError()
     {
         Assert.Equal(1, Run().Code);

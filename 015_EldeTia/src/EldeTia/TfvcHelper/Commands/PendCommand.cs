@@ -114,9 +114,9 @@ namespace EldeTia.TfvcHelper.Commands
                         continue;
                     }
 
-                    // Delete targets may already be gone from disk, so only the other operations
-                    // require the file to exist.
-                    if (operation != "delete" && !File.Exists(fullPath))
+                    // Delete targets may already be gone from disk, and unprefixed paths may be
+                    // local deletes, so only explicit adds and edits require the file to exist here.
+                    if ((operation == "add" || operation == "edit") && !File.Exists(fullPath))
                     {
                         results.Add(new PendResult { FilePath = filePath, Success = false, Error = $"File does not exist" });
                         continue;
@@ -158,7 +158,11 @@ namespace EldeTia.TfvcHelper.Commands
                         // loop below classifies nothing.
                         Console.Error.WriteLine($"GetPendingChangesWithCandidates failed: {ex.Message}; falling back to PendAdd for all auto paths");
                         detected = Array.Empty<PendingChange>();
-                        foreach (string p in autoPaths) addPaths.Add(p);
+                        foreach (string p in autoPaths)
+                        {
+                            if (File.Exists(p)) addPaths.Add(p);
+                            else results.Add(new PendResult { FilePath = pathMap[p], Success = false, Error = $"File does not exist" });
+                        }
                         autoPaths.Clear();
                     }
 
@@ -206,6 +210,11 @@ namespace EldeTia.TfvcHelper.Commands
                                 editPaths.Add(p);
                             else
                                 addPaths.Add(p);
+                        }
+                        else if (!File.Exists(p))
+                        {
+                            // Neither pending nor a candidate, and missing on disk.
+                            results.Add(new PendResult { FilePath = pathMap[p], Success = false, Error = $"File does not exist" });
                         }
                         else
                         {
