@@ -123,6 +123,23 @@ public sealed class TfvcHelperTests : IDisposable
     }
 
     [Fact]
+    public void FileNameMatchingTwoConflictsResolvesNeither()
+    {
+        var ws1 = Workspace("ws1");
+        Directory.CreateDirectory(Path.Combine(ws1, "x"));
+        Directory.CreateDirectory(Path.Combine(ws1, "y"));
+        CheckIn(ws1, "first", "add:" + Write(ws1, "x/a.txt", "base"), "add:" + Write(ws1, "y/a.txt", "base"));
+        var ws2 = Workspace("ws2");
+        CheckIn(ws1, "theirs", "edit:" + Write(ws1, "x/a.txt", "theirs"), "edit:" + Write(ws1, "y/a.txt", "theirs"));
+        Run("pend", ws2, "edit:" + Write(ws2, "x/a.txt", "mine"), "edit:" + Write(ws2, "y/a.txt", "mine"));
+        Assert.Equal(2, Run("get-latest", ws2).Json.GetProperty("NumConflicts").GetInt32());
+
+        Assert.Equal(0, Run("resolve-conflict", ws2, "a.txt", "keep-theirs").Code);
+        Assert.Equal(2, Run("conflicts", ws2).Json.GetProperty("Conflicts").GetArrayLength());
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(ws2, "x", "a.txt")));
+    }
+
+    [Fact]
     public void BadCallsExitWithError()
     {
         Assert.Equal(1, Run().Code);

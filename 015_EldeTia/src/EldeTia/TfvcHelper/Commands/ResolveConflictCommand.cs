@@ -86,13 +86,13 @@ namespace EldeTia.TfvcHelper.Commands
                         // Last resort: match by filename only, preferring the
                         // conflict's target local item over its local path.
                         string fileName = Path.GetFileName(fullPath);
-                        // A file-name match takes the first conflict with that name, so two files
-                        // with the same name in different folders can select the wrong conflict.
-                        foundConflict = conflicts.FirstOrDefault(c =>
+                        // A file-name match is used only when exactly one conflict has that name.
+                        Conflict[] nameMatches = conflicts.Where(c =>
                         {
                             try { return string.Equals(Path.GetFileName(c.TargetLocalItem ?? c.LocalPath ?? ""), fileName, StringComparison.OrdinalIgnoreCase); }
                             catch { return false; }
-                        });
+                        }).ToArray();
+                        foundConflict = nameMatches.Length == 1 ? nameMatches[0] : null;
                     }
                 }
 
