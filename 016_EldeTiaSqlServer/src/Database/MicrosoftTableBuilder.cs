@@ -15,7 +15,7 @@ namespace EldeTia.SqlServer.Database
         private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Primary key columns are found by joining constraints on constraint name; the outer join
+        /// Primary key columns are found by joining constraints on catalog, schema and constraint name; the outer join
         /// also checks catalog, schema and table.
         /// </summary>
         private const string TableColumnDefinitionSql = @" 
@@ -35,6 +35,8 @@ namespace EldeTia.SqlServer.Database
                 FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS TC
                 INNER JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS KU
                 ON TC.CONSTRAINT_TYPE = 'PRIMARY KEY' 
+                AND TC.CONSTRAINT_CATALOG = KU.CONSTRAINT_CATALOG
+                AND TC.CONSTRAINT_SCHEMA = KU.CONSTRAINT_SCHEMA
                 AND TC.CONSTRAINT_NAME = KU.CONSTRAINT_NAME) PK 
             ON COL.TABLE_CATALOG = PK.TABLE_CATALOG
 	            AND COL.TABLE_SCHEMA = PK.TABLE_SCHEMA
