@@ -146,9 +146,8 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                     query.Append(columnDefinition.Name);
                     query.Append("]");
 
-                    // This branch already closes with an AS [Name] alias. If Default or coalesce
-                    // also applies, a second alias follows inside the ISNULL or CASE, so combining
-                    // OverrideDataType with either one makes invalid SQL.
+                    // This branch closes with an AS [Name] alias only when neither Default nor
+                    // coalesce applies, because those wrappers append the alias after closing.
                     if (!string.IsNullOrEmpty(columnDefinition.OverrideDataType))
                     {
                         if (string.Equals(columnDefinition.DataType, "TEXT", StringComparison.OrdinalIgnoreCase))
@@ -158,9 +157,13 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
 
                         query.Append(" AS ");
                         query.Append(GeneralScript.GetDataTypeSql(columnDefinition, true));
-                        query.Append(") AS [");
-                        query.Append(columnDefinition.Name);
-                        query.Append("]");
+                        query.Append(")");
+                        if (columnDefinition.Default == null && !coalesceLookup)
+                        {
+                            query.Append(" AS [");
+                            query.Append(columnDefinition.Name);
+                            query.Append("]");
+                        }
                     }
 
                     if (columnDefinition.Default != null)
@@ -283,16 +286,15 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
 
             query.Append(" FROM ");
 
-            // With no schema, the opening bracket is never appended, yet "] " is always written
-            // after the name. The generated text then depends on Name carrying its own leading
-            // bracket.
+            // With no schema, only the bracketed table name is written.
             if (!string.IsNullOrEmpty(tableDefinition.Schema))
             {
                 query.Append("[");
                 query.Append(tableDefinition.Schema);
-                query.Append("].[");
+                query.Append("].");
             }
 
+            query.Append("[");
             query.Append(tableDefinition.Name);
             query.Append("] ");
             query.Append(tableDefinition.Alias);
@@ -521,9 +523,13 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
 
                             query.Append(" AS ");
                             query.Append(GeneralScript.GetDataTypeSql(columnDefinition, true));
-                            query.Append(") AS [");
-                            query.Append(columnDefinition.Name);
-                            query.Append("]");
+                            query.Append(")");
+                            if (columnDefinition.Default == null)
+                            {
+                                query.Append(" AS [");
+                                query.Append(columnDefinition.Name);
+                                query.Append("]");
+                            }
                         }
 
                         if (columnDefinition.Default != null)
@@ -607,9 +613,10 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
             {
                 query.Append("[");
                 query.Append(tableDefinition.Schema);
-                query.Append("].[");
+                query.Append("].");
             }
 
+            query.Append("[");
             query.Append(tableDefinition.Name);
             query.Append("] ");
             query.Append(tableDefinition.Alias);
@@ -638,19 +645,26 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
 
                         query.Append(" LEFT JOIN ");
 
-                        // Unlike the table data query, this does not special-case @ or # names, so
-                        // every name is bracketed.
-                        if (!string.IsNullOrEmpty(lookupTableDefinition.Schema))
+                        // As in the table data query, @ and # names are written bare.
+                        if (lookupTableDefinition.Name.StartsWith("@") || lookupTableDefinition.Name.StartsWith("#"))
                         {
+                            query.Append(lookupTableDefinition.Name);
+                        }
+                        else
+                        {
+                            if (!string.IsNullOrEmpty(lookupTableDefinition.Schema))
+                            {
+                                query.Append("[");
+                                query.Append(lookupTableDefinition.Schema);
+                                query.Append("]");
+                                query.Append(".");
+                            }
+
                             query.Append("[");
-                            query.Append(lookupTableDefinition.Schema);
+                            query.Append(lookupTableDefinition.Name);
                             query.Append("]");
-                            query.Append(".");
                         }
 
-                        query.Append("[");
-                        query.Append(lookupTableDefinition.Name);
-                        query.Append("]");
                         query.Append(" ");
                         query.Append("[");
                         query.Append(lookupTableDefinition.Alias);
