@@ -95,9 +95,8 @@ public sealed class MicrosoftHashDiscoveryService : IHashDiscoveryService
                     // keep the column name intact inside the bracketed identifier.
                     var alias = "[" + request.Criteria[i].Column.Replace("]", "]]") + "]";
                     projection.Append(param).Append(" AS ").Append(alias);
-                    // The null-forgiving operator suppresses the warning only; a null Value is
-                    // passed to AddWithValue as given.
-                    sqlCmd.Parameters.AddWithValue(param, request.Criteria[i].Value!);
+                    // A null Value is passed to AddWithValue as DBNull.Value.
+                    sqlCmd.Parameters.AddWithValue(param, request.Criteria[i].Value ?? (object)DBNull.Value);
                 }
 
                 // The criteria are projected in list order, so the attribute order in the XML, and

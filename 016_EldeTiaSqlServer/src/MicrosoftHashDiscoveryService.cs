@@ -110,7 +110,7 @@ public sealed class MicrosoftHashDiscoveryService : IHashDiscoveryService
 					// [a]]b].
 					string column = "[" + request.Criteria[index].Column.Replace("]", "]]") + "]";
 					projection.Append(parameter).Append(" AS ").Append(column);
-					command.Parameters.AddWithValue(parameter, request.Criteria[index].Value);
+					command.Parameters.AddWithValue(parameter, request.Criteria[index].Value ?? (object)DBNull.Value);
 				}
 
 				// Style 2 writes hex without a 0x prefix. VARCHAR(32) holds exactly the 32 hex
