@@ -368,7 +368,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 				foreach (var join in jcolumns)
 				{
 					// A join table with several transient join columns appends its alternative-key
-					// columns once per transient column, which repeats those names.
+					// columns once, at its first transient column.
 					if (join.Value.Transient) //we only want transient joins since we will be manufacturing the temporary table
 					{
 						foreach (var altKey in jtb.ReferenceTable.GetAlternativeKeyDefinitions())
@@ -385,6 +385,8 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 
 							str.Append(GetDataTypeSql(altKey));
 						}
+
+						break;
 					}
 				}
 			}
@@ -732,9 +734,10 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 				case "FLOAT":
 				case "REAL":
 				case "DECIMAL":
-					// Numbers are formatted with the current culture, so a culture that uses a
-					// comma as the decimal separator produces commas in the literal.
-					return Convert.ToString(value);
+				case "NUMERIC":
+					// Numbers are formatted with the invariant culture, so "." is always the
+					// decimal separator.
+					return Convert.ToString(value, CultureInfo.InvariantCulture);
 				case "TIME":
 					// The value must already be a TimeSpan, or the cast throws.
 					var t = (TimeSpan)value;
@@ -792,13 +795,13 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 				case "System.Single":
 				case "System.Double":
 				case "System.Decimal":
-					return Convert.ToString(value);
-				// A TimeSpan value throws InvalidCastException at this cast. This path also
-				// returns the text without surrounding quotes.
+					return Convert.ToString(value, CultureInfo.InvariantCulture);
 				case "System.DateTime":
-				case "System.TimeSpan":
 					var dt = (DateTime)value;
-					return dt.ToString("yyyy/MM/dd HH:mm:ss:fff");
+					return "'" + dt.ToString("yyyy/MM/dd HH:mm:ss:fff") + "'";
+				case "System.TimeSpan":
+					var ts = (TimeSpan)value;
+					return "'" + ts.ToString("hh\\:mm\\:ss\\.fffffff") + "'";
 				default:
 					throw new InvalidOperationException("SqlServerDialect : Type Not Supported : " + type.FullName);
 			}
@@ -929,9 +932,8 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 		}
 
 		/// <summary>
-		/// WHERE is written only before the first filter. The builder is never cleared, so each
-		/// WriteLine repeats all the earlier criteria, and nothing is placed between consecutive
-		/// criteria.
+		/// WHERE is written only before the first filter. Each criterion is written on its own
+		/// line; GetFilterCriterion starts every fragment with its own AND.
 		/// </summary>
 		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
 		{
@@ -949,6 +951,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 				str.Append(QueryHelper.GetFilterCriterion(jtb.ReferenceTable, filter));
 
 				writer.WriteLine(str.ToString());
+				str.Clear();
 			}
 
 			//***************** RECURSIVELY PROCESS FOR calling out evaluation ***************

@@ -426,6 +426,10 @@ public static class MicrosoftGeneralScript
                         // join's reference.
                         tempTable.Append(GetDataTypeSql(columnDefinition));
                     }
+
+                    // The key is staged once per join table, however many transient join columns
+                    // it has; further ones would repeat the column names.
+                    break;
                 }
             }
         }
