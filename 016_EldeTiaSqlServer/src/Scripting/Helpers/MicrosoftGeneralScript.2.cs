@@ -863,9 +863,12 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 					return Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
 
 				case "System.DateTime":
-				case "System.TimeSpan":
 					var dt = (DateTime)value;
-					return dt.ToString("yyyy/MM/dd HH:mm:ss:fff", CultureInfo.InvariantCulture);
+					return "'" + dt.ToString("yyyy/MM/dd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "'";
+
+				case "System.TimeSpan":
+					var ts = (TimeSpan)value;
+					return "'" + ts.ToString("hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture) + "'";
 
 				default:
 					throw new InvalidOperationException("SqlServerDialect : Type Not Supported : " + type.FullName);
