@@ -141,13 +141,18 @@ public static class MicrosoftQueryHelper
                     // This closes the inner CAST that is opened only for TEXT columns.
                     queryString.Append(" AS NVARCHAR(MAX))");
                 }
-                // The override cast names its own alias, so a column with an override and no
-                // default ends up aliased twice with its own name.
+                // The override cast names its own alias only when no ISNULL or CASE wraps it;
+                // those add the alias after they close.
                 queryString.Append(" AS ");
                 queryString.Append(MicrosoftGeneralScript.GetDataTypeSql(columnDefinition, true));
-                queryString.Append(") AS [");
-                queryString.Append(columnDefinition.Name);
-                queryString.Append(']');
+                queryString.Append(')');
+                if (columnDefinition.Default == null && !(columnDefinition.HasLookup && columnDefinition.Value != null &&
+                        columnDefinition.Value.Equals("%COALESCE%", StringComparison.OrdinalIgnoreCase)))
+                {
+                    queryString.Append(" AS [");
+                    queryString.Append(columnDefinition.Name);
+                    queryString.Append(']');
+                }
             }
             // Transient columns have already continued above, so the Transient check here never
             // changes the result.
@@ -264,14 +269,18 @@ public static class MicrosoftQueryHelper
         }
 
 
-        // The FROM clause opens the base table bracket only when a schema is present, so the
-        // closing bracket added later stands alone without one.
+        // The FROM clause opens the base table bracket after the schema when one is present, and
+        // on its own otherwise.
         queryString.Append(" FROM ");
         if(!string.IsNullOrEmpty(tableDefinition.Schema))
         {
             queryString.Append('[');
             queryString.Append(tableDefinition.Schema);
             queryString.Append("].[");
+        }
+        else
+        {
+            queryString.Append('[');
         }
         queryString.Append(tableDefinition.Name);
         queryString.Append("] ");
@@ -1083,9 +1092,13 @@ public static class MicrosoftQueryHelper
                 }
                 queryString.Append(" AS ");
                 queryString.Append(MicrosoftGeneralScript.GetDataTypeSql(columnDefinition, true));
-                queryString.Append(") AS [");
-                queryString.Append(columnDefinition.Name);
-                queryString.Append(']');
+                queryString.Append(')');
+                if (columnDefinition.Default == null)
+                {
+                    queryString.Append(" AS [");
+                    queryString.Append(columnDefinition.Name);
+                    queryString.Append(']');
+                }
             }
             if (columnDefinition.Default != null)
             {
@@ -1157,6 +1170,10 @@ public static class MicrosoftQueryHelper
             queryString.Append(tableDefinition.Schema);
             queryString.Append("].[");
         }
+        else
+        {
+            queryString.Append('[');
+        }
         queryString.Append(tableDefinition.Name);
         queryString.Append("] ");
         queryString.Append(tableDefinition.Alias);
@@ -1177,18 +1194,25 @@ public static class MicrosoftQueryHelper
                 TableDefinition lookupRequireTableDefinition = lookup.RequireLookupTableDefinition;
 
                 queryString.Append(" LEFT JOIN ");
-                // Unlike the data query, table variable and temporary table names are still
-                // bracketed here.
-                if(!string.IsNullOrEmpty(lookupRequireTableDefinition.Schema))
+                // As in the data query, table variable and temporary table names are appended
+                // without brackets or schema.
+                if (lookupRequireTableDefinition.Name.StartsWith("@") || lookupRequireTableDefinition.Name.StartsWith("#"))
                 {
-                    queryString.Append('[');
-                    queryString.Append(lookupRequireTableDefinition.Schema);
-                    queryString.Append(']');
-                    queryString.Append('.');
+                    queryString.Append(lookupRequireTableDefinition.Name);
                 }
-                queryString.Append('[');
-                queryString.Append(lookupRequireTableDefinition.Name);
-                queryString.Append(']');
+                else
+                {
+                    if(!string.IsNullOrEmpty(lookupRequireTableDefinition.Schema))
+                    {
+                        queryString.Append('[');
+                        queryString.Append(lookupRequireTableDefinition.Schema);
+                        queryString.Append(']');
+                        queryString.Append('.');
+                    }
+                    queryString.Append('[');
+                    queryString.Append(lookupRequireTableDefinition.Name);
+                    queryString.Append(']');
+                }
                 queryString.Append(' ');
                 queryString.Append('[');
                 queryString.Append(lookup.TableAlias);
