@@ -141,9 +141,14 @@ public static class MicrosoftQueryHelper
                     sb.Append(" AS NVARCHAR(MAX))");
                 sb.Append(" AS ");
                 sb.Append(MicrosoftGeneralScript.GetDataTypeSql(columnDefinition, true));
-                sb.Append(") AS [");
-                sb.Append(columnDefinition.Name);
-                sb.Append(']');
+                sb.Append(')');
+                if (columnDefinition.Default == null &&
+                    (!columnDefinition.HasLookup || !"%COALESCE%".Equals(columnDefinition.Value, StringComparison.OrdinalIgnoreCase)))
+                {
+                    sb.Append(" AS [");
+                    sb.Append(columnDefinition.Name);
+                    sb.Append(']');
+                }
             }
 
             if (columnDefinition.Default != null)
@@ -332,8 +337,9 @@ public static class MicrosoftQueryHelper
         {
             sb.Append('[');
             sb.Append(tableDefinition.Schema);
-            sb.Append("].[");
+            sb.Append("].");
         }
+        sb.Append('[');
         sb.Append(tableDefinition.Name);
         sb.Append("] ");
         sb.Append(tableDefinition.Alias);
@@ -720,9 +726,13 @@ public static class MicrosoftQueryHelper
                             sb.Append(" AS NVARCHAR(MAX))");
                         sb.Append(" AS ");
                         sb.Append(MicrosoftGeneralScript.GetDataTypeSql(columnDefinition, true));
-                        sb.Append(") AS [");
-                        sb.Append(columnDefinition.Name);
-                        sb.Append(']');
+                        sb.Append(')');
+                        if (columnDefinition.Default == null)
+                        {
+                            sb.Append(" AS [");
+                            sb.Append(columnDefinition.Name);
+                            sb.Append(']');
+                        }
                     }
 
                     if (columnDefinition.Default != null)
@@ -798,8 +808,9 @@ public static class MicrosoftQueryHelper
         {
             sb.Append('[');
             sb.Append(tableDefinition.Schema);
-            sb.Append("].[");
+            sb.Append("].");
         }
+        sb.Append('[');
         sb.Append(tableDefinition.Name);
         sb.Append("] ");
         sb.Append(tableDefinition.Alias);
@@ -824,16 +835,23 @@ public static class MicrosoftQueryHelper
                 var lookupTableDefinition = lookup.RequireLookupTableDefinition;
 
                 sb.Append(" LEFT JOIN ");
-                if (!string.IsNullOrEmpty(lookupTableDefinition.Schema))
+                if ((lookupTableDefinition.Name.StartsWith('@')) || (lookupTableDefinition.Name.StartsWith('#')))
                 {
-                    sb.Append('[');
-                    sb.Append(lookupTableDefinition.Schema);
-                    sb.Append(']');
-                    sb.Append('.');
+                    sb.Append(lookupTableDefinition.Name);
                 }
-                sb.Append('[');
-                sb.Append(lookupTableDefinition.Name);
-                sb.Append(']');
+                else
+                {
+                    if (!string.IsNullOrEmpty(lookupTableDefinition.Schema))
+                    {
+                        sb.Append('[');
+                        sb.Append(lookupTableDefinition.Schema);
+                        sb.Append(']');
+                        sb.Append('.');
+                    }
+                    sb.Append('[');
+                    sb.Append(lookupTableDefinition.Name);
+                    sb.Append(']');
+                }
                 sb.Append(' ');
                 sb.Append('[');
                 sb.Append(lookup.TableAlias);
