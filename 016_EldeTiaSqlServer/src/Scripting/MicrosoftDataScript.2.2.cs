@@ -1302,7 +1302,7 @@ namespace EldeTia.SqlServer.Scripting
 
                     // local variable
                     sqlStringBuilder.Append("DECLARE @");
-                    sqlStringBuilder.Append(columnDefinition.Name);
+                    sqlStringBuilder.Append(tableDefinition.TableAlias + "_" + columnDefinition.Name);
                     sqlStringBuilder.Append(' ');
                     sqlStringBuilder.Append(MicrosoftGeneralScript.GetDataTypeSql(columnDefinition, false));
                     sqlStringBuilder.Append(';');
@@ -1315,7 +1315,7 @@ namespace EldeTia.SqlServer.Scripting
                     sqlStringBuilder.Append("FETCH NEXT FROM ");
                     sqlStringBuilder.Append(columnDefinition.Name);
                     sqlStringBuilder.Append("_CURSOR INTO @");
-                    sqlStringBuilder.Append(columnDefinition.Name);
+                    sqlStringBuilder.Append(tableDefinition.TableAlias + "_" + columnDefinition.Name);
                     writer.WriteLine(sqlStringBuilder.ToString());
                     writer.WriteLine();
                     sqlStringBuilder.Clear();
@@ -1330,7 +1330,7 @@ namespace EldeTia.SqlServer.Scripting
                     writer.Indentation();
 
                     // use the formula to set local variable
-                    sqlStringBuilder.Append(columnDefinition.Generator.Replace("@ID", "@" + columnDefinition.Name));
+                    sqlStringBuilder.Append(columnDefinition.Generator.Replace("@ID", "@" + tableDefinition.TableAlias + "_" + columnDefinition.Name));
                     writer.WriteLine(sqlStringBuilder.ToString());
                     sqlStringBuilder.Clear();
 
@@ -1341,7 +1341,7 @@ namespace EldeTia.SqlServer.Scripting
                     sqlStringBuilder.Append("SET [TGT].[");
                     sqlStringBuilder.Append(columnDefinition.Name);
                     sqlStringBuilder.Append("] = @");
-                    sqlStringBuilder.Append(columnDefinition.Name);
+                    sqlStringBuilder.Append(tableDefinition.TableAlias + "_" + columnDefinition.Name);
                     writer.WriteLine(sqlStringBuilder.ToString());
                     sqlStringBuilder.Clear();
                     sqlStringBuilder.Append("FROM @");
@@ -1361,7 +1361,7 @@ namespace EldeTia.SqlServer.Scripting
                     sqlStringBuilder.Append("FETCH NEXT FROM ");
                     sqlStringBuilder.Append(columnDefinition.Name);
                     sqlStringBuilder.Append("_CURSOR INTO @");
-                    sqlStringBuilder.Append(columnDefinition.Name);
+                    sqlStringBuilder.Append(tableDefinition.TableAlias + "_" + columnDefinition.Name);
                     // Indentation is lowered before this FETCH, so it prints at the END level,
                     // though inside the WHILE it still runs as the loop's last statement.
                     writer.Indentation(false);
