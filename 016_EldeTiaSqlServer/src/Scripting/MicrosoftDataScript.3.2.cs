@@ -126,6 +126,13 @@ namespace EldeTia.SqlServer.Scripting
 				if (jtb.Relationship.Equals(Relationship.Lookup))
 					continue;
 
+				if (sb.Length > 0)
+				{
+					writer.WriteLine(sb.ToString());
+					sb.Clear();
+					writer.WriteLine("UNION");
+				}
+
 				if (!closingApplied)
 				{
 					writer.Indentation(false);
@@ -317,6 +324,7 @@ namespace EldeTia.SqlServer.Scripting
 				{
 					(var criteria, firstCriteria) = MicrosoftQueryHelper.GetFilterCriterion(tableDef, flt, firstCriteria);
 					sb.Append(criteria.Trim());
+					ReplaceVariables(sb, component);
 					writer.WriteLine(sb.ToString());
 					sb.Clear();
 				}
@@ -440,6 +448,17 @@ namespace EldeTia.SqlServer.Scripting
 				sb.Append(';');
 				writer.WriteLine(sb.ToString());
 				sb.Clear();
+			}
+		}
+
+		private static void ReplaceVariables(StringBuilder sb, ISqlComponent component)
+		{
+			if (component.Variables is null)
+				return;
+			foreach (var variable in component.Variables)
+			{
+				if (variable.Value != null)
+					sb.Replace(variable.Key, variable.Value.Replace("'", "''"));
 			}
 		}
 

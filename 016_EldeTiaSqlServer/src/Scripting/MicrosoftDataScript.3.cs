@@ -287,6 +287,10 @@ public partial class MicrosoftDataScript : IScript
                 var (criterion, result) = MicrosoftQueryHelper.GetFilterCriterion(tableDef, filter, count);
                 count = result;
                 str.Append(criterion.Trim());
+                if (component.Variables != null)
+                    foreach (var variable in component.Variables)
+                        if (variable.Value != null)
+                            str.Replace(variable.Key, variable.Value.Replace("'", "''"));
 
                 writer.WriteLine(str.ToString());
                 str.Clear();
@@ -297,11 +301,6 @@ public partial class MicrosoftDataScript : IScript
             if (joinTable.Relationship.Equals(Relationship.None)) continue;
             count = MicrosoftGeneralScript.WriteJoinFilter(writer, tableDef, joinTable, count);
         }
-
-        if (component.Variables != null)
-            foreach (var variable in component.Variables)
-                if (variable.Value != null)
-                    str.Replace(variable.Key, variable.Value.Replace("'", "''"));
 
         if (str.Length > 0)
         {
