@@ -147,10 +147,10 @@ namespace EldeTia.SqlServer.Scripting
 
 				}
 				sb.Append("SELECT 1 FROM ");
-				if (!string.IsNullOrEmpty(jtb.RequireReferenceTable.Schema))
+				if (!string.IsNullOrEmpty(tableDef.Schema))
 				{
 					sb.Append('[');
-					sb.Append(jtb.RequireReferenceTable.Schema);
+					sb.Append(tableDef.Schema);
 					sb.Append(']');
 					sb.Append('.');
 				}

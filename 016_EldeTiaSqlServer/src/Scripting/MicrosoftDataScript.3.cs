@@ -121,12 +121,18 @@ public partial class MicrosoftDataScript : IScript
                 str.Clear();
                 writer.Indentation(true);
             }
+            else
+            {
+                writer.WriteLine(str.ToString());
+                str.Clear();
+                writer.WriteLine("UNION");
+            }
 
             str.Append("SELECT 1 FROM ");
-            if (!string.IsNullOrEmpty(joinTable.RequireReferenceTable.Schema))
+            if (!string.IsNullOrEmpty(tableDef.Schema))
             {
                 str.Append('[');
-                str.Append(joinTable.RequireReferenceTable.Schema);
+                str.Append(tableDef.Schema);
                 str.Append(']');
                 str.Append('.');
             }
