@@ -1908,7 +1908,7 @@ namespace EldeTia.Oracle
                                     sb.Append(innerxmldoc.ToString(SaveOptions.DisableFormatting));
                                     attribute.Value = sb.ToString();                                
                                 }
-                                catch (Exception ex)
+                                catch (System.Xml.XmlException ex)
                                 {
                                     // Content that is not XML is logged and left unchanged.
                                     Log.LogWarning(
@@ -1944,7 +1944,7 @@ namespace EldeTia.Oracle
                                             ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
                                             text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                         }
-                                        catch (Exception ex)
+                                        catch (System.Xml.XmlException ex)
                                         {
                                             Log.LogWarning(
                                                 ex,
@@ -1968,7 +1968,7 @@ namespace EldeTia.Oracle
                                     ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
                                     text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                 }
-                                catch (Exception ex)
+                                catch (System.Xml.XmlException ex)
                                 {
                                     Log.LogWarning(
                                         ex,
@@ -2144,7 +2144,7 @@ namespace EldeTia.Oracle
                                     sb.Append(innerxmldoc.ToString(SaveOptions.DisableFormatting));
                                     attribute.Value = sb.ToString();                                
                                 }
-                                catch (Exception ex)
+                                catch (System.Xml.XmlException ex)
                                 {
                                     Log.LogWarning(
                                         ex,
@@ -2179,7 +2179,7 @@ namespace EldeTia.Oracle
                                             ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
                                             text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                         }
-                                        catch (Exception ex)
+                                        catch (System.Xml.XmlException ex)
                                         {
                                             Log.LogWarning(
                                                 ex,
@@ -2203,7 +2203,7 @@ namespace EldeTia.Oracle
                                     ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
                                     text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                 }
-                                catch (Exception ex)
+                                catch (System.Xml.XmlException ex)
                                 {
                                     Log.LogWarning(
                                         ex,

@@ -435,7 +435,7 @@ public partial class MicrosoftDataScript : IScript
                                 childStringBuilder.Append(xmldocChild.ToString(Xml.SaveOptions.DisableFormatting));
                                 xmlAttribute.Value = childStringBuilder.ToString();
                             }
-                            catch (Exception e)
+                            catch (System.Xml.XmlException e)
                             {
                                 // An attribute that does not parse as XML is logged and left as it
                                 // was, and processing goes on with the next node.
@@ -468,7 +468,7 @@ public partial class MicrosoftDataScript : IScript
                                         ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldocChild, child);
                                         nChild.Value = xmldocChild.ToString(Xml.SaveOptions.DisableFormatting);
                                     }
-                                    catch (Exception e)
+                                    catch (System.Xml.XmlException e)
                                     {
                                         Log.LogWarning(e, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, value);
                                     }
@@ -490,7 +490,7 @@ public partial class MicrosoftDataScript : IScript
                                 ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldocChild, child);
                                 node.Value = xmldocChild.ToString(Xml.SaveOptions.DisableFormatting);
                             }
-                            catch (Exception e)
+                            catch (System.Xml.XmlException e)
                             {
                                 Log.LogWarning(e, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, value);
                             }

@@ -65,7 +65,7 @@ public partial class MicrosoftDataScript : IScript
                             stringBuilder.Append(xdoc.ToString(SaveOptions.DisableFormatting));
                             obj2.Value = stringBuilder.ToString();
                         }
-                        catch (Exception exception)
+                        catch (System.Xml.XmlException exception)
                         {
                             Log.LogWarning(exception, "Nested Xpath Attribute Select {Select} contains invalid Xml: {Value}", xpath.Select, obj2.Value);
                         }
@@ -88,7 +88,7 @@ public partial class MicrosoftDataScript : IScript
                             ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
                             xtext.Value = xdoc.ToString(SaveOptions.DisableFormatting);
                         }
-                        catch (Exception exception2)
+                        catch (System.Xml.XmlException exception2)
                         {
                             Log.LogWarning(exception2, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
                         }
@@ -103,7 +103,7 @@ public partial class MicrosoftDataScript : IScript
                             ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
                             textNode.Value = xdoc.ToString(SaveOptions.DisableFormatting);
                         }
-                        catch (Exception exception3)
+                        catch (System.Xml.XmlException exception3)
                         {
                             Log.LogWarning(exception3, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
                         }
