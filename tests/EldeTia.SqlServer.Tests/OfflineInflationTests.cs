@@ -84,6 +84,15 @@ public sealed class OfflineInflationTests
     }
 
     [Fact]
+    public void SyncMergeComparesEachSideInItsOwnForXmlSubquery()
+    {
+        var result = Inflate(Document(DataDocumentOperation.Sync, Row(1, "Bolt", "0.25")));
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Contains("NOT EXISTS(SELECT (SELECT [SRC].[Name], [SRC].[Price] FOR XML RAW) INTERSECT SELECT (SELECT [TGT].[Name], [TGT].[Price] FOR XML RAW))", result.Sql);
+    }
+
+    [Fact]
     public void DeleteDocumentStagesNoRowsSoEveryTargetRowIsDeleted()
     {
         var result = Inflate(Document(DataDocumentOperation.Delete, Row(1, "Bolt", "0.25")));

@@ -660,7 +660,7 @@ namespace EldeTia.SqlServer.Scripting
 			var leftCriteria = MicrosoftGeneralScript.GenerateUpdateColumnCriteria(left, compared);
 			var rightCriteria = MicrosoftGeneralScript.GenerateUpdateColumnCriteria(right, compared);
 			if (!_component.ExactComparison)
-				return $"SELECT {leftCriteria} FOR XML RAW INTERSECT SELECT {rightCriteria} FOR XML RAW";
+				return $"SELECT (SELECT {leftCriteria} FOR XML RAW) INTERSECT SELECT (SELECT {rightCriteria} FOR XML RAW)";
 			// The binary collation makes values that differ only in letter case count as
 			// different, as exact comparison requires.
 			return $"SELECT (SELECT {leftCriteria} FOR XML RAW) COLLATE Latin1_General_BIN2 INTERSECT " +

@@ -64,7 +64,7 @@ public partial class MicrosoftDataScript : IScript
         if (!_component.ExactComparison)
         {
             // INTERSECT treats two NULLs as equal, which a column-by-column equals test would not.
-            return $"SELECT {leftColumns} FOR XML RAW INTERSECT SELECT {rightColumns} FOR XML RAW";
+            return $"SELECT (SELECT {leftColumns} FOR XML RAW) INTERSECT SELECT (SELECT {rightColumns} FOR XML RAW)";
         }
         // The XML text is compared under a binary collation, so values that differ only in case or
         // accent count as different, which a case-insensitive default collation would treat as
