@@ -423,12 +423,12 @@ namespace EldeTia.SqlServer.Scripting
                 if (lookupTable == null && lookup.Table.StartsWith("@"))
                 {
                     // no TempTable declaration -> fall back to a permanent object under that name
-                    lookupTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table.Substring(1));
+                    lookupTable = _databaseModelService.LoadDatabaseTable(conn, lookupSchema, lookup.Table.Substring(1));
                 }
             }
             else
             {
-                lookupTable = _databaseModelService.LoadDatabaseTable(conn, tableSchema, lookup.Table);
+                lookupTable = _databaseModelService.LoadDatabaseTable(conn, lookupSchema, lookup.Table);
             }
 
             if (lookupTable == null)
