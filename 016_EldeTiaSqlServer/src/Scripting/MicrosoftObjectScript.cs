@@ -247,10 +247,10 @@ public class MicrosoftObjectScript : IScript
                             {
                                 writer.ComponentNotFound = false;
                                 GenerateDatabaseDdlTriggersScript(trigger, writer, scripterOptions, deleteAll, schemaName);
-                                // This path returns from GenerateScript, so any schema objects
-                                // listed after this one are not processed, and the finish marker
-                                // and final GO are not written.
-                                return;
+                                // This path leaves the switch, so any schema objects listed after
+                                // this one are still processed, and the finish marker and final GO
+                                // are written.
+                                break;
                             }
                             else
                             {
@@ -261,7 +261,7 @@ public class MicrosoftObjectScript : IScript
                                 {
                                     writer.ComponentNotFound = false;
                                     GenerateServerDdlTriggersScript(serverDdlTrigger, writer, scripterOptions, deleteAll);
-                                    return;
+                                    break;
                                 }
                                 else
                                 {
@@ -788,7 +788,7 @@ public class MicrosoftObjectScript : IScript
 
     /// <summary>
     /// Writes the drop and/or create script for a database-level DDL trigger. The schemaName is
-    /// used only in a hand-built drop.
+    /// not used, because database DDL triggers are not schema-scoped.
     /// </summary>
     private static void GenerateDatabaseDdlTriggersScript(DatabaseDdlTrigger trigger, ISqlWriter writer, ScripterOptions options, bool deleteOnly, string? schemaName)
     {
@@ -830,19 +830,14 @@ public class MicrosoftObjectScript : IScript
             // Get the text of the script from SMO components
             System.Collections.Specialized.StringCollection scriptTriggerDropFull;
             // A DatabaseDdlTrigger built in memory for the rollback path has no Parent, so its
-            // drop statement is built here by hand from the name and optional schema.
+            // drop statement is built here by hand from the name, scoped ON DATABASE.
             if (trigger.Parent == null)
             {
                 scriptTriggerDropFull = new System.Collections.Specialized.StringCollection();
                 StringBuilder sb = new StringBuilder();
                 sb.Append("DROP TRIGGER IF EXISTS[");
-                if (!string.IsNullOrEmpty(schemaName))
-                {
-                    sb.Append(schemaName);
-                    sb.Append("].[");
-                }
                 sb.Append(trigger.Name);
-                sb.Append(']');
+                sb.Append("] ON DATABASE");
                 scriptTriggerDropFull.Add(sb.ToString());
             }
             else
