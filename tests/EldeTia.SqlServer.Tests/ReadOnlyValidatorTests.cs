@@ -17,4 +17,9 @@ public sealed class ReadOnlyValidatorTests
     public void SelectIntoIsRefused() =>
         Assert.StartsWith("Prohibited statement: 'SELECT INTO'",
             MicrosoftSqlReadOnlyValidator.Validate("SELECT * INTO [dbo].[Copy] FROM [dbo].[Items]"));
+
+    [Fact]
+    public void OpenDataSourceIsRefused() =>
+        Assert.Equal("Prohibited reference: 'OPENDATASOURCE'. Only read-only SELECT queries are allowed.",
+            MicrosoftSqlReadOnlyValidator.Validate("SELECT [Id] FROM OPENDATASOURCE('MSOLEDBSQL', 'Data Source=Archive;Integrated Security=SSPI').[Sales].[dbo].[Items]"));
 }

@@ -128,6 +128,7 @@ public static class MicrosoftSqlReadOnlyValidator
         public override void Visit(OpenRowsetTableReference node) => Reject("OPENROWSET");
         public override void Visit(OpenQueryTableReference node) => Reject("OPENQUERY");
         public override void Visit(BulkOpenRowset node) => Reject("OPENROWSET (BULK)");
+        public override void Visit(AdHocTableReference node) => Reject("OPENDATASOURCE");
 
         // The same surfaces may also appear as a schema-object function reference; rejected by name.
         public override void Visit(SchemaObjectFunctionTableReference node)
