@@ -30,16 +30,15 @@ namespace EldeTia.Oracle.Common.Audit
             // table_name lookups below.
             string auditHistoryLongName = (string.IsNullOrWhiteSpace(auditOptions.AuditSchema) ? auditOptions.AuditHistoryTableName : auditOptions.AuditSchema + "." + auditOptions.AuditHistoryTableName).ToUpperInvariant();
             // The existence check compares against the upper-cased bare name; the owner filter
-            // uses the schema as given, so a lower-case schema would never match and creation
-            // would be attempted again.
+            // uses the upper-cased schema, matching the upper-cased qualified names.
             string sqlFindAuditHistoryTable = $"SELECT count(*) into V_HT FROM SYS.all_all_tables where table_name = '{auditOptions.AuditHistoryTableName.ToUpper().Replace("'", "''")}'";
-            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditHistoryTable += $" and owner = '{auditOptions.AuditSchema.Replace("'", "''")}'"; }
+            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditHistoryTable += $" and owner = '{auditOptions.AuditSchema.ToUpperInvariant().Replace("'", "''")}'"; }
             string auditReversalLongName = (string.IsNullOrWhiteSpace(auditOptions.AuditSchema) ? auditOptions.AuditReversalTableName : auditOptions.AuditSchema + "." + auditOptions.AuditReversalTableName).ToUpperInvariant();
             string sqlFindAuditReversalTable = $"SELECT count(*) into V_RT FROM SYS.all_all_tables where table_name = '{auditOptions.AuditReversalTableName.ToUpper().Replace("'", "''")}'";
-            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditReversalTable += $" and owner = '{auditOptions.AuditSchema.Replace("'", "''")}'"; }
+            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditReversalTable += $" and owner = '{auditOptions.AuditSchema.ToUpperInvariant().Replace("'", "''")}'"; }
             string auditSummaryLongName = (string.IsNullOrWhiteSpace(auditOptions.AuditSchema) ? auditOptions.AuditSummaryTableName : auditOptions.AuditSchema + "." + auditOptions.AuditSummaryTableName).ToUpperInvariant();
             string sqlFindAuditSummaryTable = $"SELECT count(*) into V_ST FROM SYS.all_all_tables where table_name = '{auditOptions.AuditSummaryTableName.ToUpper().Replace("'", "''")}'";
-            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditSummaryTable += $" and owner = '{auditOptions.AuditSchema.Replace("'", "''")}'"; }
+            if (!string.IsNullOrWhiteSpace(auditOptions.AuditSchema)) { sqlFindAuditSummaryTable += $" and owner = '{auditOptions.AuditSchema.ToUpperInvariant().Replace("'", "''")}'"; }
 
             // The CREATE statements sit inside single-quoted EXECUTE IMMEDIATE strings, so a quote
             // in any table or schema name would end the literal early.
