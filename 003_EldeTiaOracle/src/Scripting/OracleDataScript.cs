@@ -2523,6 +2523,11 @@ namespace EldeTia.Oracle.Scripting
             writer.WriteLine(identifySql.ToString());
             identifySql.Clear();
 
+            identifySql.Append("WHERE ");
+            identifySql.Append(GeneralScript.GetKeyColumnJoined(tableDef, aliasJoinTable, "GTT"));
+            writer.WriteLine(identifySql.ToString());
+            identifySql.Clear();
+
             writer.Indentation(false);
             writer.WriteLine(") AND \"GTT\".\"" + _component.GttActionColumn + "\" IS NULL;");
 

@@ -1162,7 +1162,7 @@ namespace EldeTia.Oracle.Common
                     writer.WriteLine("END LOOP;");
 
                     sb.Append("CLOSE ");
-                    sb.Append(columnDef.Name.ToLower());
+                    sb.Append(columnDef.Name.Replace(" ", "_").ToLower());
                     sb.Append("_cur;");
                     writer.WriteLine(sb.ToString());
                     sb.Clear();
@@ -2518,14 +2518,16 @@ namespace EldeTia.Oracle.Common
             var ta1 = TableAliasUtil.IntToAA(ta);
             sb.Append("SELECT ");
 
+            var first = true;
             for (var i = 0; i < columns.Length; i++)
             {
                 if (!columns[i].IsComputed && columns[i].UpdateTrigger)
                 {
-                    if (i > 0)
+                    if (!first)
                     {
                         sb.Append(", ");
                     }
+                    first = false;
 
                     // LOB and XMLTYPE values cannot be compared directly in a MINUS, so both sides
                     // compare a SHA-256 hash of them. A NULL value hashes to NULL.
@@ -2587,14 +2589,16 @@ namespace EldeTia.Oracle.Common
             ta++;
             var ta1a = TableAliasUtil.IntToAA(ta);
             sb.Append("SELECT ");
+            first = true;
             for (var i = 0; i < columns.Length; i++)
             {
                 if (!columns[i].IsComputed && columns[i].UpdateTrigger)
                 {
-                    if (i > 0)
+                    if (!first)
                     {
                         sb.Append(", ");
                     }
+                    first = false;
 
                     if ("CLOB".Equals(columns[i].DataType, StringComparison.OrdinalIgnoreCase)
                      || "NCLOB".Equals(columns[i].DataType, StringComparison.OrdinalIgnoreCase))
@@ -2644,6 +2648,11 @@ namespace EldeTia.Oracle.Common
             writer.WriteLine(sb.ToString());
             sb.Clear();
             sb.Append(GeneralScript.GetKeyColumnJoined(tableDef, ta1a, ta2));
+            writer.WriteLine(sb.ToString());
+            sb.Clear();
+
+            sb.Append("WHERE ");
+            sb.Append(GeneralScript.GetKeyColumnJoined(tableDef, ta2, Component.TempTableAlias));
             writer.WriteLine(sb.ToString());
             sb.Clear();
 
