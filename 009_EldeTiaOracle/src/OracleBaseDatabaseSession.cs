@@ -106,7 +106,7 @@ namespace EldeTia.Oracle
                         unterminatedStatement = true;
                     else if (nextLine.ContainsIgnoreCase(" TRIGGER "))
                         unterminatedStatement = true;
-                    else if (nextLine.ContainsIgnoreCase(" TABLE ") && (!nextLine.Contains("PRIVATE TEMPORARY TABLE")))
+                    else if (nextLine.ContainsIgnoreCase(" TABLE ") && (!nextLine.ContainsIgnoreCase("PRIVATE TEMPORARY TABLE")))
                         unterminatedStatement = true;
                 }
 
@@ -162,7 +162,7 @@ namespace EldeTia.Oracle
 
 						// Only a line that is exactly "END;" closes a block. "END name;" or "END
 						// IF;" leave the count unchanged.
-						if (nextLine.Trim().Equals("END;", System.StringComparison.OrdinalIgnoreCase))
+						if (beginCount > 0 && nextLine.Trim().Equals("END;", System.StringComparison.OrdinalIgnoreCase))
                         {
                             beginCount -=1;
                             // Inside a CREATE body the block end does not flush. The text waits

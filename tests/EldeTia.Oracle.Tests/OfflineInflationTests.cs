@@ -83,6 +83,20 @@ public sealed class OfflineInflationTests
     }
 
     [Fact]
+    public void ScriptStillSplitsAfterALowerCasePrivateTableAndABeginWithAComment()
+    {
+        var parts = new ScriptParts().Split("create private temporary table ora$ptt_x (id number) on commit drop definition;\nINSERT INTO T VALUES (1);\nBEGIN -- fill\nNULL;\nEND;\nINSERT INTO T VALUES (2);");
+
+        Assert.Contains("INSERT INTO T VALUES (1)", parts);
+        Assert.Contains("INSERT INTO T VALUES (2)", parts);
+    }
+
+    private sealed class ScriptParts() : OracleBaseDatabaseSession("test")
+    {
+        public string[] Split(string script) => GetScriptParts(script);
+    }
+
+    [Fact]
     public void DeleteDocumentStagesNoRowsAndDeletesTheTargetRows()
     {
         var result = Inflate(Document(DataDocumentOperation.Delete, Row(1, "Bolt", "0.25")));
