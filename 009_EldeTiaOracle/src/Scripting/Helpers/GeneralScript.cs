@@ -253,9 +253,12 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     {
                         sb.Append(", ");
                     }
-                    sb.Append("\"");
-                    sb.Append(prefix);
-                    sb.Append("\".");
+                    if (!string.IsNullOrEmpty(prefix))
+                    {
+                        sb.Append("\"");
+                        sb.Append(prefix);
+                        sb.Append("\".");
+                    }
                     sb.Append("\"");
                     sb.Append(pkdefinitions[i].Name);
                     sb.Append("\"");
@@ -869,10 +872,13 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 case "System.Single":
                 case "System.Double":
                 case "System.Decimal":
-                    return Convert.ToString(value);
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
+
+                case "System.TimeSpan":
+                    var ts = (TimeSpan)value;
+                    return "TO_DSINTERVAL('" + (ts < TimeSpan.Zero ? "-" : string.Empty) + ts.ToString("d\\ hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture) + "')";
 
                 case "System.DateTime":
-                case "System.TimeSpan":
                     var dt = (DateTime)value;
                     return dt.ToString("yyyy/MM/dd HH:mm:ss:fff");
 

@@ -235,9 +235,13 @@ public static class GeneralScript
                     keyColumns.Append(", ");
                 }
 
-                keyColumns.Append("\"");
-                keyColumns.Append(prefix);
-                keyColumns.Append("\".");
+                if (!string.IsNullOrEmpty(prefix))
+                {
+                    keyColumns.Append("\"");
+                    keyColumns.Append(prefix);
+                    keyColumns.Append("\".");
+                }
+
                 keyColumns.Append("\"");
                 keyColumns.Append(pkeyColumnDefs[pos].Name);
                 keyColumns.Append("\"");
@@ -837,9 +841,9 @@ public static class GeneralScript
             case "SMALLINT":
             case "REAL":
             case "DOUBLE":
-                // Numeric values are inserted without quotes, using the current culture's number
+                // Numeric values are inserted without quotes, using the invariant culture's number
                 // format.
-                return Convert.ToString(value);
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
             case "DATE":
                 // DATE and TIMESTAMP values must be DateTime, because the cast throws for any
                 // other type.
@@ -903,9 +907,11 @@ public static class GeneralScript
             case "System.Single":
             case "System.Double":
             case "System.Decimal":
-                return Convert.ToString(value);
-            case "System.DateTime":
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
             case "System.TimeSpan":
+                var timeSpanValue = (TimeSpan)value;
+                return "TO_DSINTERVAL('" + (timeSpanValue < TimeSpan.Zero ? "-" : string.Empty) + timeSpanValue.ToString("d\\ hh\\:mm\\:ss\\.fffffff", CultureInfo.InvariantCulture) + "')";
+            case "System.DateTime":
                 var dateTimeValue = (DateTime)value;
                 return dateTimeValue.ToString("yyyy/MM/dd HH:mm:ss:fff");
             default:
@@ -1023,9 +1029,10 @@ public static class GeneralScript
             }
 
             sql.Append(QueryHelper.GetFilterCriterion(jtb.ReferenceTable, filter));
-            // The buffer is not cleared between filters, so each line written repeats the earlier
-            // criteria before adding the new one.
+            // The buffer is cleared between filters, so each line written holds only its own
+            // criterion.
             writer.WriteLine(sql.ToString());
+            sql.Clear();
         }
 
         var itableDef = jtb.ReferenceTable;
@@ -1098,7 +1105,7 @@ public static class GeneralScript
 
                 if (OracleDataTypeHelper.IsDateTimeType(dataType))
                 {
-                    sql.Append("','YYYY/MM/DD HH24:MI:SS:FF')");
+                    sql.Append(",'YYYY/MM/DD HH24:MI:SS:FF')");
                 }
                 else if (OracleDataTypeHelper.IsDateType(dataType))
                 {
