@@ -167,6 +167,18 @@ public sealed class OfflineInflationTests
     }
 
     [Fact]
+    public void AColumnWithAnOverrideTypeAndADefaultIsAliasedOnceOutsideNvl()
+    {
+        var table = new EldeTia.Templates.Database.TableDefinition("T", "SALES", new Table { Id = 1, TableName = "ITEMS",
+            Columns = [new Column { Name = "ID", PrimaryKeyString = "true", DataType = "NUMBER" }, new Column { Name = "QTY", DataType = "NUMBER", Default = "0" }] },
+            new EldeTia.Templates.Database.DatabaseTable());
+
+        var sql = OracleQueryHelper.GetTableDataQuery(table, new EldeTia.Repository.Model.SqlComponent("Sales", "Items"), false);
+
+        Assert.Contains("NVL(CAST(\"T\".\"QTY\" AS NUMBER), 0) AS\"QTY\"", sql);
+    }
+
+    [Fact]
     public void XpathWithoutChildrenOrLookupsClosesItsBlock()
     {
         using var writer = new SqlWriter();

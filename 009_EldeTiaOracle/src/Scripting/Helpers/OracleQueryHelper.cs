@@ -86,22 +86,29 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     sb.Append('"');
                     sb.Append(column.Name);
                     sb.Append('"');
-                    // Each closing branch below writes its own AS alias. Combining INTERVAL with
-                    // an override type or a default therefore yields more than one alias on the
-                    // same expression.
+                    // Only the outermost wrapper writes the AS alias, so INTERVAL with an override
+                    // type or a default still gets a single alias.
                     if (column.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase))
                     {
-                        sb.Append(") AS \"");
-                        sb.Append(column.Name);
-                        sb.Append('"');
+                        sb.Append(')');
+                        if (String.IsNullOrEmpty(column.OverrideDataType) && column.Default == null)
+                        {
+                            sb.Append(" AS \"");
+                            sb.Append(column.Name);
+                            sb.Append('"');
+                        }
                     }
                     if (!String.IsNullOrEmpty(column.OverrideDataType))
                     {
                         sb.Append(" AS ");
                         sb.Append(OracleGeneralScript.GetDataTypeSql(column, true));
-                        sb.Append(") AS \"");
-                        sb.Append(column.Name);
-                        sb.Append('"');
+                        sb.Append(')');
+                        if (column.Default == null)
+                        {
+                            sb.Append(" AS \"");
+                            sb.Append(column.Name);
+                            sb.Append('"');
+                        }
                     }
                     if (column.Default != null)
                     {
@@ -634,8 +641,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                         if (!String.IsNullOrEmpty(column.OverrideDataType))
                         {
                             sb.Append("CAST(");
-                            // For TEXT columns a second CAST( is opened, but only one closing
-                            // parenthesis is written below.
+                            // For TEXT columns a second CAST( is opened and closed below.
                             if ("TEXT".Equals(column.DataType, StringComparison.OrdinalIgnoreCase))
                             {
                                 sb.Append("CAST(");
@@ -652,9 +658,18 @@ namespace EldeTia.Oracle.Scripting.Helpers
                         {
                             sb.Append(" AS ");
                             sb.Append(OracleGeneralScript.GetDataTypeSql(column, true));
-                            sb.Append(") AS \"");
-                            sb.Append(column.Name);
-                            sb.Append('"');
+                            if ("TEXT".Equals(column.DataType, StringComparison.OrdinalIgnoreCase))
+                            {
+                                sb.Append(") AS ");
+                                sb.Append(OracleGeneralScript.GetDataTypeSql(column, true));
+                            }
+                            sb.Append(')');
+                            if (column.Default == null)
+                            {
+                                sb.Append(" AS \"");
+                                sb.Append(column.Name);
+                                sb.Append('"');
+                            }
                         }
                         if (column.Default != null)
                         {

@@ -119,18 +119,26 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
                     
                     if (columnDefinition.DataType.StartsWith("INTERVAL", StringComparison.OrdinalIgnoreCase))
                     {
-                        query.Append(") AS \"");
-                        query.Append(columnDefinition.Name);
-                        query.Append("\"");
+                        query.Append(")");
+                        if (String.IsNullOrEmpty(columnDefinition.OverrideDataType) && columnDefinition.Default == null)
+                        {
+                            query.Append(" AS \"");
+                            query.Append(columnDefinition.Name);
+                            query.Append("\"");
+                        }
                     }
                 
                     if (!String.IsNullOrEmpty(columnDefinition.OverrideDataType))
                     {
                         query.Append(" AS ");
                         query.Append(GeneralScript.GetDataTypeSql(columnDefinition,true));
-                        query.Append(") AS \"");
-                        query.Append(columnDefinition.Name);
-                        query.Append("\"");
+                        query.Append(")");
+                        if (columnDefinition.Default == null)
+                        {
+                            query.Append(" AS \"");
+                            query.Append(columnDefinition.Name);
+                            query.Append("\"");
+                        }
                     }
                     // Closes NVL with the escaped default as the fallback value. For example, a
                     // column C with default 0 becomes NVL("T"."C", 0) AS"C".
@@ -700,9 +708,18 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
                         {
                             query.Append(" AS ");
                             query.Append(GeneralScript.GetDataTypeSql(columnDefinition, true));
-                            query.Append(") AS \"");
-                            query.Append(columnDefinition.Name);
-                            query.Append("\"");
+                            if ("TEXT".Equals(columnDefinition.DataType,StringComparison.OrdinalIgnoreCase))
+                            {
+                                query.Append(") AS ");
+                                query.Append(GeneralScript.GetDataTypeSql(columnDefinition, true));
+                            }
+                            query.Append(")");
+                            if (columnDefinition.Default == null)
+                            {
+                                query.Append(" AS \"");
+                                query.Append(columnDefinition.Name);
+                                query.Append("\"");
+                            }
                         }
                         if (columnDefinition.Default != null)
                         {
