@@ -139,8 +139,8 @@ namespace EldeTia.Foundation.Database
             {
                 var builder = new SqlConnectionStringBuilder();
                 builder.DataSource = this.DataSourceName;
-                builder.ApplicationName = this.ApplicationName;
-                builder.InitialCatalog = this.DatabaseName;
+                builder.ApplicationName = this.ApplicationName ?? string.Empty;
+                builder.InitialCatalog = this.DatabaseName ?? string.Empty;
                 if (this.Authentication == Authentication.Windows)
                 {
                     builder.IntegratedSecurity = true;
@@ -371,10 +371,13 @@ namespace EldeTia.Foundation.Database
                             {
                                 this._log.Error(string.Format("Unable to load file {0}, skipping!",
                                     script.FilePath));
-                                // This early return does not set HasErrors; the finally block
+                                // This early return sets HasErrors; the finally block
                                 // still rolls back because the transaction is open.
                                 if (ExecutionType.STOP_ON_ERROR.Equals(type))
+                                {
+                                    logging.DeploymentSummary.HasErrors = true;
                                     return logging.DeploymentSummary;
+                                }
                             }
 
                             // Inline SQL wins; the file is read only when no inline text was
