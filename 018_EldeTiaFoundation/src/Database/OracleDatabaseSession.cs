@@ -31,10 +31,10 @@ namespace EldeTia.Foundation.Database
         }
 
         private static readonly string ORACLE_BASIC_CONNECTIONSTRING_TEMPLATE =
-            @"User Id={0}; Password={1}; Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={2})(PORT={3}))(CONNECT_DATA=({4}{5}{6})))";
+            @"{0}; Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST={1})(PORT={2}))(CONNECT_DATA=({3}{4}{5})))";
 
         private static readonly string ORACLE_DATA_SOURCE_CONNECTION_STRING_TEMPLATE =
-            @"User Id={0};Password={1};Data Source={2}";
+            @"{0};Data Source={1}";
 
         private static readonly string ORACLE_USERNAME_PASSWORD_CONNECTION_STRING_TEMPLATE =
             @"User Id={0};Password={1}";
@@ -105,17 +105,17 @@ namespace EldeTia.Foundation.Database
             if (OracleConnectionType.Basic.Equals(_connectionString.ConnectionType))
             {
                 return String.Format(ORACLE_BASIC_CONNECTIONSTRING_TEMPLATE,
+                    authTemplate,
                     _connectionString.Hostname,
                     _connectionString.Port,
                     String.IsNullOrWhiteSpace(_connectionString.ServiceName) ? String.Empty : String.Format("(SERVICE_NAME={0})", _connectionString.ServiceName),
                     String.IsNullOrWhiteSpace(_connectionString.InstanceName) ? String.Empty : String.Format("(INSTANCE_NAME={0})", _connectionString.InstanceName),
-                    String.IsNullOrWhiteSpace(_connectionString.OracleSID) ? String.Empty : String.Format("(SID={0})", _connectionString.OracleSID),
-                    authTemplate);
+                    String.IsNullOrWhiteSpace(_connectionString.OracleSID) ? String.Empty : String.Format("(SID={0})", _connectionString.OracleSID));
             }
             else if (OracleConnectionType.DataSource.Equals(_connectionString.ConnectionType))
             {
                 return String.Format(ORACLE_DATA_SOURCE_CONNECTION_STRING_TEMPLATE,
-                    _connectionString.DataSource, authTemplate);
+                    authTemplate, _connectionString.DataSource);
             }
             else if (OracleConnectionType.Custom.Equals(_connectionString.ConnectionType))
             {
@@ -155,17 +155,17 @@ namespace EldeTia.Foundation.Database
             if (OracleConnectionType.Basic.Equals(_connectionString.ConnectionType))
             {
                 return String.Format(ORACLE_BASIC_CONNECTIONSTRING_TEMPLATE,
+                    authTemplate,
                     _connectionString.Hostname,
                     _connectionString.Port,
                     String.IsNullOrWhiteSpace(_connectionString.ServiceName) ? String.Empty : String.Format("(SERVICE_NAME={0})", _connectionString.ServiceName),
                     String.IsNullOrWhiteSpace(_connectionString.InstanceName) ? String.Empty : String.Format("(INSTANCE_NAME={0})", _connectionString.InstanceName),
-                    String.IsNullOrWhiteSpace(_connectionString.OracleSID) ? String.Empty : String.Format("(SID={0})", _connectionString.OracleSID),
-                    authTemplate);
+                    String.IsNullOrWhiteSpace(_connectionString.OracleSID) ? String.Empty : String.Format("(SID={0})", _connectionString.OracleSID));
             }
             else if (OracleConnectionType.DataSource.Equals(_connectionString.ConnectionType))
             {
                 return String.Format(ORACLE_DATA_SOURCE_CONNECTION_STRING_TEMPLATE,
-                    _connectionString.DataSource, authTemplate);
+                    authTemplate, _connectionString.DataSource);
             }
             else if (OracleConnectionType.Custom.Equals(_connectionString.ConnectionType))
             {
@@ -314,7 +314,7 @@ namespace EldeTia.Foundation.Database
             // LastIndexOf finds the last "as" anywhere in the text, including inside longer words
             // or identifiers.
             int bodyLocation = sqlScript.LastIndexOf("as", StringComparison.OrdinalIgnoreCase);
-            if (typeLocation < 0 || bodyLocation < 0)
+            if (typeLocation < 0 || bodyLocation < typeLocation)
             {
                 output.Add(sqlScript);
                 return output.ToArray();
@@ -340,7 +340,7 @@ namespace EldeTia.Foundation.Database
                 sb.Append(sqlDeclareItem);
                 sb.Append(";");
 
-                if (sqlDeclareItem.EndsWith(";"))
+                if (sb.ToString().EndsWith(";"))
                 {
                     output.Add(sb.ToString());
                     sb.Clear();
@@ -348,9 +348,9 @@ namespace EldeTia.Foundation.Database
             }
             // The block from "TYPE" up to four characters past the last "as" is kept as one
             // command, so its inner semicolons are not split.
-            output.Add(sqlScript.Substring(typeLocation, (bodyLocation - typeLocation) + 4));
+            output.Add(sqlScript.Substring(typeLocation, Math.Min(bodyLocation + 4, sqlScript.Length) - typeLocation));
 
-            string sqlBodyBeforeBreak = sqlScript.Substring(bodyLocation + 4);
+            string sqlBodyBeforeBreak = sqlScript.Substring(Math.Min(bodyLocation + 4, sqlScript.Length));
             if (!string.IsNullOrEmpty(sqlBodyBeforeBreak))
             {
                 sb.Clear();
@@ -371,7 +371,7 @@ namespace EldeTia.Foundation.Database
                     }
                     sb.Append(sqlBodyItem);
                     sb.Append(";");
-                    if (sqlBodyItem.EndsWith(";"))
+                    if (sb.ToString().EndsWith(";"))
                     {
                         output.Add(sb.ToString());
                         sb.Clear();
@@ -431,6 +431,7 @@ namespace EldeTia.Foundation.Database
                                     logDeploy.Error(String.Format("File '{0}' Doesn't Exists", script.FilePath));
                                     if (ExecutionType.STOP_ON_ERROR.Equals(type))
                                     {
+                                        logger.DeploymentSummary.HasErrors = true;
                                         return logger.DeploymentSummary;
                                     }
                                 }
@@ -442,7 +443,7 @@ namespace EldeTia.Foundation.Database
                                     }
                                 }
                                 if (!String.IsNullOrEmpty(script.Context)) logDeploy.Info(String.Format("Executing Script '{0}'", script.Context));
-                                var statements = SplitSqlStatements(source);
+                                var statements = String.IsNullOrEmpty(source) ? new string[0] : SplitSqlStatements(source);
                                 foreach (string statement in statements)
                                 {
                                     using (var command = new OracleCommand(statement, connection))
