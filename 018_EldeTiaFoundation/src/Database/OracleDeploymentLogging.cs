@@ -149,11 +149,11 @@ namespace EldeTia.Foundation.Database
 							int i = 0;
 							foreach (var s in split)
 							{
-								if (!string.IsNullOrEmpty(s))
+								int v;
+								if (int.TryParse(s, out v))
 								{
-									// Throws if any non-empty piece is not a number, for example
-									// leading text before "of".
-									int v = int.Parse(s);
+									// Pieces that are not numbers, for example leading text
+									// before "of", are skipped but still counted.
 									switch (i)
 									{ 
 											//0 the total processed
