@@ -53,9 +53,19 @@ namespace EldeTia.Git
                 {
                     if (value != null)
                     {
-                        // The trailing delimiter leaves an empty segment, which the whitespace
-                        // check skips.
-                        var segments = value.Split(Delimiter);
+                        // Nothing is escaped: a segment that does not begin with a key and '=' is
+                        // joined back onto the value before it, so a '~' inside the server URL
+                        // (ssh://host/~user/repo.git) survives.
+                        var text = value.EndsWith(Delimiter) ? value[..^1] : value;
+                        var segments = new List<string>();
+                        foreach (var part in text.Split(Delimiter))
+                        {
+                            var equals = part.IndexOf('=');
+                            if (segments.Count > 0 && (equals <= 0 || !part[..equals].All(char.IsLetter)))
+                                segments[^1] += Delimiter + part;
+                            else
+                                segments.Add(part);
+                        }
                         foreach (string s in segments)
                         {
                             if (!string.IsNullOrWhiteSpace(s))

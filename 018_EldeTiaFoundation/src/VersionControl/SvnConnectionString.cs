@@ -1,6 +1,7 @@
 namespace EldeTia.Foundation.VersionControl
 {
 	using System;
+	using System.Collections.Generic;
 	using System.Text;
 	using Base;
 	using Catel.Logging;
@@ -110,9 +111,19 @@ namespace EldeTia.Foundation.VersionControl
 			{
 				try
 				{
-					// Pairs are split on '~' alone with no escaping, so a '~' inside any value
-					// would cut that pair short and push the remainder into the next pair.
-					var pairs = value.Split(cSeparator);
+					// Pairs are split on '~' with no escaping; a fragment that does not begin with
+					// an upper-case key and '=' is joined back onto the previous pair's value.
+					var lText = value.EndsWith(cSeparator.ToString(), StringComparison.Ordinal)
+						? value.Substring(0, value.Length - 1)
+						: value;
+					var pairs = new List<string>();
+					foreach (var lPart in lText.Split(cSeparator))
+					{
+						if (pairs.Count > 0 && !StartsNewPair(lPart))
+							pairs[pairs.Count - 1] += cSeparator + lPart;
+						else
+							pairs.Add(lPart);
+					}
 					foreach (var pair in pairs)
 					{
 						if (string.IsNullOrWhiteSpace(pair))
@@ -155,6 +166,19 @@ namespace EldeTia.Foundation.VersionControl
 					cLog.Error(ex);
 				}
 			}
+		}
+
+		private static bool StartsNewPair(string part)
+		{
+			var lEq = part.IndexOf(@"=", StringComparison.Ordinal);
+			if (lEq <= 0)
+				return false;
+			for (var i = 0; i < lEq; i++)
+			{
+				if (part[i] < 'A' || part[i] > 'Z')
+					return false;
+			}
+			return true;
 		}
 	}
 }

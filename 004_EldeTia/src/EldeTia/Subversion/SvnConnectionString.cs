@@ -3,6 +3,8 @@ using EldeTia.Core.Utils;
 using EldeTia.Foundation;
 using EldeTia.Foundation.VersionControl.Base;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace EldeTia.Subversion
@@ -130,14 +132,21 @@ namespace EldeTia.Subversion
                 // while later parts are skipped.
                 try
                 {
-                    // A value that contains the separator is cut in two, so a user name or
-                    // password holding '~' does not survive a round trip. A null value throws here
-                    // and leaves every field unchanged.
-                    var connParts = value.Split(separator);
+                    // Nothing is escaped: a part that does not begin with a key and ':' is joined
+                    // back onto the value before it, so a '~' inside a value survives a round trip.
+                    // A null value throws here and leaves every field unchanged.
+                    var text = value.EndsWith(separator.ToString(), StringComparison.Ordinal) ? value.Substring(0, value.Length - 1) : value;
+                    var connParts = new List<string>();
+                    foreach (var part in text.Split(separator))
+                    {
+                        var colon = part.IndexOf(":", StringComparison.Ordinal);
+                        if (connParts.Count > 0 && (colon <= 0 || !part.Substring(0, colon).All(char.IsLetter)))
+                            connParts[connParts.Count - 1] += separator + part;
+                        else
+                            connParts.Add(part);
+                    }
                     foreach (var connPart in connParts)
                     {
-                        // Skips the empty part after the trailing separator, e.g. "a:1~b:2~"
-                        // splits into "a:1", "b:2" and "".
                         if (!string.IsNullOrWhiteSpace(connPart))
                         {
                             var key = connPart.Substring(0, connPart.IndexOf(":", StringComparison.Ordinal));
