@@ -344,7 +344,7 @@ namespace EldeTia.Foundation.VersionControl
             if (null != root)
             {
                 var revertArgs = recursive
-                    ? new SvnRevertArgs {Depth = SvnDepth.Children}
+                    ? new SvnRevertArgs {Depth = SvnDepth.Infinity}
                     : new SvnRevertArgs {Depth = SvnDepth.Files};
 
                 // Reverting first discards local edits so the update that follows brings the files
@@ -352,7 +352,7 @@ namespace EldeTia.Foundation.VersionControl
                 _svnClient.Revert(root, revertArgs);
 
                 var updateArgs = recursive
-                    ? new SvnUpdateArgs {AllowObstructions = true, Depth = SvnDepth.Children}
+                    ? new SvnUpdateArgs {AllowObstructions = true, Depth = SvnDepth.Infinity}
                     : new SvnUpdateArgs {AllowObstructions = true, Depth = SvnDepth.Files};
 
                 SvnUpdateResult result;
@@ -419,7 +419,7 @@ namespace EldeTia.Foundation.VersionControl
                 _svnClient.Revert(localPath, revertArgs);
 
                 SvnUpdateResult result;
-                var updateArgs = new SvnUpdateArgs {AllowObstructions = true, Revision = version};
+                var updateArgs = new SvnUpdateArgs {AllowObstructions = true, Revision = version > 0 ? new SvnRevision(version) : SvnRevision.Head};
                 var success = _svnClient.Update(localPath, updateArgs, out result);
                 if (success)
                 {
