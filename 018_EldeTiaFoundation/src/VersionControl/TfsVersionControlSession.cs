@@ -227,7 +227,7 @@ namespace EldeTia.Foundation.VersionControl
             }
 
             Dictionary<string, Conflict> conflicts = new Dictionary<string, Conflict>(StringComparer.OrdinalIgnoreCase);
-            Conflict[] myConflicts = _Workspace.QueryConflictsNoSorting(itemList.ToArray(), false);
+            Conflict[] myConflicts = _Workspace.QueryConflictsNoSorting(itemList.Select(i => Path.Combine(LocalWorkspacePath, i)).ToArray(), false);
             foreach (Conflict conflict in myConflicts)
             {
                 // Keyed by local path, case-insensitive; when several conflicts share one local
@@ -1007,13 +1007,13 @@ namespace EldeTia.Foundation.VersionControl
                 {
                     StringBuilder qry = new StringBuilder();
                     qry.Append("select [System.Id], [System.WorkItemType],  [System.Title],  [System.DateCreated]  ");
-                    qry.Append("from WorkItemLinks where   [Source].[System.TeamProject] = @project  ");
+                    qry.Append("from WorkItemLinks where   [Source].[System.Id] = " + startVersion.WorkItem + "  ");
                     qry.Append("and ([System.Links.LinkType] NOT = '') and ([Target].[System.WorkItemType] <> '')  ");
                     qry.Append("and ([System.Links.LinkType] = 'Child') and (not [Target].[System.State] in ('Closed',  'Removed',  'Completed')) ");
                     qry.Append("mode (MustContain) ");
                     Dictionary<String, int> dictionary = new Dictionary<string, int>();
-                    // The query text has no @WI-ID parameter, so this value does not narrow the
-                    // result; the link query covers child links across the whole project.
+                    // The work item id is written into the query text itself, so the link query
+                    // covers only the child links of that work item; this entry is not referenced.
                     dictionary.Add("@WI-ID", startVersion.WorkItem);
                     Query query = new Query(wiStore, qry.ToString(), dictionary);
                     WorkItemLinkInfo[] linkInfo = query.RunLinkQuery();
