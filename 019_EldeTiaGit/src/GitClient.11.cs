@@ -32,10 +32,10 @@ namespace EldeTia.Git
             public string HashParentValue { get; } = hashParentValue;
 
             /// <summary>
-            /// The value is whole seconds turned into DateTime ticks; long.Parse throws on an empty
-            /// or non-numeric value. For example, "90" becomes 900,000,000 ticks.
+            /// The value is whole seconds since the Unix epoch, read as UTC; long.Parse throws on an empty
+            /// or non-numeric value. For example, "90" becomes 1970-01-01 00:01:30 UTC.
             /// </summary>
-            public DateTime AtTime { get; } = new DateTime(long.Parse(atTimeValue) * TimeSpan.TicksPerSecond);
+            public DateTime AtTime { get; } = DateTimeOffset.FromUnixTimeSeconds(long.Parse(atTimeValue)).UtcDateTime;
 
             public string AuthorName { get; } = authorName;
 
