@@ -93,9 +93,9 @@ namespace EldeTia.Git
                 var old = oldFile.SelectEldeTiaFolder(folder);
                 var nw = newFile.SelectEldeTiaFolder(folder);
 
-                var inserted = nw!.Children().Except(old!.Children()).ToArray();
-                var updated = nw!.Children().Intersect(old!.Children()).Where(p => old[p.NoNameCaseKey()]!.ToString() != nw[p.NoNameCaseKey()]!.ToString()).ToArray();
-                var removed = old!.Children().Except(nw!.Children()).ToArray();
+                var inserted = nw!.Children().ExceptBy(old!.Children().Select(c => c.NoNameCaseKey()), c => c.NoNameCaseKey()).ToArray();
+                var updated = nw!.Children().IntersectBy(old!.Children().Select(c => c.NoNameCaseKey()), c => c.NoNameCaseKey()).Where(p => old[p.NoNameCaseKey()]!.ToString() != nw[p.NoNameCaseKey()]!.ToString()).ToArray();
+                var removed = old!.Children().ExceptBy(nw!.Children().Select(c => c.NoNameCaseKey()), c => c.NoNameCaseKey()).ToArray();
 
                 foreach (var item in inserted)
                 {
