@@ -29,7 +29,7 @@ public partial class GitForWindows
         // The round-trip "O" format keeps fractional seconds and any offset, so git reads the
         // exact instant.
         sb.Append(since.ToString("O"));
-        sb.Append('"');
+        sb.Append("\" ");
         // A MinValue until means no upper bound, so --until is left out and the log runs to HEAD.
         if (until != DateTime.MinValue)
         {
