@@ -49,12 +49,12 @@ public partial class GitForWindows
                 var response = await RunReadAsync(cmd
                     .WithArguments(args =>
                     {
-                        args.Add($"log -1 --pretty=\"format:{RECORD_SEPARATOR}%H{FIELD_SEPARATOR}%ct{FIELD_SEPARATOR}%cE{FIELD_SEPARATOR}%h{FIELD_SEPARATOR}%s{FIELD_SEPARATOR}\" --stat --name-status --abbrev-commit --show-pulls -z --end-of-options", false);
+                        args.Add($"log --no-walk --pretty=\"format:{RECORD_SEPARATOR}%H{FIELD_SEPARATOR}%ct{FIELD_SEPARATOR}%cE{FIELD_SEPARATOR}%h{FIELD_SEPARATOR}%s{FIELD_SEPARATOR}\" --stat --name-status --abbrev-commit --show-pulls -z --end-of-options", false);
                         for (var i = 0; i < batch.Count; i++)
                         {
-                            // Every id but the last gets a trailing comma, matching the
-                            // comma-joined text kept in sb for the length check.
-                            args.Add(i < batch.Count - 1 ? batch[i] + "," : batch[i]);
+                            // Each id is passed as its own argument; the comma-joined text
+                            // in sb is kept only for the length check.
+                            args.Add(batch[i]);
                         }
 
                         // Added unescaped so the separator reaches the tool literally and the
