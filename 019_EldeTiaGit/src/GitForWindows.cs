@@ -139,13 +139,13 @@ public partial class GitForWindows
 						case 3:
 							try
 							{
-								// the Stashed message comes combined with the branch name as "On <branch name>: <description of stashed item" 
+								// the Stashed message comes combined with the branch name as "On <branch name>: <description of stashed item", or "WIP on <branch name>: ..." when stashed without one
 								s = s[..s.IndexOf(':')] + '\u001f' + s[(s.IndexOf(':') + 1)..];
 								var names = s.Split('\u001f');
 
 								if (stash != null)
 								{
-									stash.Branch = names[0].Replace("On ", string.Empty);
+									stash.Branch = names[0].Replace("WIP on ", string.Empty).Replace("On ", string.Empty);
 									stash.Name = names[1].Trim();
 								}
 							}

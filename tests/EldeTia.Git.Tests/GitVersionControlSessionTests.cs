@@ -89,6 +89,17 @@ public class GitVersionControlSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task Stash_made_without_a_message_lists_its_branch()
+    {
+        var a = _repos.Clone("a");
+        await GitRepos.CommitFile(a, "one.sql", "v1", "first");
+        GitRepos.Write(a, "one.sql", "v2");
+
+        await a.Stash("", None);
+        Assert.Equal("main", Assert.Single(await GitRepos.All(a.ListStashedItems(None))).Branch);
+    }
+
+    [Fact]
     public async Task Merge_conflict_is_reported_and_can_be_resolved()
     {
         var a = _repos.Clone("a");
