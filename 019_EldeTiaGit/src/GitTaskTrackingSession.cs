@@ -44,7 +44,7 @@ namespace EldeTia.Git
             return Task.FromResult(true);
         }
 
-        public TaskTrackingSystem TaskTrackingSystem { get; }
+        public TaskTrackingSystem TaskTrackingSystem { get; } = TaskTrackingSystem.Git;
 
         public bool CanAssociateCommit => false;
 
