@@ -265,10 +265,30 @@ public static class MarkdownToAdf
                         // The marks list is copied so the new mark applies only to this subtree,
                         // and sibling inlines sharing the parent list are left unchanged.
                         currentMarks = new List<object>(marks);
-                        // Two or more delimiters give strong, and one gives em. For example, **x**
-                        // is strong and *x* is em, and a count of 3 also maps to strong.
-                        var markType = emphasis.DelimiterCount >= 2 ? "strong" : "em";
-                        currentMarks.Add(new { type = markType });
+                        switch (emphasis.DelimiterChar)
+                        {
+                            case '~' when emphasis.DelimiterCount >= 2:
+                                currentMarks.Add(new { type = "strike" });
+                                break;
+                            case '~':
+                                currentMarks.Add(new { type = "subsup", attrs = new { type = "sub" } });
+                                break;
+                            case '^':
+                                currentMarks.Add(new { type = "subsup", attrs = new { type = "sup" } });
+                                break;
+                            case '+':
+                                currentMarks.Add(new { type = "underline" });
+                                break;
+                            case '=':
+                                // Highlighted text has no colour-free ADF mark, so only the text is kept.
+                                break;
+                            default:
+                                // Two or more delimiters give strong, and one gives em. For example, **x**
+                                // is strong and *x* is em, and a count of 3 also maps to strong.
+                                var markType = emphasis.DelimiterCount >= 2 ? "strong" : "em";
+                                currentMarks.Add(new { type = markType });
+                                break;
+                        }
                         break;
 
                     case LinkInline link when !link.IsImage:

@@ -146,3 +146,16 @@ public class JiraMetadataTests(JiraServerFixture server) : IClassFixture<JiraSer
         Assert.Single((await _session.SearchUsersAsync("bob")).Value);
     }
 }
+
+public class MarkdownToAdfTests
+{
+    [Fact]
+    public void Struck_and_raised_text_get_their_own_marks_and_stars_stay_strong()
+    {
+        var text = MarkdownToAdf.Convert("~~old~~ x^2^ **new**").GetProperty("content")[0].GetProperty("content");
+
+        Assert.Equal("strike", text[0].GetProperty("marks")[0].GetProperty("type").GetString());
+        Assert.Equal("sup", text[2].GetProperty("marks")[0].GetProperty("attrs").GetProperty("type").GetString());
+        Assert.Equal("strong", text[4].GetProperty("marks")[0].GetProperty("type").GetString());
+    }
+}
