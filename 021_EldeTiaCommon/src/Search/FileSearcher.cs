@@ -27,10 +27,10 @@ public class FileSearcher
 
             var filteredListByFileNames = new List<string>();
 
-            // The regex is tested against the full path, not just the file name.
+            // The regex is tested against the file name only, not the full path.
             if (_fileSearchSettings.FileNamesRegex != null)
             {
-                filteredListByFileNames = list.Where(w => _fileSearchSettings.FileNamesRegex.CheckForRegexPatterns(w)).ToList();
+                filteredListByFileNames = list.Where(w => _fileSearchSettings.FileNamesRegex.CheckForRegexPatterns(Path.GetFileName(w))).ToList();
             }
             else
             {
