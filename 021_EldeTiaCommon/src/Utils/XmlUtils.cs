@@ -55,12 +55,12 @@ public class XmlUtils
         if (schemas != null)
         {
             xmlSchemaSettings.ValidationType = ValidationType.Schema;
-            // Warnings also reach the callback. The inline and schema-location flags let the
-            // document bring in schemas beyond the supplied set.
+            // Warnings also reach the callback. The inline and schema-location flags are cleared so
+            // the document is validated only against the supplied set.
             xmlSchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
             xmlSchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ProcessIdentityConstraints;
-            xmlSchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ProcessInlineSchema;
-            xmlSchemaSettings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+            xmlSchemaSettings.ValidationFlags &= ~XmlSchemaValidationFlags.ProcessInlineSchema;
+            xmlSchemaSettings.ValidationFlags &= ~XmlSchemaValidationFlags.ProcessSchemaLocation;
             xmlSchemaSettings.Schemas = schemas;
         }
         else
