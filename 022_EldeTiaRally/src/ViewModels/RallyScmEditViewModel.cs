@@ -91,8 +91,7 @@ namespace EldeTia.Rally.ViewModels
             RemoveProjectCommand = new Command(RemoveProject, RemoveProjectCanExecute);
 
             // Stays null when there is no current session or it is not a Rally session.
-            // FindProjectCanExecute checks for that, but LoadScmRepositoryProjects and SaveAsync
-            // use the field without checking.
+            // FindProjectCanExecute, LoadScmRepositoryProjects and SaveAsync check for that.
             _rallyTaskTrackingSession = taskTrackingSessionSessionService.TaskTrackingSessionModel?.CurrentTaskTrackingSession as RallyTaskTrackingSession;
 
             ProjectCollection = new FastObservableCollection<RallyProject>();
@@ -136,7 +135,7 @@ namespace EldeTia.Rally.ViewModels
         /// </summary>
         private void LoadScmRepositoryProjects()
         {
-            if (ScmRepositoryEntry.Reference != null)
+            if (ScmRepositoryEntry.Reference != null && _rallyTaskTrackingSession != null)
             {
                 var projects = _rallyTaskTrackingSession.GetScmProjectsForRepository(ScmRepositoryEntry.Reference);
 
@@ -280,6 +279,17 @@ namespace EldeTia.Rally.ViewModels
         {
             return await Task.Run(async () =>
                                   {
+                                      if (_rallyTaskTrackingSession == null)
+                                      {
+                                          await DispatcherHelper.CurrentDispatcher.BeginInvokeAsync(async () =>
+                                                                                                    {
+                                                                                                        await _messageService.ShowErrorAsync("No Rally session is available.", "Error")
+                                                                                                                             .ConfigureAwait(false);
+                                                                                                    })
+                                                                .ConfigureAwait(false);
+                                          return false;
+                                      }
+
                                       if (ScmRepositoryEntry.Reference == null)
                                       {
                                           // The session receives a snapshot array of the linked
