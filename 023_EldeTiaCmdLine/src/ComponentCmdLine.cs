@@ -370,7 +370,7 @@ namespace EldeTia.CmdLine
                         foreach (var columnName in columnNames)
                         {
                             // Find variables by column name and value. Variables are case sensitive.
-                            variables.Add(columnName, row.Field<string>(columnName));
+                            variables.Add(columnName, row.IsNull(columnName) ? null : Convert.ToString(row[columnName]));
                         }
 
                         var component = CreateComponent(variables, templateComponent);
