@@ -234,9 +234,8 @@ namespace EldeTia.CmdLine
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Failed to extract audit log");
+                throw;
             }
-
-            return -1;
         }
         private void ExtractCompensationRecords(int historyId, IDatabaseSession session)
         {
@@ -327,6 +326,7 @@ namespace EldeTia.CmdLine
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Failed to extract compensation files");
+                throw;
             }
         }
         /// <summary>

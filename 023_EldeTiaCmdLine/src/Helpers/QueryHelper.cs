@@ -210,7 +210,7 @@ namespace EldeTia.CmdLine.Helpers
         public static void ExtractReversalRecords(int historyId, IDatabaseSession session, string reversalTableName, string outputDirectory)
         {
             // Returns without writing anything, not even a manifest, when reversal is off or the
-            // name is invalid; errors are only logged, never thrown.
+            // name is invalid; a failure while reading or writing is logged and thrown.
             if (string.IsNullOrWhiteSpace(reversalTableName))
             {
                 Logger.LogDebug("Database reversal logging is turned off.");
@@ -330,6 +330,7 @@ namespace EldeTia.CmdLine.Helpers
             catch (Exception ex)
             {
                 Logger.LogError(ex, "Failed to extract reversal files");
+                throw;
             }
         }
     }
