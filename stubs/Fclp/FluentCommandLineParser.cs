@@ -19,13 +19,15 @@ public class FluentCommandLineParser
     }
 
     /// <summary>
-    /// Binds each set-up option to its value; a value that does not parse binds the default.
-    /// Arguments that match no option are left unbound, as Fclp leaves them.
+    /// Binds each set-up option to its value; a value that does not parse binds the default and is
+    /// reported as an error. Arguments that match no option are left unbound and reported as
+    /// additional options, as Fclp reports them.
     /// </summary>
-    public void Parse(string[] args)
+    public ICommandLineParserResult Parse(string[] args)
     {
         var parsed = Group(args ?? Array.Empty<string>());
         var comparison = IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        var errors = new List<string>();
 
         foreach (var option in _options)
         {
@@ -40,9 +42,21 @@ public class FluentCommandLineParser
             parsed.Remove(match);
             if (!option.Bind(match))
             {
+                errors.Add($"Option '{match.Key}' parse error. Provided value: '{string.Join(" ", match.Values)}'");
                 option.BindDefault();
             }
         }
+
+        return new ParserResult(errors, parsed.Select(p => new KeyValuePair<string, string>(p.Key, string.Join(" ", p.Values))).ToList());
+    }
+
+    private sealed record ParserResult(List<string> Errors, List<KeyValuePair<string, string>> Additional) : ICommandLineParserResult
+    {
+        public bool HasErrors => Errors.Count > 0;
+
+        public string ErrorText => string.Join(Environment.NewLine, Errors);
+
+        public IEnumerable<KeyValuePair<string, string>> AdditionalOptionsFound => Additional;
     }
 
     private static bool IsKey(string arg) =>

@@ -25,4 +25,12 @@ public class ArgumentsTests
         Assert.Equal(30, args.StatementTimeout);
         Assert.Null(args.AuditTable);
     }
+
+    [Fact]
+    public void A_value_that_does_not_parse_or_a_misspelt_option_is_refused()
+    {
+        Assert.Throws<ArgumentException>(() => new Arguments(new[] { "-H", "-S", "db", "-O", "/tmp/out", "-r", "12a" }));
+        Assert.Throws<ArgumentException>(() => new Arguments(new[] { "-D", "-S", "db", "-m", "/tmp/m", "--Comit", "false" }));
+        Assert.True(new Arguments(new[] { "-H", "-S", "db", "-O", "/tmp/out", "-r", "12", "-c" }).InExtractHistoryMode);
+    }
 }

@@ -77,7 +77,8 @@ namespace EldeTia.CmdLine.Utils
 
         /// <summary>
         /// Parses args into the properties through callbacks; options that are not set keep the
-        /// default given with SetDefault, or null or 0 where none is given.
+        /// default given with SetDefault, or null or 0 where none is given. A value that does not
+        /// parse or an unknown option throws ArgumentException.
         /// </summary>
         public Arguments(string[] args)
         {
@@ -150,6 +151,10 @@ namespace EldeTia.CmdLine.Utils
             parser.Setup<bool>('l', "LogOutput")
                 .Callback(v => LogOutput = v).SetDefault(true);
 
+            // Listed in the history usage; reversal scripts follow the reversal table, so the
+            // value is accepted but not read.
+            parser.Setup<bool>('c', "WithReversal");
+
             parser.Setup<bool>('x', "Reversal")
                 .Callback(v => ReversalEnabled = v).SetDefault(false);
 
@@ -187,7 +192,11 @@ namespace EldeTia.CmdLine.Utils
             parser.Setup<int>('i', "Timeout")
                 .Callback(v => StatementTimeout = v).SetDefault(-1);
 
-            parser.Parse(args);
+            var result = parser.Parse(args);
+            if (result.HasErrors)
+                throw new ArgumentException(result.ErrorText);
+            foreach (var option in result.AdditionalOptionsFound)
+                throw new ArgumentException("Unknown option: " + option.Key);
         }
     }
 }
