@@ -27,15 +27,3 @@ using System.Runtime.InteropServices;
 //
 [assembly: AssemblyVersion("1.8.0.10")]
 [assembly: AssemblyFileVersion("1.8.0.10")]
-
-#pragma warning disable 1571
-
-namespace A
-{
-    class AssemblyInfoAttribute : System.Attribute
-    {
-        public AssemblyInfoAttribute( string str )
-        {
-        }
-    }
-}
