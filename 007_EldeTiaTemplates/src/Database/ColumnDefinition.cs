@@ -94,7 +94,7 @@ namespace EldeTia.Templates.Database
             get
             {
                 // Precision and scale overrides likewise fall back to 0 without a template column.
-                return (decimal)(_column?.Precision ?? 0);
+                return _column?.Precision ?? 0;
             }
         }
 
@@ -108,7 +108,7 @@ namespace EldeTia.Templates.Database
         {
             get
             {
-                return (decimal)(_column?.Scale ?? 0);
+                return _column?.Scale ?? 0;
             }
         }
 
@@ -150,7 +150,7 @@ namespace EldeTia.Templates.Database
         {
             get
             {
-                return (decimal) _databaseColumn.Precision;
+                return _databaseColumn.Precision;
             }
         }
 
@@ -164,7 +164,7 @@ namespace EldeTia.Templates.Database
         {
             get
             {
-                return (decimal)_databaseColumn.Scale;
+                return _databaseColumn.Scale;
             }
         }
 
