@@ -184,8 +184,7 @@ namespace EldeTia.Templates.Database
                 {
                     return true;
                 }
-                var column = _column;
-                return column != null && column.PrimaryKey;
+                return _column != null && _column.PrimaryKey;
             }
         }
 

@@ -756,7 +756,7 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
         var name = header.Name ?? Path.GetFileNameWithoutExtension(file.Name);
         var reason = EldeTiaVersionRequirement.Describe(file.Name, minimum, _runningVersion);
 
-        IEldeTiaTemplate template = isDataComponent
+        return isDataComponent
             ? new DataTemplate
             {
                 ComponentId = SecurityUtils.CalculateMD5Hash(file.Name.ToUpperInvariant()),
@@ -776,8 +776,6 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
                 MinEldeTiaVersion = minimum,
                 UnsupportedReason = reason
             };
-
-        return template;
     }
 
     private void OnFileChanged(object sender, FileSystemEventArgs e)
