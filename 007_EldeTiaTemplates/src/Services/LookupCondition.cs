@@ -385,7 +385,7 @@ public static class LookupCondition
         // The result is always parenthesised, so an OR in the condition cannot bind across what
         // the caller ANDs in front of it. For example, with column Code qualified to s.[Code],
         // code = 'code' AND t.Code > 1 gives (s.[Code] = 'code' AND t.Code > 1).
-        var when_ = new StringBuilder("(");
+        var output = new StringBuilder("(");
         var index = 0;
         while (index < when.Length)
         {
@@ -404,7 +404,7 @@ public static class LookupCondition
 
                 // A name already bracketing another's scope is left to say what it says.
                 var qualified = index > 0 && when[index - 1] == '.' || At(when, after) == '.';
-                when_.Append(!qualified && names.TryGetValue(name, out var column) ? qualify(column) : when[index..end]);
+                output.Append(!qualified && names.TryGetValue(name, out var column) ? qualify(column) : when[index..end]);
                 index = end;
                 continue;
             }
@@ -416,38 +416,38 @@ public static class LookupCondition
                 var end = character == '\''
                     ? EndOfQuoted(when, index, '\'')
                     : character == '-' ? EndOfLine(when, index) : EndOfBlockComment(when, index);
-                when_.Append(when, index, end - index);
+                output.Append(when, index, end - index);
                 index = end;
                 continue;
             }
 
             if (!IsNameStart(character))
             {
-                when_.Append(character);
+                output.Append(character);
                 index++;
                 continue;
             }
 
-            var end2 = index;
-            while (end2 < when.Length && IsNamePart(when[end2]))
-                end2++;
+            var wordEnd = index;
+            while (wordEnd < when.Length && IsNamePart(when[wordEnd]))
+                wordEnd++;
 
-            var name2 = when[index..end2];
+            var word = when[index..wordEnd];
             // A `.` in front names another table's scope, and one behind one names a member
             // of it rather than a staged column; a name followed by `(` is a function.
-            var blind = index > 0 && when[index - 1] == '.';
-            var after2 = end2;
-            while (after2 < when.Length && char.IsWhiteSpace(when[after2]))
-                after2++;
+            var dotBefore = index > 0 && when[index - 1] == '.';
+            var afterWord = wordEnd;
+            while (afterWord < when.Length && char.IsWhiteSpace(when[afterWord]))
+                afterWord++;
 
-            var blindAfter = At(when, after2) == '.';
-            var func = At(when, after2) == '(';
+            var dotAfter = At(when, afterWord) == '.';
+            var isFunction = At(when, afterWord) == '(';
             // Any word that matches a column is qualified, including a keyword if some column
             // bears that name.
-            when_.Append(!blind && !blindAfter && !func && names.TryGetValue(name2, out var column2) ? qualify(column2) : name2);
-            index = end2;
+            output.Append(!dotBefore && !dotAfter && !isFunction && names.TryGetValue(word, out var wordColumn) ? qualify(wordColumn) : word);
+            index = wordEnd;
         }
 
-        return when_.Append(')').ToString();
+        return output.Append(')').ToString();
     }
 }
