@@ -66,24 +66,24 @@ namespace EldeTia.Templates.Database
             // Add a column definition for every column in the database table
             foreach (var dbCol in cols)
             {
-                Column t_col;
+                Column templateColumn;
 
                 if (Table != null)
                 {
-                    t_col = Table.GetColumn(dbCol.Name);
+                    templateColumn = Table.GetColumn(dbCol.Name);
                 }
                 else
                 {
                     // Make a dummy table column, managed columns require this in component
-                    t_col = new Column();
-                    t_col.Name = dbCol.Name;
+                    templateColumn = new Column();
+                    templateColumn.Name = dbCol.Name;
                 }
 
                 // Column is on the template - it will be handled during deployment
                 // Alternatively, the column is not templated but is not excluded by default.
-                if (!t_col.InsertExclude || !t_col.UpdateExclude)
+                if (!templateColumn.InsertExclude || !templateColumn.UpdateExclude)
                 {
-                    var col = new ColumnDefinition(t_col, dbCol);
+                    var col = new ColumnDefinition(templateColumn, dbCol);
 
                     // Keys are upper-cased invariantly, so lookups ignore case. "OrderId" and
                     // "ORDERID" share one entry.
@@ -99,7 +99,7 @@ namespace EldeTia.Templates.Database
                 }
                 else
                 {
-                    var col = new ColumnDefinition(t_col, dbCol);
+                    var col = new ColumnDefinition(templateColumn, dbCol);
 
                     var key = col.Name.ToUpperInvariant();
 
@@ -134,9 +134,9 @@ namespace EldeTia.Templates.Database
                         dbCol.Precision = col.Precision;
                         dbCol.Scale = col.Scale;
 
-                        var t_col = new ColumnDefinition(col, dbCol);
+                        var columnDefinition = new ColumnDefinition(col, dbCol);
 
-                        _columnDictionary.Add(colName.ToUpperInvariant(), t_col);
+                        _columnDictionary.Add(colName.ToUpperInvariant(), columnDefinition);
                     }
                 }
             }

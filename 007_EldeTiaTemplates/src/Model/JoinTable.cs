@@ -81,11 +81,11 @@ namespace EldeTia.Templates.Model
             // while either table is null.
             foreach (var joinColumn in JoinColumns)
             {
-                var referenceColumn = _table?.GetColumnDefinition(joinColumn.Column);
-                var column = _referenceTable?.GetColumnDefinition(joinColumn.ReferenceColumn);
+                var column = _table?.GetColumnDefinition(joinColumn.Column);
+                var referenceColumn = _referenceTable?.GetColumnDefinition(joinColumn.ReferenceColumn);
 
-                if (referenceColumn != null && column != null)
-                    columnPairs.Add(new KeyValuePair<ColumnDefinition,ColumnDefinition>(referenceColumn, column));
+                if (column != null && referenceColumn != null)
+                    columnPairs.Add(new KeyValuePair<ColumnDefinition,ColumnDefinition>(column, referenceColumn));
             }
 
             return columnPairs;

@@ -70,28 +70,28 @@ public static class LostLookupRule
         ArgumentNullException.ThrowIfNull(column);
 
         // Unlike Lookups, this walks every lookup in declared order, with or without criteria.
-        foreach (var whenNotFound in column.HasLookup ? column.Lookups : [])
+        foreach (var lookup in column.HasLookup ? column.Lookups : [])
         {
-            if (whenNotFound.WhenNotFound is not { } whenNotFound_)
+            if (lookup.WhenNotFound is not { } whenNotFound)
                 continue;
 
             // An Error stops the load only when it ignores no values and the lookup is not
             // nullable. Otherwise the same lookup can still decide through its Assign below.
-            if (whenNotFound_.Action == ValidationTypeEnum.Error
-                && whenNotFound_.IgnoreValues.Count == 0
-                && !whenNotFound.Nullable)
+            if (whenNotFound.Action == ValidationTypeEnum.Error
+                && whenNotFound.IgnoreValues.Count == 0
+                && !lookup.Nullable)
             {
                 return new LostLookupFate(LostLookupOutcome.Stops, null, null);
             }
 
             // A whitespace-only Assign names no fate. The trimmed text is kept alongside its typed
             // value, which can be null.
-            if (!string.IsNullOrWhiteSpace(whenNotFound_.Assign))
+            if (!string.IsNullOrWhiteSpace(whenNotFound.Assign))
             {
                 return new LostLookupFate(
                     LostLookupOutcome.WritesAssign,
-                    whenNotFound_.Assign.Trim(),
-                    LookupCondition.AssignedValue(whenNotFound, whenNotFound_));
+                    whenNotFound.Assign.Trim(),
+                    LookupCondition.AssignedValue(lookup, whenNotFound));
             }
         }
 

@@ -300,9 +300,9 @@ public class TemplateService : ITemplateService, ITemplateCatalog, IDisposable
             // This reports a change when the file was held before the load or is held after it. A
             // file nobody held that loads to nothing (no component tag) changes nothing. A held
             // file that now loads to nothing was removed, which is a change.
-            var withdrawn = _templates.ContainsKey(filePath);
+            var wasHeld = _templates.ContainsKey(filePath);
             LoadAndCacheTemplate(filePath);
-            changed |= withdrawn || _templates.ContainsKey(filePath);
+            changed |= wasHeld || _templates.ContainsKey(filePath);
         }
 
         return changed;
