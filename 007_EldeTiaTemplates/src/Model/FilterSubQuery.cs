@@ -18,12 +18,12 @@ public class FilterSubQuery : Filter
         get { return _deployTime; }
         set { _deployTime = value; }
     }
-    private string _columm = string.Empty;
+    private string _column = string.Empty;
     [XmlAttribute(AttributeName = "Column")]
     public string Column
     {
-        get { return _columm; }
-        set { _columm = value; }
+        get { return _column; }
+        set { _column = value; }
     }
     /// <summary>
     /// Defaults to "in". Together with DefaultValue("in"), XmlSerializer omits the attribute when

@@ -7,7 +7,7 @@ namespace EldeTia.Templates.Model
     /// </summary>
     public class FilterValue : Filter
     {
-        private string _columm = string.Empty;
+        private string _column = string.Empty;
         private string _value = string.Empty;
         private string _operator = string.Empty;
         private string _dataType = string.Empty;
@@ -34,8 +34,8 @@ namespace EldeTia.Templates.Model
         [XmlAttribute(AttributeName = "Column")]
         public string Column
         {
-            get { return _columm; }
-            set { _columm = value; }
+            get { return _column; }
+            set { _column = value; }
         }
 
         [XmlAttribute(AttributeName = "Value")]

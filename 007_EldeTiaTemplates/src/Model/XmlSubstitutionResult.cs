@@ -16,7 +16,7 @@ namespace EldeTia.Templates.Model
         /// </summary>
         private readonly Dictionary<string, Model.Lookup> _lookupDictionary = new Dictionary<string, Model.Lookup>();
         private readonly Dictionary<string, List<KeyValuePair<string, object?>>> _hashDictionaryKeys = new Dictionary<string, List<KeyValuePair<string, object?>>>();
-        private readonly Dictionary<string, List<KeyValuePair<string, object?>>> _hashDictionaryCriteras = new Dictionary<string, List<KeyValuePair<string, object?>>>();
+        private readonly Dictionary<string, List<KeyValuePair<string, object?>>> _hashDictionaryCriterias = new Dictionary<string, List<KeyValuePair<string, object?>>>();
         /// <summary>
         /// Gets if the specific hash dictionary contains the key.
         /// </summary>
@@ -108,12 +108,12 @@ namespace EldeTia.Templates.Model
         public void AddCriteria(string hashKey, string key, object? value)
         {
             List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriteras.TryGetValue(hashKey, out dic))
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
             {
                 dic.Add(new KeyValuePair<string, object?>(key, value));
                 return;
             }
-            _hashDictionaryCriteras.Add(hashKey, [new KeyValuePair<string, object?>(key, value)]);
+            _hashDictionaryCriterias.Add(hashKey, [new KeyValuePair<string, object?>(key, value)]);
         }
         /// <summary>
         /// Gets the hash "dictionary" of criteria columns.
@@ -123,7 +123,7 @@ namespace EldeTia.Templates.Model
         public List<KeyValuePair<string, object?>>? GetCriterias(string hashKey)
         {
             List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriteras.TryGetValue(hashKey, out dic))
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
             {
                 return dic;
             }
@@ -137,7 +137,7 @@ namespace EldeTia.Templates.Model
         {
             // Comes from the criteria map only. Hash keys that have key values but no criteria are
             // left out.
-            return _hashDictionaryCriteras.Keys.ToList();
+            return _hashDictionaryCriterias.Keys.ToList();
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace EldeTia.Templates.Model
         public string GetCriterasString(string hashKey)
         {
             List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriteras.TryGetValue(hashKey, out dic))
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
             {
                 // Example: criteria ("Code", "M") and ("Region", null) give "Code='M',
                 // Region=NULL". Non-null values are appended as their string form between single
