@@ -5,19 +5,19 @@ namespace EldeTia.Foundation
 {
     public class RegistryHelper
     {
-        private RegistryKey __baseRegistryKey;
-        private string __subKey;
+        private RegistryKey _baseRegistryKey;
+        private string _subKey;
 
         public RegistryHelper()
         {
-            __baseRegistryKey = Registry.CurrentUser;
-            __subKey = "SOFTWARE\\EldeTia\\";
+            _baseRegistryKey = Registry.CurrentUser;
+            _subKey = "SOFTWARE\\EldeTia\\";
         }
 
         public RegistryHelper(RegistryKey baseRegistryKey, string subkey)
         {
-            __baseRegistryKey = baseRegistryKey;
-            __subKey = subkey;
+            _baseRegistryKey = baseRegistryKey;
+            _subKey = subkey;
         }
 
 		/// <summary>
@@ -27,24 +27,24 @@ namespace EldeTia.Foundation
 		public bool Write(string KeyName, object Value)
 		{
 			// Setting
-            RegistryKey rk = __baseRegistryKey;
+            RegistryKey rk = _baseRegistryKey;
 			// I have to use CreateSubKey 
 			// (create or open it if already exits), 
 			// 'cause OpenSubKey open a subKey as read-only
-            RegistryKey sk1 = rk.CreateSubKey(__subKey);
+            RegistryKey subKey = rk.CreateSubKey(_subKey);
 			// Save the value
-            sk1.SetValue(KeyName.ToUpper(), Value);
+            subKey.SetValue(KeyName.ToUpper(), Value);
 
 			return true;
 		}
         public string Read(string KeyName)
         {
             // Opening the registry key
-            RegistryKey rk = __baseRegistryKey;
+            RegistryKey rk = _baseRegistryKey;
             // Open a subKey as read-only
-            RegistryKey sk1 = rk.OpenSubKey(__subKey);
+            RegistryKey subKey = rk.OpenSubKey(_subKey);
             // If the RegistrySubKey doesn't exist -> (null)
-            if (sk1 == null)
+            if (subKey == null)
             {
                 // A missing subkey gives null, the same as a missing value. A value stored as a
                 // non-string type throws on the cast below.
@@ -54,7 +54,7 @@ namespace EldeTia.Foundation
             {
                 // If the RegistryKey exists I get its value
                 // or null is returned.
-                return (string)sk1.GetValue(KeyName.ToUpper());
+                return (string)subKey.GetValue(KeyName.ToUpper());
             }
         }
     }
