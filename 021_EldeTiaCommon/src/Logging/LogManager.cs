@@ -20,7 +20,7 @@ namespace EldeTia.Common.Logging
         *****************/
         #region PRIVATE FIELDS
 
-        private static ILoggerProvider _loggerFactory;
+        private static ILoggerProvider _loggerProvider;
         private static LoggingLevelSwitch _loggingLevelSwitch;
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace EldeTia.Common.Logging
 
         static LogManager()
         {
-            // Runs before any public member is used, so _loggerFactory and _loggingLevelSwitch are
+            // Runs before any public member is used, so _loggerProvider and _loggingLevelSwitch are
             // set by the time callers create loggers.
             InitializeLoggingProvider();
         }
@@ -67,7 +67,7 @@ namespace EldeTia.Common.Logging
         {
             // Replaces the factory that every later GetLogger and GetCurrentClassLogger call uses.
             // Loggers created before the call keep the old factory.
-            _loggerFactory = loggerProvider;
+            _loggerProvider = loggerProvider;
         }
         
         /// <summary>
@@ -81,7 +81,7 @@ namespace EldeTia.Common.Logging
             if (!LoggerProvider.IsValueCreated)
             {
                 var provider = LoggerProvider.Value;
-                // This logs through _loggerFactory, which BuildLoggerProvider assigned through
+                // This logs through _loggerProvider, which BuildLoggerProvider assigned through
                 // AddProvider while the Lazy value was being created.
                 LogManager.GetCurrentClassLogger().LogDebug($"Initialized Provider '{provider.GetType().FullName}'");
             }
@@ -149,9 +149,9 @@ namespace EldeTia.Common.Logging
 
 
         /****************
-        * PRIVATE METHDS
+        * PRIVATE METHODS
         ****************/
-        #region PRIVATE METHDS
+        #region PRIVATE METHODS
 
         private static ILoggerProvider BuildLoggerProvider()
         {
@@ -234,12 +234,12 @@ namespace EldeTia.Common.Logging
         {
             var type = GetCallingType();
             // The logger category is the full name of the calling type.
-            return _loggerFactory.CreateLogger(type.FullName);
+            return _loggerProvider.CreateLogger(type.FullName);
         }
 
         public static ILogger GetLogger(Type type)
         {
-            return _loggerFactory.CreateLogger(type.FullName);
+            return _loggerProvider.CreateLogger(type.FullName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -251,7 +251,7 @@ namespace EldeTia.Common.Logging
             return new System.Diagnostics.StackFrame(2).GetMethod().DeclaringType;
         }
 
-        #endregion PRIVATE METHDS
+        #endregion PRIVATE METHODS
 
     }
 }
