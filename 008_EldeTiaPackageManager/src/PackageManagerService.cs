@@ -262,7 +262,7 @@ public class PackageManagerService
     }
 
     private async Task<HashSet<PackageIdentity>> InstallPackageAndDependenciesAsync(PackageIdentity identity,
-        SourceRepository sourceRepository, bool includePrelease)
+        SourceRepository sourceRepository, bool includePrerelease)
     {
         var installed = new HashSet<PackageIdentity>();
 
@@ -288,7 +288,7 @@ public class PackageManagerService
             // example, a range of >= 1.2.0 with 1.2.0, 1.2.5 and 1.3.0 on the feed picks 1.2.5.
             var resolutionOptions = new ResolutionContext(
                 dependencyBehavior: DependencyBehavior.HighestPatch,
-                includePrelease: includePrelease,
+                includePrelease: includePrerelease,
                 includeUnlisted: false,
                 versionConstraints: VersionConstraints.ExactMajor | VersionConstraints.ExactMinor);
 

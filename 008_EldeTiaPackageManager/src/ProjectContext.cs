@@ -10,7 +10,7 @@ using ExecutionContext = NuGet.ProjectManagement.ExecutionContext;
 namespace EldeTia.PackageManager;
 
 /// <summary>
-/// Represents the exection context for an NuGet operation.
+/// Represents the execution context for a NuGet operation.
 /// </summary>
 public class ProjectContext : INuGetProjectContext
 {

@@ -7,7 +7,7 @@ using ExecutionContext = NuGet.ProjectManagement.ExecutionContext;
 namespace EldeTia.PackageManager;
 
 /// <summary>
-/// Represents the exection context for an NuGet operation.
+/// Represents the execution context for a NuGet operation.
 /// </summary>
 internal sealed class SimpleProjectContext : INuGetProjectContext
 {
