@@ -632,8 +632,7 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
     public IReadOnlyList<BranchAssociation> GetAllBranchAssociations()
     {
         var col = Database.GetCollection<BranchAssociation>("branch_associations");
-        var associations = col.FindAll().ToList();
-        return associations;
+        return col.FindAll().ToList();
     }
 
     /// <summary>

@@ -138,8 +138,7 @@ public static class ChangesetPull
         refusals.AddRange(MissingRelatives(template, VendorOf(branchDocument, databaseDocument), revised, ticked));
         // The message list is returned either way and is empty on success. The document is null
         // whenever there is any message.
-        var failure = refusals.Count > 0 ? (null, refusals) : (revised, refusals);
-        return failure;
+        return refusals.Count > 0 ? (null, refusals) : (revised, refusals);
     }
 
     /// <summary>
