@@ -580,7 +580,7 @@ namespace EldeTia.Database.Services
                         }
 
                         // Add all the script items for the package manifest
-                        var component = new DatabaseScriptItem
+                        var item = new DatabaseScriptItem
                         {
                             Component = new SqlComponent(metadata.Category, metadata.Name, false)
                             {
@@ -594,15 +594,15 @@ namespace EldeTia.Database.Services
                         };
                         if ("start".Equals(metadata.RollbackShift, StringComparison.OrdinalIgnoreCase))
                         {
-                            pre.Enqueue(component);
+                            pre.Enqueue(item);
                         }
                         else if ("end".Equals(metadata.RollbackShift, StringComparison.OrdinalIgnoreCase))
                         {
-                            post.Enqueue(component);
+                            post.Enqueue(item);
                         }
                         else
                         {
-                            result.Add(component);
+                            result.Add(item);
                         }
 
                         try
@@ -645,13 +645,13 @@ namespace EldeTia.Database.Services
                                 var scriptFileName = DataDocumentArtifact.IsDataDocument(scriptInfo.Name)
                                     ? Path.ChangeExtension(scriptInfo.Name, ".sql")
                                     : scriptInfo.Name;
-                                var template = new SqlComponent(metadata.Category, metadata.Name, false)
+                                var component = new SqlComponent(metadata.Category, metadata.Name, false)
                                 {
                                     FileName = scriptFileName,
                                     TemplateName = metadata.Template,
                                     Variables = metadata.Variables
                                 };
-                                var scriptFile = ContainedPath.Combine(workingDirectory, template.RelativeFileName, "the category and file of script '" + scriptItem.FilePath + "'");
+                                var scriptFile = ContainedPath.Combine(workingDirectory, component.RelativeFileName, "the category and file of script '" + scriptItem.FilePath + "'");
                                 var scriptDirectory = scriptFile;
                                 var writeFile = new FileInfo(scriptDirectory);
 
@@ -666,7 +666,7 @@ namespace EldeTia.Database.Services
                                 }
 
                                 bool notFound;
-                                DatabaseScriptItem scriptItem1;
+                                DatabaseScriptItem item;
                                 using (var sessionWriter = new SqlWriter(metadata.Variables))
                                 {
                                     using (var conn = databaseSession.GetConnection())
@@ -679,7 +679,7 @@ namespace EldeTia.Database.Services
                                         // With a staged changeset the inverted rows already make
                                         // up the reversal, so the reversal flag is passed as false
                                         // for it.
-                                        databaseScript.GenerateScript(sessionWriter, template, conn, generatesReversal && stagedDoc == null, false, isReversal, cancellationToken);
+                                        databaseScript.GenerateScript(sessionWriter, component, conn, generatesReversal && stagedDoc == null, false, isReversal, cancellationToken);
                                     }
 
                                     notFound = sessionWriter.ComponentNotFound;
@@ -691,9 +691,9 @@ namespace EldeTia.Database.Services
                                 // The manifest path always uses "/" whatever the platform.
                                 // Path.Combine with a single argument returns it unchanged.
                                 var relativeScript = Path.Combine(metadata.Category + "/" + scriptFileName);
-                                scriptItem1 = new DatabaseScriptItem
+                                item = new DatabaseScriptItem
                                 {
-                                    Component = template,
+                                    Component = component,
                                     ScriptMetadata = metadata,
                                     FilePath = scriptDirectory,
                                     RelativePath = relativeScript,
@@ -703,15 +703,15 @@ namespace EldeTia.Database.Services
                                 };
                                 if ("start".Equals(metadata.RollbackShift, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    pre.Enqueue(scriptItem1);
+                                    pre.Enqueue(item);
                                 }
                                 else if ("end".Equals(metadata.RollbackShift, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    post.Enqueue(scriptItem1);
+                                    post.Enqueue(item);
                                 }
                                 else
                                 {
-                                    result.Add(scriptItem1);
+                                    result.Add(item);
                                 }
                                 // The item is already queued with this FilePath.
                                 // CreateNotFoundReversalScripts deletes the file just written and
@@ -724,7 +724,7 @@ namespace EldeTia.Database.Services
                                         logger.LogInformation($"Component {metadata.Category} : {scriptInfo.Name} does not exist in the database - a delete script will be created for the {scriptType.ToLowerInvariant()}.");
                                     }
 
-                                    CreateNotFoundReversalScripts(scriptItem1, databaseSession, logger, cancellationToken);
+                                    CreateNotFoundReversalScripts(item, databaseSession, logger, cancellationToken);
                                 }
 
                                 try
