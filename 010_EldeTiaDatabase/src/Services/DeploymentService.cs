@@ -652,8 +652,7 @@ namespace EldeTia.Database.Services
                                     Variables = metadata.Variables
                                 };
                                 var scriptFile = ContainedPath.Combine(workingDirectory, component.RelativeFileName, "the category and file of script '" + scriptItem.FilePath + "'");
-                                var scriptDirectory = scriptFile;
-                                var writeFile = new FileInfo(scriptDirectory);
+                                var writeFile = new FileInfo(scriptFile);
 
                                 if (writeFile.Directory != null && !writeFile.Directory.Exists)
                                 {
@@ -684,7 +683,7 @@ namespace EldeTia.Database.Services
 
                                     notFound = sessionWriter.ComponentNotFound;
                                     // Write the last buffer
-                                    sessionWriter.WriteToFile(scriptDirectory);
+                                    sessionWriter.WriteToFile(scriptFile);
                                 }
                                 sequence++;
 
@@ -695,7 +694,7 @@ namespace EldeTia.Database.Services
                                 {
                                     Component = component,
                                     ScriptMetadata = metadata,
-                                    FilePath = scriptDirectory,
+                                    FilePath = scriptFile,
                                     RelativePath = relativeScript,
                                     Sequence = sequence,
                                     NotFound = notFound,
