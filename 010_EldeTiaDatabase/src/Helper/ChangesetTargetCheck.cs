@@ -379,13 +379,13 @@ public static class ChangesetTargetCheck
                     {
                         if (!seen.Add(byTheCascade)) continue;
 
-                        var key2 = ChangesetRowIdentity.Of(byTheCascade, identity);
+                        var childKey = ChangesetRowIdentity.Of(byTheCascade, identity);
 
                         // One the changeset deletes as well is already said.
-                        if (deleted.Contains(key2)) continue;
+                        if (deleted.Contains(childKey)) continue;
 
                         yield return new ChangesetRowState(
-                            childTable.Id, Label(rows), key2,
+                            childTable.Id, Label(rows), childKey,
                             DataDocumentChangeKind.Delete, ChangesetRowVerdict.Conflict,
                             null, byTheCascade, null, true);
                     }

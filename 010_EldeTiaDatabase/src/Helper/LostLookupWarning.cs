@@ -64,11 +64,11 @@ public static class LostLookupWarning
             found.Values.Add( Convert.ToString( reader.GetValue( 1 ), CultureInfo.InvariantCulture ) ?? string.Empty );
         }
 
-        var found2 = new List<LostLookupValue>();
+        var lostValues = new List<LostLookupValue>();
 
         // Indices outside the column list are dropped without error. No component with an index at
         // or past columns.Count is ever reported.
-        found2.AddRange( collected
+        lostValues.AddRange( collected
             .Where( v => v.Key >= 0 && v.Key < columns.Count )
             .Select( v =>
             {
@@ -79,7 +79,7 @@ public static class LostLookupWarning
                 return new LostLookupValue( table.Name, column.Name, [.. LostLookupRule.Lookups( column ).Select( LookupTable ).Distinct( StringComparer.OrdinalIgnoreCase )], v.Value.Rows, v.Value.Values, v.Value.Distinct, LostLookupRule.Fate( column ) );
             }) );
 
-        return [.. found2];
+        return [.. lostValues];
     }
 
     /// <summary>

@@ -270,7 +270,7 @@ public sealed class ChangeCheckEngine
             outcomes.AddRange(single);
             // A run counts only from the first component: any single result that differs sets -1,
             // which stays negative, so a later run of like failures never sets the flag.
-            consecutive = consecutive >= 0 && single is [{ Result.Reason: var single1 }] && single1 == reason
+            consecutive = consecutive >= 0 && single is [{ Result.Reason: var singleReason }] && singleReason == reason
                ? consecutive + 1
                : -1;
          }
