@@ -60,13 +60,11 @@ public class DapperDeploymentHistoryQueryService : IDeploymentHistoryQueryServic
 
         // The probes run one after the other on the same connection and ignore the cancellation
         // token.
-        var capabilities = new DeploymentHistorySchemaCapabilities
+        return new DeploymentHistorySchemaCapabilities
         {
             HasStatusColumn = await ProbeColumnAsync(connection, table, "STATUS"),
             HasStartEndTimeColumns = await ProbeColumnAsync(connection, table, "START_TIME")
         };
-
-        return capabilities;
     }
 
     /// <inheritdoc />

@@ -136,7 +136,7 @@ public static class ChangesetTargetCheck
 
         // The report and both files are built from the same list of states, so their counts and
         // rows agree.
-        ChangesetTargetState result = new()
+        return new ChangesetTargetState
         {
             Rows = states,
             WorkItem = changeset.Changeset?.WorkItem,
@@ -144,8 +144,6 @@ public static class ChangesetTargetCheck
             ChangesetSide = Side(changeset, states, wanted: true),
             TargetSide = Side(changeset, states, wanted: false),
         };
-
-        return result;
     }
 
     /// <summary>

@@ -148,10 +148,8 @@ namespace EldeTia.Database.Services
                     {
                         // Version 1 binds straight to the model, with property names matched
                         // ignoring case.
-                        DataDocument old = JsonSerializer.Deserialize<DataDocument>(json, ReadOptions)
+                        return JsonSerializer.Deserialize<DataDocument>(json, ReadOptions)
                             ?? throw new InvalidDataException("The data document is empty");
-
-                        return old;
                     }
 
                 case 2:
