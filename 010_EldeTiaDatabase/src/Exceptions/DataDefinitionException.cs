@@ -95,7 +95,7 @@ public sealed class DataDefinitionException : IOException
         new(DataDefinitionFailure.Collision, definitionId, definitionPath,
             $"Shared definition '{definitionPath}' already holds a different definition with the id '{definitionId}' " +
             $"(hash {heldHash}, where {writtenHash} was being written). Nothing was overwritten. Two definitions sharing the " +
-            $"first {12} characters of their hash is vanishingly rare; please report it.");
+            $"first {EldeTia.Database.Helper.DefinitionLocation.HashPrefixLength} characters of their hash is vanishingly rare; please report it.");
 
     public static DataDefinitionException Unreadable(string definitionId, string definitionPath, string reason, Exception innerException = null) =>
         new(DataDefinitionFailure.Unreadable, definitionId, definitionPath,

@@ -36,7 +36,7 @@ public sealed class ChangeCheckEngine
    private readonly SemaphoreSlim _statements;
 
    /// <summary>How many components one script run asks about; every run is one statement.</summary>
-   public int BatchSize => 25;
+   public int BatchSize => DataDocumentChecksums.BatchSize;
 
    /// <summary>
    /// The most concurrent checksum statements the engine runs against the database.
