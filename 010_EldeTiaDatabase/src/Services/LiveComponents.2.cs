@@ -154,7 +154,7 @@ public static class LiveComponents
                 }
 
                 var category = template.Category ?? string.Empty;
-                var templateName = template.Name ?? string.Empty;
+                var componentName = template.Name ?? string.Empty;
 
                 // Each column name found in the category or name is replaced by the row's value,
                 // in column order. For example, with column "Schema" holding "sales", the category
@@ -163,10 +163,10 @@ public static class LiveComponents
                 foreach (var kvp in variables)
                 {
                     if (category.Contains(kvp.Key)) category = category.Replace(kvp.Key, kvp.Value);
-                    if (templateName.Contains(kvp.Key)) templateName = templateName.Replace(kvp.Key, kvp.Value);
+                    if (componentName.Contains(kvp.Key)) componentName = componentName.Replace(kvp.Key, kvp.Value);
                 }
 
-                components.Add(new SqlComponent(category, templateName, template.IsPersonal)
+                components.Add(new SqlComponent(category, componentName, template.IsPersonal)
                 {
                     Variables = variables,
                     VariablesSourceConnection = session.ConnectionSummary,
