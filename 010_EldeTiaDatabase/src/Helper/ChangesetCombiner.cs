@@ -129,7 +129,7 @@ public static class ChangesetCombiner
             // Without a matching template instruction no column is treated as
             // environment-specific, so every column counts when two values are compared.
             var environment = instruction is null
-                ? new HashSet<string>() as IReadOnlySet<string>
+                ? new HashSet<string>()
                 : ChangesetRowIdentity.EnvironmentColumns(template, instruction, lastTable);
 
             // Ordinal keys mean two identities differing only in case are separate rows. The order
