@@ -16,7 +16,7 @@ public sealed class ReferenceCollector
     /// <summary>
     /// Keyed by exact SQL text, so queries differing only in case or spacing run separately.
     /// </summary>
-    private readonly Dictionary<string, List<(string Num, string Desc)>> _answered = new(
+    private readonly Dictionary<string, List<(string Category, string Name)>> _answered = new(
         StringComparer.Ordinal
     );
 
@@ -52,10 +52,10 @@ public sealed class ReferenceCollector
 
     public void Collect(string sql)
     {
-        if (_answered.TryGetValue(sql, out List<(string Num, string Desc)> cached))
+        if (_answered.TryGetValue(sql, out List<(string Category, string Name)> cached))
         {
-            foreach ((string num, string desc) in cached)
-                Add(new SqlComponent(num, desc, false));
+            foreach ((string category, string name) in cached)
+                Add(new SqlComponent(category, name, false));
             return;
         }
 
@@ -65,10 +65,10 @@ public sealed class ReferenceCollector
         {
             // Columns 0 and 1 must be non-null strings; a DBNull value throws
             // InvalidCastException.
-            string num = (string)r[0];
-            string desc = (string)r[1];
-            rows.Add((num, desc));
-            Add(new SqlComponent(num, desc, false));
+            string category = (string)r[0];
+            string name = (string)r[1];
+            rows.Add((category, name));
+            Add(new SqlComponent(category, name, false));
         }
         // Cached only once every row converts; a thrown cast leaves no entry for this SQL.
         _answered[sql] = rows;
