@@ -408,13 +408,13 @@ public class TableSchemaCacheService : ITableSchemaCacheService
         var count = Count;
         // The keys are captured before Clear so their files can still be found and deleted
         // afterwards.
-        var tableNames = _cache.Keys.ToList();
+        var cacheKeys = _cache.Keys.ToList();
         _cache.Clear();
 
         // Also delete cache files for all tables
         if (IsInitialized)
         {
-            foreach (var cacheKey in tableNames)
+            foreach (var cacheKey in cacheKeys)
             {
                 try
                 {
