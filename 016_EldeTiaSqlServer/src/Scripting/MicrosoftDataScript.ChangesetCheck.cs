@@ -96,8 +96,8 @@ public partial class MicrosoftDataScript : IScript
         var byAlternateKey = ChangesetRowIdentity.IdentifiesByAlternateKey(_component, tableDef.RequireTable,
             [.. tableDef.GetPrimaryKeyDefinitions().Select(k => k.Name)]);
 
-        var context = new BagOfVariables { target = target, tableDef = tableDef, hasCompared = hasCompared, compared = compared,
-            byAlternateKey = byAlternateKey, alternateKeys = alternateKeys, writer = writer, check = check };
+        var context = new ChangesetContext { Target = target, TableDef = tableDef, HasCompared = hasCompared, Compared = compared,
+            ByAlternateKey = byAlternateKey, AlternateKeys = alternateKeys, Writer = writer, Check = check };
 
         writer.WriteLine($"-- Changeset Check : {tableDef.Name}");
         writer.WriteLine($"DECLARE {check} TABLE([ID] INT IDENTITY(1, 1), [CHANGE] VARCHAR(20), [STATUS] VARCHAR(20), [KEY] NVARCHAR(MAX));");
@@ -113,11 +113,11 @@ public partial class MicrosoftDataScript : IScript
         {
             // In each CASE the first WHEN that holds sets the status, so the order of these
             // branches decides the outcome and must not be shuffled.
-            cp("Insert", ChangesetAfterAlias, new[]
+            WriteChangeset("Insert", ChangesetAfterAlias, new[]
             {
-                $"WHEN {co(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
-                $"WHEN NOT {cn(ChangesetAfterAlias, null, ref context)} THEN 'Apply'",
-                $"WHEN {cn(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
+                $"WHEN {SameKeysCountGreaterThanOne(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {ExistsInTarget(ChangesetAfterAlias, null, ref context)} THEN 'Apply'",
+                $"WHEN {ExistsInTarget(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} [{ChangesetAfterAlias}]",
                 $"WHERE {ChangesetRows(ChangesetAfterAlias, "AFTER")} {beforeUnmodified}", ref context);
@@ -127,12 +127,12 @@ public partial class MicrosoftDataScript : IScript
         {
             // Applied is tested before Apply, so an update whose after-values already match the
             // target is counted as applied rather than run again.
-            cp("Update", ChangesetAfterAlias, new[]
+            WriteChangeset("Update", ChangesetAfterAlias, new[]
             {
-                $"WHEN {co(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
-                $"WHEN NOT {cn(ChangesetAfterAlias, null, ref context)} THEN 'Conflict'",
-                $"WHEN {cn(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
-                $"WHEN {cn(ChangesetAfterAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
+                $"WHEN {SameKeysCountGreaterThanOne(ChangesetAfterAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {ExistsInTarget(ChangesetAfterAlias, null, ref context)} THEN 'Conflict'",
+                $"WHEN {ExistsInTarget(ChangesetAfterAlias, ChangesetAfterAlias, ref context)} THEN 'Applied'",
+                $"WHEN {ExistsInTarget(ChangesetAfterAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} [{ChangesetAfterAlias}]" +
                 $" INNER JOIN {tempTableName} [{ChangesetBeforeAlias}] ON {ChangesetSameChange(ChangesetBeforeAlias, ChangesetAfterAlias)}" +
@@ -142,11 +142,11 @@ public partial class MicrosoftDataScript : IScript
 
         if (counts.Deletes > 0)
         {
-            cp("Delete", ChangesetBeforeAlias, new[]
+            WriteChangeset("Delete", ChangesetBeforeAlias, new[]
             {
-                $"WHEN {co(ChangesetBeforeAlias, ref context)} THEN 'Conflict'",
-                $"WHEN NOT {cn(ChangesetBeforeAlias, null, ref context)} THEN 'Applied'",
-                $"WHEN {cn(ChangesetBeforeAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
+                $"WHEN {SameKeysCountGreaterThanOne(ChangesetBeforeAlias, ref context)} THEN 'Conflict'",
+                $"WHEN NOT {ExistsInTarget(ChangesetBeforeAlias, null, ref context)} THEN 'Applied'",
+                $"WHEN {ExistsInTarget(ChangesetBeforeAlias, ChangesetBeforeAlias, ref context)} THEN 'Apply'",
                 "ELSE 'Conflict'"
             }, $"FROM {tempTableName} {ChangesetDeletes(tableDef)}",
                 string.Empty, ref context);

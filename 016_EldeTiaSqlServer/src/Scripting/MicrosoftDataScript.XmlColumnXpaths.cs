@@ -458,21 +458,21 @@ public partial class MicrosoftDataScript : IScript
         return commandText.ToString();
     }
 
-    private string cn(string keyRow, string? valuesRow, ref BagOfVariables context)
+    private string ExistsInTarget(string keyRow, string? valuesRow, ref ChangesetContext context)
     {
         var sb = new StringBuilder();
         sb.Append("EXISTS (SELECT 1 FROM ");
-        sb.Append(context.target);
+        sb.Append(context.Target);
         sb.Append(" [TGT] WHERE ");
-        sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.tableDef, keyRow, "TGT"));
+        sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.TableDef, keyRow, "TGT"));
 
         // Without compared values this only tests that the key exists. With them, the target row
         // must also hold the same values, which separates "present" from "present and unchanged".
         // The inner EXISTS refers to the outer [TGT].
-        if (valuesRow != null && context.hasCompared)
+        if (valuesRow != null && context.HasCompared)
         {
             sb.Append(" AND EXISTS(");
-            sb.Append(SameValues(valuesRow, "TGT", context.compared));
+            sb.Append(SameValues(valuesRow, "TGT", context.Compared));
             sb.Append(')');
         }
 
@@ -481,23 +481,23 @@ public partial class MicrosoftDataScript : IScript
         return sb.ToString();
     }
 
-    private string co(string keyRow, ref BagOfVariables context)
+    private string SameKeysCountGreaterThanOne(string keyRow, ref ChangesetContext context)
     {
         var sb = new StringBuilder();
 
         sb.Append("(SELECT COUNT(1) FROM ");
-        sb.Append(context.target);
+        sb.Append(context.Target);
         sb.Append(" [TGT] WHERE ");
         // Alternate keys are used only when both flags are set. Otherwise the key is matched
         // through the merge join. A count above 1 means the key is duplicated in the target.
-        if (context.byAlternateKey && context.tableDef.RequireTable.PrimaryKeyMerge)
+        if (context.ByAlternateKey && context.TableDef.RequireTable.PrimaryKeyMerge)
         {
-            sb.Append(string.Join(" AND ", context.alternateKeys.Select(k => 
+            sb.Append(string.Join(" AND ", context.AlternateKeys.Select(k => 
                 $"[{keyRow}].[{k.Name}] = [TGT].[{k.Name}]")));
         }
         else
         {
-            sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.tableDef, keyRow, "TGT"));
+            sb.Append(MicrosoftGeneralScript.GetMergeOnJoin(context.TableDef, keyRow, "TGT"));
         }
         sb.Append(") > 1");
 
@@ -509,24 +509,24 @@ public partial class MicrosoftDataScript : IScript
     /// [keyRow].[DS_CHANGESET_CHANGE]. Each case is a complete WHEN line. With no ELSE, STATUS is
     /// NULL when no case matches. An empty where omits the filter.
     /// </summary>
-    private void cp(string change, string keyRow, string[] cases, string from, string where, ref BagOfVariables context)
+    private void WriteChangeset(string change, string keyRow, string[] cases, string from, string where, ref ChangesetContext context)
     {
-        context.writer.WriteLine("INSERT INTO " + context.check + " ([CHANGE], [STATUS], [KEY])");
-        context.writer.WriteLine("SELECT '" + change + "', CASE");
-        context.writer.Indentation(true);
+        context.Writer.WriteLine("INSERT INTO " + context.Check + " ([CHANGE], [STATUS], [KEY])");
+        context.Writer.WriteLine("SELECT '" + change + "', CASE");
+        context.Writer.Indentation(true);
         foreach (string c in cases)
         {
-            context.writer.WriteLine(c);
+            context.Writer.WriteLine(c);
         }
-        context.writer.WriteLine(@"END, " + ChangesetKeyText(context.tableDef, keyRow, true));
-        context.writer.Indentation(false);
-        context.writer.WriteLine(from);
+        context.Writer.WriteLine(@"END, " + ChangesetKeyText(context.TableDef, keyRow, true));
+        context.Writer.Indentation(false);
+        context.Writer.WriteLine(from);
         if (where.Length > 0)
         {
-            context.writer.WriteLine(where);
+            context.Writer.WriteLine(where);
         }
-        context.writer.WriteLine($"ORDER BY [{keyRow}].[DS_CHANGESET_CHANGE];");
-        context.writer.WriteLine();
+        context.Writer.WriteLine($"ORDER BY [{keyRow}].[DS_CHANGESET_CHANGE];");
+        context.Writer.WriteLine();
     }
     #endregion
 }

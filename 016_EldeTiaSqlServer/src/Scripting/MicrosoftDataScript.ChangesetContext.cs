@@ -15,17 +15,17 @@ public partial class MicrosoftDataScript : IScript
     }
 
     /// <summary>
-    /// What the changeset check methods (cn, co, cp) share, passed by ref.
+    /// What the changeset check methods (ExistsInTarget, SameKeysCountGreaterThanOne, WriteChangeset) share, passed by ref.
     /// </summary>
-    private struct BagOfVariables
+    private struct ChangesetContext
     {
-        public string target;
-        public TableDefinition tableDef;
-        public bool hasCompared;
-        public ColumnDefinition[] compared;
-        public bool byAlternateKey;
-        public ColumnDefinition[] alternateKeys;
-        public ISqlWriter writer;
-        public string check;
+        public string Target;
+        public TableDefinition TableDef;
+        public bool HasCompared;
+        public ColumnDefinition[] Compared;
+        public bool ByAlternateKey;
+        public ColumnDefinition[] AlternateKeys;
+        public ISqlWriter Writer;
+        public string Check;
     }
 }
