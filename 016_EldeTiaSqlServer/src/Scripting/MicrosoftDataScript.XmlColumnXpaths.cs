@@ -30,22 +30,22 @@ public partial class MicrosoftDataScript : IScript
     #region Private Methods
 
     private void ProcessXmlColumnXpath(IRowDataSource rowSource, IDbConnection conn, string schema,
-        Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+        Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, XDocument xmldoc, XmlColumnXpath xpath)
     {
         // Nested xpaths run before this level's lookups, so inner documents are rewritten before
         // outer values are replaced with hashes.
         if (xpath.Xpaths.Count > 0)
         {
-            foreach (XmlColumnXpath xf in xpath.Xpaths)
+            foreach (XmlColumnXpath child in xpath.Xpaths)
             {
-                var obj = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
+                var selected = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
                 if ("Attribute".Equals(xpath.Type))
                 {
-                    foreach (var obj2 in obj.Cast<XAttribute>())
+                    foreach (var attribute in selected.Cast<XAttribute>())
                     {
-                        if (obj2 == null)
+                        if (attribute == null)
                         {
-                            Log.LogWarning("Xpath Attribute Select {Select} selected null attribute at: {Value}", xpath.Select, obj.ToString());
+                            Log.LogWarning("Xpath Attribute Select {Select} selected null attribute at: {Value}", xpath.Select, selected.ToString());
                             continue;
                         }
 
@@ -54,8 +54,8 @@ public partial class MicrosoftDataScript : IScript
                             // The attribute holds escaped XML. Nested xpaths are applied to the
                             // parsed copy and written back unindented. XDocument.ToString omits
                             // the declaration, so any configured one is put back in front.
-                            XDocument xdoc = XDocument.Parse(obj2.Value);
-                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            XDocument xdoc = XDocument.Parse(attribute.Value);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xdoc, child);
                             var stringBuilder = new StringBuilder();
                             if (!string.IsNullOrEmpty(xpath.Declaration))
                             {
@@ -63,11 +63,11 @@ public partial class MicrosoftDataScript : IScript
                             }
 
                             stringBuilder.Append(xdoc.ToString(SaveOptions.DisableFormatting));
-                            obj2.Value = stringBuilder.ToString();
+                            attribute.Value = stringBuilder.ToString();
                         }
                         catch (System.Xml.XmlException exception)
                         {
-                            Log.LogWarning(exception, "Nested Xpath Attribute Select {Select} contains invalid Xml: {Value}", xpath.Select, obj2.Value);
+                            Log.LogWarning(exception, "Nested Xpath Attribute Select {Select} contains invalid Xml: {Value}", xpath.Select, attribute.Value);
                         }
                     }
                 }
@@ -76,7 +76,7 @@ public partial class MicrosoftDataScript : IScript
                     if (!"Element".Equals(xpath.Type)) continue;
                     // The result is materialised because it is enumerated twice, once for text
                     // under selected elements and once for text nodes selected directly.
-                    var enumerable = obj as IList<object> ?? obj.Cast<object>().ToList();
+                    var enumerable = selected as IList<object> ?? selected.Cast<object>().ToList();
                     foreach (XText xtext in from element in enumerable.OfType<XElement>()
                                             from node in element.Nodes().OfType<XText>()
                                             select node)
@@ -85,12 +85,12 @@ public partial class MicrosoftDataScript : IScript
                         try
                         {
                             XDocument xdoc = XDocument.Parse(sValue);
-                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xdoc, child);
                             xtext.Value = xdoc.ToString(SaveOptions.DisableFormatting);
                         }
-                        catch (System.Xml.XmlException exception2)
+                        catch (System.Xml.XmlException exception)
                         {
-                            Log.LogWarning(exception2, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
+                            Log.LogWarning(exception, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
                         }
                     }
 
@@ -100,12 +100,12 @@ public partial class MicrosoftDataScript : IScript
                         try
                         {
                             XDocument xdoc = XDocument.Parse(sValue);
-                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xdoc, xf);
+                            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xdoc, child);
                             textNode.Value = xdoc.ToString(SaveOptions.DisableFormatting);
                         }
-                        catch (System.Xml.XmlException exception3)
+                        catch (System.Xml.XmlException exception)
                         {
-                            Log.LogWarning(exception3, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
+                            Log.LogWarning(exception, "Nested Element Xpath Select {Select} contains invalid Xml: {Value}", xpath.Select, sValue);
                         }
                     }
                 }
@@ -115,10 +115,10 @@ public partial class MicrosoftDataScript : IScript
         if (xpath.Lookups.Count <= 0) return;
         // One substitution result is kept per Select string. It is shared by all lookups on that
         // Select and by nested documents that use the same Select.
-        if (!xmlSubsitutionions.TryGetValue(xpath.Select, out XmlSubstitutionResult xmlSubstitutionResult))
+        if (!xmlSubstitutions.TryGetValue(xpath.Select, out XmlSubstitutionResult xmlSubstitutionResult))
         {
             xmlSubstitutionResult = new XmlSubstitutionResult();
-            xmlSubsitutionions.Add(xpath.Select, xmlSubstitutionResult);
+            xmlSubstitutions.Add(xpath.Select, xmlSubstitutionResult);
         }
 
         foreach (Lookup lookup in xpath.Lookups)
@@ -126,102 +126,102 @@ public partial class MicrosoftDataScript : IScript
             // The lookup query runs before the Select is evaluated again. Values replaced by a
             // previous lookup are hashes by then, and the query skips them.
             DataTable lookupDataSource = XpathLookupResults(rowSource, conn, xpath.Select, xpath.Type, schema, lookup, xmldoc, xmlSubstitutionResult);
-            var obj3 = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
+            var selected = (IEnumerable)xmldoc.XPathEvaluate(xpath.Select);
             if ("Attribute".Equals(xpath.Type))
             {
-                foreach (var obj4 in obj3.Cast<XAttribute>())
+                foreach (var attribute in selected.Cast<XAttribute>())
                 {
                     // Matching uses ordinal equality on the Convert.ToString text of the column.
                     // An int 1 becomes "1", so an XML value "1.0" finds no row.
-                    DataRow? dataRow = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == obj4.Value).FirstOrDefault();
+                    DataRow? dataRow = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == attribute.Value).FirstOrDefault();
                     if (dataRow == null) continue;
-                    var stringBuilder2 = new StringBuilder();
+                    var criteriaValues = new StringBuilder();
                     foreach (Criteria criteria in lookup.Criterias)
                     {
-                        object? obj5 = dataRow[criteria.Column];
-                        if (obj5 == null)
+                        object? criteriaValue = dataRow[criteria.Column];
+                        if (criteriaValue == null)
                         {
-                            obj5 = string.Empty;
+                            criteriaValue = string.Empty;
                         }
 
-                        stringBuilder2.Append(obj5);
+                        criteriaValues.Append(criteriaValue);
                     }
 
-                    string text = Convert.ToString(dataRow["HASHBYTES"]) ?? string.Empty;
+                    string hash = Convert.ToString(dataRow["HASHBYTES"]) ?? string.Empty;
                     if (lookup.ReferenceId != null)
                     {
-                        xmlSubstitutionResult.AddLookupReference(text, lookup);
+                        xmlSubstitutionResult.AddLookupReference(hash, lookup);
                     }
 
                     // Key and criteria values are recorded only for the first occurrence of a
                     // hash. The lookup reference above is added on every match.
-                    if (!xmlSubstitutionResult.ContainsKey(text))
+                    if (!xmlSubstitutionResult.ContainsKey(hash))
                     {
-                        xmlSubstitutionResult.AddKey(text, lookup.Column, dataRow[lookup.Column]);
-                        foreach (Criteria criteria2 in lookup.Criterias)
+                        xmlSubstitutionResult.AddKey(hash, lookup.Column, dataRow[lookup.Column]);
+                        foreach (Criteria criteria in lookup.Criterias)
                         {
-                            xmlSubstitutionResult.AddCriteria(text, criteria2.Column, dataRow.Field<object>(criteria2.Column));
+                            xmlSubstitutionResult.AddCriteria(hash, criteria.Column, dataRow.Field<object>(criteria.Column));
                         }
                     }
 
-                    obj4.SetValue(text);
+                    attribute.SetValue(hash);
                 }
 
                 continue;
             }
 
             if (!"Element".Equals(xpath.Type)) continue;
-            var enumerable2 = obj3 as IList<object> ?? obj3.Cast<object>().ToList();
-            foreach (XElement xElement in enumerable2.OfType<XElement>())
+            var enumerable = selected as IList<object> ?? selected.Cast<object>().ToList();
+            foreach (XElement xElement in enumerable.OfType<XElement>())
             {
-                foreach (XText textNode2 in xElement.Nodes().OfType<XText>())
+                foreach (XText textNode in xElement.Nodes().OfType<XText>())
                 {
-                    DataRow? dataRow2 = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode2.Value).FirstOrDefault();
-                    if (dataRow2 != null)
+                    DataRow? dataRow = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode.Value).FirstOrDefault();
+                    if (dataRow != null)
                     {
-                        string str = Convert.ToString(dataRow2["HASHBYTES"]) ?? string.Empty;
+                        string hash = Convert.ToString(dataRow["HASHBYTES"]) ?? string.Empty;
                         if (lookup.ReferenceId != null)
                         {
-                            xmlSubstitutionResult.AddLookupReference(str, lookup);
+                            xmlSubstitutionResult.AddLookupReference(hash, lookup);
                         }
 
-                        if (!xmlSubstitutionResult.ContainsKey(str))
+                        if (!xmlSubstitutionResult.ContainsKey(hash))
                         {
-                            xmlSubstitutionResult.AddKey(str, lookup.Column, dataRow2[lookup.Column]);
-                            foreach (Criteria criteria3 in lookup.Criterias)
+                            xmlSubstitutionResult.AddKey(hash, lookup.Column, dataRow[lookup.Column]);
+                            foreach (Criteria criteria in lookup.Criterias)
                             {
-                                xmlSubstitutionResult.AddCriteria(str, criteria3.Column, dataRow2.Field<object>(criteria3.Column));
+                                xmlSubstitutionResult.AddCriteria(hash, criteria.Column, dataRow.Field<object>(criteria.Column));
                             }
                         }
 
-                        textNode2.Value = str;
+                        textNode.Value = hash;
                     }
                 }
             }
 
-            foreach (XText? textNode3 in enumerable2.OfType<XText>())
+            foreach (XText? textNode in enumerable.OfType<XText>())
             {
-                if (textNode3 == null) continue;
+                if (textNode == null) continue;
 
-                DataRow? dataRow3 = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode3.Value).FirstOrDefault();
-                if (dataRow3 == null) continue;
+                DataRow? dataRow = lookupDataSource.AsEnumerable().Where(lu => Convert.ToString(lu.Field<object>(lookup.Column)) == textNode.Value).FirstOrDefault();
+                if (dataRow == null) continue;
 
-                string str2 = Convert.ToString(dataRow3["HASHBYTES"]) ?? string.Empty;
+                string hash = Convert.ToString(dataRow["HASHBYTES"]) ?? string.Empty;
                 if (lookup.ReferenceId != null)
                 {
-                    xmlSubstitutionResult.AddLookupReference(str2, lookup);
+                    xmlSubstitutionResult.AddLookupReference(hash, lookup);
                 }
 
-                if (!xmlSubstitutionResult.ContainsKey(str2))
+                if (!xmlSubstitutionResult.ContainsKey(hash))
                 {
-                    xmlSubstitutionResult.AddKey(str2, lookup.Column, dataRow3[lookup.Column]);
-                    foreach (Criteria criteria4 in lookup.Criterias)
+                    xmlSubstitutionResult.AddKey(hash, lookup.Column, dataRow[lookup.Column]);
+                    foreach (Criteria criteria in lookup.Criterias)
                     {
-                        xmlSubstitutionResult.AddCriteria(str2, criteria4.Column, dataRow3.Field<object>(criteria4.Column));
+                        xmlSubstitutionResult.AddCriteria(hash, criteria.Column, dataRow.Field<object>(criteria.Column));
                     }
                 }
 
-                textNode3.Value = str2;
+                textNode.Value = hash;
             }
         }
     }
@@ -310,22 +310,22 @@ public partial class MicrosoftDataScript : IScript
         }
 
         int valueCount = 0;
-        var xo = (IEnumerable)xmldoc.XPathEvaluate(xpathSelect);
+        var selected = (IEnumerable)xmldoc.XPathEvaluate(xpathSelect);
         if ("Attribute".Equals(xpathType))
         {
-            foreach (var t in xo)
+            foreach (var t in selected)
             {
-                var xa = (XAttribute)t;
+                var attribute = (XAttribute)t;
                 // Values that are already keys in xmlsubs were replaced by an earlier lookup on
                 // the same Select, so they are not queried again.
-                if (!string.IsNullOrEmpty(xa.Value) && !xmlsubs.ContainsKey(xa.Value))
+                if (!string.IsNullOrEmpty(attribute.Value) && !xmlsubs.ContainsKey(attribute.Value))
                 {
                  if (isNumeric)
                     {
                         // Numeric values go into the query unquoted, so anything that is not a
                         // finite double is dropped. For example, "12.5" and "1e3" are kept, while
                         // "abc", "NaN" and "Infinity" are skipped.
-                        if (!double.TryParse(xa.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value))
+                        if (!double.TryParse(attribute.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) || !double.IsFinite(value))
                         {
                             continue;
                         }
@@ -339,7 +339,7 @@ public partial class MicrosoftDataScript : IScript
                         query.Append('\'');
                     }
                     // Quotes in text values are doubled, so O'Brien becomes 'O''Brien'.
-                    query.Append(isNumeric ? xa.Value : xa.Value.Replace("'", "''"));
+                    query.Append(isNumeric ? attribute.Value : attribute.Value.Replace("'", "''"));
                     if (!isNumeric)
                     {
                         query.Append('\'');
@@ -353,7 +353,7 @@ public partial class MicrosoftDataScript : IScript
         {
             // The result is materialised because both the element pass and the text-node pass
             // enumerate it.
-            var elementList = xo as object[] ?? xo.Cast<object>().ToArray();
+            var elementList = selected as object[] ?? selected.Cast<object>().ToArray();
 
             var elementsLuTexts = elementList.OfType<XElement>().SelectMany(el => el.Nodes().OfType<XText>());
 
@@ -418,15 +418,15 @@ public partial class MicrosoftDataScript : IScript
 
         query.Append(')');
 
-        var rstb = new DataTable();
+        var results = new DataTable();
         // With no values the list would be "IN ()", which is invalid T-SQL, so the query is
         // skipped and an empty table is returned. Callers then find no match and leave the XML
         // unchanged.
         if (hasValues)
         {
-            rstb = rowSource.ExecuteQuery(query.ToString());
+            results = rowSource.ExecuteQuery(query.ToString());
         }
-        return rstb;
+        return results;
     }
 
     /// <summary>
