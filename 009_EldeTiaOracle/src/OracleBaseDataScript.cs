@@ -1840,7 +1840,7 @@ namespace EldeTia.Oracle
         }
 
         protected void ProcessXmlColumn(IDbConnection conn, string schema,
-            ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions,
+            ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions,
             DataRow row, StringBuilder? line = null)
         {
             // A column without an XML definition throws.
@@ -1850,7 +1850,7 @@ namespace EldeTia.Oracle
 
             foreach (var xpath in xmlColumn.Xpaths)
             {
-                ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xmldoc, xpath);
+                ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xmldoc, xpath);
             }
 
             // Without a line, only the substitutions are recorded.
@@ -1870,7 +1870,7 @@ namespace EldeTia.Oracle
         private void ProcessXmlColumnXpath(
             IDbConnection conn, 
             string schema,
-            Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, 
+            Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, 
             XDocument xmldoc,
             XmlColumnXpath xpath)
         {
@@ -1895,7 +1895,7 @@ namespace EldeTia.Oracle
                                 {
                                     // Attempt to parse as xml.
                                     var innerxmldoc = XDocument.Parse(attribute.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
 
                                     // Serialize the xmldoc to the attribute
                                     var sb = new StringBuilder();
@@ -1941,7 +1941,7 @@ namespace EldeTia.Oracle
                                         {
                                             // Attempt to parse as xml.    
                                             var innerxmldoc = XDocument.Parse(textValue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
                                             text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                         }
                                         catch (System.Xml.XmlException ex)
@@ -1965,7 +1965,7 @@ namespace EldeTia.Oracle
                                 {
                                     // Attempt to parse as xml.
                                     var innerxmldoc = XDocument.Parse(textValue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
                                     text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (System.Xml.XmlException ex)
@@ -1983,10 +1983,10 @@ namespace EldeTia.Oracle
 
             if (xpath.Lookups.Count > 0)
             {
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out var xpathMap))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out var xpathMap))
                 {
                     xpathMap = new XmlSubstitutionResult();
-                    xmlSubsitutionions.Add(xpath.Select, xpathMap);
+                    xmlSubstitutions.Add(xpath.Select, xpathMap);
                 }
 
                 foreach (var lookup in xpath.Lookups)
@@ -2115,7 +2115,7 @@ namespace EldeTia.Oracle
         /// The same walk, recording each key as a text description of its criteria.
         /// </summary>
         private void ProcessXmlColumnXpath(IDbConnection conn, string schema,
-            Dictionary<string, Dictionary<string, string>> xmlSubsitutionions, XDocument xmldoc,
+            Dictionary<string, Dictionary<string, string>> xmlSubstitutions, XDocument xmldoc,
             XmlColumnXpath xpath)
         {
             if (xpath.Xpaths.Count > 0)
@@ -2133,7 +2133,7 @@ namespace EldeTia.Oracle
                                 {
                                     // Attempt to parse as xml.
                                     var innerxmldoc = XDocument.Parse(attribute.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
 
                                     // Serialize the xmldoc to the attribute
                                     var sb = new StringBuilder();
@@ -2176,7 +2176,7 @@ namespace EldeTia.Oracle
                                         {
                                             // Attempt to parse as xml.    
                                             var innerxmldoc = XDocument.Parse(textValue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
                                             text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                         }
                                         catch (System.Xml.XmlException ex)
@@ -2200,7 +2200,7 @@ namespace EldeTia.Oracle
                                 {
                                     // Attempt to parse as xml.
                                     var innerxmldoc = XDocument.Parse(textValue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, innerxmldoc, nestedXpath);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, innerxmldoc, nestedXpath);
                                     text.Value = innerxmldoc.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (System.Xml.XmlException ex)
@@ -2218,10 +2218,10 @@ namespace EldeTia.Oracle
 
             if (xpath.Lookups.Count > 0)
             {
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out var xpathMap))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out var xpathMap))
                 {
                     xpathMap = [];
-                    xmlSubsitutionions.Add(xpath.Select, xpathMap);
+                    xmlSubstitutions.Add(xpath.Select, xpathMap);
                 }
 
                 foreach (var lookup in xpath.Lookups)

@@ -329,7 +329,7 @@ public partial class MicrosoftDataScript : IScript
     }
 
     private void ProcessXmlColumn(IRowDataSource rowSource, IDbConnection conn, string schema, ColumnDefinition columnDefinition,
-        Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, DataRow row, StringBuilder line = null)
+        Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, DataRow row, StringBuilder line = null)
     {
         var xmlColumn = columnDefinition.XmlColumn ?? throw new InvalidOperationException($"Column '{columnDefinition.Name}' has no Xml definition.");
         // A NULL cell reads as empty text, which XDocument.Parse rejects.
@@ -338,7 +338,7 @@ public partial class MicrosoftDataScript : IScript
         // Each xpath works on the document as left by the one before it, so their order matters.
         foreach (var xpath in xmlColumn.Xpaths)
         {
-            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xml, xpath);
+            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xml, xpath);
         }
 
         // Formatting is disabled so the stored XML gains no added whitespace; nothing is written

@@ -19,7 +19,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// Writes the PL/SQL block that applies the XPath lookups of an Xml column to its temp table.
         /// </summary>
         /// <exception cref="InvalidOperationException"></exception>
-        public static void WriteXmlColumnSql(DataTemplate component, ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, int columnIndex)
+        public static void WriteXmlColumnSql(DataTemplate component, ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, int columnIndex)
         {
             // The table's schema wins over the component's; when neither is set the schema stays
             // empty and lookups without their own schema are left unqualified.
@@ -85,9 +85,9 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             // Lists the substitution criteria as SQL comments only; they do not change the
             // generated statements.
-            if (xmlSubsitutionions != null && xmlSubsitutionions.Count > 0)
+            if (xmlSubstitutions != null && xmlSubstitutions.Count > 0)
             {
-                foreach (var _key in xmlSubsitutionions)
+                foreach (var _key in xmlSubstitutions)
                 {
                     writer.WriteLine("-- " + _key.Key);
                     foreach (var _key2 in _key.Value.GetHashKeyList())

@@ -15,7 +15,7 @@ public static class MicrosoftXPathColumnScript
         ISqlWriter writer,
         TableDefinition table,
         ColumnDefinition column,
-        Dictionary<string, XmlSubstitutionResult>? xmlSubsitutionions,
+        Dictionary<string, XmlSubstitutionResult>? xmlSubstitutions,
         int columnIndex)
     {
         // The table alias names the table variable the cursor reads and updates, so without it no
@@ -65,9 +65,9 @@ public static class MicrosoftXPathColumnScript
         sb.Clear();
             
         // Substitution Body
-        if (xmlSubsitutionions != null && xmlSubsitutionions.Count > 0)
+        if (xmlSubstitutions != null && xmlSubstitutions.Count > 0)
         {
-            foreach (var subs in xmlSubsitutionions)
+            foreach (var subs in xmlSubstitutions)
             {
                 writer.WriteLine("-- " + subs.Key);
                 foreach (var attributeKey in subs.Value.GetHashKeyList())
