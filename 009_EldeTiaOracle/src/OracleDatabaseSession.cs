@@ -22,7 +22,7 @@ public class OracleDatabaseSession : OracleBaseDatabaseSession, IDatabaseSession
 
     public void ExecuteNonQuery(string sql)
     {
-        ExecuteNonQuery(sql, (OracleInfoMessageEventHandler)null);
+        ExecuteNonQuery(sql, null);
     }
 
     public void ExecuteNonQuery(string sql, OracleInfoMessageEventHandler msgHandler)
@@ -67,7 +67,7 @@ public class OracleDatabaseSession : OracleBaseDatabaseSession, IDatabaseSession
 
     public DataSet ExecuteQuery(string query)
     {
-        return ExecuteQuery(query, (OracleInfoMessageEventHandler)null);
+        return ExecuteQuery(query, null);
     }
 
     public DataSet ExecuteQuery(string query, int commandTimeoutSeconds)

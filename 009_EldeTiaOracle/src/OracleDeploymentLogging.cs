@@ -75,7 +75,7 @@ public class OracleDeploymentLogging(ILogger logger)
             for (int i = 0; i < numLines; i++) {
                 // The array is read back after each execute; only the first numLines entries
                 // belong to the current batch.
-                if (((OracleParameter)outputParam).Value is OracleString[] values) {
+                if (outputParam.Value is OracleString[] values) {
                     lines.Add(values[i].Value);
                 }
             }

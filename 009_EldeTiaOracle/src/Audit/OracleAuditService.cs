@@ -89,7 +89,7 @@ public class OracleAuditService : OracleAuditServiceBase
                 cmd.Parameters.Add("Artifact", OracleDbType.Varchar2, 50).Value = auditOptions.ArtifactName;
                 cmd.Parameters.Add("Version", OracleDbType.Int32).Value = auditOptions.VersionNumber;
                 // Without a reversal id, bind DBNull.Value.
-                cmd.Parameters.Add(new OracleParameter("ReversalId", auditOptions.AuditReversalId > 0 ? (object)auditOptions.AuditReversalId : DBNull.Value));
+                cmd.Parameters.Add(new OracleParameter("ReversalId", auditOptions.AuditReversalId > 0 ? auditOptions.AuditReversalId : DBNull.Value));
                 // Decimal is used because Oracle NUMBER comes back as a decimal. It is narrowed to
                 // int on return.
                 cmd.Parameters.Add(new OracleParameter("InsertedId", OracleDbType.Decimal, ParameterDirection.ReturnValue));

@@ -680,7 +680,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 							}
 							else
 							{
-								sql.Append(GetDataTypeSql(lkp.Type, lkp.Length, (decimal)lkp.Precision, (decimal)lkp.Scale));
+								sql.Append(GetDataTypeSql(lkp.Type, lkp.Length, lkp.Precision, lkp.Scale));
 							}
 
 							sql.Append(", ");
@@ -740,23 +740,23 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			{
 				dt = column.OverrideDataType;
 				len = column.OverrideLength;
-				prec = (decimal)column.OverridePrecision;
-				scale = (decimal)column.OverrideScale;
+				prec = column.OverridePrecision;
+				scale = column.OverrideScale;
 			}
 			else if (column != null)
 			{
 				dt = column.DataType;
 				len = column.Length;
-				prec = (decimal)column.Precision;
-				scale = (decimal)column.Scale;
+				prec = column.Precision;
+				scale = column.Scale;
 			}
 			else
 			{
 				// With no column at all, the type falls back to VARCHAR(30).
 				dt = "VARCHAR";
 				len = 30;
-				prec = (decimal)0;
-				scale = (decimal)0;
+				prec = 0;
+				scale = 0;
 			}
 
 			if (string.IsNullOrWhiteSpace(dt))
