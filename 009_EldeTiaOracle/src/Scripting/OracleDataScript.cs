@@ -433,7 +433,7 @@ namespace EldeTia.Oracle.Scripting
 			{
 				// Components travel in batches of 25; every (component, table) pair of a
 				// batch is one statement, and the whole batch executes in one command.
-				foreach (var batch in Enumerable.Range(0, components.Count).Chunk(25))
+				foreach (var batch in Enumerable.Range(0, components.Count).Chunk(OracleChecksumQuery.BatchSize))
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 
@@ -617,7 +617,7 @@ namespace EldeTia.Oracle.Scripting
 
 					// Each statement carries at most 500 value sets, so a table with 1,200
 					// document rows becomes three statements counted 500, 500 and 200.
-					foreach (object[][] chunk in valueSets.Chunk(500))
+					foreach (object[][] chunk in valueSets.Chunk(OracleChecksumQuery.DocumentRowsPerStatement))
 					{
 						statements.Add((OracleChecksumQuery.DocumentTableQuery(table, columns, chunk), chunk.Length));
 					}

@@ -752,7 +752,7 @@ namespace EldeTia.SqlServer.Scripting
 
                 // A build-time set up only runs with the component carrying it, so those components are
                 // read one round trip apiece; everything else packs.
-                foreach (var batch in group.Chunk(buildTimeSetUps ? 1 : 25))
+                foreach (var batch in group.Chunk(buildTimeSetUps ? 1 : MicrosoftChecksumQuery.BatchSize))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 

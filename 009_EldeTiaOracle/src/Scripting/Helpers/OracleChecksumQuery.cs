@@ -150,7 +150,7 @@ public static class OracleChecksumQuery
         // The literal is built as a real interval so the live-side rendering applies alike.
         var cast = dataType.Trim().ToUpperInvariant();
         return value is System.TimeSpan span && type == "INTERVAL DAY TO SECOND"
-            ? $"CAST(NUMTODSINTERVAL({((decimal)span.Ticks / 10_000_000m).ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'SECOND') AS {cast})"
+            ? $"CAST(NUMTODSINTERVAL({((decimal)span.Ticks / System.TimeSpan.TicksPerSecond).ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'SECOND') AS {cast})"
             : NullOrRefuse(value, "CAST(NULL AS " + cast + ")", type);
     }
 
