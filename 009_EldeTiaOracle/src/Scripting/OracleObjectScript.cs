@@ -247,9 +247,7 @@ public class OracleObjectScript : OracleBaseObjectScript, IScript
             throw new ApplicationException( "Unsupported connection type " + conn?.GetType().FullName );
         }
 
-        var result = new List<SqlComponent>();
-
-        return result;
+        return new List<SqlComponent>();
     }
 
     /// <summary>

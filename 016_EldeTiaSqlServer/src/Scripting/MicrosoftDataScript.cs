@@ -745,8 +745,7 @@ namespace EldeTia.SqlServer.Scripting
                 // loaded then.
                 InitializeCore(conn, applyDatabaseScope: false);
 
-                var tables = ChecksumTables();
-                var (checksumTables, order) = tables;
+                var (checksumTables, order) = ChecksumTables();
                 var buildTimeSetUps = HasBuildTimeSetUps;
                 var dataSource = RowDataSource ?? new LiveConnectionRowDataSource(connection);
 
