@@ -549,7 +549,7 @@ namespace EldeTia.SqlServer.Scripting
                 writer.SetHashAlgorithm(SHA256.Create(), "${ELDETIA_HASHCODE}");
             }
 
-            var options2 = _component.Options;
+            var templateOptions = _component.Options;
             string defaultDatabase = null;
 
             // Option asking for the database context block.
@@ -559,14 +559,14 @@ namespace EldeTia.SqlServer.Scripting
             {
                 // Only a value that parses as true counts. With a Database override, the option is
                 // dropped from the options the script begins with.
-                if (bool.TryParse(includeDatabaseContextOpt.Value, out var skipContext) && skipContext)
+                if (bool.TryParse(includeDatabaseContextOpt.Value, out var includeContext) && includeContext)
                 {
                     if (databaseContextOverrideActive)
                     {
                         Log.LogWarning(
                             "Template '{Template}' sets includedatabasecontext, which is ignored because the template declares a Database override",
                             _component.FileName);
-                        options2 = _component.Options
+                        templateOptions = _component.Options
                             .Where(o => !o.Name.Equals("includedatabasecontext", StringComparison.OrdinalIgnoreCase))
                             .ToList();
                     }
@@ -586,7 +586,7 @@ namespace EldeTia.SqlServer.Scripting
                 }
             }
 
-            MicrosoftGeneralScript.BeginScript(writer, options2, sqlConnectionStringBuilder, metadata, defaultDatabase, options, dataSource.LicensedTo);
+            MicrosoftGeneralScript.BeginScript(writer, templateOptions, sqlConnectionStringBuilder, metadata, defaultDatabase, options, dataSource.LicensedTo);
             // Single quotes are removed so the file name can sit inside the quoted message.
             MicrosoftGeneralScript.WriteStartedScriptMessage(writer, component.Category, component.FileName.Replace("'", ""));
 
@@ -607,15 +607,15 @@ namespace EldeTia.SqlServer.Scripting
             {
                 // Each check adds what it measured to alternativeKeyMeasurements. When the checks
                 // do not run, the dictionary stays empty.
-                foreach (var table2 in _component.Tables)
+                foreach (var table in _component.Tables)
                 {
-                    WriteAlternativeKeyCheck(table2.Id, writer, component, dataSource, alternativeKeyMeasurements);
+                    WriteAlternativeKeyCheck(table.Id, writer, component, dataSource, alternativeKeyMeasurements);
                 }
             }
 
-            foreach (var table3 in _component.Tables)
+            foreach (var table in _component.Tables)
             {
-                if (_tableDictionary.TryGetValue(table3.Id, out TableDefinition tableDefinition))
+                if (_tableDictionary.TryGetValue(table.Id, out TableDefinition tableDefinition))
                 {
                     // Each loaded table's declared variables start out in NotFoundVariables.
                     options.NotFoundVariables.UnionWith(DeclaredVariables(tableDefinition));

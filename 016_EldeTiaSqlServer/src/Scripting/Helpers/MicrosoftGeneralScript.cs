@@ -1268,15 +1268,15 @@ public static class MicrosoftGeneralScript
             var newTableDef = jtb.RequireReferenceTable;
 
             // Join any of the tables that we need.
-            foreach (var jtb2 in newTableDef.RequireTable.JoinTables)
+            foreach (var referenceJoin in newTableDef.RequireTable.JoinTables)
             {
                 // Ignore the join tables that are in the main table.
-                if (!jtb2.Relationship.Equals(Relationship.None))
+                if (!referenceJoin.Relationship.Equals(Relationship.None))
                 {
                     // The recursion goes down through each reference table's own joins, with that
                     // reference table as the near side of the ON clause. Multisource lookups are
                     // left out.
-                    WriteJoinTable(writer, newTableDef, jtb2);
+                    WriteJoinTable(writer, newTableDef, referenceJoin);
                 }
             }
         }
