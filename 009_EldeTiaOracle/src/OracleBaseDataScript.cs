@@ -3009,24 +3009,24 @@ namespace EldeTia.Oracle
             // matching target identity, that is, when no target row has it.
             writer.WriteLine("MINUS");
 
-            var aa2 = TableAliasUtil.IntToAA(index + 1);
+            var targetAlias = TableAliasUtil.IntToAA(index + 1);
 
             indexScript.Append("SELECT ");
-            indexScript.Append(OracleGeneralScript.GetIdentityColumns(Component, tableDef, aa2));
+            indexScript.Append(OracleGeneralScript.GetIdentityColumns(Component, tableDef, targetAlias));
             writer.WriteLine(indexScript.ToString());
             indexScript.Clear();
 
             indexScript.Append("FROM ");
             indexScript.Append(GetTableName(tableDef));
             indexScript.Append(" \"");
-            indexScript.Append(aa2);
+            indexScript.Append(targetAlias);
             indexScript.Append('"');
 
             writer.WriteLine(indexScript.ToString());
             indexScript.Clear();
 
             indexScript.Append("WHERE ");
-            indexScript.Append(OracleGeneralScript.GetIdentityJoined(Component, tableDef, aa2, Component.TempTableAlias));
+            indexScript.Append(OracleGeneralScript.GetIdentityJoined(Component, tableDef, targetAlias, Component.TempTableAlias));
 
             writer.WriteLine(indexScript.ToString());
             indexScript.Clear();
@@ -3110,24 +3110,24 @@ namespace EldeTia.Oracle
             // row with the same identity differs from that row and is stamped UPDATE.
             writer.WriteLine("MINUS");
 
-            var aa2 = TableAliasUtil.IntToAA(index + 1);
+            var targetAlias = TableAliasUtil.IntToAA(index + 1);
 
             script.Append("SELECT ");
-            script.Append(OracleGeneralScript.GetUpdateColumnCriteria(updateColumns, aa2, false));
+            script.Append(OracleGeneralScript.GetUpdateColumnCriteria(updateColumns, targetAlias, false));
             writer.WriteLine(script.ToString());
             script.Clear();
 
             script.Append("FROM ");
             script.Append(GetTableName(tableDef));
             script.Append(" \"");
-            script.Append(aa2);
+            script.Append(targetAlias);
             script.Append('"');
 
             writer.WriteLine(script.ToString());
             script.Clear();
 
             script.Append("WHERE ");
-            script.Append(OracleGeneralScript.GetIdentityJoined(Component, tableDef, aa2, Component.TempTableAlias));
+            script.Append(OracleGeneralScript.GetIdentityJoined(Component, tableDef, targetAlias, Component.TempTableAlias));
 
             writer.WriteLine(script.ToString());
             script.Clear();

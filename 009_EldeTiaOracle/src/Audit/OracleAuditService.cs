@@ -382,9 +382,9 @@ public class OracleAuditService : OracleAuditServiceBase
                 }
                 
 
-                string sql2 = $"SELECT CATEGORY, NAME, SCRIPT FROM {reversalTable} WHERE ID = :Id ORDER BY SEQUENCE ASC";
+                string scriptSql = $"SELECT CATEGORY, NAME, SCRIPT FROM {reversalTable} WHERE ID = :Id ORDER BY SEQUENCE ASC";
 
-                await using (OracleCommand cmd = new OracleCommand(sql2, (OracleConnection)connection))
+                await using (OracleCommand cmd = new OracleCommand(scriptSql, (OracleConnection)connection))
                 {
                     cmd.Parameters.Add("Id", OracleDbType.Int32).Value = historyId;
                     cmd.BindByName = true;

@@ -219,15 +219,15 @@ namespace EldeTia.Oracle.Scripting
 													if (text != null)
 													{
 														text = text.Trim();
-														var c2 = new DatabaseColumn {DataType = lookup.Type,
+														var lookupColumn = new DatabaseColumn {DataType = lookup.Type,
 															Precision = lookup.Precision, Scale = lookup.Scale,
 															Length = lookup.Length, Name = lookup.Column};
 
 										        // A lookup with no type is escaped as VARCHAR2.
 										        if (string.IsNullOrWhiteSpace(lookup.Type))
-											        c2.DataType = "VARCHAR2";
+											        lookupColumn.DataType = "VARCHAR2";
 
-												        text = text.Replace(reference.Variable,OracleGeneralScript.ToEscapedString(value, new ColumnDefinition(null, c2)));
+												        text = text.Replace(reference.Variable,OracleGeneralScript.ToEscapedString(value, new ColumnDefinition(null, lookupColumn)));
 
 														referenceCollector.Collect(text);
 													}
@@ -291,16 +291,16 @@ namespace EldeTia.Oracle.Scripting
 															if (text != null)
 															{
 																text = text.Trim();
-																var c2 = new DatabaseColumn {DataType = lookup.Type, Precision = lookup.Precision,
+																var lookupColumn = new DatabaseColumn {DataType = lookup.Type, Precision = lookup.Precision,
 																Scale = lookup.Scale, Length = lookup.Length,
 																Name = lookup.Column};
 
 														        if (string.IsNullOrWhiteSpace(lookup.Type))
-															        c2.DataType = "VARCHAR2";
+															        lookupColumn.DataType = "VARCHAR2";
 
 																	text = text.Replace(reference.Variable,
 																		OracleGeneralScript.ToEscapedString(keys[0].Value,
-																			new ColumnDefinition(null, c2)));
+																			new ColumnDefinition(null, lookupColumn)));
 
 																referenceCollector.Collect(text);
 															}

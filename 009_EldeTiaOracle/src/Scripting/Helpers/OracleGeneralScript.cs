@@ -1512,19 +1512,19 @@ namespace EldeTia.Oracle.Scripting.Helpers
 		{
 			StringBuilder sb = new StringBuilder();
 
-			bool expression1 = true;
+			bool first = true;
 
 			for (int i = 0; i < columnDefinitions.Length; i++)
 			{
 				if (IsCompared(columnDefinitions[i]))
 				{
-					if (!expression1)
+					if (!first)
 					{
 						sb.Append(", ");
 					}
 					else
 					{
-						expression1 = false;
+						first = false;
 					}
 
 					bool wrap = false;

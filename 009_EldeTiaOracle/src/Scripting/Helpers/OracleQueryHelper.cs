@@ -247,7 +247,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // sorted.
             if (orderBy && sortOrder.Any())
             {
-                bool first2 = true;
+                bool firstSortColumn = true;
                 sb.Append(" ORDER BY ");
 
                 // A column may land in the sort list more than once; each alias.column is only ordered by once.
@@ -257,13 +257,13 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 {
                     if (orderedColumns.Add((column.Alias.ToUpperInvariant(), column.Name.ToUpperInvariant())))
                     {
-                        if (!first2)
+                        if (!firstSortColumn)
                         {
                             sb.Append(", ");
                         }
                         else
                         {
-                            first2 = false;
+                            firstSortColumn = false;
                         }
                         // INTERVAL and CLOB keys are ordered through TO_CHAR. The opening and
                         // closing checks must stay the same so the parentheses balance.
