@@ -944,8 +944,8 @@ public static class MicrosoftGeneralScript
                 return DateTimeLiteral((DateTime)value);
 
             case "DATETIME2":
-                var dattimeTwoValue = (DateTime)value;
-                return "'" + dattimeTwoValue.ToString("yyyy/MM/dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'";
+                var dateTime2Value = (DateTime)value;
+                return "'" + dateTime2Value.ToString("yyyy/MM/dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'";
 
             case "SMALLDATETIME":
                 var smallDateValue = (DateTime)value;
