@@ -645,12 +645,12 @@ public partial class MicrosoftDataScript : IScript
                     sql.Append(lookup.TableAlias);
                     sql.Append(']');
                     sql.Append(" ON ");
-                    // x counts the criteria and is reused after the loop for the not-found
+                    // criteriaCount counts the criteria and is reused after the loop for the not-found
                     // variable name.
-                    var x = 0;
+                    var criteriaCount = 0;
                     foreach (var criteria in lookup.Criterias)
                     {
-                        if (x > 0) sql.Append(" AND ");
+                        if (criteriaCount > 0) sql.Append(" AND ");
 
                         // same side mirror the aimed for the other side
                         if (criteria.Nullable) sql.Append("ISNULL(");
@@ -673,7 +673,7 @@ public partial class MicrosoftDataScript : IScript
                         sql.Append(criteria.Column);
                         sql.Append(']');
                         if (criteria.Nullable) sql.Append(", 'NULL')");
-                        x++;
+                        criteriaCount++;
                     }
 
                     writer.WriteLine(sql.ToString());
@@ -893,9 +893,9 @@ public partial class MicrosoftDataScript : IScript
 
                     if (lookup.WhenNotFound is null) continue;
                     // The not-found variable is declared only when WhenNotFound is set. It counts
-                    // staged rows whose column is still NULL after the lookup UPDATE. x here
+                    // staged rows whose column is still NULL after the lookup UPDATE. criteriaCount here
                     // equals the number of criteria.
-                    var nfVariable = NotFoundVariable(lookup, x, scriptOptions);
+                    var nfVariable = NotFoundVariable(lookup, criteriaCount, scriptOptions);
                     sql.Append("DECLARE ");
                     sql.Append(nfVariable);
                     sql.Append(" INT = (");
