@@ -600,11 +600,11 @@ namespace EldeTia.Oracle.Scripting
 					continue;
 				}
 
-				var xRows = new ChecksumDocumentRows(documents[n]);
+				var rows = new ChecksumDocumentRows(documents[n]);
 				var statements = new List<(string sql, int count)>();
 				foreach ((var table, var columns, _) in tables)
 				{
-					var valueSets = xRows.Rows(table, columns);
+					var valueSets = rows.Rows(table, columns);
 
 					// A table with no rows in the document still sends one query, counted as one row.
 					if (valueSets.Count == 0)
@@ -679,13 +679,13 @@ namespace EldeTia.Oracle.Scripting
 		
 		protected override DataTable FillDataTable(string sqlquery, IDbConnection conn)
         {
-			var xresults = new DataTable();
+			var results = new DataTable();
             using (var command = OracleReads.Command(sqlquery, (OracleConnection)conn))
             using (var dataAdapter = new OracleDataAdapter(command))
             {
 	            try
 	            {
-		            OracleReads.Read(command, () => dataAdapter.Fill(xresults));
+		            OracleReads.Read(command, () => dataAdapter.Fill(results));
 	            }
 	            catch (OracleException ex)
 	            {
@@ -698,7 +698,7 @@ namespace EldeTia.Oracle.Scripting
 	            }
             }
 
-            return xresults;
+            return results;
         }
 
     }
