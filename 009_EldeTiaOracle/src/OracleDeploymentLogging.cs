@@ -120,18 +120,18 @@ public class OracleDeploymentLogging(ILogger logger)
                         foreach (var it in items) {
                             if (!string.IsNullOrEmpty(it)) {
                                 // A digit run beyond the int range throws here.
-                                var x = int.Parse(it);
+                                var rowCount = int.Parse(it);
                                 switch (i) {
                                     case 1:
-                                        tableSummary.Inserted += x;
+                                        tableSummary.Inserted += rowCount;
                                         break;
 
                                     case 2:
-                                        tableSummary.Updated += x;
+                                        tableSummary.Updated += rowCount;
                                         break;
 
                                     case 3:
-                                        tableSummary.Deleted += x;
+                                        tableSummary.Deleted += rowCount;
                                         break;
                                 }
                             }

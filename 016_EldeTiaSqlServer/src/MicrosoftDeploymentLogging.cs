@@ -40,13 +40,13 @@ public class MicrosoftDeploymentLogging(ILogger logger)
                     // A rowsLine of ": Inserted 5, Updated 3, Deleted 0" splits into "", "5", "3",
                     // "0". The empty lead piece takes index 0, so counts sit at indexes 1 to 3.
                     string[] pieces = Regex.Split(rowsLine, @"\D+");
-                    int count = 0;
+                    int position = 0;
                     foreach (string number in pieces)
                     {
                         if (!string.IsNullOrEmpty(number))
                         {
                             int val = int.Parse(number);
-                            switch (count)
+                            switch (position)
                             {
                                 case 1:
                                     tableSummary.Inserted += val;
@@ -61,7 +61,7 @@ public class MicrosoftDeploymentLogging(ILogger logger)
                         }
                         // This advances for empty pieces too, so each number keeps its position in
                         // the split.
-                        count++;
+                        position++;
                     }
                 }
                 catch (Exception)
