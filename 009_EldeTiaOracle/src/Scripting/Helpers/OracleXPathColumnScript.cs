@@ -87,12 +87,12 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // generated statements.
             if (xmlSubstitutions != null && xmlSubstitutions.Count > 0)
             {
-                foreach (var _key in xmlSubstitutions)
+                foreach (var substitution in xmlSubstitutions)
                 {
-                    writer.WriteLine("-- " + _key.Key);
-                    foreach (var _key2 in _key.Value.GetHashKeyList())
+                    writer.WriteLine("-- " + substitution.Key);
+                    foreach (var hashKey in substitution.Value.GetHashKeyList())
                     {
-                        writer.WriteLine("--   " + _key2 + " : " + _key.Value.GetCriterasString(_key2));
+                        writer.WriteLine("--   " + hashKey + " : " + substitution.Value.GetCriterasString(hashKey));
                     }
                 }
             }
@@ -428,9 +428,9 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
                 // Children act on this node's own XMLTYPE variable, not the outer document, and
                 // share the counter so names stay unique.
-                foreach (var _xpath1 in xpath.Xpaths)
+                foreach (var childXpath in xpath.Xpaths)
                 {
-                    WriteXpathSql(writer, _xpathXmlVarName, _xpath1, xmlColumIndex, ref xpathIndex, defaultSchema);
+                    WriteXpathSql(writer, _xpathXmlVarName, childXpath, xmlColumIndex, ref xpathIndex, defaultSchema);
                 }
 
                 // With a declaration, one is prepended only when the node has no root element, so
