@@ -314,7 +314,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// children to a copy and writes the result back by position. With lookups it writes one
         /// lookup block each. With neither it writes an empty block holding only NULL.
         /// </summary>
-        public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath, int xmlColumIndex, ref int xpathIndex, string defaultSchema)
+        public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath, int xmlColumnIndex, ref int xpathIndex, string defaultSchema)
         {
             // Incremented before the names are built so the first XPath of a column gets 01; e.g.
             // column 2, XPath 1 gives c_xml_0201_cursor.
@@ -330,7 +330,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             _buff.Clear();
 
             _buff.Append("c_xml_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append("_cursor");
 
@@ -338,28 +338,28 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_clb_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
 
             var _xpathClobVarName = _buff.ToString();
 
             _buff.Clear();
             _buff.Append("v_xml_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
 
             var _xpathXmlVarName = _buff.ToString();
 
             _buff.Clear();
             _buff.Append("v_idx_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
 
             var _replaceIndexVarName = _buff.ToString();
 
             _buff.Clear();
             _buff.Append("v_root_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
 
             var _xpathRootVarName = _buff.ToString();
@@ -430,7 +430,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 // share the counter so names stay unique.
                 foreach (var childXpath in xpath.Xpaths)
                 {
-                    WriteXpathSql(writer, _xpathXmlVarName, childXpath, xmlColumIndex, ref xpathIndex, defaultSchema);
+                    WriteXpathSql(writer, _xpathXmlVarName, childXpath, xmlColumnIndex, ref xpathIndex, defaultSchema);
                 }
 
                 // With a declaration, one is prepended only when the node has no root element, so
@@ -527,7 +527,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 var _lookupIndex = 1;
                 foreach (var _lookup in xpath.Lookups)
                 {
-                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, _lookupIndex, _lookup, xpath.Type, defaultSchema);
+                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, _lookupIndex, _lookup, xpath.Type, defaultSchema);
                     _lookupIndex++;
                 }
                 writer.Indentation(false);
@@ -559,7 +559,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// columns of the lookup table. A match swaps the key for the lookup column's value, and a
         /// miss warns or fails as WhenNotFound says.
         /// </summary>
-        public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType, string defaultSchema)
+        public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumnIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType, string defaultSchema)
         {
             var _buff = new StringBuilder();
 
@@ -585,7 +585,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // Names add the lookup index to column and XPath indexes, e.g. column 1, XPath 2,
             // lookup 3 gives c_xml_010203_cursor.
             _buff.Append("c_xml_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
             _buff.Append("_cursor");
@@ -594,7 +594,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_key_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
 
@@ -602,7 +602,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_val_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
 
@@ -610,7 +610,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_fnd_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
 
@@ -618,7 +618,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_idx_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
 
@@ -626,7 +626,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             _buff.Clear();
             _buff.Append("v_atk_");
-            _buff.Append(xmlColumIndex.ToString("00"));
+            _buff.Append(xmlColumnIndex.ToString("00"));
             _buff.Append(xpathIndex.ToString("00"));
             _buff.Append(lookupIndex.ToString("00"));
 

@@ -244,7 +244,7 @@ public static class MicrosoftXPathColumnScript
         ISqlWriter writer,
         string xmlVarName,
         XmlColumnXpath xpath,
-        int xmlColumIndex,
+        int xmlColumnIndex,
         ref int xpathIndex)
     {
         // Incremented before use, so the first Xpath is 01, and children numbered after their
@@ -262,7 +262,7 @@ public static class MicrosoftXPathColumnScript
             
         // XML ## ## Cursor
         sb.Append("XML");
-        sb.Append(xmlColumIndex.ToString("00"));
+        sb.Append(xmlColumnIndex.ToString("00"));
         sb.Append(xpathIndex.ToString("00"));
         sb.Append("_CURSOR");
         var xpathCursorName = sb.ToString();
@@ -292,14 +292,14 @@ public static class MicrosoftXPathColumnScript
                 
             // XML ## ## Data
             sb.Append("@XML");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             var xmlColumnVariable = sb.ToString();
             sb.Clear();
 
             // XML ## ## IDX
             sb.Append("@XML");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append("_IDX");
             var xpathVariableIdx = sb.ToString();
@@ -341,7 +341,7 @@ public static class MicrosoftXPathColumnScript
                     writer,
                     xmlColumnVariable,
                     childXpath,
-                    xmlColumIndex,
+                    xmlColumnIndex,
                     ref xpathIndex);
             }
 
@@ -453,7 +453,7 @@ public static class MicrosoftXPathColumnScript
                     writer,
                     xmlVarName,
                     xpath.Select,
-                    xmlColumIndex,
+                    xmlColumnIndex,
                     xpathIndex,
                     lookupIdx,
                     lookup,
@@ -479,7 +479,7 @@ public static class MicrosoftXPathColumnScript
         ISqlWriter writer,
         string xmlVarName,
         string xpathSelect,
-        int xmlColumIndex,
+        int xmlColumnIndex,
         int xpathIndex, 
         int lookupIndex,
         Lookup lookup, 
@@ -507,7 +507,7 @@ public static class MicrosoftXPathColumnScript
         // Six-digit prefix from column, Xpath and lookup index, e.g. 1, 2, 3 gives "XML010203", so
         // every declared name stays unique.
         sb.Append("XML");
-        sb.Append(xmlColumIndex.ToString("00"));
+        sb.Append(xmlColumnIndex.ToString("00"));
         sb.Append(xpathIndex.ToString("00"));
         sb.Append(lookupIndex.ToString("00"));
         var lookupPrefix = sb.ToString();
