@@ -14,7 +14,7 @@ internal sealed class AsyncBinaryReader(Stream stream, Encoding encoding) : IDis
     public async Task<byte[]> ReadBytesAsync(int count, CancellationToken cancellationToken = default)
     {
         if (_stream is null)
-            __Error.FileNotOpen();
+            StreamErrors.FileNotOpen();
 
         var buffer = new byte[count];
         var read = 0;

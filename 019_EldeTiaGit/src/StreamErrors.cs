@@ -1,7 +1,7 @@
 namespace EldeTia.Git
 {
 
-internal static class __Error
+internal static class StreamErrors
 {
 
     //
@@ -19,6 +19,6 @@ internal static class __Error
     /// </summary>
     [System.Diagnostics.CodeAnalysis.DoesNotReturn]
     internal static void FileNotOpen() { throw new System.ObjectDisposedException(null, "FileNotOpen"); }
-} // static class __Error
+} // static class StreamErrors
 
 } // namespace EldeTia.Git
