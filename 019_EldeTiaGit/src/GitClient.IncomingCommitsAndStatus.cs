@@ -15,7 +15,7 @@ public partial class GitClient
     // get commit entries - incoming (fetch only)
     private async IAsyncEnumerable<VersionControlCommitEntry> GetIncomingCommitEntries(VersionControlSystem versionControlSystem, bool fetch, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var (command, streamReader, stdOut) = BuildStreamCommand();
+        var (command, stream, stderr) = BuildStreamCommand();
 
         if (fetch)
         {
@@ -25,16 +25,16 @@ public partial class GitClient
                 _logger.LogDebug("Entering GitClient.GetIncomingCommitEntries:LOCK");
 
                 // fetch origin updates
-                var (command1, stdError1, stdOut1) = BuildCommand();
+                var (fetchCommand, fetchOutput, fetchError) = BuildCommand();
 
-                var process1 = await ExecuteWithTimeoutAsync(command1.WithArguments($"fetch"), GitOperationCategory.Network, cancellationToken).ConfigureAwait(false);
+                var fetchResult = await ExecuteWithTimeoutAsync(fetchCommand.WithArguments($"fetch"), GitOperationCategory.Network, cancellationToken).ConfigureAwait(false);
 
-                ValidateResult(process1, (command1, stdError1, stdOut1));
+                ValidateResult(fetchResult, (fetchCommand, fetchOutput, fetchError));
 
                 // retrieve incoming commit log
                 var process = await ExecuteWithTimeoutAsync(command.WithArguments(IncomingLogArguments), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
 
-                await ValidateResult(process, (command, streamReader, stdOut)).ConfigureAwait(false);
+                await ValidateResult(process, (command, stream, stderr)).ConfigureAwait(false);
 
                 _logger.LogDebug("Leaving GitClient.GetIncomingCommitEntries:LOCK");
             }
@@ -44,10 +44,10 @@ public partial class GitClient
             // retrieve incoming commit log
             var process = await RunReadAsync(command.WithArguments(IncomingLogArguments), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
 
-            await ValidateResult(process, (command, streamReader, stdOut)).ConfigureAwait(false);
+            await ValidateResult(process, (command, stream, stderr)).ConfigureAwait(false);
         }
 
-        await foreach (var result in ConvertStreamToCommitEntry(streamReader, versionControlSystem, cancellationToken: cancellationToken).ConfigureAwait(false))
+        await foreach (var result in ConvertStreamToCommitEntry(stream, versionControlSystem, cancellationToken: cancellationToken).ConfigureAwait(false))
             yield return result;
     }
 
@@ -56,13 +56,13 @@ public partial class GitClient
     {
         VersionControlStatusEntry? result;
 
-        var (command1, streamReader, stdOut) = BuildStreamCommand();
+        var (command, stream, stderr) = BuildStreamCommand();
 
-        var process = await RunReadAsync(command1.WithArguments("status -s --porcelain -z -u"), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
+        var process = await RunReadAsync(command.WithArguments("status -s --porcelain -z -u"), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
 
-        await ValidateResult(process, (command1, streamReader, stdOut)).ConfigureAwait(false);
+        await ValidateResult(process, (command, stream, stderr)).ConfigureAwait(false);
 
-        var (entries, eolOnlyPaths) = await ReadPendingEntries(streamReader, cancellationToken).ConfigureAwait(false);
+        var (entries, eolOnlyPaths) = await ReadPendingEntries(stream, cancellationToken).ConfigureAwait(false);
 
         foreach (var entry in entries)
         {
