@@ -54,8 +54,6 @@ public partial class GitClient
     // get status entries
     public async IAsyncEnumerable<VersionControlStatusEntry> EnumerateStatus([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        VersionControlStatusEntry? result;
-
         var (command, stream, stderr) = BuildStreamCommand();
 
         var process = await RunReadAsync(command.WithArguments("status -s --porcelain -z -u"), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
@@ -69,9 +67,7 @@ public partial class GitClient
             if (GitPendingStatus.IsLineEndingOnlyPendingChange(entry, eolOnlyPaths))
                 continue;
 
-            result = entry;
-
-            yield return result;
+            yield return entry;
         }
     }
 
