@@ -16,7 +16,7 @@ public partial class GitClient
 
         var buffer = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
         var list = new List<byte>();
-        VersionControlConflict? NullableConflic = null;
+        VersionControlConflict? pendingConflict = null;
         string? lastAppliedPath = null;
 
         while (buffer.Length != 0)
@@ -44,32 +44,32 @@ public partial class GitClient
                 // Only records with text before a tab, exactly three space-separated fields there,
                 // and a non-empty path after it count; the third field is the stage number.
                 if (i > 0
-                    && str.Substring(0, i).Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: 3 } ranges
-                    && str.Substring(i + 1) is { Length: > 0 } new_path)
+                    && str.Substring(0, i).Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: 3 } fields
+                    && str.Substring(i + 1) is { Length: > 0 } path)
                 {
-                    // get the conflic changed data
-                    if (NullableConflic is not null && string.Equals(new_path, lastAppliedPath, StringComparison.Ordinal) is false)
+                    // get the conflict changed data
+                    if (pendingConflict is not null && string.Equals(path, lastAppliedPath, StringComparison.Ordinal) is false)
                     {
-                        var conflic = NullableConflic;
-                        NullableConflic = null;
+                        var completed = pendingConflict;
+                        pendingConflict = null;
 
-                        yield return conflic;
+                        yield return completed;
                     }
 
-                    NullableConflic ??= new VersionControlConflict();
+                    pendingConflict ??= new VersionControlConflict();
 
-                    lastAppliedPath = new_path;
+                    lastAppliedPath = path;
                     // Any other stage value still leaves a conflict open but adds no entry.
-                    switch (ranges[2])
+                    switch (fields[2])
                     {
                         case "1":
-                            NullableConflic.AncestorIndexEntry = new VersionControlIndexEntry { Id = "base", Path = new_path };
+                            pendingConflict.AncestorIndexEntry = new VersionControlIndexEntry { Id = "base", Path = path };
                             break;
                         case "2":
-                            NullableConflic.OursIndexEntry = new VersionControlIndexEntry { Id = "ours", Path = new_path };
+                            pendingConflict.OursIndexEntry = new VersionControlIndexEntry { Id = "ours", Path = path };
                             break;
                         case "3":
-                            NullableConflic.TheirsIndexEntry = new VersionControlIndexEntry { Id = "theirs", Path = new_path };
+                            pendingConflict.TheirsIndexEntry = new VersionControlIndexEntry { Id = "theirs", Path = path };
                             break;
                     }
                 }
@@ -78,9 +78,9 @@ public partial class GitClient
             buffer = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
         }
 
-        if (NullableConflic is not null)
+        if (pendingConflict is not null)
         {
-            yield return NullableConflic;
+            yield return pendingConflict;
         }
     }
 
