@@ -53,9 +53,9 @@ namespace EldeTia.Git
                         arguments.AddRange(["--", pathFilter]);
                     }
 
-                    var (command, stream, responseStream) = BuildStreamCommand();
+                    var (command, stream, stderr) = BuildStreamCommand();
                     var result = await RunReadAsync(command.WithArguments(arguments), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
-                    await ValidateResult(result, (command, stream, responseStream)).ConfigureAwait(false);
+                    await ValidateResult(result, (command, stream, stderr)).ConfigureAwait(false);
                     // The stream is rewound so parsing starts from the first byte git wrote.
                     stream.Position = 0;
 

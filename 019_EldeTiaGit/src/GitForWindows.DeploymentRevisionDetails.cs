@@ -108,17 +108,17 @@ public partial class GitForWindows
                         continue;
 
                     VcsItem? oldFile = null;
-                    if (latestDictionary.TryGetValue(kvp.Key, out var rt))
+                    if (latestDictionary.TryGetValue(kvp.Key, out var latestRecord))
                         oldFile = new VcsItem
                         {
                             Path = kvp.Key,
                             ChangeType = kvp.Value,
-                            CommitId = rt.CommitSha ?? string.Empty,
-                            UserName = rt.UserName ?? string.Empty,
-                            Comments = rt.Message ?? string.Empty,
-                            CheckinDateTime = rt.CommitDateTime ?? DateTime.MinValue,
-                            CommitShortId = rt.CommitShortId ?? string.Empty,
-                            Id = rt.CommitSha ?? string.Empty
+                            CommitId = latestRecord.CommitSha ?? string.Empty,
+                            UserName = latestRecord.UserName ?? string.Empty,
+                            Comments = latestRecord.Message ?? string.Empty,
+                            CheckinDateTime = latestRecord.CommitDateTime ?? DateTime.MinValue,
+                            CommitShortId = latestRecord.CommitShortId ?? string.Empty,
+                            Id = latestRecord.CommitSha ?? string.Empty
                         };
 
                     var newFile = new VcsItem

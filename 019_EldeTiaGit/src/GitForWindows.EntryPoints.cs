@@ -21,15 +21,15 @@ public partial class GitForWindows: GitCli
 
     public async Task<bool> IsRepository()
     {
-        var (cmd1, stream1, stb) = BuildStreamCommand();
-        cmd1 = cmd1.WithArguments("status")
-            .WithStandardOutputPipe(PipeTarget.ToStream(stream1))
-            .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stb));
+        var (cmd, stream, stderr) = BuildStreamCommand();
+        cmd = cmd.WithArguments("status")
+            .WithStandardOutputPipe(PipeTarget.ToStream(stream))
+            .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stderr));
 
-        var result = await RunReadAsync(cmd1).ConfigureAwait(false);
+        var result = await RunReadAsync(cmd).ConfigureAwait(false);
         try
         {
-            await ValidateResult(result, (cmd1, stream1, stb)).ConfigureAwait(false);
+            await ValidateResult(result, (cmd, stream, stderr)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -70,17 +70,17 @@ public partial class GitForWindows: GitCli
     public async IAsyncEnumerable<string> GetRepositoryFileList(
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var (cmd1, stream1, stb) = BuildStreamCommand();
+        var (cmd, stream, stderr) = BuildStreamCommand();
         // -z keeps paths with spaces or newlines intact; -o with --exclude-standard adds untracked
         // files that are not ignored.
-        cmd1 = cmd1.WithArguments("ls-files -z -c -s -o --exclude-standard")
-            .WithStandardOutputPipe(PipeTarget.ToStream((stream1)))  
-            .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stb));
+        cmd = cmd.WithArguments("ls-files -z -c -s -o --exclude-standard")
+            .WithStandardOutputPipe(PipeTarget.ToStream((stream)))  
+            .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stderr));
     
-        var result = await RunReadAsync(cmd1).ConfigureAwait(false);
-        await ValidateResult(result, (cmd1, stream1, stb)).ConfigureAwait(false);
+        var result = await RunReadAsync(cmd).ConfigureAwait(false);
+        await ValidateResult(result, (cmd, stream, stderr)).ConfigureAwait(false);
         
-        await foreach(var entry in ConvertStreamToPendingEntry(stream1, cancellationToken).ConfigureAwait(false))
+        await foreach(var entry in ConvertStreamToPendingEntry(stream, cancellationToken).ConfigureAwait(false))
             yield return (entry.FilePath);
     }
 
@@ -134,12 +134,12 @@ public partial class GitForWindows: GitCli
                 optionArg.Append("\" ");
             }
         }
-        var (cmd1, stream1, stb) = BuildStreamCommand();
+        var (cmd, stream, stderr) = BuildStreamCommand();
        
-        var result = await RunReadAsync(cmd1.WithArguments(optionArg.ToString()), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
-        await ValidateResult(result, (cmd1, stream1, stb)).ConfigureAwait(false);
+        var result = await RunReadAsync(cmd.WithArguments(optionArg.ToString()), GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
+        await ValidateResult(result, (cmd, stream, stderr)).ConfigureAwait(false);
         
-        await foreach(var entry in ConvertStreamToPendingEntry(stream1, cancellationToken).ConfigureAwait(false))
+        await foreach(var entry in ConvertStreamToPendingEntry(stream, cancellationToken).ConfigureAwait(false))
         {
             // A path filter applies only when every argument was an existing file; once a folder
             // is given, git already limits output to that folder and all its entries are kept.
@@ -164,7 +164,7 @@ public partial class GitForWindows: GitCli
     public async IAsyncEnumerable<VersionControlCommitEntry> GetIncomingCommitEntries(VersionControlSystem versionControlSystem,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var (cmd1, stream1, stb) = BuildStreamCommand();
+        var (cmd, stream, stderr) = BuildStreamCommand();
         // The fetch and the log run under the write lock so the remote-tracking branch cannot move
         // between fetching and reading the incoming range.
         using (await AcquireWriteAsync(cancellationToken).ConfigureAwait(false))
@@ -175,15 +175,15 @@ public partial class GitForWindows: GitCli
             ValidateResult(fetchResult, (fetchCmd, fetchOut, fetchErr));
 
             var result = await ExecuteWithTimeoutAsync(
-                cmd1.WithArguments("log --abbrev-commit --show-pulls -m -z --pretty=format:\"%x1e%H%x1f%cn%x1f%ce%x1f%s%x1f%b%x1f%ct%x1f\" ..@{u}"),
+                cmd.WithArguments("log --abbrev-commit --show-pulls -m -z --pretty=format:\"%x1e%H%x1f%cn%x1f%ce%x1f%s%x1f%b%x1f%ct%x1f\" ..@{u}"),
                 GitOperationCategory.StandardRead, cancellationToken).ConfigureAwait(false);
-            await ValidateResult(result, (cmd1, stream1, stb)).ConfigureAwait(false);
+            await ValidateResult(result, (cmd, stream, stderr)).ConfigureAwait(false);
             _logger.LogDebug("Leaving GitForWindows.GetIncomingCommitEntries:LOCK");
         }
 
         // The output is parsed after the lock is released, since it is already buffered in
-        // stream1.
-        await foreach (var entry in ConvertStreamToCommitEntry(stream1, versionControlSystem, cancellationToken).ConfigureAwait(false))
+        // stream.
+        await foreach (var entry in ConvertStreamToCommitEntry(stream, versionControlSystem, cancellationToken).ConfigureAwait(false))
             yield return entry;
     }
     #endregion

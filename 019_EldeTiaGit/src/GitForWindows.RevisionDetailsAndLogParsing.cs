@@ -68,7 +68,7 @@ namespace EldeTia.Git
             stream.Position = 0; // Reset stream position
             using var reader = new AsyncBinaryReader(stream, Encoding.UTF8);
             byte[] buffer;
-            VersionControlCommitEntry entry = null, cvsLogEntry = null;
+            VersionControlCommitEntry entry = null, commitEntry = null;
             var fieldBuilder = new List<byte>();
             int currentFieldIndex = 0;
             while ((buffer = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false)).Length > 0)
@@ -84,13 +84,13 @@ namespace EldeTia.Git
                     // the next record.
                     if(b == 0x1e) // End of Record RS ascii
                     {
-                        if (cvsLogEntry != null)
+                        if (commitEntry != null)
                         {
-                            entry = cvsLogEntry;
+                            entry = commitEntry;
                             yield return entry;
                         }
 
-                        cvsLogEntry = null;
+                        commitEntry = null;
                         fieldBuilder.Clear(); // Clear the field builder for the next field
                         currentFieldIndex = 0; // Reset field index for the next record
                         continue;
@@ -104,38 +104,38 @@ namespace EldeTia.Git
                         switch (currentFieldIndex++)
                         {
                             case 0:
-                                cvsLogEntry = new VersionControlCommitEntry(field, VersionControlSystem.Git);
+                                commitEntry = new VersionControlCommitEntry(field, VersionControlSystem.Git);
                                 break;
                             case 1:
-                                if (cvsLogEntry != null)
+                                if (commitEntry != null)
                                 {
                                     if (long.TryParse(field, out long unixTimestamp))
                                     {
                                         var epoch = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
-                                        cvsLogEntry.CommitTime = epoch.AddSeconds(unixTimestamp).ToLocalTime();
+                                        commitEntry.CommitTime = epoch.AddSeconds(unixTimestamp).ToLocalTime();
                                     }
                                     else
                                     {
-                                       cvsLogEntry.CommitTime = DateTime.MinValue;
+                                       commitEntry.CommitTime = DateTime.MinValue;
                                     }
                                 }
                                 break;
                             case 2:
-                                if (cvsLogEntry != null)
+                                if (commitEntry != null)
                                 {
-                                    cvsLogEntry.Author = field;
+                                    commitEntry.Author = field;
                                 }
                                 break;
                             case 3:
-                                if (cvsLogEntry != null)
+                                if (commitEntry != null)
                                 {
-                                    cvsLogEntry.ShortMessage = field;
+                                    commitEntry.ShortMessage = field;
                                 }
                                 break;
                             case 4:
-                                if (cvsLogEntry != null)
+                                if (commitEntry != null)
                                 {
-                                    cvsLogEntry.Message = field;
+                                    commitEntry.Message = field;
                                 }
                                 break;
                         }
@@ -148,11 +148,11 @@ namespace EldeTia.Git
                         // LF and NUL close lines that have no US terminator. While the index is 4,
                         // the first non-empty line becomes the message; at 5 or more, lines are
                         // searched for the changed-files summary.
-                        if(cvsLogEntry != null && line.Length > 0) 
+                        if(commitEntry != null && line.Length > 0) 
                         {
                             if (currentFieldIndex == 4) // Message
                             {
-                                cvsLogEntry.Message = line;
+                                commitEntry.Message = line;
                                 currentFieldIndex++;
                             }                                                        
                             else if (currentFieldIndex >= 5 )
@@ -166,7 +166,7 @@ namespace EldeTia.Git
                                         var fileChanged = line.Substring(0, line.IndexOf("file", StringComparison.OrdinalIgnoreCase)).Trim();
                                         if (int.TryParse(fileChanged, out var count))
                                         {
-                                            cvsLogEntry.FileCount = count;                                            
+                                            commitEntry.FileCount = count;                                            
                                         }
                                     }
                                 }
@@ -175,7 +175,7 @@ namespace EldeTia.Git
                                 }
                             }
                        } 
-                       else if (cvsLogEntry != null && line.Length == 0 && currentFieldIndex == 4)
+                       else if (commitEntry != null && line.Length == 0 && currentFieldIndex == 4)
                        {
                            // An empty line at index 4 still moves the index on, so later lines are
                            // treated as summary text and not as the message.
@@ -189,9 +189,9 @@ namespace EldeTia.Git
 
             // The last record may have no closing RS, so any entry still pending after the stream
             // ends is yielded here.
-            if (cvsLogEntry != null)
+            if (commitEntry != null)
             {
-                entry = cvsLogEntry;
+                entry = commitEntry;
                 yield return entry; // Yield the last entry if it exists
             }
         }

@@ -19,7 +19,7 @@ public partial class GitForWindows
         [EnumeratorCancellation] CancellationToken cancellationToken
     )
     {
-        var (command, outputStream, outer) = BuildStreamCommand();
+        var (command, outputStream, stderr) = BuildStreamCommand();
 
         var result = await RunReadAsync(
                 command.WithArguments(args => AddVersionLogArguments(args, filterPath)),
@@ -30,7 +30,7 @@ public partial class GitForWindows
 
         // The exit result is checked before any output is parsed, so a failing git call surfaces
         // before the first item is yielded.
-        await ValidateResult(result, (command, outputStream, outer)).ConfigureAwait(false);
+        await ValidateResult(result, (command, outputStream, stderr)).ConfigureAwait(false);
 
         // The command has just written into this stream, so it must be rewound; parsing from the
         // current position would find no records.
@@ -76,7 +76,7 @@ public partial class GitForWindows
         [EnumeratorCancellation] CancellationToken cancellationToken
     )
     {
-        var (command, outputStream, outer) = BuildStreamCommand();
+        var (command, outputStream, stderr) = BuildStreamCommand();
 
         var result = await RunReadAsync(
                 command.WithArguments(args => AddVersionLogArguments(args, filterPath)),
@@ -85,7 +85,7 @@ public partial class GitForWindows
             )
             .ConfigureAwait(false);
 
-        await ValidateResult(result, (command, outputStream, outer)).ConfigureAwait(false);
+        await ValidateResult(result, (command, outputStream, stderr)).ConfigureAwait(false);
 
         outputStream.Position = 0;
 
