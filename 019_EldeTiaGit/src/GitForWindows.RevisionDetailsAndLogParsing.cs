@@ -58,8 +58,7 @@ namespace EldeTia.Git
             {               
                 // Each path is awaited before the next one starts, so results come out in the same
                 // order as the paths.
-                var x = await GetRevisionDetail(path, commit, cancellationToken).ConfigureAwait(false);
-                yield return x;
+                yield return await GetRevisionDetail(path, commit, cancellationToken).ConfigureAwait(false);
             }
         }
         public async IAsyncEnumerable<VersionControlCommitEntry> ParseLogOutputAsync(Stream stream, [EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -68,7 +67,7 @@ namespace EldeTia.Git
             stream.Position = 0; // Reset stream position
             using var reader = new AsyncBinaryReader(stream, Encoding.UTF8);
             byte[] buffer;
-            VersionControlCommitEntry entry = null, commitEntry = null;
+            VersionControlCommitEntry commitEntry = null;
             var fieldBuilder = new List<byte>();
             int currentFieldIndex = 0;
             while ((buffer = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false)).Length > 0)
@@ -86,8 +85,7 @@ namespace EldeTia.Git
                     {
                         if (commitEntry != null)
                         {
-                            entry = commitEntry;
-                            yield return entry;
+                            yield return commitEntry;
                         }
 
                         commitEntry = null;
@@ -191,8 +189,7 @@ namespace EldeTia.Git
             // ends is yielded here.
             if (commitEntry != null)
             {
-                entry = commitEntry;
-                yield return entry; // Yield the last entry if it exists
+                yield return commitEntry; // Yield the last entry if it exists
             }
         }
     }    
