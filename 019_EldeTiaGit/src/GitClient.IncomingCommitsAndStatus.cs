@@ -60,11 +60,11 @@ public partial class GitClient
 
         await ValidateResult(process, (command, stream, stderr)).ConfigureAwait(false);
 
-        var (entries, eolOnlyPaths) = await ReadPendingEntries(stream, cancellationToken).ConfigureAwait(false);
+        var (entries, realModifiedPaths) = await ReadPendingEntries(stream, cancellationToken).ConfigureAwait(false);
 
         foreach (var entry in entries)
         {
-            if (GitPendingStatus.IsLineEndingOnlyPendingChange(entry, eolOnlyPaths))
+            if (GitPendingStatus.IsLineEndingOnlyPendingChange(entry, realModifiedPaths))
                 continue;
 
             yield return entry;

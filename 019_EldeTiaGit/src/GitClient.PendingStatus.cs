@@ -101,7 +101,7 @@ public partial class GitClient
 
         #region Process the output
         // Read the output stream
-        var (statusEntries, swEolSignificantPaths) = await ReadPendingEntries(pathsStream, cancellationToken)
+        var (statusEntries, realModifiedPaths) = await ReadPendingEntries(pathsStream, cancellationToken)
             .ConfigureAwait(false);
         
         // Iterate over the entries
@@ -118,7 +118,7 @@ public partial class GitClient
             }
 
             // Suppress line ending-only changes from pending status when EOL config would convert them
-            if (GitPendingStatus.IsLineEndingOnlyFileStatus(entry, swEolSignificantPaths))
+            if (GitPendingStatus.IsLineEndingOnlyFileStatus(entry, realModifiedPaths))
             {
                 pathsHashSet.Remove(entry.FilePath);
                 continue;
