@@ -88,17 +88,17 @@ public partial class GitForWindows: GitCli
     public async IAsyncEnumerable<Tuple<string, VersionControlFileStatus>> GetRepositoryStatus(string[] paths,
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        // Despite its name, this flag is true when no paths were given, and then the whole working
+        // This flag is true when no paths were given, and then the whole working
         // copy is reported unfiltered.
-        var onlyFilesListed = paths == null || paths.Length == 0;
+        var noPaths = paths == null || paths.Length == 0;
         var updatedFiles = await GetRealModifiedFiles(cancellationToken);
         Debug.Assert(updatedFiles is not null);
         
         // filePaths starts as the requested paths and is emptied as matching entries stream by.
-        var filePaths = onlyFilesListed ? new HashSet<string>() : new HashSet<string>(paths);
+        var filePaths = noPaths ? new HashSet<string>() : new HashSet<string>(paths);
         var folderPaths = new List<string>();
-        var searchAllBranches = true;
-        if (!onlyFilesListed)
+        var allPathsAreFiles = true;
+        if (!noPaths)
         {
             foreach (var path in paths)
             {
@@ -111,7 +111,7 @@ public partial class GitForWindows: GitCli
                         folderPaths.Add(directoryInfo.FullName);
                         // A folder argument turns off per-file filtering, because files inside it
                         // are not listed individually in filePaths.
-                        searchAllBranches = false;
+                        allPathsAreFiles = false;
                     }
                 }
                 else if (fileInfo.DirectoryName != null && !folderPaths.Contains(fileInfo.DirectoryName))
@@ -122,7 +122,7 @@ public partial class GitForWindows: GitCli
         }
         
         var optionArg = new StringBuilder("status -s --porcelain -z -u");
-        if (!onlyFilesListed)
+        if (!noPaths)
         {
             optionArg.Append(' ');
             foreach (var folder in folderPaths)
@@ -143,7 +143,7 @@ public partial class GitForWindows: GitCli
         {
             // A path filter applies only when every argument was an existing file; once a folder
             // is given, git already limits output to that folder and all its entries are kept.
-            if (!onlyFilesListed && !filePaths.Contains(entry.FilePath) && searchAllBranches)
+            if (!noPaths && !filePaths.Contains(entry.FilePath) && allPathsAreFiles)
             {
                 continue;
             }
