@@ -21,63 +21,63 @@ public partial class GitForWindows
         // disposes the enumeration.
         using var lockToken = await AcquireReadAsync(cancellationToken).ConfigureAwait(false);
 
-        foreach (var p in paths)
+        foreach (var path in paths)
         {
             var (cmd, stdOut, stdErr) = BuildCommand();
-            var commit = new StringBuilder();
+            var logArguments = new StringBuilder();
 
             // Fields are joined by the 0x1F unit separator so a subject containing spaces or
             // commas still splits into exactly five tokens.
-            commit.Append("log -1 --format=format:%H%x1f%ct%x1f%cE%x1f%h%x1f%s --show-pulls -z");
+            logArguments.Append("log -1 --format=format:%H%x1f%ct%x1f%cE%x1f%h%x1f%s --show-pulls -z");
 
-            commit.Append(" -- ");
+            logArguments.Append(" -- ");
 
-            var r1 = await ExecuteWithTimeoutAsync(cmd.WithArguments(args =>
+            var result = await ExecuteWithTimeoutAsync(cmd.WithArguments(args =>
             {
-                args.Add(commit.ToString(), false);
+                args.Add(logArguments.ToString(), false);
                 // An empty path leaves the pathspec list empty, which reports the newest commit of
                 // the whole repository.
-                if (!string.IsNullOrEmpty(p))
+                if (!string.IsNullOrEmpty(path))
                 {
-                    args.Add(p);
+                    args.Add(path);
                 }
             }), GitOperationCategory.QuickRead, cancellationToken).ConfigureAwait(false);
-            if (r1.ExitCode != 0)
+            if (result.ExitCode != 0)
             {
                 _logger.LogError(!string.IsNullOrWhiteSpace(stdErr.ToString()) ? stdErr.ToString() : stdOut.ToString());
-                yield return new VcsItem { Path = p };
+                yield return new VcsItem { Path = path };
                 continue;
             }
 
             if (string.IsNullOrWhiteSpace(stdOut.ToString()))
             {
-                yield return new VcsItem { Path = p };
+                yield return new VcsItem { Path = path };
                 continue;
             }
 
-            var data = stdOut.ToString().Split('\u001F');
+            var fields = stdOut.ToString().Split('\u001F');
 
             // Expected tokens: %H %ct %cE %h %s
-            if (data.Length < 5)
+            if (fields.Length < 5)
             {
-                yield return new VcsItem { Path = p };
+                yield return new VcsItem { Path = path };
                 continue;
             }
 
             DateTime checkinDateTime = new(1970, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc);
             // Committer time is Unix seconds, e.g. 86400 becomes 1970-01-02 00:00 UTC, then
             // converted to local time; an unparsable value gives DateTime.MinValue.
-            checkinDateTime = long.TryParse(data[1], out var epochSeconds) ? checkinDateTime.AddSeconds(epochSeconds).ToLocalTime() : DateTime.MinValue;
+            checkinDateTime = long.TryParse(fields[1], out var epochSeconds) ? checkinDateTime.AddSeconds(epochSeconds).ToLocalTime() : DateTime.MinValue;
 
             yield return new VcsItem
             {
-                Path = p,
-                CommitId = data[0],
-                UserName = data[2], // committer email
-                Comments = data[4],
+                Path = path,
+                CommitId = fields[0],
+                UserName = fields[2], // committer email
+                Comments = fields[4],
                 CheckinDateTime = checkinDateTime,
-                CommitShortId = data[3],
-                Id = data[0],
+                CommitShortId = fields[3],
+                Id = fields[0],
             };
         }
     }

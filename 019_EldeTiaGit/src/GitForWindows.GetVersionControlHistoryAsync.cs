@@ -22,27 +22,27 @@ public partial class GitForWindows
 
         StringBuilder sb = new();
         var batch = new List<string>();
-        var counter = 0;
-        var counter2 = 0;
+        var batchCount = 0;
+        var commitsSeen = 0;
 
         foreach (var commit in commits)
         {
-            if (counter > 0)
+            if (batchCount > 0)
             {
                 sb.Append(", ");
             }
 
-            // counter2 counts across batches and is never reset, so it detects the last commit and
+            // commitsSeen counts across batches and is never reset, so it detects the last commit and
             // flushes the final partial batch.
-            counter2++;
+            commitsSeen++;
 
-            counter++;
+            batchCount++;
             sb.Append(commit);
             batch.Add(commit);
 
             // The batch is flushed once the joined ids exceed 5000 characters, e.g. about 122 full
             // 40-character ids with their separators.
-            if (sb.Length > 5000 || counter2 == commits.Length)
+            if (sb.Length > 5000 || commitsSeen == commits.Length)
             {
                 var (cmd, outPipe, stdErr) = BuildStreamCommand();
 
@@ -102,9 +102,9 @@ public partial class GitForWindows
                     }
                 }
 
-                // Resets the per-batch state; counter2 is kept so the end-of-input check still
+                // Resets the per-batch state; commitsSeen is kept so the end-of-input check still
                 // works.
-                counter = 0;
+                batchCount = 0;
                 sb.Clear();
                 batch.Clear();
                 outPipe = null;
