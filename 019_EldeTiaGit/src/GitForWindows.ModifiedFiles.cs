@@ -47,7 +47,6 @@ public partial class GitForWindows
         // until a separator byte arrives.
         var line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         var newLine = new List<byte>();
-        VersionControlStatusEntry? statusEntry = null;
 
         while (line.Length > 0)
         {
@@ -211,7 +210,7 @@ public partial class GitForWindows
                     if (fileStatus == VersionControlFileStatus.None)
                         continue;
 
-                    statusEntry = new ( value[ 3.. ] )
+                    yield return new ( value[ 3.. ] )
                     {
                         FileStatus = fileStatus,
                         StagedFileStatus = stagedFileStatus,
@@ -219,15 +218,11 @@ public partial class GitForWindows
                         IsStaged = isStaged,
                         IsUnStaged = isUnStaged
                     };
-
-                    yield return statusEntry;
                 }
                 else
                     newLine.Add( b );
             }
 
-            // Has no effect on parsing, because each entry is built fresh.
-            statusEntry = null;
             line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         }
     }
@@ -246,7 +241,6 @@ public partial class GitForWindows
 
         var line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         var newLine = new List<byte>();
-        VersionControlStatusEntry? statusEntry = null;
 
         var changeKind = VersionControlChangeKind.None;
 
@@ -307,15 +301,12 @@ public partial class GitForWindows
 
                     // path part of the output
 
-                    statusEntry = new ( value ) { ChangeKind = changeKind };
-
-                    yield return statusEntry;
+                    yield return new ( value ) { ChangeKind = changeKind };
                 }
                 else
                     newLine.Add( b );
             }
 
-            statusEntry = null;
             line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         }
     }
