@@ -32,7 +32,7 @@ public partial class GitClient
     private async IAsyncEnumerable<GitStashedItem> GetStashedItemsInternal(
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        (Command command, var history, var commandError) = BuildStreamCommand();
+        (Command command, var stashList, var commandError) = BuildStreamCommand();
 
         // Each record starts with \x1e; its fields (hash, committer Unix time, reflog selector
         // such as stash@{0}, subject) each end with \x1f, and -z ends entries with NUL.
@@ -40,9 +40,9 @@ public partial class GitClient
                 GitOperationCategory.StandardRead, cancellationToken)
             .ConfigureAwait(false);
 
-        await ValidateResult(commandResult, (command, history, commandError)).ConfigureAwait(false);
+        await ValidateResult(commandResult, (command, stashList, commandError)).ConfigureAwait(false);
 
-        await foreach (var item in ConvertStreamToGitStashedItem(history, cancellationToken).ConfigureAwait(false))
+        await foreach (var item in ConvertStreamToGitStashedItem(stashList, cancellationToken).ConfigureAwait(false))
             yield return item;
     }
 }

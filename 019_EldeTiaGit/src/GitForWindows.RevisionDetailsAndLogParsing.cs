@@ -40,14 +40,14 @@ namespace EldeTia.Git
                 }
                 else
                 {
-                    var endTime = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
+                    var commitTime = new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc);
                     // A Unix time of 1700000000 adds that many seconds to the UTC epoch and is
                     // then shown in local time; text that does not parse gives DateTime.MinValue.
-                    endTime = long.TryParse(fields[1], out var unix)
-                            ? endTime.AddSeconds(unix).ToLocalTime()
+                    commitTime = long.TryParse(fields[1], out var unix)
+                            ? commitTime.AddSeconds(unix).ToLocalTime()
                             : DateTime.MinValue;
 
-                    yield return new RevisionDetail(path, fields[0], endTime);
+                    yield return new RevisionDetail(path, fields[0], commitTime);
                 }
             }
         }
