@@ -18,7 +18,7 @@ public partial class GitForWindows
 		using var reader = new AsyncBinaryReader(stream, System.Text.Encoding.UTF8);
 
 		byte[] bytes = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
-		List<byte> stringBuilder = [];
+		List<byte> fieldBytes = [];
 		int entry = 0;
 		VersionControlCommitEntry? commit = null;
 
@@ -33,7 +33,7 @@ public partial class GitForWindows
 					var completed = commit;
 					commit = null;
 					entry = 0;
-					stringBuilder.Clear();
+					fieldBytes.Clear();
 
 					if (completed != null)
 						yield return completed;
@@ -42,8 +42,8 @@ public partial class GitForWindows
 				{
 					// Bytes are decoded only when a field ends, so a multi-byte UTF-8 character
 					// split across two 1024-byte chunks stays whole.
-					var s = System.Text.Encoding.UTF8.GetString(stringBuilder.ToArray());
-					stringBuilder.Clear();
+					var s = System.Text.Encoding.UTF8.GetString(fieldBytes.ToArray());
+					fieldBytes.Clear();
 
 					switch (entry)
 					{
@@ -78,7 +78,7 @@ public partial class GitForWindows
 						entry++;
 				}
 				else if (b != 0)
-					stringBuilder.Add(b);
+					fieldBytes.Add(b);
 
 			bytes = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
 		}
@@ -94,7 +94,7 @@ public partial class GitForWindows
 		using var reader = new AsyncBinaryReader(stream, System.Text.Encoding.UTF8);
 
 		byte[] bytes = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
-		List<byte> stringBuilder = [];
+		List<byte> fieldBytes = [];
 		int entry = 0;
 		GitStashedItem? stash = null;
 
@@ -117,8 +117,8 @@ public partial class GitForWindows
 				}
 				else if (b == 0x1f)
 				{
-					var s = System.Text.Encoding.UTF8.GetString(stringBuilder.ToArray());
-					stringBuilder.Clear();
+					var s = System.Text.Encoding.UTF8.GetString(fieldBytes.ToArray());
+					fieldBytes.Clear();
 
 					switch (entry)
 					{
@@ -159,7 +159,7 @@ public partial class GitForWindows
 					if (stash != null)
 						entry++;
 				}
-				else { stringBuilder.Add(b); }
+				else { fieldBytes.Add(b); }
 
 			bytes = await reader.ReadBytesAsync(1024, cancellationToken).ConfigureAwait(false);
 		}
