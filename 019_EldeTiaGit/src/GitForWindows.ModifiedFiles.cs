@@ -43,32 +43,32 @@ public partial class GitForWindows
 
         using var asyncBinaryReader = new AsyncBinaryReader( stream, Encoding.UTF8 );
 
-        // Reads in 1024-byte blocks. A record can span two blocks, because newLine keeps its bytes
+        // Reads in 1024-byte blocks. A record can span two blocks, because recordBytes keeps its bytes
         // until a separator byte arrives.
-        var line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
-        var newLine = new List<byte>();
+        var block = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
+        var recordBytes = new List<byte>();
 
-        while (line.Length > 0)
+        while (block.Length > 0)
         {
             // Cancellation is checked only between blocks, so a block already read is still parsed
             // in full.
             if (cancellationToken.IsCancellationRequested)
                 break;
 
-            foreach (var b in line)
+            foreach (var b in block)
             {
                 // A byte of 0 or 10 ends a record. Splitting at the byte level is sound here
                 // because UTF-8 never uses these values inside a multi-byte character. Bytes left
                 // after the last separator at end of stream are never emitted.
                 if (b == 0 || b == 10)
                 {
-                    var value = Encoding.UTF8.GetString( newLine.ToArray() );
+                    var value = Encoding.UTF8.GetString( recordBytes.ToArray() );
 
                     // Three characters is the two-character code plus the separating space, so a
                     // record this short has no path.
                     if (value.Length < 3)
                     {
-                        newLine.Clear();
+                        recordBytes.Clear();
                         continue;
                     }
 
@@ -203,7 +203,7 @@ public partial class GitForWindows
 
                     // Cleared before the None check, so that a skipped record does not leak bytes
                     // into the next one.
-                    newLine.Clear();
+                    recordBytes.Clear();
 
                     // Codes not listed, such as merge conflicts, leave the status at None and
                     // produce no entry.
@@ -220,10 +220,10 @@ public partial class GitForWindows
                     };
                 }
                 else
-                    newLine.Add( b );
+                    recordBytes.Add( b );
             }
 
-            line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
+            block = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         }
     }
 
@@ -239,29 +239,29 @@ public partial class GitForWindows
 
         using var asyncBinaryReader = new AsyncBinaryReader( stream, Encoding.UTF8 );
 
-        var line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
-        var newLine = new List<byte>();
+        var block = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
+        var recordBytes = new List<byte>();
 
         var changeKind = VersionControlChangeKind.None;
 
-        while (line.Length > 0)
+        while (block.Length > 0)
         {
             if (cancellationToken.IsCancellationRequested)
                 break;
 
-            foreach (var b in line)
+            foreach (var b in block)
             {
                 if (b == 0 || b == 10)
                 {
                     // A one-byte record is taken as a status letter. This also means a path that
                     // is a single character is read as a status instead of a path.
-                    if (newLine.Count == 1)
+                    if (recordBytes.Count == 1)
                     {
                         // Reset first, so that an unknown letter stops the paths that follow until
                         // a known letter appears.
                         changeKind = VersionControlChangeKind.None;
 
-                        switch (Encoding.UTF8.GetString( [ newLine[ 0 ] ] ))
+                        switch (Encoding.UTF8.GetString( [ recordBytes[ 0 ] ] ))
                         {
                             case "A":
                                 changeKind = VersionControlChangeKind.Added;
@@ -284,15 +284,15 @@ public partial class GitForWindows
                                 break;
                         }
 
-                        newLine.Clear();
+                        recordBytes.Clear();
                         continue;
                     }
 
                     // Empty records between separators still reach this point and produce an entry
                     // with an empty path once a status has been set.
-                    var value = Encoding.UTF8.GetString( newLine.ToArray() );
+                    var value = Encoding.UTF8.GetString( recordBytes.ToArray() );
 
-                    newLine.Clear();
+                    recordBytes.Clear();
 
                     // Only ChangeKind is set here. The staged and unstaged flags keep their
                     // defaults, because this format has no such columns.
@@ -304,10 +304,10 @@ public partial class GitForWindows
                     yield return new ( value ) { ChangeKind = changeKind };
                 }
                 else
-                    newLine.Add( b );
+                    recordBytes.Add( b );
             }
 
-            line = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
+            block = await asyncBinaryReader.ReadBytesAsync( 1024, cancellationToken ).ConfigureAwait( false );
         }
     }
 
