@@ -14,7 +14,7 @@ using EldeTia.Client.Views;
 
 namespace EldeTia.Client.Tests;
 
-// Issue 29: Outgoing Changes > Undo on an untracked file, a component's Revert Changes in a Git workspace.
+// Outgoing Changes > Undo on an untracked file, and a component's Revert Changes in a Git workspace.
 public class GitUndoAndRevertTests
 {
     private static void Git(string folder, params string[] args) =>

@@ -3,7 +3,7 @@ using EldeTia.VersionControl.VersionControl;
 
 namespace EldeTia.Git.Tests;
 
-// Issue 29: Apply drops the stash, Revert Changes takes component paths, renames in commit lists.
+// Applying a stash drops it, Revert Changes takes component paths, and commit lists show renames.
 public class GitStashRevertRenameTests : IDisposable
 {
     private readonly GitRepos _repos = new();
