@@ -60,28 +60,28 @@ public class TemplateProvider(IComponentService componentService, IOptions<Tools
         var templateFullPath = Path.Combine(_options.TemplateDirectory, template);
 
         // refuse a template built against a newer EldeTia than the running tools.
-        var temp = EldeTiaVersionRequirement.ProblemWith(templateFullPath, _runningVersion);
-        if (temp is not null)
+        var versionProblem = EldeTiaVersionRequirement.ProblemWith(templateFullPath, _runningVersion);
+        if (versionProblem is not null)
         {
-            throw new ConfigurationException(temp);
+            throw new ConfigurationException(versionProblem);
         }
 
-        var t = _componentService.LoadTemplate(templateFullPath);
-        if (t is null)
+        var loadedTemplate = _componentService.LoadTemplate(templateFullPath);
+        if (loadedTemplate is null)
         {
             throw new ConfigurationException($"Failed to load template '{template}' from '{_options.TemplateDirectory}'.");
         }
 
         // Templates without a schema take DefaultSchema, and the cached instance keeps that value.
-        if (string.IsNullOrWhiteSpace(t.Schema))
+        if (string.IsNullOrWhiteSpace(loadedTemplate.Schema))
         {
-            t.Schema = _options.DefaultSchema;
+            loadedTemplate.Schema = _options.DefaultSchema;
         }
 
         // Add rather than indexer: after the miss above the key is absent unless another thread
         // loaded it, which would throw.
-        _templateDictionary.Add(key, t);
+        _templateDictionary.Add(key, loadedTemplate);
 
-        return t;
+        return loadedTemplate;
     }
 }
