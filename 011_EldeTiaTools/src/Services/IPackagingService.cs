@@ -21,7 +21,7 @@ namespace EldeTia.Tools.Services
         /// <summary>
         /// Uploads the package.
         /// </summary>
-        /// <param name="packagePaths">The package paths.</param>
-        Task UploadPackage(string packagePaths);
+        /// <param name="packagePath">The package path.</param>
+        Task UploadPackage(string packagePath);
     }
 }

@@ -240,35 +240,35 @@ namespace EldeTia.Tools.Services
 				};
 			}
 
-			var builder2 = new NuGet.Packaging.PackageBuilder();
+			var packageBuilder = new NuGet.Packaging.PackageBuilder();
 			// Every file below the base folder goes into the package's content folder, keeping its
 			// relative path.
-			builder2.PopulateFiles(baseDirectory, _packageManifestFiles);
-			builder2.Populate(metadata);
+			packageBuilder.PopulateFiles(baseDirectory, _packageManifestFiles);
+			packageBuilder.Populate(metadata);
 
 			var outputPath = Path.Combine(RequirePackageDirectory, packageFile);
 			_logger.LogDebug("Writing the package file {FilePath}", outputPath);
 			// File.Create overwrites an existing package of the same name.
 			using (var stream = File.Create(outputPath))
 			{
-				builder2.Save(stream);
+				packageBuilder.Save(stream);
 			}
 
 			_logger.LogInformation("NuGet package created: {FilePath}", outputPath);
 			return outputPath;
 		}
 
-		public async Task UploadPackage(string packagePaths)
+		public async Task UploadPackage(string packagePath)
 		{
-			ArgumentNullException.ThrowIfNull(packagePaths);
+			ArgumentNullException.ThrowIfNull(packagePath);
 			// The choice rests only on the extension; anything else is posted as a form upload.
-			if (packagePaths.EndsWith(".nupkg", StringComparison.OrdinalIgnoreCase))
+			if (packagePath.EndsWith(".nupkg", StringComparison.OrdinalIgnoreCase))
 			{
-				await UploadNugetPackage(packagePaths);
+				await UploadNugetPackage(packagePath);
 			}
 			else
 			{
-				await UploadFilePackage(packagePaths);
+				await UploadFilePackage(packagePath);
 			}
 		}
 
