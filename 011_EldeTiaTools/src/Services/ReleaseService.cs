@@ -233,9 +233,9 @@ public sealed class ReleaseService : IReleaseService, IDisposable
     {
         _logger.LogError("Database connection failed for environment '{EnvironmentName}'", _options.EnvironmentName);
 
-        Exception? oracleEx = FindOracleException(ex);
-        if (oracleEx is not null)
-            _logger.LogError("Oracle error: {Message}", oracleEx.Message.TrimEnd());
+        Exception? databaseEx = FindDatabaseException(ex);
+        if (databaseEx is not null)
+            _logger.LogError("Oracle error: {Message}", databaseEx.Message.TrimEnd());
         else
             _logger.LogError("Error: {Message}", ex.GetBaseException().Message);
 
@@ -260,10 +260,9 @@ public sealed class ReleaseService : IReleaseService, IDisposable
     }
 
     /// <summary>
-    /// Returns the first Oracle or SQL Server exception in the chain, whichever comes first,
-    /// despite the name.
+    /// Returns the first Oracle or SQL Server exception in the chain, whichever comes first.
     /// </summary>
-    private static Exception? FindOracleException(Exception ex)
+    private static Exception? FindDatabaseException(Exception ex)
     {
         for (Exception? current = ex; current is not null; current = current.InnerException)
         {
