@@ -23,7 +23,7 @@ public sealed class MergeService(ITemplateProvider templateProvider, IOptions<To
 	{
 		var ours = Require(_options.MergeOurs, "-mo (ours, git's %A)");
 		var theirs = Require(_options.MergeTheirs, "-mt (theirs, git's %B)");
-		var baseText = _options.MergeBase;
+		var basePath = _options.MergeBase;
 		var merged = string.IsNullOrWhiteSpace(_options.MergePath) ? Path.GetFileName(ours) : _options.MergePath;
 
 		// Paths are resolved from the real document path when given, since git's ours file is
@@ -47,8 +47,8 @@ public sealed class MergeService(ITemplateProvider templateProvider, IOptions<To
 
 			// A missing or empty base is no base at all: two additions cannot conflict,
 			// a genuine difference is a conflict either way.
-			var baseDocument = !string.IsNullOrWhiteSpace(baseText) && new FileInfo(baseText).Length > 0
-				? Read(baseText, definitions)
+			var baseDocument = !string.IsNullOrWhiteSpace(basePath) && new FileInfo(basePath).Length > 0
+				? Read(basePath, definitions)
 				: WithoutTables(ourDocument);
 
 			// The template comes from ours alone; theirs and base are assumed to name the same
