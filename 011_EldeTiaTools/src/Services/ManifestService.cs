@@ -97,8 +97,8 @@ namespace EldeTia.Tools.Services
 		{
 			try
 			{
-				var filename = filepath.Split(_pathSeparator, StringSplitOptions.RemoveEmptyEntries);
-				return filename[filename.Length - 1];
+				var pathParts = filepath.Split(_pathSeparator, StringSplitOptions.RemoveEmptyEntries);
+				return pathParts[pathParts.Length - 1];
 			}
 			catch (Exception exception)
 			{
