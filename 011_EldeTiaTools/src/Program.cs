@@ -74,7 +74,7 @@ internal sealed class Program {
     private const string DefaultSchema = "DefaultSchema";
     private const string DeployPackage = "DeployPackage";
     private const string PackageAuthor = "PackageAuthor";
-    private const string PACKAGE_DESCRIPTION = "PackageDescription";
+    private const string PackageDescription = "PackageDescription";
     private const string PackageId = "PackageId";
     private const string PackageFile = "PackageFile";
     private const string PackageVersion = "PackageVersion";
@@ -668,7 +668,7 @@ internal sealed class Program {
                 }
 
                 if (packageDescriptionOption.HasValue()) {
-                    arguments.Add(PACKAGE_DESCRIPTION, packageDescriptionOption.Value()!);
+                    arguments.Add(PackageDescription, packageDescriptionOption.Value()!);
                 }
 
                 if (packageFileOption.HasValue()) {
@@ -890,7 +890,7 @@ internal sealed class Program {
                             settings.DefaultSchema = hostContext.Configuration.GetValue<string>(DefaultSchema)!;
                             settings.DeployPackage = hostContext.Configuration.GetValue<string>(DeployPackage)!;
                             settings.PackageAuthor = hostContext.Configuration.GetValue<string>(PackageAuthor)!;
-                            settings.PackageDescription = hostContext.Configuration.GetValue<string>(PACKAGE_DESCRIPTION)!;
+                            settings.PackageDescription = hostContext.Configuration.GetValue<string>(PackageDescription)!;
                             settings.PackageFile = hostContext.Configuration.GetValue<string>(PackageFile)!;
                             settings.PackageId = hostContext.Configuration.GetValue<string>(PackageId)!;
                             settings.PackageVersion = hostContext.Configuration.GetValue<string>(PackageVersion)!;
