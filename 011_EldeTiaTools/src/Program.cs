@@ -728,7 +728,7 @@ internal sealed class Program {
                 if (inverseReversalOption.HasValue()) {
                     arguments.Add(InverseReversal, "true");
                 } else if (databaseOption.Value() is { } databaseValue
-                            && Convert.ToString(databaseValue)!.Equals("Oracle", StringComparison.OrdinalIgnoreCase)) {
+                            && databaseValue.Equals("Oracle", StringComparison.OrdinalIgnoreCase)) {
                     arguments.Add(InverseReversal, "true");
                 }
 
