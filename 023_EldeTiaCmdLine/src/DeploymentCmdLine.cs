@@ -714,9 +714,9 @@ namespace EldeTia.CmdLine
                                 {
                                     // 8 is the length of "--SWITCH". The substring starts just
                                     // after the marker.
-                                    var line2 = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
-                                    line2 += "--SWITCH";
-                                    sqlWriter.WriteRawLine(line2);
+                                    var switchedLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
+                                    switchedLine += "--SWITCH";
+                                    sqlWriter.WriteRawLine(switchedLine);
                                 }
                                 else if (line.Trim().EndsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                                 {
