@@ -655,11 +655,11 @@ namespace EldeTia.CmdLine
                     {
                         // if output directory is not set we place the compensation scripts in WorkItem sub folder in
                         // temp directory
-                        outputDirectory = Path.Combine(Path.GetTempPath(), Convert.ToString(_arguments.WorkItem));
+                        outputDirectory = Path.Combine(Path.GetTempPath(), _arguments.WorkItem);
                     }
                     else
                     {
-                        outputDirectory = Path.Combine(_arguments.OutputDirectory, Convert.ToString(_arguments.WorkItem));
+                        outputDirectory = Path.Combine(_arguments.OutputDirectory, _arguments.WorkItem);
                     }
 
                     var fileInfo = new FileInfo(scriptItem.FilePath);
