@@ -837,9 +837,9 @@ namespace EldeTia.CmdLine
         private void CreatePostReversalScripts(List<DatabaseScriptItem> postReversalItems, IDatabaseSession databaseSession,
             int auditId, CancellationToken cancellationToken)
         {
-            foreach (var postHistoricItem in postReversalItems)
+            foreach (var postReversalItem in postReversalItems)
             {
-                var file = new FileInfo(postHistoricItem.FilePath);
+                var file = new FileInfo(postReversalItem.FilePath);
 
                 if (file.Directory != null && !file.Directory.Exists)
                 {
@@ -855,37 +855,37 @@ namespace EldeTia.CmdLine
 
                 bool stillMissing;
 
-                using (var customSqlWriter = new SqlWriter(postHistoricItem.ScriptMetadata.Variables))
+                using (var sqlWriter = new SqlWriter(postReversalItem.ScriptMetadata.Variables))
                 {
                     using (var conn = databaseSession.GetConnection())
                     {
                         conn.Open();
 
-                        postHistoricItem.Script.GenerateScript(
-                            customSqlWriter,
-                            postHistoricItem.Component,
+                        postReversalItem.Script.GenerateScript(
+                            sqlWriter,
+                            postReversalItem.Component,
                             conn,
                             true, true, true, cancellationToken);
                     }
 
-                    stillMissing = customSqlWriter.ComponentNotFound;
+                    stillMissing = sqlWriter.ComponentNotFound;
 
-                    customSqlWriter.WriteToFile(postHistoricItem.FilePath);
+                    sqlWriter.WriteToFile(postReversalItem.FilePath);
                 }
 
                 if (stillMissing)
                 {
                     // still couldn't generate correct compensation scripts, we will log message and continue
                     // but this will need manual intervention to create compensation scripts manually
-                    Logger.LogError("Post Reversal Script Component Not Found : " + postHistoricItem.Component.Category +
-                                    " : " + postHistoricItem.Component.Name);
+                    Logger.LogError("Post Reversal Script Component Not Found : " + postReversalItem.Component.Category +
+                                    " : " + postReversalItem.Component.Name);
                 }
                 else
                 {
                     // The sequence number reserved during the first pass is reused, so replay
                     // order matches the manifest.
-                    WriteReversalAuditRecord(postHistoricItem.FilePath, auditId,
-                        postHistoricItem.Sequence, postHistoricItem.ScriptMetadata.Category, file.Name, databaseSession);
+                    WriteReversalAuditRecord(postReversalItem.FilePath, auditId,
+                        postReversalItem.Sequence, postReversalItem.ScriptMetadata.Category, file.Name, databaseSession);
                 }
             }
         }
