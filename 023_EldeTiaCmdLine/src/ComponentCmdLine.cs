@@ -281,7 +281,7 @@ namespace EldeTia.CmdLine
 
                                 if (metadata != null && metadata.Template.Equals(templateComponent.FileName, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var orphadedComponent = new Component(metadata.Category, metadata.Name)
+                                    var orphanedComponent = new Component(metadata.Category, metadata.Name)
                                     {
                                         TemplateName = metadata.Template,
                                         Variables = metadata.Variables
@@ -291,9 +291,9 @@ namespace EldeTia.CmdLine
                                     {
                                         try
                                         {                                            
-                                            if (ExtractComponents(script, orphadedComponent, session, _arguments.OutputDirectory, cancellationToken) == false)
+                                            if (ExtractComponents(script, orphanedComponent, session, _arguments.OutputDirectory, cancellationToken) == false)
                                             {
-                                                Logger.LogWarning("Failed to extract orphaned component: '" + orphadedComponent.RelativeFileName + "'");
+                                                Logger.LogWarning("Failed to extract orphaned component: '" + orphanedComponent.RelativeFileName + "'");
                                             }
                                             else
                                             {
@@ -305,7 +305,7 @@ namespace EldeTia.CmdLine
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logger.LogWarning(ex, "Failed to extract orphaned component: '" + orphadedComponent.RelativeFileName + "'");
+                                            Logger.LogWarning(ex, "Failed to extract orphaned component: '" + orphanedComponent.RelativeFileName + "'");
                                         }
                                     }, cancellationToken);
 
