@@ -468,10 +468,10 @@ namespace EldeTia.CmdLine
                 using (var md5 = MD5.Create())
                 {
                     // Store the original dates for restoration if the file is unchanged after regeneration.
-                    var t = DateTime.UtcNow;
-                    var originalCreationTimeUtc = t;
-                    var originalLastWriteTimeUtc = t;
-                    var originalLastAccessTimeUtc = t;
+                    var now = DateTime.UtcNow;
+                    var originalCreationTimeUtc = now;
+                    var originalLastWriteTimeUtc = now;
+                    var originalLastAccessTimeUtc = now;
 
                     var originalLength = 0L;
                     var originalHash = string.Empty;
