@@ -424,13 +424,11 @@ namespace EldeTia.CmdLine
                 }
             }
 
-            var component = new Component(category, name)
+            return new Component(category, name)
             {
                 Variables = variables,
                 DefinitionId = template.ComponentId
             };
-
-            return component;
         }
 
         /// <summary>
