@@ -56,13 +56,13 @@ namespace EldeTia.CmdLine
 
             try
             {
-                string databaseName = string.Empty;
-                string tableName = AuditTableName;
                 string schemaName = string.Empty;
+                string tableName = AuditTableName;
+                string databaseName = string.Empty;
 
                 // One part is a bare table name. With two parts the first is used as TABLE_SCHEMA.
                 // With three parts the first names the database whose INFORMATION_SCHEMA is read.
-                // For example, "[Db].[dbo].[Audit]" gives schemaName "Db", databaseName "dbo" and
+                // For example, "[Db].[dbo].[Audit]" gives databaseName "Db", schemaName "dbo" and
                 // tableName "Audit". With four or more parts, tableName stays the whole unstripped
                 // string.
                 string[] auditTableParts = AuditTableName.Split(new char[] { '.' });
@@ -73,13 +73,13 @@ namespace EldeTia.CmdLine
                 }
                 if (auditTableParts.Length == 2)
                 {
-                    databaseName = auditTableParts[0].Replace("[", string.Empty).Replace("]", string.Empty);
+                    schemaName = auditTableParts[0].Replace("[", string.Empty).Replace("]", string.Empty);
                     tableName = auditTableParts[1].Replace("[", string.Empty).Replace("]", string.Empty);
                 }
                 if (auditTableParts.Length == 3)
                 {
-                    schemaName = auditTableParts[0].Replace("[", string.Empty).Replace("]", string.Empty);
-                    databaseName = auditTableParts[1].Replace("[", string.Empty).Replace("]", string.Empty);
+                    databaseName = auditTableParts[0].Replace("[", string.Empty).Replace("]", string.Empty);
+                    schemaName = auditTableParts[1].Replace("[", string.Empty).Replace("]", string.Empty);
                     tableName = auditTableParts[2].Replace("[", string.Empty).Replace("]", string.Empty);
                 }
 
@@ -89,18 +89,18 @@ namespace EldeTia.CmdLine
                 // several schemas hold a table of that name.
                 builder.Append("SELECT SUM(CASE COLUMN_NAME WHEN 'START_TIME' THEN 1 ELSE 0 END), SUM(CASE COLUMN_NAME WHEN 'END_TIME' THEN 1 ELSE 0 END), SUM(CASE COLUMN_NAME WHEN 'STATUS' THEN 1 ELSE 0 END) ");
 
-                if (string.IsNullOrWhiteSpace(schemaName))
+                if (string.IsNullOrWhiteSpace(databaseName))
                 {
                     builder.Append("FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '" + tableName.Replace("'", "''") + "' ");
                 }
                 else
                 {
-                    builder.Append("FROM [" + schemaName + "].INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '" + tableName.Replace("'", "''") + "' ");
+                    builder.Append("FROM [" + databaseName + "].INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '" + tableName.Replace("'", "''") + "' ");
                 }
                 
-                if (!string.IsNullOrWhiteSpace(databaseName))
+                if (!string.IsNullOrWhiteSpace(schemaName))
                 {
-                    builder.Append("AND TABLE_SCHEMA = '" + databaseName.Replace("'", "''") + "' ");
+                    builder.Append("AND TABLE_SCHEMA = '" + schemaName.Replace("'", "''") + "' ");
                 }
                 // Grouping gives one row per table name. If no such table exists there are no
                 // rows, Rows[0] throws, the flags stay false and the warning below is logged.
