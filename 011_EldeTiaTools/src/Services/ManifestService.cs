@@ -23,7 +23,7 @@ namespace EldeTia.Tools.Services
 			foreach (var manifestItem in manifest.ManifestItems)
 			{
 				var filepath = manifestItem.Path;
-				string? category = null;
+				string? manifestLine = null;
 
 				if (string.IsNullOrWhiteSpace(filepath))
 				{
@@ -32,7 +32,7 @@ namespace EldeTia.Tools.Services
 					filepath = Path.Combine(manifestItem.Category, manifestItem.FileName);
 					// A path built from category and file name also serves as the line written, so
 					// the category branch below is skipped for it.
-					category = filepath;
+					manifestLine = filepath;
 				}
 
 				// clean up the file path
@@ -49,7 +49,7 @@ namespace EldeTia.Tools.Services
 
 				// Reached only when the item had its own path, so manifestItem.Path is not null
 				// here.
-				if (string.IsNullOrWhiteSpace(category))
+				if (string.IsNullOrWhiteSpace(manifestLine))
 				{
 					// if there is no category from the manifest
 					// try to derive it from the file path
@@ -57,10 +57,10 @@ namespace EldeTia.Tools.Services
 					// For "scripts/tables/a.sql" this gives "tables/a.sql"; a path with one part
 					// has no parent, so the category comes back empty and the line starts with
 					// "/".
-					category = $"{derivedCategory}/{GetFileNameFromPath(filepath)}";
+					manifestLine = $"{derivedCategory}/{GetFileNameFromPath(filepath)}";
 				}
 
-				builder.Append(category);
+				builder.Append(manifestLine);
 				builder.Append(Environment.NewLine);
 			}
 
