@@ -1,4 +1,4 @@
-namespace A
+namespace EldeTia.Subversion
 {
     using System;
 
