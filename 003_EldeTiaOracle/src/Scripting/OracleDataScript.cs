@@ -406,7 +406,7 @@ namespace EldeTia.Oracle.Scripting
 
             writer.WriteLine();
 
-            OraclesScript.ProcessSetups(writer, _component.SetUps, conn);
+            OracleScript.ProcessSetups(writer, _component.SetUps, conn);
 
             // Tables are pushed as they are processed, so deletes and clean-ups later run in
             // reverse configuration order. Child tables listed after their parents are deleted
@@ -430,7 +430,7 @@ namespace EldeTia.Oracle.Scripting
             }
 
             // Tear-downs run after the deletes but before the staging tables are cleared.
-            OraclesScript.ProcessTearDowns(writer, _component.TearDowns, conn);
+            OracleScript.ProcessTearDowns(writer, _component.TearDowns, conn);
 
             while (cleanUpStack.Count > 0)
             {
@@ -455,7 +455,7 @@ namespace EldeTia.Oracle.Scripting
 
             List<Component> references = new List<Component>();
 
-            OraclesScript.ProcessSetups(_component.SetUps, conn);
+            OracleScript.ProcessSetups(_component.SetUps, conn);
 
             foreach (Table table in _component.Tables)
             {
@@ -650,7 +650,7 @@ namespace EldeTia.Oracle.Scripting
                 }
             }
 
-            OraclesScript.ProcessTearDowns(_component.TearDowns, conn);
+            OracleScript.ProcessTearDowns(_component.TearDowns, conn);
 
             return references;
         }

@@ -8,7 +8,7 @@ using EldeTia.Database.Template;
 using Oracle.ManagedDataAccess.Client;
 
 namespace EldeTia.Oracle.Core.Scripting.Helpers {
-    public static class OraclesScript
+    public static class OracleScript
     {
         private static readonly ILog Log = LogManager.GetCurrentClassLogger();
 
