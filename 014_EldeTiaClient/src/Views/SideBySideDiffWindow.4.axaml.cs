@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace EldeTia.Client.Views;
-
-public partial class SideBySideDiffWindow : Window
-{
-}
