@@ -20,14 +20,14 @@ using EldeTia.Common;
 namespace EldeTia.Client.Views;
 
 public partial class CloneDependenciesSubView : UserControl {
-    private partial class XamlClosure_9 {
+    private partial class CardBuilders {
         /// <summary>
         /// Builds one dependency card by hand; every binding path (IsVisible, HasChanged, Label,
         /// Original, New, IsPrimaryKey, IsLinkable, SharedWithPrevious and the two commands)
         /// resolves against the card's inherited DataContext, so renaming a view-model member
         /// silently blanks the matching element.
         /// </summary>
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildVariableCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {

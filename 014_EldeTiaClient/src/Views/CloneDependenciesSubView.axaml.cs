@@ -13,7 +13,7 @@ namespace EldeTia.Client.Views
 {
     public partial class CloneDependenciesSubView : UserControl
     {
-        private partial class XamlClosure_9
+        private partial class CardBuilders
         {
             /// <summary>
             /// This is a font fallback list. The first family found on the machine is used, and the
@@ -25,7 +25,7 @@ namespace EldeTia.Client.Views
             /// Builds one dependency card. The children are added in the order header, details,
             /// variables, editable fields, and that order is their vertical order in the stack.
             /// </summary>
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildDependencyCard(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
@@ -46,7 +46,7 @@ namespace EldeTia.Client.Views
                     "HasVariables",
                     "Variables",
                     "Variables",
-                    new FuncDataTemplate<EditableVariable>((_, _) => (Control)Build_3(serviceProvider))));
+                    new FuncDataTemplate<EditableVariable>((_, _) => (Control)BuildVariableCard(serviceProvider))));
                 content.Children.Add(BuildItemsSection(
                     "HasEditableFields",
                     "Editable fields",
