@@ -3,7 +3,7 @@ namespace EldeTia.Client.Contracts.Models.MCP;
 /// <summary>
 /// Every field defaults to an empty string, so a user built without values never holds nulls.
 /// </summary>
-public record TrackedTask_User
+public record TrackedTaskUser
 {
 	public string AccountId { get; init; } = string.Empty;
 	public string DisplayName { get; init; } = string.Empty;

@@ -25,7 +25,7 @@ public sealed class TaskTrackingCrudTools : TaskTrackingToolHandlerBase
 
     [McpServerTool(Name = "get_current_user", ReadOnly = true)]
     [Description("Returns the currently authenticated user — their account ID, display name, and email. Use this to resolve 'me' or 'myself' when building search queries. For Jira, the account ID can be passed to search_tasks as the assignee, or used in raw JQL via run_query.")]
-    public async Task<TrackedTask_User> GetCurrentUser(CancellationToken cancellationToken = default)
+    public async Task<TrackedTaskUser> GetCurrentUser(CancellationToken cancellationToken = default)
     {
         // There is no capability check, because every connected provider is expected to identify
         // the signed-in user.
@@ -40,7 +40,7 @@ public sealed class TaskTrackingCrudTools : TaskTrackingToolHandlerBase
         }
 
         var user = userResult.Value;
-        return new TrackedTask_User
+        return new TrackedTaskUser
         {
             AccountId = user.AccountId,
             DisplayName = user.DisplayName,
