@@ -12,7 +12,7 @@ public class BooleanToInverseConverter : IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         var val = value as bool?;
-        return (val == null) ? null : (object?)(!val.Value);
+        return (val == null) ? null : !val.Value;
     }
 
     /// <summary>
@@ -22,6 +22,6 @@ public class BooleanToInverseConverter : IValueConverter
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         var val = value as bool?;
-        return (val == null) ? null : (object?)(!val.Value);
+        return (val == null) ? null : !val.Value;
     }
 } // BooleanToInverseConverter

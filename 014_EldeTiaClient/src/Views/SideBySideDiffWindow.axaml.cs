@@ -296,7 +296,7 @@ public partial class SideBySideDiffWindow : Window
         // The right strip's proportion is measured against the right document, so it is rescaled
         // to the left document's line count that the handler uses.
         _rightOverviewStrip.ScrollRequested += proportion => OnOverviewStripScroll(
-            proportion * (_rightEditor?.Document?.LineCount ?? 1) / (double)(_leftEditor?.Document?.LineCount ?? 1));
+            proportion * (_rightEditor?.Document?.LineCount ?? 1) / (_leftEditor?.Document?.LineCount ?? 1));
     }
     private void OnOverviewStripScroll(double proportion)
     {

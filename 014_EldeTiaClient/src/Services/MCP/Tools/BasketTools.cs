@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Xml.Schema;
 using EldeTia.Client.Contracts.Models;
 using EldeTia.Client.Contracts.Models.MCP;
 using EldeTia.Client.Services.Interfaces;
@@ -254,7 +253,7 @@ public sealed class BasketTools
         {
             // Deserialisation runs without a schema or validation handler, so any parse failure
             // surfaces only as the exception caught below.
-            basket = XmlUtils.DeserializeFromString<Basket>(xmlContent, (XmlSchema?)null, (ValidationEventHandler?)null);
+            basket = XmlUtils.DeserializeFromString<Basket>(xmlContent, null, null);
         }
         catch (Exception ex)
         {
