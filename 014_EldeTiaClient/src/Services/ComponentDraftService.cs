@@ -310,8 +310,7 @@ public sealed class ComponentDraftService : IComponentDraftService
         if (!File.Exists(draftPath))
             throw new ModelContextProtocol.McpException($"Draft file not found for '{component.Category}.{component.Name}'");
 
-        var content = await File.ReadAllTextAsync(draftPath, cancellationToken);
-        return content;
+        return await File.ReadAllTextAsync(draftPath, cancellationToken);
     }
 
     /// <summary>

@@ -302,8 +302,7 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 
 			var viewModel = _viewModelFactory.CreateViewModel<VersionControlConnectionViewModel>();
 			await _uiVisualizerService.ShowDialog(viewModel);
-			bool resultIsTrue = viewModel.DialogResult == DialogResult.OK;
-			return resultIsTrue;
+			return viewModel.DialogResult == DialogResult.OK;
 		}
 		catch (Exception ex)
 		{
