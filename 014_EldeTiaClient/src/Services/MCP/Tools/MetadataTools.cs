@@ -333,11 +333,11 @@ public sealed class MetadataTools
 
         IEnumerable<string> conditions = textColumns.Select(col =>
         {
-            string eskaped = EscapeIdentifier(col, session);
+            string escapedColumn = EscapeIdentifier(col, session);
             // Oracle LIKE is case-sensitive by default; wrap both sides in UPPER() to match the case-insensitive expectation of the other vendors.
             return session.DatabaseVendor == DatabaseVendor.Oracle
-                ? $"UPPER({eskaped}) LIKE UPPER({likePattern})"
-                : $"{eskaped} LIKE {likePattern}";
+                ? $"UPPER({escapedColumn}) LIKE UPPER({likePattern})"
+                : $"{escapedColumn} LIKE {likePattern}";
         });
 
         // Conditions are joined with OR, so a row matches when any one text column contains the
