@@ -96,7 +96,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         }
     }
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats ShowVersionControlHistoryAsync of ComponentViewModel.27.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats ShowVersionControlHistoryAsync of ComponentViewModel.DiffAndHistory.cs, the fuller copy
 	/// <summary>
     /// Shows the version control history for the currently selected components
     /// </summary>
@@ -786,7 +786,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 		await CreateScriptForComponents(asDelete: true);
 	}
 
-#if LEFT_OUT_REPEATED_MEMBER // stray copy of the create-script run (ModalBusy*, _themeService, _fileWatcherDebounceService declared nowhere); CreateScriptForComponents of ComponentViewModel.22.cs is the current one
+#if LEFT_OUT_REPEATED_MEMBER // stray copy of the create-script run (ModalBusy*, _themeService, _fileWatcherDebounceService declared nowhere); CreateScriptForComponents of ComponentViewModel.ScriptCreation.cs is the current one
 	/// <summary>
 	/// Core logic for creating insert or delete scripts for selected components
 	/// </summary>
@@ -1013,7 +1013,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 	}
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // stray script-extraction copy (reads _scriptExtractionService and result fields declared nowhere); ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current bulk extraction
+#if LEFT_OUT_REPEATED_MEMBER // stray script-extraction copy (reads _scriptExtractionService and result fields declared nowhere); ExtractComponentCoreAsync of ComponentViewModel.ExtractToLocation.cs is the current bulk extraction
 	/// <summary>
 	/// Extracts the component using the extraction service. This is bulk logic and will load all required components from the database.
 	/// </summary>

@@ -76,7 +76,7 @@ using System;
             SelectedDraftCount = selected.Count(c => c.GetProperty<bool>("HasDraft"));
         }
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats CopySelectedRowsAsync of ComponentViewModel.20.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats CopySelectedRowsAsync of ComponentViewModel.RemoteCompareAndCopy.cs, the fuller copy
         private async Task CopySelectedRowsAsync()
         {
             if (ComponentSource?.RowSelection == null)
@@ -129,7 +129,7 @@ using System;
         }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older form of DeleteComponentAsync of ComponentViewModel.23.cs, the fuller copy (DeleteSelectedRowsCommand runs that one)
+#if LEFT_OUT_REPEATED_MEMBER // older form of DeleteComponentAsync of ComponentViewModel.DeleteAndExecute.cs, the fuller copy (DeleteSelectedRowsCommand runs that one)
         private async Task DeleteSelectedRowsAsync()
         {
             if (ComponentSource?.RowSelection == null)
@@ -389,7 +389,7 @@ using System;
         {
             _logger.LogInformation("Initializing ComponentViewModel for category '{Category}'", _category);
             
-#if LEFT_OUT_REPEATED_MEMBER // older filter set-up; the constructor in ComponentViewModel.4.cs creates the filters, the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older filter set-up; the constructor in ComponentViewModel.Constructor.cs creates the filters, the current copy
             // Create DatabaseStatusFilter service
             var databaseStatusOptions = MenuItemsFactory.GetDatabaseStatusFilterOptions();
             // Each filter is keyed by Title, so filter state is stored per category tab; filters

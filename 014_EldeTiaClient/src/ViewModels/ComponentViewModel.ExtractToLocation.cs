@@ -170,7 +170,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
     #region Dependencies
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats FindReferencedLookupsAsync of ComponentViewModel.12.cs, the copy of the current set
+#if LEFT_OUT_REPEATED_MEMBER // repeats FindReferencedLookupsAsync of ComponentViewModel.LookupsAndComponentFilter.cs, the copy of the current set
     /// <summary>
     /// Collects the lookups that the selected SqlComponents reference and opens them in a new tab.
     /// With no selection or no session it only logs; with no results it shows an information box

@@ -148,7 +148,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         }
     }
 
-#if LEFT_OUT_REPEATED_MEMBER // stray Git check-in, called nowhere (GetSelectedGitProjectPath, SelectedGitProjectItem, Occurrence, RequestRepositoryScan declared nowhere); CommitChangesAsync of ComponentViewModel.16.cs is the current copy
+#if LEFT_OUT_REPEATED_MEMBER // stray Git check-in, called nowhere (GetSelectedGitProjectPath, SelectedGitProjectItem, Occurrence, RequestRepositoryScan declared nowhere); CommitChangesAsync of ComponentViewModel.Commit.cs is the current copy
     private async Task CheckInChangesGitAsync()
     {
         System.Diagnostics.Debug.WriteLine("CheckInChangesGitAsync - Starting");

@@ -225,7 +225,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.ExtractToLocation.cs is the current copy
     /// <summary>
     /// On sessions that support package deployment, components are extracted one by one and their
     /// error and warning flags are set on the UI thread. On other sessions, extraction runs in
@@ -410,7 +410,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponentsToLocationAsync of ComponentViewModel.24.cs, the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponentsToLocationAsync of ComponentViewModel.ExtractToLocation.cs, the current copy
     /// <summary>
     /// This is the same extraction as the parallel path, except the proxies' flags are not reset
     /// first. Returned messages are added to the proxy from worker threads.
@@ -489,7 +489,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.13.cs, the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.ExtractionAndTfs.cs, the current copy
     /// <summary>
     /// This overload takes a list, and its count is known without enumerating.
     /// </summary>
@@ -553,7 +553,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.13.cs, the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older form of ExtractComponent of ComponentViewModel.ExtractionAndTfs.cs, the current copy
     /// <summary>
     /// The sequence is enumerated once by Count() and again by ForEachAsync, so it must give the
     /// same items both times.
@@ -629,7 +629,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.24.cs is the current copy
+#if LEFT_OUT_REPEATED_MEMBER // older bulk extraction; ExtractComponentCoreAsync of ComponentViewModel.ExtractToLocation.cs is the current copy
     private async Task ExtractComponentBulkAsync(IDatabaseSession session, bool asDelete = false)
     {
         var selectedFolder = await SelectExtractionFolder(default);
@@ -729,7 +729,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // older package extraction, called nowhere; ExtractComponentsToLocationAsync of ComponentViewModel.24.cs is the current extract path
+#if LEFT_OUT_REPEATED_MEMBER // older package extraction, called nowhere; ExtractComponentsToLocationAsync of ComponentViewModel.ExtractToLocation.cs is the current extract path
     /// <summary>
     /// Packages are extracted one at a time without a progress view, never as deletes, and with no
     /// cancellation token.
@@ -843,7 +843,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         await ApplyDraftsInternalAsync(draftsOnly);
     }
 
-#if LEFT_OUT_REPEATED_MEMBER // older TFS check-in; CheckInChangesAsync of ComponentViewModel.15.cs is the current copy (reads _tfsRepository/_settings the class no longer has)
+#if LEFT_OUT_REPEATED_MEMBER // older TFS check-in; CheckInChangesAsync of ComponentViewModel.CheckInAndClone.cs is the current copy (reads _tfsRepository/_settings the class no longer has)
     /// <summary>
     /// A check-in happens only when a selected row has a pending TFS status. Otherwise only the
     /// pending-change counters of the active repository are refreshed.

@@ -252,7 +252,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
     #endregion Methods from base class
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ActivitySessionChangedEvent) of ComponentViewModel.2.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ActivitySessionChangedEvent) of ComponentViewModel.Basket.cs, the fuller copy
     public void Handle(ActivitySessionChangedEvent message)
     {
         // Session is now mutable - just refresh the UI
@@ -334,7 +334,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentDraftChangedEvent) of ComponentViewModel.9.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentDraftChangedEvent) of ComponentViewModel.BranchSwitchAndEvents.cs, the fuller copy
     public void Handle(ComponentDraftChangedEvent message)
     {
         if (ComponentSource == null) return;
@@ -404,7 +404,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(WorkspaceFileChangedEvent) of ComponentViewModel.11.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(WorkspaceFileChangedEvent) of ComponentViewModel.DraftsAndFileEvents.cs, the fuller copy
     /// <summary>
     ///     Event signaling that the workspace file watcher has detected a file change.
     ///     Publishing this event will cause all interested objects to update.
@@ -420,7 +420,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsClonedEvent) of ComponentViewModel.11.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsClonedEvent) of ComponentViewModel.DraftsAndFileEvents.cs, the fuller copy
     /// <summary>
     /// Tabs for cloned components are closed because their contents have been replaced. Only SQL
     /// script tabs whose Detail is listed in the event are affected.
@@ -443,7 +443,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     }
 #endif
 
-#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsDiscardedEvent) of ComponentViewModel.11.cs, the fuller copy
+#if LEFT_OUT_REPEATED_MEMBER // repeats Handle(ComponentsDiscardedEvent) of ComponentViewModel.DraftsAndFileEvents.cs, the fuller copy
     public void Handle(ComponentsDiscardedEvent message)
     {
         // Close any open tabs for deleted components
