@@ -21,7 +21,7 @@ namespace EldeTia.Client.ViewModels
             // Errors thrown by a command are logged here; the subscription is disposed with the
             // view model.
             _disposables.Add(
-                ((IHandleObservableErrors)command)
+                command
                     .ThrownExceptions
                     .Subscribe(ex => _logger.LogError(ex, "Unhandled exception in {Command}", commandName)));
         }

@@ -737,7 +737,7 @@ public class MainViewModel : ViewModelBase,
 
         IsGitWorkspace = session.VersionControlSystem == VersionControlSystem.Git;
         // A Git remote counts only when the session's Git URL is non-empty.
-        HasGitRemote = IsGitWorkspace && session is Git.GitVersionControlSession gitSession && !string.IsNullOrWhiteSpace(((Git.GitBaseSession)gitSession).GitUrl);
+        HasGitRemote = IsGitWorkspace && session is Git.GitVersionControlSession gitSession && !string.IsNullOrWhiteSpace(gitSession.GitUrl);
         IsTfsWorkspace = session.VersionControlSystem == VersionControlSystem.Tfs;
     }
     public override async Task Initialize()

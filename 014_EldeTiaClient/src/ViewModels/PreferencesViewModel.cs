@@ -144,7 +144,7 @@ public class PreferencesViewModel : ViewModelBase
     private static int? ParseOptionalInt(string? text) =>
         string.IsNullOrWhiteSpace(text) ? null
         : int.TryParse(text.Trim(), out var value) ? value
-        : (int?)null;
+        : null;
 
     /// <summary>
     /// Blank counts as valid because blank means default. Otherwise the trimmed text must parse and

@@ -518,7 +518,7 @@ public class VersionControlTfsCheckInViewModel : ViewModelBase
             new VersionControlEvent(
                 VersionControlEventType.Commit,
                 $"Changeset {changesetId}",
-                checkedInFilePaths ?? new List<string>()) as object);
+                checkedInFilePaths ?? new List<string>()));
     }
 
     private async Task FindTaskAsync()
