@@ -271,8 +271,7 @@ public partial class ComponentViewModel
             x => x.SelectedItemsCount,
             count =>
             {
-                var result = count == 1 && _versionControlSessionService?.CurrentVersionControlSession != null;
-                return result;
+                return count == 1 && _versionControlSessionService?.CurrentVersionControlSession != null;
             });
     }
 
