@@ -382,11 +382,11 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             _databaseLogger.LogInformation("Executing {Count} script(s) with {CommitMode} mode on {Connection}",
                 scriptPaths.Count, commitMode, session.ConnectionName);
 
-            var deploybuvm = _viewModelFactory.CreateViewModel<DeploymentLogViewModel>();
-            _eventAggregatorService.PublishOnCurrentThread(new OpenTabViewModelEvent(deploybuvm));
+            var deploymentLogViewModel = _viewModelFactory.CreateViewModel<DeploymentLogViewModel>();
+            _eventAggregatorService.PublishOnCurrentThread(new OpenTabViewModelEvent(deploymentLogViewModel));
             // This call is not awaited. The method returns once the log tab is open, and failures
             // during execution are not caught by the handler below.
-            deploybuvm.RunScriptsAsync(scriptPaths, commitMode, session);
+            deploymentLogViewModel.RunScriptsAsync(scriptPaths, commitMode, session);
 
             _databaseLogger.LogInformation("Script execution started");
         }
