@@ -1316,9 +1316,9 @@ public class MainViewModel : ViewModelBase,
 
     {
 
-        var haleyAboutWindow = new AboutViewModel();
+        var aboutViewModel = new AboutViewModel();
 
-        await AboutInteraction.Handle(haleyAboutWindow);
+        await AboutInteraction.Handle(aboutViewModel);
 
     }
 
