@@ -115,10 +115,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
             string diff;
             // The token ties the diff call to the busy indicator. Cancelling it ends the operation
             // quietly with no message box.
-            var ctok = BeginBusyOperation("Loading diff...");
+            var cancellationToken = BeginBusyOperation("Loading diff...");
             try
             {
-                diff = await session.Diff(workspaceFilePath, true, cancellationToken: ctok);
+                diff = await session.Diff(workspaceFilePath, true, cancellationToken: cancellationToken);
             }
             catch (OperationCanceledException)
             {
