@@ -350,7 +350,7 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
 
         try
         {
-            if (_versionControlSessionService.CurrentVersionControlSession is not TfsVersionControlSession rev)
+            if (_versionControlSessionService.CurrentVersionControlSession is not TfsVersionControlSession tfsSession)
                 return;
 
             BusyMessage = "Loading changeset history...";
@@ -360,7 +360,7 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
             _changesetFilesCache.Clear();
             _totalLoaded = 0;
 
-            var tfsPath = rev.GetRemoteItemForLocalItem(rev.LocalWorkspacePath);
+            var tfsPath = tfsSession.GetRemoteItemForLocalItem(tfsSession.LocalWorkspacePath);
             var items = new List<VersionControlCommitEntry>();
 
             var fromDate = StartDate?.DateTime;
@@ -369,7 +369,7 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
             var toDate = EndDate?.DateTime.Date.AddDays(1);
             var author = string.IsNullOrWhiteSpace(AuthorFilter) ? null : AuthorFilter.Trim();
 
-            await foreach (var c in rev.GetHistory(tfsPath, fromDate, toDate, author, 0, PageSize, ct))
+            await foreach (var c in tfsSession.GetHistory(tfsPath, fromDate, toDate, author, 0, PageSize, ct))
             {
                 ct.ThrowIfCancellationRequested();
                 items.Add(new VersionControlCommitEntry(c.CommitId, VersionControlSystem.Tfs)
@@ -435,13 +435,13 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
 
         try
         {
-            if (_versionControlSessionService.CurrentVersionControlSession is not TfsVersionControlSession rev)
+            if (_versionControlSessionService.CurrentVersionControlSession is not TfsVersionControlSession tfsSession)
                 return;
 
             BusyMessage = "Loading more changesets...";
             IsBusy = true;
 
-            var tfsPath = rev.GetRemoteItemForLocalItem(rev.LocalWorkspacePath);
+            var tfsPath = tfsSession.GetRemoteItemForLocalItem(tfsSession.LocalWorkspacePath);
             var items = new List<VersionControlCommitEntry>();
 
             var fromDate = StartDate?.DateTime;
@@ -450,7 +450,7 @@ public class VersionControlTfsHistoryViewModel : TabControlViewModelBase,
 
             // The skip offset is the count already loaded, so page three starts at 400 after two
             // full pages of 200.
-            await foreach (var c in rev.GetHistory(tfsPath, fromDate, toDate, author, _totalLoaded, PageSize, ct))
+            await foreach (var c in tfsSession.GetHistory(tfsPath, fromDate, toDate, author, _totalLoaded, PageSize, ct))
             {
                 ct.ThrowIfCancellationRequested();
                 items.Add(new VersionControlCommitEntry(c.CommitId, VersionControlSystem.Tfs)
