@@ -114,7 +114,7 @@ public class OracleConnectionViewModel : ViewModelBase, IDatabaseConnectionModel
 			var lastConnections = instanceDbSettings.LastDatabaseConnections.FirstOrDefault();
 			if (vendorSettings != null)
 			{
-				OracleConnectionString? lconn = null;
+				OracleConnectionString? lastUsedConnection = null;
 				// Newest first; the connection matching the last-used key is preselected, and
 				// otherwise the newest one.
 				foreach (var pc in vendorSettings.DatabaseConnections.OrderByDescending(o => o.LastUsed))
@@ -124,12 +124,12 @@ public class OracleConnectionViewModel : ViewModelBase, IDatabaseConnectionModel
 						ConnectionString = pc.Value
 					};
 					PreviousConnections.Add(oracleConnectionString);
-					if (lconn == null && lastConnections != null && lastConnections.Key.Equals(pc.Key))
+					if (lastUsedConnection == null && lastConnections != null && lastConnections.Key.Equals(pc.Key))
 					{
-						lconn = oracleConnectionString;
+						lastUsedConnection = oracleConnectionString;
 					}
 				}
-				SelectedConnection = lconn ?? PreviousConnections.FirstOrDefault();
+				SelectedConnection = lastUsedConnection ?? PreviousConnections.FirstOrDefault();
 			}
 		}
 		SelectWalletLocationCommand = ReactiveCommand.CreateFromTask(SelectWalletLocationCommandExecute);
