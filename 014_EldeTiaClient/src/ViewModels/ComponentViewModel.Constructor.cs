@@ -268,7 +268,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         // the filter comes after the sort, a new predicate only re-filters the already sorted set.
         var filteredPageAndSortChanged = _sourceCache.Connect()
             .ObserveOn(RxApp.TaskpoolScheduler)
-            .SortBy(x => x.ProxiedObject.Name, SortDirection.Ascending, SortOptimisations.None, VcsDebounceMs)
+            .SortBy(x => x.ProxiedObject.Name, SortDirection.Ascending, SortOptimisations.None, SortResetThreshold)
             .Filter(filterPredicateChanged);
 
         // The sorted and filtered changes are bound on the UI thread, because the grid reads

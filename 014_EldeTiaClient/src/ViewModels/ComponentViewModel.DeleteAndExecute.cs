@@ -104,13 +104,13 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
             if (selectedItems.Count > 1)
             {
-                // The file list is capped at MAX_BRANCHES_IN_MENU entries. For example, with a cap
+                // The file list is capped at DeleteConfirmationFileListLimit entries. For example, with a cap
                 // of 10 and 13 selected items, ten names are shown plus "... and 3 more".
-                var fileList = selectedItems.Take(MAX_BRANCHES_IN_MENU).Select(x => x.ProxiedObject.FileName).ToList();
+                var fileList = selectedItems.Take(DeleteConfirmationFileListLimit).Select(x => x.ProxiedObject.FileName).ToList();
 
-                if (selectedItems.Count > MAX_BRANCHES_IN_MENU)
+                if (selectedItems.Count > DeleteConfirmationFileListLimit)
                 {
-                    fileList.Add($"... and {selectedItems.Count - MAX_BRANCHES_IN_MENU} more");
+                    fileList.Add($"... and {selectedItems.Count - DeleteConfirmationFileListLimit} more");
                 }
 
                 DeleteConfirmationFileList = fileList;
@@ -245,11 +245,11 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                 var idsToRemove = deletedComponents.Select(c => c.ProxiedObject.Id).ToList();
 
-                // The threshold is VcsDebounceMs compared against a row count. For large deletes,
+                // The threshold is LargeDeleteRowCount rows. For large deletes,
                 // the grid is pointed at an empty source while the cache keys are removed, and the
                 // saved source is restored afterwards. This way the grid is not updated row by
                 // row. With fewer rows the keys are removed directly.
-                if (deletedComponents.Count > VcsDebounceMs)
+                if (deletedComponents.Count > LargeDeleteRowCount)
                 {
                     var savedSource = ComponentSource;
                     var emptyList = new ReadOnlyObservableCollection<DynamicProxy<SqlComponent>>(

@@ -47,7 +47,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     /// <item>Writes draft files to the draft directory via <see cref="ExtractDraftComponent"/></item>
     /// <item>Waits up to 3 seconds for pending template reloads before extracting</item>
     /// <item>Shows a progress dialog; multiple components are processed in parallel via <see cref="Parallel.ForEachAsync{T}"/>
-    /// using the MaxDegreeOfParallelism setting (defaults to <see cref="MAX_BRANCHES_IN_MENU"/>)</item>
+    /// using the MaxDegreeOfParallelism setting (defaults to <see cref="DefaultMaxDegreeOfParallelism"/>)</item>
     /// <item>When drafts were created, publishes <see cref="ComponentDraftChangedEvent"/> with <see cref="DraftChangeType.DraftCreated"/> to trigger draft indicator updates</item>
     /// </list>
     /// </remarks>
@@ -108,13 +108,13 @@ public partial class ComponentViewModel : TabControlViewModelBase,
         progressViewModel.AddAnonymousTask(componentsToPull.Count);
 
         // Get max parallelism from configuration (reuse same setting as push operations)
-        var maxParallelism = _configuration.GetValue<int>("MaxDegreeOfParallelism", MAX_BRANCHES_IN_MENU);
+        var maxParallelism = _configuration.GetValue<int>("MaxDegreeOfParallelism", DefaultMaxDegreeOfParallelism);
         // ParallelOptions accepts only -1 or a positive value, so 0 or a negative value would make
         // ForEachAsync throw. Such values fall back to the default here. Values of 1 and above are
         // used as given.
         if (maxParallelism < 1)
         {
-            maxParallelism = MAX_BRANCHES_IN_MENU;
+            maxParallelism = DefaultMaxDegreeOfParallelism;
         }
 
         // Pre-build template lookup once before loop to seed Fluid cache

@@ -100,10 +100,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         progressViewModel.AddAnonymousTask(components.Count);
         
         // A configured value below 1, including the 0 that a non-numeric entry can parse to, falls
-        // back to MAX_BRANCHES_IN_MENU, since Parallel.ForEachAsync rejects 0 and any negative
+        // back to DefaultMaxDegreeOfParallelism, since Parallel.ForEachAsync rejects 0 and any negative
         // value other than -1.
-        var maxThreads = _configuration.GetValue<int>("MaxDegreeOfParallelism", MAX_BRANCHES_IN_MENU);
-        if (maxThreads < 1) maxThreads = MAX_BRANCHES_IN_MENU;
+        var maxThreads = _configuration.GetValue<int>("MaxDegreeOfParallelism", DefaultMaxDegreeOfParallelism);
+        if (maxThreads < 1) maxThreads = DefaultMaxDegreeOfParallelism;
         
         var templateLookup = BuildTemplateLookup();
         

@@ -173,15 +173,15 @@ namespace EldeTia.Client.ViewModels
 				List<SqlComponent> results = new();
 				object resultsLock = new();
 
-				int maxDegreeOfParallelism = _configuration.GetValue("MaxDegreeOfParallelism", MAX_BRANCHES_IN_MENU);
+				int maxDegreeOfParallelism = _configuration.GetValue("MaxDegreeOfParallelism", DefaultMaxDegreeOfParallelism);
 				if (maxDegreeOfParallelism < 1)
 				{
-					maxDegreeOfParallelism = MAX_BRANCHES_IN_MENU;
+					maxDegreeOfParallelism = DefaultMaxDegreeOfParallelism;
 				}
 
 				// The scheduler caps how many GetRow lookups run at once; the limit comes from the
 				// "MaxDegreeOfParallelism" setting, and a missing, zero or negative value falls
-				// back to MAX_BRANCHES_IN_MENU.
+				// back to DefaultMaxDegreeOfParallelism.
 				TaskFactory taskFactory = new TaskFactory(new LimitedConcurrencyLevelTaskScheduler(maxDegreeOfParallelism));
 				List<Task> tasks = new();
 

@@ -89,12 +89,12 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         progressViewModel.AddAnonymousTask(selectedSqlComponents.Count);
 
         // Get max parallelism from configuration
-        var maxParallelism = this._configuration.GetValue<int>("MaxDegreeOfParallelism", MAX_BRANCHES_IN_MENU);
+        var maxParallelism = this._configuration.GetValue<int>("MaxDegreeOfParallelism", DefaultMaxDegreeOfParallelism);
         // Zero or negative config values would make ParallelOptions throw, so they fall back to
-        // MAX_BRANCHES_IN_MENU.
+        // DefaultMaxDegreeOfParallelism.
         if (maxParallelism < 1)
         {
-            maxParallelism = MAX_BRANCHES_IN_MENU;
+            maxParallelism = DefaultMaxDegreeOfParallelism;
         }
 
         // Create template lookup once upfront to avoid repeated lookups

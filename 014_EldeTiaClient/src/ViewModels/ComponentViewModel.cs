@@ -75,6 +75,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
     private CancellationTokenSource? _vcsStatusCts;
     private CancellationTokenSource? _vcsDebounceCts;
     private const int VcsDebounceMs = 100;
+    private const int SortResetThreshold = 100;
+    private const int LargeDeleteRowCount = 100;
     private volatile bool _isDisposed;
     private volatile bool _branchSwitchInProgress;
 
@@ -121,6 +123,8 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
     private bool _hasMoreBranches;
     private bool _hasSelectedItemsWithChanges;
     private const int MAX_BRANCHES_IN_MENU = 10;
+    private const int DeleteConfirmationFileListLimit = 10;
+    private const int DefaultMaxDegreeOfParallelism = 10;
 
     /// <summary>
     /// Stores the current component filter
