@@ -720,14 +720,14 @@ public class TemplateEditorViewModel : TabControlViewModelBase, IHandle<Database
                 return;
             }
 
-            var mainWindow2 = WindowHelper.Instance.MainWindow;
-            if (mainWindow2 == null)
+            var saveDialogOwner = WindowHelper.Instance.MainWindow;
+            if (saveDialogOwner == null)
             {
                 _logger.LogError("Cannot show save dialog - no main window available");
                 return;
             }
 
-            var storageProvider = mainWindow2.StorageProvider;
+            var storageProvider = saveDialogOwner.StorageProvider;
             var saveOptions = new FilePickerSaveOptions
             {
                 Title = "Export Global Temporary Table Script",
@@ -753,13 +753,13 @@ public class TemplateEditorViewModel : TabControlViewModelBase, IHandle<Database
                 await File.WriteAllTextAsync(file.Path.LocalPath, gttScript);
                 _logger.LogInformation("Global Temporary Table script exported to {FilePath}", file.Path.LocalPath);
                 
-                var mainWindow3 = WindowHelper.Instance.MainWindow;
-                if (mainWindow3 != null)
+                var exportedMessageOwner = WindowHelper.Instance.MainWindow;
+                if (exportedMessageOwner != null)
                 {
                     await MessageBoxHelper.GetInfoMessageBox(
                         "Export Global Temporary Table DDL",
                         $"Global Temporary Table DDL script has been exported to:\n{file.Path.LocalPath}")
-                        .ShowWindowDialogAsync(mainWindow3);
+                        .ShowWindowDialogAsync(exportedMessageOwner);
                 }
             }
         }
@@ -800,13 +800,13 @@ public class TemplateEditorViewModel : TabControlViewModelBase, IHandle<Database
 
             // With no main window the confirmation is skipped and the tables are created without
             // asking. Only an answer other than "Yes" in a shown dialog cancels.
-            var mainWindow2 = WindowHelper.Instance.MainWindow;
-            if (mainWindow2 != null)
+            var confirmationOwner = WindowHelper.Instance.MainWindow;
+            if (confirmationOwner != null)
             {
                 var result = await MessageBoxHelper.GetQuestionMessageBox(
                     "Create Global Temporary Tables",
                     "This will create the Global Temporary Tables in the connected Oracle database. Do you want to continue?")
-                    .ShowWindowDialogAsync(mainWindow2);
+                    .ShowWindowDialogAsync(confirmationOwner);
 
                 if (result != "Yes")
                 {
