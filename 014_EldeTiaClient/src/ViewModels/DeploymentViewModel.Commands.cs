@@ -82,9 +82,9 @@ public partial class DeploymentViewModel : TabControlViewModelBase, ISelectionPr
 			return new ValidationErrorItem { Path = name, Error = error };
 		}).ToList();
 
-		var popup2 = new DeploymentValidationWindow();
-		popup2.SetErrors(actionName, errorItems);
-		await popup2.ShowDialog(WindowHelper.Instance.MainWindow!);
+		var validationWindow = new DeploymentValidationWindow();
+		validationWindow.SetErrors(actionName, errorItems);
+		await validationWindow.ShowDialog(WindowHelper.Instance.MainWindow!);
 		return false;
 	}
 
