@@ -84,13 +84,11 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                     await session.WriteVersionControlEntry(incoming.CommitId, relativePath, historyFile,
                         cancellationToken);
 
-                    // Compare working file (file1) with incoming version (file2)
+                    // Compare working file with incoming version
                     var workingFilePath = Path.Combine(_workspaceService.RequireCurrent.ProjectDirectory.FullName,
                         "components", component.ProxiedObject.RelativeFileName);
-                    var file1 = workingFilePath;
-                    var file2 = historyFile;
 
-                    _logger.LogInformation("Comparing incoming: {File1} with {File2}", file1, file2);
+                    _logger.LogInformation("Comparing incoming: {File1} with {File2}", workingFilePath, historyFile);
                     break;
                 }
 
