@@ -299,7 +299,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                 // Best-effort cleanup of temp file
                 try { File.Delete(branchTempFile); }
-                catch when (true) { }
+                catch { }
             }
             catch (OperationCanceledException)
             {
