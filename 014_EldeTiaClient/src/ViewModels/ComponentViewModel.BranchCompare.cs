@@ -220,10 +220,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                 {
                     throw;
                 }
-                catch (Exception ex2)
+                catch (Exception branchVersionEx)
                 {
                     _logger.LogWarning(
-                        ex2, "Could not get branch version - file may not exist on branch {BranchName}", branchName);
+                        branchVersionEx, "Could not get branch version - file may not exist on branch {BranchName}", branchName);
                     // The busy state is ended before the modal dialog opens, so the busy indicator
                     // is not left up while the user reads the message.
                     EndBusyOperation();
