@@ -372,7 +372,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
         // Initialize commands
         CreateScriptCommand             = ReactiveCommand.CreateFromTask(CreateScriptAsync, CanCreateScript());
         CreateDeleteScriptCommand       = ReactiveCommand.CreateFromTask(CreateDeleteScriptAsync, CanCreateScript());
-        CreateDraftCommand              = ReactiveCommand.CreateFromTask(Extract_Draft, CanCreateScript());
+        CreateDraftCommand              = ReactiveCommand.CreateFromTask(ExtractDraftAsync, CanCreateScript());
         SaveDraftsCommand               = ReactiveCommand.CreateFromTask(ApplyDraftChangesAsync, CanSaveDrafts());
         DeleteDraftCommand              = ReactiveCommand.CreateFromTask(DiscardDraftChanges, CanDeleteDraft());
         OpenDraftCommand                = ReactiveCommand.Create(OpenDraft, CanOpenDraft());

@@ -51,7 +51,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
     /// <item>When drafts were created, publishes <see cref="ComponentDraftChangedEvent"/> with <see cref="DraftChangeType.DraftCreated"/> to trigger draft indicator updates</item>
     /// </list>
     /// </remarks>
-    public async Task Extract_Draft()
+    public async Task ExtractDraftAsync()
     {
         // Get selected items from the TreeDataGrid
         var selectedComponents = ComponentSource?.RowSelection?.SelectedItems
