@@ -31,7 +31,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using MsBox.Avalonia.Dto;
 using System.Text.Json;
-using GlyphIcon = global::Avalonia.Controls.Button;
 using System;
 using System.Threading.Tasks;
 using System.Reflection;
