@@ -750,10 +750,9 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
     private void UpdateVersionControlStatusTfsWithCache()
     {
-        var source = _componentSource;
         // RowSelection may be null; then the selection count is reported as 0.
         var selectedItems = ComponentSource?.RowSelection?.SelectedItems;
-        _selectionStateService.UpdateSelection(selectedItems?.Count ?? 0, source.Count);
+        _selectionStateService.UpdateSelection(selectedItems?.Count ?? 0, _componentSource.Count);
     }
 
     /// <summary>

@@ -75,11 +75,10 @@ public partial class ComponentViewModel : TabControlViewModelBase,
 
             // Rows without revertable changes are dropped before counting, so a selection made
             // only of clean rows reports "No Changes" instead of opening the confirmation.
-            var selected = (ComponentSource?.RowSelection?.SelectedItems?
+            var selectedItems = (ComponentSource?.RowSelection?.SelectedItems?
                 .OfType<DynamicProxy<SqlComponent>>()
                 .Where(HasRevertableChanges) ?? [])
                 .ToList();
-            var selectedItems = selected;
 
             if (selectedItems.Count == 0)
             {

@@ -275,19 +275,18 @@ public class DeploymentLogViewModel : TabControlViewModelBase, IHandle<ProgressE
     {
         var timestamp = DateTime.Now.ToString("HH:mm:ss");
         var formattedEntry = $"[{timestamp} {level}] {message}";
-        var rawEntry = message;
 
         // Both buffers are updated under one lock so the formatted and raw logs always hold the
         // same entries in the same order, even when service logging comes from worker threads.
         lock (_logLock)
         {
             _logBuilder.AppendLine(formattedEntry);
-            _rawLogBuilder.AppendLine(rawEntry);
+            _rawLogBuilder.AppendLine(message);
         }
 
         // Raised outside the lock and on the calling thread, which may not be the UI thread;
         // subscribers must marshal to the UI themselves.
-        LogAppended?.Invoke(formattedEntry, rawEntry);
+        LogAppended?.Invoke(formattedEntry, message);
     }
 
     /// <summary>
