@@ -573,9 +573,9 @@ public class CloneDeploySubViewModel : ViewModelBase
                     Log.LogError(ex, "Failed to execute clone deploy batch");
                     var detail = FormatException(ex);
                     AppendLog("ERR", $"Deploy batch threw: {detail}");
-                    foreach (var pcs in deployActions)
+                    foreach (var ctx in deployActions)
                     {
-                        var a = pcs.Action!;
+                        var a = ctx.Action!;
                         // Items already marked Success are kept, although at this point no row has
                         // been set to Success yet.
                         if (a.Status != FinalizeActionStatus.Success)

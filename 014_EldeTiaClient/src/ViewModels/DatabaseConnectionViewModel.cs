@@ -440,14 +440,14 @@ namespace EldeTia.Client.ViewModels
 
                if (previousConnections != null)
                {
-                  foreach (var pcs in databaseVendorSettings.DatabaseConnections.ToArray())
+                  foreach (var storedConnection in databaseVendorSettings.DatabaseConnections.ToArray())
                   {
                      // A stored connection is kept only if some recent connection in the selected
                      // vendor's model has exactly the same name (case-sensitive); entries with a
                      // null name never match, so an empty model list clears every stored
                      // connection for this vendor.
-                     if (!previousConnections.Any(c => c.ConnectionName != null && c.ConnectionName.Equals(pcs.Key)))
-                        databaseVendorSettings.DatabaseConnections.Remove(pcs);
+                     if (!previousConnections.Any(c => c.ConnectionName != null && c.ConnectionName.Equals(storedConnection.Key)))
+                        databaseVendorSettings.DatabaseConnections.Remove(storedConnection);
                   }
                }
             }
