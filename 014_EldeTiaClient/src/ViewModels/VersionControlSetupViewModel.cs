@@ -357,7 +357,7 @@ namespace EldeTia.Client.ViewModels
             }
             else
             {
-                var vci = new VersionControlConnection
+                var newConnection = new VersionControlConnection
                 {
                     Id = EldeTia.Common.Utils.SecurityUtils.CalculateMD5Hash(connectionString.ToLowerInvariant()),
                     VersionControlSystem = EldeTia.Foundation.VersionControlSystem.Tfs,
@@ -367,10 +367,10 @@ namespace EldeTia.Client.ViewModels
                     TenantId = TfsTenantId,
                     ClientId = TfsClientId
                 };
-                connections.Connections.Add(vci);
+                connections.Connections.Add(newConnection);
                 // LastUsedConnectionId is only set for a new entry. Updating an existing entry
                 // leaves the last-used id as it was.
-                connections.LastUsedConnectionId = vci.Id;
+                connections.LastUsedConnectionId = newConnection.Id;
             }
 
             // This call is not awaited, so the dialog can close before the save finishes, and a
