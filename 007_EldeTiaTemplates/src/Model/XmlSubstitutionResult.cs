@@ -145,7 +145,7 @@ namespace EldeTia.Templates.Model
         /// </summary>
         /// <param name="hashKey">The hash key.</param>
         /// <returns></returns>
-        public string GetCriterasString(string hashKey)
+        public string GetCriteriasString(string hashKey)
         {
             List<KeyValuePair<string, object?>>? dic;
             if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))

@@ -92,7 +92,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                     writer.WriteLine("-- " + substitution.Key);
                     foreach (var hashKey in substitution.Value.GetHashKeyList())
                     {
-                        writer.WriteLine("--   " + hashKey + " : " + substitution.Value.GetCriterasString(hashKey));
+                        writer.WriteLine("--   " + hashKey + " : " + substitution.Value.GetCriteriasString(hashKey));
                     }
                 }
             }

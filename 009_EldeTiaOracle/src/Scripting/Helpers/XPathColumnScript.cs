@@ -101,7 +101,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
                     foreach (var key in subList.Value.GetHashKeyList())
                     {
-                        writer.WriteLine("--   " + key + " : " + subList.Value.GetCriterasString(key));
+                        writer.WriteLine("--   " + key + " : " + subList.Value.GetCriteriasString(key));
                     }
                 }
             }

@@ -71,7 +71,7 @@ public static class MicrosoftXPathColumnScript
             {
                 writer.WriteLine("-- " + subs.Key);
                 foreach (var attributeKey in subs.Value.GetHashKeyList())
-                    writer.WriteLine("--   " + attributeKey + " : " + subs.Value.GetCriterasString(attributeKey));
+                    writer.WriteLine("--   " + attributeKey + " : " + subs.Value.GetCriteriasString(attributeKey));
             }
         }
         

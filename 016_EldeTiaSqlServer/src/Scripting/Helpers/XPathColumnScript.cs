@@ -72,7 +72,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 
                     foreach (var resultKey in xmlSubResult.Value.GetHashKeyList())
                     {
-                        writer.WriteLine("--   " + resultKey + " : " + xmlSubResult.Value.GetCriterasString(resultKey));
+                        writer.WriteLine("--   " + resultKey + " : " + xmlSubResult.Value.GetCriteriasString(resultKey));
                     }
                 }
             }

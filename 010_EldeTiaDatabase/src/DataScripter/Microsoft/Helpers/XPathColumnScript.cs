@@ -47,7 +47,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                     writer.WriteLine("--     " + entry.Key);
                     foreach (var key in entry.Value.GetHashKeyList())
                     {
-                        writer.WriteLine("--       " + key + " = " + entry.Value.GetCriterasString(key));
+                        writer.WriteLine("--       " + key + " = " + entry.Value.GetCriteriasString(key));
                     }
                 }
             }

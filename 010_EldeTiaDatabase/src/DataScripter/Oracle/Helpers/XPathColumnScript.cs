@@ -67,7 +67,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 					writer.WriteLine(", " + xmlPerIndex.Key);
 					foreach (string subValue in xmlPerIndex.Value.GetHashKeyList())
 					{
-						writer.WriteLine(", " + subValue + " = " + xmlPerIndex.Value.GetCriterasString(subValue));
+						writer.WriteLine(", " + subValue + " = " + xmlPerIndex.Value.GetCriteriasString(subValue));
 					}
 				}
 			}

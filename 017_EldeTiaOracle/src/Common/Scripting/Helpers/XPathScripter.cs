@@ -174,7 +174,7 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 					writer.WriteLine("-- " + mapping.Key);
 					foreach (String criteria in mapping.Value.GetHashKeyList())
 					{
-						writer.WriteLine("--   " + criteria + " : " + mapping.Value.GetCriterasString(criteria));
+						writer.WriteLine("--   " + criteria + " : " + mapping.Value.GetCriteriasString(criteria));
 					}
 				}
 			}
