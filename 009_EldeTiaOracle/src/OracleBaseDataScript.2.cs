@@ -1494,7 +1494,7 @@ public abstract class OracleBaseDataScript
     /// line is passed.
     /// </summary>
     protected void ProcessXmlColumn(IDbConnection conn, string schema, ColumnDefinition columnDefinition,
-        Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, DataRow row,
+        Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, DataRow row,
         StringBuilder? line = null)
     {
         var xmlColumn = columnDefinition.XmlColumn;
@@ -1507,7 +1507,7 @@ public abstract class OracleBaseDataScript
 
         foreach (var xpath in xmlColumn.Xpaths)
         {
-            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xmldoc, xpath);
+            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xmldoc, xpath);
         }
         
         if (line != null)
@@ -1519,7 +1519,7 @@ public abstract class OracleBaseDataScript
     /// level then replace the matched values with hashes.
     /// </summary>
     private void ProcessXmlColumnXpath(IDbConnection conn, string schema,
-           Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, XDocument xmldoc,
+           Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, XDocument xmldoc,
            XmlColumnXpath xpath)
     {
         if (xpath.Xpaths.Count > 0)
@@ -1541,7 +1541,7 @@ public abstract class OracleBaseDataScript
                             try
                             {
                                 var nestedDoc = XDocument.Parse(attribute.Value);
-                                ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, nestedDoc, childXpath);
+                                ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, nestedDoc, childXpath);
                                 StringBuilder sb = new StringBuilder();
 
                                 // The declaration is prepended by hand because DisableFormatting
@@ -1579,7 +1579,7 @@ public abstract class OracleBaseDataScript
                                     try
                                     {
                                         var nestedDoc = XDocument.Parse(value);
-                                        ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, nestedDoc, childXpath);
+                                        ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, nestedDoc, childXpath);
                                         nestedText.Value = nestedDoc.ToString(SaveOptions.DisableFormatting);
                                     }
                                     catch (Exception e)
@@ -1601,7 +1601,7 @@ public abstract class OracleBaseDataScript
                             try
                             {
                                 var nestedDoc = XDocument.Parse(value);
-                                ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, nestedDoc, childXpath);
+                                ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, nestedDoc, childXpath);
                                 text.Value = nestedDoc.ToString(SaveOptions.DisableFormatting);
                             }
                             catch (Exception e)
@@ -1619,10 +1619,10 @@ public abstract class OracleBaseDataScript
         // destination values from the first row that produced it.
         if (xpath.Lookups.Count > 0)
         {
-            if (!xmlSubsitutionions.TryGetValue(xpath.Select, out var resolvedDestinations))
+            if (!xmlSubstitutions.TryGetValue(xpath.Select, out var resolvedDestinations))
             {
                 resolvedDestinations = new XmlSubstitutionResult();
-                xmlSubsitutionions.Add(xpath.Select, resolvedDestinations);
+                xmlSubstitutions.Add(xpath.Select, resolvedDestinations);
             }
 
             foreach (var lookup in xpath.Lookups)

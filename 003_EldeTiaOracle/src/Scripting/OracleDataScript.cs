@@ -548,17 +548,17 @@ namespace EldeTia.Oracle.Scripting
 
                                 // The substitution cache is per row, so the hash keys collected
                                 // here come only from this row's XML.
-                                Dictionary<string, Dictionary<string, XmlSubstitutionResult>> xmlSubsitutionions = new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
+                                Dictionary<string, Dictionary<string, XmlSubstitutionResult>> xmlSubstitutions = new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
 
                                 foreach (EldeTia.Database.Template.Column xmlColumn in table.Columns.Where(c => c.XmlColumn != null))
                                 {
                                     if (xmlColumn.XmlColumn.Xpaths.Any())
                                     {
                                         Dictionary<string, XmlSubstitutionResult> xmlsubs;
-                                        if (!xmlSubsitutionions.TryGetValue(xmlColumn.Name, out xmlsubs))
+                                        if (!xmlSubstitutions.TryGetValue(xmlColumn.Name, out xmlsubs))
                                         {
                                             xmlsubs = new Dictionary<string, XmlSubstitutionResult>();
-                                            xmlSubsitutionions.Add(xmlColumn.Name, xmlsubs);
+                                            xmlSubstitutions.Add(xmlColumn.Name, xmlsubs);
                                         }
 
                                         ColumnDefinition columnDefinition = tableDefinition.GetColumnDefinition(xmlColumn.Name);
@@ -576,7 +576,7 @@ namespace EldeTia.Oracle.Scripting
                                     }
                                 }
 
-                                foreach (Dictionary<string, XmlSubstitutionResult> results in xmlSubsitutionions.Values)
+                                foreach (Dictionary<string, XmlSubstitutionResult> results in xmlSubstitutions.Values)
                                 {
                                     foreach (XmlSubstitutionResult result in results.Values)
                                     {
@@ -760,7 +760,7 @@ namespace EldeTia.Oracle.Scripting
             }
 
             // Create a per script XML Transform Lookup Cache
-            Dictionary<string, Dictionary<string, XmlSubstitutionResult>> xmlSubsitutionions = new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
+            Dictionary<string, Dictionary<string, XmlSubstitutionResult>> xmlSubstitutions = new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
             DataColumn[] tableColumns = tableData.Columns.Cast<DataColumn>().ToArray();
             foreach (DataRow row in tableData.Rows)
             {
@@ -879,10 +879,10 @@ namespace EldeTia.Oracle.Scripting
                             else if (columnDefinition.IsXmlColumn && columnDefinition.XmlColumn.Xpaths.Any()) 
                             {
                                 Dictionary<string, XmlSubstitutionResult> xmlsubs;
-                                if (!xmlSubsitutionions.TryGetValue(columnDefinition.Name, out xmlsubs))
+                                if (!xmlSubstitutions.TryGetValue(columnDefinition.Name, out xmlsubs))
                                 {
                                     xmlsubs = new Dictionary<string, XmlSubstitutionResult>();
-                                    xmlSubsitutionions.Add(columnDefinition.Name, xmlsubs);
+                                    xmlSubstitutions.Add(columnDefinition.Name, xmlsubs);
                                 }
 
                                 ProcessXmlColumn(conn, tableDef.Schema, columnDefinition, xmlsubs, row, sql);
@@ -908,7 +908,7 @@ namespace EldeTia.Oracle.Scripting
                 if (columnDefinition.IsXmlColumn && columnDefinition.XmlColumn.Xpaths.Any())
                 {
                     Dictionary<string, XmlSubstitutionResult> xmlsubs;
-                    xmlSubsitutionions.TryGetValue(columnDefinition.Name, out xmlsubs);
+                    xmlSubstitutions.TryGetValue(columnDefinition.Name, out xmlsubs);
 
                     XPathColumnScript.WriteXmlColumnSql(_component, writer, tableDef, columnDefinition, xmlsubs, lookupIndex);
                     lookupIndex++;
@@ -2743,7 +2743,7 @@ namespace EldeTia.Oracle.Scripting
         /// This overload takes a plain string cache. For each hash it records criteria as a
         /// "col='val'" list in place of a structured result.
         /// </summary>
-        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, Dictionary<string, string>> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, Dictionary<string, string>> xmlSubstitutions, XDocument xmldoc, XmlColumnXpath xpath)
         {
             if (xpath.Xpaths.Count > 0)
             {
@@ -2765,7 +2765,7 @@ namespace EldeTia.Oracle.Scripting
                                     // The exception is caught and logged, and that node is left
                                     // unchanged.
                                     XDocument subDocument = XDocument.Parse(context.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                     StringBuilder line = new StringBuilder();
                                     if (!string.IsNullOrEmpty(xpath.Declaration))
                                     {
@@ -2803,7 +2803,7 @@ namespace EldeTia.Oracle.Scripting
                                         try
                                         {
                                             XDocument subDocument = XDocument.Parse(xmlvalue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                             context.Value = subDocument.ToString(SaveOptions.DisableFormatting);                                            
                                         }
                                         catch (Exception exception)
@@ -2822,7 +2822,7 @@ namespace EldeTia.Oracle.Scripting
                                 try
                                 {
                                     XDocument subDocument = XDocument.Parse(xmlvalue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                     context.Value = subDocument.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (Exception exception)
@@ -2840,10 +2840,10 @@ namespace EldeTia.Oracle.Scripting
             if (xpath.Lookups.Count > 0)
             {
                 Dictionary<string, string> tempSubsitutions;
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out tempSubsitutions))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out tempSubsitutions))
                 {
                     tempSubsitutions = new Dictionary<string, string>();
-                    xmlSubsitutionions.Add(xpath.Select, tempSubsitutions);
+                    xmlSubstitutions.Add(xpath.Select, tempSubsitutions);
                 }                    
 
                 foreach (Lookup lookup in xpath.Lookups) 
@@ -3205,7 +3205,7 @@ namespace EldeTia.Oracle.Scripting
             return sql.ToString();
         }
 
-        private void ProcessXmlColumn(IDbConnection conn, string schema, EldeTia.Database.DataScripter.Builder.ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, DataRow row, StringBuilder line = null)
+        private void ProcessXmlColumn(IDbConnection conn, string schema, EldeTia.Database.DataScripter.Builder.ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, DataRow row, StringBuilder line = null)
         {
             // The whole cell is parsed as XML. A value that is not well-formed throws here, and
             // this method does not catch it.
@@ -3213,7 +3213,7 @@ namespace EldeTia.Oracle.Scripting
 
             foreach (XmlColumnXpath xpath in columnDefinition.XmlColumn.Xpaths)
             {
-                ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xmldoc, xpath);
+                ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xmldoc, xpath);
             }
 
             // The line argument is null when the call is made only to collect substitutions, as in
@@ -3224,7 +3224,7 @@ namespace EldeTia.Oracle.Scripting
             }
         }
 
-        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, XDocument xmldoc, XmlColumnXpath xpath)
         {
             if (xpath.Xpaths.Count > 0)
             {
@@ -3243,7 +3243,7 @@ namespace EldeTia.Oracle.Scripting
                                 try
                                 {
                                     XDocument subDocument = XDocument.Parse(context.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                     StringBuilder line = new StringBuilder();
                                     if (!string.IsNullOrEmpty(xpath.Declaration))
                                     {
@@ -3278,7 +3278,7 @@ namespace EldeTia.Oracle.Scripting
                                         try
                                         {
                                             XDocument subDocument = XDocument.Parse(xmlvalue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                             context.Value = subDocument.ToString(SaveOptions.DisableFormatting);
                                         }
                                         catch (Exception exception)
@@ -3297,7 +3297,7 @@ namespace EldeTia.Oracle.Scripting
                                 try
                                 {
                                     XDocument subDocument = XDocument.Parse(xmlvalue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, subDocument, xpath1);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, subDocument, xpath1);
                                     context.Value = subDocument.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (Exception exception)
@@ -3313,10 +3313,10 @@ namespace EldeTia.Oracle.Scripting
             if (xpath.Lookups.Count > 0)
             {
                 XmlSubstitutionResult tempSubsitutions;
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out tempSubsitutions))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out tempSubsitutions))
                 {
                     tempSubsitutions = new XmlSubstitutionResult();
-                    xmlSubsitutionions.Add(xpath.Select, tempSubsitutions);
+                    xmlSubstitutions.Add(xpath.Select, tempSubsitutions);
                 }
 
                 foreach (Lookup lookup in xpath.Lookups)

@@ -380,7 +380,7 @@ public partial class MicrosoftDataScript : IScript
         return (text ?? string.Empty).Replace("'", "''");
     }
 
-    private void ProcessXmlColumn(IRowDataSource rowSource, IDbConnection conn, string schema, ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, DataRow row, StringBuilder? line = null)
+    private void ProcessXmlColumn(IRowDataSource rowSource, IDbConnection conn, string schema, ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, DataRow row, StringBuilder? line = null)
     {
         // A column routed here must carry an Xml definition, so a missing one fails loudly instead
         // of leaving the value untouched.
@@ -391,7 +391,7 @@ public partial class MicrosoftDataScript : IScript
 
         foreach (var xpath in xmlInfo.Xpaths)
         {
-            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldoc, xpath);
+            ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xmldoc, xpath);
         }
 
         if (line != null)
@@ -402,7 +402,7 @@ public partial class MicrosoftDataScript : IScript
         }
     }
 
-    private void ProcessXmlColumnXpath(IRowDataSource rowSource, IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, Xml.XDocument xmldoc, XmlColumnXpath xpath)
+    private void ProcessXmlColumnXpath(IRowDataSource rowSource, IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, Xml.XDocument xmldoc, XmlColumnXpath xpath)
     {
         if (xpath.Xpaths.Count > 0)
         {
@@ -423,7 +423,7 @@ public partial class MicrosoftDataScript : IScript
                                 // are processed, and the result is written back into the
                                 // attribute.
                                 var xmldocChild = Xml.XDocument.Parse(xmlAttribute.Value);
-                                ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldocChild, child);
+                                ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xmldocChild, child);
                                 var childStringBuilder = new StringBuilder();
                                 // XDocument.ToString leaves out the XML declaration, so the
                                 // configured one is written back in front.
@@ -465,7 +465,7 @@ public partial class MicrosoftDataScript : IScript
                                     try
                                     {
                                         var xmldocChild = Xml.XDocument.Parse(value);
-                                        ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldocChild, child);
+                                        ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xmldocChild, child);
                                         nChild.Value = xmldocChild.ToString(Xml.SaveOptions.DisableFormatting);
                                     }
                                     catch (System.Xml.XmlException e)
@@ -487,7 +487,7 @@ public partial class MicrosoftDataScript : IScript
                                 // Bare text nodes the select returns directly are handled like
                                 // text inside the selected elements.
                                 var xmldocChild = Xml.XDocument.Parse(value);
-                                ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubsitutionions, xmldocChild, child);
+                                ProcessXmlColumnXpath(rowSource, conn, schema, xmlSubstitutions, xmldocChild, child);
                                 node.Value = xmldocChild.ToString(Xml.SaveOptions.DisableFormatting);
                             }
                             catch (System.Xml.XmlException e)
@@ -505,10 +505,10 @@ public partial class MicrosoftDataScript : IScript
             XmlSubstitutionResult substitutionResult;
             // One substitution result is kept per select path and shared across rows and lookups,
             // so each key is recorded once for the whole script.
-            if (!xmlSubsitutionions.TryGetValue(xpath.Select, out substitutionResult!))
+            if (!xmlSubstitutions.TryGetValue(xpath.Select, out substitutionResult!))
             {
                 substitutionResult = new XmlSubstitutionResult();
-                xmlSubsitutionions.Add(xpath.Select, substitutionResult);
+                xmlSubstitutions.Add(xpath.Select, substitutionResult);
             }
 
             foreach (var lookup in xpath.Lookups)

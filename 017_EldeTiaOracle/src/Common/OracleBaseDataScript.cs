@@ -1472,7 +1472,7 @@ namespace EldeTia.Oracle.Common
         /// caught here. DisableFormatting keeps the output on a single line, so the VALUES list of
         /// the staging INSERT does not span lines.
         /// </summary>
-        protected void ProcessXmlColumn(IDbConnection conn, string schema, ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, DataRow row, StringBuilder line = null)
+        protected void ProcessXmlColumn(IDbConnection conn, string schema, ColumnDefinition columnDefinition, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, DataRow row, StringBuilder line = null)
         {
             var xmldoc = XDocument.Parse(row[columnDefinition.Name].ToString());
 
@@ -1481,7 +1481,7 @@ namespace EldeTia.Oracle.Common
             // once already
             foreach (var xpath in columnDefinition.XmlColumn.Xpaths)
             {
-                ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xmldoc, xpath);
+                ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xmldoc, xpath);
             }
 
             if (line != null)
@@ -1496,7 +1496,7 @@ namespace EldeTia.Oracle.Common
         /// into target-side values. Nested xpaths run first, so inner documents already hold keys
         /// when the outer text is written back.
         /// </summary>
-        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, XDocument xmldoc, XmlColumnXpath xpath)
         {
             if (xpath.Xpaths.Count > 0)
             {
@@ -1518,7 +1518,7 @@ namespace EldeTia.Oracle.Common
                                     // valid XML, Parse throws, the catch below logs a warning, and
                                     // the attribute keeps its original value.
                                     var xattribSubDoc = XDocument.Parse(xattrib.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xattribSubDoc, xmlSubColumn);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xattribSubDoc, xmlSubColumn);
                                     var sb = new StringBuilder();
                                     // A declaration is written back in front of the re-serialised
                                     // sub-document. XDocument.ToString does not emit the XML
@@ -1560,7 +1560,7 @@ namespace EldeTia.Oracle.Common
                                         try
                                         {
                                             var xeleDoc = XDocument.Parse(xvalue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xeleDoc, xmlSubColumn);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xeleDoc, xmlSubColumn);
                                             xtext.Value = xeleDoc.ToString(SaveOptions.DisableFormatting);
                                         }
                                         catch (Exception xex)
@@ -1580,7 +1580,7 @@ namespace EldeTia.Oracle.Common
                                 try
                                 {
                                     var xeleDoc = XDocument.Parse(xvalue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xeleDoc, xmlSubColumn);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xeleDoc, xmlSubColumn);
                                     xtext.Value = xeleDoc.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (Exception xex)
@@ -1598,10 +1598,10 @@ namespace EldeTia.Oracle.Common
             if (xpath.Lookups.Count > 0)
             {
                 XmlSubstitutionResult xsubs;
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out xsubs))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out xsubs))
                 {
                     xsubs = new XmlSubstitutionResult();
-                    xmlSubsitutionions.Add(xpath.Select, xsubs);
+                    xmlSubstitutions.Add(xpath.Select, xsubs);
                 }
 
                 foreach (var lookup in xpath.Lookups)
@@ -1736,7 +1736,7 @@ namespace EldeTia.Oracle.Common
         /// a flat "column=value" string. The attribute branch quotes values and writes NULL, while
         /// the element branches append values bare.
         /// </summary>
-        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, Dictionary<string, string>> xmlSubsitutionions, XDocument xmldoc, XmlColumnXpath xpath)
+        private void ProcessXmlColumnXpath(IDbConnection conn, string schema, Dictionary<string, Dictionary<string, string>> xmlSubstitutions, XDocument xmldoc, XmlColumnXpath xpath)
         {
             if (xpath.Xpaths.Count > 0)
             {
@@ -1752,7 +1752,7 @@ namespace EldeTia.Oracle.Common
                                 try
                                 {
                                     var xattribSubDoc = XDocument.Parse(xattrib.Value);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xattribSubDoc, xmlSubColumn);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xattribSubDoc, xmlSubColumn);
                                     var sb = new StringBuilder();
                                     if (!string.IsNullOrEmpty(xpath.Declaration))
                                     {
@@ -1788,7 +1788,7 @@ namespace EldeTia.Oracle.Common
                                         try
                                         {
                                             var xeleDoc = XDocument.Parse(xvalue);
-                                            ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xeleDoc, xmlSubColumn);
+                                            ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xeleDoc, xmlSubColumn);
                                             xtext.Value = xeleDoc.ToString(SaveOptions.DisableFormatting);
                                         }
                                         catch (Exception xex)
@@ -1810,7 +1810,7 @@ namespace EldeTia.Oracle.Common
                                 try
                                 {
                                     var xeleDoc = XDocument.Parse(xvalue);
-                                    ProcessXmlColumnXpath(conn, schema, xmlSubsitutionions, xeleDoc, xmlSubColumn);
+                                    ProcessXmlColumnXpath(conn, schema, xmlSubstitutions, xeleDoc, xmlSubColumn);
                                     xtext.Value = xeleDoc.ToString(SaveOptions.DisableFormatting);
                                 }
                                 catch (Exception xex)
@@ -1826,10 +1826,10 @@ namespace EldeTia.Oracle.Common
             if (xpath.Lookups.Count > 0)
             {
                 Dictionary<string, string> xsubs;
-                if (!xmlSubsitutionions.TryGetValue(xpath.Select, out xsubs))
+                if (!xmlSubstitutions.TryGetValue(xpath.Select, out xsubs))
                 {
                     xsubs = new Dictionary<string, string>();
-                    xmlSubsitutionions.Add(xpath.Select, xsubs);
+                    xmlSubstitutions.Add(xpath.Select, xsubs);
                 }
 
                 foreach (var lookup in xpath.Lookups)

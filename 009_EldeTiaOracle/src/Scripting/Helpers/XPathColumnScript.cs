@@ -21,11 +21,11 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// <param name="writer"></param>
         /// <param name="table"></param>
         /// <param name="column"></param>
-        /// <param name="xmlSubsitutionions"></param>
+        /// <param name="xmlSubstitutions"></param>
         /// <param name="columnIndex"></param>
         /// <param name="component"></param>
         public static void WriteXmlColumnSql(DataComponent component, ISqlWriter writer, TableDefinition table,
-            ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, int columnIndex)
+            ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, int columnIndex)
         {
             // Writes one anonymous PL/SQL block that opens an updatable cursor over the staging
             // table, parses each row's column into an XMLTYPE, applies every configured XPath in
@@ -89,12 +89,12 @@ namespace EldeTia.Oracle.Scripting.Helpers
             writer.WriteLine(sb.ToString());
             sb.Clear();
 
-            if (xmlSubsitutionions != null
-                && xmlSubsitutionions.Count > 0)
+            if (xmlSubstitutions != null
+                && xmlSubstitutions.Count > 0)
             {
                 // Echoes the substitution criteria into the script as comments only; nothing here
                 // affects the generated logic.
-                foreach (var subList in xmlSubsitutionions)
+                foreach (var subList in xmlSubstitutions)
                 {
 
                     writer.WriteLine("-- " + subList.Key);
@@ -324,7 +324,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// lookups replace matched values. With neither, only the opening BEGIN line is written.
         /// </summary>
         public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath,
-            int xmlColumIndex, ref int xpathIndex)
+            int xmlColumnIndex, ref int xpathIndex)
         {
             // Incremented before use, so the first XPath of a column is 01 and names like
             // v_xml_0301 mean column 03, XPath 01.
@@ -343,7 +343,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             sb.Clear();
 
             sb.Append("c_xml_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append("_cursor");
 
@@ -351,21 +351,21 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_clb_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
 
             var xmlCursorClobVarName = sb.ToString();
 
             sb.Clear();
             sb.Append("v_xml_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
 
             var tempXmlVarName = sb.ToString();
 
             sb.Clear();
             sb.Append("v_idx_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
 
             var xmlIndexVarName = sb.ToString();
@@ -373,7 +373,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_root_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
 
             var tempRootVarName = sb.ToString();
@@ -454,7 +454,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 // fragment before it is copied back into the parent document.
                 foreach (var nextXpath in xpath.Xpaths)
                 {
-                    WriteXpathSql(writer, tempXmlVarName, nextXpath, xmlColumIndex, ref xpathIndex);
+                    WriteXpathSql(writer, tempXmlVarName, nextXpath, xmlColumnIndex, ref xpathIndex);
                 }
 
                 // Without a declaration the fragment is used as is; with one, it is only prepended
@@ -567,7 +567,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 foreach (var lookup in xpath.Lookups)
                 {
                     WriteLookupSql(writer, xmlVarName, xpath.Select,
-                        xmlColumIndex, xpathIndex, lookupIndex, lookup, xpath.Type);
+                        xmlColumnIndex, xpathIndex, lookupIndex, lookup, xpath.Type);
                     lookupIndex++;
                 }
                 writer.Indentation(false);
@@ -590,7 +590,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
         /// node value when found.
         /// </summary>
         public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect,
-            int xmlColumIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
+            int xmlColumnIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
         {
             var sb = new StringBuilder();
 
@@ -628,7 +628,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             // Names are built from three two-digit indexes, e.g. column 1, XPath 2, lookup 3 gives
             // c_xml_010203_cursor.
             sb.Append("c_xml_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
             sb.Append("_cursor");
@@ -637,7 +637,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_key_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
 
@@ -645,7 +645,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_val_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
 
@@ -653,7 +653,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_fnd_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
 
@@ -661,7 +661,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_idx_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
 
@@ -669,7 +669,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             sb.Clear();
             sb.Append("v_atk_");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
 

@@ -22,7 +22,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             ISqlWriter writer,
             TableDefinition table,
             ColumnDefinition column,
-            Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions,
+            Dictionary<string, XmlSubstitutionResult> xmlSubstitutions,
             int columnIndex)
         {
             // Spaces in the alias become underscores, so the alias "My Table" gives the table
@@ -63,10 +63,10 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             writer.WriteLine(sb.ToString());
             sb.Clear();
 
-            if (xmlSubsitutionions != null
-                && xmlSubsitutionions.Count > 0)
+            if (xmlSubstitutions != null
+                && xmlSubstitutions.Count > 0)
             {
-                foreach (var xmlSubResult in xmlSubsitutionions)
+                foreach (var xmlSubResult in xmlSubstitutions)
                 {
                     writer.WriteLine("-- " + xmlSubResult.Key);
 
@@ -247,7 +247,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             ISqlWriter writer,
             string xmlVarName,
             XmlColumnXpath xpath,
-            int xmlColumIndex,
+            int xmlColumnIndex,
             ref int xpathIndex)
         {
             // The index is raised before any name is built, so the first XPath is numbered 01.
@@ -264,7 +264,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             writer.Indentation(true);
 
             sb.Append("XML");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             // The column and XPath indexes are joined: column 2, XPath 5 gives XML0205_CURSOR.
             // Lookup names add a third pair of digits to this prefix.
             sb.Append(xpathIndex.ToString("00"));
@@ -295,13 +295,13 @@ namespace EldeTia.SqlServer.Scripting.Helpers
                 sb.Clear();
 
                 sb.Append("@XML");
-                sb.Append(xmlColumIndex.ToString("00"));
+                sb.Append(xmlColumnIndex.ToString("00"));
                 sb.Append(xpathIndex.ToString("00"));
                 var xmlVarName2 = sb.ToString();
                 sb.Clear();
 
                 sb.Append("@XML");
-                sb.Append(xmlColumIndex.ToString("00"));
+                sb.Append(xmlColumnIndex.ToString("00"));
                 sb.Append(xpathIndex.ToString("00"));
                 sb.Append("_IDX");
                 var xmlVarIdx = sb.ToString();
@@ -341,7 +341,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
                 // variable are what gets copied into the parent.
                 foreach (var xPath in xpath.Xpaths)
                 {
-                    WriteXpathSql(writer, xmlVarName2, xPath, xmlColumIndex, ref xpathIndex);
+                    WriteXpathSql(writer, xmlVarName2, xPath, xmlColumnIndex, ref xpathIndex);
                 }
 
                 // This DECLARE sits inside the WHILE loop, so the generated batch has it on every
@@ -469,7 +469,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
                 var lookupIndex = 1;
                 foreach (var lookup in xpath.Lookups)
                 {
-                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, lookupIndex, lookup, xpath.Type);
+                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, lookupIndex, lookup, xpath.Type);
                     lookupIndex++;
                 }
 
@@ -490,7 +490,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             ISqlWriter writer,
             string xmlVarName,
             string xpathSelect,
-            int xmlColumIndex,
+            int xmlColumnIndex,
             int xpathIndex,
             int lookupIndex,
             Lookup lookup,
@@ -517,7 +517,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
             sb.Clear();
 
             sb.Append("XML");
-            sb.Append(xmlColumIndex.ToString("00"));
+            sb.Append(xmlColumnIndex.ToString("00"));
             sb.Append(xpathIndex.ToString("00"));
             sb.Append(lookupIndex.ToString("00"));
             var xpathVarName = sb.ToString();

@@ -15,7 +15,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
     /// </summary>
     public static class XPathColumnScript
     {
-        public static void WriteXmlColumnSql(ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubsitutionions, int columnIndex)
+        public static void WriteXmlColumnSql(ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<string, XmlSubstitutionResult> xmlSubstitutions, int columnIndex)
         {
             // "#" marks a temp table name. Replacing it yields an identifier-safe alias, so the
             // alias "#Foo" gives "tTempFoo".
@@ -40,9 +40,9 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                                        .Append(".").Append(column.Name).Append(" Substitutions").ToString());
             sbCmd.Clear();
             // A null or empty substitution map just leaves the header block without entries.
-            if (xmlSubsitutionions != null && xmlSubsitutionions.Count > 0)
+            if (xmlSubstitutions != null && xmlSubstitutions.Count > 0)
             {
-                foreach (var entry in xmlSubsitutionions)
+                foreach (var entry in xmlSubstitutions)
                 {
                     writer.WriteLine("--     " + entry.Key);
                     foreach (var key in entry.Value.GetHashKeyList())
@@ -150,7 +150,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
         }
 
 
-        public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath, int xmlColumIndex, ref int xpathIndex)
+        public static void WriteXpathSql(ISqlWriter writer, string xmlVarName, XmlColumnXpath xpath, int xmlColumnIndex, ref int xpathIndex)
         {
             // The counter is bumped before any name is built, so numbering starts at 01. For
             // column 3, the first three visited nodes become t0301, t0302 and t0303 in depth-first
@@ -159,7 +159,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
 
             StringBuilder sbStr = new StringBuilder();
             var xmlTableName = sbStr.Append("t")
-                                    .Append(xmlColumIndex.ToString("00"))
+                                    .Append(xmlColumnIndex.ToString("00"))
                                     .Append(xpathIndex.ToString("00")).ToString();
             sbStr.Clear();
             writer.WriteLine(sbStr.Append("---------- ").Append(xpath.Select).ToString());
@@ -185,12 +185,12 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                 sbStr.Clear();
 
                 string orgXmlTable = sbStr.Append("t")
-                                          .Append(xmlColumIndex.ToString("00"))
+                                          .Append(xmlColumnIndex.ToString("00"))
                                           .Append(xpathIndex.ToString("00")).ToString();
                 sbStr.Clear();
 
                 string xmlTable = sbStr.Append("t")
-                                          .Append(xmlColumIndex.ToString("00"))
+                                          .Append(xmlColumnIndex.ToString("00"))
                                           .Append(xpathIndex.ToString("00"))
                                           .Append(@"_").ToString();
                 sbStr.Clear();
@@ -204,7 +204,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                 {
                     // Children are given orgXmlTable as their XML source rather than the column
                     // variable, so their queries run against this node's table name.
-                    WriteXpathSql(writer, orgXmlTable, subX, xmlColumIndex, ref xpathIndex);
+                    WriteXpathSql(writer, orgXmlTable, subX, xmlColumnIndex, ref xpathIndex);
                 }
                 writer.WriteLine("--    " + orgXmlTable + " RESULT/Value");
                 if (!string.IsNullOrEmpty(xpath.Declaration))
@@ -252,7 +252,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
                 int lookupIndex = 1;
                 foreach (Lookup l in xpath.Lookups)
                 {
-                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, lookupIndex, l, xpath.Type);
+                    WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, lookupIndex, l, xpath.Type);
                     lookupIndex++;
                 }
                 // Pops the indentation pushed after the header line. Each lookup balances its own
@@ -262,7 +262,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
             }
         }
 
-        public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
+        public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumnIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
         {
             StringBuilder sbStr = new StringBuilder();
             sbStr.Append("EXEC dbo.xspXpathLookupValueById").Append(" N'")
@@ -282,7 +282,7 @@ namespace EldeTia.Database.DataScripter.Microsoft.Helpers
             // Lookup names add a third two-digit counter. Column 3, XPath node 2 and lookup 1 give
             // t030201, the alias x030201 and the column t030201_value.
             string xmlTableName = sbStr.Append(@"t")
-                                       .Append(xmlColumIndex.ToString("00"))
+                                       .Append(xmlColumnIndex.ToString("00"))
                                        .Append(xpathIndex.ToString("00"))
                                        .Append(lookupIndex.ToString("00")).ToString();
             sbStr.Clear();

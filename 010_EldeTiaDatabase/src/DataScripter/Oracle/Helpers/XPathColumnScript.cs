@@ -22,7 +22,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 		/// lowered here, so calls must stay in this order.
 		/// </summary>
 		public static void WriteXmlColumnSql(ISqlWriter writer, TableDefinition table, ColumnDefinition column
-		, Dictionary<string, Template.XmlSubstitutionResult> xmlSubsitutionions, int columnIndex)
+		, Dictionary<string, Template.XmlSubstitutionResult> xmlSubstitutions, int columnIndex)
 		{
 			// Every lowercase "q" anywhere in the alias is removed before the "Q" prefix is added.
 			// For example, "q3" becomes "Q3" and "aq1" becomes "Qa1".
@@ -60,9 +60,9 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 			writer.WriteLine(rowSelect.ToString());
 			// Each substitution key is written as an extra select item, followed by its criteria.
 			// Nothing is written when the map is null or empty.
-			if (xmlSubsitutionions != null && xmlSubsitutionions.Count > 0)
+			if (xmlSubstitutions != null && xmlSubstitutions.Count > 0)
 			{
-				foreach (var xmlPerIndex in xmlSubsitutionions)
+				foreach (var xmlPerIndex in xmlSubstitutions)
 				{
 					writer.WriteLine(", " + xmlPerIndex.Key);
 					foreach (string subValue in xmlPerIndex.Value.GetHashKeyList())
@@ -188,7 +188,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 		/// Otherwise it writes the XPath's lookups. xpathIndex must hold the last number used; it
 		/// is advanced before use, so the first XPath gets 1.
 		/// </summary>
-		public static void WriteXpathSql (ISqlWriter writer, String xmlVarName, Template.XmlColumnXpath xpath, int xmlColumIndex, ref int xpathIndex) {
+		public static void WriteXpathSql (ISqlWriter writer, String xmlVarName, Template.XmlColumnXpath xpath, int xmlColumnIndex, ref int xpathIndex) {
 			xpathIndex = xpathIndex + 1;
 			StringBuilder rowSelect = new StringBuilder();
 			rowSelect.Append("Q");
@@ -272,7 +272,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 				writer.Indentation(true);
 				foreach (XmlColumnXpath subXpath in xpath.Xpaths)
 				{
-					WriteXpathSql(writer, xpathRecSql.ToString(), subXpath, xmlColumIndex, ref xpathIndex);
+					WriteXpathSql(writer, xpathRecSql.ToString(), subXpath, xmlColumnIndex, ref xpathIndex);
 				}
 
 				rowSelect.Append(") ");
@@ -352,7 +352,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 				var j = 1;
 				foreach (var lookup in xpath.Lookups)
 				{
-					WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, j, lookup, xpath.Type);
+					WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, j, lookup, xpath.Type);
 					j++;
 				}
 				writer.Indentation(false);
@@ -370,7 +370,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 		/// are aggregated as XML, and an XSLT stylesheet turns them into text. The stylesheet can
 		/// also stop the transform or print a notice when no row matches.
 		/// </summary>
-		public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
+		public static void WriteLookupSql(ISqlWriter writer, string xmlVarName, string xpathSelect, int xmlColumnIndex, int xpathIndex, int lookupIndex, Lookup lookup, string xmlType)
 		{
 			StringBuilder rowSelect = new StringBuilder();
 			rowSelect.Append("\"");
@@ -392,13 +392,13 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
 
 			// The names join the column, XPath and lookup numbers with no separator. For example,
 			// column 1, XPath 2, lookup 3 gives "Q123_", "T123_", "TA123_" and "TB123_".
-			var lookupName = "Q" + xmlColumIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
+			var lookupName = "Q" + xmlColumnIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
 			rowSelect.Clear();
-			var tableName = "T" + xmlColumIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
+			var tableName = "T" + xmlColumnIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
 			rowSelect.Clear();
-			var tableNameA = "TA" + xmlColumIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
+			var tableNameA = "TA" + xmlColumnIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
 			rowSelect.Clear();
-			var tableNameB = "TB" + xmlColumIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
+			var tableNameB = "TB" + xmlColumnIndex.ToString() + xpathIndex.ToString() + lookupIndex.ToString() + "_";
 			rowSelect.Clear();
 
 			rowSelect.Append("XMLCAST ( XMLQUERY ('");

@@ -106,9 +106,9 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 		/// <param name="writer"></param>
 		/// <param name="table"></param>
 		/// <param name="column"></param>
-		/// <param name="xmlSubsitutionions"></param>
+		/// <param name="xmlSubstitutions"></param>
 		/// <param name="columnIndex"></param>
-		public static void WriteXmlColumnSql(DataComponent component, ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<String, XmlSubstitutionResult> xmlSubsitutionions, Int32 columnIndex)
+		public static void WriteXmlColumnSql(DataComponent component, ISqlWriter writer, TableDefinition table, ColumnDefinition column, Dictionary<String, XmlSubstitutionResult> xmlSubstitutions, Int32 columnIndex)
 		{
 			// Get some basic variables
 			String defaultSchema = String.Empty;
@@ -166,10 +166,10 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 			sb.Clear();
 			// Writes each substitution key and its criteria as SQL comments only; nothing here
 			// changes the generated logic.
-			if (xmlSubsitutionions != null
-				&& (xmlSubsitutionions.Count > 0))
+			if (xmlSubstitutions != null
+				&& (xmlSubstitutions.Count > 0))
 			{
-				foreach (KeyValuePair<String, XmlSubstitutionResult> mapping in xmlSubsitutionions)
+				foreach (KeyValuePair<String, XmlSubstitutionResult> mapping in xmlSubstitutions)
 				{
 					writer.WriteLine("-- " + mapping.Key);
 					foreach (String criteria in mapping.Value.GetHashKeyList())
@@ -381,10 +381,10 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 		/// <param name="writer"></param>
 		/// <param name="xmlVarName"></param>
 		/// <param name="xpath"></param>
-		/// <param name="xmlColumIndex"></param>
+		/// <param name="xmlColumnIndex"></param>
 		/// <param name="xpathIndex"></param>
 		/// <param name="defaultSchema"></param>
-		public static void WriteXpathSql(ISqlWriter writer, String xmlVarName, XmlColumnXpath xpath, Int32 xmlColumIndex, ref Int32 xpathIndex, String defaultSchema)
+		public static void WriteXpathSql(ISqlWriter writer, String xmlVarName, XmlColumnXpath xpath, Int32 xmlColumnIndex, ref Int32 xpathIndex, String defaultSchema)
 		{
 			// Increment the XPath Index
 			xpathIndex = xpathIndex + 1;
@@ -400,7 +400,7 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 			sb.Clear();
 
 			sb.Append("c_xml_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			// Column and xpath indexes are joined with no separator, e.g. column 1, xpath 2 gives
 			// v_clb_0102.
 			sb.Append(xpathIndex.ToString("00"));
@@ -408,22 +408,22 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 			String cursor = sb.ToString();
 			sb.Clear();
 			sb.Append("v_clb_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			String tempClobName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_xml_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			String nodeXmlName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_idx_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			String nodeIndexName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_root_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			String temp2NodeXmlName = sb.ToString();
 			sb.Clear();
@@ -496,7 +496,7 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 				{
 					// Children are passed the node variable, so they rewrite the single matched
 					// node rather than the whole document.
-					WriteXpathSql(writer, nodeXmlName, childXpath, xmlColumIndex, ref xpathIndex, defaultSchema);
+					WriteXpathSql(writer, nodeXmlName, childXpath, xmlColumnIndex, ref xpathIndex, defaultSchema);
 				}
 
 				if (String.IsNullOrWhiteSpace(xpath.Declaration))
@@ -598,7 +598,7 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 				Int32 lookupIndex = 1;
 				foreach (Lookup lookup in xpath.Lookups)
 				{
-					WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumIndex, xpathIndex, lookupIndex, lookup, xpath.Type, defaultSchema);
+					WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, lookupIndex, lookup, xpath.Type, defaultSchema);
 					lookupIndex++;
 				}
 				writer.Indentation(false);
@@ -617,13 +617,13 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 		/// <param name="writer"></param>
 		/// <param name="xmlVarName"></param>
 		/// <param name="xpathSelect"></param>
-		/// <param name="xmlColumIndex"></param>
+		/// <param name="xmlColumnIndex"></param>
 		/// <param name="xpathIndex"></param>
 		/// <param name="lookupIndex"></param>
 		/// <param name="lookup"></param>
 		/// <param name="xmlType"></param>
 		/// <param name="defaultSchema"></param>
-		public static void WriteLookupSql(ISqlWriter writer, String xmlVarName, String xpathSelect, Int32 xmlColumIndex, Int32 xpathIndex, Int32 lookupIndex, Lookup lookup, String xmlType, String defaultSchema)
+		public static void WriteLookupSql(ISqlWriter writer, String xmlVarName, String xpathSelect, Int32 xmlColumnIndex, Int32 xpathIndex, Int32 lookupIndex, Lookup lookup, String xmlType, String defaultSchema)
 		{
 			StringBuilder sb = new StringBuilder();
 
@@ -650,38 +650,38 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 
 			// Three two-digit parts, e.g. column 1, xpath 2, lookup 3 gives c_xml_010203_cursor.
 			sb.Append("c_xml_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			sb.Append("_cursor");
 			String cursor = sb.ToString();
 			sb.Clear();
 			sb.Append("v_key_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			String keyVarName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_val_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			String valueVarName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_fnd_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			String foundFlagName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_idx_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			String nodeIndexName = sb.ToString();
 			sb.Clear();
 			sb.Append("v_atk_");
-			sb.Append(xmlColumIndex.ToString("00"));
+			sb.Append(xmlColumnIndex.ToString("00"));
 			sb.Append(xpathIndex.ToString("00"));
 			sb.Append(lookupIndex.ToString("00"));
 			String criteriaVarName = sb.ToString();
