@@ -379,14 +379,14 @@ namespace EldeTia.Oracle.Scripting
             OracleConnectionStringBuilder csb = new OracleConnectionStringBuilder(conn.ConnectionString);
 
             // When IncludeHash is set, the writer hashes its output with SHA-256 and fills in the
-            // given placeholder. EndScrtpt receives the same flag.
+            // given placeholder. EndScript receives the same flag.
             if (_component.IncludeHash)
             {
                 writer.SetHashAlgorithm(new SHA256Managed(), "${ELDETIA_HASHCODE}");
             }
 
             string source = csb.DataSource ?? "";
-            GeneralScript.BeginScrtpt(writer, _component.Options, source, metadata, isRollbackScript);
+            GeneralScript.BeginScript(writer, _component.Options, source, metadata, isRollbackScript);
 
             // All per-table variables must be declared in the DECLARE section before BEGIN,
             // because the row-count and summary statements later assign into them.
@@ -438,7 +438,7 @@ namespace EldeTia.Oracle.Scripting
                 ProcessCleanUp(table.Id, writer);
             }
 
-            GeneralScript.EndScrtpt(writer, _component.IncludeHash);
+            GeneralScript.EndScript(writer, _component.IncludeHash);
         }
 
         /// <summary>

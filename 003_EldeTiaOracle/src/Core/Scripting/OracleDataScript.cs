@@ -81,7 +81,7 @@ namespace EldeTia.Oracle.Core.Scripting
             base.Initialize(conn);
             ScriptMetadata metadata = new ScriptMetadata { Category = component.Category, Name = component.Name, Variables = component.Variables, Template = Component.FileName };
             var connBuilder = new OracleConnectionStringBuilder(conn.ConnectionString);
-            // The hash algorithm is set before BeginScrtpt writes anything, so the header text is
+            // The hash algorithm is set before BeginScript writes anything, so the header text is
             // covered too; the placeholder token marks where EndScript puts the hash.
             if (Component.IncludeHash)
             {
@@ -92,7 +92,7 @@ namespace EldeTia.Oracle.Core.Scripting
             // header.
             string dataSource = connBuilder.DataSource ?? "";
 
-            GeneralScript.BeginScrtpt(writer, Component, dataSource, metadata, isRollbackScript);
+            GeneralScript.BeginScript(writer, Component, dataSource, metadata, isRollbackScript);
 
             // Temporary tables are created outside the PL/SQL block, ahead of the BEGIN, and
             // dropped again after its END.

@@ -59,7 +59,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             writer.WriteLine("-- =================================================================================");
         }
 
-        public static void BeginScrtpt(ISqlWriter writer, List<Option> options, string environment, ScriptMetadata metadata, bool isRollbackScript)
+        public static void BeginScript(ISqlWriter writer, List<Option> options, string environment, ScriptMetadata metadata, bool isRollbackScript)
         {
             WriteNotice(writer, environment, metadata, isRollbackScript);
             // Each option becomes a SET line before the BEGIN block, followed by one blank line;
@@ -73,7 +73,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
                 writer.WriteLine();
             }
             writer.WriteLine("BEGIN");
-            // Indentation opened here is closed in EndScrtpt, so calls between the two must leave
+            // Indentation opened here is closed in EndScript, so calls between the two must leave
             // it balanced.
             writer.Indentation(true);
         }
@@ -92,7 +92,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             writer.WriteLine(sb.ToString());
         }
 
-        public static void EndScrtpt(ISqlWriter writer, bool includeHash)
+        public static void EndScript(ISqlWriter writer, bool includeHash)
         {
             writer.Indentation(false);
             writer.WriteLine("END;");// Hash

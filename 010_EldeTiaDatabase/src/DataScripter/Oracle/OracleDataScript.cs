@@ -297,7 +297,7 @@ namespace EldeTia.Database.DataScripter.Oracle
             var connectionBuilder = new global::Oracle.ManagedDataAccess.Client.OracleConnectionStringBuilder(conn.ConnectionString);
 
             string source = connectionBuilder.DataSource ?? "";
-            GeneralScript.BeginScrtpt(writer, _component.Options, source, scriptMetadata, isRollbackScript);
+            GeneralScript.BeginScript(writer, _component.Options, source, scriptMetadata, isRollbackScript);
 
             // All variable declarations go in one Declare block ahead of Begin, so every table's
             // variables are declared before any statement uses them.
@@ -355,7 +355,7 @@ namespace EldeTia.Database.DataScripter.Oracle
                 writer.WriteLine();
             }
 
-            GeneralScript.EndScrtpt(writer);
+            GeneralScript.EndScript(writer);
 
         }
     }

@@ -59,9 +59,9 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
         }
         /// <summary>
         /// Writes the header and then the options as comment lines, followed by a blank line when
-        /// there are any, and opens the outer BEGIN block. EndScrtpt must close it.
+        /// there are any, and opens the outer BEGIN block. EndScript must close it.
         /// </summary>
-        public static void BeginScrtpt(ISqlWriter writer, List<Option> options,
+        public static void BeginScript(ISqlWriter writer, List<Option> options,
             string environment, ScriptMetadata metadata, bool isRollbackScript)
         {
             WriteHeader(writer, environment, metadata, isRollbackScript);
@@ -92,9 +92,9 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
         }
         /// <summary>
         /// Two indentation levels and two END statements are closed here. This assumes a nested
-        /// BEGIN was opened after BeginScrtpt.
+        /// BEGIN was opened after BeginScript.
         /// </summary>
-        public static void EndScrtpt(ISqlWriter writer)
+        public static void EndScript(ISqlWriter writer)
         {
 
             writer.Indentation(false);

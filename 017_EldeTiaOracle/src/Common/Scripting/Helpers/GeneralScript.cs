@@ -64,7 +64,7 @@ public static class GeneralScript
     /// The header is written first, then one SET line per component option, followed by a blank
     /// line only when options exist.
     /// </summary>
-    public static void BeginScrtpt(ISqlWriter writer, DataComponent component, string environment,
+    public static void BeginScript(ISqlWriter writer, DataComponent component, string environment,
                                    ScriptMetadata metadata, bool isRollbackScript)
     {
         // Write header
