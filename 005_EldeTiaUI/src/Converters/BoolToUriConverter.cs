@@ -24,11 +24,11 @@ namespace EldeTia.UI.Converters
 			{
 				if (parameter is string paramStr && !string.IsNullOrEmpty(paramStr))
 				{
-					var traRues = paramStr.Split('|');
-					if (value != null && value is bool && traRues.Length == 2)
+					var imagePaths = paramStr.Split('|');
+					if (value != null && value is bool && imagePaths.Length == 2)
 					{
 						bool result = bool.TryParse(value.ToString(), out bool isOn);
-						return isOn ? new Uri($"pack://application:,,,/{traRues[0]}") : new Uri($"pack://application:,,,/{traRues[1]}");
+						return isOn ? new Uri($"pack://application:,,,/{imagePaths[0]}") : new Uri($"pack://application:,,,/{imagePaths[1]}");
 					}
 				}
 			}
