@@ -22,7 +22,7 @@ namespace EldeTia.CmdLine
     /// </summary>
     public static class LogManager
     {
-        private static ILoggerProvider _loggerFactory;
+        private static ILoggerProvider _loggerProvider;
         private static LoggingLevelSwitch _loggingLevelSwitch;
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace EldeTia.CmdLine
         /// </summary>
         public static void AddProvider(ILoggerProvider loggerProvider)
         {
-            _loggerFactory = loggerProvider;
+            _loggerProvider = loggerProvider;
         }
 
         public static void InitializeLoggingProvider()
@@ -54,7 +54,7 @@ namespace EldeTia.CmdLine
             if (!LoggerProvider.IsValueCreated)
             {
                 var loggerProvider = LoggerProvider.Value;
-                // This log call needs _loggerFactory, which BuildLoggerProvider sets through
+                // This log call needs _loggerProvider, which BuildLoggerProvider sets through
                 // AddProvider before returning.
                 GetCurrentClassLogger().LogDebug("Initialized Provider '" + loggerProvider.GetType().FullName + "'");
             }
@@ -148,17 +148,17 @@ namespace EldeTia.CmdLine
         public static ILogger GetCurrentClassLogger()
         {
             Type callingType = GetCallingType();
-            return _loggerFactory.CreateLogger(callingType.FullName);
+            return _loggerProvider.CreateLogger(callingType.FullName);
         }
 
         public static ILogger GetLogger(Type type)
         {
-            return _loggerFactory.CreateLogger(type.FullName);
+            return _loggerProvider.CreateLogger(type.FullName);
         }
 
         public static ILogger GetLogger(string name)
         {
-            return _loggerFactory.CreateLogger(name);
+            return _loggerProvider.CreateLogger(name);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
