@@ -375,14 +375,14 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 					var branchesToPrune = await gitVersionControlSession.GetBranchesToPrune(CancellationToken.None);
 					if (branchesToPrune != null && branchesToPrune.Count != 0)
 					{
-						var stringBuilder1 = new StringBuilder();
-						stringBuilder1.Append("Are you sure you want to remove the following local branches?");
-						stringBuilder1.AppendLine();
+						var message = new StringBuilder();
+						message.Append("Are you sure you want to remove the following local branches?");
+						message.AppendLine();
 						foreach (var branchName in branchesToPrune)
 						{
-							stringBuilder1.Append("- ");
-							stringBuilder1.Append(branchName);
-							stringBuilder1.AppendLine();
+							message.Append("- ");
+							message.Append(branchName);
+							message.AppendLine();
 						}
 					}
 				}
