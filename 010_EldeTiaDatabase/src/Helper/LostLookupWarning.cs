@@ -194,7 +194,7 @@ public static class LostLookupWarning
             .ThenBy( group => group.Key.Column, StringComparer.OrdinalIgnoreCase ))
         {
             // Each item in a group comes from one component's list, so this counts components.
-            int components_ = affected.Count();
+            int componentCount = affected.Count();
             long rows = affected.Sum( item => item.Value.Rows );
 
             // Distinct on the values themselves, because the same value lost by
@@ -213,7 +213,7 @@ public static class LostLookupWarning
 
             // The verb agreement follows single, but the consequence's tense follows the summed
             // row count.
-            string how = Count( components_, "component" ) + (components_ == 1 ? " holds" : " hold") + " " + Count( rows, "row" ) + " in " +
+            string how = Count( componentCount, "component" ) + (componentCount == 1 ? " holds" : " hold") + " " + Count( rows, "row" ) + " in " +
                 affected.Key.Table + "." + affected.Key.Column + " whose " +
                 (single ? "value" : "values") + " (" + shown + ") " + (single ? "matches" : "match") + " no row in " + Tables( [.. affected.SelectMany( item => item.Value.LookupTables ).Distinct( StringComparer.OrdinalIgnoreCase )] ) + ". " +
                 Consequence( affected.Key.Fate, rows == 1 ) + " " + Remedy;
