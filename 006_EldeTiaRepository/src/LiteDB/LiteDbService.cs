@@ -148,9 +148,9 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
     public string GetCommitTask(string commit)
     {
         var col = Database.GetCollection<CommitTask>("tasks");
-        var ct = col.FindById(commit);
+        var commitTask = col.FindById(commit);
         // A missing task and a stored empty task both come back as an empty string.
-        return ct is not null ? ct.Task : string.Empty;
+        return commitTask is not null ? commitTask.Task : string.Empty;
     }
 
     public void UpsertCommitTask(CommitTask commitTask)
