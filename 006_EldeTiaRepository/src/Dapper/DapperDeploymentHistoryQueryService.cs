@@ -81,16 +81,16 @@ public class DapperDeploymentHistoryQueryService : IDeploymentHistoryQueryServic
         string table = SanitizeTableName(auditTableName);
         bool isOracle = IsOracle(connection);
 
-        var selectedColumns = new StringBuilder();
-        selectedColumns.Append("SELECT ID, WORK_ITEM, VERSION, ARTIFACT, REVERSAL_ID");
+        var query = new StringBuilder();
+        query.Append("SELECT ID, WORK_ITEM, VERSION, ARTIFACT, REVERSAL_ID");
         if (capabilities.HasStatusColumn)
-            selectedColumns.Append(", STATUS");
+            query.Append(", STATUS");
         if (capabilities.HasStartEndTimeColumns)
-            selectedColumns.Append(", START_TIME, END_TIME");
+            query.Append(", START_TIME, END_TIME");
         // LOG_OUTPUT is selected whatever the capabilities say, so the base columns and LOG_OUTPUT
         // must exist in every schema.
-        selectedColumns.Append(", LOG_OUTPUT");
-        selectedColumns.Append($" FROM {table}");
+        query.Append(", LOG_OUTPUT");
+        query.Append($" FROM {table}");
 
         var parameters = new DynamicParameters();
 
@@ -98,20 +98,20 @@ public class DapperDeploymentHistoryQueryService : IDeploymentHistoryQueryServic
         // page and total agree.
         if (!string.IsNullOrWhiteSpace(workItemFilter))
         {
-            selectedColumns.Append(isOracle ? " WHERE WORK_ITEM = :WorkItem" : " WHERE WORK_ITEM = @WorkItem");
+            query.Append(isOracle ? " WHERE WORK_ITEM = :WorkItem" : " WHERE WORK_ITEM = @WorkItem");
             parameters.Add("WorkItem", workItemFilter);
         }
 
         // OFFSET/FETCH needs an ORDER BY on both engines. Rows with equal START_TIME have no
         // tie-break, so their order across pages is not fixed.
         if (capabilities.HasStartEndTimeColumns)
-            selectedColumns.Append(" ORDER BY START_TIME DESC");
+            query.Append(" ORDER BY START_TIME DESC");
         else
-            selectedColumns.Append(" ORDER BY ID DESC");
+            query.Append(" ORDER BY ID DESC");
 
         if (isOracle)
         {
-            selectedColumns.Append(" OFFSET :Offset ROWS FETCH NEXT :PageSize ROWS ONLY");
+            query.Append(" OFFSET :Offset ROWS FETCH NEXT :PageSize ROWS ONLY");
             // Offset is a row count, not a page count: pageIndex 3 with pageSize 20 skips 60 rows.
             // The product is plain int arithmetic and is not range-checked.
             parameters.Add("Offset", pageIndex * pageSize);
@@ -119,13 +119,13 @@ public class DapperDeploymentHistoryQueryService : IDeploymentHistoryQueryServic
         }
         else
         {
-            selectedColumns.Append(" OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY");
+            query.Append(" OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY");
             parameters.Add("Offset", pageIndex * pageSize);
             parameters.Add("PageSize", pageSize);
         }
 
         var command = new CommandDefinition(
-            selectedColumns.ToString(),
+            query.ToString(),
             parameters,
             cancellationToken: cancellationToken);
 
