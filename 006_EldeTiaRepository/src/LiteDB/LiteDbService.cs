@@ -205,10 +205,10 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
         var done = new List<ComponentRekey>();
         // Every move and every former-name record commits together or not at all.
         Database.BeginTrans();
-        bool switched;
+        bool rowLeft;
         try
         {
-            switched = Reconcile(col, former, fileNameOf, done);
+            rowLeft = Reconcile(col, former, fileNameOf, done);
             Database.Commit();
         }
         catch
@@ -222,7 +222,7 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
 
         // A row left under its old key does not follow the rules, so the next session must scan
         // again.
-        if (switched)
+        if (rowLeft)
         {
             _keyingUnknown = true;
         }
@@ -238,7 +238,7 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
     /// </summary>
     private static bool Reconcile(ILiteCollection<BsonDocument> col, ILiteCollection<BsonDocument> former, Func<string, string> fileNameOf, List<ComponentRekey> done)
     {
-        var switched = false;
+        var rowLeft = false;
         var rows = col.FindAll().ToList();          // Buffered first: rewriting beneath the scan would step the enumeration on itself.
         // Maps each stored id to the name of its row; ids are unique in the collection, so each
         // group holds one row. The moves below keep it current, so later rows see earlier moves.
@@ -271,7 +271,7 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
             {
                 // Another component already holds the key; this row is left as it is.
                 Log.LogWarning("'{Name}' and '{Holder}' in '{Category}' both name the file {FileName} under the file naming rules in force; the row keyed {StoredId} was left as it is", name, existingName, category, fileName, storedId);
-                switched = true;
+                rowLeft = true;
                 continue;
             }
 
@@ -304,7 +304,7 @@ public partial class LiteDbService(ComponentNamingRules naming) : ILiteDbService
             done.Add(new ComponentRekey(category, isPersonal, name, fileNameBefore, fileName, existingName is not null));
         }
 
-        return switched;
+        return rowLeft;
     }
 
     /// <summary>
