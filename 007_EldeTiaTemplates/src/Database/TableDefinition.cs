@@ -50,12 +50,12 @@ namespace EldeTia.Templates.Database
         /// Without a template, every database column gets a placeholder Column that carries only
         /// its name.
         /// </summary>
-        public TableDefinition(string alias, string schema, DatabaseTable d) : this(alias, schema, null, d) { }
+        public TableDefinition(string alias, string schema, DatabaseTable databaseTable) : this(alias, schema, null, databaseTable) { }
 
-        public TableDefinition(string alias, string schema, Table t, DatabaseTable d)
+        public TableDefinition(string alias, string schema, Table table, DatabaseTable databaseTable)
         {
-            this.Table = t;
-            this._dbTable = d;
+            this.Table = table;
+            this._dbTable = databaseTable;
             this.Schema = schema;
             this.Alias = alias;
 
