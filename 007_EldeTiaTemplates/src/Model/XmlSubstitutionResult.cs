@@ -57,12 +57,12 @@ namespace EldeTia.Templates.Model
         /// <returns></returns>
         public List<KeyValuePair<string, object?>>? GetKeys(string key)
         {
-            List<KeyValuePair<string, object?>>? dictionary;
+            List<KeyValuePair<string, object?>>? keys;
             // Returns the stored list itself, so changes made by a caller show up here. An unknown
             // hash key gives null, not an empty list.
-            if (_hashDictionaryKeys.TryGetValue(key, out dictionary))
+            if (_hashDictionaryKeys.TryGetValue(key, out keys))
             {
-                return dictionary;
+                return keys;
             }
             return null;
         }
@@ -89,10 +89,10 @@ namespace EldeTia.Templates.Model
         /// <param name="value">The value.</param>
         public void AddKey(string hashKey, string key, object? value)
         {
-            List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryKeys.TryGetValue(hashKey, out dic))
+            List<KeyValuePair<string, object?>>? keys;
+            if (_hashDictionaryKeys.TryGetValue(hashKey, out keys))
             {
-                dic.Add(new KeyValuePair<string, object?>(key, value));
+                keys.Add(new KeyValuePair<string, object?>(key, value));
                 return;
             }
             // The first value for a new hash key creates its list. Later values are appended,
@@ -107,10 +107,10 @@ namespace EldeTia.Templates.Model
         /// <param name="value">The value.</param>
         public void AddCriteria(string hashKey, string key, object? value)
         {
-            List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
+            List<KeyValuePair<string, object?>>? criterias;
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out criterias))
             {
-                dic.Add(new KeyValuePair<string, object?>(key, value));
+                criterias.Add(new KeyValuePair<string, object?>(key, value));
                 return;
             }
             _hashDictionaryCriterias.Add(hashKey, [new KeyValuePair<string, object?>(key, value)]);
@@ -122,10 +122,10 @@ namespace EldeTia.Templates.Model
         /// <returns></returns>
         public List<KeyValuePair<string, object?>>? GetCriterias(string hashKey)
         {
-            List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
+            List<KeyValuePair<string, object?>>? criterias;
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out criterias))
             {
-                return dic;
+                return criterias;
             }
             return null;
         }
@@ -147,8 +147,8 @@ namespace EldeTia.Templates.Model
         /// <returns></returns>
         public string GetCriteriasString(string hashKey)
         {
-            List<KeyValuePair<string, object?>>? dic;
-            if (_hashDictionaryCriterias.TryGetValue(hashKey, out dic))
+            List<KeyValuePair<string, object?>>? criterias;
+            if (_hashDictionaryCriterias.TryGetValue(hashKey, out criterias))
             {
                 // Example: criteria ("Code", "M") and ("Region", null) give "Code='M',
                 // Region=NULL". Non-null values are appended as their string form between single
@@ -156,7 +156,7 @@ namespace EldeTia.Templates.Model
                 StringBuilder sb = new StringBuilder();
 
                 bool first = true;
-                foreach (var kvp in dic)
+                foreach (var kvp in criterias)
                 {
 
                     if (!first)
