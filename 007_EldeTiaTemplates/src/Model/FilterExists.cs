@@ -45,13 +45,13 @@ public class FilterExists : Filter
         {
             if (_subQuery == null)
                 return null;
-            var str = new System.Text.StringBuilder();
+            var builder = new System.Text.StringBuilder();
             for (int i = 0; i < _subQuery.Length; i++)
             {
-                str.Append(_subQuery[i].InnerText);
+                builder.Append(_subQuery[i].InnerText);
             }
             // Node texts are joined with no separator, then trimmed at both ends only.
-            return str.ToString().Trim();
+            return builder.ToString().Trim();
         }
     }
     [XmlIgnore]
@@ -61,14 +61,14 @@ public class FilterExists : Filter
         {
             if (_subQuery == null)
                 return null;
-            var str = new System.Text.StringBuilder();
+            var builder = new System.Text.StringBuilder();
             for (int i = 0; i < _subQuery.Length; i++)
             {
-                str.Append(_subQuery[i].InnerText);
+                builder.Append(_subQuery[i].InnerText);
             }
             // Doubling single quotes lets the query sit inside a SQL string literal: "x = 'a'"
             // becomes "x = ''a''".
-            return str.ToString().Trim().Replace("'", "''");
+            return builder.ToString().Trim().Replace("'", "''");
         }
     }
 }

@@ -117,14 +117,14 @@ public class FilterSubQuery : Filter
         {
             if (_subQuery == null)
                 return null;
-            var str = new System.Text.StringBuilder();
+            var builder = new System.Text.StringBuilder();
             for (int i = 0; i < _subQuery.Length; i++)
             {
-                str.Append(_subQuery[i].InnerText);
+                builder.Append(_subQuery[i].InnerText);
             }
             // Node texts are joined with no separator and trimmed; the result is null only when
             // there is no text content.
-            return str.ToString().Trim();
+            return builder.ToString().Trim();
         }
     }
     [XmlIgnore]
@@ -134,14 +134,14 @@ public class FilterSubQuery : Filter
         {
             if (_subQuery == null)
                 return null;
-            var str = new System.Text.StringBuilder();
+            var builder = new System.Text.StringBuilder();
             for (int i = 0; i < _subQuery.Length; i++)
             {
-                str.Append(_subQuery[i].InnerText);
+                builder.Append(_subQuery[i].InnerText);
             }
             // Single quotes are doubled for embedding in a SQL string literal: "'a'" becomes
             // "''a''".
-            return str.ToString().Trim().Replace("'", "''");
+            return builder.ToString().Trim().Replace("'", "''");
         }
     }
 }
