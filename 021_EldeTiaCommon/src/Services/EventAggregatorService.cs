@@ -181,10 +181,10 @@ public class EventAggregatorService : IEventAggregatorService
             var interfaces = handler.GetType().GetInterfaces().Where(x =>
                 typeof(IHandle).IsAssignableFrom(x) && x.IsGenericTypeEx());
 
-            foreach (var i in interfaces)
+            foreach (var handleInterface in interfaces)
             {
-                var type = i.GetGenericArguments()[0];
-                var method = i.GetMethod("Handle", [type]);
+                var type = handleInterface.GetGenericArguments()[0];
+                var method = handleInterface.GetMethod("Handle", [type]);
                 if (method != null) _supportedHandlers[type] = method;
             }
         }
