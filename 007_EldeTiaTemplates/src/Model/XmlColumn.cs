@@ -33,9 +33,9 @@ namespace EldeTia.Templates.Model
                     // and 2 in list order. Items appended to the existing list afterwards keep
                     // Index 0.
                     int i = 0;
-                    foreach (XmlColumnXpath x in _xpath)
+                    foreach (XmlColumnXpath xpath in _xpath)
                     {
-                        x.Index = i++;
+                        xpath.Index = i++;
                     }   
                 }
             }

@@ -54,9 +54,9 @@ namespace EldeTia.Templates.Model
                     // Numbers only the direct children, 0 to n-1 by position. Grandchildren are
                     // numbered only when their own Xpaths list is assigned.
                     int i = 0;
-                    foreach (XmlColumnXpath x in _xpath)
+                    foreach (XmlColumnXpath xpath in _xpath)
                     {
-                        x.Index = i++;
+                        xpath.Index = i++;
                     }
                 }
             }
