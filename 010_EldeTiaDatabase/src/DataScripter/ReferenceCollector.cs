@@ -61,12 +61,12 @@ public sealed class ReferenceCollector
 
         DataTable references = _runQuery(sql);
         List<(string, string)> rows = [];
-        foreach (DataRow r in references.Rows)
+        foreach (DataRow row in references.Rows)
         {
             // Columns 0 and 1 must be non-null strings; a DBNull value throws
             // InvalidCastException.
-            string category = (string)r[0];
-            string name = (string)r[1];
+            string category = (string)row[0];
+            string name = (string)row[1];
             rows.Add((category, name));
             Add(new SqlComponent(category, name, false));
         }
