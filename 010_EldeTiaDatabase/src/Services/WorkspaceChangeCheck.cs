@@ -127,7 +127,7 @@ public sealed class WorkspaceChangeCheck
                 .Concat(_templates.GetUnsupportedTemplates().Where(t => string.Equals(t.Category, category, StringComparison.OrdinalIgnoreCase)))
                 .Where(t => t.IsPersonal == personal).ToList();
             Dictionary<DataTemplate, List<ChangeCheckSubject>> byTemplate = [];
-            int notEldeTia = 0;
+            int namingNoTemplate = 0;
             // Grouped by component id, the way the live listing decides "missing": several files may carry
             // one component, and it is missing only when none of them is named for it.
             Dictionary<string, List<(string DocumentPath, SqlComponent Source)>> sources = new(StringComparer.OrdinalIgnoreCase);
@@ -191,7 +191,7 @@ public sealed class WorkspaceChangeCheck
                 IEldeTiaTemplate? template = categoryTemplates.Count == 1 ? categoryTemplates[0] : TemplateNamedBy(documentPath, categoryTemplates);
                 if (template is null)
                 {
-                    notEldeTia++;
+                    namingNoTemplate++;
                     continue;
                 }
                 // A resolved template that is unsupported, not tracking changes, or of the other
@@ -213,9 +213,9 @@ public sealed class WorkspaceChangeCheck
                 }
                 subjects.Add(new ChangeCheckSubject(component, documentPath));
             }
-            if (notEldeTia > 0)
+            if (namingNoTemplate > 0)
             {
-                notes.Add($"{category}: {notEldeTia} documents name no template of the category and were not checked.");
+                notes.Add($"{category}: {namingNoTemplate} documents name no template of the category and were not checked.");
             }
             if (byTemplate.Count == 0)
             {
