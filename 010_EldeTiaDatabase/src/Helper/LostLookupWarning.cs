@@ -117,10 +117,10 @@ public static class LostLookupWarning
         // Singular wording depends on the row count. Past one row, the value/values and
         // match/matches agreement follows the distinct count instead.
         bool single = found.Rows == 1;
-        string values = string.Join( ", ", found.Values.Take( 5 ).Select( Shown ) );
+        string values = string.Join( ", ", found.Values.Take( LostLookupRule.ValuesShown ).Select( Shown ) );
         // The result may hold fewer values than were distinct. For example, 12 distinct with 7
         // returned shows 5 and adds "and 7 more".
-        int omitted = found.DistinctValues - Math.Min( found.Values.Count, 5 );
+        int omitted = found.DistinctValues - Math.Min( found.Values.Count, LostLookupRule.ValuesShown );
         if (omitted > 0) values += " and " + omitted.ToString( CultureInfo.InvariantCulture ) + " more";
 
         string how = single
@@ -204,9 +204,9 @@ public static class LostLookupWarning
             // Values were de-duplicated after Shown cut them, so two long values sharing their
             // first 60 characters count once. A component holding more distinct values than it
             // returned also marks the list as capped.
-            bool capped = values.Count > 5 || affected.Any( item => item.Value.DistinctValues > item.Value.Values.Count );
+            bool capped = values.Count > LostLookupRule.ValuesShown || affected.Any( item => item.Value.DistinctValues > item.Value.Values.Count );
 
-            string shown = string.Join( ", ", values.Take( 5 ) ) + (capped ? " and others" : string.Empty);
+            string shown = string.Join( ", ", values.Take( LostLookupRule.ValuesShown ) ) + (capped ? " and others" : string.Empty);
 
             // A single value only reads as singular when nothing beyond it was hidden.
             bool single = values.Count == 1 && !capped;
