@@ -19,7 +19,7 @@ public sealed record LostLookupFate(LostLookupOutcome Outcome, string? Assign = 
 public static class LostLookupRule
 {
     /// <summary>
-    /// How many of <see cref="LookupCondition.AcceptedValues" />'s values are shown.
+    /// How many of the values a lost lookup leaves are shown.
     /// </summary>
     public const int ValuesShown = 5;
 
