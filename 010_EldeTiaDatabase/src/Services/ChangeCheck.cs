@@ -52,7 +52,7 @@ public static class ChangeCheck
 
       // Only algorithm 1 is understood; any other number, higher or lower, asks for a fresh
       // checksum.
-      if (stored.Algorithm != 1)
+      if (stored.Algorithm != DataDocumentChecksum.CurrentAlgorithm)
       {
          return new ChangeCheckResult(ChangeCheckStatus.ReExtract, false,
             "The checksum was recorded by another version of EldeTia. " + UpdateChecksumRemedy);
