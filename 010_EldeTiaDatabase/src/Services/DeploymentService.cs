@@ -557,9 +557,9 @@ namespace EldeTia.Database.Services
                                 // commented out.
                                 if (line.Trim().StartsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    var buffer = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
-                                    buffer += "--SWITCH";
-                                    sessionWriter.WriteRawLine(buffer);
+                                    var switchedLine = line.Substring(line.IndexOf("--SWITCH", StringComparison.OrdinalIgnoreCase) + 8);
+                                    switchedLine += "--SWITCH";
+                                    sessionWriter.WriteRawLine(switchedLine);
                                 }
                                 else if (line.Trim().EndsWith("--SWITCH", StringComparison.OrdinalIgnoreCase))
                                 {
@@ -568,8 +568,8 @@ namespace EldeTia.Database.Services
                                     // out. For example, "DROP TABLE x --switch" becomes
                                     // "--SWITCHDROP TABLE x --SWITCH".
                                     var regex = new Regex("--SWITCH", RegexOptions.IgnoreCase);
-                                    var buffer = "--SWITCH" + regex.Replace(line, "--SWITCH");
-                                    sessionWriter.WriteRawLine(buffer);
+                                    var switchedLine = "--SWITCH" + regex.Replace(line, "--SWITCH");
+                                    sessionWriter.WriteRawLine(switchedLine);
                                 }
                                 else
                                 {
