@@ -79,7 +79,7 @@ namespace EldeTia.Database.Services
             // Version 4 is used only where the template script has a non-null "when" somewhere.
             // The definition and the document state the same version, and the version is part of
             // the hashed text.
-            int version = UsesConditionalLookup(document.TemplateScript) ? 4 : 3;
+            int version = UsesConditionalLookup(document.TemplateScript) ? DataDocument.CurrentFormatVersion : DataDocument.FirstSharingFormatVersion;
             DefinitionFile definition = new()
             {
                 FormatVersion = version,
@@ -157,7 +157,7 @@ namespace EldeTia.Database.Services
                         return FromFile(ReadFile(json));
                     }
 
-                case 3:
+                case DataDocument.FirstSharingFormatVersion:
                     {
                         // A shared definition file states the same version numbers as a document.
                         // Read as a document, it yields an empty document holding only its
@@ -168,7 +168,7 @@ namespace EldeTia.Database.Services
                             : FromFile(WithDefinition(ReadFile(json), definitions, documentPath));
                     }
 
-                case 4:
+                case DataDocument.CurrentFormatVersion:
                     {
                         return IsDefinitionFile(json)
                             ? new DataDocument { FormatVersion = formatVersion }
@@ -497,7 +497,7 @@ namespace EldeTia.Database.Services
             bool changeset = document.Operation == DataDocumentOperation.Changeset;
             DocumentFile file = new()
             {
-                FormatVersion = UsesConditionalLookup(document.TemplateScript) ? 4 : 2,
+                FormatVersion = UsesConditionalLookup(document.TemplateScript) ? DataDocument.CurrentFormatVersion : 2,
                 Operation = document.Operation == DataDocumentOperation.Sync ? null : OperationName(document.Operation),
                 Reversal = document.Reversal ? true : null,
                 Category = document.Category,
