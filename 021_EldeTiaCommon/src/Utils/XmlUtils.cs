@@ -78,11 +78,11 @@ public class XmlUtils
     {
         // Same contract as DeserializeFromString, reading from a file, with the schema compiled on
         // each call.
-        XmlReaderSettings xmlSettingsStream = GetXmlReaderSettings(xmlSchema, validationCallback);
+        XmlReaderSettings settings = GetXmlReaderSettings(xmlSchema, validationCallback);
         using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
         {
             var xmlSerializer = new XmlSerializer(typeof(T));
-            using XmlReader xreader = XmlReader.Create(fs, xmlSettingsStream);
+            using XmlReader xreader = XmlReader.Create(fs, settings);
             object? value = xmlSerializer.Deserialize(xreader);
             if (value is T typedValue)
             {
@@ -98,11 +98,11 @@ public class XmlUtils
     public static T? DeserializeFromContent<T>(byte[] content, string filePath, XmlSchemaSet compiledSchemas, ValidationEventHandler? validationCallback = null)
     {
         // compiledSchemas is required, so this path always validates against a schema.
-        XmlReaderSettings xmlSettingsStream = GetXmlReaderSettings(compiledSchemas, validationCallback);
+        XmlReaderSettings settings = GetXmlReaderSettings(compiledSchemas, validationCallback);
         using (var ms = new MemoryStream(content, writable: false))
         {
             var xmlSerializer = new XmlSerializer(typeof(T));
-            using XmlReader xreader = XmlReader.Create(ms, xmlSettingsStream);
+            using XmlReader xreader = XmlReader.Create(ms, settings);
             object? value = xmlSerializer.Deserialize(xreader);
             if (value is T typedValue)
             {
