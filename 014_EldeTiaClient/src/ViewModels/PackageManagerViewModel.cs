@@ -541,7 +541,7 @@ public class PackageManagerViewModel : TabControlViewModelBase
             var snapshotOutputDir = Path.Combine(Path.GetTempPath(), "EldeTia_PkgSnapshot_" + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(snapshotOutputDir);
 
-            var ns = Guid.NewGuid().ToString();
+            var eventNamespace = Guid.NewGuid().ToString();
             List<DatabaseScriptItem>? snapshots = null;
 
             // With no metadata scripts, snapshots stays null and every file below ends up as N/A,
@@ -555,7 +555,7 @@ public class PackageManagerViewModel : TabControlViewModelBase
                         LoggerFactory.Create(_ => { }).CreateLogger<DeploymentService>());
 
                     snapshots = deploymentService.GenerateScripts(
-                        snapshotOutputDir, metadataScriptItems, databaseSession, ns, null, ScriptMode.Snapshot, ct);
+                        snapshotOutputDir, metadataScriptItems, databaseSession, eventNamespace, null, ScriptMode.Snapshot, ct);
                 }, ct);
             }
 
