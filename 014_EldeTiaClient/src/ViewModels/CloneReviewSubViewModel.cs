@@ -674,7 +674,7 @@ internal class CloneReviewSubViewModel : ViewModelBase
 
     private static string FormatException(Exception ex)
     {
-        var sb = new List<string>();
+        var parts = new List<string>();
         Exception? current = ex;
         // Walks the inner-exception chain at most six levels deep, so a long or cyclic chain still
         // ends. Each level after the first is indented with "  -> ". An exception with a blank
@@ -682,9 +682,9 @@ internal class CloneReviewSubViewModel : ViewModelBase
         for (int i = 0; current != null && i < 6; i++)
         {
             string msg = string.IsNullOrWhiteSpace(current.Message) ? current.GetType().Name : current.Message;
-            sb.Add(i == 0 ? msg : "  -> " + msg);
+            parts.Add(i == 0 ? msg : "  -> " + msg);
             current = current.InnerException;
         }
-        return string.Join(Environment.NewLine, sb);
+        return string.Join(Environment.NewLine, parts);
     }
 }
