@@ -209,15 +209,15 @@ public class SideBySideDiffViewModel : ViewModelBase
         var row = _visibleRows[documentLine];
         var source = toRight ? LeftLines : RightLines;
         var target = toRight ? RightLines : LeftLines;
-        var text = new List<string>();
+        var lines = new List<string>();
         for (int i = 0; i < target.Count; i++)
         {
             var line = i == row ? source[i] : target[i];
             if (line.ChangeType != ChangeType.Imaginary)
-                text.Add(line.Text);
+                lines.Add(line.Text);
         }
         var keep = ReadSide(left: toRight);
-        Compute(toRight ? keep : string.Join(Environment.NewLine, text), toRight ? string.Join(Environment.NewLine, text) : keep);
+        Compute(toRight ? keep : string.Join(Environment.NewLine, lines), toRight ? string.Join(Environment.NewLine, lines) : keep);
         if (toRight) IsRightDirty = true; else IsLeftDirty = true;
     }
 
