@@ -413,7 +413,7 @@ public class VersionControlGitOutgoingViewModel
             .WhenAnyValue(x => x.SelectedUnstagedEntry)
             .Select(entry => entry != null);
 
-        StageSelectedUnstagedCommand = ReactiveCommand.CreateFromTask(() => StageUnStagedAsync(false), canStageSelected);
+        StageSelectedUnstagedCommand = ReactiveCommand.CreateFromTask(() => StageUnstagedAsync(false), canStageSelected);
 
         // Counts the filtered, visible list, so Stage all is disabled when a filter hides every
         // entry even if unstaged changes exist.
@@ -421,19 +421,19 @@ public class VersionControlGitOutgoingViewModel
             .WhenAnyValue(x => x.UnstagedEntries.Count)
             .Select(count => count > 0);
 
-        StageAllUnstagedCommand = ReactiveCommand.CreateFromTask(() => StageUnStagedAsync(true), canStageAllUnstaged);
+        StageAllUnstagedCommand = ReactiveCommand.CreateFromTask(() => StageUnstagedAsync(true), canStageAllUnstaged);
 
         var canUnstageSelected = this
             .WhenAnyValue(x => x.SelectedStagedEntry)
             .Select(entry => entry != null);
 
-        UnstageSelectedStagedCommand = ReactiveCommand.CreateFromTask(() => UnStageStagedAsync(false), canUnstageSelected);
+        UnstageSelectedStagedCommand = ReactiveCommand.CreateFromTask(() => UnstageStagedAsync(false), canUnstageSelected);
 
         var canUnstageAll = this
             .WhenAnyValue(x => x.StagedEntries.Count)
             .Select(count => count > 0);
 
-        UnstageAllStagedCommand = ReactiveCommand.CreateFromTask(() => UnStageStagedAsync(true), canUnstageAll);
+        UnstageAllStagedCommand = ReactiveCommand.CreateFromTask(() => UnstageStagedAsync(true), canUnstageAll);
 
         var canCommitAll = this
             .WhenAnyValue(x => x.StagedEntries.Count)
@@ -458,7 +458,7 @@ public class VersionControlGitOutgoingViewModel
             .WhenAnyValue(x => x.SelectedUnstagedEntry)
             .Select(entry => entry != null);
 
-        UndoSelectedUnstagedCommand = ReactiveCommand.CreateFromTask(UndoSelectedUnStagedAsync, canUndoSelected);
+        UndoSelectedUnstagedCommand = ReactiveCommand.CreateFromTask(UndoSelectedUnstagedAsync, canUndoSelected);
 
         var canViewSelectedCommit = this
             .WhenAnyValue(x => x.SelectedCommittedEntry)
@@ -586,7 +586,7 @@ public class VersionControlGitOutgoingViewModel
     /// Stages the chosen entries while the watcher and event refreshes are paused, so the git index
     /// writes do not start refreshes of their own.
     /// </summary>
-    private async Task StageUnStagedAsync(bool all)
+    private async Task StageUnstagedAsync(bool all)
     {
         if (_versionControlSessionService.CurrentVersionControlSession is not GitVersionControlSession session)
             return;
@@ -638,7 +638,7 @@ public class VersionControlGitOutgoingViewModel
         }
     }
 
-    private async Task UnStageStagedAsync(bool all)
+    private async Task UnstageStagedAsync(bool all)
     {
         if (_versionControlSessionService.CurrentVersionControlSession is not GitVersionControlSession session)
             return;
@@ -1043,7 +1043,7 @@ public class VersionControlGitOutgoingViewModel
     /// Reverts tracked files and deletes new files among the selected unstaged entries. Both the
     /// single selection and the multi-selection must be non-empty.
     /// </summary>
-    private async Task UndoSelectedUnStagedAsync()
+    private async Task UndoSelectedUnstagedAsync()
     {
         try
         {
