@@ -561,10 +561,10 @@ public class ReleaseWorkflowViewModel : TabControlViewModelBase
     catch (Exception ex)
     {
       Log.LogError(ex, "Auto-commit failed");
-      var errMsg = MessageBoxHelper.GetErrorMessageBox(
+      var errorBox = MessageBoxHelper.GetErrorMessageBox(
           "Auto-Commit Failed",
           $"Failed to auto-commit changes:\n\n{ex.Message}");
-      await errMsg.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
+      await errorBox.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
       return false;
     }
   }
