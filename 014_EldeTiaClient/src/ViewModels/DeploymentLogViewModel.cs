@@ -648,7 +648,7 @@ public class DeploymentLogViewModel : TabControlViewModelBase, IHandle<ProgressE
                 // "{reversalName}.{packageVersion}." and its last dot, so
                 // "Prod-Release.2024.5.3.7.xml" gives "7"; names whose cut is not an integer are
                 // skipped by TryParse.
-                foreach (var file in existingFiles.Select(f =>
+                foreach (var versionSuffix in existingFiles.Select(f =>
                 {
                     var versionString = $"{reversalName}.{packageVersion}";
                     var startIndex = f.LastIndexOf(versionString, StringComparison.OrdinalIgnoreCase) +
@@ -657,7 +657,7 @@ public class DeploymentLogViewModel : TabControlViewModelBase, IHandle<ProgressE
                     return f.Substring(startIndex, length);
                 }))
                 {
-                    if (int.TryParse(file, out var currentVersion) && currentVersion > ver)
+                    if (int.TryParse(versionSuffix, out var currentVersion) && currentVersion > ver)
                     {
                         ver = currentVersion;
                     }
