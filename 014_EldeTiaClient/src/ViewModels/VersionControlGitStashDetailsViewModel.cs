@@ -225,10 +225,10 @@ public sealed class VersionControlGitStashDetailsViewModel : TabControlViewModel
             // the stash is ended first instead of nesting.
             await this.RefreshAsync();
 
-            var successMsg = MessageBoxHelper.GetInformationMessageBox(
+            var successBox = MessageBoxHelper.GetInformationMessageBox(
                 "Stash Created",
                 "Successfully stashed all uncommitted changes.");
-            await successMsg.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
+            await successBox.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
         }
         catch (OperationCanceledException)
         {
@@ -297,10 +297,10 @@ public sealed class VersionControlGitStashDetailsViewModel : TabControlViewModel
                 this.EndBusyOperation();
             }
 
-            var successMsg = MessageBoxHelper.GetInformationMessageBox(
+            var successBox = MessageBoxHelper.GetInformationMessageBox(
                 "Stash Applied",
                 $"Successfully applied stash '{this.SelectedStash.Name}'.");
-            await successMsg.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
+            await successBox.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
 
             // Close the dialog
             this.CloseRequested?.Invoke(this, EventArgs.Empty);
@@ -418,10 +418,10 @@ public sealed class VersionControlGitStashDetailsViewModel : TabControlViewModel
                 this.EndBusyOperation();
             }
 
-            var successMsg = MessageBoxHelper.GetInformationMessageBox(
+            var successBox = MessageBoxHelper.GetInformationMessageBox(
                 "Stashes Cleared",
                 "Successfully cleared all stashes.");
-            await successMsg.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
+            await successBox.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
 
             // Close the dialog
             this.CloseRequested?.Invoke(this, EventArgs.Empty);
@@ -479,10 +479,10 @@ public sealed class VersionControlGitStashDetailsViewModel : TabControlViewModel
         catch (Exception ex)
         {
             _log.LogError(ex, "Failed to view stash files");
-            var errorMessage = MessageBoxHelper.GetErrorMessageBox(
+            var errorBox = MessageBoxHelper.GetErrorMessageBox(
                 "Error",
                 $"Failed to view stash files:\n\n{ex.Message}");
-            await errorMessage.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
+            await errorBox.ShowWindowDialogAsync(WindowHelper.Instance.MainWindow);
         }
     }
 
