@@ -4196,25 +4196,25 @@ public class MainViewModel : ViewModelBase,
 
             // Create new basket tab
             _logger.LogInformation("Creating new basket tab");
-            var basketView = _viewModelFactory.CreateViewModel<ComponentViewModel>("Basket", "Basket");
-            basketView.SetBasketMode();
+            var basketViewModel = _viewModelFactory.CreateViewModel<ComponentViewModel>("Basket", "Basket");
+            basketViewModel.SetBasketMode();
             // The tab is shown before initialisation finishes so the basket opens at once.
-            ViewModels.Add(basketView);
-            SelectedViewModel = basketView;
+            ViewModels.Add(basketViewModel);
+            SelectedViewModel = basketViewModel;
 
             // Start async initialization in the background
             _ = Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 try
                 {
-                    await basketView.Initialize();
+                    await basketViewModel.Initialize();
                     _logger.LogInformation("Basket tab created and selected successfully");
                 }
                 catch (Exception initEx)
                 {
                     _logger.LogError(initEx, "Failed to initialize basket tab");
                     // Remove the tab if initialization fails
-                    ViewModels.Remove(basketView);
+                    ViewModels.Remove(basketViewModel);
                 }
             });
         }
@@ -4381,7 +4381,7 @@ public class MainViewModel : ViewModelBase,
 
             // Create new template summary view
 
-            var summaryView = _viewModelFactory.CreateViewModel<TemplateSummaryViewModel>();
+            var summaryViewModel = _viewModelFactory.CreateViewModel<TemplateSummaryViewModel>();
 
 
 
@@ -4395,11 +4395,11 @@ public class MainViewModel : ViewModelBase,
 
                 {
 
-                    await summaryView.Initialize();
+                    await summaryViewModel.Initialize();
 
-                    ViewModels.Add(summaryView);
+                    ViewModels.Add(summaryViewModel);
 
-                    SelectedViewModel = summaryView;
+                    SelectedViewModel = summaryViewModel;
 
                     _logger.LogInformation("Template summary view created and selected successfully");
 
