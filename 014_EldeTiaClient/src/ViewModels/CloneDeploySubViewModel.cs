@@ -575,13 +575,13 @@ public class CloneDeploySubViewModel : ViewModelBase
                     AppendLog("ERR", $"Deploy batch threw: {detail}");
                     foreach (var ctx in deployActions)
                     {
-                        var a = ctx.Action!;
+                        var action = ctx.Action!;
                         // Items already marked Success are kept, although at this point no row has
                         // been set to Success yet.
-                        if (a.Status != FinalizeActionStatus.Success)
+                        if (action.Status != FinalizeActionStatus.Success)
                         {
-                            a.Status = FinalizeActionStatus.Failed;
-                            a.Detail = detail;
+                            action.Status = FinalizeActionStatus.Failed;
+                            action.Detail = detail;
                         }
                     }
                     MarkRemainingFailed("Aborted after deploy failure");
