@@ -589,19 +589,19 @@ public class CloneDeploySubViewModel : ViewModelBase
                 }
 
                 // Contexts named in "Deployment Failed on script '...'" log lines are treated as failed items.
-                var recovered = new HashSet<string>(StringComparer.Ordinal);
+                var failedInLog = new HashSet<string>(StringComparer.Ordinal);
                 // Log lines are only scanned when the batch as a whole failed, so on a successful
                 // batch a "Deployment Failed on script" message never marks a row failed.
                 if (!batch.Success)
                 {
-                    var recoveredRegex = new System.Text.RegularExpressions.Regex(
+                    var failedScriptRegex = new System.Text.RegularExpressions.Regex(
                         @"Deployment Failed on script '(?<ctx>[^']+)'",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     foreach (var log in batch.Logs)
                     {
                         if (log.Message is null) continue;
-                        var m = recoveredRegex.Match(log.Message);
-                        if (m.Success) recovered.Add(m.Groups["ctx"].Value);
+                        var m = failedScriptRegex.Match(log.Message);
+                        if (m.Success) failedInLog.Add(m.Groups["ctx"].Value);
                     }
                 }
 
@@ -616,10 +616,10 @@ public class CloneDeploySubViewModel : ViewModelBase
                     var item = i < batch.Items.Count ? batch.Items[i] : null;
 
                     // Determine if THIS item had errors (per-item flag OR named as failed in the log).
-                    var wasRecovered = item?.Context is { } ctxKey && recovered.Contains(ctxKey);
+                    var namedFailedInLog = item?.Context is { } ctxKey && failedInLog.Contains(ctxKey);
                     var itemInError = item is not null && !item.Success;
 
-                    if (itemInError || wasRecovered)
+                    if (itemInError || namedFailedInLog)
                     {
                         action.Status = FinalizeActionStatus.Failed;
                         action.Detail = item?.Errors.Count > 0
