@@ -91,13 +91,13 @@ namespace EldeTia.Client.ViewModels
 				.Throttle(TimeSpan.FromMilliseconds(200))
 				.Select(CreateFilter);
 
-			var dispose = _sourceCache
+			var subscription = _sourceCache
 				.Connect()
 				.Filter(filterPredicate)
 				.ObserveOn(RxApp.MainThreadScheduler)
 				.Bind(out _templateSource)
 				.Subscribe();
-			_disposables.Add(dispose);
+			_disposables.Add(subscription);
 
 			TemplateSource = CreateDataGridSource();
 
