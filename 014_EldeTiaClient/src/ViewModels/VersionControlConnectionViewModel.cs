@@ -486,8 +486,8 @@ public class VersionControlConnectionViewModel : ViewModelBase
                 {
                     var settings = tfsModel.ToConnectionSettings();
                     // Use existing local path if possible for testing, else the open workspace's folder
-                    var tempSession = _versionControlSessionService.CurrentVersionControlSession;
-                    string pathToTest = tempSession?.LocalWorkspacePath ?? _workspaceService.Current?.ProjectDirectory.FullName ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                    var currentSession = _versionControlSessionService.CurrentVersionControlSession;
+                    string pathToTest = currentSession?.LocalWorkspacePath ?? _workspaceService.Current?.ProjectDirectory.FullName ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
                     // The test session is built without the event aggregator, unlike the session
                     // that is installed on save.
