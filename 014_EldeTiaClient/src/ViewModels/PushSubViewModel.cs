@@ -168,17 +168,17 @@ public class PushSubViewModel : ViewModelBase
         // Commits already done
         if (commits.Count > 0)
         {
-            var allFiles = 0;
+            var fileCount = 0;
             foreach (var c in commits)
             {
                 // A commit with null FilePaths counts as zero files. For example, two commits with
                 // 3 and 1 files give "4 files in 2 commits". If every commit has zero files, the
                 // detail falls back to "2 commits".
-                allFiles += c.FilePaths?.Count ?? 0;
+                fileCount += c.FilePaths?.Count ?? 0;
             }
 
-            var commitDetail = allFiles > 0
-                ? $"{allFiles} file{(allFiles == 1 ? "" : "s")} in {commits.Count} commit{(commits.Count == 1 ? "" : "s")}"
+            var commitDetail = fileCount > 0
+                ? $"{fileCount} file{(fileCount == 1 ? "" : "s")} in {commits.Count} commit{(commits.Count == 1 ? "" : "s")}"
                 : $"{commits.Count} commit{(commits.Count == 1 ? "" : "s")}";
             Actions.Add(new FinalizeAction(step++, "Changes Committed", commitDetail, FinalizeActionStatus.Success));
         }
