@@ -25,7 +25,7 @@ internal sealed class Program
 
         // Logged after the global handlers are attached, so a logger failure is still caught and
         // reported.
-        _logger.LogInformation("Starting {ApplicationName} {Version}", "EldeTiaV3", Globals.Version);
+        _logger.LogInformation("Starting {ApplicationName} {Version}", Globals.ApplicationName, Globals.Version);
 
         // Migrate legacy V2 settings before anything else opens the DB
         EldeTia.Common.Services.LegacyMigrationService.MigrateIfNeeded();
@@ -111,7 +111,7 @@ internal sealed class Program
             var content = $"EldeTia Crash Report\r\n" +
                           $"=====================\r\n" +
                           $"Time: {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}\r\n" +
-                          $"Version: {"EldeTiaV3"} {Globals.Version}\r\n" +
+                          $"Version: {Globals.ApplicationName} {Globals.Version}\r\n" +
                           $"OS: {Environment.OSVersion}\r\n" +
                           $"CLR: {Environment.Version}\r\n" +
                           $"Process ID: {Environment.ProcessId}\r\n\r\n" +

@@ -28,7 +28,7 @@ public abstract class BaseSettingsService<T> : ReactiveObject where T : class, n
     protected BaseSettingsService()
     {
         // Store in roaming profile for backup and restore
-        _settingsDirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EldeTiaV3");
+        _settingsDirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Globals.ApplicationName);
         // Example: a type named ActivitySettings becomes activity_settings.json.
         _settingsFilePath = Path.Combine(_settingsDirPath, $"{typeof(T).Name.Underscore()}.json");
 

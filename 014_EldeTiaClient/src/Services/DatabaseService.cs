@@ -47,7 +47,7 @@ public class DatabaseService : IDatabaseService
         _databaseSessionModel = new DatabaseSessionModel(eventAggregatorService);
         _settingsDirPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "EldeTiaV3");
+            Globals.ApplicationName);
         _settingsFilePath = Path.Combine(_settingsDirPath, FileName);
         // Runs during construction, so DatabaseSettings is never null after the constructor
         // returns.

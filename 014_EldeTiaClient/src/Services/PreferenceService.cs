@@ -34,7 +34,7 @@ internal sealed class PreferenceService : IPreferencesService
     {
         _preferencesDirPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "EldeTiaV3");
+            Globals.ApplicationName);
 
         Directory.CreateDirectory(_preferencesDirPath);
         _preferencesFilePath = Path.Combine(_preferencesDirPath, FileName);

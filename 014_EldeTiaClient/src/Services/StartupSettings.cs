@@ -17,7 +17,7 @@ public static class StartupSettings
     private static string FilePath =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "EldeTiaV3", "show-workspace-selector");
+            Globals.ApplicationName, "show-workspace-selector");
 
     public static bool ShowWorkspaceSelector
     {
