@@ -32,9 +32,9 @@ public abstract class BaseWindow<T> : ReactiveWindow<T>, IDisposable where T : V
         }).DisposeWith(_disposables);
     }
 
-    private void ParentWindow( IInteractionContext<ViewModelBase, Window?> obj )
+    private void ParentWindow( IInteractionContext<ViewModelBase, Window?> interaction )
     {
-        obj.SetOutput( this );
+        interaction.SetOutput( this );
     }
 
     protected virtual void UpdateCursor( bool show )
@@ -42,9 +42,9 @@ public abstract class BaseWindow<T> : ReactiveWindow<T>, IDisposable where T : V
         Cursor = Cursor.Default;
     }
 
-    private void CloseWindow( IInteractionContext<ViewModelBase, bool> obj )
+    private void CloseWindow( IInteractionContext<ViewModelBase, bool> interaction )
     {
-        obj.SetOutput( true );
+        interaction.SetOutput( true );
         Close();
     }
 
