@@ -212,13 +212,13 @@ public sealed class ExtractionTools(
         {
             var components = new List<SqlComponent>();
 
-            foreach (var n in names)
+            foreach (var name in names)
             {
                 // The first unknown name aborts the whole batch before any script is written.
-                var c = await queryService.FindComponentAsync(category, n, session, cancellationToken)
+                var component = await queryService.FindComponentAsync(category, name, session, cancellationToken)
                         ?? throw new McpException(
-                            $"Component '{n}' not found in category '{category}' (checked workspace and database).");
-                components.Add(c);
+                            $"Component '{name}' not found in category '{category}' (checked workspace and database).");
+                components.Add(component);
             }
 
             return components;
