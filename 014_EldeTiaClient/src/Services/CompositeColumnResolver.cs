@@ -659,15 +659,15 @@ internal static class CompositeColumnResolver
             return false;
         }
 
-        string t = dataType.ToLowerInvariant();
-        return t.Contains("int", StringComparison.Ordinal)
-               || t.Contains("number", StringComparison.Ordinal)
-               || t.Contains("numeric", StringComparison.Ordinal)
-               || t.Contains("decimal", StringComparison.Ordinal)
-               || t.Contains("float", StringComparison.Ordinal)
-               || t.Contains("double", StringComparison.Ordinal)
-               || t.Contains("real", StringComparison.Ordinal)
-               || t.Contains("money", StringComparison.Ordinal);
+        string lowerType = dataType.ToLowerInvariant();
+        return lowerType.Contains("int", StringComparison.Ordinal)
+               || lowerType.Contains("number", StringComparison.Ordinal)
+               || lowerType.Contains("numeric", StringComparison.Ordinal)
+               || lowerType.Contains("decimal", StringComparison.Ordinal)
+               || lowerType.Contains("float", StringComparison.Ordinal)
+               || lowerType.Contains("double", StringComparison.Ordinal)
+               || lowerType.Contains("real", StringComparison.Ordinal)
+               || lowerType.Contains("money", StringComparison.Ordinal);
     }
 
     /// <summary>
