@@ -299,9 +299,9 @@ namespace EldeTia.Client.Utils
             return "None";
         }
 
-        private Control? CreateErrorIndicator(DynamicProxy<SqlComponent>? x)
+        private Control? CreateErrorIndicator(DynamicProxy<SqlComponent>? proxy)
         {
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             var container = new Border
             {
@@ -313,10 +313,10 @@ namespace EldeTia.Client.Utils
 
             void ApplyIndicator()
             {
-                var hasError = x.GetProperty<bool>("HasError");
-                var hasWarning = x.GetProperty<bool>("HasWarning");
-                var errorMessage = x.GetProperty<string>("ErrorMessage");
-                var warningMessage = x.GetProperty<string>("WarningMessage");
+                var hasError = proxy.GetProperty<bool>("HasError");
+                var hasWarning = proxy.GetProperty<bool>("HasWarning");
+                var errorMessage = proxy.GetProperty<string>("ErrorMessage");
+                var warningMessage = proxy.GetProperty<string>("WarningMessage");
 
                 // Error wins over warning: a component with both flags shows only the red icon and
                 // the error tooltip, matching GetStatusPriority and GetStatusIndicatorValue.
@@ -336,7 +336,7 @@ namespace EldeTia.Client.Utils
                     // The proxy's StatusIndicator is written with the same three strings
                     // GetStatusIndicatorValue returns ("Error", "Warning", "None"). Keep both in
                     // step if the wording changes.
-                    x.SetProperty("StatusIndicator", "Error");
+                    proxy.SetProperty("StatusIndicator", "Error");
                 }
                 else if (hasWarning)
                 {
@@ -348,14 +348,14 @@ namespace EldeTia.Client.Utils
                     container.Child = warningIcon;
                     ToolTip.SetTip(container, !string.IsNullOrEmpty(warningMessage) ? $"Warning: {warningMessage}" : "Warning for this component");
 
-                    x.SetProperty("StatusIndicator", "Warning");
+                    proxy.SetProperty("StatusIndicator", "Warning");
                 }
                 else
                 {
                     container.Background = null;
                     container.Child = null;
                     ToolTip.SetTip(container, null);
-                    x.SetProperty("StatusIndicator", "None");
+                    proxy.SetProperty("StatusIndicator", "None");
                 }
             }
 
@@ -372,8 +372,8 @@ namespace EldeTia.Client.Utils
                 // Remove-then-add keeps exactly one handler attached. Subscribe runs at
                 // construction and again on every attach, so without the removal each re-attach
                 // would add another handler and ApplyIndicator would run once per copy.
-                x.PropertyChanged -= OnPropertyChanged;
-                x.PropertyChanged += OnPropertyChanged;
+                proxy.PropertyChanged -= OnPropertyChanged;
+                proxy.PropertyChanged += OnPropertyChanged;
                 ApplyIndicator();
             }
 
@@ -385,7 +385,7 @@ namespace EldeTia.Client.Utils
             container.AttachedToVisualTree += (_, _) => Subscribe();
             container.DetachedFromVisualTree += (_, _) =>
             {
-                x.PropertyChanged -= OnPropertyChanged;
+                proxy.PropertyChanged -= OnPropertyChanged;
             };
 
             return container;
@@ -698,15 +698,15 @@ namespace EldeTia.Client.Utils
 
         #region Default Templates
 
-        private Control? DefaultBasketTemplate(DynamicProxy<SqlComponent>? x, INameScope e)
+        private Control? DefaultBasketTemplate(DynamicProxy<SqlComponent>? proxy, INameScope nameScope)
         {
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             // Keep the checkbox in sync with IsInBasket when the basket is modified
             // outside this row.
             var checkbox = new CheckBox
             {
-                IsChecked = x.GetProperty<bool>("IsInBasket"),
+                IsChecked = proxy.GetProperty<bool>("IsInBasket"),
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center
             };
             // Set while UpdateCheckboxState writes IsChecked, so IsCheckedChanged can tell a sync
@@ -716,7 +716,7 @@ namespace EldeTia.Client.Utils
 
             void UpdateCheckboxState()
             {
-                var expected = x.GetProperty<bool>("IsInBasket");
+                var expected = proxy.GetProperty<bool>("IsInBasket");
                 // No-op when the checkbox already matches, so no IsCheckedChanged event is raised
                 // at all.
                 if (checkbox.IsChecked == expected) return;
@@ -735,11 +735,11 @@ namespace EldeTia.Client.Utils
             {
                 // This handler is only hooked while attached; the detach handler removes it, so a
                 // detached checkbox holds no subscription on the proxy.
-                x.PropertyChanged += OnPropertyChanged;
+                proxy.PropertyChanged += OnPropertyChanged;
                 // Re-sync in case the value changed while the control was off-screen
                 UpdateCheckboxState();
             };
-            checkbox.DetachedFromVisualTree += (_, _) => x.PropertyChanged -= OnPropertyChanged;
+            checkbox.DetachedFromVisualTree += (_, _) => proxy.PropertyChanged -= OnPropertyChanged;
 
             checkbox.IsCheckedChanged += (sender, args) =>
             {
@@ -751,18 +751,18 @@ namespace EldeTia.Client.Utils
                     // unchecking removes it; the IsInBasket change that follows flows back through
                     // OnPropertyChanged.
                     if (cb.IsChecked == true)
-                        _basketService.AddComponent(x.ProxiedObject.Category, x.ProxiedObject.FileName);
+                        _basketService.AddComponent(proxy.ProxiedObject.Category, proxy.ProxiedObject.FileName);
                     else
-                        _basketService.RemoveComponent(x.ProxiedObject.Category, x.ProxiedObject.FileName);
+                        _basketService.RemoveComponent(proxy.ProxiedObject.Category, proxy.ProxiedObject.FileName);
                 }
             };
 
             return checkbox;
         }
 
-        private static Control? DefaultStatusTemplate(DynamicProxy<SqlComponent>? x, string status)
+        private static Control? DefaultStatusTemplate(DynamicProxy<SqlComponent>? proxy, string status)
         {
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             return status switch
             {
@@ -777,11 +777,11 @@ namespace EldeTia.Client.Utils
             };
         }
 
-        private Control? DefaultDatabaseBadgeTemplate(DynamicProxy<SqlComponent>? x, string statusParam)
+        private Control? DefaultDatabaseBadgeTemplate(DynamicProxy<SqlComponent>? proxy, string statusParam)
         {
             // statusParam only serves the call signature; the badge reads DatabaseStatus live
             // through Observe.
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             // Assigning a new disposable to a SerialDisposable disposes the previous one. So Bind,
             // called once here and again on every attach, never leaves two sets of live bindings,
@@ -812,7 +812,7 @@ namespace EldeTia.Client.Utils
 
                 // Reactive database status - rebinds when DatabaseStatus changes
                 var dbStatus = DynamicProxyObservable.Observe<SqlComponent, string>(
-                    x, "DatabaseStatus")
+                    proxy, "DatabaseStatus")
                     .Select(s =>
                     {
                         var status = s ?? "Unknown";
@@ -848,9 +848,9 @@ namespace EldeTia.Client.Utils
             return badge;
         }
 
-        private Control? DefaultWorkspaceBadgeTemplate(DynamicProxy<SqlComponent>? x, string status)
+        private Control? DefaultWorkspaceBadgeTemplate(DynamicProxy<SqlComponent>? proxy, string status)
         {
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             var disposables = new SerialDisposable();
 
@@ -860,7 +860,7 @@ namespace EldeTia.Client.Utils
                 Spacing = 4,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                DataContext = x
+                DataContext = proxy
             };
 
             // Status badge
@@ -910,7 +910,7 @@ namespace EldeTia.Client.Utils
             {
                 var disp = new CompositeDisposable();
 
-                var fileStatus = DynamicProxyObservable.Observe<SqlComponent, string>(x, "FileStatus");
+                var fileStatus = DynamicProxyObservable.Observe<SqlComponent, string>(proxy, "FileStatus");
 
                 // Three bindings each subscribe to FileStatus separately; the text, colour and
                 // tooltip mappings must stay in step when a status is added. Anything other than
@@ -920,7 +920,7 @@ namespace EldeTia.Client.Utils
                 disp.Add(statusBadge.Bind(ToolTip.TipProperty,    fileStatus.Select(s => (object?)(s switch { "Clean" => "Workspace: Component file exists", "NotFound" => "Workspace: Component file not found", "Excluded" => "Workspace: Duplicate component excluded by template", _ => "Workspace: Status unknown" }))));
                 // DRAFT appears next to the status badge only while HasDraft is true and updates
                 // live.
-                disp.Add(draftBadge.Bind(Visual.IsVisibleProperty, DynamicProxyObservable.Observe<SqlComponent, bool>(x, "HasDraft")));
+                disp.Add(draftBadge.Bind(Visual.IsVisibleProperty, DynamicProxyObservable.Observe<SqlComponent, bool>(proxy, "HasDraft")));
 
                 disposables.Disposable = disp;
             }
@@ -1157,11 +1157,11 @@ namespace EldeTia.Client.Utils
             };
         }
 
-        private Control? DefaultVersionedBadgeTemplate(DynamicProxy<SqlComponent>? x, string status)
+        private Control? DefaultVersionedBadgeTemplate(DynamicProxy<SqlComponent>? proxy, string status)
         {
             // The status argument is not read here; the badges follow VersionStatus through
             // Observe.
-            if (x == null) return null;
+            if (proxy == null) return null;
 
             var disposables = new SerialDisposable();
 
@@ -1171,7 +1171,7 @@ namespace EldeTia.Client.Utils
                 Spacing = 4,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                DataContext = x
+                DataContext = proxy
             };
 
             var primaryText = new TextBlock
@@ -1216,7 +1216,7 @@ namespace EldeTia.Client.Utils
 
                 // Shared version status stream for all bindings below
                 var badgeStream = DynamicProxyObservable.Observe<SqlComponent, string>(
-                    x, "VersionStatus")
+                    proxy, "VersionStatus")
                     .Select(statusStr => ParseVersionStatus(statusStr))
                     .Replay(1)
                     .RefCount();
