@@ -143,13 +143,13 @@ public class VersionControlSessionService : IVersionControlSessionService, IHand
 	/// <summary>
 	/// Duplicate names are ignored so each action name is listed at most once.
 	/// </summary>
-	private void RegisterAction(string cmdString, Action a)
+	private void RegisterAction(string cmdString, Action action)
 	{
 		if (!_registeredActions.Contains(cmdString))
 			_registeredActions.Add(cmdString);
 	}
 
-	private void UnregisterAction(string cmdString, Action a)
+	private void UnregisterAction(string cmdString, Action action)
 	{
 		if (_registeredActions.Contains(cmdString))
 			_registeredActions.Remove(cmdString);
