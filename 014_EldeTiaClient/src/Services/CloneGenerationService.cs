@@ -346,16 +346,16 @@ internal sealed class CloneGenerationService
             var succeeded = 0;
             var failed = 0;
 
-            foreach (var r in results)
+            foreach (var result in results)
             {
-                if (r.Success)
+                if (result.Success)
                 {
                     succeeded++;
                 }
                 else
                 {
                     failed++;
-                    logSink?.Invoke("WRN", $"Re-extract failed for {r.Category}/{r.ComponentName}: {r.ErrorMessage ?? "(no detail)"}");
+                    logSink?.Invoke("WRN", $"Re-extract failed for {result.Category}/{result.ComponentName}: {result.ErrorMessage ?? "(no detail)"}");
                 }
             }
 
