@@ -88,9 +88,9 @@ public class NotificationService : INotificationService
 
     public void MarkAllAsRead()
     {
-        foreach (var n in Notifications)
+        foreach (var notification in Notifications)
         {
-            n.IsRead = true;
+            notification.IsRead = true;
         }
         UnreadCount = 0;
     }
