@@ -60,9 +60,9 @@ public static class SecureStringExtensions
         destination.Clear();
 
         // Passes the secret through a managed string that stays in memory until it is collected.
-        string pt = source.ToUnsecureString();
+        string plainText = source.ToUnsecureString();
 
-        foreach (char c in pt)
+        foreach (char c in plainText)
         {
             destination.AppendChar(c);
         }
