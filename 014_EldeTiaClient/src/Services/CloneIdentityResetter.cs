@@ -630,12 +630,10 @@ internal static class CloneIdentityResetter
         }
 
         // A bare suffix also matches names with no separator, such as "XORDERS" for "ORDERS".
-        var bareSuffixMatch = candidateList
+        return candidateList
             .Where(name => sqlTable.EndsWith(name, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(name => name.Length)
             .FirstOrDefault();
-
-        return bareSuffixMatch;
     }
 
     /// <summary>

@@ -17,11 +17,10 @@ public static class ViewModelHelper
         var upDot = currentNamespace.LastIndexOf('.');
         var upNamespace = upDot < 0 ? string.Empty : currentNamespace[..upDot];
 
-        var viewName = namingConvention
+        return namingConvention
             .Replace("[AS]", assembly)
             .Replace("[VM]", viewModelName)
             .Replace("[CURRENT]", currentNamespace)
             .Replace("[UP]", upNamespace);
-        return viewName;
     }
 }
