@@ -551,16 +551,16 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged,
 
         InitializeErrors();
 
-        foreach (var errorsPairs in proxy._errors)
+        foreach (var propertyErrors in proxy._errors)
         {
-            var source = errorsPairs.Value;
+            var source = propertyErrors.Value;
 
-            if (!_errors.ContainsKey(errorsPairs.Key))
+            if (!_errors.ContainsKey(propertyErrors.Key))
             {
-                _errors.Add(errorsPairs.Key, new List<object>());
+                _errors.Add(propertyErrors.Key, new List<object>());
             }
 
-            var target = _errors[errorsPairs.Key];
+            var target = _errors[propertyErrors.Key];
 
             foreach (var message in source)
             {
@@ -570,7 +570,7 @@ public class DynamicProxy<T> : DynamicObject, INotifyPropertyChanged,
                 }
             }
 
-            OnErrorsChanged(errorsPairs.Key);
+            OnErrorsChanged(propertyErrors.Key);
         }
     }
 
