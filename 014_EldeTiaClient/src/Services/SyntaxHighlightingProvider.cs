@@ -7,7 +7,7 @@ using Avalonia.Styling;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Highlighting.Xshd;
 using AvaloniaEdit.Rendering;
-using Colors = Avalonia.Media.Color;
+using Color = Avalonia.Media.Color;
 
 namespace EldeTia.Client.Services;
 
@@ -129,26 +129,26 @@ public static class SyntaxHighlightingProvider
         if (dark)
         {
             // VS Code Dark+ theme equivalents
-            Set(def, "Comment",                Colors.Parse("#6A9955"));
-            Set(def, "String",                  Colors.Parse("#CE9178"));
-            Set(def, "Number",                  Colors.Parse("#B5CEA8"));
-            Set(def, "Keyword",                 Colors.Parse("#569CD6"));
-            Set(def, "DataType",                Colors.Parse("#4EC9B0"));
-            Set(def, "Function",                Colors.Parse("#DCDCAA"));
-            Set(def, "Variable",                Colors.Parse("#9CDCFE"));
-            Set(def, "Operator",                Colors.Parse("#D4D4D4"));
+            Set(def, "Comment",                Color.Parse("#6A9955"));
+            Set(def, "String",                  Color.Parse("#CE9178"));
+            Set(def, "Number",                  Color.Parse("#B5CEA8"));
+            Set(def, "Keyword",                 Color.Parse("#569CD6"));
+            Set(def, "DataType",                Color.Parse("#4EC9B0"));
+            Set(def, "Function",                Color.Parse("#DCDCAA"));
+            Set(def, "Variable",                Color.Parse("#9CDCFE"));
+            Set(def, "Operator",                Color.Parse("#D4D4D4"));
         }
         else
         {
             // VS Code Light+ theme equivalents
-            Set(def, "Comment",                Colors.Parse("#008000"));
-            Set(def, "String",                  Colors.Parse("#A31515"));
-            Set(def, "Number",                  Colors.Parse("#098658"));
-            Set(def, "Keyword",                 Colors.Parse("#0000FF"));
-            Set(def, "DataType",                Colors.Parse("#267F99"));
-            Set(def, "Function",                Colors.Parse("#795E26"));
-            Set(def, "Variable",                Colors.Parse("#001080"));
-            Set(def, "Operator",                Colors.Parse("#000000"));
+            Set(def, "Comment",                Color.Parse("#008000"));
+            Set(def, "String",                  Color.Parse("#A31515"));
+            Set(def, "Number",                  Color.Parse("#098658"));
+            Set(def, "Keyword",                 Color.Parse("#0000FF"));
+            Set(def, "DataType",                Color.Parse("#267F99"));
+            Set(def, "Function",                Color.Parse("#795E26"));
+            Set(def, "Variable",                Color.Parse("#001080"));
+            Set(def, "Operator",                Color.Parse("#000000"));
         }
     }
 
@@ -161,22 +161,22 @@ public static class SyntaxHighlightingProvider
         if (dark)
         {
             // VS Code Dark+ theme equivalents
-            Set(def, "AddedText",              Colors.Parse("#6A9955"));
-            Set(def, "RemovedText",             Colors.Parse("#F48771"));
-            Set(def, "UnchangedText",           Colors.Parse("#D4D4D4"));
-            Set(def, "Position",                Colors.Parse("#569CD6"));
-            Set(def, "Header",                  Colors.Parse("#DCDCAA"));
-            Set(def, "FileName",                Colors.Parse("#4EC9B0"));
+            Set(def, "AddedText",              Color.Parse("#6A9955"));
+            Set(def, "RemovedText",             Color.Parse("#F48771"));
+            Set(def, "UnchangedText",           Color.Parse("#D4D4D4"));
+            Set(def, "Position",                Color.Parse("#569CD6"));
+            Set(def, "Header",                  Color.Parse("#DCDCAA"));
+            Set(def, "FileName",                Color.Parse("#4EC9B0"));
         }
         else
         {
             // VS Code Light+ theme equivalents
-            Set(def, "AddedText",              Colors.Parse("#098658"));
-            Set(def, "RemovedText",             Colors.Parse("#CD3131"));
-            Set(def, "UnchangedText",           Colors.Parse("#000000"));
-            Set(def, "Position",                Colors.Parse("#0000FF"));
-            Set(def, "Header",                  Colors.Parse("#795E26"));
-            Set(def, "FileName",                Colors.Parse("#267F99"));
+            Set(def, "AddedText",              Color.Parse("#098658"));
+            Set(def, "RemovedText",             Color.Parse("#CD3131"));
+            Set(def, "UnchangedText",           Color.Parse("#000000"));
+            Set(def, "Position",                Color.Parse("#0000FF"));
+            Set(def, "Header",                  Color.Parse("#795E26"));
+            Set(def, "FileName",                Color.Parse("#267F99"));
         }
     }
 
@@ -189,28 +189,28 @@ public static class SyntaxHighlightingProvider
         if (dark)
         {
             // VS Code Dark+ theme equivalents
-            Set(def, "Comment",                Colors.Parse("#6A9955"));
-            Set(def, "CData",                  Colors.Parse("#DCDCAA"));
-            Set(def, "DocType",                Colors.Parse("#569CD6"));
-            Set(def, "XmlDeclaration",         Colors.Parse("#569CD6"));
-            Set(def, "XmlTag",                 Colors.Parse("#569CD6"));
-            Set(def, "AttributeName",          Colors.Parse("#9CDCFE"));
-            Set(def, "AttributeValue",         Colors.Parse("#CE9178"));
-            Set(def, "Entity",                 Colors.Parse("#DCDCAA"));
-            Set(def, "BrokenEntity",           Colors.Parse("#F48771"));
+            Set(def, "Comment",                Color.Parse("#6A9955"));
+            Set(def, "CData",                  Color.Parse("#DCDCAA"));
+            Set(def, "DocType",                Color.Parse("#569CD6"));
+            Set(def, "XmlDeclaration",         Color.Parse("#569CD6"));
+            Set(def, "XmlTag",                 Color.Parse("#569CD6"));
+            Set(def, "AttributeName",          Color.Parse("#9CDCFE"));
+            Set(def, "AttributeValue",         Color.Parse("#CE9178"));
+            Set(def, "Entity",                 Color.Parse("#DCDCAA"));
+            Set(def, "BrokenEntity",           Color.Parse("#F48771"));
         }
         else
         {
             // VS Code Light+ theme equivalents
-            Set(def, "Comment",                Colors.Parse("#008000"));
-            Set(def, "CData",                  Colors.Parse("#795E26"));
-            Set(def, "DocType",                Colors.Parse("#0000FF"));
-            Set(def, "XmlDeclaration",         Colors.Parse("#0000FF"));
-            Set(def, "XmlTag",                 Colors.Parse("#800000"));
-            Set(def, "AttributeName",          Colors.Parse("#E50000"));
-            Set(def, "AttributeValue",         Colors.Parse("#0451A5"));
-            Set(def, "Entity",                 Colors.Parse("#795E26"));
-            Set(def, "BrokenEntity",           Colors.Parse("#CD3131"));
+            Set(def, "Comment",                Color.Parse("#008000"));
+            Set(def, "CData",                  Color.Parse("#795E26"));
+            Set(def, "DocType",                Color.Parse("#0000FF"));
+            Set(def, "XmlDeclaration",         Color.Parse("#0000FF"));
+            Set(def, "XmlTag",                 Color.Parse("#800000"));
+            Set(def, "AttributeName",          Color.Parse("#E50000"));
+            Set(def, "AttributeValue",         Color.Parse("#0451A5"));
+            Set(def, "Entity",                 Color.Parse("#795E26"));
+            Set(def, "BrokenEntity",           Color.Parse("#CD3131"));
         }
     }
 
