@@ -45,8 +45,8 @@ public class App : Application, IHandle<ApplicationStartEvent>
     private void OnTrayExitRequested(object? sender, EventArgs e)
     {
         ForceExitRequested = true;
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
-            d.Shutdown(0);
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            desktop.Shutdown(0);
     }
     private IServiceProvider? _serviceProvider;
     private readonly ILogger _logger;
@@ -351,8 +351,8 @@ public class App : Application, IHandle<ApplicationStartEvent>
         if (_singleInstanceService?.TrySignalExistingInstance(workspacePath) == true)
         {
             _logger.LogInformation("Workspace '{Path}' is already open — signalled the running instance to restore.", workspacePath);
-            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
-                d.Shutdown(0);
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+                desktop.Shutdown(0);
             return true;
         }
 
@@ -440,8 +440,8 @@ public class App : Application, IHandle<ApplicationStartEvent>
             if (viewModel.FocusRunningInstanceRequested && !string.IsNullOrEmpty(alreadyRunningWorkspacePath))
             {
                 _singleInstanceService?.TrySignalExistingInstance(alreadyRunningWorkspacePath);
-                if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lf)
-                    lf.Shutdown(0);
+                if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+                    desktop.Shutdown(0);
             }
             else if (viewModel.WorkspaceConfirmed)
             {
