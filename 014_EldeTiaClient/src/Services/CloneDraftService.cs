@@ -229,12 +229,12 @@ internal sealed class CloneDraftService : ICloneDraftService
     // separator between category and name stays distinct.
     private static string BuildKey(SqlComponent source)
     {
-        var cat = EldeTia.Common.Utils.FileNameFormatter.Instance.Format(source.Category ?? string.Empty).Replace("__", "_");
+        var category = EldeTia.Common.Utils.FileNameFormatter.Instance.Format(source.Category ?? string.Empty).Replace("__", "_");
         var name = EldeTia.Common.Utils.FileNameFormatter.Instance.Format(source.Name ?? string.Empty).Replace("__", "_");
         // Example: category "a__b" and name "c" give "a_b__c.json" once formatted, assuming the
         // formatter leaves them unchanged. Different sources can still map to the same key after
         // formatting.
-        return $"{cat}__{name}";
+        return $"{category}__{name}";
     }
 
     private static readonly JsonSerializerOptions JsonOptions = new()
