@@ -113,8 +113,8 @@ public sealed class ComponentTools
             var cacheByName = new Dictionary<string, SqlComponent>(StringComparer.OrdinalIgnoreCase);
             // Later rows with the same name, ignoring case, overwrite earlier ones, so the
             // snapshot holds one entry per name.
-            await foreach (var c in _liteDbService.GetComponents(category, cancellationToken))
-                cacheByName[c.Name] = c;
+            await foreach (var cachedComponent in _liteDbService.GetComponents(category, cancellationToken))
+                cacheByName[cachedComponent.Name] = cachedComponent;
 
             // Walk the DB rows first: filter + emit Unchanged for cached matches, Added otherwise.
             var seenInDb = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
