@@ -1162,7 +1162,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 				case "TIMESTAMP":
 				{
 					DateTime timestampValue = (DateTime)value;
-					StringBuilder f = new StringBuilder();
+					StringBuilder fractionFormat = new StringBuilder();
 					// Column Scale sets the number of fractional-second digits, written after a
 					// colon to match the :FF in the format mask. Example: Scale 3 gives
 					// "yyyy/MM/dd HH:mm:ss:fff", and Scale 0 writes no fraction.
@@ -1170,13 +1170,13 @@ namespace EldeTia.Oracle.Scripting.Helpers
 					{
 						if (i == 0)
 						{
-							f.Append(':');
+							fractionFormat.Append(':');
 						}
-						f.Append('f');
+						fractionFormat.Append('f');
 					}
 					StringBuilder sb = new StringBuilder();
 					sb.Append("TO_TIMESTAMP('");
-					sb.Append(timestampValue.ToString("yyyy/MM/dd HH:mm:ss" + f, System.Globalization.CultureInfo.InvariantCulture));
+					sb.Append(timestampValue.ToString("yyyy/MM/dd HH:mm:ss" + fractionFormat, System.Globalization.CultureInfo.InvariantCulture));
 					sb.Append("', 'YYYY/MM/DD HH24:MI:SS:FF");
 					sb.Append("')");
 
@@ -1234,8 +1234,8 @@ namespace EldeTia.Oracle.Scripting.Helpers
 				case "System.TimeSpan":
 				{
 					TimeSpan ts = (TimeSpan)value;
-					TimeSpan d = ts.Duration();
-					return "TO_DSINTERVAL('" + (ts < TimeSpan.Zero ? "-" : string.Empty) + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1:00}:{2:00}:{3:00}.{4:0000000}", d.Days, d.Hours, d.Minutes, d.Seconds, d.Ticks % TimeSpan.TicksPerSecond) + "')";
+					TimeSpan duration = ts.Duration();
+					return "TO_DSINTERVAL('" + (ts < TimeSpan.Zero ? "-" : string.Empty) + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1:00}:{2:00}:{3:00}.{4:0000000}", duration.Days, duration.Hours, duration.Minutes, duration.Seconds, duration.Ticks % TimeSpan.TicksPerSecond) + "')";
 				}
 				case "System.Byte[]":
 				{
