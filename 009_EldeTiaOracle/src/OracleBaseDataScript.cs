@@ -2676,7 +2676,7 @@ namespace EldeTia.Oracle
                     {
                         // Only filters flagged DeployTime are written. Others are skipped without
                         // opening a WHERE.
-                        if (filter is not FilterValue f3 || !f3.DeployTime)
+                        if (filter is not FilterValue filterValue || !filterValue.DeployTime)
                             continue;
 
                         if (where)
@@ -2689,83 +2689,83 @@ namespace EldeTia.Oracle
                             indexScript.Append("AND ");
                         }
 
-                        if (f3 is not null)
+                        if (filterValue is not null)
                         {
                             // A 'numeric' filter becomes ISNUMERIC(column) = 1 when its Value is
                             // 'true', and = 0 otherwise.
-                            if ("numeric".Equals(f3.Operator))
+                            if ("numeric".Equals(filterValue.Operator))
                             {
                                 indexScript.Append("ISNUMERIC(");
                             }
 
-                            if (!string.IsNullOrEmpty(f3.DataType))
+                            if (!string.IsNullOrEmpty(filterValue.DataType))
                             {
                                 indexScript.Append("CAST(");
                             }
                             indexScript.Append('"');
                             indexScript.Append(lookup.TableAlias);
                             indexScript.Append("\".\"");
-                            indexScript.Append(f3.Column);
+                            indexScript.Append(filterValue.Column);
                             indexScript.Append('"');
-                            if (!string.IsNullOrEmpty(f3.DataType))
+                            if (!string.IsNullOrEmpty(filterValue.DataType))
                             {
                                 indexScript.Append("AS ");
                                 indexScript.Append(
                                     OracleGeneralScript.GetDataTypeSql(
-                                        f3.DataType,
-                                        f3.Length,
-                                        f3.Precision,
-                                        f3.Scale));
+                                        filterValue.DataType,
+                                        filterValue.Length,
+                                        filterValue.Precision,
+                                        filterValue.Scale));
                                 indexScript.Append(')');
                             }
 
-                            if ("numeric".Equals(f3.Operator))
+                            if ("numeric".Equals(filterValue.Operator))
                             {
                                 indexScript.Append(')');
                                 indexScript.Append(" = ");
-                                indexScript.Append("true".Equals(f3.Value) ? 1 : 0);
+                                indexScript.Append("true".Equals(filterValue.Value) ? 1 : 0);
                             }
                             else
                             {
                                 indexScript.Append(' ');
-                                indexScript.Append(f3.EscapedOperator);
+                                indexScript.Append(filterValue.EscapedOperator);
                                 indexScript.Append(' ');
                                 // The value is written unquoted for a numeric type. The type comes
                                 // from the filter's own DataType first, else from the lookup
                                 // table's column. A column that cannot be found is quoted.
-                                if (!string.IsNullOrEmpty(f3.DataType))
+                                if (!string.IsNullOrEmpty(filterValue.DataType))
                                 {
-                                    if (OracleDataTypeHelper.IsNumericType(f3.DataType))
+                                    if (OracleDataTypeHelper.IsNumericType(filterValue.DataType))
                                     {
-                                        indexScript.Append(f3.Value);
+                                        indexScript.Append(filterValue.Value);
                                     }
                                     else
                                     {
                                         indexScript.Append('\'');
-                                        indexScript.Append(f3.Value);
+                                        indexScript.Append(filterValue.Value);
                                         indexScript.Append('\'');
                                     }
                                 }
                                 else
                                 {
-                                    var f3col = lookup.RequireLookupTableDefinition.GetColumnDefinition(f3.Column);
-                                    if (f3col is not null)
+                                    var filterColumn = lookup.RequireLookupTableDefinition.GetColumnDefinition(filterValue.Column);
+                                    if (filterColumn is not null)
                                     {
-                                        if (OracleDataTypeHelper.IsNumericType(f3col.DataType))
+                                        if (OracleDataTypeHelper.IsNumericType(filterColumn.DataType))
                                         {
-                                            indexScript.Append(f3.Value);
+                                            indexScript.Append(filterValue.Value);
                                         }
                                         else
                                         {
                                             indexScript.Append('\'');
-                                            indexScript.Append(f3.Value);
+                                            indexScript.Append(filterValue.Value);
                                             indexScript.Append('\'');
                                         }
                                     }
                                     else
                                     {
                                         indexScript.Append('\'');
-                                        indexScript.Append(f3.Value);
+                                        indexScript.Append(filterValue.Value);
                                         indexScript.Append('\'');
                                     }
                                 }

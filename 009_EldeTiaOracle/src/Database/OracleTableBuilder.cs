@@ -30,7 +30,7 @@ public class OracleTableBuilder : BaseOracleTableBuilder, IOracleTableBuilder
 
         // The data adapter below needs an OracleConnection. A null connection ends up here too and
         // is reported as "null".
-        if (conn is not OracleConnection conn1)
+        if (conn is not OracleConnection oracleConnection)
         {
             string connName = conn?.GetType().FullName ?? "null";
             string error = $"Unexpected Connection Type: {connName}";
@@ -44,7 +44,7 @@ public class OracleTableBuilder : BaseOracleTableBuilder, IOracleTableBuilder
 
         // The adapter opens and closes the connection itself if it is closed, and leaves an open
         // one open.
-        using (OracleDataAdapter da = new OracleDataAdapter(new OracleCommand(sql, conn1)))
+        using (OracleDataAdapter da = new OracleDataAdapter(new OracleCommand(sql, oracleConnection)))
         {
             da.Fill(dt);
         }
