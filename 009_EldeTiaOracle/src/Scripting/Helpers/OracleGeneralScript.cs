@@ -1470,27 +1470,27 @@ namespace EldeTia.Oracle.Scripting.Helpers
 		/// </summary>
 		/// <param name="tableDef">The <see cref="TableDefinition"/> representing the source table.</param>
 		/// <param name="jtb">The <see cref="JoinTable"/> representing the table join.</param>
-		/// <param name="haswhereClause">Boolean to determine if a where clause has been started.</param>
-		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+		/// <param name="hasWhereClause">Boolean to determine if a where clause has been started.</param>
+		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool hasWhereClause)
 		{
 			StringBuilder sqlClause = new StringBuilder();
 
-			foreach (Filter ffl in jtb.RequireReferenceTable.RequireTable.Filters)
+			foreach (Filter filter in jtb.RequireReferenceTable.RequireTable.Filters)
 			{
 				sqlClause.Clear();
 
 				// The first filter opens the WHERE clause, and every later one adds AND.
-				if (!haswhereClause)
+				if (!hasWhereClause)
 				{
 					sqlClause.Append("WHERE ");
-					haswhereClause = true;
+					hasWhereClause = true;
 				}
 				else
 				{
 					sqlClause.Append("AND ");
 				}
 
-				sqlClause.Append(OracleQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, ffl));
+				sqlClause.Append(OracleQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, filter));
 
 				writer.WriteLine(sqlClause.ToString());
 			}
@@ -1501,7 +1501,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			{
 				if (!jtb.FilterOnly)
 				{
-					WriteJoinFilter(writer, joinedTableDef, jt, haswhereClause);
+					WriteJoinFilter(writer, joinedTableDef, jt, hasWhereClause);
 				}
 			}
 		}
