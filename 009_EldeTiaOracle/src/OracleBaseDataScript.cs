@@ -4383,10 +4383,10 @@ namespace EldeTia.Oracle
                 // column's length. A length set in the template is kept.
                 if (lookup.Length < 1)
                 {
-                    var tcolumn = lookup.LookupTableDefinition.GetColumnDefinition(lookup.Column);
-                    if (tcolumn is not null)
+                    var lookupColumn = lookup.LookupTableDefinition.GetColumnDefinition(lookup.Column);
+                    if (lookupColumn is not null)
                     {
-                        lookup.Length = tcolumn.Length;
+                        lookup.Length = lookupColumn.Length;
                     }
                 }
 
@@ -4395,10 +4395,10 @@ namespace EldeTia.Oracle
                 {
                     if (criteria.Length < 1)
                     {
-                        var tupdatecolumn = lookup.LookupTableDefinition.GetColumnDefinition(criteria.Column);
-                        if (tupdatecolumn is not null)
+                        var criteriaColumn = lookup.LookupTableDefinition.GetColumnDefinition(criteria.Column);
+                        if (criteriaColumn is not null)
                         {
-                            criteria.Length = tupdatecolumn.Length;
+                            criteria.Length = criteriaColumn.Length;
                         }
                     }
                 }
