@@ -65,7 +65,7 @@ namespace EldeTia.SqlServer.Scripting
         /// <summary>
         /// These are temp table shapes built from TempTable declarations, cached by name.
         /// </summary>
-        private readonly ConcurrentDictionary<string, DatabaseTable> _tempTatabaseTableDictionary = [];
+        private readonly ConcurrentDictionary<string, DatabaseTable> _tempDatabaseTableDictionary = [];
 
         public MicrosoftDataScript(DataTemplate component, IDatabaseModelService databaseModelService)
         {
@@ -350,7 +350,7 @@ namespace EldeTia.SqlServer.Scripting
             // The cache key is compared case-sensitively, while the declaration is found ignoring
             // case. Names that differ only in case therefore get separate entries built from the
             // same declaration.
-            if (_tempTatabaseTableDictionary.TryGetValue(name, out DatabaseTable value))
+            if (_tempDatabaseTableDictionary.TryGetValue(name, out DatabaseTable value))
             {
                 return value;
             }
@@ -381,7 +381,7 @@ namespace EldeTia.SqlServer.Scripting
             }
 
             // If two callers build the same name, TryAdd keeps whichever entry got in first.
-            _tempTatabaseTableDictionary.TryAdd(name, value);
+            _tempDatabaseTableDictionary.TryAdd(name, value);
 
             return value;
         }
