@@ -1079,9 +1079,9 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
             StringBuilder sb = new StringBuilder();
 
-            foreach (Filter at in reftablDef.RequireTable.Filters)
+            foreach (Filter filter in reftablDef.RequireTable.Filters)
             {
-                string val = GetFilterCriterion(reftablDef, at);
+                string val = GetFilterCriterion(reftablDef, filter);
                 // Filter text normally starts with " AND ". The space is only added when the text
                 // does not already start with one, so pieces never run together.
                 if (!val.StartsWith(" ")) { sb.Append(' '); }
