@@ -81,13 +81,13 @@ public static class MicrosoftQueryHelper
                 // END further down closes this CASE.
                 sb.Append("CASE WHEN COALESCE(");
 
-                var rc = 0;
+                var criteriaCount = 0;
 
                 foreach (var lookup in columnDefinition.Lookups)
                 {
                     foreach (var criteria in lookup.Criterias)
                     {
-                        if (rc > 0)
+                        if (criteriaCount > 0)
                             sb.Append(", ");
 
                         sb.Append('[');
@@ -98,12 +98,12 @@ public static class MicrosoftQueryHelper
                         sb.Append(criteria.Column);
                         sb.Append(']');
 
-                        rc++;
+                        criteriaCount++;
                     }
                 }
                 // SQL Server's COALESCE needs at least two arguments, so a single criteria column
                 // is paired with NULL.
-                if (rc < 2)
+                if (criteriaCount < 2)
                     sb.Append(", NULL");
                 sb.Append(") IS NULL THEN ");
             }
