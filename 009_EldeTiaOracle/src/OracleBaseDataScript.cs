@@ -795,18 +795,18 @@ namespace EldeTia.Oracle
             tableRowCountScript = new StringBuilder();
 
             // Find all the primary keys and alternative keys defs
-            var getPrimaryKeyDefinitions = tableDef.GetPrimaryKeyDefinitions();
-            var getAlternativeKeyDefinitions = tableDef.GetAlternativeKeyDefinitions();
+            var primaryKeyDefinitions = tableDef.GetPrimaryKeyDefinitions();
+            var alternativeKeyDefinitions = tableDef.GetAlternativeKeyDefinitions();
 
             // Check to see if any of the PK's are transient?
             // Warning if table is not transient then will update all records
-            if (getPrimaryKeyDefinitions.Any(pk => pk.Transient) && getAlternativeKeyDefinitions.Any())
+            if (primaryKeyDefinitions.Any(pk => pk.Transient) && alternativeKeyDefinitions.Any())
             {
                 // The changeset key check is written before the merge below. A key held by two
                 // target rows then fails with that key named, rather than inside the MERGE.
                 if (Changeset is not null)
                 {
-                    WriteChangesetKeyCheck(writer, tableDef, getAlternativeKeyDefinitions, Changeset);
+                    WriteChangesetKeyCheck(writer, tableDef, alternativeKeyDefinitions, Changeset);
                 }
 
                 // Runs only when some primary-key column is transient and alternative keys exist.
@@ -834,7 +834,7 @@ namespace EldeTia.Oracle
                 // DISTINCT folds those into one source row.
                 tableRowCountScript.Append("SELECT DISTINCT ");
                 var first = true;
-                foreach (var primaryKey in getPrimaryKeyDefinitions.Where(pk => pk.Transient))
+                foreach (var primaryKey in primaryKeyDefinitions.Where(pk => pk.Transient))
                 {
                     if (primaryKey.Transient)
                     {
@@ -850,7 +850,7 @@ namespace EldeTia.Oracle
                         first = false;
                     }
                 }
-                for (var akIdx = 0; akIdx < getAlternativeKeyDefinitions.Length; akIdx++)
+                for (var akIdx = 0; akIdx < alternativeKeyDefinitions.Length; akIdx++)
                 {
                     if (!first)
                     {
@@ -861,7 +861,7 @@ namespace EldeTia.Oracle
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append('.');
                     tableRowCountScript.Append('"');
-                    tableRowCountScript.Append(getAlternativeKeyDefinitions[akIdx].Name);
+                    tableRowCountScript.Append(alternativeKeyDefinitions[akIdx].Name);
                     tableRowCountScript.Append('"');
                 }
 
@@ -885,7 +885,7 @@ namespace EldeTia.Oracle
                 tableRowCountScript.Clear();
 
                 tableRowCountScript.Append("ON ");
-                for (var akIdx = 0; akIdx < getAlternativeKeyDefinitions.Length; akIdx++)
+                for (var akIdx = 0; akIdx < alternativeKeyDefinitions.Length; akIdx++)
                 {
                     if (akIdx > 0)
                     {
@@ -897,12 +897,12 @@ namespace EldeTia.Oracle
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append('.');
                     tableRowCountScript.Append('"');
-                    tableRowCountScript.Append(getAlternativeKeyDefinitions[akIdx].Name);
+                    tableRowCountScript.Append(alternativeKeyDefinitions[akIdx].Name);
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append(" = ");
                     tableRowCountScript.Append($"\"{Component.TempTableAlias}\".");
                     tableRowCountScript.Append('"');
-                    tableRowCountScript.Append(getAlternativeKeyDefinitions[akIdx].Name);
+                    tableRowCountScript.Append(alternativeKeyDefinitions[akIdx].Name);
                     tableRowCountScript.Append('"');
                 }
 
@@ -911,7 +911,7 @@ namespace EldeTia.Oracle
 
                 writer.Indentation(false);
                 tableRowCountScript.Append(") SRC ON (");
-                for (var akIdx = 0; akIdx < getAlternativeKeyDefinitions.Length; akIdx++)
+                for (var akIdx = 0; akIdx < alternativeKeyDefinitions.Length; akIdx++)
                 {
                     if (akIdx > 0)
                     {
@@ -923,7 +923,7 @@ namespace EldeTia.Oracle
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append('.');
                     tableRowCountScript.Append('"');
-                    tableRowCountScript.Append(getAlternativeKeyDefinitions[akIdx].Name);
+                    tableRowCountScript.Append(alternativeKeyDefinitions[akIdx].Name);
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append(" = ");
                     tableRowCountScript.Append('"');
@@ -931,7 +931,7 @@ namespace EldeTia.Oracle
                     tableRowCountScript.Append('"');
                     tableRowCountScript.Append('.');
                     tableRowCountScript.Append('"');
-                    tableRowCountScript.Append(getAlternativeKeyDefinitions[akIdx].Name);
+                    tableRowCountScript.Append(alternativeKeyDefinitions[akIdx].Name);
                     tableRowCountScript.Append('"');
                 }
 
@@ -947,7 +947,7 @@ namespace EldeTia.Oracle
                 tableRowCountScript.Append("SET ");
                 first = true;
 
-                foreach (var primaryKey in getPrimaryKeyDefinitions.Where(pk => pk.Transient))
+                foreach (var primaryKey in primaryKeyDefinitions.Where(pk => pk.Transient))
                 {
                     if (primaryKey.Transient)
                     {
@@ -989,9 +989,9 @@ namespace EldeTia.Oracle
             {
                 // Join keys are resolved only for one-to-one and one-to-many joins, and only when
                 // the reference table has alternative keys.
-                var getAlternativeKeyDefinitionsRef = joinTable.RequireReferenceTable.GetAlternativeKeyDefinitions();
+                var referenceAlternativeKeys = joinTable.RequireReferenceTable.GetAlternativeKeyDefinitions();
                 var transientJoinColumns = joinTable.GetJoinColumns();
-                if (transientJoinColumns.Any(c => c.Key.Transient) && getAlternativeKeyDefinitionsRef.Any())
+                if (transientJoinColumns.Any(c => c.Key.Transient) && referenceAlternativeKeys.Any())
                 {
                     tableRowCountScript = new StringBuilder();
                     tableRowCountScript.Append("-- Resolve ");
@@ -1012,7 +1012,7 @@ namespace EldeTia.Oracle
                     tableRowCountScript.Clear();
                     tableRowCountScript.Append("SELECT DISTINCT ");
                     var first = true;
-                    foreach (var getJoinColumn in transientJoinColumns.Where(column => column.Key.Transient))
+                    foreach (var transientJoinColumn in transientJoinColumns.Where(column => column.Key.Transient))
                     {
                         if (!first)
                         {
@@ -1021,11 +1021,11 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(joinTable.RequireReferenceTable.Alias);
                         tableRowCountScript.Append("\".\"");
-                        tableRowCountScript.Append(getJoinColumn.Value.Name);
+                        tableRowCountScript.Append(transientJoinColumn.Value.Name);
                         tableRowCountScript.Append('"');
                         first = false;
                     }
-                    for (var akIdx = 0; akIdx < getAlternativeKeyDefinitionsRef.Length; akIdx++)
+                    for (var akIdx = 0; akIdx < referenceAlternativeKeys.Length; akIdx++)
                     {
                         if (!first)
                         {
@@ -1036,7 +1036,7 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append('.');
                         tableRowCountScript.Append('"');
-                        tableRowCountScript.Append(getAlternativeKeyDefinitionsRef[akIdx].Name);
+                        tableRowCountScript.Append(referenceAlternativeKeys[akIdx].Name);
                         tableRowCountScript.Append('"');
                     }
 
@@ -1063,7 +1063,7 @@ namespace EldeTia.Oracle
                     // They are matched against the reference table itself, not against its staging
                     // table.
                     tableRowCountScript.Append("ON ");
-                    for (var akIdx = 0; akIdx < getAlternativeKeyDefinitionsRef.Length; akIdx++)
+                    for (var akIdx = 0; akIdx < referenceAlternativeKeys.Length; akIdx++)
                     {
                         if (akIdx > 0)
                         {
@@ -1075,14 +1075,14 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append('.');
                         tableRowCountScript.Append('"');
-                        tableRowCountScript.Append(getAlternativeKeyDefinitionsRef[akIdx].Name);
+                        tableRowCountScript.Append(referenceAlternativeKeys[akIdx].Name);
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(" = ");
                         tableRowCountScript.Append($"\"{Component.TempTableAlias}\".");
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(joinTable.RequireReferenceTable.Alias);
                         tableRowCountScript.Append('_');
-                        tableRowCountScript.Append(getAlternativeKeyDefinitionsRef[akIdx].Name);
+                        tableRowCountScript.Append(referenceAlternativeKeys[akIdx].Name);
                         tableRowCountScript.Append('"');
                     }
 
@@ -1091,7 +1091,7 @@ namespace EldeTia.Oracle
 
                     writer.Indentation(false);
                     tableRowCountScript.Append(") SRC ON (");
-                    for (var akIdx = 0; akIdx < getAlternativeKeyDefinitionsRef.Length; akIdx++)
+                    for (var akIdx = 0; akIdx < referenceAlternativeKeys.Length; akIdx++)
                     {
                         if (akIdx > 0)
                         {
@@ -1103,7 +1103,7 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append('.');
                         tableRowCountScript.Append('"');
-                        tableRowCountScript.Append(getAlternativeKeyDefinitionsRef[akIdx].Name);
+                        tableRowCountScript.Append(referenceAlternativeKeys[akIdx].Name);
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(" = ");
                         tableRowCountScript.Append('"');
@@ -1113,7 +1113,7 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append(joinTable.RequireReferenceTable.Alias);
                         tableRowCountScript.Append('_');
-                        tableRowCountScript.Append(getAlternativeKeyDefinitionsRef[akIdx].Name);
+                        tableRowCountScript.Append(referenceAlternativeKeys[akIdx].Name);
                         tableRowCountScript.Append('"');
                     }
 
@@ -1128,7 +1128,7 @@ namespace EldeTia.Oracle
                     first = true;
                     // Each transient join column is set from the source column named by the join's
                     // value side.
-                    foreach (var getJoinColumn in transientJoinColumns.Where(column => column.Key.Transient))
+                    foreach (var transientJoinColumn in transientJoinColumns.Where(column => column.Key.Transient))
                     {
                         if (!first)
                         {
@@ -1137,11 +1137,11 @@ namespace EldeTia.Oracle
                         tableRowCountScript.Append('"');
                         tableRowCountScript.Append("TGT");
                         tableRowCountScript.Append("\".\"");
-                        tableRowCountScript.Append(getJoinColumn.Key.Name);
+                        tableRowCountScript.Append(transientJoinColumn.Key.Name);
                         tableRowCountScript.Append("\" = \"");
                         tableRowCountScript.Append("SRC");
                         tableRowCountScript.Append("\".\"");
-                        tableRowCountScript.Append(getJoinColumn.Value.Name);
+                        tableRowCountScript.Append(transientJoinColumn.Value.Name);
                         tableRowCountScript.Append('"');
                         first = false;
                     }
