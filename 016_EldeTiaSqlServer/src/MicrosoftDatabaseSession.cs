@@ -367,11 +367,11 @@ namespace EldeTia.SqlServer
             var server      = new Server(serverConnection);
             var executeType = ExecutionTypes.Default;
             var inTransaction = false;
-            var dl            = new MicrosoftDeploymentLogging(logger) { DeploymentSummary = new DeploymentSummary(ConnectionSummary) };
+            var logging       = new MicrosoftDeploymentLogging(logger) { DeploymentSummary = new DeploymentSummary(ConnectionSummary) };
 
             // Server messages go to the deployment log for the whole run. They are unsubscribed in
             // the outer finally.
-            server.ConnectionContext.InfoMessage += dl.ConnectionContext_InfoMessage;
+            server.ConnectionContext.InfoMessage += logging.ConnectionContext_InfoMessage;
 
             try
             {
@@ -411,8 +411,8 @@ namespace EldeTia.SqlServer
                         if (cancellationToken.IsCancellationRequested)
                         {
                             logger.LogWarning("Cancelling...");
-                            dl.DeploymentSummary.WasCancelled = true;
-                            return dl.DeploymentSummary;
+                            logging.DeploymentSummary.WasCancelled = true;
+                            return logging.DeploymentSummary;
                         }
 
                         // Resolve a per-item target database override against the connection's
@@ -448,9 +448,9 @@ namespace EldeTia.SqlServer
                         if (!string.IsNullOrWhiteSpace(item.FilePath) && !File.Exists(item.FilePath))
                         {
                             logger.LogError("File '{FilePath}' not found", item.FilePath);
-                            dl.DeploymentSummary.HasErrors = true;
+                            logging.DeploymentSummary.HasErrors = true;
                             if (ExecutionType.StopOnError.Equals(type))
-                                return dl.DeploymentSummary;
+                                return logging.DeploymentSummary;
                         }
 
                         // Inline script text takes precedence. The file is read only when Script
@@ -474,17 +474,17 @@ namespace EldeTia.SqlServer
                     when (cancellationToken.IsCancellationRequested && MicrosoftCancellation.IsCancellation(e))
                     {
                         logger.LogWarning("Cancelled while a statement was running: {Message}", e.GetBaseException().Message);
-                        dl.DeploymentSummary.WasCancelled = true;
-                        return dl.DeploymentSummary;
+                        logging.DeploymentSummary.WasCancelled = true;
+                        return logging.DeploymentSummary;
                     }
                     catch (Exception e)
                     {
-                        dl.DeploymentSummary.HasErrors = true;
+                        logging.DeploymentSummary.HasErrors = true;
                         LogSqlExceptionDetails(logger, e, item.Context);
                         // Without StopOnError the loop moves on, but HasErrors stays set, so the
                         // transaction is rolled back at the end.
                         if (ExecutionType.StopOnError.Equals(type))
-                            return dl.DeploymentSummary;
+                            return logging.DeploymentSummary;
                     }
                     finally
                     {
@@ -504,13 +504,13 @@ namespace EldeTia.SqlServer
 
                 // Commit happens only with no errors and CommitMode.Commit. Any other mode rolls
                 // back even a clean run.
-                if (!dl.DeploymentSummary.HasErrors && CommitMode.Commit.Equals(commitMode))
+                if (!logging.DeploymentSummary.HasErrors && CommitMode.Commit.Equals(commitMode))
                 {
                     logger.LogInformation("Committing transaction...");
                     server.ConnectionContext.CommitTransaction();
                     inTransaction = false;
                 }
-                else if (!dl.DeploymentSummary.HasErrors)
+                else if (!logging.DeploymentSummary.HasErrors)
                 {
                     logger.LogWarning("Rolling back transaction...");
                     server.ConnectionContext.RollBackTransaction();
@@ -542,10 +542,10 @@ namespace EldeTia.SqlServer
                 }
 
                 // The logger handler is detached even if rollback failed.
-                server.ConnectionContext.InfoMessage -= dl.ConnectionContext_InfoMessage;
+                server.ConnectionContext.InfoMessage -= logging.ConnectionContext_InfoMessage;
             }
 
-            return dl.DeploymentSummary;
+            return logging.DeploymentSummary;
         }
 
         public void Close()
