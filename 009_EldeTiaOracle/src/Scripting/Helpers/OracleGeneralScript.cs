@@ -988,11 +988,11 @@ namespace EldeTia.Oracle.Scripting.Helpers
 		private static string HandleLargeValue(object obj, ColumnDefinition? columnDefinition)
 		{
 			// Pieces are 4000 characters long, or the column's OverrideLength when that is larger.
-			int max_chunk_size = 4000;
+			int maxChunkSize = 4000;
 
 			if (columnDefinition != null && columnDefinition.OverrideLength > 4000)
 			{
-				max_chunk_size = columnDefinition.OverrideLength;
+				maxChunkSize = columnDefinition.OverrideLength;
 			}
 
 			// Quotes are doubled before the value is split, and the splitting then keeps each pair
@@ -1002,7 +1002,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			// piece size takes the TO_CLOB path as a single piece. Example: 9000 characters at the
 			// default size become pieces of 4000, 4000 and 1000, or 3999 where a cut would split a
 			// quote pair.
-			if (valueString.Length < max_chunk_size)
+			if (valueString.Length < maxChunkSize)
 			{
 				return "'" + valueString + "'";
 			}
@@ -1014,7 +1014,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			while (index < valueString.Length)
 			{
 				// Never split an escaped '' pair across a literal boundary.
-				int length = EscapedChunkLength(valueString, index, max_chunk_size);
+				int length = EscapedChunkLength(valueString, index, maxChunkSize);
 
 				if (index > 0)
 				{
