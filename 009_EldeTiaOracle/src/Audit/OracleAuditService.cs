@@ -408,21 +408,21 @@ public class OracleAuditService : OracleAuditServiceBase
                         string fileName = row[1].ToString() ?? String.Empty;
                         if (fileName is null || fileName.Length == 0) continue;
 
-                        ManifestItem mi = new ManifestItem();
-                        mi.Category = category;
-                        mi.FileName = fileName;
-                        manifest.ManifestItems.Add(mi);
+                        ManifestItem manifestItem = new ManifestItem();
+                        manifestItem.Category = category;
+                        manifestItem.FileName = fileName;
+                        manifest.ManifestItems.Add(manifestItem);
 
                         // Category and name come from the stored row and are joined onto the
                         // output path as they are.
-                        string path = Path.Combine(outputDirectory, mi.Category);
+                        string path = Path.Combine(outputDirectory, manifestItem.Category);
 
                         if (!Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
                         }
 
-                        string filePath = Path.Combine(path, mi.FileName);
+                        string filePath = Path.Combine(path, manifestItem.FileName);
                         // An existing file with the same name is overwritten.
                         await File.WriteAllTextAsync(filePath, StringCompressor.Unzip(contents));
                     }
