@@ -53,7 +53,7 @@ public partial class MicrosoftDataScript : IScript
             : rowSource.GetTableData(table, itemComponent, scriptOptions.ExcludeData);
         // This defaults to an empty dictionary so the row loop can always look up or add entries.
         // The dictionary is filled while rows are written and read again after the loop.
-        var data = rowSource.GetXmlSubstitutions(table) ?? new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
+        var xmlSubstitutions = rowSource.GetXmlSubstitutions(table) ?? new Dictionary<string, Dictionary<string, XmlSubstitutionResult>>();
         var columns = tableData.Columns.Cast<DataColumn>().ToArray(); //doing this loop to avoid linq once
         // One INSERT is written per source row, and its column list is built again for each row.
         foreach (DataRow row in tableData.Rows)
@@ -151,10 +151,10 @@ public partial class MicrosoftDataScript : IScript
                         {
                             // The entry is created on first use so the pass after the loop finds
                             // results for this column.
-                            if (!data.TryGetValue(columnDefinition.Name, out var cellResults))
+                            if (!xmlSubstitutions.TryGetValue(columnDefinition.Name, out var cellResults))
                             {
                                 cellResults = new Dictionary<string, XmlSubstitutionResult>();
-                                data.Add(columnDefinition.Name, cellResults);
+                                xmlSubstitutions.Add(columnDefinition.Name, cellResults);
                             }
 
                             ProcessXmlColumn(rowSource, conn, table.Schema, columnDefinition, cellResults, row,
@@ -178,7 +178,7 @@ public partial class MicrosoftDataScript : IScript
         foreach (var columnDefinition in table.ColumnDefinitions)
             if (columnDefinition.IsXmlColumn && columnDefinition.XmlColumn!.Xpaths.Any())
             {
-                data.TryGetValue(columnDefinition.Name, out var cellResults);
+                xmlSubstitutions.TryGetValue(columnDefinition.Name, out var cellResults);
                 scriptOptions.XmlColumns++;
                 MicrosoftXPathColumnScript.WriteXmlColumnSql(writer, table, columnDefinition, cellResults,
                     scriptOptions.XmlColumns);
