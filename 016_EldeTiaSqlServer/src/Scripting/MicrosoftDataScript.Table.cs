@@ -63,7 +63,7 @@ public partial class MicrosoftDataScript : IScript
             insert.Append(_component.GetTempTableName(table));
             insert.Append(" (");
             var first = true;
-            foreach (DataColumn column in columns.ToArray())
+            foreach (DataColumn column in columns)
             {
                 var columnDefinition = table.GetColumnDefinition(column.ColumnName);
                 // Columns that have a definition but are excluded or computed are left out, while
@@ -79,7 +79,7 @@ public partial class MicrosoftDataScript : IScript
 
             insert.Append(") VALUES (");
             first = true;
-            foreach (DataColumn column in columns.ToArray())
+            foreach (DataColumn column in columns)
             {
                 var columnDefinition = table.GetColumnDefinition(column.ColumnName);
                 // Columns with no definition are written from the row itself, typed by the staged
