@@ -308,9 +308,9 @@ public partial class MicrosoftDataScript : IScript
             {
                 // Staged join columns are named RefAlias_KeyName and matched against the
                 // referenced table's alternative keys.
-                var joinColumns = joinTable.RequireReferenceTable.GetAlternativeKeyDefinitions(); // onlyjoin on existing keys for cursors
+                var referenceAlternativeKeys = joinTable.RequireReferenceTable.GetAlternativeKeyDefinitions(); // onlyjoin on existing keys for cursors
                 var joinValues = joinTable.GetJoinColumns();
-                if ((joinValues.Count(c => c.Key.Transient) > 0) && (joinColumns.Any()))
+                if ((joinValues.Count(c => c.Key.Transient) > 0) && (referenceAlternativeKeys.Any()))
                 {
                     sql = new StringBuilder();
                     sql.Append("-- Resolve @");
@@ -362,11 +362,11 @@ public partial class MicrosoftDataScript : IScript
                         first = false;
                     }
 
-                    for (int i = 0; i < joinColumns.Length; i++)
+                    for (int i = 0; i < referenceAlternativeKeys.Length; i++)
                     {
                         sql.Append(", ");
                         sql.Append('[');
-                        sql.Append(joinColumns[i].Name);
+                        sql.Append(referenceAlternativeKeys[i].Name);
                         sql.Append(']');
                     }
 
@@ -398,11 +398,11 @@ public partial class MicrosoftDataScript : IScript
                         first = false;
                     }
 
-                    for (int i = 0; i < joinColumns.Length; i++)
+                    for (int i = 0; i < referenceAlternativeKeys.Length; i++)
                     {
                         sql.Append(", ");
                         sql.Append('[');
-                        sql.Append(joinColumns[i].Name);
+                        sql.Append(referenceAlternativeKeys[i].Name);
                         sql.Append(']');
                     }
 
@@ -417,7 +417,7 @@ public partial class MicrosoftDataScript : IScript
                     sql.Append(joinTable.RequireReferenceTable.Alias);
                     sql.Append(']');
                     sql.Append(" ON ");
-                    for (int i = 0; i < joinColumns.Length; i++)
+                    for (int i = 0; i < referenceAlternativeKeys.Length; i++)
                     {
                         if (i > 0) sql.Append(" AND ");
                         sql.Append('[');
@@ -425,14 +425,14 @@ public partial class MicrosoftDataScript : IScript
                         sql.Append(']');
                         sql.Append('.');
                         sql.Append('[');
-                        sql.Append(joinColumns[i].Name);
+                        sql.Append(referenceAlternativeKeys[i].Name);
                         sql.Append(']');
                         sql.Append(" = ");
                         sql.Append("[TGT].");
                         sql.Append('[');
                         sql.Append(joinTable.RequireReferenceTable.Alias);
                         sql.Append('_');
-                        sql.Append(joinColumns[i].Name);
+                        sql.Append(referenceAlternativeKeys[i].Name);
                         sql.Append(']');
                     }
 
