@@ -1350,8 +1350,8 @@ public static class MicrosoftGeneralScript
                 }
 
                 //  Initialisation
-                var castAsDateType = false;
-                var castDateTime = false;
+                var wrap = false;
+                var cast = false;
 
                 //  Check for Data type overrides
                 var type = columnDefinitions[i].DataType;
@@ -1363,10 +1363,10 @@ public static class MicrosoftGeneralScript
                 if (overrideType != null && (overrideType.Length > 0 && !overrideType.Equals(type)))
                 {
                     type = overrideType;
-                    castDateTime = true;
+                    cast = true;
                 }
 
-                if (!castDateTime)
+                if (!cast)
                 {
                     // A type the database's text could not be compared with is converted to its text.
                     var reading = ReadAsText(type, $"[{prefix}].[{columnDefinitions[i].Name}]");
@@ -1387,27 +1387,27 @@ public static class MicrosoftGeneralScript
                 if (SqlServerDataTypeHelper.IsDateTimeType(type))
                 {
                     updClause.Append("CONVERT(DATETIME,");
-                    castAsDateType = true;
+                    wrap = true;
                 }
                 else if (SqlServerDataTypeHelper.IsDateTime2Type(type))
                 {
                     updClause.Append("CONVERT(DATETIME2,");
-                    castAsDateType = true;
+                    wrap = true;
                 }
                 else if (SqlServerDataTypeHelper.IsDateType(type))
                 {
                     updClause.Append("CONVERT(DATE,");
-                    castAsDateType = true;
+                    wrap = true;
                 }
                 else if (SqlServerDataTypeHelper.IsTimeType(type))
                 {
                     updClause.Append("CONVERT(TIME,");
-                    castAsDateType = true;
+                    wrap = true;
                 }
                 else if (SqlServerDataTypeHelper.IsDateTimeOffsetType(type))
                 {
                     updClause.Append("CONVERT(DATETIMEOFFSET,");
-                    castAsDateType = true;
+                    wrap = true;
                 }
                 else if (SqlServerDataTypeHelper.IsBinaryType(type))
                 {
@@ -1415,12 +1415,12 @@ public static class MicrosoftGeneralScript
                     updClause.Append("CONVERT(VARCHAR(MAX),CAST(");
                     // Style 1 keeps the 0x prefix, so bytes 01 AB read back as 0x01AB, the same
                     // form BinaryLiteral writes.
-                    castAsDateType = true;
+                    wrap = true;
                 }
-                else if (castDateTime) // It must then be a JSON type or similar.
+                else if (cast) // It must then be a JSON type or similar.
                 {
                     updClause.Append("CAST(");
-                    castAsDateType = true;
+                    wrap = true;
                 }
 
                 updClause.Append('[');
@@ -1461,7 +1461,7 @@ public static class MicrosoftGeneralScript
                     // Hexadecimal text with its 0x prefix.
                     updClause.Append(" AS VARBINARY(MAX)),1)");
                 }
-                else if (castDateTime)
+                else if (cast)
                 {
                     // With a differing override, the column is cast to the declaration
                     // GetDataTypeSql builds from the override's own type, length, precision and
@@ -1473,7 +1473,7 @@ public static class MicrosoftGeneralScript
 
                 // Every converted column is aliased back to its own name, so the result keeps the
                 // names a plain column would have. The ReadAsText branch above does the same.
-                if (castAsDateType)
+                if (wrap)
                 {
                     updClause.Append(" AS [");
                     updClause.Append(columnDefinitions[i].Name);
