@@ -1232,14 +1232,14 @@ public static class MicrosoftGeneralScript
             sb.Append(']');
             sb.Append(" ON ");
 
-            var first = 0;
+            var pairCount = 0;
 
             // Each pair matches the reference table's column (the value) with this table's column
             // (the key), with several pairs joined by AND. For example: INNER JOIN [dbo].[Country]
             // [c] ON [c].[Id] = [t].[CountryId].
             foreach (var kvp in jtb.GetJoinColumns())
             {
-                if (first > 0)
+                if (pairCount > 0)
                 {
                     sb.Append(" AND ");
                 }
@@ -1260,7 +1260,7 @@ public static class MicrosoftGeneralScript
                 sb.Append(kvp.Key.Name);
                 sb.Append(']');
 
-                first++;
+                pairCount++;
             }
 
             writer.WriteLine(sb.ToString());
