@@ -3569,10 +3569,10 @@ namespace EldeTia.Oracle
                             $"{Component.GetTempTableName(join.RequireReferenceTable)} \"{join.RequireReferenceTable.Alias}\"");
                         script.Append(" ON ");
 
-                        var c = 0;
+                        var pairCount = 0;
                         foreach (var joinColumn in join.JoinColumns)
                         {
-                            if (c > 0)
+                            if (pairCount > 0)
                             {
                                 script.Append(" AND ");
                             }
@@ -3592,7 +3592,7 @@ namespace EldeTia.Oracle
                             script.Append('"');
                             script.Append(joinColumn.Column);
                             script.Append('"');
-                            c++;
+                            pairCount++;
                         }
 
                         writer.WriteLine(script.ToString());
