@@ -77,34 +77,34 @@ namespace EldeTia.Oracle.Audit
             // Parsing first means a blank or unacceptable table name throws before any SQL runs.
             // All three names are required here, unlike the update methods, which skip when a name
             // is blank.
-            AuditIdentifier audithistorytablename = ParseAuditIdentifier(auditOptions.AuditHistoryTableName, nameof(auditOptions.AuditHistoryTableName));
-            AuditIdentifier auditreversaltablename = ParseAuditIdentifier(auditOptions.AuditReversalTableName, nameof(auditOptions.AuditReversalTableName));
-            AuditIdentifier auditsummarytablename = ParseAuditIdentifier(auditOptions.AuditSummaryTableName, nameof(auditOptions.AuditSummaryTableName));
+            AuditIdentifier auditHistoryTableName = ParseAuditIdentifier(auditOptions.AuditHistoryTableName, nameof(auditOptions.AuditHistoryTableName));
+            AuditIdentifier auditReversalTableName = ParseAuditIdentifier(auditOptions.AuditReversalTableName, nameof(auditOptions.AuditReversalTableName));
+            AuditIdentifier auditSummaryTableName = ParseAuditIdentifier(auditOptions.AuditSummaryTableName, nameof(auditOptions.AuditSummaryTableName));
             // The schema is optional. Without it, the existence checks below match table_name in
             // the session's current schema only.
-            var auditschemaname = string.IsNullOrWhiteSpace(auditOptions.AuditSchema)
+            var auditSchemaName = string.IsNullOrWhiteSpace(auditOptions.AuditSchema)
                 ? (AuditIdentifier?)null
                 : ParseAuditIdentifier(auditOptions.AuditSchema, nameof(auditOptions.AuditSchema));
-            string hschemaTablename = auditschemaname == null
-                ? audithistorytablename.Sql
-                : auditschemaname.Value.Sql + "." + audithistorytablename.Sql;
+            string historyTable = auditSchemaName == null
+                ? auditHistoryTableName.Sql
+                : auditSchemaName.Value.Sql + "." + auditHistoryTableName.Sql;
             // The count goes INTO a PL/SQL variable so the check and the conditional CREATE run in
             // one anonymous block. DictionaryName is used because the dictionary holds the
             // unquoted, case-exact name.
-            string sqlHistoryTableExists = "SELECT count(*) into V_HT FROM SYS.all_all_tables where table_name = '" + audithistorytablename.DictionaryName + "'";
-            if (auditschemaname != null) sqlHistoryTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            string sqlHistoryTableExists = "SELECT count(*) into V_HT FROM SYS.all_all_tables where table_name = '" + auditHistoryTableName.DictionaryName + "'";
+            if (auditSchemaName != null) sqlHistoryTableExists += " and owner = '" + auditSchemaName.Value.DictionaryName + "'";
             else sqlHistoryTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
-            string rschemaTablename = auditschemaname == null
-                ? auditreversaltablename.Sql
-                : auditschemaname.Value.Sql + "." + auditreversaltablename.Sql;
-            string sqlReversalTableExists = "SELECT count(*) into V_RT FROM SYS.all_all_tables where table_name = '" + auditreversaltablename.DictionaryName + "'";
-            if (auditschemaname != null) sqlReversalTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            string reversalTable = auditSchemaName == null
+                ? auditReversalTableName.Sql
+                : auditSchemaName.Value.Sql + "." + auditReversalTableName.Sql;
+            string sqlReversalTableExists = "SELECT count(*) into V_RT FROM SYS.all_all_tables where table_name = '" + auditReversalTableName.DictionaryName + "'";
+            if (auditSchemaName != null) sqlReversalTableExists += " and owner = '" + auditSchemaName.Value.DictionaryName + "'";
             else sqlReversalTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
-            string sschemaTablename = auditschemaname == null
-                ? auditsummarytablename.Sql
-                : auditschemaname.Value.Sql + "." + auditsummarytablename.Sql;
-            string sqlSummaryTableExists = "SELECT count(*) into V_ST FROM SYS.all_all_tables where table_name = '" + auditsummarytablename.DictionaryName + "'";
-            if (auditschemaname != null) sqlSummaryTableExists += " and owner = '" + auditschemaname.Value.DictionaryName + "'";
+            string summaryTable = auditSchemaName == null
+                ? auditSummaryTableName.Sql
+                : auditSchemaName.Value.Sql + "." + auditSummaryTableName.Sql;
+            string sqlSummaryTableExists = "SELECT count(*) into V_ST FROM SYS.all_all_tables where table_name = '" + auditSummaryTableName.DictionaryName + "'";
+            if (auditSchemaName != null) sqlSummaryTableExists += " and owner = '" + auditSchemaName.Value.DictionaryName + "'";
             else sqlSummaryTableExists += " and owner = SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA')";
 
             // Order matters: the history table is created first because the reversal and summary
@@ -119,7 +119,7 @@ namespace EldeTia.Oracle.Audit
                     {sqlHistoryTableExists};
                     if V_HT <= 0 then
                         EXECUTE IMMEDIATE '
-                            CREATE TABLE {hschemaTablename} (
+                            CREATE TABLE {historyTable} (
                                 ID INTEGER GENERATED ALWAYS AS IDENTITY NOT NULL,
                                 WORK_ITEM VARCHAR2(50) NOT NULL,
                                 VERSION INTEGER NOT NULL,
@@ -129,33 +129,33 @@ namespace EldeTia.Oracle.Audit
                                 LOG_OUTPUT BLOB NULL,
                                 REVERSAL_ID INTEGER NULL,
                                 STATUS CHAR(1) NULL,
-                                CONSTRAINT {GetConstraintName(audithistorytablename, "_PK")} PRIMARY KEY (ID)
+                                CONSTRAINT {GetConstraintName(auditHistoryTableName, "_PK")} PRIMARY KEY (ID)
                             )';
                     end if;
                     {sqlReversalTableExists};
                     if V_RT <= 0 then
                         EXECUTE IMMEDIATE '
-                            CREATE TABLE {rschemaTablename} (
+                            CREATE TABLE {reversalTable} (
                                 ID INTEGER NOT NULL,
                                 SEQUENCE INTEGER NOT NULL,
                                 CATEGORY VARCHAR2(100) NOT NULL,
                                 NAME VARCHAR2(100) NOT NULL,
                                 SCRIPT BLOB NULL,
-                                CONSTRAINT {GetConstraintName(auditreversaltablename, "_PK")} PRIMARY KEY (ID, SEQUENCE),
-                                CONSTRAINT {GetConstraintName(auditreversaltablename, "_FK1")} FOREIGN KEY (ID) REFERENCES {hschemaTablename} (ID) ON DELETE CASCADE
+                                CONSTRAINT {GetConstraintName(auditReversalTableName, "_PK")} PRIMARY KEY (ID, SEQUENCE),
+                                CONSTRAINT {GetConstraintName(auditReversalTableName, "_FK1")} FOREIGN KEY (ID) REFERENCES {historyTable} (ID) ON DELETE CASCADE
                             )';
                     end if;
                     {sqlSummaryTableExists};
                     if V_ST <= 0 then
                         EXECUTE IMMEDIATE '
-                            CREATE TABLE {sschemaTablename} (
+                            CREATE TABLE {summaryTable} (
                                 ID INTEGER NOT NULL,
 	                            TABLE_NAME VARCHAR2(255) NOT NULL,
 	                            INSERTED INTEGER NOT NULL,
 	                            UPDATED INTEGER NOT NULL,
 	                            DELETED INTEGER NOT NULL,
-                                CONSTRAINT {GetConstraintName(auditsummarytablename, "_PK")} PRIMARY KEY (ID, TABLE_NAME),
-                                CONSTRAINT {GetConstraintName(auditsummarytablename, "_FK1")} FOREIGN KEY (ID) REFERENCES {hschemaTablename} (ID) ON DELETE CASCADE
+                                CONSTRAINT {GetConstraintName(auditSummaryTableName, "_PK")} PRIMARY KEY (ID, TABLE_NAME),
+                                CONSTRAINT {GetConstraintName(auditSummaryTableName, "_FK1")} FOREIGN KEY (ID) REFERENCES {historyTable} (ID) ON DELETE CASCADE
                             )';
                     end if;
                 END;
