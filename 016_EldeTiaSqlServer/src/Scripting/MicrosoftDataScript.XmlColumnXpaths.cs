@@ -76,8 +76,8 @@ public partial class MicrosoftDataScript : IScript
                     if (!"Element".Equals(xpath.Type)) continue;
                     // The result is materialised because it is enumerated twice, once for text
                     // under selected elements and once for text nodes selected directly.
-                    var enumerable = selected as IList<object> ?? selected.Cast<object>().ToList();
-                    foreach (XText xtext in from element in enumerable.OfType<XElement>()
+                    var nodes = selected as IList<object> ?? selected.Cast<object>().ToList();
+                    foreach (XText xtext in from element in nodes.OfType<XElement>()
                                             from node in element.Nodes().OfType<XText>()
                                             select node)
                     {
@@ -94,7 +94,7 @@ public partial class MicrosoftDataScript : IScript
                         }
                     }
 
-                    foreach (XText textNode in enumerable.OfType<XText>())
+                    foreach (XText textNode in nodes.OfType<XText>())
                     {
                         string sValue = textNode.Value;
                         try
@@ -171,8 +171,8 @@ public partial class MicrosoftDataScript : IScript
             }
 
             if (!"Element".Equals(xpath.Type)) continue;
-            var enumerable = selected as IList<object> ?? selected.Cast<object>().ToList();
-            foreach (XElement xElement in enumerable.OfType<XElement>())
+            var nodes = selected as IList<object> ?? selected.Cast<object>().ToList();
+            foreach (XElement xElement in nodes.OfType<XElement>())
             {
                 foreach (XText textNode in xElement.Nodes().OfType<XText>())
                 {
@@ -199,7 +199,7 @@ public partial class MicrosoftDataScript : IScript
                 }
             }
 
-            foreach (XText? textNode in enumerable.OfType<XText>())
+            foreach (XText? textNode in nodes.OfType<XText>())
             {
                 if (textNode == null) continue;
 
