@@ -93,10 +93,10 @@ public static class OracleLostLookupQuery
 
     private static string AsText(TableDefinition tableDef, ColumnDefinition column)
     {
-        var norm = OracleBaseDataScript.AsText(column, Qualified(tableDef, column));
+        var text = OracleBaseDataScript.AsText(column, Qualified(tableDef, column));
         // TO_CHAR makes every V column text, so the UNION ALL branches share one type and ORDER BY
         // "V" compares text.
-        return "TO_CHAR(" + norm.Item1 + ")";
+        return "TO_CHAR(" + text.expression + ")";
     }
 
     private static string Unresolved(TableDefinition tableDef, ColumnDefinition column)
