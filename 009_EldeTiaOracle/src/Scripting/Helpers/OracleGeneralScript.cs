@@ -1422,7 +1422,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 
 			// Each pair joins the reference table's column (Value) to the source table's column
 			// (Key) under the source alias.
-			foreach (KeyValuePair<ColumnDefinition, ColumnDefinition> miss in jtb.GetJoinColumns())
+			foreach (KeyValuePair<ColumnDefinition, ColumnDefinition> pair in jtb.GetJoinColumns())
 			{
 				if (i > 0)
 				{
@@ -1434,7 +1434,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 				sqlClause.Append('"');
 				sqlClause.Append('.');
 				sqlClause.Append('"');
-				sqlClause.Append(miss.Value.Name);
+				sqlClause.Append(pair.Value.Name);
 				sqlClause.Append('"');
 
 				sqlClause.Append(" = ");
@@ -1444,7 +1444,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 				sqlClause.Append('"');
 				sqlClause.Append('.');
 				sqlClause.Append('"');
-				sqlClause.Append(miss.Key.Name);
+				sqlClause.Append(pair.Key.Name);
 				sqlClause.Append('"');
 
 				i++;
