@@ -330,9 +330,9 @@ public partial class MicrosoftDataScript : IScript
             var def = _tableDictionary[table.Id];
 
             // Get the lookup data and references
-            var getDataQuery = MicrosoftQueryHelper.GetLookupDataQuery(def, component);
+            var lookupDataQuery = MicrosoftQueryHelper.GetLookupDataQuery(def, component);
 
-            if (getDataQuery is null)
+            if (lookupDataQuery is null)
             {
                 continue;
             }
@@ -341,7 +341,7 @@ public partial class MicrosoftDataScript : IScript
             {
                 var results = new System.Data.DataTable();
 
-                using (var cmd = MicrosoftReads.Command(getDataQuery, connection))
+                using (var cmd = MicrosoftReads.Command(lookupDataQuery, connection))
                 using (var dataAdapter = new SqlDataAdapter(cmd))
                 {
                     MicrosoftReads.Read(cmd, () => dataAdapter.Fill(results));
