@@ -350,27 +350,27 @@ namespace EldeTia.SqlServer.Scripting
             // The cache key is compared case-sensitively, while the declaration is found ignoring
             // case. Names that differ only in case therefore get separate entries built from the
             // same declaration.
-            if (_tempDatabaseTableDictionary.TryGetValue(name, out DatabaseTable value))
+            if (_tempDatabaseTableDictionary.TryGetValue(name, out DatabaseTable tempTable))
             {
-                return value;
+                return tempTable;
             }
 
-            var temp = _component.TableDefinitions
+            var tempTableDef = _component.TableDefinitions
                 .FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-            if (temp == null)
+            if (tempTableDef == null)
             {
                 Log.LogDebug("No <TempTable> declaration found for '{Name}'", name);
                 return null;
             }
 
-            value = new DatabaseTable
+            tempTable = new DatabaseTable
             {
-                TableName = temp.Name
+                TableName = tempTableDef.Name
             };
 
-            foreach (var column in temp.Columns)
+            foreach (var column in tempTableDef.Columns)
             {
-                value.Columns.Add(new DatabaseColumn()
+                tempTable.Columns.Add(new DatabaseColumn()
                 {
                     Name = column.Name ?? string.Empty,
                     DataType = column.DataType ?? string.Empty,
@@ -381,9 +381,9 @@ namespace EldeTia.SqlServer.Scripting
             }
 
             // If two callers build the same name, TryAdd keeps whichever entry got in first.
-            _tempDatabaseTableDictionary.TryAdd(name, value);
+            _tempDatabaseTableDictionary.TryAdd(name, tempTable);
 
-            return value;
+            return tempTable;
         }
 
         private void InitializeXpathColumn(IDbConnection conn, string schema, XmlColumnXpath xpathColumn)
