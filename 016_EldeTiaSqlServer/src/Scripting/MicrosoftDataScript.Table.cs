@@ -697,37 +697,37 @@ public partial class MicrosoftDataScript : IScript
                                     sql.Append("AND ");
                                 }
 
-                                if (filter is FilterValue value)
+                                if (filter is FilterValue filterValue)
                                 {
                                     // The numeric operator compares ISNUMERIC with 1 when Value is
                                     // exactly "true" and with 0 otherwise.
-                                    if ("numeric".Equals(value.Operator))
+                                    if ("numeric".Equals(filterValue.Operator))
                                         sql.Append("ISNUMERIC(");
-                                    if (!string.IsNullOrEmpty(value.DataType))
+                                    if (!string.IsNullOrEmpty(filterValue.DataType))
                                         sql.Append("CAST(");
                                     sql.Append('[');
                                     sql.Append(lookup.TableAlias);
                                     sql.Append("].[");
-                                    sql.Append(value.Column);
+                                    sql.Append(filterValue.Column);
                                     sql.Append(']');
-                                    if (!string.IsNullOrEmpty(value.DataType))
+                                    if (!string.IsNullOrEmpty(filterValue.DataType))
                                     {
                                         sql.Append("AS ");
-                                        sql.Append(MicrosoftGeneralScript.GetDataTypeSql(value.DataType,
-                                            value.Length, value.Precision, value.Scale));
+                                        sql.Append(MicrosoftGeneralScript.GetDataTypeSql(filterValue.DataType,
+                                            filterValue.Length, filterValue.Precision, filterValue.Scale));
                                         sql.Append(')');
                                     }
 
-                                    if ("numeric".Equals(value.Operator))
+                                    if ("numeric".Equals(filterValue.Operator))
                                     {
                                         sql.Append(')');
                                         sql.Append(" = ");
-                                        sql.Append("true".Equals(value.Value) == true ? 1 : 0);
+                                        sql.Append("true".Equals(filterValue.Value) == true ? 1 : 0);
                                     }
                                     else
                                     {
                                         sql.Append(' ');
-                                        sql.Append(value.EscapedOperator);
+                                        sql.Append(filterValue.EscapedOperator);
                                         sql.Append(' ');
 
                                         // Without a DataType, quoting follows the lookup table's
@@ -735,37 +735,37 @@ public partial class MicrosoftDataScript : IScript
                                         // everything else is quoted. Example: value 5 gives = 5 on
                                         // an int column and = '5' on a varchar column. An unknown
                                         // column is quoted.
-                                        if (string.IsNullOrEmpty(value.DataType))
+                                        if (string.IsNullOrEmpty(filterValue.DataType))
                                         {
                                             // for backward compatability to be dropped at a later date when
                                             // implicit conversion is dropped
-                                            var column = lookup.RequireLookupTableDefinition.GetColumnDefinition(value.Column);
-                                            if (column is not null)
+                                            var filterColumn = lookup.RequireLookupTableDefinition.GetColumnDefinition(filterValue.Column);
+                                            if (filterColumn is not null)
                                             {
-                                                if (SqlServerDataTypeHelper.IsNumericType(column.DataType))
-                                                    sql.Append(value.Value);
+                                                if (SqlServerDataTypeHelper.IsNumericType(filterColumn.DataType))
+                                                    sql.Append(filterValue.Value);
                                                 else
                                                 {
                                                     sql.Append('\'');
-                                                    sql.Append(value.Value);
+                                                    sql.Append(filterValue.Value);
                                                     sql.Append('\'');
                                                 }
                                             }
                                             else
                                             {
                                                 sql.Append('\'');
-                                                sql.Append(value.Value);
+                                                sql.Append(filterValue.Value);
                                                 sql.Append('\'');
                                             }
                                         }
                                         else
                                         {
-                                            if (SqlServerDataTypeHelper.IsNumericType(value.DataType))
-                                                sql.Append(value.Value);
+                                            if (SqlServerDataTypeHelper.IsNumericType(filterValue.DataType))
+                                                sql.Append(filterValue.Value);
                                             else
                                             {
                                                 sql.Append('\'');
-                                                sql.Append(value.Value);
+                                                sql.Append(filterValue.Value);
                                                 sql.Append('\'');
                                             }
                                         }
