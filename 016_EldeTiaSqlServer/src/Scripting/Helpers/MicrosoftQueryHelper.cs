@@ -1287,7 +1287,7 @@ public static class MicrosoftQueryHelper
 
         if (filter.GetType() == typeof(FilterSubQuery))
         {
-            var filterValue = (FilterSubQuery)filter;
+            var filterSubQuery = (FilterSubQuery)filter;
 
             if (hasWhereClause)
                 sb.Append(" AND ");
@@ -1302,13 +1302,13 @@ public static class MicrosoftQueryHelper
             sb.Append(']');
             sb.Append('.');
             sb.Append('[');
-            sb.Append(filterValue.Column);
+            sb.Append(filterSubQuery.Column);
             sb.Append(']');
             // A non-null operator is used trimmed; a null operator falls back to IN.
-            if (filterValue.Operator != null)
+            if (filterSubQuery.Operator != null)
             {
                 sb.Append(' ');
-                sb.Append(filterValue.Operator.Trim());
+                sb.Append(filterSubQuery.Operator.Trim());
                 sb.Append(' ');
             }
             else
@@ -1316,7 +1316,7 @@ public static class MicrosoftQueryHelper
                 sb.Append(" IN ");
             }
             sb.Append('(');
-            sb.Append(filterValue.SubQuery);
+            sb.Append(filterSubQuery.SubQuery);
             sb.Append(')');
         }
 
