@@ -1103,23 +1103,23 @@ public static class MicrosoftQueryHelper
     /// </summary>
     static string ProcessJoinTable(TableDefinition tableDefinition, JoinTable jtb)
     {
-        var tableBd = jtb.RequireReferenceTable;
+        var referenceTableDef = jtb.RequireReferenceTable;
         var sb = new StringBuilder();
 
         sb.Append(" INNER JOIN ");
-        if (!string.IsNullOrEmpty(tableBd.Schema))
+        if (!string.IsNullOrEmpty(referenceTableDef.Schema))
         {
             sb.Append('[');
-            sb.Append(tableBd.Schema);
+            sb.Append(referenceTableDef.Schema);
             sb.Append(']');
             sb.Append('.');
         }
         sb.Append('[');
-        sb.Append(tableBd.Name);
+        sb.Append(referenceTableDef.Name);
         sb.Append(']');
         sb.Append(' ');
         sb.Append('[');
-        sb.Append(tableBd.Alias);
+        sb.Append(referenceTableDef.Alias);
         sb.Append(']');
         sb.Append(" ON ");
 
@@ -1132,7 +1132,7 @@ public static class MicrosoftQueryHelper
                 sb.Append(" AND ");
             }
             sb.Append('[');
-            sb.Append(tableBd.Alias);
+            sb.Append(referenceTableDef.Alias);
             sb.Append(']');
             sb.Append('.');
             sb.Append('[');
@@ -1150,12 +1150,12 @@ public static class MicrosoftQueryHelper
             count++;
         }
 
-        foreach (var secJoinTable in tableBd.RequireTable.JoinTables)
+        foreach (var secJoinTable in referenceTableDef.RequireTable.JoinTables)
         {
             if (!secJoinTable.Relationship.Equals(Relationship.None))
             {
                 sb.Append(' ');
-                sb.Append(ProcessJoinTable(tableBd, secJoinTable));
+                sb.Append(ProcessJoinTable(referenceTableDef, secJoinTable));
             }
         }
 
@@ -1168,18 +1168,18 @@ public static class MicrosoftQueryHelper
     /// </summary>
     static (string SqlText, bool HasWhereClause) ProcessJoinFilter(JoinTable jtb, bool hasWhereClause)
     {
-        var tableBd = jtb.RequireReferenceTable;
+        var referenceTableDef = jtb.RequireReferenceTable;
         var sb = new StringBuilder();
 
-        foreach (var filter in tableBd.RequireTable.Filters)
+        foreach (var filter in referenceTableDef.RequireTable.Filters)
         {
             sb.Append(' ');
-            var (filterSql, updatedClause) = GetFilterCriterion(tableBd, filter, hasWhereClause);
+            var (filterSql, updatedClause) = GetFilterCriterion(referenceTableDef, filter, hasWhereClause);
             sb.Append(filterSql);
             hasWhereClause = updatedClause;
         }
 
-        foreach (var secJoinTable in tableBd.RequireTable.JoinTables)
+        foreach (var secJoinTable in referenceTableDef.RequireTable.JoinTables)
         {
             if (!secJoinTable.Relationship.Equals(Relationship.None))
             {
