@@ -1298,8 +1298,8 @@ public static class MicrosoftGeneralScript
         {
             // hasWhereClause is threaded through every criterion and every nested join and then
             // returned, so the caller keeps one running state across the whole tree.
-            var (sql, hwc) = MicrosoftQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, filter, hasWhereClause);
-            hasWhereClause = hwc;
+            var (sql, updatedClause) = MicrosoftQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, filter, hasWhereClause);
+            hasWhereClause = updatedClause;
             criterion.Append(sql);
         }
 
