@@ -224,24 +224,24 @@ public partial class MicrosoftDataScript : IScript
         foreach (var altDef in tableDef.GetAlternativeKeyDefinitions())
             if (!columnNames.Contains(altDef.Name))
                 columnNames.Add(altDef.Name);
-        // notFirst stays true until a column has been written. The comma goes before each later
+        // first stays true until a column has been written. The comma goes before each later
         // column, and before [CHANGE] only when at least one key column precedes it.
-        var notFirst = true;
+        var first = true;
         // This one sorted list drives the INSERT column list and every SELECT arm. INSERT ...
         // SELECT, EXCEPT, INTERSECT and UNION all pair columns by position, so every arm must walk
         // the list in this order.
         columnNames.Sort(StringComparer.OrdinalIgnoreCase);
         foreach (var col in columnNames)
         {
-            if (!notFirst)
+            if (!first)
                 str.Append(", ");
             str.Append('[');
             str.Append(col);
             str.Append(']');
-            notFirst = false;
+            first = false;
         }
 
-        if (!notFirst)
+        if (!first)
             str.Append(", ");
 
         str.Append('[');
@@ -251,20 +251,20 @@ public partial class MicrosoftDataScript : IScript
         writer.WriteLine(str.ToString());
         str.Clear();
         str.Append("SELECT ");
-        notFirst = true;
+        first = true;
         foreach (var col in columnNames)
         {
-            if (!notFirst)
+            if (!first)
                 str.Append(", ");
             str.Append('[');
             str.Append(tableDef.Alias);
             str.Append("].[");
             str.Append(col);
             str.Append(']');
-            notFirst = false;
+            first = false;
         }
 
-        if (!notFirst)
+        if (!first)
             str.Append(", ");
         str.Append("'DELETE'");
         writer.WriteLine(str.ToString());
@@ -323,18 +323,18 @@ public partial class MicrosoftDataScript : IScript
         // stores them, not as the staging table holds them.
         var anchored = !changeset && MicrosoftGeneralScript.IdentifiedByOwnKey(_component, tableDef);
         str.Append($"SELECT ");
-        notFirst = true;
+        first = true;
         foreach (var col in columnNames)
         {
-            if (!notFirst)
+            if (!first)
                 str.Append(", ");
             str.Append(anchored ? "[DS_KEPT].[" : "[");
             str.Append(col);
             str.Append(']');
-            notFirst = false;
+            first = false;
         }
 
-        if (!notFirst)
+        if (!first)
             str.Append(", ");
         str.Append("'DELETE'");
         writer.WriteLine(str.ToString());
@@ -377,20 +377,20 @@ public partial class MicrosoftDataScript : IScript
             writer.WriteLine("UNION");
             str.Append("SELECT ");
 
-            notFirst = true;
+            first = true;
             foreach (var col in columnNames)
             {
-                if (!notFirst)
+                if (!first)
                     str.Append(", ");
                 str.Append('[');
                 str.Append(tableDef.Alias);
                 str.Append("].[");
                 str.Append(col);
                 str.Append(']');
-                notFirst = false;
+                first = false;
             }
 
-            if (!notFirst)
+            if (!first)
                 str.Append(", ");
 
             str.Append("'DELETE'");
