@@ -45,17 +45,17 @@ public class MicrosoftDeploymentLogging(ILogger logger)
                     {
                         if (!string.IsNullOrEmpty(number))
                         {
-                            int val = int.Parse(number);
+                            int rowCount = int.Parse(number);
                             switch (position)
                             {
                                 case 1:
-                                    tableSummary.Inserted += val;
+                                    tableSummary.Inserted += rowCount;
                                     break;
                                 case 2:
-                                    tableSummary.Updated += val;
+                                    tableSummary.Updated += rowCount;
                                     break;
                                 case 3:
-                                    tableSummary.Deleted += val;
+                                    tableSummary.Deleted += rowCount;
                                     break;
                             }
                         }
