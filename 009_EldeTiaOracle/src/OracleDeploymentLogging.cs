@@ -113,15 +113,15 @@ public class OracleDeploymentLogging(ILogger logger)
 
                         // Parse the tertiary output
                         var items = Regex.Split(text.Substring(match.Index + match.Length - ": Inserted".Length), @"\D+");
-                        // i counts every piece, including empty ones. "EMP : Inserted 3, Updated
+                        // position counts every piece, including empty ones. "EMP : Inserted 3, Updated
                         // 0, Deleted 2" splits into "", "3", "0", "2", so positions 1 to 3 are the
                         // counts. Splitting starts at ": Inserted", so digits in the table name are skipped.
-                        var i = 0;
-                        foreach (var it in items) {
-                            if (!string.IsNullOrEmpty(it)) {
+                        var position = 0;
+                        foreach (var number in items) {
+                            if (!string.IsNullOrEmpty(number)) {
                                 // A digit run beyond the int range throws here.
-                                var rowCount = int.Parse(it);
-                                switch (i) {
+                                var rowCount = int.Parse(number);
+                                switch (position) {
                                     case 1:
                                         tableSummary.Inserted += rowCount;
                                         break;
@@ -135,7 +135,7 @@ public class OracleDeploymentLogging(ILogger logger)
                                         break;
                                 }
                             }
-                            i++;
+                            position++;
                         }
                     }
                     // Every line, including a counted summary line, is also logged at the level
