@@ -659,28 +659,28 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			{
 				if (columnDefinition.HasLookup)
 				{
-					foreach (var lkp in columnDefinition.Lookups)
+					foreach (var lookup in columnDefinition.Lookups)
 					{
-						TableDefinition? lutd = lkp.RequireLookupTableDefinition;
+						TableDefinition? lookupTableDefinition = lookup.RequireLookupTableDefinition;
 
-						foreach (var lc in lkp.Criterias)
+						foreach (var criteria in lookup.Criterias)
 						{
 							sql.Append('"');
-							sql.Append(lkp.TableAlias);
+							sql.Append(lookup.TableAlias);
 							sql.Append('_');
-							sql.Append(lc.Column);
+							sql.Append(criteria.Column);
 							sql.Append("\" ");
 
 							// Without a lookup table definition, the type comes from the lookup's
 							// own type, length, precision and scale.
-							if (lutd != null)
+							if (lookupTableDefinition != null)
 							{
-								ColumnDefinition lcd = lutd.GetColumnDefinition(lc.Column);
-								sql.Append(GetDataTypeSql(lcd));
+								ColumnDefinition lookupColumnDefinition = lookupTableDefinition.GetColumnDefinition(criteria.Column);
+								sql.Append(GetDataTypeSql(lookupColumnDefinition));
 							}
 							else
 							{
-								sql.Append(GetDataTypeSql(lkp.Type, lkp.Length, lkp.Precision, lkp.Scale));
+								sql.Append(GetDataTypeSql(lookup.Type, lookup.Length, lookup.Precision, lookup.Scale));
 							}
 
 							sql.Append(", ");
