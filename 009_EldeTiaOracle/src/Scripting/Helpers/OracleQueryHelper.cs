@@ -487,10 +487,10 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                         }
                                         else
                                         {
-                                            ColumnDefinition stdColumnDef = tableDefinition.GetColumnDefinition(fv.Column);
-                                            if (stdColumnDef != null)
+                                            ColumnDefinition filterColumnDefinition = tableDefinition.GetColumnDefinition(fv.Column);
+                                            if (filterColumnDefinition != null)
                                             {
-                                                if (OracleDataTypeHelper.IsNumericType(stdColumnDef.DataType))
+                                                if (OracleDataTypeHelper.IsNumericType(filterColumnDefinition.DataType))
                                                 {
                                                     sb.Append(fv.Value);
                                                 }
@@ -899,10 +899,10 @@ namespace EldeTia.Oracle.Scripting.Helpers
                                         }
                                         else
                                         {
-                                            ColumnDefinition stdColumnDef = tableDefinition.GetColumnDefinition(fv.Column);
-                                            if (stdColumnDef != null)
+                                            ColumnDefinition filterColumnDefinition = tableDefinition.GetColumnDefinition(fv.Column);
+                                            if (filterColumnDefinition != null)
                                             {
-                                                if (OracleDataTypeHelper.IsNumericType(stdColumnDef.DataType))
+                                                if (OracleDataTypeHelper.IsNumericType(filterColumnDefinition.DataType))
                                                 {
                                                     sb.Append(fv.Value);
                                                 }
@@ -1160,10 +1160,10 @@ namespace EldeTia.Oracle.Scripting.Helpers
                             }
                             else
                             {
-                                ColumnDefinition stdColumnDef = tableDefinition.GetColumnDefinition(fv.Column);
-                                if (stdColumnDef != null)
+                                ColumnDefinition filterColumnDefinition = tableDefinition.GetColumnDefinition(fv.Column);
+                                if (filterColumnDefinition != null)
                                 {
-                                    if (OracleDataTypeHelper.IsNumericType(stdColumnDef.DataType))
+                                    if (OracleDataTypeHelper.IsNumericType(filterColumnDefinition.DataType))
                                     {
                                         sb.Append(fv.Value);
                                     }
