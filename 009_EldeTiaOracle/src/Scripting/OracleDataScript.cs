@@ -326,16 +326,16 @@ namespace EldeTia.Oracle.Scripting
 
         protected override void ProcessSetups(ISqlWriter writer, List<StateSetUp> setups, IDbConnection conn)
 		{
-			foreach (var res in setups)
+			foreach (var setup in setups)
 			{
-				string sql = res.Setup;
+				string sql = setup.Setup;
 				if (sql != null)
 				{
 					// A setup can be both build-time and deploy-time. It then runs now and is also
 					// written into the script. Without a writer only the build-time part runs.
-					if (res.BuildTime)
+					if (setup.BuildTime)
 						ExecuteBuildTimeStatement(sql, conn);
-					if (res.DeployTime && writer != null)
+					if (setup.DeployTime && writer != null)
 					{
 						// Lines are split on CRLF, CR or LF and written trimmed, followed by a
 						// blank line.
@@ -362,14 +362,14 @@ namespace EldeTia.Oracle.Scripting
 
 		protected override void ProcessTearDowns(ISqlWriter writer, List<StateTearDown> teardowns, IDbConnection conn)
 		{
-			foreach (var res in teardowns)
+			foreach (var teardown in teardowns)
 			{
-				string sql = res.TearDown;
+				string sql = teardown.TearDown;
 				if (sql != null)
 				{
-					if (res.BuildTime)
+					if (teardown.BuildTime)
 						ExecuteBuildTimeStatement(sql, conn);
-					if (res.DeployTime && writer != null)
+					if (teardown.DeployTime && writer != null)
 					{
 						var splits = System.Text.RegularExpressions.Regex.Split(sql, "\r\n|\r|\n");
 						var addLine = false;
