@@ -3461,7 +3461,7 @@ namespace EldeTia.Oracle
             // With a changeset, only the keys it records as deleted are kept; otherwise every target key the
             // staged rows no longer hold is a delete.
             var useChangesetKeys = Changeset is not null;
-            var minusTable = useChangesetKeys ? "DS_BEFORE" : Component.TempTableAlias;
+            var minusTable = useChangesetKeys ? OracleChangesetScript.BeforeRowAlias : Component.TempTableAlias;
             // With a changeset, INTERSECT keeps only target keys the changeset records as deleted.
             // Without one, MINUS keeps target keys that no staged row holds. The literal 'DELETE'
             // stands in both SELECT lists, so it never tells rows apart.
