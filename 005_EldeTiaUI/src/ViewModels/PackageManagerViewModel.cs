@@ -415,7 +415,7 @@ public sealed class PackageManagerViewModel : DocumentViewModel, IPackageManager
                     // run surface only through the log pane.
                     vm.InitializedAsync += (sender, args) => Task.Factory.StartNew(o =>
                         {
-                            vm.RunDeploymentFromManifestAsync(package.Identity, fi.FullName, CommitMode.Commit, ReversalMode.None, viewModel.DatabaseSession).ConfigureAwait(false);
+                            vm.RunDeploymentFromManifestAsync(package.Identity, fi.FullName, CommitMode.Rollback, ReversalMode.None, viewModel.DatabaseSession).ConfigureAwait(false);
                         }, CancellationToken.None);
                 }
             }
