@@ -144,10 +144,13 @@ public class TaskTrackingConnectionTfsViewModel : ViewModelBase, IVersionControl
             {
                 // The URL and collection are copied out of the chosen connection after storing it;
                 // later edits to ServerUrl or CollectionName do not flow back into
-                // SelectedConnection. A null value throws here when its members are read.
+                // SelectedConnection. A null value (a typed URL) leaves both fields as they are.
                 SetValue<TfsTaskTrackingConnectionString>(SelectedConnectionProperty, value);
-                ServerUrl = value.ServerUrl;
-                CollectionName = value.CollectionName;
+                if (value != null)
+                {
+                    ServerUrl = value.ServerUrl;
+                    CollectionName = value.CollectionName;
+                }
             }
         }
         #endregion
