@@ -24,6 +24,7 @@ namespace EldeTia.Rally.ViewModels
         private readonly RallyTaskTrackingSession  _rallyTaskTrackingSession;
         private readonly IPleaseWaitService  _pleaseWaitService;
         private readonly IMessageService  _messageService;
+        private bool  _projectsLoadFailed;
 
         public static readonly PropertyData ProjectIdProperty = RegisterProperty(nameof(ProjectId), typeof(string));
         public static readonly PropertyData FoundRallyProjectProperty = RegisterProperty(nameof(FoundRallyProject), typeof(RallyProject));
@@ -145,7 +146,8 @@ namespace EldeTia.Rally.ViewModels
                     {
                         // Only DynamicJsonObject items become projects and other items are
                         // skipped. Any exception, such as a missing "Results" key, is logged and
-                        // stops the load, so items added before the failure stay in the list.
+                        // stops the load, so items added before the failure stay in the list and
+                        // SaveAsync refuses to update the repository with that partial list.
                         foreach (var item in projects["Results"])
                         {
                             if (item is DynamicJsonObject djo)
@@ -164,6 +166,7 @@ namespace EldeTia.Rally.ViewModels
                     catch (Exception error)
                     {
                         _logger.Error(error, "RallyScmEditViewModel::LoadScmRepositoryProjects");
+                        _projectsLoadFailed = true;
                     }
                 }
             }
@@ -273,7 +276,8 @@ namespace EldeTia.Rally.ViewModels
 
         /// <summary>
         /// Chooses create or update by Reference, using the same rule as the title. Returning false
-        /// keeps the dialog open after the service reports errors.
+        /// keeps the dialog open after the service reports errors, or when the projects of an
+        /// existing repository could not all be loaded.
         /// </summary>
         protected override async Task<bool> SaveAsync()
         {
@@ -314,6 +318,17 @@ namespace EldeTia.Rally.ViewModels
                                       }
                                       else
                                       {
+                                          if (_projectsLoadFailed)
+                                          {
+                                              await DispatcherHelper.CurrentDispatcher.BeginInvokeAsync(async () =>
+                                                                                                        {
+                                                                                                            await _messageService.ShowErrorAsync("The repository's projects could not be loaded, so it was not updated.", "Error")
+                                                                                                                                 .ConfigureAwait(false);
+                                                                                                        })
+                                                                    .ConfigureAwait(false);
+                                              return false;
+                                          }
+
                                           List<string> errors = _rallyTaskTrackingSession.UpdateScmRepository(ScmRepositoryEntry, ProjectCollection.ToArray());
 
                                           if (errors.Any())
