@@ -139,13 +139,13 @@ namespace EldeTia.Foundation.Database
 							string tableName = mesg.Substring(0, mesg.IndexOf(' '));
 
 							TableSummary tblSummary = DeploymentSummary.GetTableSummary(tableName);
-							// The captured groups come back interleaved with the unmatched text;
-							// only non-empty pieces advance the counter, so the first number is
-							// the total processed (index 0) and is not added. Example: "... of 10
-							// row(s) of T inserted, 4 updated, 1 deleted." adds 4, 1 to Updated
-							// and Deleted per the case mapping.
+							// The captured groups come back after the text before the match
+							// (index 0), so the inserted, updated and deleted counts sit at
+							// indexes 1 to 3; the total processed is matched but not captured.
+							// Example: "T 5 of 10 row(s) of T inserted, 4 updated, 1 deleted."
+							// adds 5, 4 and 1 to Inserted, Updated and Deleted.
 							String[] split = Regex.Split(mesg,
-															@"of\s+([0-9]+)\s+row\(s\)\s+of " + tableName + @"\s+inserted,\s+([0-9]+)\s+updated,\s+([0-9]+)\s+deleted\.");
+															@"([0-9]+)\s+of\s+[0-9]+\s+row\(s\)\s+of " + tableName + @"\s+inserted,\s+([0-9]+)\s+updated,\s+([0-9]+)\s+deleted\.");
 							int i = 0;
 							foreach (var s in split)
 							{
@@ -156,7 +156,7 @@ namespace EldeTia.Foundation.Database
 									// before "of", are skipped but still counted.
 									switch (i)
 									{ 
-											//0 the total processed
+											//0 the text before the match
 											//1 is the inserted
 											//2 is the updated
 											//3 is the deleted
