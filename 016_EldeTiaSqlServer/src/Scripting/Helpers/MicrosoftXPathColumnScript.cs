@@ -442,8 +442,8 @@ public static class MicrosoftXPathColumnScript
             return;
         }
 
-        // The matching BEGIN was written and indented above; this branch closes it. With neither
-        // children nor lookups the block is left open.
+        // The matching BEGIN was written and indented above and is closed below. T-SQL allows no
+        // empty BEGIN ... END, so an Xpath with neither children nor lookups gets a PRINT.
         if (xpath.Lookups.Count > 0)
         {
             var lookupIdx = 1;
@@ -460,15 +460,19 @@ public static class MicrosoftXPathColumnScript
                     xpath.Type);
                 lookupIdx += 1;
             }
-
-            writer.Indentation(false);
-            sb.Append("END");
-            sb.Append(" -- Xpath [");
-            sb.Append(xpath.Select);
-            sb.Append(']');
-            writer.WriteLine(sb.ToString());
-            sb.Clear();
         }
+        else
+        {
+            writer.WriteLine("PRINT 'INFO: Processing Xpath: [" + xpath.Select.Replace("'", "''") + "]';");
+        }
+
+        writer.Indentation(false);
+        sb.Append("END");
+        sb.Append(" -- Xpath [");
+        sb.Append(xpath.Select);
+        sb.Append(']');
+        writer.WriteLine(sb.ToString());
+        sb.Clear();
     }
 
     /// <summary>

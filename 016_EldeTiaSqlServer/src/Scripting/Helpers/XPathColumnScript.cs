@@ -462,8 +462,8 @@ namespace EldeTia.SqlServer.Scripting.Helpers
                 return;
             }
 
-            // When there are neither children nor Lookups, the BEGIN written above gets no END and
-            // no indentation reset.
+            // The BEGIN written above is closed below. T-SQL allows no empty BEGIN ... END, so
+            // when there are neither children nor Lookups the block gets a PRINT.
             if (xpath.Lookups.Count > 0)
             {
                 var lookupIndex = 1;
@@ -472,15 +472,19 @@ namespace EldeTia.SqlServer.Scripting.Helpers
                     WriteLookupSql(writer, xmlVarName, xpath.Select, xmlColumnIndex, xpathIndex, lookupIndex, lookup, xpath.Type);
                     lookupIndex++;
                 }
-
-                writer.Indentation(false);
-                sb.Append("END");
-                sb.Append(" -- Xpath [");
-                sb.Append(xpath.Select);
-                sb.Append("]");
-                writer.WriteLine(sb.ToString());
-                sb.Clear();
             }
+            else
+            {
+                writer.WriteLine("PRINT 'INFO: Processing Xpath: [" + xpath.Select.Replace("'", "''") + "]';");
+            }
+
+            writer.Indentation(false);
+            sb.Append("END");
+            sb.Append(" -- Xpath [");
+            sb.Append(xpath.Select);
+            sb.Append("]");
+            writer.WriteLine(sb.ToString());
+            sb.Clear();
         }
 
         /// <summary>
