@@ -77,6 +77,7 @@ namespace EldeTia.Oracle
             var chunk = new StringBuilder();
             int beginCount = 0;
             bool unterminatedStatement = false;
+            bool declareSection = false;
 
             // Handles both CRLF and LF line endings. A lone CR does not split, so such a script
             // stays one line.
@@ -91,6 +92,11 @@ namespace EldeTia.Oracle
                 // Begin count must be executed prior to detecting CREATE statements
                 if (nextLine.Equals("BEGIN", System.StringComparison.OrdinalIgnoreCase))
                     beginCount += 1;
+
+                // A top-level DECLARE section belongs to the block its BEGIN opens, so its ";" do
+                // not end statements
+                if (beginCount == 0 && nextLine.Equals("DECLARE", System.StringComparison.OrdinalIgnoreCase))
+                    declareSection = true;
 
                 // CREATE Statements that do not require a trailing '/' statement delimiter
                 if (beginCount == 0 && nextLine.StartsWith("CREATE ", System.StringComparison.OrdinalIgnoreCase))
@@ -144,7 +150,7 @@ namespace EldeTia.Oracle
                         // This uses the untrimmed line, so ";" must be the very last character. A
                         // trailing space or comment keeps the statement open. TrimEnd removes
                         // every trailing ";", so "x;;" gives "x".
-                        if ( line.EndsWith(";") && beginCount == 0 && (! unterminatedStatement))
+                        if ( line.EndsWith(";") && beginCount == 0 && (! unterminatedStatement) && (! declareSection))
                         {
                             chunk.Append(line.TrimEnd(new char[]{ ';' }));
 
@@ -173,6 +179,7 @@ namespace EldeTia.Oracle
                                 // This line is the end of a non-terminated BEGIN ... END block
                                 result.Add(chunk.ToString());
                                 chunk.Clear();
+                                declareSection = false;
                             }
                         }
                     }

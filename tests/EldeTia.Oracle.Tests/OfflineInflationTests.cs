@@ -91,6 +91,15 @@ public sealed class OfflineInflationTests
         Assert.Contains("INSERT INTO T VALUES (2)", parts);
     }
 
+    [Fact]
+    public void ADeclareSectionStaysWithItsBlock()
+    {
+        var parts = new ScriptParts().Split("DECLARE\n  v_n NUMBER := 1;\nBEGIN\n  NULL;\nEND;\nINSERT INTO T VALUES (2);");
+
+        Assert.Equal(2, parts.Length);
+        Assert.StartsWith("DECLARE\n  v_n NUMBER := 1;\nBEGIN", parts[0]);
+    }
+
     private sealed class ScriptParts() : OracleBaseDatabaseSession("test")
     {
         public string[] Split(string script) => GetScriptParts(script);

@@ -5,6 +5,7 @@ namespace EldeTia.Oracle.Core
     using System.Data;
     using System.Diagnostics.CodeAnalysis;
     using System.Text;
+    using System.Text.RegularExpressions;
     using System.Threading;
     using Microsoft.Extensions.Logging;
     using Microsoft.Extensions.Logging.Abstractions;
@@ -236,7 +237,8 @@ namespace EldeTia.Oracle.Core
 
         /// <summary>
         /// Splits a script into separately executed commands: statements before the first BEGIN, a
-        /// single block from that BEGIN through the last END;, then statements after it. With no
+        /// single block from that BEGIN (or from the DECLARE or CREATE PROCEDURE, FUNCTION or
+        /// TRIGGER line that opens it) through the last END;, then statements after it. With no
         /// BEGIN or no END; the whole script is one command.
         /// </summary>
         private string[] GetScriptParts(string script)
@@ -250,6 +252,12 @@ namespace EldeTia.Oracle.Core
             {
                 parts.Add(script);
                 return parts.ToArray();
+            }
+
+            var header = Regex.Match(script.Substring(0, startIndex), @"^[ \t]*(DECLARE|CREATE\s+(OR\s+REPLACE\s+)?(PROCEDURE|FUNCTION|TRIGGER))\b", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            if (header.Success)
+            {
+                startIndex = header.Index;
             }
 
             string s1 = script.Substring(0, startIndex);
