@@ -185,12 +185,13 @@ namespace EldeTia.Oracle.Common.Scripting.Helpers
 			sb.Append("\"');");
 			writer.WriteLine(sb.ToString());
 			sb.Clear();
-			// Options are written as SET lines before the DECLARE, outside the PL/SQL block.
+			// This runs inside the data script's PL/SQL block, where SET does not compile, so the
+			// options are written as comments.
 			if (column.XmlColumn.Options.Count > 0)
 			{
 				foreach (Option option in column.XmlColumn.Options)
 				{
-					writer.WriteLine("SET " + option.Name + " " + option.Value + ";");
+					writer.WriteLine("-- SET " + option.Name + " " + option.Value + ";");
 				}
 			}
 			writer.WriteLine("DECLARE");
