@@ -857,16 +857,17 @@ namespace EldeTia.Tools.Helpers
         {
             if (connectionProvider is OracleConnectionProvider)
             {
-                await ExtractOracleCompensationRecords(connectionProvider, outputDirectory, options).ConfigureAwait(continueOnCapturedContext: false);
+                await ExtractOracleCompensationRecords(historyId, connectionProvider, outputDirectory, options).ConfigureAwait(continueOnCapturedContext: false);
             }
 
             if (connectionProvider is MicrosoftConnectionProvider)
             {
-                await ExtractMicrosoftCompensationRecords(connectionProvider, outputDirectory, options).ConfigureAwait(continueOnCapturedContext: false);
+                await ExtractMicrosoftCompensationRecords(historyId, connectionProvider, outputDirectory, options).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
 
         private static async Task ExtractOracleCompensationRecords(
+            int historyId, 
             IConnectionProvider connectionProvider, 
             string outputDirectory, 
             Options options)
@@ -889,9 +890,7 @@ namespace EldeTia.Tools.Helpers
                     var cmd = new OracleCommand(cmdString, connection as OracleConnection);
                     await using (cmd.ConfigureAwait(continueOnCapturedContext: false))
                     {
-                        // The lookup is keyed on options.AuditHistoryId, not on the historyId
-                        // argument, so the options value decides which run is extracted.
-                        cmd.Parameters.Add("Id", OracleDbType.Int32).Value = options.AuditHistoryId;
+                        cmd.Parameters.Add("Id", OracleDbType.Int32).Value = historyId;
                         cmd.BindByName = true;
 
                         var ds = new DataSet();
@@ -941,6 +940,7 @@ namespace EldeTia.Tools.Helpers
         }
 
         private static async Task ExtractMicrosoftCompensationRecords(
+            int historyId, 
             IConnectionProvider connectionProvider, 
             string outputDirectory, 
             Options options)
@@ -962,9 +962,7 @@ namespace EldeTia.Tools.Helpers
                     var cmd = new SqlCommand(cmdString, connection as SqlConnection);
                     await using (cmd.ConfigureAwait(continueOnCapturedContext: false))
                     {
-                        // The lookup is keyed on options.AuditHistoryId, not on the historyId
-                        // argument, so the options value decides which run is extracted.
-                        cmd.Parameters.Add("Id", SqlDbType.Int).Value = options.AuditHistoryId;
+                        cmd.Parameters.Add("Id", SqlDbType.Int).Value = historyId;
 
                         var ds = new DataSet();
                         using (var adapter = new SqlDataAdapter(cmd))
