@@ -42,8 +42,12 @@ public static class MarkdownToAdf
 
         // Unescape backslash sequences that arrive from JSON-encoded payloads
         // (e.g. the two-character sequence backslash + 'n' that represents a
-        // newline inside a JSON string value).
-        markdown = markdown.Replace("\\n", "\n").Replace("\\t", "\t");
+        // newline inside a JSON string value). Text that already has real line
+        // breaks was decoded, so its code and paths keep their backslashes.
+        if (!markdown.Contains('\n'))
+        {
+            markdown = markdown.Replace("\\n", "\n").Replace("\\t", "\t");
+        }
 
         var document = Markdig.Markdown.Parse(markdown, _pipeline);
         var content = ConvertBlocks(document);

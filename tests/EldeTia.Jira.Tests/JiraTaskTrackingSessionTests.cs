@@ -158,4 +158,14 @@ public class MarkdownToAdfTests
         Assert.Equal("sup", text[2].GetProperty("marks")[0].GetProperty("attrs").GetProperty("type").GetString());
         Assert.Equal("strong", text[4].GetProperty("marks")[0].GetProperty("type").GetString());
     }
+
+    [Fact]
+    public void Decoded_text_keeps_backslash_n_in_code_and_escaped_one_liners_still_unescape()
+    {
+        var content = MarkdownToAdf.Convert("Log in `C:\\new\\tmp`\n\n```\nprintf(\"a\\n\\t\");\n```").GetProperty("content");
+
+        Assert.Equal("C:\\new\\tmp", content[0].GetProperty("content")[1].GetProperty("text").GetString());
+        Assert.Equal("printf(\"a\\n\\t\");", content[1].GetProperty("content")[0].GetProperty("text").GetString());
+        Assert.Equal(2, MarkdownToAdf.Convert("# Title\\nBody").GetProperty("content").GetArrayLength());
+    }
 }
