@@ -159,6 +159,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                                 session,
                                 draftDirectory,
                                 progressViewModel.CancellationToken);
+                            draftResults!.Add((component, result.Success, result.Message, result.Success && component.GetProperty<bool>("HasDraft"), component.GetProperty<string>("FileStatus") == "Modified"));
 
                             if (result.Success)
                             {
