@@ -5,7 +5,10 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using System.Reactive.Linq;
+using EldeTia.Client.Events;
 using EldeTia.Client.Services.Interfaces;
+using EldeTia.Common.Interfaces;
+using EldeTia.Common.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
 using EldeTia.Client.Views;
@@ -63,6 +66,35 @@ public class ComponentViewTests
             await TestApp.Until(() => tab.ComponentSource.Items.All(r => r.GetProperty<bool>("HasDraft")));
         }
         finally { Close(window); }
+    }
+
+    [AvaloniaFact]
+    public async Task Scripts_created_for_two_selected_components_are_applied_as_one_extraction_and_show_their_version_status()
+    {
+        var (window, tab) = await OpenWithDatabaseStandInAsync(git: true);
+        var extracted = new ExtractedRecorder();
+        TestApp.Services.GetRequiredService<IEventAggregatorService>().Subscribe(extracted);
+        try
+        {
+            await tab.CreateScriptCommand.Execute();
+            await TestApp.Until(() => extracted.Ids.Count == 2);
+            Assert.Equal(tab.ComponentSource.Items.Select(r => r.ProxiedObject.Id).Order(), extracted.Ids.Order());
+            await TestApp.Until(() => tab.ComponentSource.Items.All(r => r.GetProperty<string>("VersionStatus") == "FileModified"));
+        }
+        finally
+        {
+            TestApp.Services.GetRequiredService<IEventAggregatorService>().Unsubscribe(extracted);
+            Close(window);
+        }
+    }
+
+    private sealed class ExtractedRecorder : IHandle<ComponentDraftChangedEvent>
+    {
+        public List<string> Ids { get; } = [];
+        public void Handle(ComponentDraftChangedEvent message)
+        {
+            if (message.ChangeType == DraftChangeType.ComponentExtracted) Ids.AddRange(message.ComponentIds);
+        }
     }
 
     /// <summary>A Reference tab over two components (committed when git), both selected, with a database stand-in where both exist and read "select 2".</summary>

@@ -140,8 +140,10 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
                                 progressViewModel.Status += " - " + component.ProxiedObject.Name;
                             });
 
-                            var messages = await this.ExtractComponent(
-                                component, session, workingDirectory, asDelete, progressViewModel.CancellationToken);
+                            var result = await this.ExtractComponentCoreAsync(
+                                component, session, workingDirectory, asDelete, progressViewModel.CancellationToken, templateLookup);
+                            bulkResults.Add(result);
+                            var messages = result.Messages;
 
                             if (messages.Count > 0)
                             {
