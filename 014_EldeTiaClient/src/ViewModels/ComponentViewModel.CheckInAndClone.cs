@@ -257,10 +257,9 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                                             try
                                             {
-                                                // Pushes to the project path chosen before the
-                                                // dialog (which may be null), not to the project
-                                                // selected inside the dialog.
-                                                await gitSession.PushGitCommits(gitProjectPath, CancellationToken.None);
+                                                // Pushes the project selected inside the dialog,
+                                                // where the commits above were made.
+                                                await gitSession.PushGitCommits(projectPath, CancellationToken.None);
                                             }
                                             catch (Exception pushEx)
                                             {
@@ -296,7 +295,7 @@ public partial class ComponentViewModel : TabControlViewModelBase, ISelectionPro
 
                                 if (result.HasValue)
                                 {
-                                    await gitSession.PushGitCommits(gitProjectPath, CancellationToken.None);
+                                    await gitSession.PushGitCommits(projectPath, CancellationToken.None);
                                 }
                             }
                         }
