@@ -57,11 +57,15 @@ public class ComponentViewTests
     }
 
     [AvaloniaFact]
-    public async Task Drafts_pulled_for_two_selected_components_are_marked_as_drafts()
+    public async Task Drafts_pulled_for_one_and_for_two_selected_components_are_marked_as_drafts()
     {
         var (window, tab) = await OpenWithDatabaseStandInAsync(git: false);
         try
         {
+            tab.ComponentSource.RowSelection!.Deselect(1);
+            await tab.ExtractDraftAsync();
+            await TestApp.Until(() => tab.ComponentSource.RowSelection!.SelectedItems.Single()!.GetProperty<bool>("HasDraft"));
+            tab.ComponentSource.RowSelection!.Select(1);
             await tab.ExtractDraftAsync();
             await TestApp.Until(() => tab.ComponentSource.Items.All(r => r.GetProperty<bool>("HasDraft")));
         }

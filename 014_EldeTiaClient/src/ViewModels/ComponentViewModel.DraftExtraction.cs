@@ -219,6 +219,7 @@ public partial class ComponentViewModel : TabControlViewModelBase,
                     if (result.Success)
                     {
                         Interlocked.Increment(ref draftsCreated);
+                        component.SetProperty("HasDraft", true);
 
                         await Dispatcher.UIThread.InvokeAsync(() => ToastHelper.ShowInformationToast(WindowHelper.Instance.MainWindow, "Create Draft", "Draft Created"));
                     }
