@@ -428,7 +428,7 @@ public abstract class OracleBaseDataScript
         {
             foreach (var option in tableDefinition.RequireTable.Options)
             {
-                writer.WriteLine($"SET {option.Name} {option.Value};");
+                writer.WriteLine($"-- SET {option.Name} {option.Value};");
             }
 
             writer.WriteLine();

@@ -510,11 +510,13 @@ namespace EldeTia.Oracle
 
             OracleGeneralScript.WriteTableTitle(writer, tableDef.Schema, tableDef.Name);
 
+            // The table steps run inside the data script's PL/SQL block, where SET does not compile,
+            // so the options are written as comments.
             if (tableDef.RequireTable.Options.Any())
             {
                 foreach (var option in tableDef.RequireTable.Options)
                 {
-                    writer.WriteLine($"SET {option.Name} {option.Value};");
+                    writer.WriteLine($"-- SET {option.Name} {option.Value};");
                 }
 
                 writer.WriteLine();

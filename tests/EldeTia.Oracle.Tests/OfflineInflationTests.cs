@@ -106,6 +106,19 @@ public sealed class OfflineInflationTests
     }
 
     [Fact]
+    public void TableOptionsInsideThePlSqlBlockAreWrittenAsComments()
+    {
+        var template = Template();
+        template.Tables[0].Options.Add(new Option { Name = "DEFINE", Value = "OFF" });
+        var result = new DataDocumentExpander(new OneTemplate(template), new NoMicrosoft(), new OracleScriptingProvider())
+            .Expand(Document(DataDocumentOperation.Sync, Row(1, "Bolt", "0.25")), new ExpansionOptions { TargetVendor = DatabaseVendor.Oracle });
+
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        Assert.Contains("-- SET DEFINE OFF;", result.Sql);
+        Assert.DoesNotContain(result.Sql.Split('\n'), line => line.TrimStart().StartsWith("SET DEFINE"));
+    }
+
+    [Fact]
     public void DeleteDocumentStagesNoRowsAndDeletesTheTargetRows()
     {
         var result = Inflate(Document(DataDocumentOperation.Delete, Row(1, "Bolt", "0.25")));
