@@ -5,9 +5,11 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using EldeTia.Azure;
+using EldeTia.Client.Services;
 using EldeTia.Client.Services.Interfaces;
 using EldeTia.Client.Utils;
 using EldeTia.Client.ViewModels;
+using EldeTia.Foundation;
 using EldeTia.VersionControl.Interfaces;
 using EldeTia.VersionControl.VersionControl;
 using Microsoft.Extensions.DependencyInjection;
@@ -90,6 +92,17 @@ public class TfsWorkspaceTests
         await new TfsVersionControlSession(new() { ServerUrl = server }, Path.Combine(root, "ws2"))
             .CreateWorkspaceAsync(server, "$/Proj", Path.Combine(root, "ws2"), null, CancellationToken.None);
         Assert.Equal("select 1 from dual;", File.ReadAllText(Path.Combine(root, "ws2", "a.sql")));
+
+        // Saving the same TFS settings while the server is down leaves the session in use current and open.
+        Directory.Move(server, server + ".down");
+        var connection = factory.CreateViewModel<VersionControlConnectionViewModel>();
+        connection.SelectedVersionControlSystem = VersionControlSystem.Tfs;
+        ((VersionControlConnectionTfsViewModel)connection.CurrentContentModel).ServerUrl = server;
+        await connection.ConnectCommand.Execute();
+        Directory.Move(server + ".down", server);
+        Assert.Equal(DialogResult.OK, connection.DialogResult);
+        Assert.Same(session, sessions.CurrentVersionControlSession);
+        Assert.True(session.IsValid);
 
         // Reopening the folder as a client workspace builds a new session from the connection the setup dialog saved.
         var workspaces = services.GetRequiredService<IWorkspaceService>();

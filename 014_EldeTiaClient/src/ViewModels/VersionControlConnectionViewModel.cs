@@ -421,13 +421,11 @@ public class VersionControlConnectionViewModel : ViewModelBase
                     try
                     {
                         var existingSession = _versionControlSessionService.CurrentVersionControlSession;
-                        // The old session is closed before the new one is built. Its
-                        // LocalWorkspacePath can still be read afterwards and is reused as the
-                        // workspace path.
-                        existingSession?.Close();
+                        // The old session stays open and current until a valid new one replaces
+                        // it; its LocalWorkspacePath is reused as the workspace path.
 
                         AzureActivityConnectionSettings connSettings = tfsVmForSession.ToConnectionSettings();
-                        // The path comes from the closed session, then the session model, then the
+                        // The path comes from the old session, then the session model, then the
                         // open workspace's folder, then the user profile folder.
                         string localPath = existingSession?.LocalWorkspacePath
                             ?? _versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession?.LocalWorkspacePath
@@ -437,11 +435,12 @@ public class VersionControlConnectionViewModel : ViewModelBase
                         var newSession = new TfsVersionControlSession(connSettings, localPath, _eventAggregatorService);
                         await newSession.InitializeConnection(ct);
 
-                        // The new session is installed only if it is valid. Otherwise nothing
-                        // replaces the closed session in this method.
+                        // The new session is installed only if it is valid, and only then is the
+                        // old one closed. Otherwise the old session stays in use.
                         if (newSession.IsValid)
                         {
                             _versionControlSessionService.VersionControlSessionModel.CurrentVersionControlSession = newSession;
+                            existingSession?.Close();
                             _logger.LogInformation("TFS session re-initialized with updated credentials");
                         }
                     }
