@@ -305,8 +305,7 @@ namespace EldeTia.UI.ViewModels
         /// <summary>
         /// Returns dataComponent if this xpath, or any nested xpath reached by recursion, has a
         /// lookup with a ReferenceId whose table belongs to it; otherwise returns null. Child
-        /// xpaths are searched only when this node has a non-empty Lookups list, so children under
-        /// a node without lookups are never visited.
+        /// xpaths are searched whether or not this node has lookups of its own.
         /// </summary>
         private Database.Template.DataComponent FindXpathLookup(Database.Template.XmlColumnXpath xpath, Database.Template.DataComponent dataComponent)
         {
@@ -319,16 +318,16 @@ namespace EldeTia.UI.ViewModels
                         return dataComponent;
                     }
                 }
+            }
 
-                if (xpath.Xpaths != null && xpath.Xpaths.Count > 0)
+            if (xpath.Xpaths != null && xpath.Xpaths.Count > 0)
+            {
+                foreach (var childXpath in xpath.Xpaths)
                 {
-                    foreach (var childXpath in xpath.Xpaths)
+                    var result = FindXpathLookup(childXpath, dataComponent);
+                    if (result != null)
                     {
-                        var result = FindXpathLookup(childXpath, dataComponent);
-                        if (result != null)
-                        {
-                            return result;
-                        }
+                        return result;
                     }
                 }
             }
