@@ -201,6 +201,22 @@ public sealed class OfflineInflationTests
     }
 
     [Fact]
+    public void FiltersOfTwoChildJoinsShareOneWhereClause()
+    {
+        static EldeTia.Templates.Database.TableDefinition Filtered(string alias, string value) => new(alias, "SALES",
+            new Table { TableName = alias, Filters = [new FilterValue { Column = "KIND", Operator = "eq", Value = value }] }, new EldeTia.Templates.Database.DatabaseTable());
+        var middle = new EldeTia.Templates.Database.TableDefinition("M", "SALES", new Table { TableName = "M",
+            JoinTables = [new JoinTable { ReferenceTable = Filtered("A", "1") }, new JoinTable { ReferenceTable = Filtered("B", "2") }] }, new EldeTia.Templates.Database.DatabaseTable());
+        using var writer = new SqlWriter();
+        var hasWhereClause = false;
+
+        OracleGeneralScript.WriteJoinFilter(writer, middle, new JoinTable { ReferenceTable = middle }, ref hasWhereClause);
+
+        Assert.Equal(["WHERE \"A\".\"KIND\" = '1'", "AND \"B\".\"KIND\" = '2'"], writer.GetContentAsString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()));
+        Assert.True(hasWhereClause);
+    }
+
+    [Fact]
     public void XpathWithoutChildrenOrLookupsClosesItsBlock()
     {
         using var writer = new SqlWriter();

@@ -1470,8 +1470,8 @@ namespace EldeTia.Oracle.Scripting.Helpers
 		/// </summary>
 		/// <param name="tableDef">The <see cref="TableDefinition"/> representing the source table.</param>
 		/// <param name="jtb">The <see cref="JoinTable"/> representing the table join.</param>
-		/// <param name="hasWhereClause">Boolean to determine if a where clause has been started.</param>
-		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool hasWhereClause)
+		/// <param name="hasWhereClause">Boolean to determine if a where clause has been started; it is set once this or a nested join writes one.</param>
+		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool hasWhereClause)
 		{
 			StringBuilder sqlClause = new StringBuilder();
 
@@ -1490,7 +1490,8 @@ namespace EldeTia.Oracle.Scripting.Helpers
 					sqlClause.Append("AND ");
 				}
 
-				sqlClause.Append(OracleQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, filter));
+				// The criterion opens with its own AND, which gives way to the WHERE or AND above.
+				sqlClause.Append(OracleQueryHelper.GetFilterCriterion(jtb.RequireReferenceTable, filter).Trim().Substring(4));
 
 				writer.WriteLine(sqlClause.ToString());
 			}
@@ -1501,7 +1502,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
 			{
 				if (!jtb.FilterOnly)
 				{
-					WriteJoinFilter(writer, joinedTableDef, jt, hasWhereClause);
+					WriteJoinFilter(writer, joinedTableDef, jt, ref hasWhereClause);
 				}
 			}
 		}
