@@ -977,7 +977,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             }
         }
 
-        public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+        public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool haswhereClause)
         {
             var sb = new StringBuilder();
             // The first filter across the whole recursion opens the WHERE clause; the flag is
@@ -1004,7 +1004,7 @@ namespace EldeTia.Oracle.Scripting.Helpers
             {
                 if (!jtb.FilterOnly)
                 {
-                    WriteJoinFilter(writer, currentTable, childJt, haswhereClause);
+                    WriteJoinFilter(writer, currentTable, childJt, ref haswhereClause);
                 }
             }
         }

@@ -1344,7 +1344,7 @@ public static class OracleGeneralScript
     /// <remarks>
     ///  This is used by the table filter output generation.
     /// </remarks>
-    public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+    public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool haswhereClause)
     {
         StringBuilder stringBuilder = new();
 
@@ -1376,7 +1376,7 @@ public static class OracleGeneralScript
             // is skipped when the current join is filter-only.
             if (!jtb.FilterOnly)
             {
-                WriteJoinFilter(writer, referenceTableDef, jt, haswhereClause);
+                WriteJoinFilter(writer, referenceTableDef, jt, ref haswhereClause);
             }
         }
     }

@@ -935,7 +935,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 		/// WHERE is written only before the first filter. Each criterion is written on its own
 		/// line; GetFilterCriterion starts every fragment with its own AND.
 		/// </summary>
-		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+		public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool haswhereClause)
 		{
 			var str = new StringBuilder();
 
@@ -962,7 +962,7 @@ namespace EldeTia.SqlServer.Scripting.Helpers
 				// recursion for all of its children.
 				if (jtb.FilterOnly is false)
 				{
-					WriteJoinFilter(writer, jtb.ReferenceTable, jtbNext, haswhereClause);
+					WriteJoinFilter(writer, jtb.ReferenceTable, jtbNext, ref haswhereClause);
 				}
 			}
 

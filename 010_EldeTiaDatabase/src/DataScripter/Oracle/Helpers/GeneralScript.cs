@@ -943,7 +943,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
                 }
             }
         }
-        public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+        public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool haswhereClause)
         {
             var sql = new StringBuilder();
             var filterIndex = 0;
@@ -973,7 +973,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
                 // recursion stops below a filter-only join.
                 if (!jtb.FilterOnly)
                 {
-                    WriteJoinFilter(writer, nextTableDef, columnJoinJtb, haswhereClause);
+                    WriteJoinFilter(writer, nextTableDef, columnJoinJtb, ref haswhereClause);
                 }
             }
         }

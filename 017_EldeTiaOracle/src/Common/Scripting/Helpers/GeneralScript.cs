@@ -1014,14 +1014,14 @@ public static class GeneralScript
         }
     }
 
-    public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, bool haswhereClause)
+    public static void WriteJoinFilter(ISqlWriter writer, TableDefinition tableDef, JoinTable jtb, ref bool haswhereClause)
     {
         var sql = new StringBuilder();
 
         foreach (var filter in jtb.ReferenceTable.Table.Filters)
         {
             // WHERE is written only once across the whole recursion. The flag is passed on to
-            // nested joins but does not come back up to sibling calls.
+            // nested joins and comes back up to sibling calls and the caller.
             if (!haswhereClause)
             {
                 sql.Append("WHERE ");
@@ -1042,7 +1042,7 @@ public static class GeneralScript
             // its sub-joins.
             if (!jtb.FilterOnly)
             {
-                WriteJoinFilter(writer, itableDef, subJoinTable, haswhereClause);
+                WriteJoinFilter(writer, itableDef, subJoinTable, ref haswhereClause);
             }
         }
     }
