@@ -185,7 +185,7 @@ namespace EldeTia.UI.Models
                 if (typeof(IUndoRedoItem<T>).IsAssignableFrom(typeof(T)))
                 {
                     var undoRedoItem = (IUndoRedoItem<T>)(object)item;
-                    undoRedoItem.UndoRedoCollection = null;
+                    undoRedoItem.UndoRedoCollection = this;
 
                     lock (_undoList) {
 	                    // The stored index is the position before the move. Undo moves the item
@@ -236,7 +236,7 @@ namespace EldeTia.UI.Models
                     if (typeof(IUndoRedoItem<T>).IsAssignableFrom(typeof(T)))
                     {
                         var undoRedoItem = (IUndoRedoItem<T>)(object)item;
-                        undoRedoItem.UndoRedoCollection = null;
+                        undoRedoItem.UndoRedoCollection = this;
 
                         lock (_undoList) {
 	                        // Records the inverse direction, so undoing an up move performs a down
@@ -291,7 +291,7 @@ namespace EldeTia.UI.Models
                     if (typeof(IUndoRedoItem<T>).IsAssignableFrom(typeof(T)))
                     {
                         var undoRedoItem = (IUndoRedoItem<T>)(object)item;
-                        undoRedoItem.UndoRedoCollection = null;
+                        undoRedoItem.UndoRedoCollection = this;
 
                         lock (_undoList) {
 	                        // Records the inverse direction, so undoing a down move performs an up
