@@ -660,6 +660,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
                     break;
                 case "BINARY_DOUBLE":
                 case "BINARY_FLOAT":
+                case "FLOAT":
                 case "INTEGER":
                 case "INT":
                 case "SMALLINT":
@@ -669,8 +670,7 @@ namespace EldeTia.Database.DataScripter.Oracle.Helpers
                 case "ROWID":
                     sql.Append(dataType.ToUpper());
                     break;
-                // Any type not listed, FLOAT included, cannot be turned into DDL and stops
-                // scripting here.
+                // Any type not listed cannot be turned into DDL and stops scripting here.
                 default:
                     throw new InvalidOperationException("Undefined column data type: " + dataType.ToUpper());
             }
