@@ -3053,7 +3053,7 @@ namespace EldeTia.Oracle.Scripting
                 databaseTable = _databaseModelService.LoadDatabaseTable(conn, dbSchema, lookup.Table, false);
             }
 
-            DatabaseColumn databaseColumn = databaseTable.Columns.Where(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
+            DatabaseColumn databaseColumn = databaseTable?.Columns.Where(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
             bool isNumeric = false;
             if (databaseColumn != null)
             {
@@ -3496,7 +3496,7 @@ namespace EldeTia.Oracle.Scripting
                 databaseTable = _databaseModelService.LoadDatabaseTable(conn, dbSchema, lookup.Table, false);
             }
 
-            DatabaseColumn databaseColumn = databaseTable.Columns.Where(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
+            DatabaseColumn databaseColumn = databaseTable?.Columns.Where(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase)).SingleOrDefault();
             bool isNumeric = false;
             if (databaseColumn != null)
             {

@@ -3040,7 +3040,7 @@ namespace EldeTia.Oracle.Common
             // When the column type is numeric, values are written unquoted. Values that do not
             // parse as double are dropped so they cannot break the numeric IN list. All other
             // values are quoted, with single quotes doubled.
-            var dbColumn = databaseTable.Columns.SingleOrDefault(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase));
+            var dbColumn = databaseTable?.Columns.SingleOrDefault(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase));
 
             var isNumeric = false;
             if (dbColumn != null)
@@ -3219,7 +3219,7 @@ namespace EldeTia.Oracle.Common
                 databaseTable = _databaseModelService.LoadDatabaseTable(conn, sch, lookup.Table, false);
             }
 
-            var dbColumn = databaseTable.Columns.SingleOrDefault(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase));
+            var dbColumn = databaseTable?.Columns.SingleOrDefault(cc => cc.Name.Equals(lookup.Column, StringComparison.OrdinalIgnoreCase));
 
             var isNumeric = false;
             if (dbColumn != null)
