@@ -31,7 +31,7 @@ namespace EldeTia.Client.ViewModels
         public bool IsOurs => Choice == MergeChoice.Ours;
         public bool IsTheirs => Choice == MergeChoice.Theirs;
         /// <summary>
-        /// Any choice other than None counts as resolved, including values other than Ours and
+        /// Any choice other than Unresolved counts as resolved, including values other than Ours and
         /// Theirs.
         /// </summary>
         public bool IsResolved => Choice != MergeChoice.Unresolved;
